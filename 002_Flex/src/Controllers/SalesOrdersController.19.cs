@@ -1,0 +1,79 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Flex.Services;
+using Microsoft.EntityFrameworkCore;
+using Flex.Areas.Identity.Data;
+using Flex.Core;
+using Flex.Models;
+using Flex.Models.Constants;
+using Flex.ViewModels.ItemTemplates;
+using Flex.ViewModels.SalesOrders;
+
+namespace Flex.Controllers
+{
+    public partial class SalesOrdersController : Controller
+    {
+        /// <summary>
+        /// Checks whether there is sufficient stock for all template-based items in the order
+        /// at the selected location and its sub-locations. Returns a tuple indicating success
+        /// and an error message listing which items are short.
+        /// </summary>
+        private async Task<(bool Success, string ErrorMessage)> ValidateStockForOrder(
+            List<int> locationIds, List<SalesOrderItem> orderItems)
+        {
+            // Gather the selected location + all its descendants
+            var allLocationIds = new List<int>();
+            foreach (var locId in locationIds)
+            {
+                var childIds = await GetAllChildLocationIds(locId);
+                allLocationIds.AddRange(childIds);
+            }
+            // Parents that share descendants would list the same id twice; de-duplicating keeps
+            // the location set used in the count query free of repeats.
+            allLocationIds = allLocationIds.Distinct().ToList();
+
+            var shortItems = new List<string>();
+
+            foreach (var orderItem in orderItems)
+            {
+                // Lines without a template are never checked, so an order made only of such lines
+                // always passes.
+                if (orderItem.ItemTemplateId == null)
+                    continue; // skip non-template lines
+
+                // Get the template name for the error message
+                var template = await _context.ItemTemplates.FindAsync(orderItem.ItemTemplateId.Value);
+                // The name falls back to the id when the template row is missing, so a short line
+                // is still reported.
+                var templateName = template?.Name ?? $"Template #{orderItem.ItemTemplateId}";
+
+                // Count available (non-deleted, no active transfer) items of this template
+                // at the selected location or any child location
+                var availableCount = await _context.Items
+                    .CountAsync(i =>
+                        i.TemplateId == orderItem.ItemTemplateId.Value &&
+                        allLocationIds.Contains(i.LocationId ?? 0) &&
+                        i.ActiveTransferId == null &&
+                        !i.IsDeleted);
+
+                // Each line is checked on its own: two lines with the same template, each ordering
+                // 5 against 8 available, both pass although 10 are needed.
+                if (availableCount < orderItem.QuantityOrdered)
+                {
+                    shortItems.Add($"{templateName} (need {orderItem.QuantityOrdered}, have {availableCount})");
+                }
+            }
+
+            // Any single short line fails the whole order; the message joins every short item,
+            // e.g. "Bolt (need 5, have 3), Nut (need 2, have 0)".
+            if (shortItems.Any())
+            {
+                return (false, string.Join(", ", shortItems));
+            }
+
+            return (true, string.Empty);
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using Flex.Models;
+using Flex.Services;
+
+namespace Microsoft.AspNetCore.Authorization;
+
+/// <summary>
+/// Registers a named authorization policy per Flex permission, sourced from
+/// the <see cref="FlexPermissions"/> catalog.
+/// </summary>
+public static class AuthorizationOptionsExtensions
+{
+    /// <summary>
+    /// Adds one policy per permission in <see cref="FlexPermissions.All"/>,
+    /// each requiring that single permission.
+    /// </summary>
+    public static AuthorizationOptions AddFlexPermissionPolicies(this AuthorizationOptions options)
+    {
+        // The policy name is the permission name, so an endpoint marked [Authorize(Policy =
+        // permission)] resolves here; AddPolicy replaces an existing policy of the same name, so a
+        // duplicate name in the catalog keeps only the last one.
+        foreach (var permission in FlexPermissions.All)
+        {
+            options.AddPolicy(permission.Name, policy => policy.RequirePermission(permission.Name));
+        }
+
+        return options;
+    }
+}

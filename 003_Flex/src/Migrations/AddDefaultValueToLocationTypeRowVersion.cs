@@ -1,0 +1,16 @@
+using Flex.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace Flex.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20250930170835_AddDefaultValueToLocationTypeRowVersion")]
+    public partial class AddDefaultValueToLocationTypeRowVersion : Migration
+    {
+    }
+}

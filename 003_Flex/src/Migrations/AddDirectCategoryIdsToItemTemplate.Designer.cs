@@ -1,0 +1,8 @@
+#nullable disable
+
+namespace Flex.Migrations
+{
+    partial class AddDirectCategoryIdsToItemTemplate
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Flex.Migrations;
+
+/// <inheritdoc />
+public partial class AddEstimatePreInspectionChecklists : Migration
+{
+}

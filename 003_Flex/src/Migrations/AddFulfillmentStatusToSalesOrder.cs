@@ -1,0 +1,17 @@
+#pragma warning disable CA1814
+#nullable disable
+using Flex.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Flex.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20251208174249_AddFulfillmentStatusToSalesOrder")]
+    public partial class AddFulfillmentStatusToSalesOrder : Migration
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Flex.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Flex.Migrations;
+
+/// <inheritdoc />
+[DbContext(typeof(ApplicationDbContext))]
+[Migration("20260704144559_AddItemModifierAddOnTables")]
+public partial class AddItemModifierAddOnTables : Migration
+{
+}

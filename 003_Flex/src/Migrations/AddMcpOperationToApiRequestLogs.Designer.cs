@@ -1,0 +1,17 @@
+using Flex.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+namespace Flex.Migrations
+{
+    public partial class AddMcpOperationToApiRequestLogs : Migration
+    {
+        public AddMcpOperationToApiRequestLogs()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Flex.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddPaymentDetailsToInvoice : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Flex.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddSourceItemFKsToInvoiceLineItem : Migration
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using Flex.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace Flex.Migrations
+{
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20260205182932_AddSyncIdFKColumnsToAllEntities")]
+    public partial class AddSyncIdFKColumnsToAllEntities : Migration
+    {
+    }
+}

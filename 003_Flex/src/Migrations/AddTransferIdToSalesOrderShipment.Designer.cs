@@ -1,0 +1,13 @@
+using Flex.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Flex.Migrations
+{
+    public partial class AddTransferIdToSalesOrderShipment : Migration
+    {
+    }
+}

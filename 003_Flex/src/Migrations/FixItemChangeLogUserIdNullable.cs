@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Flex.Migrations
+{
+    public partial class FixItemChangeLogUserIdNullable : Migration
+    {
+    }
+}

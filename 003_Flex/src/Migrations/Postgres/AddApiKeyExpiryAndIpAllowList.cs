@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Flex.Data;
+
+#nullable disable
+
+namespace Flex.Migrations.Postgres
+{
+    public partial class AddApiKeyExpiryAndIpAllowList : Migration
+    {
+    }
+}

@@ -1,0 +1,353 @@
+using Flex.Data;
+using Flex.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace Flex.Services;
+
+public class BarcodeService : IBarcodeService
+{
+    private readonly ApplicationDbContext _context;
+    private readonly ILogger<BarcodeService> _logger;
+
+    public BarcodeService(ApplicationDbContext context, ILogger<BarcodeService> logger)
+    {
+        _context = context;
+        _logger = logger;
+    }
+
+    public async Task<Models.ItemBarcode?> FindItemByBarcodeAsync(string barcodeValue, int organizationId, string? type = null)
+    {
+        var query = _context.ItemBarcodes
+            .Where(b => b.BarcodeValue == barcodeValue && b.OrganizationId == organizationId);
+
+        // An empty or whitespace type means any type, and the first match is returned.
+        if (!string.IsNullOrWhiteSpace(type))
+        {
+            query = query.Where(b => b.Type == type);
+        }
+
+        return await query
+            .Include(b => b.Item)
+            .FirstOrDefaultAsync();
+    }
+
+    public async Task<Models.Item?> FindItemByBarcodeValueAsync(string barcodeValue, int organizationId)
+    {
+        var barcode = await _context.ItemBarcodes
+            .Where(b => b.BarcodeValue == barcodeValue && b.OrganizationId == organizationId)
+            .Include(b => b.Item)
+            .ThenInclude(i => i.Location)
+            .Include(b => b.Item)
+            .ThenInclude(i => i.Template)
+            .FirstOrDefaultAsync();
+
+        return barcode?.Item;
+    }
+
+    /// <summary>
+    /// True when no barcode in the organization has this exact value and type, apart from those
+    /// belonging to excludeItemId.
+    /// </summary>
+    public async Task<bool> IsBarcodeUniqueAsync(string barcodeValue, string type, int organizationId, int? excludeItemId = null)
+    {
+        var query = _context.ItemBarcodes
+            .Where(b => b.BarcodeValue == barcodeValue && b.Type == type && b.OrganizationId == organizationId);
+
+        if (excludeItemId.HasValue)
+        {
+            query = query.Where(b => b.ItemId != excludeItemId.Value);
+        }
+
+        return !await query.AnyAsync();
+    }
+
+    /// <summary>
+    /// Reports an exact value-and-type match before a value-only match, so HasExactMatch is true
+    /// only when the type also matches. Returns null when neither exists, optionally ignoring
+    /// barcodes of excludeItemId.
+    /// </summary>
+    public async Task<ItemBarcodeConflictInfo?> CheckBarcodeConflictAsync(string barcodeValue, string type, int organizationId, int? excludeItemId = null)
+    {
+        // First check for exact match (same barcode value AND type)
+        var exactMatchQuery = _context.ItemBarcodes
+            .Include(b => b.Item)
+            .ThenInclude(i => i.Template)
+            .Where(b => b.BarcodeValue == barcodeValue && b.Type == type && b.OrganizationId == organizationId);
+
+        if (excludeItemId.HasValue)
+        {
+            exactMatchQuery = exactMatchQuery.Where(b => b.ItemId != excludeItemId.Value);
+        }
+
+        var exactMatch = await exactMatchQuery.FirstOrDefaultAsync();
+
+        if (exactMatch != null)
+        {
+            var itemDisplayName = GetItemDisplayName(exactMatch.Item);
+            return new ItemBarcodeConflictInfo
+            {
+                HasExactMatch = true,
+                HasValueMatch = true,
+                ConflictingItemName = itemDisplayName,
+                ConflictingBarcodeType = exactMatch.Type,
+                ConflictingItemId = exactMatch.ItemId
+            };
+        }
+
+        // Check for same value but different type
+        var valueMatchQuery = _context.ItemBarcodes
+            .Include(b => b.Item)
+            .ThenInclude(i => i.Template)
+            .Where(b => b.BarcodeValue == barcodeValue && b.OrganizationId == organizationId);
+
+        if (excludeItemId.HasValue)
+        {
+            valueMatchQuery = valueMatchQuery.Where(b => b.ItemId != excludeItemId.Value);
+        }
+
+        var valueMatch = await valueMatchQuery.FirstOrDefaultAsync();
+
+        if (valueMatch != null)
+        {
+            var itemDisplayName = GetItemDisplayName(valueMatch.Item);
+            return new ItemBarcodeConflictInfo
+            {
+                HasExactMatch = false,
+                HasValueMatch = true,
+                ConflictingItemName = itemDisplayName,
+                ConflictingBarcodeType = valueMatch.Type,
+                ConflictingItemId = valueMatch.ItemId
+            };
+        }
+
+        return null; // No conflicts
+    }
+
+    private string GetItemDisplayName(Models.Item? item)
+    {
+        if (item?.Template != null)
+        {
+            // If name is overwritten, use it
+            if (item.Template.IsNameOverwritten && !string.IsNullOrEmpty(item.Template.Name))
+            {
+                return item.Template.Name;
+            }
+            // Otherwise, use the auto-generated name or template name
+            return item.Template.AutoGeneratedName ?? item.Template.Name ?? $"Item #{item.Id}";
+        }
+        return $"Item #{item?.Id ?? 0}";
+    }
+
+    public async Task<Models.ItemBarcode> AddBarcodeAsync(int itemId, string barcodeValue, string type, bool isPrimary, int organizationId)
+    {
+        // Verify item exists and belongs to organization
+        var item = await _context.Items
+            .Where(i => i.Id == itemId && i.OrganizationId == organizationId)
+            .FirstOrDefaultAsync();
+
+        if (item == null)
+        {
+            throw new InvalidOperationException($"Item {itemId} not found or does not belong to organization {organizationId}");
+        }
+
+        // Check if barcode already exists for this item with same value AND type
+        var existingSameValueSameType = await _context.ItemBarcodes
+            .Where(b => b.ItemId == itemId && b.BarcodeValue == barcodeValue && b.Type == type)
+            .AnyAsync();
+
+        if (existingSameValueSameType)
+        {
+            throw new InvalidOperationException($"This item already has barcode '{barcodeValue}' with type '{type}'");
+        }
+
+        // Get existing barcodes for this item
+        var existingBarcodes = await _context.ItemBarcodes
+            .Where(b => b.ItemId == itemId)
+            .ToListAsync();
+
+        // If this is the first barcode (no existing barcodes), automatically set it as primary
+        var shouldBePrimary = isPrimary;
+        // The first barcode of an item is always primary, whatever the caller passed.
+        if (existingBarcodes.Count == 0)
+        {
+            shouldBePrimary = true;
+            _logger.LogInformation("Automatically setting barcode as primary (first barcode for item {ItemId})", itemId);
+        }
+
+        // If isPrimary is true, reset all other barcodes to non-primary
+        if (shouldBePrimary)
+        {
+            // Clears every other flag before adding, so at most one primary exists per item once
+            // the single SaveChangesAsync below commits both changes together.
+            foreach (var existingBarcode in existingBarcodes)
+            {
+                existingBarcode.IsPrimary = false;
+            }
+        }
+
+        // Create new barcode
+        var newBarcode = new Models.ItemBarcode
+        {
+            ItemId = itemId,
+            OrganizationId = organizationId,
+            BarcodeValue = barcodeValue,
+            Type = type,
+            IsPrimary = shouldBePrimary,
+            CreatedAt = DateTime.UtcNow
+        };
+
+        _context.ItemBarcodes.Add(newBarcode);
+        await _context.SaveChangesAsync();
+
+        _logger.LogInformation("Added barcode {BarcodeValue} ({Type}) to item {ItemId}", barcodeValue, type, itemId);
+
+        return newBarcode;
+    }
+
+    public async Task<bool> RemoveBarcodeAsync(int barcodeId, int organizationId)
+    {
+        var barcode = await _context.ItemBarcodes
+            .Include(b => b.Item)
+            .ThenInclude(i => i.Barcodes)
+            .Where(b => b.Id == barcodeId && b.OrganizationId == organizationId)
+            .FirstOrDefaultAsync();
+
+        if (barcode == null)
+        {
+            _logger.LogWarning("Barcode {BarcodeId} not found or does not belong to organization {OrganizationId}", 
+                barcodeId, organizationId);
+            return false;
+        }
+
+        // Check if this is the last barcode - can't delete it
+        if (barcode.Item.Barcodes.Count <= 1)
+        {
+            throw new InvalidOperationException("Cannot remove the last barcode from an item. Items must have at least one barcode.");
+        }
+
+        // If this was the primary barcode, make another one primary
+        if (barcode.IsPrimary)
+        {
+            // Picks the first other barcode in collection order, with no ordering applied, and
+            // runs only when the removed one was primary. Without it the item would be left with
+            // no primary barcode.
+            var newPrimary = barcode.Item.Barcodes
+                .FirstOrDefault(b => b.Id != barcodeId);
+
+            if (newPrimary != null)
+            {
+                newPrimary.IsPrimary = true;
+            }
+        }
+
+        // Soft delete the barcode - mark as deleted but keep in database
+        barcode.IsDeleted = true;
+        barcode.DeletedAt = DateTime.UtcNow;
+
+        await _context.SaveChangesAsync();
+
+        _logger.LogInformation("Soft-deleted barcode {BarcodeId} ({BarcodeValue}) from item {ItemId}", 
+            barcodeId, barcode.BarcodeValue, barcode.ItemId);
+
+        return true;
+    }
+
+    /// <summary>
+    /// Returns false without changes when the barcode belongs to another item or organization. All
+    /// of the item's barcodes in the organization are loaded so that exactly one ends up primary.
+    /// </summary>
+    public async Task<bool> SetPrimaryBarcodeAsync(int barcodeId, int itemId, int organizationId)
+    {
+        // Find target barcode first
+        var allBarcodes = await _context.ItemBarcodes
+            .Where(b => b.ItemId == itemId && b.OrganizationId == organizationId)
+            .ToListAsync();
+
+        var targetBarcode = allBarcodes
+            .FirstOrDefault(b => b.Id == barcodeId);
+
+        if (targetBarcode == null)
+        {
+            _logger.LogWarning("Barcode {BarcodeId} not found for item {ItemId} in organization {OrganizationId}", 
+                barcodeId, itemId, organizationId);
+            return false;
+        }
+
+        // Reset all barcodes to non-primary
+        foreach (var barcode in allBarcodes)
+        {
+            barcode.IsPrimary = false;
+        }
+
+        // Set target as primary
+        targetBarcode.IsPrimary = true;
+
+        await _context.SaveChangesAsync();
+
+        _logger.LogInformation("Set barcode {BarcodeId} ({BarcodeValue}) as primary for item {ItemId}", 
+            barcodeId, targetBarcode.BarcodeValue, itemId);
+
+        return true;
+    }
+
+    public async Task<List<Models.ItemBarcode>> GetItemBarcodesAsync(int itemId)
+    {
+        // Primary first, since true sorts after false and the order is descending, then by type
+        // and value. No organization filter is applied here.
+        return await _context.ItemBarcodes
+            .Where(b => b.ItemId == itemId)
+            .OrderByDescending(b => b.IsPrimary)
+            .ThenBy(b => b.Type)
+            .ThenBy(b => b.BarcodeValue)
+            .ToListAsync();
+    }
+
+    public async Task<List<string>> GetDistinctBarcodeTypesAsync(int organizationId)
+    {
+        return await _context.ItemBarcodes
+            .Where(b => b.OrganizationId == organizationId)
+            .Select(b => b.Type)
+            .Distinct()
+            .OrderBy(t => t)
+            .ToListAsync();
+    }
+
+    public async Task<string> GenerateNextInternalBarcodeAsync(int organizationId, string prefix = "INT")
+    {
+        // Get all existing internal barcodes for the organization
+        var existingInternalBarcodes = await _context.ItemBarcodes
+            .Where(b => b.OrganizationId == organizationId && b.Type == "Internal" && b.BarcodeValue.StartsWith(prefix + "-"))
+            .Select(b => b.BarcodeValue)
+            .ToListAsync();
+
+        // Extract numbers from existing barcodes
+        var maxNumber = 0;
+        foreach (var barcode in existingInternalBarcodes)
+        {
+            var parts = barcode.Split('-');
+            // Only values that split into exactly two parts with a numeric tail count; a prefix
+            // containing '-' yields three parts, so nothing matches and numbering restarts at 1.
+            // Example: INT-000041 and INT-7 give max 41, next INT-000042.
+            if (parts.Length == 2 && int.TryParse(parts[1], out var number))
+            {
+                if (number > maxNumber)
+                {
+                    maxNumber = number;
+                }
+            }
+        }
+
+        // Generate next number
+        var nextNumber = maxNumber + 1;
+        // D6 pads to at least six digits and never truncates, so 999999 is followed by
+        // INT-1000000. Two concurrent calls read the same maximum and return the same value, since
+        // nothing is reserved here.
+        var nextBarcode = $"{prefix}-{nextNumber:D6}"; // Format as INT-000001
+
+        _logger.LogInformation("Generated internal barcode {BarcodeValue} for organization {OrganizationId}", 
+            nextBarcode, organizationId);
+
+        return nextBarcode;
+    }
+}

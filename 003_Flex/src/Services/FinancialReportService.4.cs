@@ -1,0 +1,503 @@
+using Microsoft.EntityFrameworkCore;
+using Flex.Data;
+using Flex.Models;
+using Flex.ViewModels;
+
+namespace Flex.Services;
+
+/// <summary>
+/// On-demand queries for the Main Hub dashboard / Reporting flyouts / KPI Explorer.
+/// </summary>
+public partial class FinancialReportService : IFinancialReportService
+{
+    // ---------------------------------------------------------------
+    // Debug/Diagnostic: Raw Item data grouped by location (created date window)
+    // ---------------------------------------------------------------
+    public async Task<object> GetExpenseBreakdownDebugAsync(int organizationId, DateTime startDate, DateTime endDate)
+    {
+        // The upper bound is exclusive: endDate plus one day at midnight, so items created at any
+        // time on endDate are included. Example: endDate 2024-03-31 15:00 gives a bound of
+        // 2024-04-01 00:00.
+        var endDateInclusive = endDate.Date.AddDays(1);
+        // Items created inside the period window
+        var items = await _context.Items
+            .Include(i => i.Properties)
+            .Include(i => i.Location).ThenInclude(l => l!.LocationType)
+            .Include(i => i.Location!.ParentLocation).ThenInclude(pl => pl!.LocationType)
+            .Where(i => i.OrganizationId == organizationId &&
+                       !i.IsDeleted &&
+                       i.CreatedAt >= startDate && i.CreatedAt < endDateInclusive)
+            .ToListAsync();
+
+        // Group by location key
+        var byLocation = items
+            .GroupBy(i => new { 
+                LocationName = i.Location?.Name ?? "No Location", 
+                i.LocationId, 
+                IsJobSite = i.Location?.LocationType?.IsJobSite == true,
+                IsTransportVehicle = i.Location?.LocationType?.IsTransportVehicle == true,
+                ParentLocationName = i.Location?.ParentLocation?.Name,
+                ParentIsJobSite = i.Location?.ParentLocation?.LocationType?.IsJobSite == true
+            })
+            .Select(g => new
+            {
+                g.Key.LocationName,
+                g.Key.LocationId,
+                g.Key.IsJobSite,
+                g.Key.IsTransportVehicle,
+                g.Key.ParentLocationName,
+                g.Key.ParentIsJobSite,
+                ItemCount = g.Count(),
+                TotalAsset = g.Sum(i => GetItemCost(i)),
+                TotalShippingCost = g.Sum(i => GetItemShippingCost(i)),
+                Items = g.Select(i => new
+                {
+                    i.Id,
+                    i.Name,
+                    i.CreatedAt,
+                    Cost = GetItemCost(i),
+                    ShippingCost = GetItemShippingCost(i),
+                    CostProperty = i.Properties?.FirstOrDefault(p => p.PropertyName.Equals("Cost", StringComparison.OrdinalIgnoreCase))?.PropertyName,
+                    CostValue = i.Properties?.FirstOrDefault(p => p.PropertyName.Equals("Cost", StringComparison.OrdinalIgnoreCase))?.PropertyValue,
+                    ShippingCostProperty = i.Properties?.FirstOrDefault(p => p.PropertyName.Equals("Shipping Cost", StringComparison.OrdinalIgnoreCase))?.PropertyName,
+                    ShippingCostValue = i.Properties?.FirstOrDefault(p => p.PropertyName.Equals("Shipping Cost", StringComparison.OrdinalIgnoreCase))?.PropertyValue,
+                    Properties = i.Properties?.Select(p => new { p.PropertyName, p.PropertyValue }).ToList()
+                }).ToList()
+            })
+            .OrderByDescending(g => g.ItemCount)
+            .ToList();
+
+        var totalItems = items.Count;
+        // A property key can be present while its value fails to parse or is zero. Comparing these
+        // counts with ItemsWithCost shows where that happens.
+        var itemsWithCostPropertyKey = items.Count(i => 
+            i.Properties?.Any(p => p.PropertyName.Equals("Cost", StringComparison.OrdinalIgnoreCase)) == true);
+        var itemsWithCost = items.Count(i => GetItemCost(i) > 0);
+        var itemsWithShippingCostPropertyKey = items.Count(i => 
+            i.Properties?.Any(p => p.PropertyName.Equals("Shipping Cost", StringComparison.OrdinalIgnoreCase)) == true);
+        var itemsWithShippingCost = items.Count(i => GetItemShippingCost(i) > 0);
+        var totalAsset = items.Sum(i => GetItemCost(i));
+        var totalShippingCost = items.Sum(i => GetItemShippingCost(i));
+        var itemsInJobSite = items.Count(i => i.Location?.LocationType?.IsJobSite == true);
+        // Items with no location or no location type count as not at a job site, so the job-site
+        // and non-job-site counts always add up to TotalItems.
+        var itemsNotInJobSite = items.Count(i => i.Location?.LocationType?.IsJobSite != true);
+        var itemsInTransportVehicle = items.Count(i => i.Location?.LocationType?.IsTransportVehicle == true);
+        var itemsInChildLocation = items.Count(i => i.Location?.ParentLocation != null);
+        // Deployed means the item has a BundleId, whatever its location.
+        var itemsDeployed = items.Count(i => i.BundleId != null);
+        var itemsNotDeployed = items.Count(i => i.BundleId == null);
+
+        return new
+        {
+            Period = new { StartDate = startDate, EndDate = endDate, EndDateInclusive = endDateInclusive, BoundaryPolicy = "EndDateInclusive is startDate of next day to include items created on EndDate" },
+            Summary = new
+            {
+                TotalItems = totalItems,
+                ItemsWithCostPropertyKey = itemsWithCostPropertyKey,
+                ItemsWithCost = itemsWithCost,
+                ItemsWithShippingCostPropertyKey = itemsWithShippingCostPropertyKey,
+                ItemsWithShippingCost = itemsWithShippingCost,
+                TotalAsset = totalAsset,
+                TotalShippingCost = totalShippingCost,
+                ItemsInJobSite = itemsInJobSite,
+                ItemsNotInJobSite = itemsNotInJobSite,
+                ItemsInTransportVehicle = itemsInTransportVehicle,
+                ItemsInChildLocation = itemsInChildLocation,
+                ItemsDeployed = itemsDeployed,
+                ItemsNotDeployed = itemsNotDeployed
+            },
+            LocationGroups = byLocation,
+            Notes = "This debug output shows all items created within the date range (inclusive of end date), grouped by location with parent location info. Transport vehicles and child locations are now tracked."
+        };
+    }
+
+    // ---------------------------------------------------------------
+    // Dashboard cards
+    // ---------------------------------------------------------------
+    public async Task<DashboardSummary> GetDashboardSummaryAsync(int organizationId)
+    {
+        var now = DateTime.UtcNow;
+        // Month and year boundaries come from UtcNow, so periods roll over at UTC midnight, not at
+        // local time. The new DateTime has Kind Unspecified.
+        var startOfThisMonth = new DateTime(now.Year, now.Month, 1);
+        var startOfLastMonth = startOfThisMonth.AddMonths(-1);
+        // This is the first month of the current quarter. Example: August gives ((8 - 1) / 3) * 3
+        // + 1 = 7, so July.
+        var startOfThisQuarter = new DateTime(now.Year, ((now.Month - 1) / 3) * 3 + 1, 1);
+        var startOfThisYear = new DateTime(now.Year, 1, 1);
+        // All current-period windows end at midnight after today. This is an exclusive upper
+        // bound, so everything dated today is counted and future-dated rows are left out.
+        var endToday = now.Date.AddDays(1);
+        var endThisMonth = endToday;
+        var endThisYear = endToday;
+
+        var summary = new DashboardSummary();
+        // Counter-sales mode changes which jobs JobRevenueRecognition.InPeriod treats as
+        // recognised in a window, so every job query here must pass the same flag.
+        var counterSalesMode = await IsCounterSalesModeAsync(organizationId);
+
+        // === JOB SALES ===
+        var thisMonthJobs = await _context.Jobs
+            .Include(j => j.Items)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startOfThisMonth, endThisMonth, counterSalesMode))
+            .ToListAsync();
+
+        // Last month ends exactly at startOfThisMonth, so no job is counted in both months.
+        var lastMonthJobs = await _context.Jobs
+            .Include(j => j.Items)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startOfLastMonth, startOfThisMonth, counterSalesMode))
+            .ToListAsync();
+
+        var thisQuarterJobs = await _context.Jobs
+            .Include(j => j.Items)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startOfThisQuarter, endThisMonth, counterSalesMode))
+            .ToListAsync();
+
+        var thisYearJobs = await _context.Jobs
+            .Include(j => j.Items)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startOfThisYear, endThisYear, counterSalesMode))
+            .ToListAsync();
+
+        decimal CalculateJobRevenue(Job j) =>
+            (j.Items?.Sum(b => b.TotalPrice) ?? 0) +
+            (j.LaborItems?.Sum(l => l.CustomerTotal) ?? 0) +
+            (j.CustomCharges?.Sum(c => c.EffectivePrice) ?? 0);
+
+        // Custom charges add to revenue but not to cost. Labour uses its actual cost once any
+        // hours are logged, and falls back to the estimated cost before that.
+        decimal CalculateJobCost(Job j) =>
+            (j.Items?.Sum(b => b.TotalCost) ?? 0) +
+            (j.LaborItems?.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost) ?? 0);
+
+        var thisMonthRevenue = thisMonthJobs.Sum(CalculateJobRevenue);
+        var thisMonthCost = thisMonthJobs.Sum(CalculateJobCost);
+        summary.SalesTotal = thisMonthRevenue;
+        summary.SalesProfitMargin = thisMonthRevenue - thisMonthCost;
+        summary.SalesCompletedCount = thisMonthJobs.Count;
+
+        var lastMonthRevenue = lastMonthJobs.Sum(CalculateJobRevenue);
+        // With no revenue last month, the change is reported as 100 when this month has revenue
+        // and 0 otherwise, which avoids division by zero. Example: 0 then 500 gives 100; 400 then
+        // 500 gives 25.
+        summary.SalesChangePercent = lastMonthRevenue > 0
+            ? ((thisMonthRevenue - lastMonthRevenue) / lastMonthRevenue) * 100
+            : (thisMonthRevenue > 0 ? 100 : 0);
+
+        // === SALES ORDERS ===
+        var soThisMonth = await _context.SalesOrders
+            .Include(so => so.Items)
+            .Where(so => so.OrganizationId == organizationId &&
+                        (so.Status == "Complete" || so.Status == "Delivered"))
+            .Where(so => so.ActualDeliveryDate != null
+                ? so.ActualDeliveryDate >= startOfThisMonth && so.ActualDeliveryDate < endThisMonth
+                : so.OrderDate >= startOfThisMonth && so.OrderDate < endThisMonth)
+            .ToListAsync();
+
+        var soLastMonth = await _context.SalesOrders
+            .Include(so => so.Items)
+            .Where(so => so.OrganizationId == organizationId &&
+                        (so.Status == "Complete" || so.Status == "Delivered"))
+            .Where(so => so.ActualDeliveryDate != null
+                ? so.ActualDeliveryDate >= startOfLastMonth && so.ActualDeliveryDate < startOfThisMonth
+                : so.OrderDate >= startOfLastMonth && so.OrderDate < startOfThisMonth)
+            .ToListAsync();
+
+        summary.SalesOrdersTotal = soThisMonth.Sum(so =>
+            so.SubTotal
+        );
+
+        var soLastTotal = soLastMonth.Sum(so =>
+            so.SubTotal
+        );
+
+        // Calculate Sales Orders profit margin
+        var soThisMonthCost = soThisMonth.Sum(so =>
+            so.Items.Sum(item => item.UnitCost * item.QuantityOrdered)
+        );
+        summary.SalesOrdersProfitMargin = summary.SalesOrdersTotal - soThisMonthCost;
+
+        summary.SalesOrdersChangePercent = soLastTotal > 0
+            ? ((summary.SalesOrdersTotal - soLastTotal) / soLastTotal) * 100
+            : (summary.SalesOrdersTotal > 0 ? 100 : 0);
+
+        summary.SalesOrdersCount = soThisMonth.Count;
+
+        // === EQUIPMENT RENTAL ===
+        var rentalThisMonth = await _context.RentalContracts
+            .Where(r => r.OrganizationId == organizationId &&
+                       r.Status == RentalContractStatus.Completed &&
+                       r.ActualReturnDate != null)
+            .ToListAsync();
+        var thisMonthRental = rentalThisMonth.Where(r => r.ActualReturnDate!.Value >= startOfThisMonth && r.ActualReturnDate.Value < endThisMonth).ToList();
+
+        var rentalLastMonth = rentalThisMonth.Where(r => r.ActualReturnDate!.Value >= startOfLastMonth && r.ActualReturnDate.Value < startOfThisMonth).ToList();
+
+        summary.EquipmentRentalTotal = thisMonthRental.Sum(r => r.TotalRentalCharges);
+
+        var rentalLastTotal = rentalLastMonth.Sum(r => r.TotalRentalCharges);
+        summary.EquipmentRentalChangePercent = rentalLastTotal > 0
+            ? ((summary.EquipmentRentalTotal - rentalLastTotal) / rentalLastTotal) * 100
+            : (summary.EquipmentRentalTotal > 0 ? 100 : 0);
+
+        summary.EquipmentRentalCount = thisMonthRental.Count;
+
+        // === ASSET VALUE (Job Sites Only) ===
+        // Items at job sites and items in warehouse
+        var items = await _context.Items
+            .Include(i => i.Properties)
+            .Include(i => i.Location)
+                .ThenInclude(l => l!.LocationType)
+            .Where(i => i.OrganizationId == organizationId && !i.IsDeleted)
+            .ToListAsync();
+
+        // These three lists test separate flags and are not exclusive. An item whose location type
+        // sets more than one flag is counted in each matching total, and items with no location
+        // are counted in none.
+        var jobSiteItems = items.Where(i => i.Location?.LocationType?.IsJobSite == true).ToList();
+        var itemsInTransport = items.Where(i => i.Location?.LocationType?.IsTransportVehicle == true).ToList();
+        var warehouseItems = items.Where(i => i.Location?.LocationType?.IsStockLocation == true).ToList();
+
+        summary.AssetValueJobSiteTotal = jobSiteItems.Sum(i => GetItemCost(i));
+        summary.AssetValueTransport = itemsInTransport.Sum(i => GetItemCost(i));
+        summary.AssetValueTransportChangePercent = 0; // Would need historical data
+        summary.AssetValueInWarehouseTotal = warehouseItems.Sum(i => GetItemCost(i));
+        summary.AssetValueInWarehouseChangePercent = 0; // Would need historical data
+        // The count covers job-site items only, while the transport and warehouse values are
+        // reported without a count.
+        summary.AssetValueItemCount = jobSiteItems.Count;
+
+        // === EXPENSES (Job Site Items with Deployment Cost > 0) ===
+        decimal expensesJobSite = jobSiteItems
+            .Where(i => GetItemCost(i) > 0)
+            .Sum(i => GetItemCost(i));
+
+        summary.ExpensesTotal = expensesJobSite;
+        summary.ExpensesChangePercent = 0; // Would need historical data
+
+        return summary;
+    }
+
+    // ---------------------------------------------------------------
+    // Monthly revenue trends (for charts)
+    // ---------------------------------------------------------------
+    public async Task<List<MonthlyRevenueTrend>> GetJobsRevenueTrendAsync(int organizationId, int months = 6)
+    {
+        var trends = new List<MonthlyRevenueTrend>();
+        var now = DateTime.UtcNow;
+        var thisMonthStart = new DateTime(now.Year, now.Month, 1);
+        var counterSalesMode = await IsCounterSalesModeAsync(organizationId);
+
+        // The loop runs from oldest to newest, so the list is in chart order. With months at 0 or
+        // below, the loop never runs and an empty list is returned.
+        for (int i = months - 1; i >= 0; i--)
+        {
+            var monthStart = thisMonthStart.AddMonths(-i);
+            var monthEnd = monthStart.AddMonths(1);
+
+            // For current month, show MTD (up to now) instead of full month
+            if (i == 0)
+            {
+                monthEnd = now.Date.AddDays(1); // Include all of today
+            }
+
+            // One query runs per month, so the number of round trips grows with months.
+            var jobs = await _context.Jobs
+                .Include(j => j.Items)
+                .Include(j => j.LaborItems)
+                .Include(j => j.CustomCharges)
+                .Where(j => j.OrganizationId == organizationId)
+                .Where(JobRevenueRecognition.InPeriod(monthStart, monthEnd, counterSalesMode))
+                .ToListAsync();
+
+            var revenue = jobs.Sum(j =>
+                (j.Items?.Sum(b => b.TotalPrice) ?? 0) +
+                (j.LaborItems?.Sum(l => l.CustomerTotal) ?? 0) +
+                (j.CustomCharges?.Sum(c => c.EffectivePrice) ?? 0)
+            );
+
+            // This repeats the CalculateJobRevenue and CalculateJobCost formulas from
+            // GetDashboardSummaryAsync. A change to either must be made in both places.
+            var profit = jobs.Sum(j =>
+            {
+                var rev = (j.Items?.Sum(b => b.TotalPrice) ?? 0) +
+                          (j.LaborItems?.Sum(l => l.CustomerTotal) ?? 0) +
+                          (j.CustomCharges?.Sum(c => c.EffectivePrice) ?? 0);
+
+                var cost = (j.Items?.Sum(b => b.TotalCost) ?? 0) +
+                           (j.LaborItems?.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost) ?? 0);
+
+                return rev - cost;
+            });
+
+            trends.Add(new MonthlyRevenueTrend
+            {
+                Month = monthStart.ToString("MMM"),
+                Year = monthStart.Year,
+                Revenue = revenue,
+                Profit = profit,
+                Count = jobs.Count
+            });
+        }
+
+        return trends;
+    }
+
+    public async Task<List<MonthlyRevenueTrend>> GetSalesOrdersRevenueTrendAsync(int organizationId, int months = 6)
+    {
+        var trends = new List<MonthlyRevenueTrend>();
+        var now = DateTime.UtcNow;
+        var thisMonthStart = new DateTime(now.Year, now.Month, 1);
+
+        for (int i = months - 1; i >= 0; i--)
+        {
+            var monthStart = thisMonthStart.AddMonths(-i);
+            var monthEnd = monthStart.AddMonths(1);
+
+            // For current month, show MTD (up to now) instead of full month
+            if (i == 0)
+            {
+                monthEnd = now.Date.AddDays(1);
+            }
+
+            // The status list and date rule must match the dashboard's sales-order queries, or the
+            // chart will not agree with the card.
+            var orders = await _context.SalesOrders
+                .Include(so => so.Items)
+                .Where(so => so.OrganizationId == organizationId &&
+                            (so.Status == "Complete" || so.Status == "Delivered"))
+                .Where(so => so.ActualDeliveryDate != null
+                    ? so.ActualDeliveryDate >= monthStart && so.ActualDeliveryDate < monthEnd
+                    : so.OrderDate >= monthStart && so.OrderDate < monthEnd)
+                .ToListAsync();
+
+            var revenue = orders.Sum(so => so.SubTotal);
+            var profit = orders.Sum(so =>
+            {
+                var cost = so.Items.Sum(item => item.UnitCost * item.QuantityOrdered);
+                return so.SubTotal - cost;
+            });
+
+            trends.Add(new MonthlyRevenueTrend
+            {
+                Month = monthStart.ToString("MMM"),
+                Year = monthStart.Year,
+                Revenue = revenue,
+                Profit = profit,
+                Count = orders.Count
+            });
+        }
+
+        return trends;
+    }
+
+    public async Task<List<MonthlyInvoiceTrend>> GetInvoiceTrendAsync(int organizationId, int months = 6)
+    {
+        var now = DateTime.UtcNow;
+        var endOfPeriod = now.Date.AddDays(1);
+        // The window starts on the first day of the oldest month. Example: months = 6 in July
+        // gives a start of February 1.
+        var startOfPeriod = new DateTime(now.Year, now.Month, 1).AddMonths(-(months - 1));
+
+        // Load unpaid supplier invoices in memory to compute Days Outstanding before grouping.
+        var unpaidSupplierInvoices = await _context.SupplierInvoices
+            .Where(i => i.OrganizationId == organizationId &&
+                        i.Status != "Paid" && i.Status != "Cancelled" &&
+                        i.InvoiceDate < endOfPeriod)
+            .Select(i => new { i.InvoiceDate, i.SubTotal, i.AmountPaid, i.CreditsApplied })
+            .ToListAsync();
+
+        // Load unpaid org-issued invoices.
+        var unpaidOrgInvoices = await _context.Invoices
+            .Where(i => i.OrganizationId == organizationId &&
+                        i.Status != "Paid" &&
+                        i.Status != "Cancelled" &&
+                        i.InvoiceDate < endOfPeriod)
+            .Select(i => new { i.InvoiceDate, i.SubTotal, i.AmountPaid })
+            .ToListAsync();
+
+        // Load paid supplier invoices (to derive avg days to pay).
+        var paidSupplierInvoices = await _context.SupplierInvoices
+            .Where(i => i.OrganizationId == organizationId &&
+                        i.Status == "Paid" &&
+                        i.InvoiceDate < endOfPeriod)
+            .Select(i => new { i.InvoiceDate, i.LastPaymentDate })
+            .ToListAsync();
+
+        var result = new List<MonthlyInvoiceTrend>();
+
+        for (int i = months - 1; i >= 0; i--)
+        {
+            // For i == 0 the month is capped at the end of today, so the latest point is
+            // month-to-date. Every month's boundary is a first-of-month at midnight.
+            var monthStart = new DateTime(now.Year, now.Month, 1).AddMonths(-i);
+            var monthEnd = monthStart.AddMonths(1);
+            if (i == 0) monthEnd = endOfPeriod;
+
+            // --- Receivable: unpaid org invoices (revenue + count) ---
+            var recInMonth = unpaidOrgInvoices
+                .Where(inv => inv.InvoiceDate >= monthStart && inv.InvoiceDate < monthEnd)
+                .ToList();
+            // Receivable and payable use SubTotal, so AmountPaid and CreditsApplied are loaded but
+            // play no part in these totals.
+            decimal receivable = recInMonth.Sum(inv => inv.SubTotal);
+            int receivableCount = recInMonth.Count;
+
+            // --- Payable: unpaid supplier invoices (expense + count + avg days outstanding) ---
+            var payInMonth = unpaidSupplierInvoices
+                .Where(inv => inv.InvoiceDate >= monthStart && inv.InvoiceDate < monthEnd)
+                .ToList();
+            decimal payable = payInMonth.Sum(inv => inv.SubTotal);
+            int payableCount = payInMonth.Count;
+
+            // Age is measured to the end of today, not to the end of the row's month, so older
+            // months show larger ages. The int cast truncates each age to whole days before
+            // averaging.
+            decimal avgDaysOutstanding = payInMonth.Count > 0
+                ? (decimal)payInMonth.Average(inv =>
+                    (int)(endOfPeriod - inv.InvoiceDate).TotalDays)
+                : 0;
+
+            // --- Avg days to pay: paid supplier invoices with invoice date in this month ---
+            var paidInMonth = paidSupplierInvoices
+                .Where(inv => inv.InvoiceDate.Month == monthStart.Month &&
+                              inv.InvoiceDate.Year == monthStart.Year)
+                .ToList();
+            // A paid invoice with no LastPaymentDate counts as 0 days and pulls the average down.
+            // A payment dated before the invoice is clamped to 0 rather than left negative.
+            decimal avgDaysToPay = paidInMonth.Count > 0
+                ? (decimal)paidInMonth.Average(inv =>
+                    inv.LastPaymentDate.HasValue
+                        ? Math.Max(0, (int)(inv.LastPaymentDate.Value - inv.InvoiceDate).TotalDays)
+                        : 0)
+                : 0;
+
+            result.Add(new MonthlyInvoiceTrend
+            {
+                Month = monthStart.ToString("MMM"),
+                Year = monthStart.Year,
+                Receivable = receivable,
+                Payable = payable,
+                NetCashFlow = receivable - payable,
+                ReceivableCount = receivableCount,
+                PayableCount = payableCount,
+                AvgDaysOutstanding = avgDaysOutstanding,
+                AvgDaysToPayThisMonth = avgDaysToPay
+            });
+        }
+
+        return result;
+    }
+}

@@ -1,0 +1,540 @@
+using Flex.Data;
+using Flex.Models;
+using Flex.ViewModels;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace Flex.Services;
+
+public partial class FinancialReportService : IFinancialReportService
+{
+    private readonly ApplicationDbContext _context;
+    private readonly ILogger<FinancialReportService> _logger;
+
+    public FinancialReportService(ApplicationDbContext context, ILogger<FinancialReportService> logger)
+    {
+        _context = context;
+        _logger = logger;
+    }
+
+    public async Task<FinancialReportViewModel> GetFinancialReportAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate)
+    {
+        var report = new FinancialReportViewModel
+        {
+            StartDate = startDate,
+            EndDate = endDate,
+            DateRangeLabel = $"{startDate:MMM dd, yyyy} - {endDate:MMM dd, yyyy}"
+        };
+
+        // The mode is read once and passed to every section, so all parts of one report use the
+        // same revenue recognition rule.
+        var counterSalesMode = await IsCounterSalesModeAsync(organizationId);
+
+        report.PeriodData = await GetPeriodDataCoreAsync(organizationId, startDate, endDate, "month", counterSalesMode);
+        report.ExpensesByCategory = await GetExpenseBreakdownAsync(organizationId, startDate, endDate);
+        report.RevenueBySource = await GetRevenueBreakdownCoreAsync(organizationId, startDate, endDate, counterSalesMode);
+        // 10 caps the customer and job rankings to the top entries.
+        report.ProfitByCustomer = await GetProfitByCustomerCoreAsync(organizationId, startDate, endDate, 10, counterSalesMode);
+        report.TopProfitableJobs = await GetTopProfitableJobsCoreAsync(organizationId, startDate, endDate, 10, counterSalesMode);
+        report.LossesByType = await GetLossBreakdownAsync(organizationId, startDate, endDate);
+        // The summary runs last because it takes the finished PeriodData.
+        report.Summary = await CalculateSummaryAsync(organizationId, startDate, endDate, report.PeriodData, counterSalesMode);
+
+        return report;
+    }
+
+    public async Task<List<FinancialPeriodData>> GetPeriodDataAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate, 
+        string periodType = "month")
+    {
+        var counterSalesMode = await IsCounterSalesModeAsync(organizationId);
+        return await GetPeriodDataCoreAsync(organizationId, startDate, endDate, periodType, counterSalesMode);
+    }
+
+    /// <summary>
+    /// Produces one row per period. Each row is filled by four separate query groups, so the
+    /// database is hit several times per period.
+    /// </summary>
+    private async Task<List<FinancialPeriodData>> GetPeriodDataCoreAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate, 
+        string periodType,
+        bool counterSalesMode)
+    {
+        var periods = new List<FinancialPeriodData>();
+
+        // Generate period boundaries
+        var periodStarts = GeneratePeriodStarts(startDate, endDate, periodType);
+
+        foreach (var periodStart in periodStarts)
+        {
+            var periodEnd = GetPeriodEnd(periodStart, periodType);
+            // The last period is cut off at the requested end, so partial months still get a row.
+            // Its periodEnd is then used as the exclusive bound by the expense and loss queries.
+            if (periodEnd > endDate) periodEnd = endDate;
+
+            var periodData = new FinancialPeriodData
+            {
+                Period = GetPeriodLabel(periodStart, periodType),
+                PeriodStart = periodStart,
+                PeriodEnd = periodEnd
+            };
+
+            // Get Expenses for this period
+            await PopulateExpenseDataAsync(organizationId, periodStart, periodEnd, periodData);
+
+            // Get Revenue for this period
+            await PopulateRevenueDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
+
+            // Get Profit for this period
+            await PopulateProfitDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
+
+            // Get Losses for this period
+            await PopulateLossDataAsync(organizationId, periodStart, periodEnd, periodData);
+
+            periods.Add(periodData);
+        }
+
+        return periods;
+    }
+
+    /// <summary>
+    /// Sales order material cost is tied to the order date, and job costs to the job creation or
+    /// completion date. These anchors are not the delivery-based dates that revenue uses.
+    /// </summary>
+    private async Task PopulateExpenseDataAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate, 
+        FinancialPeriodData data)
+    {
+        // Job Material Costs (Book Rule: use JobItem.TotalCost; shipping is its own expense)
+        var jobItems = await _context.JobItems
+            .Where(ji => ji.Job.OrganizationId == organizationId &&
+                        (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
+                         (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
+            .ToListAsync();
+
+        // Job queries match a job whose creation date or completion date falls in the window. A
+        // job created in one period and completed in a later one therefore adds its costs to both
+        // periods.
+        data.JobMaterialCosts += jobItems.Sum(i => i.TotalCost);
+
+        // Sales Order Material Costs (Book Rule: Based on UnitCost * QtyOrdered)
+        var soItems = await _context.SalesOrderItems
+            .Where(sdi => sdi.SalesOrder.OrganizationId == organizationId &&
+                         (sdi.SalesOrder.OrderDate >= startDate && sdi.SalesOrder.OrderDate < endDate))
+            .ToListAsync();
+
+        data.SalesOrderMaterialCosts += soItems.Sum(i => i.UnitCost * i.QuantityOrdered);
+
+        // Labor Costs
+        var laborItems = await _context.LaborItems
+            .Where(l => l.Job.OrganizationId == organizationId &&
+                       (l.Job.CreatedAt >= startDate && l.Job.CreatedAt < endDate ||
+                        (l.Job.CompletionDate != null && l.Job.CompletionDate >= startDate && l.Job.CompletionDate < endDate)))
+            .ToListAsync();
+
+        // Match Dashboard logic: actual cost if time logged, else estimate
+        data.LaborCosts += laborItems.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost);
+
+        // Shipping Costs (Book Rule: shipping is its own expense)
+        var jobShipping = await _context.JobItems
+            .Where(ji => ji.Job.OrganizationId == organizationId &&
+                         (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
+                          (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
+            .Select(ji => ji.ActualItem!.ShippingCost * ji.Quantity)
+            .ToListAsync();
+
+        // This assigns rather than adds, unlike the other totals here. Calling it twice on the
+        // same data object leaves only the last window's shipping.
+        data.ShippingCosts = jobShipping.Sum();
+    }
+
+    private async Task PopulateRevenueDataAsync(
+        int organizationId,
+        DateTime startDate,
+        DateTime endDate,
+        FinancialPeriodData data,
+        bool counterSalesMode)
+    {
+        // Revenue queries use an exclusive upper bound of midnight after endDate's calendar day,
+        // so anything timestamped on the last day counts. Example: endDate 2024-03-31 14:00 gives
+        // a bound of 2024-04-01 00:00. The expense and loss queries compare against endDate
+        // itself, so the two bounds differ whenever endDate carries a time of day.
+        var endDateInclusive = endDate.Date.AddDays(1);
+
+        // Lines, labor and custom charges are loaded with each job, and their prices are summed in
+        // memory. A null collection counts as zero.
+        var completedJobs = await _context.Jobs
+            .Include(j => j.Items)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startDate, endDateInclusive, counterSalesMode))
+            .ToListAsync();
+
+        foreach (var job in completedJobs)
+        {
+            var itemRevenue = job.Items?.Sum(i => i.TotalPrice) ?? 0;
+            var laborRevenue = job.LaborItems?.Sum(l => l.CustomerTotal) ?? 0;
+            var customRevenue = job.CustomCharges?.Sum(c => c.EffectivePrice) ?? 0;
+
+            data.JobRevenue += itemRevenue + laborRevenue + customRevenue;
+        }
+
+        // Sales Order Revenue (Book Rule: count after delivery/fulfillment, not order row creation)
+        var completedSOs = await _context.SalesOrders
+            .Where(so => so.OrganizationId == organizationId &&
+                        (so.Status == "Complete" || so.Status == "Delivered") &&
+                        ((so.ActualDeliveryDate != null
+                          && so.ActualDeliveryDate >= startDate
+                          && so.ActualDeliveryDate < endDateInclusive)
+                         || (so.ActualDeliveryDate == null
+                          && so.OrderDate >= startDate
+                          && so.OrderDate < endDateInclusive)))
+            .ToListAsync();
+
+        data.SalesOrderRevenue += completedSOs.Sum(so => so.SubTotal);
+
+        // Standalone Invoices (not linked to Job, SalesOrder, or consolidated).
+        var standaloneInvoices = await _context.Invoices
+            .Where(i => i.OrganizationId == organizationId &&
+                        i.IsStandalone &&
+                        !i.IsConsolidatedInvoice &&
+                        i.ConsolidatedIntoInvoiceId == null &&
+                        i.JobId == null &&
+                        i.SalesOrderId == null &&
+                        i.Status != InvoiceStatus.Cancelled &&
+                        i.InvoiceDate >= startDate &&
+                        i.InvoiceDate < endDateInclusive)
+            .ToListAsync();
+
+        data.StandaloneRevenue += standaloneInvoices.Sum(i => i.Total);
+
+        // These statuses mark an invoice as still owed. Paid, Cancelled and any status not listed
+        // are left out of the outstanding job and consolidated totals.
+        var outstandingStatuses = new[]
+        {
+            InvoiceStatus.Sent,
+            InvoiceStatus.Viewed,
+            InvoiceStatus.PartiallyPaid,
+            InvoiceStatus.Overdue,
+            InvoiceStatus.Outstanding
+        };
+
+        // Outstanding Job invoices
+        var outstandingJobInvoices = await _context.Invoices
+            .Where(i => outstandingStatuses.Contains(i.Status)
+                     && i.ConsolidatedIntoInvoiceId == null
+                     && !i.IsConsolidatedInvoice
+                     && i.JobId != null
+                     && i.Job!.OrganizationId == organizationId
+                     && i.InvoiceDate >= startDate
+                     && i.InvoiceDate < endDateInclusive)
+            .ToListAsync();
+
+        foreach (var inv in outstandingJobInvoices)
+        {
+            var baseAmount = inv.Subtotal;
+            // An explicit tax override wins. Otherwise tax is the taxable subtotal, or the full
+            // subtotal when that is null, times TaxRate read as a percent. Example: 200 at 8.25
+            // gives 16.50 in tax.
+            var taxAmount = inv.TaxAmountOverride ?? ((inv.TaxableSubtotal ?? inv.Subtotal) * (inv.TaxRate / 100));
+            var total = baseAmount + taxAmount;
+            // Store credit reduces the balance the same way as cash paid. A row that is overpaid
+            // or over-credited adds a negative amount.
+            data.OutstandingJobRevenue += total - inv.AmountPaid - inv.StoreCreditApplied;
+        }
+
+        // Outstanding SO revenue
+        var outstandingSORevenue = await _context.SalesOrders
+            .Where(so => so.OrganizationId == organizationId &&
+                        (so.Status == "Complete" || so.Status == "Delivered") &&
+                        so.PaymentStatus != "Paid" &&
+                        ((so.ActualDeliveryDate != null
+                          && so.ActualDeliveryDate >= startDate
+                          && so.ActualDeliveryDate < endDateInclusive)
+                         || (so.ActualDeliveryDate == null
+                          && so.OrderDate >= startDate
+                          && so.OrderDate < endDateInclusive)))
+            .ToListAsync();
+
+        // The sales order balance is subtotal plus tax minus amount paid, for delivered orders
+        // whose payment status is not Paid.
+        data.OutstandingSalesOrderRevenue += outstandingSORevenue.Sum(so => so.SubTotal + so.TaxAmount - so.AmountPaid);
+
+        // Outstanding standalone invoices
+        var outstandingStandaloneRevenue = await _context.Invoices
+            .Where(i => i.OrganizationId == organizationId &&
+                        i.IsStandalone &&
+                        !i.IsConsolidatedInvoice &&
+                        i.ConsolidatedIntoInvoiceId == null &&
+                        i.JobId == null &&
+                        i.SalesOrderId == null &&
+                        i.Status != InvoiceStatus.Cancelled &&
+                        i.Status != InvoiceStatus.Paid &&
+                        i.InvoiceDate >= startDate &&
+                        i.InvoiceDate < endDateInclusive)
+            .ToListAsync();
+
+        // Standalone invoices use the stored BalanceDue and exclude only Paid and Cancelled, so
+        // this set differs from outstandingStatuses.
+        data.OutstandingStandaloneRevenue += outstandingStandaloneRevenue.Sum(i => i.BalanceDue);
+
+        // Outstanding consolidated invoices
+        var outstandingConsolidatedInvoices = await _context.Invoices
+            .Where(i => i.OrganizationId == organizationId
+                     && outstandingStatuses.Contains(i.Status)
+                     && i.IsConsolidatedInvoice
+                     && i.ConsolidatedIntoInvoiceId == null
+                     && i.InvoiceDate >= startDate
+                     && i.InvoiceDate < endDateInclusive)
+            .ToListAsync();
+
+        foreach (var inv in outstandingConsolidatedInvoices)
+        {
+            var baseAmount = inv.Subtotal;
+            var taxAmount = inv.TaxAmountOverride ?? ((inv.TaxableSubtotal ?? inv.Subtotal) * (inv.TaxRate / 100));
+            var total = baseAmount + taxAmount;
+            // Uses the same tax rule as job invoices. Only top-level consolidated invoices are
+            // counted, because rows with ConsolidatedIntoInvoiceId set are filtered out, so a
+            // nested invoice is never added twice.
+            data.OutstandingCombinedRevenue += total - inv.AmountPaid - inv.StoreCreditApplied;
+        }
+    }
+
+    /// <summary>
+    /// This totals attributed cost against revenue for recognized jobs and completed sales orders,
+    /// using the same date rules as the revenue figures.
+    /// </summary>
+    private async Task PopulateProfitDataAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate, 
+        FinancialPeriodData data,
+        bool counterSalesMode)
+    {
+        var endDateInclusive = endDate.Date.AddDays(1);
+
+        // Calculate Costs and Revenue from completed Jobs
+        var completedJobs = await _context.Jobs
+            .Include(j => j.Items)!.ThenInclude(ji => ji.ActualItem)!.ThenInclude(i => i!.Properties)
+            .Include(j => j.LaborItems)
+            .Include(j => j.CustomCharges)
+            .Where(j => j.OrganizationId == organizationId)
+            .Where(JobRevenueRecognition.InPeriod(startDate, endDateInclusive, counterSalesMode))
+            .ToListAsync();
+
+        foreach (var job in completedJobs)
+        {
+            // Materials (Attributed Cost - Actual)
+            foreach (var item in job.Items)
+            {
+                // A linked catalog item that exists and is not deleted supplies the attributed
+                // material and shipping cost. Otherwise the line's own TotalCost is used and no
+                // shipping is attributed for it.
+                if (item.ActualItem != null && !item.ActualItem.IsDeleted)
+                {
+                    data.AttributedMaterialCosts += GetItemCost(item.ActualItem);
+                    data.AttributedShippingCosts += GetItemShippingCost(item.ActualItem);
+                }
+                else
+                {
+                    data.AttributedMaterialCosts += item.TotalCost;
+                }
+            }
+
+            // Labor (Attributed Cost)
+            // Match Dashboard logic: actual cost if time logged, else estimate
+            data.AttributedLaborCosts += job.LaborItems?.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost) ?? 0;
+
+            // Custom Charges (Attributed Cost)
+            data.AttributedCustomCharges += job.CustomCharges?.Sum(c => c.Cost) ?? 0;
+
+            // Misc / Revenue
+            data.MaterialRevenue += job.Items?.Sum(i => i.TotalPrice) ?? 0;
+            data.LaborRevenue += job.LaborItems?.Sum(l => l.CustomerTotal) ?? 0;
+            data.CustomChargeRevenue += job.CustomCharges?.Sum(c => c.EffectivePrice) ?? 0;
+        }
+
+        // Calculate Material Costs from completed Sales Orders
+        var completedSOs = await _context.SalesOrders
+            .Include(so => so.Items)
+            .Where(so => so.OrganizationId == organizationId &&
+                        (so.Status == "Complete" || so.Status == "Delivered") &&
+                        ((so.ActualDeliveryDate != null
+                          && so.ActualDeliveryDate >= startDate
+                          && so.ActualDeliveryDate < endDateInclusive)
+                         || (so.ActualDeliveryDate == null
+                          && so.OrderDate >= startDate
+                          && so.OrderDate < endDateInclusive)))
+            .ToListAsync();
+
+        foreach (var so in completedSOs)
+        {
+            foreach (var item in so.Items)
+            {
+                // Sales order cost is unit cost times quantity ordered, not quantity delivered.
+                data.AttributedMaterialCosts += (item.UnitCost * item.QuantityOrdered);
+            }
+            data.SalesOrderItemRevenue += so.SubTotal;
+        }
+    }
+
+    private async Task PopulateLossDataAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate, 
+        FinancialPeriodData data)
+    {
+        // Bad Debt/Write-offs
+        var writeOffs = await _context.Invoices
+            .Where(i => i.OrganizationId == organizationId &&
+                       i.Status == InvoiceStatus.Cancelled &&
+                       i.CreatedAt >= startDate && i.CreatedAt < endDate)
+            .ToListAsync();
+
+        data.BadDebtWriteOffs += writeOffs.Sum(i => i.Total);
+
+        // Track Refunds
+        var refunds = await _context.PaymentTransactions
+            .Where(pt => pt.Invoice!.OrganizationId == organizationId &&
+                        pt.TransactionType == "Refund" &&
+                        pt.CreatedAt >= startDate && pt.CreatedAt < endDate)
+            .ToListAsync();
+
+        data.RefundsIssued += refunds.Sum(pt => pt.Amount);
+
+        // Track Late Fees (Penalties)
+        var lateFees = await _context.FinancialAuditLogs
+            .Where(log => log.OrganizationId == organizationId &&
+                         log.ActionType == nameof(FinancialActionType.InvoiceInterestApplied) &&
+                         log.CreatedAt >= startDate && log.CreatedAt < endDate)
+            .SumAsync(log => log.ValueAfter ?? 0);
+
+        data.LateFeesRevenue += lateFees;
+    }
+
+    public async Task<List<ExpenseBreakdown>> GetExpenseBreakdownAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate)
+    {
+        var expenses = new List<ExpenseBreakdown>();
+
+        // Material Costs (Common bucket for all item-based expenses)
+        var materialTotal = await _context.JobItems
+            .Where(ji => ji.Job.OrganizationId == organizationId &&
+                        (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
+                         (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
+            .SumAsync(i => (decimal?)i.TotalCost) ?? 0;
+
+        // A category appears only when its total is above zero, so the list can be empty.
+        if (materialTotal > 0)
+        {
+            expenses.Add(new ExpenseBreakdown { Category = "Material Costs", Amount = materialTotal, ColorHex = "#3B82F6" });
+        }
+
+        // Labor Costs (Job + SalesOrder)
+        var laborTotal = await _context.LaborItems
+            .Where(l => l.Job.OrganizationId == organizationId &&
+                       (l.Job.CreatedAt >= startDate && l.Job.CreatedAt < endDate ||
+                        (l.Job.CompletionDate != null && l.Job.CompletionDate >= startDate && l.Job.CompletionDate < endDate)))
+            .SumAsync(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost);
+
+        var soLaborTotal = await _context.SalesOrderLaborEntries
+            .Where(sle => sle.SalesOrder.OrganizationId == organizationId &&
+                         sle.CreatedAt >= startDate && sle.CreatedAt < endDate)
+            .SumAsync(sle => (decimal?)sle.Cost) ?? 0;
+
+        if (laborTotal + soLaborTotal > 0)
+        {
+            expenses.Add(new ExpenseBreakdown { Category = "Labor Costs", Amount = laborTotal + soLaborTotal, ColorHex = "#10B981" });
+        }
+
+        // Shipping Costs
+        var shippingTotal = await _context.JobItems
+            .Where(ji => ji.Job.OrganizationId == organizationId &&
+                         (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
+                          (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
+            .Select(ji => ji.ActualItem!.ShippingCost * ji.Quantity)
+            .ToListAsync();
+
+        if (shippingTotal.Sum() > 0)
+        {
+            expenses.Add(new ExpenseBreakdown { Category = "Shipping Costs", Amount = shippingTotal.Sum(), ColorHex = "#F59E0B" });
+        }
+
+        // Outsourced (Job charges)
+        var outsourcedTotal = await _context.JobCharges
+            .Where(jc => jc.Job.OrganizationId == organizationId &&
+                        jc.ChargeType == ChargeType.Outsourced &&
+                        (jc.Job.CreatedAt >= startDate && jc.Job.CreatedAt < endDate ||
+                         (jc.Job.CompletionDate != null && jc.Job.CompletionDate >= startDate && jc.Job.CompletionDate < endDate)))
+            .SumAsync(jc => (decimal?)jc.Cost) ?? 0;
+
+        if (outsourcedTotal > 0)
+        {
+            expenses.Add(new ExpenseBreakdown { Category = "Outsourced Jobs", Amount = outsourcedTotal, ColorHex = "#8B5CF6" });
+        }
+
+        // Sales Overhead Calculation
+        // material_unassigned + sales_unassigned + (equipment - custom charges)
+        
+        var salesMaterialAmount = await _context.SalesOrderItems
+            .Where(sdi => sdi.SalesOrder.OrganizationId == organizationId &&
+                         (sdi.SalesOrder.OrderDate >= startDate && sdi.SalesOrder.OrderDate < endDate))
+            .SumAsync(i => (decimal?)(i.UnitCost * i.QuantityOrdered)) ?? 0;
+            
+        // These cost queries have no organization filter. Each cost is prorated to the window. A
+        // cost tagged None falls into both the sales and equipment sums.
+        var salesOverhead = await _context.MiscCosts
+            .Where(c => (c.AssignmentType == "Sales" || c.AssignmentType == "None") &&
+                         (c.StartDate >= startDate && c.StartDate < endDate ||
+                         (c.EndDate != null && c.EndDate >= startDate && c.EndDate < endDate)))
+            .SumAsync(c => c.GetProratedAmount(startDate, endDate));
+            
+        var jobCustomChargeCosts = await _context.CustomCharges
+            .Include(cc => cc.Job)
+            .Where(cc => cc.Job.OrganizationId == organizationId &&
+                        (cc.Job.CreatedAt >= startDate && cc.Job.CreatedAt < endDate ||
+                         (cc.Job.CompletionDate != null && cc.Job.CompletionDate >= startDate && cc.Job.CompletionDate < endDate)))
+            .SumAsync(cc => (decimal?)cc.Cost) ?? 0;
+
+        var unassignedEquipmentCosts = await _context.MiscCosts
+            .Where(c => (c.AssignmentType == "Equipment" || c.AssignmentType == "None") &&
+                         (c.StartDate >= startDate && c.StartDate < endDate ||
+                         (c.EndDate != null && c.EndDate >= startDate && c.EndDate < endDate)))
+            .SumAsync(c => c.GetProratedAmount(startDate, endDate));
+
+        // Custom charge costs on jobs are subtracted from unassigned equipment costs, and the
+        // result is floored at zero, so charges above the equipment total cannot push Sales &
+        // Admin down. Example: 500 of equipment minus 800 of charges gives 0, not -300.
+        var unattributedEquipmentCost = Math.Max(0, unassignedEquipmentCosts - jobCustomChargeCosts);
+        var totalSalesAndOverhead = salesMaterialAmount + salesOverhead + unattributedEquipmentCost;
+
+        if (totalSalesAndOverhead > 0)
+        {
+            expenses.Add(new ExpenseBreakdown { Category = "Sales & Admin", Amount = totalSalesAndOverhead, ColorHex = "#EF4444" });
+        }
+
+        // Categories are ordered from largest to smallest amount.
+        return expenses.OrderByDescending(e => e.Amount).ToList();
+    }
+
+    public async Task<List<RevenueBreakdown>> GetRevenueBreakdownAsync(
+        int organizationId, 
+        DateTime startDate, 
+        DateTime endDate)
+    {
+        var counterSalesMode = await IsCounterSalesModeAsync(organizationId);
+        return await GetRevenueBreakdownCoreAsync(organizationId, startDate, endDate, counterSalesMode);
+    }
+}

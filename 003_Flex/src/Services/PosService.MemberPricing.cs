@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Flex.Data.Entities;
+
+namespace Flex.Services
+{
+    /// <summary>
+    /// Compares by value; a default instance has zero price and both flags false.
+    /// </summary>
+    public readonly record struct MemberLinePrice(
+        decimal UnitPrice,
+        bool IsMemberPrice,
+        bool IsManualOverride);
+}

@@ -1,0 +1,721 @@
+using Flex.Data;
+using Flex.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace Flex.Services
+{
+    /// <summary>
+    /// Service for orchestrating sales order transfers
+    /// Handles the creation of multi-item, multi-location transfers for sales orders
+    /// </summary>
+    public partial class SalesOrderTransferService : ISalesOrderTransferService
+    {
+        private readonly ApplicationDbContext _context;
+        private readonly ILogger<SalesOrderTransferService> _logger;
+
+        public SalesOrderTransferService(
+            ApplicationDbContext context,
+            ILogger<SalesOrderTransferService> logger)
+        {
+            _context = context;
+            _logger = logger;
+        }
+
+        /// <summary>
+        /// Creates a transfer for a sales order by finding all items and locations
+        /// </summary>
+        /// <param name="salesOrderId">The sales order ID</param>
+        /// <param name="initiatedById">User ID who is initiating the transfer</param>
+        /// <returns>The created or updated transfer</returns>
+        public async Task<LocationTransferLog> CreateTransferForSalesOrderAsync(int salesOrderId, string initiatedById)
+        {
+            var salesOrder = await _context.SalesOrders
+                .Include(so => so.Items)
+                    .ThenInclude(i => i.ItemTemplate)
+                .Include(so => so.Customer)
+                .Include(so => so.DeliveryAddress)
+                .Include(so => so.SourceLocations)
+                    .ThenInclude(sl => sl.Location)
+                .FirstOrDefaultAsync(so => so.Id == salesOrderId);
+
+            if (salesOrder == null)
+            {
+                throw new ArgumentException($"Sales order {salesOrderId} not found");
+            }
+
+            // Determine source locations (can be multiple)
+            var sourceLocations = await GetSourceLocationsAsync(salesOrder);
+            // An order with no explicit sources and no matching locations stops here, before any
+            // transaction starts or anything is written.
+            if (!sourceLocations.Any())
+            {
+                throw new InvalidOperationException("No source locations found for sales order");
+            }
+
+            // Determine destination location
+            var destinationLocation = await GetDestinationLocationAsync(salesOrder);
+
+            // Use the first source location as the primary source for the transfer (for backwards compatibility)
+            var primarySourceLocation = sourceLocations.First();
+
+            // Create a single transfer that will consolidate all items
+            using var transaction = await _context.Database.BeginTransactionAsync();
+            try
+            {
+                // Create the main transfer
+                var transfer = new LocationTransferLog
+                {
+                    SourceLocationId = primarySourceLocation.Id,
+                    DestinationLocationId = destinationLocation.Id,
+                    TransferDate = DateTime.UtcNow,
+                    Status = TransferStatus.Pending,
+                    OrganizationId = salesOrder.OrganizationId,
+                    InitiatedById = initiatedById,
+                    Notes = $"Auto-created for Sales Order #{salesOrder.OrderNumber}",
+                    SalesOrderId = salesOrderId,
+                    IsSalesOrderTransfer = true,
+                    RequiresApproval = false, // Sales order transfers typically don't require approval
+                    HasWaypoints = sourceLocations.Count > 1 // Multi-stop if multiple sources
+                };
+
+                _context.LocationTransferLogs.Add(transfer);
+                // Saving here makes the database assign transfer.Id, which the waypoints, the link
+                // record and every TransferItem below copy as a foreign key. Without this save
+                // they would all carry 0. The save sits inside the transaction, so a later failure
+                // still rolls the transfer back.
+                await _context.SaveChangesAsync(); // Save transfer first to get ID
+
+                // Create waypoints for additional source locations (everything except the first which is the primary source)
+                if (sourceLocations.Count > 1)
+                {
+                    // Waypoints are only added to the context here. They are written by the
+                    // SaveChangesAsync after the items, so all of them commit or roll back with
+                    // the transfer.
+                    CreateWaypointsForSourceLocationsWithoutSave(transfer, sourceLocations);
+                }
+
+                // Create the SalesOrderTransfer linking record
+                var salesOrderTransfer = new SalesOrderTransfer
+                {
+                    SalesOrderId = salesOrderId,
+                    TransferId = transfer.Id,
+                    TransferType = "Shipment", // Default to shipment for sales orders
+                    Notes = "Initial fulfillment transfer"
+                };
+
+                _context.SalesOrderTransfers.Add(salesOrderTransfer);
+
+                // Group sales order items by product type to consolidate
+                await CreateTransferItemsAsync(transfer, salesOrder, sourceLocations);
+
+                // This single save persists the waypoints, the SalesOrderTransfer link and all
+                // TransferItems together before the commit.
+                await _context.SaveChangesAsync();
+                await transaction.CommitAsync();
+
+                return transfer;
+            }
+            catch (Exception)
+            {
+                // Rolling back also removes the transfer row saved earlier, so a failed run leaves
+                // no half-built transfer behind.
+                await transaction.RollbackAsync();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Creates TransferItems for a transfer based on sales order items
+        /// </summary>
+        private async Task CreateTransferItemsAsync(
+            LocationTransferLog transfer,
+            SalesOrder salesOrder,
+            List<Location> sourceLocations)
+        {
+            // Track items we've already allocated (prevent dual counting)
+            var allocatedItemIds = new HashSet<int>();
+
+            // Group order items by template and serialization status
+            var nonSerializedItems = salesOrder.Items
+                .Where(i => i.ItemTemplateId.HasValue && !i.ItemTemplate!.IsSerialized)
+                .ToList();
+
+            var serializedItems = salesOrder.Items
+                .Where(i => i.ItemTemplateId.HasValue && i.ItemTemplate!.IsSerialized)
+                .ToList();
+
+            // Process non-serialized items first (they don't have barcodes)
+            foreach (var group in nonSerializedItems.GroupBy(i => i.ItemTemplateId!.Value))
+            {
+                var template = group.First().ItemTemplate!;
+                // Ordered quantities are decimals and the sum is cast to int, which drops the
+                // fraction. For example, lines of 2.5 and 1.25 sum to 3.75, which becomes a
+                // quantity of 3.
+                var totalQuantity = (int)group.Sum(i => i.QuantityOrdered);
+
+                var transferItem = new TransferItem
+                {
+                    TransferId = transfer.Id,
+                    ItemTemplateId = template.Id,
+                    ItemSyncId = template.SyncId,
+                    ItemName = template.Name,
+                    Quantity = totalQuantity,
+                    AssetType = TransferAssetType.NonSerialized,
+                    Instructions = $"From sales order {salesOrder.OrderNumber}"
+                };
+
+                _context.TransferItems.Add(transferItem);
+            }
+
+            // Process serialized items (need to assign specific items)
+            foreach (var orderItem in serializedItems)
+            {
+                var template = orderItem.ItemTemplate!;
+
+                // For rentals:
+                // Serialized equipment goes FIRST to billable list (assets going out on rent)
+                // Other serialized items go SECOND to complimentary list (supporting materials)
+                // This ensures when driver taps only 3 of 5 items, the 3 scanned are the serialized equipment
+
+                // Equipment rental: template has a service template and a non-flat pricing model
+                bool isEquipmentRental = template.ServiceTemplate != null &&
+                                        !string.IsNullOrEmpty(template.PricingModel) &&
+                                        template.PricingModel != "Flat";
+
+                // SortOrder 0 with IsComplimentary false puts billable rental equipment ahead of
+                // complimentary serialized items, which get SortOrder 1. Placeholders reuse the
+                // same pair so they sort and bill like their line.
+                var (sortOrder, isComplimentary) = isEquipmentRental
+                    ? (actualSortOrder: 0, comp: false)   // Equipment rentals: billable, goes first
+                    : (actualSortOrder: 1, comp: true);     // Serialized items for normal orders: complimentary, go second
+
+                // Find available items at source locations
+                // If equipment is rented, exclude already-allocated items from dual counting
+                var availableItems = await FindMatchingInventoryItemsAsync(
+                    orderItem, 
+                    sourceLocations, 
+                    orderItem.QuantityOrdered, 
+                    isEquipmentRental ? allocatedItemIds : null);
+
+                foreach (var (itemId, templateId, sourceLocationId) in availableItems)
+                {
+                    var transferItem = new TransferItem
+                    {
+                        TransferId = transfer.Id,
+                        ItemTemplateId = template.Id,
+                        ItemSyncId = template.SyncId,
+                        ItemId = itemId,
+                        ItemName = template.Name,
+                        Quantity = 1, // Serialized items are always quantity 1
+                        AssetType = TransferAssetType.Serialized,
+                        IsComplimentary = isComplimentary, // Equipment: false (billable - goes first), Serialized items: true (complimentary - goes second)
+                        SortOrder = sortOrder, // Equipment: 0 (first), Items: 1 (second)
+                        SourceLocationId = sourceLocationId,
+                        Instructions = $"From sales order {salesOrder.OrderNumber}"
+                    };
+
+                    _context.TransferItems.Add(transferItem);
+                    
+                    // If this is rentable equipment, track it to prevent dual counting of the same items
+                    if (isEquipmentRental)
+                    {
+                        // Recording the unit here keeps later rental lines for the same template
+                        // from allocating it a second time within this transfer.
+                        allocatedItemIds.Add(itemId);
+                    }
+                }
+
+                // If we couldn't find enough items, create a placeholder that will be filled later
+                var foundQuantity = availableItems.Count; // Count is already an int
+                // Any shortfall becomes one non-serialized placeholder with no ItemId or
+                // SourceLocationId. For example, 5 ordered and 3 units found gives three
+                // serialized items plus one placeholder with Quantity 2.
+                if (foundQuantity < orderItem.QuantityOrdered)
+                {
+                    var remainingQuantity = orderItem.QuantityOrdered - foundQuantity;
+                    var placeholderInstructions = isEquipmentRental 
+                        ? $"Equipment rental required for sales order {salesOrder.OrderNumber}"
+                        : $"Additional {(template.IsConsumable ? "consumables" : "items")} required for sales order {salesOrder.OrderNumber}";
+
+                    var placeholderItem = new TransferItem
+                    {
+                        TransferId = transfer.Id,
+                        ItemTemplateId = template.Id,
+                        ItemSyncId = template.SyncId,
+                        ItemName = template.Name,
+                        Quantity = (int)remainingQuantity,
+                        AssetType = TransferAssetType.NonSerialized,
+                        IsComplimentary = isComplimentary, // Match the original item's billing status
+                        SortOrder = sortOrder, // Match the original item's sort order (0 = first/equipment, 1 = second/items)
+                        Instructions = placeholderInstructions
+                    };
+
+                    _context.TransferItems.Add(placeholderItem);
+
+                    _logger.LogWarning(
+                        "Insufficient inventory for {ProductTemplateName} in sales order {SalesOrderId}. Need {Needed}, found {Found}",
+                        template.Name,
+                        salesOrder.Id,
+                        orderItem.QuantityOrdered,
+                        foundQuantity);
+                }
+            }
+
+            // ItemCount reads the transfer's Items navigation, so it reflects only what the
+            // context has attached to that collection. AllocatedEquipmentCount counts rental units
+            // only.
+            _logger.LogInformation(
+                "Created transfer {TransferId} with {ItemCount} transfer item groups for sales order {OrderId}. Processed {AllocatedEquipmentCount} rental items to prevent future billing.",
+                transfer.Id,
+                transfer.Items.Count,
+                salesOrder.Id,
+                allocatedItemIds.Count);
+        }
+
+        /// <summary>
+        /// Finds inventory items that match the order requirements
+        /// </summary>
+        private async Task<List<(int itemId, int templateId, int locationId)>> FindMatchingInventoryItemsAsync(
+            SalesOrderItem orderItem,
+            List<Location> sourceLocations,
+            decimal quantityNeeded,
+            HashSet<int>? excludedItemIds = null)
+        {
+            // Find available items matching the product template
+            var query = _context.Items
+                .Where(i => i.ItemTemplateId == orderItem.ItemTemplateId)
+                .Where(i => i.Status == "Available")
+                .Where(i => !i.IsWrittenOff);
+
+            // Filter by source locations
+            var locationIds = sourceLocations.Select(l => l.Id).ToList();
+            // Only units whose current location is one of the source locations count. A unit with
+            // no current location is never picked.
+            query = query.Where(i => i.CurrentLocationId.HasValue &&
+                                     locationIds.Contains(i.CurrentLocationId.Value));
+
+            // Exclude items already allocated for rentable equipment to prevent dual counting
+            if (excludedItemIds != null && excludedItemIds.Any())
+            {
+                // The set is checked inside the query, so the exclusion is applied by the database
+                // rather than after loading.
+                query = query.Where(i => !excludedItemIds.Contains(i.Id));
+                _logger.LogDebug(
+                    "Excluding {Count} already allocated items from dual counting for template {TemplateId}",
+                    excludedItemIds.Count,
+                    orderItem.ItemTemplateId);
+            }
+
+            // The candidates are loaded here because the ordering below uses IndexOf on an
+            // in-memory list.
+            var candidates = await query.ToListAsync();
+
+            // Order by location order (first source location first), then by oldest first
+            var items = candidates
+                .OrderBy(i => locationIds.IndexOf(i.CurrentLocationId!.Value))  // Prefer first source location
+                .ThenBy(i => i.CreatedDate) // Oldest first (FIFO)
+                .Take((int)quantityNeeded)
+                .ToList();
+
+            // A null ItemTemplateId becomes 0 in the tuple. The query filtered on the order line's
+            // template, so that only happens when the order line itself has no template.
+            return items.Select(i => (i.Id, i.ItemTemplateId ?? 0, i.CurrentLocationId!.Value)).ToList();
+        }
+
+        /// <summary>
+        /// Gets all child location IDs for a given parent location (recursively)
+        /// </summary>
+        private async Task<List<int>> GetLocationHierarchyAsync(int parentLocationId)
+        {
+            // The result starts with the parent itself and then adds descendants depth-first. Only
+            // Active children are followed, so the subtree under an inactive child is left out.
+            // Each node costs one query.
+            var locations = new List<int> { parentLocationId };
+
+            var childLocations = await _context.Locations
+                .Where(l => l.ParentLocationId == parentLocationId && l.Status == LocationStatus.Active)
+                .Select(l => l.Id)
+                .ToListAsync();
+
+            foreach (var childId in childLocations)
+            {
+                var childHierarchy = await GetLocationHierarchyAsync(childId);
+                locations.AddRange(childHierarchy);
+            }
+
+            return locations;
+        }
+
+        /// <summary>
+        /// Gets the source locations for a sales order (can be multiple)
+        /// </summary>
+        private async Task<List<Location>> GetSourceLocationsAsync(SalesOrder salesOrder)
+        {
+            Console.WriteLine($"GetSourceLocationsAsync for Sales Order {salesOrder.Id}");
+            
+            // If source locations were explicitly selected, use them
+            if (salesOrder.SourceLocations != null && salesOrder.SourceLocations.Any())
+            {
+                // Explicit sources are ordered by Priority, so the lowest Priority value becomes
+                // the primary source. Entries whose Location failed to load are dropped, which can
+                // shorten the list or leave it empty.
+                var sourceLocations = salesOrder.SourceLocations
+                    .OrderBy(sl => sl.Priority)
+                    .Select(sl => sl.Location)
+                    .Where(l => l != null)
+                    .ToList();
+
+                Console.WriteLine($"  Using {sourceLocations.Count} explicitly selected source locations");
+                return sourceLocations;
+            }
+
+            // Fallback for orders without explicitly selected source locations
+            Console.WriteLine("  No explicit source locations, falling back to warehouse search");
+            // The warehouse search is used only when the order has no explicit source entries at
+            // all.
+            var warehouses = await GetWarehouseLocationsAsync(salesOrder.OrganizationId);
+            if (warehouses.Any())
+            {
+                Console.WriteLine($"  Found {warehouses.Count} warehouse location(s)");
+                return warehouses;
+            }
+                
+            Console.WriteLine("  WARNING: No source locations found!");
+            return new List<Location>();
+        }
+
+        /// <summary>
+        /// Gets all warehouse locations for an organization
+        /// </summary>
+        private async Task<List<Location>> GetWarehouseLocationsAsync(int organizationId)
+        {
+            _logger.LogWarning("GetWarehouseLocationsAsync called for org {OrgId}", organizationId);
+
+            // Active locations whose location type is a warehouse
+            var warehouses = await _context.Locations
+                .Include(l => l.LocationType)
+                .Where(l => l.OrganizationId == organizationId
+                         && l.LocationType != null
+                         && l.LocationType.Name.Contains("Warehouse")
+                         && l.Status == LocationStatus.Active)
+                .ToListAsync();
+
+            if (warehouses.Any())
+            {
+                Console.WriteLine($"  Found {warehouses.Count} locations with 'Warehouse' location type");
+                return warehouses;
+            }
+
+            // Fallback 1: locations with 'Warehouse' in the name, excluding job sites
+            var byName = await _context.Locations
+                .Include(l => l.LocationType)
+                .Where(l => l.OrganizationId == organizationId
+                         && l.Name.Contains("Warehouse")
+                         && l.Status == LocationStatus.Active
+                         && (l.LocationType == null || !l.LocationType.IsJobSite))
+                .ToListAsync();
+
+            if (byName.Any())
+            {
+                Console.WriteLine($"  Found {byName.Count} locations with 'Warehouse' in name");
+                return byName;
+            }
+
+            // Fallback 2: top-level (no parent), active, non-job-site locations.
+            // Covers orgs where LocationType isn't set.
+            var topLevel = await _context.Locations
+                .Include(l => l.LocationType)
+                .Where(l => l.OrganizationId == organizationId
+                         && l.Status == LocationStatus.Active
+                         && l.ParentLocationId == null
+                         && (l.LocationType == null || !l.LocationType.IsJobSite))
+                .ToListAsync();
+
+            _logger.LogWarning("GetWarehouseLocationsAsync last-resort: found {Count} active non-job-site top-level locations: {Names}",
+                topLevel.Count, string.Join(", ", topLevel.Select(l => $"{l.Name}(ID:{l.Id})")));
+            return topLevel;
+        }
+
+        /// <summary>
+        /// Gets the main warehouse location (first warehouse found)
+        /// </summary>
+        private async Task<Location?> GetMainWarehouseLocationAsync(int organizationId)
+        {
+            var warehouses = await GetWarehouseLocationsAsync(organizationId);
+            // The "main" warehouse is simply the first returned row. No ordering is applied, so
+            // which location this is depends on the database.
+            return warehouses.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Creates transfer waypoints for multi-location source transfers
+        /// </summary>
+        private void CreateWaypointsForSourceLocationsWithoutSave(LocationTransferLog transfer,
+            List<Location> sourceLocations)
+        {
+            // The first source location is already the transfer's source location
+            // Create waypoints for additional source locations (everything except the first)
+            for (int i = 1; i < sourceLocations.Count; i++)
+            {
+                // WaypointOrder starts at 1 because index 0 is the primary source already stored
+                // on the transfer. With three sources, waypoints get orders 1 and 2.
+                var waypoint = new TransferWaypoint
+                {
+                    LocationTransferLogId = transfer.Id,
+                    LocationId = sourceLocations[i].Id,
+                    WaypointOrder = i,
+                    Status = WaypointStatus.Pending,
+                    Notes = $"Pickup stop at {sourceLocations[i].Name}"
+                };
+
+                _context.TransferWaypoints.Add(waypoint);
+            }
+        }
+
+        /// <summary>
+        /// Creates transfer waypoints for multi-location source transfers (async version that saves)
+        /// </summary>
+        private async Task CreateWaypointsForSourceLocations(LocationTransferLog transfer,
+            List<Location> sourceLocations)
+        {
+            // The first source location is already the transfer's source location
+            // Create waypoints for additional source locations (everything except the first)
+            for (int i = 1; i < sourceLocations.Count; i++)
+            {
+                var waypoint = new TransferWaypoint
+                {
+                    LocationTransferLogId = transfer.Id,
+                    LocationId = sourceLocations[i].Id,
+                    WaypointOrder = i, // 0-based index: 0 = first source (already in source location), 1 = second source, 2 = third source, etc.
+                    Status = WaypointStatus.Pending,
+                    Notes = $"Pickup stop at {sourceLocations[i].Name}"
+                };
+
+                _context.TransferWaypoints.Add(waypoint);
+            }
+
+            // Saving gives the waypoints their Ids before one of them is chosen as the current
+            // waypoint.
+            await _context.SaveChangesAsync();
+
+            // Set the current waypoint to the first actual waypoint (index 1)
+            if (sourceLocations.Count > 1)
+            {
+                // This picks the lowest WaypointOrder among all waypoints already stored for the
+                // transfer, including any created earlier.
+                var firstActualWaypoint = await _context.TransferWaypoints
+                    .Where(w => w.LocationTransferLogId == transfer.Id)
+                    .OrderBy(w => w.WaypointOrder)
+                    .FirstOrDefaultAsync();
+
+                if (firstActualWaypoint != null)
+                {
+                    transfer.CurrentWaypointId = firstActualWaypoint.Id;
+                    _context.LocationTransferLogs.Update(transfer);
+                    await _context.SaveChangesAsync();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets the destination location from the sales order
+        /// </summary>
+        private async Task<Location> GetDestinationLocationAsync(SalesOrder salesOrder)
+        {
+            // For delivery address, find the location at that address
+            if (salesOrder.DeliveryAddressId.HasValue)
+            {
+                // FindAsync checks entities already tracked by the context before querying the
+                // database.
+                var deliveryAddress = await _context.CustomerAddresses.FindAsync(salesOrder.DeliveryAddressId.Value);
+
+                // Try to find a location at the delivery address
+                var deliveryLocation = await _context.Locations
+                    .Where(l => l.OrganizationId == salesOrder.OrganizationId)
+                    .Where(l => l.Status == LocationStatus.Active)
+                    .Where(l => l.Address != null &&
+                               l.Address.Trim().ToLower() == deliveryAddress!.Street.Trim().ToLower() &&
+                               l.City!.Trim().ToLower() == deliveryAddress.City.Trim().ToLower())
+                    .FirstOrDefaultAsync();
+
+                if (deliveryLocation != null)
+                    return deliveryLocation;
+            }
+
+            // Fallback: Return the main warehouse or first active warehouse
+            var warehouse = await GetMainWarehouseLocationAsync(salesOrder.OrganizationId);
+            if (warehouse != null)
+                return warehouse;
+
+            throw new InvalidOperationException($"Could not determine destination location for sales order {salesOrder.Id}");
+        }
+
+        /// <summary>
+        /// Synchronizes the transfer status with the sales order
+        /// </summary>
+        public async Task SyncTransferStatusAsync(int salesOrderId, string newStatus)
+        {
+            await UpdateFulfillmentStatusAsync(salesOrderId);
+        }
+
+        /// <summary>
+        /// Gets available quantity for a sales order item
+        /// </summary>
+        public async Task<decimal> GetAvailableQuantityAsync(int salesOrderItemId)
+        {
+            var orderItem = await _context.SalesOrderItems
+                .Include(i => i.ItemTemplate)
+                .FirstOrDefaultAsync(i => i.Id == salesOrderItemId);
+
+            if (orderItem == null || !orderItem.ItemTemplateId.HasValue)
+                return 0;
+
+            // Count available items in warehouse locations
+            var availableCount = await _context.Items
+                .Include(i => i.CurrentLocation)
+                .Where(i => i.ItemTemplateId == orderItem.ItemTemplateId)
+                .Where(i => i.Status == "Available")
+                .Where(i => i.CurrentLocation != null &&
+                           (i.CurrentLocation.Name.Contains("Warehouse") ||
+                            i.CurrentLocation.Name.Contains("Main Stock")))
+                .CountAsync();
+
+            return availableCount;
+        }
+
+        /// <summary>
+        /// Updates the fulfillment status of a sales order based on transfers
+        /// </summary>
+        public async Task UpdateFulfillmentStatusAsync(int salesOrderId)
+        {
+            var salesOrder = await _context.SalesOrders.FirstOrDefaultAsync(so => so.Id == salesOrderId);
+            if (salesOrder == null)
+                return;
+
+            // Get all transfers for this sales order
+            var transfers = await _context.SalesOrderTransfers
+                .Where(st => st.SalesOrderId == salesOrderId)
+                .Include(st => st.Transfer)
+                .ToListAsync();
+
+            // The status "None" applies when there are no links, or when every link's transfer is
+            // missing.
+            if (!transfers.Any() || transfers.All(t => t.Transfer == null))
+            {
+                salesOrder.FulfillmentStatus = "None";
+                salesOrder.IsPendingSync = true;
+                await _context.SaveChangesAsync();
+                return;
+            }
+
+            // Cancelled transfers are left out of the roll-up. The order reads "Cancelled" only
+            // when every existing transfer is cancelled.
+            var activeTransfers = transfers.Where(t => t.Transfer != null && t.Transfer.Status != TransferStatus.Cancelled).ToList();
+
+            if (!activeTransfers.Any())
+            {
+                salesOrder.FulfillmentStatus = "Cancelled";
+                salesOrder.IsPendingSync = true;
+                await _context.SaveChangesAsync();
+                return;
+            }
+
+            // Use the status with the highest priority (lowest priority value) among active transfers
+            var newStatus = "Completed";
+            // The lowest priority value wins. "Completed" is kept only if no active transfer maps
+            // to a priority below int.MaxValue.
+            var bestPriority = int.MaxValue;
+
+            foreach (var transfer in activeTransfers)
+            {
+                var fulfillmentStatus = SalesOrderFulfillmentStatus.FromTransferStatus(transfer.Transfer!.Status);
+                var priority = SalesOrderFulfillmentStatus.GetPriority(fulfillmentStatus);
+                if (priority < bestPriority)
+                {
+                    bestPriority = priority;
+                    newStatus = fulfillmentStatus;
+                }
+            }
+
+            salesOrder.FulfillmentStatus = newStatus;
+            // IsPendingSync is set on every path that writes a status, so each change is flagged
+            // for sync.
+            salesOrder.IsPendingSync = true;
+            await _context.SaveChangesAsync();
+        }
+
+        /// <summary>
+        /// Recalculates the SalesOrder status based on all associated transfers
+        /// Useful for repairing existing data or ensuring consistency
+        /// </summary>
+        public async Task<string> RecalculateSalesOrderStatusAsync(int salesOrderId)
+        {
+            // Get all transfers for this sales order
+            var transfers = await _context.SalesOrderTransfers
+                .Where(st => st.SalesOrderId == salesOrderId)
+                .Include(st => st.Transfer)
+                .ToListAsync();
+
+            if (!transfers.Any() || transfers.All(t => t.Transfer == null))
+            {
+                // The stored status is always written by UpdateFulfillmentStatusAsync. The value
+                // returned from this method comes from the counting below.
+                await UpdateFulfillmentStatusAsync(salesOrderId);
+                return SalesOrderFulfillmentStatus.None;
+            }
+
+            var activeTransfers = transfers.Where(t => t.Transfer != null && t.Transfer.Status != TransferStatus.Cancelled).ToList();
+
+            if (!activeTransfers.Any())
+            {
+                await UpdateFulfillmentStatusAsync(salesOrderId);
+                return SalesOrderFulfillmentStatus.Cancelled;
+            }
+
+            // Calculate fulfillment status based on transfer statuses
+            // Priority order: InProgress > Pending > Completed / Cancelled
+            var completedCount = 0;
+            var pendingCount = 0;
+            var inProgressCount = 0;
+            var cancelledCount = 0;
+
+            foreach (var transfer in activeTransfers)
+            {
+                var fulfillmentStatus = SalesOrderFulfillmentStatus.FromTransferStatus(transfer.Transfer!.Status);
+
+                switch (fulfillmentStatus)
+                {
+                    case SalesOrderFulfillmentStatus.Completed:
+                        completedCount++;
+                        break;
+                    case SalesOrderFulfillmentStatus.InProgress:
+                        inProgressCount++;
+                        break;
+                    case SalesOrderFulfillmentStatus.Pending:
+                        pendingCount++;
+                        break;
+                    case SalesOrderFulfillmentStatus.Cancelled:
+                        cancelledCount++;
+                        break;
+                }
+            }
+
+            // Determine overall status
+            string newStatus;
+            // In-progress outranks pending, and pending outranks completed. Cancelled is the
+            // result only when none of the other three counts is above zero.
+            if (inProgressCount > 0)
+                newStatus = SalesOrderFulfillmentStatus.InProgress;
+            else if (pendingCount > 0)
+                newStatus = SalesOrderFulfillmentStatus.Pending;
+            else if (completedCount > 0)
+                newStatus = SalesOrderFulfillmentStatus.Completed;
+            else
+                newStatus = SalesOrderFulfillmentStatus.Cancelled;
+
+            await UpdateFulfillmentStatusAsync(salesOrderId);
+            return newStatus;
+        }
+    }
+}

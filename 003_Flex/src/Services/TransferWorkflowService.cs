@@ -1,0 +1,1051 @@
+using System.Linq.Expressions;
+using Flex.Data;
+using Flex.Models;
+using Flex.ViewModels;
+using Flex.ViewModels.Jobs;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace Flex.Services;
+
+/// <summary>
+/// The single orchestration point for the mobile app's standalone-transfer workflow — each method
+/// here is the C#-callable equivalent of one transfer route on <c>JobsController</c>.
+/// </summary>
+/// <remarks>
+/// This is deliberately NOT a route-for-route rewrite (that would re-key every line/waypoint
+/// operation, which is out of scope). It is a thin facade: each method owns the HTTP-facing
+/// concerns the MVC actions already owned — transfer lookup with a 404, typed-value validation,
+/// the "only a Draft/Pending/Rejected…" status preconditions — and then DELEGATES the actual
+/// workflow step to the service the MVC action also delegates to. Keeping one implementation
+/// behind both surfaces is what keeps their behaviour identical.
+///
+/// Stateful like <see cref="JobWorkflowService"/>: transient per request, and callers must not
+/// run two operations on the same instance concurrently — each multi-step method runs in its
+/// own short-lived instance.
+/// </remarks>
+public sealed partial class TransferWorkflowService : ITransferWorkflowService
+{
+    public const string JobNotFoundMessage = "Job not found";
+
+    public const string TransferNotFoundMessage = "Transfer not found";
+
+    /// <summary>
+    /// Used by CancelAsync for any transfer whose type is not job_to_job.
+    /// </summary>
+    public const string NotJobTransferMessage =
+        "Sales-order transfers are cancelled in the app, from the sales order.";
+
+    /// <summary>
+    /// Job-site and sales-order transfers are picked, started and completed from their job or
+    /// sales order, so the job-only endpoints refuse them.
+    /// </summary>
+    public const string NotStandaloneTransferMessage =
+        "This is a job-site or sales-order transfer; it is picked, started and completed from its job or sales order, not here.";
+
+    public const string AwaitingApprovalMessage =
+        "This transfer is awaiting approval. Approve or reject it first.";
+
+    /// <summary>Per-line cap — <c>JobsController.CreateTransfer</c>'s <c>maxQuantityPerLine</c>.</summary>
+    public const int MaxLineQuantity = 1000;
+
+    /// <summary>Per-transfer line cap — <c>JobsController.CreateTransfer</c>'s <c>maxLines</c>.</summary>
+    public const int MaxLines = 100;
+
+    public const string NoPendingApprovalMessage = "This transfer has no pending approval.";
+
+    public const string ReasonRequiredMessage = "A reason is required to reject a transfer.";
+
+    public const string CounterSalesModeMessage =
+        "This organization is in counter-sales mode, which does not use job transfers: stock is taken when items are added to the job.";
+
+    private readonly ApplicationDbContext _db;
+    private readonly IJobTransferService _jobTransfers;
+    private readonly ITransferApprovalService _approvals;
+    private readonly IJobWorkflowService _jobWorkflow;
+    private readonly IStockTransferService _stockTransfers;
+    private readonly ILogger<TransferWorkflowService> _logger;
+
+    public const string LineNotFoundMessage = "The transfer has no line with that id.";
+
+    public const string WaypointNotFoundMessage = "The transfer has no waypoint with that id.";
+
+    public const int MaxReasonLength = 500;
+
+    public TransferWorkflowService(
+        ApplicationDbContext db,
+        IJobTransferService jobTransfers,
+        ITransferApprovalService approvals,
+        IJobWorkflowService jobWorkflow,
+        IStockTransferService stockTransfers,
+        ILogger<TransferWorkflowService> logger)
+    {
+        _db = db;
+        _jobTransfers = jobTransfers;
+        _approvals = approvals;
+        _jobWorkflow = jobWorkflow;
+        _stockTransfers = stockTransfers;
+        _logger = logger;
+    }
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.Transfers</c>: the service decides the outcome and the text
+    /// (<see cref="IJobTransferService.TransferAsync"/> messages), this only maps it. Callers
+    /// other than the HTTP action pass the audit note the action used to build.
+    /// </remarks>
+    public async Task<TransferWorkflowResult> CreateForJobAsync(
+        int jobId, int organizationId, ApplicationUser actor, string? auditNote = null, CancellationToken ct = default)
+    {
+        // A caller that passes no note gets the app's default. For example, jobId 42 gives "App:
+        // bulk transferred items for job #42".
+        auditNote ??= $"App: bulk transferred items for job #{jobId}";
+
+        var job = await JobAccessAsync(jobId, organizationId, ct);
+        if (job == null) { return TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage); }
+        // Both sides are normalised the same way so that differently spelled mode values compare
+        // equal. A mismatch is refused before TransferAsync runs, so no stock is touched.
+        if (CsvImportService.NormaliseInventoryMode(job.InventoryMode) != _jobTransfers.InventoryMode)
+        {
+            // The MVC action surfaces the raw redirect message here; keep its wording.
+            return TransferWorkflowResult.Invalid(
+                "organizationId",
+                $"Not authorised as no items available in {CsvImportService.NormaliseInventoryMode(job.InventoryMode)} mode.");
+        }
+
+        var result = await _jobTransfers.TransferAsync(
+            jobId, organizationId, actor.Id, actor.UserName, auditNote, ct);
+        if (result.IsSuccess) { return TransferWorkflowResult.Ok(jobId, result.Message); }
+
+        // Any outcome not listed here becomes Refused. A null service message falls back to a
+        // fixed sentence, and AmountsMissing always adds " No stock was moved.".
+        return result.Outcome switch
+        {
+            JobTransferOutcome.JobNotFound => TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage),
+            JobTransferOutcome.AmountsMissing => TransferWorkflowResult.Invalid(
+                null, (result.Message ?? "The transfer could not be recorded.") + " No stock was moved."),
+            _ => TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, result.Message ?? "The transfer could not be recorded."),
+        };
+    }
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.CancelTransfer</c> for a job-bound, non-completed transfer:
+    /// <see cref="IJobTransferService.ReverseTransferAsync"/> releases any approval-held stock and
+    /// reverses applied legs; for an <c>InProgress</c> transfer notified-but-unstarted, units
+    /// flagged <c>Sent/Authorized</c> are returned to <c>Available</c>.
+    /// For a <c>Draft</c> transfer, units flagged <c>Sent/Authorized</c> are reversed directly (the
+    /// <c>PreSubmitAudited</c> case, which <c>ReverseTransferAsync</c> does not cover). Then the
+    /// transfer is marked cancelled. Sales-order transfers cancel from the sales order instead.
+    /// </remarks>
+    public async Task<TransferWorkflowResult> CancelAsync(
+        int transferId, int organizationId, ApplicationUser actor, string? auditNote = null, CancellationToken ct = default)
+    {
+        auditNote ??= $"App: transfer #{transferId} cancelled";
+
+        // The lookup is scoped to the organisation, so another organisation's transfer id answers
+        // as not found, the same as a missing one.
+        var transfer = await _db.LocationTransferLogs
+            .SingleOrDefaultAsync(t => t.Id == transferId && t.OrganizationId == organizationId, ct);
+        if (transfer == null)
+        {
+            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
+        }
+
+        // Only job_to_job transfers cancel here; every other type is refused with the sales-order
+        // message, whatever its actual type.
+        if (transfer.TransferType != "job_to_job")
+        {
+            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.NotJobTransfer, NotJobTransferMessage, transferId);
+        }
+
+        // Completed is checked before the Draft branch so a completed transfer never reaches the
+        // reversal or the leg-exchange path.
+        if (transfer.Status == TransferStatus.Completed)
+        {
+            return TransferWorkflowResult.Fail(
+                TransferWorkflowOutcome.Rejected,
+                "This transfer has already been completed; cancel it from the job instead.",
+                transferId);
+        }
+
+        // Only Draft and Completed are separated out, so every other status takes the else branch,
+        // InProgress included. An InProgress transfer is therefore reversed there before the
+        // authorised-unit release further down. A Draft never calls ReverseTransferAsync, and a
+        // Draft that was not pre-submit audited goes straight to the cancellation marker with
+        // nothing reversed.
+        if (transfer.Status == TransferStatus.Draft)
+        {
+            // A Draft transfer can carry units already moved to Sent/Authorized by a
+            // "Transfer now" audit or the pre-submit full-depart commit. Reverse those directly so
+            // no limbo units are left after cancelling.
+            if (IStockTransferService.PreSubmitAudited(transfer))
+            {
+                // The rows are read only as values for the leg exchange, so they are not tracked.
+                // The includes supply the template mode, the waypoint type and the asset details
+                // the call needs.
+                var limboItems = await _db.LocationTransferItems
+                    .Include(ti => ti.ItemTemplate)
+                    .Include(ti => ti.DestinationWaypoint)
+                    .Include(ti => ti.Item)
+                    .Where(ti => ti.LocationTransferLogId == transferId && ti.OrganizationId == organizationId)
+                    .AsNoTracking()
+                    .ToListAsync(ct);
+                // KeepAway ids are loaded once for the whole organisation and turned into a set.
+                // This way each line's leg exchange checks membership without another query.
+                var keepAwayIds = await _db.Items
+                    .Where(i => i.OrganizationId == organizationId && i.KeepAway)
+                    .Select(i => i.Id)
+                    .ToListAsync(ct);
+                var keepAway = keepAwayIds.ToHashSet();
+                foreach (var item in limboItems)
+                {
+                    // A line with no positive quantity still reverses one unit, so a limbo unit is
+                    // never skipped. For example, QuantityNeeded 0 or -2 gives 1, and 3 gives 3.
+                    int qty = item.QuantityNeeded > 0 ? item.QuantityNeeded : 1;
+                    // Every explicit destination is null because this reverses units back rather
+                    // than delivering them onward. Delivery counts as arrived when the line has no
+                    // waypoint or its waypoint is the Destination stop. The timestamp is taken per
+                    // line, so lines reversed in one call can differ slightly.
+                    await _jobWorkflow.ApplyLegExchangeAsync(
+                        qty,
+                        sourceTransfer: transfer,
+                        locationTransferLogId: transferId,
+                        deliverToJobSiteId: item.DeliverToJobSiteId,
+                        fallbackSalesOrderId: item.SalesOrderId,
+                        destinationType: item.DestinationType,
+                        now: System.DateTime.UtcNow,
+                        destLocationId: null,
+                        destBuildingId: null,
+                        destUnitId: null,
+                        destRoomId: null,
+                        treeDestLocationId: null,
+                        waypointId: null,
+                        arrivalWaypointId: null,
+                        arriveDelivery: item.DestinationWaypoint == null
+                            || item.DestinationWaypoint.WaypointType == WaypointType.Destination,
+                        legPhase: item.LegPhase,
+                        ct: ct,
+                        itemTemplateMode: item.ItemTemplate?.InventoryMode,
+                        itemTemplateId: item.ItemTemplateId,
+                        itemAssetReference: item.Item?.AssetReference,
+                        itemSerialNumber: item.Item?.SerialNumber,
+                        deliveryRequestedAt: item.DeliveryRequestedAt,
+                        deliveryRequestedByUserName: item.DeliveryRequestedByUserName,
+                        orgId: organizationId,
+                        keepAwayItemIds: keepAway,
+                        authorised: IStockTransferService.CancellationMarkerOnLeg(transfer));
+                }
+            }
+        }
+        else
+        {
+            // Pending / Rejected — release approval-held stock and reverse any applied
+            // transfer only when the creation-time approval policy enabled it.
+            var result = await _jobTransfers.ReverseTransferAsync(
+                transferId, organizationId, actor.Id, actor.UserName, auditNote, ct);
+            // Returning here skips the marker and MarkCancelledAsync, so a failed reversal leaves
+            // the transfer in its current status rather than half-cancelled.
+            if (!result.IsSuccess)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected,
+                    result.Message ?? "The transfer could not be reversed.",
+                    transferId);
+            }
+        }
+
+        // An audit note that equals the actor's user name carries no extra information, so no
+        // annotation is stored. For example, actor "sam" with note "sam" gives null, while the
+        // default "App: transfer #7 cancelled" is kept.
+        var annotation = auditNote == actor.UserName ? null : auditNote;
+        // Only Draft and InProgress transfers get the cancellation marker; Pending and Rejected
+        // transfers are cancelled without it.
+        if (transfer.Status == TransferStatus.Draft || transfer.Status == TransferStatus.InProgress)
+        {
+            await _stockTransfers.SetCancellationMarkerAsync(transferId, organizationId, actor, annotation);
+
+            // An InProgress transfer notified drivers but was never started (no
+            // LegExchange applied). ReverseTransferAsync above released any approval hold; release
+            // only authorised qty per destination, never KeepAway, via the return-jump path.
+            if (transfer.Status == TransferStatus.InProgress && IStockTransferService.PreRelease(transfer))
+            {
+                var sentItems = await _db.LocationTransferItems
+                    .Where(ti => ti.LocationTransferLogId == transferId && ti.OrganizationId == organizationId)
+                    .AsNoTracking()
+                    .ToListAsync(ct);
+                // With no lines, the KeepAway query and the release call are both skipped.
+                if (sentItems.Count > 0)
+                {
+                    var keepAwayIds = await _db.Items
+                        .Where(i => i.OrganizationId == organizationId && i.KeepAway)
+                        .Select(i => i.Id)
+                        .ToListAsync(ct);
+                    await _stockTransfers.ReleaseAuthorizedUnitsAsync(transfer, sentItems, keepAwayIds.ToHashSet(), organizationId);
+                }
+            }
+        }
+
+        // Every path that reaches this point is cancelled: a Draft with or without reversed units,
+        // and a non-Draft whose reversal succeeded.
+        await _stockTransfers.MarkCancelledAsync(transferId, organizationId, actor);
+
+        return TransferWorkflowResult.Ok(transferId);
+    }
+
+    /// <inheritdoc/>
+    public async Task<TransferWorkflowResult> ApproveAsync(
+        int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default)
+    {
+        try
+        {
+            // Exists false means no transfer in this organisation. Exists with a null id means the
+            // transfer has no pending approval, and the accompanying reason becomes the message.
+            var (exists, approvalId, reason) = await PendingApprovalIdAsync(transferId, organizationId, ct);
+            if (!exists)
+            {
+                return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
+            }
+
+            if (approvalId == null)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.NoPendingApproval, reason, transferId);
+            }
+
+            // A conflict stops the approval before ApproveTransfer runs, and the conflict text is
+            // returned to the caller as it stands.
+            var conflict = await _approvals.ApprovalConflictAsync(approvalId.Value);
+            if (conflict != null)
+            {
+                return TransferWorkflowResult.Fail(TransferWorkflowOutcome.Rejected, conflict, transferId);
+            }
+
+            // False is reported as SaveFailed rather than an exception, since a concurrent approve
+            // or reject of the same approval lands here.
+            var success = await _approvals.ApproveTransfer(approvalId.Value, actor.Id);
+            if (!success)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.SaveFailed,
+                    "Unable to approve transfer. It may have already been processed.",
+                    transferId);
+            }
+
+            return TransferWorkflowResult.Ok(transferId, "Transfer approved.");
+        }
+        catch (OperationCanceledException)
+        {
+            // Client/request cancellation is not a server fault; let it propagate so no 500 is logged.
+            throw;
+        }
+        catch (Exception ex)
+        {
+            // Any other failure is logged with the transfer id and answered with a generic
+            // message, so exception text never reaches the app.
+            _logger.LogError(ex, "Error approving transfer {TransferId}", transferId);
+            return TransferWorkflowResult.Fail(
+                TransferWorkflowOutcome.SaveFailed, "An error occurred while approving the transfer.", transferId);
+        }
+    }
+
+    /// <inheritdoc/>
+    public async Task<TransferWorkflowResult> RejectAsync(
+        int transferId, int organizationId, ApplicationUser actor, string reason, CancellationToken ct = default)
+    {
+        try
+        {
+            var (exists, approvalId, pendingReason) = await PendingApprovalIdAsync(transferId, organizationId, ct);
+            if (!exists)
+            {
+                return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
+            }
+
+            // The reason is checked after existence but before the pending-approval check. A
+            // missing transfer answers not found even with a blank reason, and a blank reason
+            // answers ValidationFailed even when nothing is pending.
+            if (string.IsNullOrWhiteSpace(reason))
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.ValidationFailed, ReasonRequiredMessage, transferId);
+            }
+
+            if (approvalId == null)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.NoPendingApproval, pendingReason, transferId);
+            }
+
+            // The reason is stored trimmed, so "  wrong site " is saved as "wrong site".
+            var success = await _approvals.RejectTransfer(approvalId.Value, actor.Id, reason.Trim());
+            if (!success)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.SaveFailed,
+                    "Unable to reject transfer. It may have already been processed.",
+                    transferId);
+            }
+
+            return TransferWorkflowResult.Ok(transferId, "Transfer rejected.");
+        }
+        catch (OperationCanceledException)
+        {
+            // Client/request cancellation is not a server fault; let it propagate so no 500 is logged.
+            throw;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error rejecting transfer {TransferId}", transferId);
+            return TransferWorkflowResult.Fail(
+                TransferWorkflowOutcome.SaveFailed, "An error occurred while rejecting the transfer.", transferId);
+        }
+    }
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.CreateTransfer</c>: transfer policy first, then the model
+    /// checks (<c>EnforceQuantityCap</c>, then destination completeness), then line resolution,
+    /// then <see cref="IJobTransferService.CreateStandaloneTransferAsync"/> — the exact service
+    /// entry point the MVC action uses.
+    ///
+    /// <paramref name="actor"/> supplies <see cref="ApplicationUser.Id"/> /
+    /// <see cref="ApplicationUser.UserName"/> for the audit trail.
+    /// </remarks>
+    public async Task<TransferWorkflowResult> CreateStandaloneAsync(
+        StandaloneTransferRequest request, int organizationId, ApplicationUser actor, CancellationToken ct = default)
+    {
+        // The destination model needs the parsed type before anything else, mirroring the MVC
+        // action (which switches on DestinationType and throws on an unknown one).
+        if (!StandaloneTransferDestinationModel.TryParseType(
+                request.DestinationType, out var requestedDestinationType, out var parseError))
+        {
+            // Parsing comes first, so an unknown destination type is answered before any database
+            // query.
+            return TransferWorkflowResult.Invalid("destinationType", parseError ?? "Unsupported destination type.");
+        }
+
+        // Transfer policy first — the MVC action's org lookup.
+        var organization = await _db.Organizations
+            .Where(o => o.Id == organizationId)
+            .Select(o => new { o.InventoryMode })
+            .FirstOrDefaultAsync(ct);
+        // A missing organisation row passes null to the normaliser, and the policy then follows
+        // whatever mode that yields.
+        var mode = CsvImportService.NormaliseInventoryMode(organization?.InventoryMode);
+        // Counter-sales is refused before the type check, so its own message wins over the list of
+        // allowed types.
+        if (mode == InventoryTracking.CounterSales)
+        {
+            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, CounterSalesModeMessage);
+        }
+
+        var allowedDestinations = Organization.GetTransferTypesFor(mode);
+        // The raw request value is matched against the mode's allowed list; labels are used only
+        // to build the message.
+        if (!allowedDestinations.Contains(request.DestinationType))
+        {
+            var allowed = string.Join(", ", allowedDestinations.Select(InventoryTracking.DestinationTypeLabel));
+            return TransferWorkflowResult.Fail(
+                TransferWorkflowOutcome.Refused,
+                $"Transfers of type '{InventoryTracking.DestinationTypeLabel(request.DestinationType)}' are not allowed in {mode} inventory mode. " +
+                $"Allowed transfer types: {allowed}.");
+        }
+
+        // A non-array value answers 415 here. Null / absent means no lines: the scanned value
+        // is resolved instead.
+        StandaloneTransferLine[] lines;
+        if (request.Lines == null)
+        {
+            lines = [];
+        }
+        else if (request.Lines is StandaloneTransferLine[] asLines)
+        {
+            lines = asLines;
+        }
+        else
+        {
+            return TransferWorkflowResult.Unsupported(
+                "Lines must be an array of line objects (each with a quantity and a job or item).");
+        }
+
+        // The MVC action's EnforceQuantityCap, in its exact order.
+        var (lineBad, headerBad) = StandaloneTransferValidator.EnforceQuantityCap(lines, request.Quantity, MaxLineQuantity);
+        if (lineBad != null)
+        {
+            return TransferWorkflowResult.Invalid(
+                nameof(StandaloneTransferRequest.Lines),
+                $"line {lineBad.Value + 1}: quantity must be between 1 and {MaxLineQuantity}.");
+        }
+
+        // The header quantity is reported only when every line passed, matching the cap's order.
+        if (headerBad)
+        {
+            return TransferWorkflowResult.Invalid(nameof(StandaloneTransferRequest.Quantity), $"quantity must be between 1 and {MaxLineQuantity}.");
+        }
+
+        // The destination model, after the quantity cap and before line resolution.
+        var model = new StandaloneTransferDestinationModel(
+            request.DestinationType,
+            request.LocationId, request.BuildingId, request.UnitId, request.RoomId,
+            request.JobSiteId, request.SalesOrderId);
+        var (destBad, destMessage) = StandaloneTransferValidator.EnforceDestinationCompleteness(model);
+        if (destBad)
+        {
+            // destBad is taken to come with a message, so the message is used without a fallback.
+            return TransferWorkflowResult.Invalid(nameof(StandaloneTransferRequest.DestinationType), destMessage!);
+        }
+
+        // Every named line, then the scanned value. The scanned value participates whenever the
+        // reference is present, whether it resolves alone or alongside named lines.
+        var candidates = new List<StandaloneTransferLine>(lines);
+        JobListSearch? unresolvedScan = null;
+        if (!string.IsNullOrWhiteSpace(request.AssetReference))
+        {
+            var scan = await JobAccessAsync(request.AssetReference, organizationId, ct);
+            if (scan == null)
+            {
+                // An unresolved scan keeps its search for suggestions. It only decides the answer
+                // when no named lines exist, and otherwise the named lines proceed alone.
+                unresolvedScan = StandaloneTransferValidator.TryCreateAssetReferenceSearch(request.AssetReference.Trim());
+            }
+            else if (scan.Id > 0)
+            {
+                candidates.Add(new StandaloneTransferLine { Quantity = request.Quantity ?? 1, JobId = scan.Id });
+            }
+        }
+
+        // With no candidates, an unresolved scan answers with its suggestions; otherwise the
+        // request names nothing to move.
+        if (candidates.Count == 0)
+        {
+            if (unresolvedScan != null)
+            {
+                return TransferWorkflowResult.Ambiguous(
+                    $"No exact job matched \"{unresolvedScan.Term}\"; choose one recent candidate, or transfer an item or JobCode instead.",
+                    unresolvedScan.Suggestions);
+            }
+
+            return TransferWorkflowResult.Invalid(null, "Either an asset reference or at least one line are required.");
+        }
+
+        // The plan's header quantity defaults to 0, unlike the scanned line's default of 1, and
+        // each single id becomes a one-element list or null.
+        var plan = new StandaloneTransferResolver.TransferLinePlan(
+            Quantity: request.Quantity ?? 0,
+            Assets: request.Asset != null ? [request.Asset] : null,
+            Jobs: request.JobId is int jobId ? [jobId] : null,
+            Items: request.ItemId is int itemId ? [itemId] : null,
+            ItemTemplateIds: request.ItemTemplateId is int templateId ? [templateId] : null,
+            HasExplicitTarget: request.HasAssetReference,
+            HasSalesOrder: request.HasSalesOrderReference,
+            Lines: candidates);
+
+        // The resolver is disposed when the method returns, after the creation call below.
+        using var resolver = new StandaloneTransferResolver(_db);
+        var resolved = await resolver.ResolveAsync(plan, organizationId, ct);
+        if (resolved.Ambiguous != null)
+        {
+            return TransferWorkflowResult.Ambiguous(resolved.Ambiguous.Message, resolved.Ambiguous.Suggestions);
+        }
+
+        // Anything other than a resolved job answers Ambiguous. "Multiple results found" appears
+        // only when a reference was scanned and did not resolve to one job, and otherwise the
+        // answer is "Item not found".
+        if (resolved.Selected is not StandaloneTransferResolver.ResolvedJob job)
+        {
+            var scanned = request.AssetReference?.Trim();
+            var scanHadMatches = !string.IsNullOrEmpty(scanned) && unresolvedScan != null;
+            return TransferWorkflowResult.Ambiguous(
+                scanHadMatches ? "Multiple results found" : "Item not found");
+        }
+
+        var creationOptions = StandaloneTransferMappings.BindingOptions();
+
+        JobTransferResult serviceResult;
+        try
+        {
+            serviceResult = await _jobTransfers.CreateStandaloneTransferAsync(
+                job.Id, job.OrganizationId, actor.Id, actor.UserName, resolved.ToCreationArguments(creationOptions), ct);
+        }
+        catch (Exception ex)
+        {
+            // Every exception from the creation call is logged with the job id and answered as
+            // Error, without the exception text.
+            _logger.LogError(ex, "Standalone transfer failed for job {JobId}", job.Id);
+            return TransferWorkflowResult.Fail(
+                TransferWorkflowOutcome.Error, "The transfer could not be recorded.");
+        }
+
+        if (serviceResult.IsSuccess)
+        {
+            return TransferWorkflowResult.Ok(job.Id, serviceResult.Message);
+        }
+
+        // Missing or invalid line data maps to Invalid, an empty or ambiguous selection maps to
+        // Rejected, and any other outcome maps to Refused.
+        return serviceResult.Outcome switch
+        {
+            JobTransferOutcome.JobNotFound => TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage),
+
+            JobTransferOutcome.StandaloneLineJobMissing or
+            JobTransferOutcome.AmountsMissing or
+            JobTransferOutcome.InvalidStandaloneQuantity or
+            JobTransferOutcome.UnsupportedDestination =>
+                TransferWorkflowResult.Invalid(null, serviceResult.Message ?? "The line could not be moved."),
+
+            JobTransferOutcome.EmptySelection or
+            JobTransferOutcome.AmbiguousTransferType =>
+                TransferWorkflowResult.Fail(TransferWorkflowOutcome.Rejected, serviceResult.Message ?? "The line could not be moved."),
+            _ =>
+                TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, serviceResult.Message ?? "The transfer could not be recorded."),
+        };
+    }
+
+    private async Task<TransferWorkflowResult> PendingLineGateAsync(
+        int transferId, int lineId, int organizationId, CancellationToken ct)
+    {
+        // Line edits use the approved gate, so a transfer awaiting approval cannot have its lines
+        // changed.
+        var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+        if (error != null)
+        {
+            return error;
+        }
+
+        // The line is matched by transfer id alone; the organisation check comes from the gate
+        // above, which already scoped the transfer.
+        var belongs = await _db.LocationTransferItems.AnyAsync(
+            ti => ti.Id == lineId && ti.LocationTransferLogId == transferId, ct);
+        // Null means the transfer passed the gate and the line belongs to it; callers test for
+        // null before continuing.
+        return belongs
+            ? null!
+            : TransferWorkflowResult.Fail(TransferWorkflowOutcome.LineNotFound, LineNotFoundMessage, transferId);
+    }
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.MarkAllPicked</c>; the Completed/Cancelled gate lives inside the
+    /// service (<see cref="IStockTransferService.PickAllAsync"/>).
+    /// </remarks>
+    public Task<TransferWorkflowResult> PickAllAsync(
+        int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
+        GuardedAsync(transferId, "picking", async () =>
+        {
+            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            if (error != null) { return error; }
+
+            var result = await _stockTransfers.PickAllAsync(transferId, organizationId, actor);
+            // Zero updated lines still succeeds, with a message saying every line was already
+            // picked.
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(
+                    transferId,
+                    result.ItemsUpdated == 0
+                        ? "Every line was already fully picked."
+                        : $"Picked {result.ItemsUpdated} line(s), {result.TotalQuantityPicked} unit(s). The transfer can be started.")
+                : TransferWorkflowResult.Fail(TransferWorkflowOutcome.Rejected, result.Message, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.ExecuteMarkInTransit</c>: picking coverage is enforced
+    /// <em>inside</em> <see cref="IStockTransferService.MarkInTransitAsync"/>.
+    /// </remarks>
+    public Task<TransferWorkflowResult> StartAsync(
+        int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
+        GuardedAsync(transferId, "starting", async () =>
+        {
+            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            if (error != null) { return error; }
+
+            var result = await _stockTransfers.MarkInTransitAsync(transferId, organizationId, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, "Transfer is in transit.")
+                : FromStep(result, transferId);
+        });
+
+    /// <summary>
+    /// <c>JobsController.Depart</c> behind <see cref="StandaloneGateAsync"/>: failed lines are
+    /// no-stock dispositions.
+    /// </summary>
+    public Task<TransferWorkflowResult> CompleteAsync(
+        int transferId,
+        int organizationId,
+        ApplicationUser actor,
+        IReadOnlyList<TransferFailedLine>? failedLines = null,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "completing", async () =>
+        {
+            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            if (error != null) { return error; }
+
+            var result = await _stockTransfers.CompleteTransferAsync(
+                transferId, organizationId, actor, StandaloneTransferMappings.ToFailedLines(failedLines));
+
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, result.Message)
+                : FromStep(result, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.FailTransfer</c>: an in-transit transfer becomes Failed, and the
+    /// stock STAYS where it is — nothing is restored.
+    /// </remarks>
+    public Task<TransferWorkflowResult> FailAsync(
+        int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
+        GuardedAsync(transferId, "failing", async () =>
+        {
+            // Failing does not require approval; the in-transit status check below is the
+            // precondition.
+            var (state, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: false, ct);
+            if (error != null) { return error; }
+
+            // State is non-null whenever the gate returned no error.
+            if (!StockTransferLines.InTransitStatuses.Contains(state!.Status))
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected,
+                    $"Only an in-transit transfer can be marked failed; this transfer is {state.Status}.", transferId);
+            }
+
+            var result = await _stockTransfers.UpdateStatusAsync(transferId, organizationId, TransferStatus.Failed, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, "Transfer marked as failed. Its stock stays where it is.")
+                : FromStep(result, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.SubmitTransfer</c>: Draft → Pending, or to the approval hold when
+    /// <see cref="ITransferApprovalService.RequiresApproval"/> says the transfer needs sign-off.
+    /// A transfer that is not a Draft answers Rejected.
+    /// </remarks>
+    public Task<TransferWorkflowResult> SubmitAsync(
+        int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
+        GuardedAsync(transferId, "submitting", async () =>
+        {
+            // Submitting does not require approval, since submitting is what may request it.
+            var (state, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: false, ct);
+            if (error != null) { return error; }
+
+            if (state!.Status != TransferStatus.Draft)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected,
+                    $"Only a Draft transfer can be submitted; this transfer is {state.Status}.", transferId);
+            }
+
+            // An approval request is recorded only when none exists yet and the transfer needs
+            // one; otherwise the transfer is submitted straight through.
+            var transfer = await _db.LocationTransferLogs.FirstAsync(
+                t => t.Id == transferId && t.OrganizationId == organizationId, ct);
+            // A transfer that already has an approval never calls RequiresApproval and is
+            // submitted straight through.
+            if (!state.HasApproval && await _approvals.RequiresApproval(transfer))
+            {
+                // On this path the status is not set to Pending here; the transfer waits on the
+                // approval request instead.
+                await _approvals.RecordApprovalRequestAsync(transfer, actor.Id);
+                await NotifyApprovalAfterCommitAsync(transfer, actor);
+                return TransferWorkflowResult.Ok(
+                    transferId, "Transfer submitted. Its value reached the approval threshold, so it is awaiting approval.");
+            }
+
+            var result = await _stockTransfers.UpdateStatusAsync(transferId, organizationId, TransferStatus.Pending, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, "Transfer submitted. Pick its lines, then start it.")
+                : FromStep(result, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>ExecutePickLine</c>'s service steps. A non-positive <c>quantity</c> is
+    /// answered as Invalid; an over-pick / satisfied line is the service's refusal.
+    /// </remarks>
+    public Task<TransferWorkflowResult> PickLineAsync(
+        int transferId, int lineId, int? quantity, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "picking", async () =>
+        {
+            var lineError = await PendingLineGateAsync(transferId, lineId, organizationId, ct);
+            if (lineError != null) { return lineError; }
+
+            // Null (omitted) picks the rest of the line; an explicit value must be at least 1.
+            if (quantity is < 1)
+            {
+                return TransferWorkflowResult.Invalid(
+                    "quantity", "quantity must be at least 1 (omit it to pick the rest of the line).", transferId);
+            }
+
+            var result = await _stockTransfers.PickLineAsync(
+                transferId, lineId, 0, 0, quantity, organizationId, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, $"Line {lineId}: {result.QuantityPicked} of {result.QuantityNeeded} picked.")
+                : FromLineStep(result.Outcome, result.Message, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors the job-page <c>UnpickTransferLine</c> exact-quantity branch: insufficient picked
+    /// stock is refused and nothing moves. <c>quantity</c> omitted unpicks the line's entire
+    /// remaining picked stock.
+    /// </remarks>
+    public Task<TransferWorkflowResult> UnpickLineAsync(
+        int transferId, int lineId, int? quantity, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "unpicking", async () =>
+        {
+            var lineError = await PendingLineGateAsync(transferId, lineId, organizationId, ct);
+            if (lineError != null) { return lineError; }
+
+            // Null (omitted) clears the line's remaining picks; an explicit value must be at least 1.
+            if (quantity != null && quantity < 1)
+            {
+                return TransferWorkflowResult.Invalid(
+                    "quantity", "quantity must be at least 1 (omit it to clear the line's picks).", transferId);
+            }
+
+            var result = await _stockTransfers.UnpickLineAsync(
+                transferId, lineId, 0, 0, quantity, organizationId, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, $"Line {lineId}: {result.QuantityPicked} of {result.QuantityNeeded} picked.")
+                : FromLineStep(result.Outcome, result.Message, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Sets the line quantity through <see cref="IStockTransferService.ReduceLineQuantityAsync"/>.
+    /// </remarks>
+    public Task<TransferWorkflowResult> SetLineQuantityAsync(
+        int transferId, int lineId, int quantity, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "changing", async () =>
+        {
+            var lineError = await PendingLineGateAsync(transferId, lineId, organizationId, ct);
+            if (lineError != null) { return lineError; }
+
+            // Zero is refused, so a line can never be set to nothing here; the message points to
+            // cancelling instead.
+            if (quantity < 1)
+            {
+                return TransferWorkflowResult.Invalid(
+                    "quantity", "quantity must be at least 1; cancel the transfer to drop everything.", transferId);
+            }
+
+            var result = await _stockTransfers.ReduceLineQuantityAsync(transferId, lineId, quantity, organizationId);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, result.Message)
+                : FromLineStep(result.Outcome, result.Message, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Mirrors <c>JobsController.ScanBarcode</c>. A barcode that matches nothing is Invalid; one
+    /// that matches but picks nothing is Rejected.
+    /// </remarks>
+    public Task<TransferWorkflowResult> ScanAsync(
+        int transferId, string barcode, int? locationId, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "scanning into", async () =>
+        {
+            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            if (error != null) { return error; }
+
+            if (string.IsNullOrWhiteSpace(barcode))
+            {
+                return TransferWorkflowResult.Invalid("barcode", "A barcode is required.", transferId);
+            }
+
+            // The trimmed barcode is both searched and echoed in the not-found message.
+            var result = await _stockTransfers.ScanBarcodeAsync(
+                transferId, barcode.Trim(), locationId, organizationId, actor);
+
+            // Only NotFound counts as a bad barcode; every other non-success outcome means a
+            // matched item that picked nothing.
+            return result.Outcome switch
+            {
+                StockTransferActionOutcome.Success =>
+                    TransferWorkflowResult.Ok(
+                        transferId,
+                        $"Scanned {result.ItemName}: line {result.TransferItemId} has {result.QuantityPicked} of {result.QuantityNeeded} picked."),
+                StockTransferActionOutcome.NotFound =>
+                    TransferWorkflowResult.Invalid(
+                        "barcode", $"No item or item template has the barcode '{barcode.Trim()}'.", transferId),
+                _ => TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected,
+                    locationId is int scanLocation
+                        ? $"'{result.ItemName}' is not on this transfer at location {scanLocation}, or its line is already fully picked."
+                        : $"'{result.ItemName}' is not on this transfer, or its line is already fully picked.", transferId),
+            };
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Arrive and depart move the waypoint's status; deliver records every item at an arrived
+    /// stop.
+    /// </remarks>
+    public Task<TransferWorkflowResult> AdvanceWaypointAsync(
+        int transferId, int waypointId, TransferWaypointStep step, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "updating", async () =>
+        {
+            var (waypoint, error) = await InTransitWaypointGateAsync(transferId, waypointId, organizationId, ct);
+            if (error != null) { return error; }
+
+            WaypointStatus newStatus;
+            switch (step)
+            {
+                case TransferWaypointStep.Arrive:
+                case TransferWaypointStep.Depart:
+                    newStatus = step == TransferWaypointStep.Arrive ? WaypointStatus.Arrived : WaypointStatus.Completed;
+                    // The transition is checked first so the refusal can name the required status.
+                    // Arrive needs Pending and Depart needs Arrived, and Depart moves the waypoint
+                    // to Completed.
+                    if (!StockTransferService.ValidateWaypointStatusTransition(waypoint!.Status, newStatus))
+                    {
+                        return TransferWorkflowResult.Fail(
+                            TransferWorkflowOutcome.Rejected,
+                            step == TransferWaypointStep.Arrive
+                                ? $"Only a Pending waypoint can be arrived at; this waypoint is {waypoint.Status}."
+                                : $"Only an Arrived waypoint can be departed from; this waypoint is {waypoint.Status}.", transferId);
+                    }
+
+                    var result = await _stockTransfers.UpdateWaypointStatusAsync(transferId, waypointId, newStatus, organizationId, actor);
+                    // A NotFound from the service answers as a missing transfer, without the
+                    // transfer id.
+                    return result.Outcome == StockTransferActionOutcome.Success
+                        ? TransferWorkflowResult.Ok(transferId, result.Message)
+                        : result.Outcome == StockTransferActionOutcome.NotFound
+                            ? TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage)
+                            : TransferWorkflowResult.Fail(TransferWorkflowOutcome.Rejected, result.Message, transferId);
+
+                case TransferWaypointStep.Deliver:
+                    // Delivery leaves the waypoint's status unchanged and needs it to be Arrived
+                    // first.
+                    if (waypoint!.Status != WaypointStatus.Arrived)
+                    {
+                        return TransferWorkflowResult.Fail(
+                            TransferWorkflowOutcome.Rejected,
+                            $"Deliveries are recorded at an Arrived waypoint; this waypoint is {waypoint.Status}. Arrive first.", transferId);
+                    }
+
+                    var delivered = await _stockTransfers.DeliverAllItemsAtStopAsync(transferId, waypointId, organizationId);
+                    return delivered.Succeeded
+                        ? TransferWorkflowResult.Ok(transferId, "Delivery recorded for every line at this waypoint.")
+                        : FromStep(delivered, transferId);
+
+                default:
+                    return TransferWorkflowResult.Invalid("step", "Unknown waypoint step.", transferId);
+            }
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Drops a <em>pending</em> waypoint. The lines still assigned to it are re-routed to the
+    /// redirect target; a skip with lines still bound and no <c>redirectTo</c> is Invalid
+    /// (`destinationType`).
+    /// </remarks>
+    public Task<TransferWorkflowResult> SkipWaypointAsync(
+        int transferId, int waypointId, TransferRedirectTarget? redirectTo, int organizationId, ApplicationUser actor,
+        CancellationToken ct = default) =>
+        GuardedAsync(transferId, "skipping a waypoint of", async () =>
+        {
+            var (waypoint, error) = await InTransitWaypointGateAsync(transferId, waypointId, organizationId, ct);
+            if (error != null) { return error; }
+
+            // Arrived waypoints are departed, not skipped, so only Pending ones get this far.
+            if (waypoint!.Status != WaypointStatus.Pending)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected,
+                    $"Only a Pending waypoint can be skipped; this waypoint is {waypoint.Status}. Depart an Arrived waypoint instead.", transferId);
+            }
+
+            // The count covers every line bound to this waypoint; any count above zero requires a
+            // redirect target.
+            var itemsBound = await _db.LocationTransferItems.CountAsync(
+                ti => ti.LocationTransferLogId == transferId && ti.DestinationWaypointId == waypointId, ct);
+
+            // With no bound lines, the skip sends no destination at all.
+            var requests = new StockTransferSkipRequest { AllToSame = false };
+            if (itemsBound > 0)
+            {
+                if (redirectTo == null)
+                {
+                    return TransferWorkflowResult.Invalid(
+                        "destinationType",
+                        $"{itemsBound} line(s) are still to be dropped off at this waypoint; give a destination to redirect them to.", transferId);
+                }
+
+                var (redirectType, redirectId, targetError) = await ResolveTargetAsync(
+                    transferId, organizationId, redirectTo, waypoint, ct);
+                if (targetError != null) { return targetError; }
+
+                // Every bound line goes to the one resolved target.
+                requests = new StockTransferSkipRequest
+                {
+                    AllToSame = true,
+                    SingleDestinationId = redirectId,
+                    SingleDestinationType = redirectType,
+                };
+            }
+
+            var result = await _stockTransfers.SkipWaypointAsync(transferId, waypointId, requests, organizationId, actor);
+            return result.Succeeded
+                ? TransferWorkflowResult.Ok(transferId, result.Message)
+                : FromStep(result, transferId);
+        });
+
+    /// <inheritdoc/>
+    /// <remarks>
+    /// Redirects one still-pending line to a new destination by choice — the counterpart to the
+    /// redirection waypoint skipping causes.
+    /// </remarks>
+    public Task<TransferWorkflowResult> RedirectLineAsync(
+        int transferId, int lineId, TransferRedirectTarget target, string? reason,
+        int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
+        GuardedAsync(transferId, "redirecting a line of", async () =>
+        {
+            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            if (error != null) { return error; }
+
+            var line = await _db.LocationTransferItems.SingleOrDefaultAsync(
+                ti => ti.Id == lineId && ti.LocationTransferLogId == transferId, ct);
+            if (line == null)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.LineNotFound, LineNotFoundMessage, transferId);
+            }
+
+            // A delivered line cannot move; DroppedAt marks delivery.
+            if (line.DroppedAt != null)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected, $"Line {lineId} has already been delivered; it cannot be redirected.", transferId);
+            }
+
+            // No waypoint is passed, unlike the skip path, since a single-line redirect is not
+            // tied to a stop.
+            var (destType, destId, targetError) = await ResolveTargetAsync(
+                transferId, organizationId, target, null, ct);
+            if (targetError != null) { return targetError; }
+
+            // The reason is stored trimmed in brackets. For example, " late truck " becomes "[late
+            // truck]", and a blank reason stores no annotation.
+            string? annotation = string.IsNullOrWhiteSpace(reason) ? null : $"[{reason.Trim()}]";
+            // A redirection service is created for each call, over this request's context.
+            var service = await TransferRedirectionServiceFactory.CreateAsync(_db);
+            var result = await service.RedirectTransferItemAsync(
+                lineId, destType, destId, organizationId, annotation);
+
+            if (!result.Success)
+            {
+                return TransferWorkflowResult.Fail(
+                    TransferWorkflowOutcome.Rejected, result.Message ?? "The line could not be redirected.", transferId);
+            }
+
+            return TransferWorkflowResult.Ok(transferId, result.Message);
+        });
+}
