@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using System.Reflection;
-using Flex.Extensions;
 using Flex.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure.Internal;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Flex.Models;
-using Flex.Models.Enums;
 
 namespace Flex.Database;
 
