@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Flex.Models;
+using Flex.Models.Enums;
 
 namespace Flex.Database;
 

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Flex.Models;
+using Flex.Models.Enums;
 using System.Text.Json;
 
 namespace Flex.Database;
