@@ -1,3 +1,6 @@
+using Flex.Models.Core;
+using Flex.Models.Enums;
+using Flex.Models.Interfaces;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
