@@ -1,0 +1,72 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Npgsql;
+
+namespace Flex.Tests;
+
+/// <summary>
+/// The real program, started once per test collection on a fresh PostgreSQL database that is dropped afterwards.
+/// The server comes from FLEX_TEST_PG (default: the local server of .ci/run).
+/// </summary>
+public sealed class FlexApp : WebApplicationFactory<Program>
+{
+    public const string AdminEmail = "admin@flex.test";
+    public const string AdminPassword = "Admin#2026test";
+
+    private static readonly string Server =
+        Environment.GetEnvironmentVariable("FLEX_TEST_PG") ?? "Host=localhost;Port=5432;Username=flex;Password=flex";
+
+    public string Database { get; } = "flex_test_" + Guid.NewGuid().ToString("N")[..12];
+
+    public string ConnectionString => $"{Server};Database={Database}";
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Development");
+        builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:RemoteConnection"] = ConnectionString,
+            ["FirstStart:AdminEmail"] = AdminEmail,
+            ["FirstStart:AdminPassword"] = AdminPassword,
+            ["Serilog:MinimumLevel:Default"] = "Warning",
+        }));
+    }
+
+    public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    /// <summary>A browser session signed in through the login form.</summary>
+    public async Task<HttpClient> SignInAsync(string email = AdminEmail, string password = AdminPassword)
+    {
+        var client = Browser();
+        var response = await PostFormAsync(client, "/Account/Login", "/Account/Login",
+            new() { ["Email"] = email, ["Password"] = password });
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return client;
+    }
+
+    /// <summary>Opens the page at formPage, takes its antiforgery token and posts the fields to action.</summary>
+    public static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string formPage, string action, Dictionary<string, string> fields)
+    {
+        var page = await client.GetStringAsync(formPage);
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        fields["__RequestVerificationToken"] = token;
+        return await client.PostAsync(action, new FormUrlEncodedContent(fields));
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (!disposing) return;
+        NpgsqlConnection.ClearAllPools();
+        using var connection = new NpgsqlConnection($"{Server};Database=postgres");
+        connection.Open();
+        using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Database}\" WITH (FORCE)", connection);
+        drop.ExecuteNonQuery();
+    }
+}
+
+[CollectionDefinition(nameof(AppCollection))]
+public sealed class AppCollection : ICollectionFixture<FlexApp> { }
