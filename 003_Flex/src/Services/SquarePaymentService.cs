@@ -9,6 +9,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace Flex.Services
@@ -19,25 +20,35 @@ namespace Flex.Services
         private readonly ICredentialEncryptionService _encryption;
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly ILogger<SquarePaymentService> _logger;
+        private readonly IConfiguration _configuration;
 
         public SquarePaymentService(
             ApplicationDbContext context,
             ICredentialEncryptionService encryption,
             IHttpClientFactory httpClientFactory,
-            ILogger<SquarePaymentService> logger)
+            ILogger<SquarePaymentService> logger,
+            IConfiguration configuration)
         {
             _context = context;
             _encryption = encryption;
             _httpClientFactory = httpClientFactory;
             _logger = logger;
+            _configuration = configuration;
         }
 
         /// <summary>
         /// Anything other than Production goes to the sandbox host, so any new environment value
-        /// would be sent to sandbox.
+        /// would be sent to sandbox. Square:ApiBaseUrl, when set, points every call at that host
+        /// instead (the local Square stand-in on this machine).
         /// </summary>
         private string GetSquareApiBaseUrl(SquareEnvironment environment)
         {
+            var configuredBaseUrl = _configuration["Square:ApiBaseUrl"];
+            if (!string.IsNullOrEmpty(configuredBaseUrl))
+            {
+                return configuredBaseUrl;
+            }
+
             return environment == SquareEnvironment.Production
                 ? "https://connect.squareup.com"
                 : "https://connect.squareupsandbox.com";
