@@ -38,7 +38,7 @@ namespace Flex.Models
         /// Gets or sets the customer type classification.
         /// </summary>
         [Display(Name = "Customer Type")]
-        public CustomerType CustomerType { get; set; } = CustomerType.Individual;
+        public CustomerType CustomerType { get; set; } = CustomerType.EndCustomer;
 
 
 
@@ -132,13 +132,13 @@ namespace Flex.Models
         /// Gets or sets the customer's price tier/pricing level.
         /// </summary>
         [Display(Name = "Price Tier")]
-        public PriceTier PriceTier { get; set; } = PriceTier.Retail;
+        public PriceTier PriceTier { get; set; } = PriceTier.Standard;
 
         /// <summary>
         /// Gets or sets the customer's payment terms.
         /// </summary>
         [Display(Name = "Payment Terms")]
-        public PaymentTerms PaymentTerms { get; set; } = PaymentTerms.Immediate;
+        public PaymentTerms PaymentTerms { get; set; } = PaymentTerms.DueOnReceipt;
 
         /// <summary>
         /// Gets or sets the customer's credit limit.
@@ -192,7 +192,7 @@ namespace Flex.Models
         /// Determines whether orders are allowed and what prompts to show.
         /// </summary>
         [Display(Name = "Customer Status")]
-        public CustomerStatus CustomerStatus { get; set; } = CustomerStatus.Normal;
+        public CustomerStatus CustomerStatus { get; set; } = CustomerStatus.None;
 
         /// <summary>
         /// Gets or sets notes about warning/blacklist status (shown in warning prompts).

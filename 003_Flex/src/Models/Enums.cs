@@ -687,7 +687,8 @@ public enum ShippingCostAllocationMethod
     ByItemCost = 0, // Allocate based on percentage of total item cost
     ByItemCount = 1, // Allocate equally across all items
     ByWeight = 2, // Allocate based on item weight
-    BySize = 3 // Allocate based on item dimensions
+    BySize = 3, // Allocate based on item dimensions
+    Manual = 4 // Entered by hand per line
 }
 
 public static class SimilarityTypes
@@ -784,6 +785,8 @@ public enum TwoFactorAttempt
     Allowed,
     Locked,
     Busy,
+    Failed,
+    NotRecorded,
 }
 
 public enum WaypointStatus

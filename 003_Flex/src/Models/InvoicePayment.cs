@@ -49,7 +49,7 @@ namespace Flex.Models
         public decimal? ProcessorFee { get; set; }
 
         [Display(Name = "Fee Status")]
-        public PaymentFeeStatus FeeStatus { get; set; } = PaymentFeeStatus.None;
+        public PaymentFeeStatus FeeStatus { get; set; } = PaymentFeeStatus.NotApplicable;
 
         // Computed properties
         public decimal? NetAmount => ProcessorFee.HasValue ? Amount - ProcessorFee.Value : null;

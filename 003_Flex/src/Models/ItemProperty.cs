@@ -29,7 +29,7 @@ namespace Flex.Models
         public string PropertyName { get; set; }
         public string PropertyValue { get; set; }
         
-        public PropertyDataType DataType { get; set; } = PropertyDataType.String;
+        public PropertyDataType DataType { get; set; } = PropertyDataType.Text;
         
         public string Options { get; set; }
 

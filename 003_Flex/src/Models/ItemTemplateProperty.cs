@@ -21,7 +21,7 @@ namespace Flex.Models
         [StringLength(100)]
         public string PropertyName { get; set; }
         public string PropertyValue { get; set; }
-        public PropertyDataType DataType { get; set; } = PropertyDataType.String;
+        public PropertyDataType DataType { get; set; } = PropertyDataType.Text;
         public string Options { get; set; }
 
         public virtual ICollection<PropertyCalculation> Calculations { get; set; }

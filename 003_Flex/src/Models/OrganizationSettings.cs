@@ -31,6 +31,9 @@ public class OrganizationSettings : ISyncable
     [Display(Name = "Tax Labor")]
     public bool TaxLabor { get; set; }
 
+    /// <summary>Every member of the organization must sign in with two-factor.</summary>
+    public bool RequireTwoFactor { get; set; }
+
     [Display(Name = "Tax Materials")]
     public bool TaxMaterials { get; set; } = true;
 

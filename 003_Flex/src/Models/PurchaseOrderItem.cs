@@ -65,7 +65,7 @@ public class PurchaseOrderItem : ISyncable
     public virtual PurchaseOrderShipment? Shipment { get; set; }
 
     // Status Tracking
-    public ItemReceivingStatus Status { get; set; } = ItemReceivingStatus.NotReceived;
+    public ItemReceivingStatus Status { get; set; } = ItemReceivingStatus.Pending;
     public DateTime? ReceivedDate { get; set; }
 
     // Notes

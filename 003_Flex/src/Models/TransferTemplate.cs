@@ -48,7 +48,7 @@ public class TransferTemplate : ISyncable
     public virtual Kit? Kit { get; set; }
 
     // Kind of transfer this template performs
-    public TransferTemplateType TemplateType { get; set; } = TransferTemplateType.FillContainer;
+    public TransferTemplateType TemplateType { get; set; } = TransferTemplateType.Bundle;
 
     // Metadata
     public DateTime CreatedAt { get; set; }

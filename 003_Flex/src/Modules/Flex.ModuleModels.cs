@@ -15,7 +15,7 @@ public sealed record FlexModule(
     /// <summary>
     /// Only Core-tier modules are mandatory; every other tier counts as optional.
     /// </summary>
-    public bool IsOptional => PricingTier != ModulePricingTier.Core;
+    public bool IsOptional => PricingTier != ModulePricingTier.Included;
 
     /// <summary>
     /// Coming-soon modules stay listed but cannot be activated.

@@ -299,7 +299,7 @@ public static class DirectWriteSyncStamper
         ApplicationDbContext context,
         Func<CancellationToken, Task<int>> baseSave,
         bool useAsync,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Only synced rows that are being added, modified or deleted take part. Unchanged and
         // detached entries are ignored.
