@@ -1,5 +1,4 @@
 using Flex.Data;
-using Flex.Data.Enums;
 using Flex.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
