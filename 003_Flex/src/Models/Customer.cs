@@ -277,6 +277,11 @@ namespace Flex.Models
         /// </summary>
         public ICollection<SalesOrder> SalesOrders { get; set; } = new List<SalesOrder>();
 
+        /// <summary>
+        /// Gets the tags applied to this customer.
+        /// </summary>
+        public ICollection<CustomerTag> CustomerTags { get; set; } = new List<CustomerTag>();
+
         // Sync metadata
         public Guid SyncId { get; set; }
         /// <summary>

@@ -39,6 +39,8 @@ public class ImportTemplate : ISyncable
     public string? CreatedBy { get; set; }
     public string? UpdatedBy { get; set; }
 
+    public virtual ICollection<ImportJob> ImportJobs { get; set; } = new List<ImportJob>();
+
     public Guid SyncId { get; set; }
     public DateTime? LastSyncedUtc { get; set; }
     public int SyncVersion { get; set; }

@@ -252,6 +252,7 @@ public class Job : ISyncable
     public ICollection<Invoice> Invoices { get; set; } = [];
     public ICollection<LocationTransferLog> Transfers { get; set; } = [];
     public ICollection<JobAssignment> Assignments { get; set; } = [];
+    public ICollection<JobTag> JobTags { get; set; } = [];
 
     // Job Site Location
     [Display(Name = "Job Site Location")]
