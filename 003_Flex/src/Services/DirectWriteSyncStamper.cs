@@ -29,7 +29,7 @@ namespace Flex.Services;
 /// </summary>
 public static class DirectWriteSyncStamper
 {
-    private static readonly ILogger Log = Serilog.Log.ForContext(typeof(DirectWriteSyncStamper));
+    private static readonly Serilog.ILogger Log = Serilog.Log.ForContext(typeof(DirectWriteSyncStamper));
 
     // (table, SyncIds column, Ids column, principal table, comma-separated).
     private static readonly (string StemTable, string SyncIdsColumn, string IdsColumn, string PrincipalTable, bool IsCommaSeparated)[] ArrayColumns =
@@ -299,7 +299,7 @@ public static class DirectWriteSyncStamper
         ApplicationDbContext context,
         Func<CancellationToken, Task<int>> baseSave,
         bool useAsync,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Only synced rows that are being added, modified or deleted take part. Unchanged and
         // detached entries are ignored.
