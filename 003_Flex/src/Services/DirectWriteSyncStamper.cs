@@ -29,7 +29,7 @@ namespace Flex.Services;
 /// </summary>
 public static class DirectWriteSyncStamper
 {
-    private static readonly ILogger Log = Serilog.Log.ForContext(typeof(DirectWriteSyncStamper));
+    private static readonly Serilog.ILogger Log = Serilog.Log.ForContext(typeof(DirectWriteSyncStamper));
 
     // (table, SyncIds column, Ids column, principal table, comma-separated).
     private static readonly (string StemTable, string SyncIdsColumn, string IdsColumn, string PrincipalTable, bool IsCommaSeparated)[] ArrayColumns =

@@ -37,6 +37,11 @@ namespace Flex.Services
         HardwareIdentity GetHardwareIdentity();
 
         /// <summary>
+        /// Remembers the identifier this device registered with, before a reset clears the registration.
+        /// </summary>
+        void RememberHardwareIdForReset();
+
+        /// <summary>
         /// Validates the stored JWT token and optionally refreshes it.
         /// </summary>
         Task<bool> RefreshTokenAsync();
@@ -45,6 +50,11 @@ namespace Flex.Services
         /// Deletes the local registration file.
         /// </summary>
         void ClearRegistration();
+
+        /// <summary>
+        /// Deletes the local registration only while it still holds the refused token.
+        /// </summary>
+        bool ClearRegistrationIfToken(string refusedToken);
 
         /// <summary>
         /// Path to the registration file.

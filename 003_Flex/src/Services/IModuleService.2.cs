@@ -28,13 +28,13 @@ namespace Flex.Services
         Task<IReadOnlyList<ModuleStatusView>> GetMarketplaceAsync(int organizationId, CancellationToken ct = default);
 
         /// <summary>Activate: Scale/Library gated on the active tier; Estimates/Job Jacket by the same.</summary>
-        Task<(bool Success, string Message)> ActivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
+        Task<(bool Success, string? Error)> ActivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
 
         /// <summary>
         /// Deactivate: checks the one-row dependency map lives in <see cref="ModuleDependencies"/>
         /// (MODULES.md §Deactivation guards). Soft — disables controls, hides nav, pauses jobs/counter; never deletes the module's records (REC-3).
         /// </summary>
-        Task<(bool Success, string Message)> DeactivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
+        Task<(bool Success, string? Error)> DeactivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
 
         /// <summary>
         /// Apply (or re-apply) an industry's defaults: raw-SQL UPDATE on needs_choice rows only.

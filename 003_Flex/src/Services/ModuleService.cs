@@ -55,7 +55,7 @@ public class ModuleService : IModuleService
     public async Task<IReadOnlySet<string>> GetActiveModuleKeysAsync(int organizationId, CancellationToken ct = default)
     {
         var cacheKey = CacheKeyPrefix + organizationId;
-        if (_cache.TryGet<IReadOnlySet<string>>(cacheKey, out var cached))
+        if (_cache.TryGet(cacheKey, out var cached))
             return cached;
 
         var now = DateTime.UtcNow;

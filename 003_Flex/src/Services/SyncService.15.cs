@@ -164,8 +164,6 @@ public partial class SyncService : ISyncService
             await _context.Database.CloseConnectionAsync();
         }
     }
-
-    private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 }
 
 /// <summary>

@@ -221,7 +221,7 @@ public partial class SyncService : ISyncService
             if (statusResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 var body = await statusResponse.Content.ReadAsStringAsync(reportCts.Token);
-                DetectDeviceRevocation(statusResponse.StatusCode, body);
+                DetectDeviceRevocation(statusResponse.StatusCode, body, regInfo.ApiToken);
             }
         }
         catch (Exception ex)
@@ -497,20 +497,5 @@ public partial class SyncService : ISyncService
             _forceApplyOverwrite = false;
             _context.SuppressSyncFieldUpdates = false;
         }
-    }
-    /// <summary>
-    /// Accepts either the table name ("partInvoice") or the entity type name
-    /// ("PartInvoice") and returns the table name, or null if neither is known.
-    /// </summary>
-    private static string? NormalizeEntityTypeName(string? entityType)
-    {
-        if (string.IsNullOrWhiteSpace(entityType)) return null;
-        // Names already known are returned unchanged. Otherwise the first letter is lowercased and
-        // tried again. For example, "PartInvoice" becomes "partInvoice" if that name is known;
-        // else the result is null.
-        if (GetTableNameFromEntityType(entityType) is not null) return entityType;
-
-        var alt = char.ToLowerInvariant(entityType[0]) + entityType[1..];
-        return GetTableNameFromEntityType(alt) is null ? null : alt;
     }
 }

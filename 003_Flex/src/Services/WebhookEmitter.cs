@@ -43,7 +43,7 @@ public class WebhookEmitter : IWebhookEmitter
             // Automations run first, off the same payload that the webhooks serialize below.
             // Failures here are caught by the outer catch on a best-effort basis.
             await AutomationTriggerCollector.CollectAsync(_context, organizationId, eventType, payload, _logger, ct,
-                suppressExecution: _automationSandbox?.SuppressExecution ?? false);
+                markSkipped: _automationSandbox?.SuppressExecution ?? false);
 
             // IgnoreQueryFilters bypasses the context's global filters, so the tenant and
             // soft-delete checks are repeated in this Where. AsNoTracking keeps the loaded

@@ -7,12 +7,7 @@ namespace Flex.Services;
 /// Identity of a write lock: what kind of operation, in which org, on which row. A small value so it
 /// works as a dictionary key.
 /// </summary>
-internal readonly record struct WriteLockKey(string Kind, int OrganizationId, int Id)
-{
-    public static bool operator !=(WriteLockKey left, WriteLockKey right) => !(left == right);
-
-    public static bool operator ==(WriteLockKey left, WriteLockKey right) => left.Equals(right);
-}
+internal readonly record struct WriteLockKey(string Kind, int OrganizationId, int Id);
 
 /// <summary>
 /// Serialization of cross-request write paths that race on shared per-row state, which the database

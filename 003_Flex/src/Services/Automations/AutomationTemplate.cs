@@ -68,7 +68,7 @@ public static class AutomationTemplateCategories
 public static class AutomationTemplates
 {
     /// <summary>Every built-in template.</summary>
-    public static readonly IReadOnlyList<AutomationTemplate> All = new[]
+    public static readonly IReadOnlyList<AutomationTemplate> All = new AutomationTemplate[]
     {
         // Job scheduled → text the customer: queues (doesn't send) an "on my way" text for review/send
         // in the Messaging workspace. Stays inactive until the Text Messaging module is on.
