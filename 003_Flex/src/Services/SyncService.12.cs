@@ -84,7 +84,7 @@ public partial class SyncService : ISyncService
     private static readonly string _appVersion = GetAppVersion();
 
     // Pull-side self-referential FKs per entity type.
-    private static readonly Dictionary<string, (string SyncIdColumn, string ScalarColumn, string TargetEntity)> _selfReferentialPullTypes = new()
+    private static readonly Dictionary<string, (string SyncFkCol, string FkCol, string TableName)> _selfReferentialPullTypes = new()
     {
         // entityType → (FK sync-id column name, FK scalar column name, target entity plural)
         ["itemCategories"]       = ("ParentCategorySyncId", "ParentCategoryId", "ItemCategories"),
@@ -247,7 +247,7 @@ public partial class SyncService : ISyncService
     };
 
     // Index of _pullArrayFkResolutions by (owner, ID-column-name).
-    private static readonly Dictionary<(string EntityName, string IdColName), (string SyncIdColName, string TargetEntity, bool FlagOnly)> _arrayFkByFkCol = _pullArrayFkResolutions
+    private static readonly Dictionary<(string EntityName, string IdColName), (string SyncIdCol, string TargetTable, bool IsCommaSeparated)> _arrayFkByFkCol = _pullArrayFkResolutions
         .ToDictionary(
             kvp => (kvp.Key.EntityName, kvp.Value.ScalarColumn),
             kvp => (kvp.Key.FkName, kvp.Value.TargetEntity, kvp.Value.FlagOnly));

@@ -224,7 +224,7 @@ namespace Flex.Services
                         .ToHashSet()!;
                     var arrayMisses = new List<Flex.Models.PendingFkResolution>();
                     await PostPullResolveArrayFKsAsync(arrayTables!, arrayMisses, cancellationToken);
-                    await DrainPendingFkResolutionsAsync(arrayMisses, isPullDirection: true, cancellationToken: cancellationToken);
+                    await DrainPendingFkResolutionsAsync(arrayMisses, includePersistedQueue: true, cancellationToken: cancellationToken);
                 }
 
                 // Directly ask the remote for any referenced parent rows that
@@ -385,7 +385,7 @@ namespace Flex.Services
                         .ToHashSet()!;
                     var arrayMisses = new List<Flex.Models.PendingFkResolution>();
                     await PostPullResolveArrayFKsAsync(arrayTables!, arrayMisses, cancellationToken);
-                    await DrainPendingFkResolutionsAsync(arrayMisses, isPullDirection: true, cancellationToken: cancellationToken);
+                    await DrainPendingFkResolutionsAsync(arrayMisses, includePersistedQueue: true, cancellationToken: cancellationToken);
                 }
 
                 // Reached only when every batch succeeded and nothing threw.
