@@ -421,6 +421,32 @@ public class CalculationService : ICalculationService
         }
     }
 
+    /// <summary>
+    /// Evaluates a template-level calculation: each {referenceId} token takes the current value of
+    /// the referenced template property ("0" when it has none), then global variables resolve for
+    /// the template's organization.
+    /// </summary>
+    public async Task<string> EvaluateTemplateCalculationAsync(PropertyCalculation calculation, ApplicationDbContext? context = null, CancellationToken ct = default)
+    {
+        context ??= _context;
+        var references = await context.CalculationPropertyReferences
+            .Include(r => r.ReferencedTemplateProperty)
+            .Where(r => r.PropertyCalculationId == calculation.Id)
+            .ToListAsync(ct);
+        var expression = calculation.Expression ?? string.Empty;
+        foreach (var reference in references)
+        {
+            expression = expression.Replace($"{{{reference.Id}}}", reference.ReferencedTemplateProperty?.PropertyValue ?? "0");
+        }
+        var organizationId = await context.ItemTemplateProperties
+            .Where(p => p.Id == calculation.ItemTemplatePropertyId)
+            .Select(p => p.ItemTemplate.OrganizationId)
+            .FirstOrDefaultAsync(ct);
+        expression = await ResolveGlobalVariablesAsync(expression, organizationId);
+        var result = await new ExpressionEngine(this).EvaluateMathExpressionAsync(expression);
+        return result.ToString();
+    }
+
     public async Task<decimal> EvaluateExpressionByIdsAsync(string expressionTemplate, List<CalculationPropertyReference> propertyReferences, ItemProperty property, ApplicationDbContext? context = null)
     {
         context ??= _context;

@@ -8,38 +8,8 @@ namespace Flex.Services
     /// <summary>
     /// Service for managing calculation dependencies and impact analysis
     /// </summary>
-    public interface IDependencyService
+    public partial interface IDependencyService
     {
-        /// <summary>
-        /// Analyzes the impact of changing an item's parent
-        /// </summary>
-        Task<DependencyImpactAnalysis> AnalyzeParentChangeImpactAsync(int itemId, int? newParentId);
-
-        /// <summary>
-        /// Analyzes the impact of changing an item's categories
-        /// </summary>
-        Task<DependencyImpactAnalysis> AnalyzeCategoryChangeImpactAsync(int itemId, int? newCategoryId);
-
-        /// <summary>
-        /// Updates dependencies when property references change
-        /// </summary>
-        Task UpdateDependenciesForPropertyReferenceAsync(CalculationPropertyReference reference);
-
-        /// <summary>
-        /// Removes dependencies for a deleted property reference
-        /// </summary>
-        Task RemoveDependenciesForPropertyReferenceAsync(Guid referenceId);
-
-        /// <summary>
-        /// Gets all calculations that would be affected by changes to an item
-        /// </summary>
-        Task<List<CalculationImpact>> GetAffectedCalculationsAsync(int itemId, bool includeDescendants = true);
-
-        /// <summary>
-        /// Rebuilds all dependencies from existing property references
-        /// </summary>
-        Task RebuildAllDependenciesAsync(int organizationId);
-
         /// <summary>
         /// Reconstructs the hierarchical path for a multi-generation reference
         /// </summary>

@@ -84,7 +84,7 @@ namespace Flex.Services
             return existing;
         }
 
-        public async Task<(bool Success, string? Error)> DeleteAsync(int id, int organizationId)
+        public async Task<(bool Success, string? ErrorMessage)> DeleteAsync(int id, int organizationId)
         {
             var variable = await GetByIdAsync(id, organizationId);
 

@@ -10,7 +10,7 @@ namespace Flex.Services;
 /// dependencies in step, and RebuildAllDependenciesAsync regenerates an organization's whole set.
 /// Path lookups return nullable strings, so callers must handle a null path.
 /// </summary>
-public interface IDependencyService
+public partial interface IDependencyService
 {
     /// <summary>
     /// Analyzes the impact of changing an item's parent.

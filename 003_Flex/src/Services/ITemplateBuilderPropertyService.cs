@@ -35,8 +35,8 @@ namespace Flex.Services
         /// <summary>
         /// Soft deletes a property and all its options
         /// </summary>
-        /// <returns>Tuple with (success, relatedOptionsCount)</returns>
-        Task<(bool success, int relatedOptionsCount)> SoftDeletePropertyAsync(int propertyId);
+        /// <returns>Tuple with (Success, AffectedCount): the count of item templates holding a value for the property</returns>
+        Task<(bool Success, int AffectedCount)> SoftDeletePropertyAsync(int propertyId);
         
         /// <summary>
         /// Restores a soft-deleted property and its options

@@ -30,7 +30,7 @@ namespace Flex.Services
         /// <param name="templateBuilderId">Target TemplateBuilder ID</param>
         /// <param name="propertyMappings">Optional property mappings to preserve during assignment</param>
         /// <returns>Assignment result with success status and details</returns>
-        Task<AssignmentResult> AssignToTemplateBuilderAsync(List<int> itemTemplateIds, int templateBuilderId, Flex.ViewModels.Items.PropertyMapping propertyMappings = null);
+        Task<AssignmentResult> AssignToTemplateBuilderAsync(List<int> itemTemplateIds, int templateBuilderId, PropertyMapping propertyMappings = null);
 
         /// <summary>
         /// Creates a new TemplateBuilder from selected ItemTemplates with property inheritance

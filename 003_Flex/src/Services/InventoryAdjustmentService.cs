@@ -86,7 +86,7 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
 
             // Both the status and the response flag must report success. If either fails, the
             // adjustment stops before any journal rows are written.
-            if (created.Status != InventoryCreationStatus.Success || !created.Response.Success)
+            if (created.Status != MaterializationResultStatus.Ok || !created.Response.Success)
             {
                 // The detailed reason is only logged; the caller gets a fixed message. Errors,
                 // when present, take the place of Message.

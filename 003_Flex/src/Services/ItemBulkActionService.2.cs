@@ -12,53 +12,6 @@ namespace Flex.Services
     public partial class ItemBulkActionService
     {
         /// <summary>
-        /// Restore a deactivated item, optionally including its deactivated descendants.
-        /// </summary>
-        public async Task<RestoreItemResult> RestoreItemAsync(
-            int id,
-            bool restoreDescendants,
-            ApplicationUser actor,
-            CancellationToken ct = default)
-        {
-            // CRITICAL: Use IgnoreQueryFilters to find the deactivated item
-            var item = await _context.Items
-                .IgnoreQueryFilters()
-                .FirstOrDefaultAsync(i => i.Id == id &&
-                                          i.OrganizationId == actor.OrganizationId &&
-                                          i.IsDeleted, ct);
-
-            if (item == null)
-                return RestoreItemResult.NotFoundResult("Deactivated item not found");
-
-            int restoredDescendantCount = 0;
-
-            // Optionally restore all deactivated descendants
-            if (restoreDescendants)
-            {
-                // Descendants are only marked here and are written by the single save below,
-                // together with the item.
-                await RestoreDescendantsRecursively(id, actor.Id, actor.OrganizationId, ct);
-            }
-
-            // Restore the item itself
-            item.IsDeleted = false;
-            item.UpdatedBy = actor.Id;
-            item.UpdatedAt = DateTime.UtcNow;
-
-            await _context.SaveChangesAsync(ct);
-
-            _logger.LogInformation(
-                "User {UserId} restored item {ItemId} ({ItemName}) with {DescendantCount} descendants",
-                actor.Id, id, item.Name, restoredDescendantCount);
-
-            var message = restoredDescendantCount > 0
-                ? $"Item and {restoredDescendantCount} item(s) restored successfully"
-                : "Item restored successfully";
-
-            return RestoreItemResult.SucceededResult(message, restoredDescendantCount);
-        }
-
-        /// <summary>
         /// Recursively restore all deactivated descendants of a given parent.
         /// </summary>
         private async Task RestoreDescendantsRecursively(int parentId, string userId, int organizationId, CancellationToken ct = default)

@@ -17,7 +17,7 @@ namespace Flex.Services
         /// Makes request.Quantity independent copies of one item in the actor's organization, all
         /// in one transaction: either every copy is kept or none is.
         /// </summary>
-        public async Task<CopyAjaxResult> CopyItemAsync(CopyItemAjaxRequest request, ApplicationUser actor, CancellationToken ct = default)
+        public async Task<CopyAjaxResult> CopyAjaxAsync(CopyItemAjaxRequest request, ApplicationUser actor, CancellationToken ct = default)
         {
             try
             {

@@ -11,7 +11,7 @@ namespace Flex.Services
 {
     public partial class ItemBulkActionService : IItemBulkActionService
     {
-        public async Task<RestoreItemResult> RestoreItemAsync(int id, ApplicationUser actor, bool restoreDescendants, CancellationToken ct)
+        public async Task<RestoreItemResult> RestoreItemAsync(int id, bool restoreDescendants, ApplicationUser actor, CancellationToken ct = default)
         {
             // One transaction covers every write, including the save and the recursive descendant
             // restore. It commits only after the result message is built, so any exception that

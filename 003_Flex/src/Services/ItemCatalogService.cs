@@ -166,7 +166,7 @@ public class ItemCatalogService : IItemCatalogService
                     actor,
                     ct);
                 // A refused rename rolls back before any other field has been written.
-                if (rename.Status != RenameItemTemplateStatus.Succeeded || !rename.Response.Success)
+                if (rename.Status != ItemEditStatus.Ok || !rename.Response.Success)
                 {
                     await transaction.RollbackAsync(ct);
                     _logger.LogError("Rename of ItemTemplate {TemplateId} refused: {Errors}",

@@ -37,7 +37,7 @@ namespace Flex.Services
                 if (planned.Any(p => p.Property.Id == property.Id))
                     return TemplatePropertyWriteResult.Invalid($"\"{property.PropertyName}\" is listed more than once.", clean);
                 // A non-null result is the failure to return. The out value is what gets stored.
-                var check = CheckTemplatePropertyValue(property, raw, validateDate: true, fieldName: clean, value: out var value);
+                var check = CheckTemplatePropertyValue(property, raw, strict: true, field: clean, toStore: out var value);
                 if (check != null) return check;
                 planned.Add((property, value));
             }

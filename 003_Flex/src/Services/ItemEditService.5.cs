@@ -4,14 +4,8 @@ using Flex.ViewModels.Items;
 using Flex.ViewModels.Requests;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity;
-using Flex.Mappers;
-using Flex.Data.Repositories;
-using Flex.Extensions;
-using Flex.Constants;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Flex.Services.Notifications;
-using Flex.ViewModels.Notifications;
 
 namespace Flex.Services
 {
@@ -96,7 +90,7 @@ namespace Flex.Services
 
             await _actionHistoryService.RecordActionAsync(
                 item.Id,
-                ActionType.ItemParentChanged,
+                ActionType.ParentItemChange,
                 "Item parent changed",
                 item.ParentItem?.Id.ToString() ?? string.Empty,
                 parent?.Id.ToString() ?? string.Empty
@@ -173,7 +167,7 @@ namespace Flex.Services
             // A property with no item is recorded against item id 0.
             await _actionHistoryService.RecordActionAsync(
                 property.ItemId ?? 0,
-                ActionType.ItemTypeChanged,
+                ActionType.PropertyDataTypeChange,
                 $"Changed data type of property '{property.PropertyName}' from {oldType} to {request.NewDataType}",
                 previousValue,
                 replacementValue,

@@ -52,9 +52,9 @@ namespace Flex.Services
                 request.ItemId,
                 ActionType.PropertyAdd,
                 $"Added property '{request.NewName}'",
-                oldValue: "",
+                previousValue: "",
                 newValue: request.NewName,
-                detailsJson: JsonSerializer.Serialize(new
+                additionalData: JsonSerializer.Serialize(new
                 {
                     propertyId = duplicate.Id,
                     name = duplicate.PropertyName,
@@ -114,9 +114,9 @@ if (duplicate != null)
         request.ItemId,
         ActionType.PropertyNameChange,
         $"Changed property name from '{oldName}' to '{request.NewName}'",
-        oldValue: oldName,
+        previousValue: oldName,
         newValue: request.NewName,
-        detailsJson: JsonSerializer.Serialize(new
+        additionalData: JsonSerializer.Serialize(new
         {
             propertyId = existing.Id,
             oldName = oldName,

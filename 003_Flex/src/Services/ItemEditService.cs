@@ -190,7 +190,7 @@ namespace Flex.Services
             var oldParent = item.ParentItemId;
             await _actionHistoryService.RecordActionAsync(
                 item.Id,
-                ActionType.ItemParentChange,
+                ActionType.ParentItemChange,
                 "Item parent changed from " + (oldParent?.ToString() ?? "none") + " to " + (request.NewParentItemId?.ToString() ?? "none"),
                 oldParent?.ToString() ?? string.Empty,
                 request.NewParentItemId?.ToString() ?? string.Empty);
@@ -251,7 +251,7 @@ namespace Flex.Services
 
                 await _actionHistoryService.RecordActionAsync(
                     item.Id,
-                    ActionType.ItemCategoryChange,
+                    ActionType.CategoryChange,
                     "Item category changed",
                     currentCategoryId?.ToString() ?? string.Empty,
                     request.CategoryId != -1 ? request.CategoryId.ToString() : string.Empty);

@@ -691,7 +691,7 @@ public class ItemMaterializationService : IItemMaterializationService
                             DataType = templateProperty.DataType,
                             Options = templateProperty.Options,
                             IsOverwritten = false,
-                            IsLocalProperty = templateProperty.IsLocalProperty && !InventoryStockService.IsPricingProperty(templateProperty.PropertyName),
+                            IsLocalProperty = templateProperty.IsLocalProperty && !TemplatePropertyRules.IsPricing(templateProperty.PropertyName),
                         });
                     }
 
@@ -872,7 +872,7 @@ public class ItemMaterializationService : IItemMaterializationService
                                 DataType = templateProperty.DataType,
                                 Options = templateProperty.Options,
                                 IsOverwritten = false,
-                                IsLocalProperty = templateProperty.IsLocalProperty && !InventoryStockService.IsPricingProperty(templateProperty.PropertyName),
+                                IsLocalProperty = templateProperty.IsLocalProperty && !TemplatePropertyRules.IsPricing(templateProperty.PropertyName),
                             });
                         }
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Flex.Data;
-using Flex.DTOs;
 using Flex.Models;
 using Flex.Services;
 

@@ -106,12 +106,12 @@ public partial class ItemReturnService : IItemReturnService
     /// lines, records the deducted quantity per job item and returns the
     /// total number of units deducted.
     /// </summary>
-    public async Task<int> ApplyUndeliveredReturnsAsync(UndeliveredReturnContext ctx, List<UndeliveredReturnEntry> entries, Dictionary<int, LocationTransferLog> affectedTransfers, Dictionary<int, int> undeliveredDeductions)
+    private async Task<int> ProcessUndeliveredReturnsAsync(UndeliveredReturnContext ctx, List<UndeliveredReturnEntry> entries, Dictionary<int, int> undeliveredDeductions, Dictionary<int, LocationTransferLog> affectedTransfers)
     {
         var deducted = 0;
         var now = DateTime.UtcNow;
 
-        foreach (var group in entries.GroupBy(e => e.jobItemId))
+        foreach (var group in entries.GroupBy(e => e.JobItemId))
         {
             var jobItem = ctx.Job.Items.FirstOrDefault(j => j.Id == group.Key);
             if (jobItem == null || !IsUndeliveredCandidate(ctx, jobItem))
@@ -124,7 +124,7 @@ public partial class ItemReturnService : IItemReturnService
 
             // The entries are summed as long so that many large quantities cannot overflow int
             // before the cap. After Math.Min the result fits in int again.
-            var requested = (int)Math.Min(group.Sum(e => (long)e.quantity), UndeliveredAvailable(ctx.Job, jobItem));
+            var requested = (int)Math.Min(group.Sum(e => (long)e.Quantity), UndeliveredAvailable(ctx.Job, jobItem));
             // Nothing is deducted or logged for a group that asks for zero or for which nothing is
             // available.
             if (requested <= 0) continue;

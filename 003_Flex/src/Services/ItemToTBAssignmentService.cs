@@ -130,7 +130,7 @@ public class ItemToTBAssignmentService : IItemToTBAssignmentService
                 else if (!mapping.TBPropertyId.HasValue)
                 {
                     // "Keep as-is" - mark non-pricing props as local
-                    if (!InventoryStockService.IsPricingProperty(itemProp.PropertyName))
+                    if (!TemplatePropertyRules.IsPricing(itemProp.PropertyName))
                     {
                         itemProp.IsLocalProperty = true;
                     }
@@ -390,7 +390,7 @@ public class ItemToTBAssignmentService : IItemToTBAssignmentService
                 }
 
                 // Sync IsLocalProperty for unlinked properties (skip pricing)
-                foreach (var itemProp in itemTemplate.Properties.Where(p => p.IsLocalProperty && !InventoryStockService.IsPricingProperty(p.PropertyName)))
+                foreach (var itemProp in itemTemplate.Properties.Where(p => p.IsLocalProperty && !TemplatePropertyRules.IsPricing(p.PropertyName)))
                 {
                     var prop = item.Properties.FirstOrDefault(p => p.PropertyName == itemProp.PropertyName);
                     if (prop != null)

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Flex.Data.Entities;
 
 namespace Flex.Services
 {

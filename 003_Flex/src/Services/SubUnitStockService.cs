@@ -322,6 +322,23 @@ namespace Flex.Services
             return result;
         }
 
+        /// <summary>
+        /// Parent on-hand per location (key 0 = no location), by the same rule as
+        /// GetParentOnHandAsync with one location at a time; null when the template is not a
+        /// sub-unit parent that GetParentOnHandAsync would report.
+        /// </summary>
+        public async Task<Dictionary<int, decimal>> GetParentOnHandByLocationAsync(int parentTemplateId)
+        {
+            var info = await GetInfoForParentAsync(parentTemplateId);
+            if (info == null) return null;
+            var rows = await AvailableParentRows(info.ParentTemplateId, null)
+                .Select(i => new { i.LocationId, i.UnitsConsumed })
+                .ToListAsync();
+            if (!info.SellByUnits && rows.All(r => r.UnitsConsumed == 0)) return null;
+            return rows.GroupBy(r => r.LocationId ?? 0).ToDictionary(g => g.Key,
+                g => Math.Round((decimal)g.Sum(r => Math.Max(0, info.UnitsPerParent - r.UnitsConsumed)) / info.UnitsPerParent, 3, MidpointRounding.AwayFromZero));
+        }
+
         /// <inheritdoc />
         public async Task<SubUnitDrawResult> DrawUnitsAsync(int childTemplateId, int units,
             IEnumerable<int>? preferredLocationIds, string consumptionNote)

@@ -1,4 +1,3 @@
-using Flex.ViewModels.Placements;
 
 namespace Flex.ViewModels.Items;
 

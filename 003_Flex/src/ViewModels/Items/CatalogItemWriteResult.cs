@@ -145,4 +145,15 @@ namespace Flex.ViewModels.Items
             Message = message ?? "The item could not be saved.",
         };
     }
+
+    /// <summary>Which of the <see cref="CatalogItemWriteResult"/> factories produced the result.</summary>
+    public enum CatalogItemWriteOutcome
+    {
+        Success,
+        NotFound,
+        ValidationFailed,
+        CategoryNotFound,
+        DuplicateName,
+        SaveFailed
+    }
 }

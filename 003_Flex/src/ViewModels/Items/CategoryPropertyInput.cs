@@ -81,6 +81,9 @@ public sealed class CategoryPropertyWriteResult
     };
 }
 
+/// <summary>Which of the <see cref="CategoryPropertyWriteResult"/> factories produced the result.</summary>
+public enum CategoryPropertyWriteStatus { Ok, NotFound, Invalid, Conflict }
+
 /// <summary>
 /// A category property together with whether the category has it itself
 /// or inherits it from an ancestor.
