@@ -73,5 +73,5 @@ public interface IFinancialReportService
     Task<Dictionary<string, int>> GetSalesOrdersByStatusAsync(int organizationId, DateTime startDate, DateTime endDate);
     
     // Recalculate all payment statuses
-    Task<(int ordersUpdated, int invoicesUpdated)> RecalculateAllPaymentStatusesAsync(int organizationId);
+    Task<(int jobsUpdated, int salesOrdersUpdated)> RecalculateAllPaymentStatusesAsync(int organizationId);
 }

@@ -22,7 +22,7 @@ public interface IJobTransferService
     /// because the two answer the same question ("does this job already have an open
     /// movement?") and must not be able to give different ones.
     /// </summary>
-    Task<(LocationTransferLog? Transfer, string Notice)> CreateTransferForJobAsync(int jobId, string initiatedById);
+    Task<(LocationTransferLog? transfer, string message)> CreateTransferForJobAsync(int jobId, string initiatedById);
 
     /// <summary>
     /// Create a direct sale. **Consumes** inventory rather than creating a location
@@ -32,7 +32,7 @@ public interface IJobTransferService
     /// The transfer, the number of completed transfers and a notice. The transfer is null
     /// when there was no physical stock to consume.
     /// </returns>
-    Task<(LocationTransferLog? Transfer, int CompletedTransfersCount, string Notice)>
+    Task<(LocationTransferLog? Transfer, int SoldCount, string Message)>
         CreateDirectSaleAsync(int jobId, string userId, string? userName = null);
 
     /// <summary>
@@ -44,7 +44,7 @@ public interface IJobTransferService
     /// <summary>
     /// Extend the job's pending transfer with newly added job items.
     /// </summary>
-    Task<(bool Success, string Message)> AutoExpandPendingTransferAsync(int jobId, List<int> newJobItemIds);
+    Task<(bool Updated, string Message)> AutoExpandPendingTransferAsync(int jobId, List<int> newJobItemIds);
 
     /// <summary>
     /// How many units the job still needs in stock — ordered minus
@@ -68,7 +68,7 @@ public interface IJobTransferService
     /// `Item.Quantity` is not restocked — `ConsumeAtAsync` never decrements it.
     /// </remarks>
     /// <param name="quantity">From <c>CountCounterSaleRestorableAsync</c>, captured *before* the write.</param>
-    Task<(int Restored, string Notice)> RestoreCounterSaleConsumptionAsync(int jobId, int jobItemId, int quantity);
+    Task<(int Restored, string Message)> RestoreCounterSaleConsumptionAsync(int jobId, int jobItemId, int quantity);
 
     /// <summary>
     /// Units this counter sale has handed over that no later increase accounts for. The
@@ -90,5 +90,5 @@ public interface IJobTransferService
     /// only ever credits a consumption that already exists, so it could not.
     /// </summary>
     /// <param name="userName">Stamped as the movement's initiator name, like `CreateDirectSaleAsync`.</param>
-    Task<(int Consumed, string Notice)> ConsumeForCounterSaleAsync(int jobId, int jobItemId, string userId, string? userName = null);
+    Task<(int Consumed, string Message)> ConsumeForCounterSaleAsync(int jobId, int jobItemId, string userId, string? userName = null);
 }

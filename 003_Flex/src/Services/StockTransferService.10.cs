@@ -13,7 +13,7 @@ namespace Flex.Services
         /// Success. Changes made in this method are persisted together by the single save at the
         /// end.
         /// </summary>
-        public async Task<StockTransferActionResult> UpdateStatusAsync(int organizationId, int transferId, TransferStatus newStatus, OrganizationUser actor)
+        public async Task<StockTransferActionResult> UpdateStatusAsync(int transferId, int organizationId, TransferStatus newStatus, ApplicationUser actor)
         {
             // Find transfer within organization with all relevant relations
             var transfer = await _context.LocationTransferLogs

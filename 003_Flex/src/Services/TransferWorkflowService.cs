@@ -90,46 +90,6 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
 
     /// <inheritdoc/>
     /// <remarks>
-    /// Mirrors <c>JobsController.Transfers</c>: the service decides the outcome and the text
-    /// (<see cref="IJobTransferService.TransferAsync"/> messages), this only maps it. Callers
-    /// other than the HTTP action pass the audit note the action used to build.
-    /// </remarks>
-    public async Task<TransferWorkflowResult> CreateForJobAsync(
-        int jobId, int organizationId, ApplicationUser actor, string? auditNote = null, CancellationToken ct = default)
-    {
-        // A caller that passes no note gets the app's default. For example, jobId 42 gives "App:
-        // bulk transferred items for job #42".
-        auditNote ??= $"App: bulk transferred items for job #{jobId}";
-
-        var job = await JobAccessAsync(jobId, organizationId, ct);
-        if (job == null) { return TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage); }
-        // Both sides are normalised the same way so that differently spelled mode values compare
-        // equal. A mismatch is refused before TransferAsync runs, so no stock is touched.
-        if (CsvImportService.NormaliseInventoryMode(job.InventoryMode) != _jobTransfers.InventoryMode)
-        {
-            // The MVC action surfaces the raw redirect message here; keep its wording.
-            return TransferWorkflowResult.Invalid(
-                "organizationId",
-                $"Not authorised as no items available in {CsvImportService.NormaliseInventoryMode(job.InventoryMode)} mode.");
-        }
-
-        var result = await _jobTransfers.TransferAsync(
-            jobId, organizationId, actor.Id, actor.UserName, auditNote, ct);
-        if (result.IsSuccess) { return TransferWorkflowResult.Ok(jobId, result.Message); }
-
-        // Any outcome not listed here becomes Refused. A null service message falls back to a
-        // fixed sentence, and AmountsMissing always adds " No stock was moved.".
-        return result.Outcome switch
-        {
-            JobTransferOutcome.JobNotFound => TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage),
-            JobTransferOutcome.AmountsMissing => TransferWorkflowResult.Invalid(
-                null, (result.Message ?? "The transfer could not be recorded.") + " No stock was moved."),
-            _ => TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, result.Message ?? "The transfer could not be recorded."),
-        };
-    }
-
-    /// <inheritdoc/>
-    /// <remarks>
     /// Mirrors <c>JobsController.CancelTransfer</c> for a job-bound, non-completed transfer:
     /// <see cref="IJobTransferService.ReverseTransferAsync"/> releases any approval-held stock and
     /// reverses applied legs; for an <c>InProgress</c> transfer notified-but-unstarted, units

@@ -2,15 +2,6 @@ using Flex.Models;
 
 namespace Flex.ViewModels.Jobs;
 
-/// <summary>Outcome of a job-type catalog write, shaped for a UI.</summary>
-public enum JobTypeWriteOutcome
-{
-    Success,
-    ValidationFailed,
-    Conflict,
-    NotFound,
-}
-
 /// <summary>Write payload for add / edit of a job type.</summary>
 public sealed class JobTypeWriteRequest
 {

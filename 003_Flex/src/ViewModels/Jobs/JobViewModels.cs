@@ -10,10 +10,6 @@ public enum JobPhotoDeleteStatus { Deleted, NotFound, Forbidden }
 public enum JobProgressTagWriteOutcome { Success, NotFound, ValidationFailed }
 public enum JobTypeWriteOutcome { Success, NotFound, ValidationFailed, Duplicate, InactiveMatch }
 
-public enum LineItemSearchKind { Material, Labor }
-
-public enum ScheduleGroupWriteOutcome { Success, NotFound, ValidationFailed, Conflict }
-
 public enum TransferRedirectKind { Waypoint, Destination, Location }
 public enum TransferWaypointStep { Arrive, Deliver, Depart }
 

@@ -2,15 +2,6 @@ using Flex.Models;
 
 namespace Flex.ViewModels.Jobs;
 
-/// <summary>Outcome of a job-tool-transfer write, shaped for a UI.</summary>
-public enum TransferWorkflowOutcome
-{
-    Success,
-    ValidationFailed,
-    NotFound,
-    InvalidTransition,
-}
-
 /// <summary>
 /// What any transfer write returns. On failure, Outcome + Field + (where useful) TransferId let a caller render the
 /// outcome; on success, TransferId points at the persisted row and Message is the success toast text.
