@@ -14,7 +14,7 @@ namespace Flex.Services
         /// Returns one trend entry per calendar month, oldest first, ending with the current UTC
         /// month. When months is zero or negative the loop never runs and the list is empty.
         /// </summary>
-        public async Task<List<MonthlyInvoiceTrend>> GetMonthlyInvoiceTrendsAsync(int organizationId, int months)
+        public async Task<List<MonthlyInvoiceTrend>> GetInvoiceTrendAsync(int organizationId, int months)
         {
             var result = new List<MonthlyInvoiceTrend>();
             var now = DateTime.UtcNow;

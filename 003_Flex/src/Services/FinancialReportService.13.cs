@@ -8,13 +8,84 @@ namespace Flex.Services
     public partial class FinancialReportService : IFinancialReportService
     {
         /// <summary>
+        /// Months outside 1..60 are reset to 6 instead of rejected. Grouping runs in memory on the
+        /// projected rows, keyed by CreatedAt year and month; months with no invoices produce no
+        /// entry. PaidTotal counts the full Total of any invoice with a PaidDate.
+        /// </summary>
+        public async Task<List<MonthlyInvoiceTrend>> GetMonthlyInvoiceTrendsAsync(int organizationId, int months = 6)
+        {
+            // Any exception, including database failures, is swallowed and turned into an empty
+            // list.
+            try
+            {
+                // 1. Validate parameters
+                if (months <= 0 || months > 60)
+                    months = 6; // Default to 6 months
+
+                // 2. Calculate date range - use local time consistently
+                var endDate = DateOnly.FromDateTime(DateTime.Now);
+                // AddMonths(-months) reaches back whole calendar months from today, so the first
+                // month is partial: with months = 6 on the 15th, the range starts on the 15th six
+                // months earlier and yields up to seven month groups.
+                var startDate = endDate.AddMonths(-months);
+                // Start at midnight and end at TimeOnly.MaxValue so the inclusive <= comparison
+                // covers every invoice created during the final day.
+                var localStartDate = startDate.ToDateTime(TimeOnly.MinValue);
+                var localEndDate = endDate.ToDateTime(TimeOnly.MaxValue);
+
+                // 3. Query invoices with proper organization filtering
+                var invoices = await _context.Invoices
+                    .Where(i => i.Job.OrganizationId == organizationId)
+                    .Where(i => i.CreatedAt >= localStartDate && i.CreatedAt <= localEndDate)
+                    .Where(i => i.Status != InvoiceStatus.Cancelled) // Exclude cancelled invoices
+                    .Select(i => new
+                    {
+                        i.CreatedAt,
+                        i.Total,
+                        i.PaidDate,
+                        i.Status
+                    })
+                    .ToListAsync();
+
+                // An empty list here matches the failure result below, so callers cannot tell "no
+                // invoices" from "query failed".
+                if (invoices.Count == 0)
+                    return new List<MonthlyInvoiceTrend>();
+
+                // 4. Group by month and calculate totals
+                var grouped = invoices.GroupBy(i => new
+                {
+                    Year = i.CreatedAt.Year,
+                    Month = i.CreatedAt.Month
+                });
+
+                // 5. Transform into view model
+                return grouped.Select(g => new MonthlyInvoiceTrend
+                {
+                    Month = g.Key.Month,
+                    Year = g.Key.Year,
+                    InvoicedTotal = g.Sum(i => i.Total),
+                    PaidTotal = g.Where(i => i.PaidDate != null).Sum(i => i.Total)
+                })
+                .OrderBy(t => t.Year)
+                .ThenBy(t => t.Month)
+                .ToList();
+            }
+            catch (Exception)
+            {
+                // Return empty list rather than throwing
+                return new List<MonthlyInvoiceTrend>();
+            }
+        }
+
+        /// <summary>
         /// Combines three sources into one ranking per customer id: job margin (TotalPrice minus
         /// EstimatedMaterialCost), sales order margin, and the part of an invoice's Total above its
         /// job's margin when the invoice is billed to someone other than the job's customer. Each
         /// source only counts rows with a positive margin, so losses never reduce a total. With
         /// counterSalesMode true, counter sales are excluded; false keeps them.
         /// </summary>
-        public async Task<List<ProfitByCustomer>> GetProfitByCustomerCoreAsync(
+        public async Task<List<ProfitByCustomer>> GetProfitByCustomerAsync(
             int organizationId,
             DateTime startDate,
             DateTime endDate,

@@ -13,7 +13,7 @@ public partial class FinancialReportService : IFinancialReportService
     /// to the JobItem.TotalCost snapshot when the item is gone. Job recognition honours
     /// counterSalesMode.
     /// </summary>
-    public async Task<List<ProfitByCustomer>> GetProfitByCustomerAsync(int organizationId, DateTime startDate, DateTime endDate, int top, RevenueRecognitionMode counterSalesMode = RevenueRecognitionMode.Draft)
+    public async Task<List<ProfitByCustomer>> GetProfitByCustomerCoreAsync(int organizationId, DateTime startDate, DateTime endDate, int top, bool counterSalesMode)
     {
         // One entry per customer id is shared by jobs, sales orders and standalone invoices, so a
         // customer appearing in several sources accumulates into one row. The name comes from

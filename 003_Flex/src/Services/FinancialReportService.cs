@@ -87,7 +87,7 @@ public partial class FinancialReportService : IFinancialReportService
             };
 
             // Get Expenses for this period
-            await PopulateExpenseDataAsync(organizationId, periodStart, periodEnd, periodData);
+            await AddPeriodCostsAsync(organizationId, periodStart, periodEnd, periodData);
 
             // Get Revenue for this period
             await PopulateRevenueDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
@@ -96,65 +96,12 @@ public partial class FinancialReportService : IFinancialReportService
             await PopulateProfitDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
 
             // Get Losses for this period
-            await PopulateLossDataAsync(organizationId, periodStart, periodEnd, periodData);
+            await CalculateCancelledAndConsolidatedLossesAsync(organizationId, periodStart, periodEnd, periodData);
 
             periods.Add(periodData);
         }
 
         return periods;
-    }
-
-    /// <summary>
-    /// Sales order material cost is tied to the order date, and job costs to the job creation or
-    /// completion date. These anchors are not the delivery-based dates that revenue uses.
-    /// </summary>
-    private async Task PopulateExpenseDataAsync(
-        int organizationId, 
-        DateTime startDate, 
-        DateTime endDate, 
-        FinancialPeriodData data)
-    {
-        // Job Material Costs (Book Rule: use JobItem.TotalCost; shipping is its own expense)
-        var jobItems = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                        (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                         (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .ToListAsync();
-
-        // Job queries match a job whose creation date or completion date falls in the window. A
-        // job created in one period and completed in a later one therefore adds its costs to both
-        // periods.
-        data.JobMaterialCosts += jobItems.Sum(i => i.TotalCost);
-
-        // Sales Order Material Costs (Book Rule: Based on UnitCost * QtyOrdered)
-        var soItems = await _context.SalesOrderItems
-            .Where(sdi => sdi.SalesOrder.OrganizationId == organizationId &&
-                         (sdi.SalesOrder.OrderDate >= startDate && sdi.SalesOrder.OrderDate < endDate))
-            .ToListAsync();
-
-        data.SalesOrderMaterialCosts += soItems.Sum(i => i.UnitCost * i.QuantityOrdered);
-
-        // Labor Costs
-        var laborItems = await _context.LaborItems
-            .Where(l => l.Job.OrganizationId == organizationId &&
-                       (l.Job.CreatedAt >= startDate && l.Job.CreatedAt < endDate ||
-                        (l.Job.CompletionDate != null && l.Job.CompletionDate >= startDate && l.Job.CompletionDate < endDate)))
-            .ToListAsync();
-
-        // Match Dashboard logic: actual cost if time logged, else estimate
-        data.LaborCosts += laborItems.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost);
-
-        // Shipping Costs (Book Rule: shipping is its own expense)
-        var jobShipping = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                         (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                          (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .Select(ji => ji.ActualItem!.ShippingCost * ji.Quantity)
-            .ToListAsync();
-
-        // This assigns rather than adds, unlike the other totals here. Calling it twice on the
-        // same data object leaves only the last window's shipping.
-        data.ShippingCosts = jobShipping.Sum();
     }
 
     private async Task PopulateRevenueDataAsync(
@@ -386,40 +333,6 @@ public partial class FinancialReportService : IFinancialReportService
             }
             data.SalesOrderItemRevenue += so.SubTotal;
         }
-    }
-
-    private async Task PopulateLossDataAsync(
-        int organizationId, 
-        DateTime startDate, 
-        DateTime endDate, 
-        FinancialPeriodData data)
-    {
-        // Bad Debt/Write-offs
-        var writeOffs = await _context.Invoices
-            .Where(i => i.OrganizationId == organizationId &&
-                       i.Status == InvoiceStatus.Cancelled &&
-                       i.CreatedAt >= startDate && i.CreatedAt < endDate)
-            .ToListAsync();
-
-        data.BadDebtWriteOffs += writeOffs.Sum(i => i.Total);
-
-        // Track Refunds
-        var refunds = await _context.PaymentTransactions
-            .Where(pt => pt.Invoice!.OrganizationId == organizationId &&
-                        pt.TransactionType == "Refund" &&
-                        pt.CreatedAt >= startDate && pt.CreatedAt < endDate)
-            .ToListAsync();
-
-        data.RefundsIssued += refunds.Sum(pt => pt.Amount);
-
-        // Track Late Fees (Penalties)
-        var lateFees = await _context.FinancialAuditLogs
-            .Where(log => log.OrganizationId == organizationId &&
-                         log.ActionType == nameof(FinancialActionType.InvoiceInterestApplied) &&
-                         log.CreatedAt >= startDate && log.CreatedAt < endDate)
-            .SumAsync(log => log.ValueAfter ?? 0);
-
-        data.LateFeesRevenue += lateFees;
     }
 
     public async Task<List<RevenueBreakdown>> GetRevenueBreakdownAsync(

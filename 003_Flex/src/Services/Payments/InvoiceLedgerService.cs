@@ -61,9 +61,9 @@ public sealed class InvoiceLedgerService : IInvoiceLedgerService
 
         return new LedgerReport(
             Backfilled: entries.Any(e => e.Source == InvoiceLedgerSource.Backfill),
-            InvoicesChecked: invoices.Count,
-            CustomersChecked: customers.Count,
-            EntriesChecked: entries.Count,
+            Invoices: invoices.Count,
+            Customers: customers.Count,
+            Entries: entries.Count,
             Unclassified: entries.Count(e => e.Kind == InvoiceLedgerKind.Unclassified),
             Differences: differences);
     }
