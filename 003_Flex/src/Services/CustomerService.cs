@@ -120,9 +120,9 @@ public class CustomerService : ICustomerService
                 _context,
                 orgId,
                 request.LeadSource,
-                currentLeadSourceId: null,
-                createIfMissing: true,
-                actorUserId: user.Email,
+                currentSourceId: null,
+                allowCreate: true,
+                actorEmail: user.Email,
                 ct: ct);
             if (!leadSource.Succeeded)
                 return LeadSourceInvalid(leadSource);
@@ -142,8 +142,8 @@ public class CustomerService : ICustomerService
                 _context,
                 customer,
                 request.TagNames,
-                createMissing: true,
-                actorUserId: user.Email,
+                allowCreate: true,
+                actorEmail: user.Email,
                 ct: ct);
         }
 
@@ -208,8 +208,8 @@ public class CustomerService : ICustomerService
                 orgId,
                 request.LeadSource,
                 customer.LeadSourceId,
-                createIfMissing: true,
-                actorUserId: user.Email,
+                allowCreate: true,
+                actorEmail: user.Email,
                 ct: ct);
             if (!leadSourceResolution.Succeeded)
                 return LeadSourceInvalid(leadSourceResolution);
@@ -269,8 +269,8 @@ public class CustomerService : ICustomerService
                 _context,
                 customer,
                 request.TagNames,
-                createMissing: true,
-                actorUserId: user.Email,
+                allowCreate: true,
+                actorEmail: user.Email,
                 ct: ct);
         }
 

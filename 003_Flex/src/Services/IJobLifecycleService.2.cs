@@ -1,7 +1,6 @@
 using Flex.Data;
 using Flex.Models;
 using Microsoft.EntityFrameworkCore;
-using Flex.Services.Pricing;
 
 namespace Flex.Services
 {

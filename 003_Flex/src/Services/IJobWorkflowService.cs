@@ -132,7 +132,7 @@ public interface IJobWorkflowService
     /// — which is `0` for exactly the orgs that have no groups, and would bind a
     /// `name` containing a comma and a percent sign from a free-text trail mix.
     /// </summary>
-    Task<(List<ScheduleGroup> ScheduleGroups, Dictionary<string, int> GroupJobCounts)> LoadScheduleGroupContextAsync(int organizationId);
+    Task<(List<ScheduleGroup> Groups, Dictionary<string, int> PrimaryGroupByUser)> LoadScheduleGroupContextAsync(int organizationId);
 
     /// <summary>
     /// Inserts a <c>JobUpdateType.StatusUpdate</c> row describing a status change or a

@@ -19,6 +19,6 @@ namespace Flex.Services;
         /// Gets a list of items and batches with orphaned ActiveTransferId references for logging purposes
         /// </summary>
         /// <param name="organizationId">The organization ID to filter by</param>
-        /// <returns>List of tuples containing item/batch ID, name, item template ID, and type</returns>
-        Task<List<(int Id, string Name, int? ItemTemplateId, string Type)>> GetOrphanedItemsAsync(int organizationId);
+        /// <returns>List of tuples containing the item ID, its name, the ActiveTransferId and that transfer's status</returns>
+        Task<List<(int ItemId, string ItemName, int? ActiveTransferId, string TransferStatus)>> GetOrphanedItemsAsync(int organizationId);
     }

@@ -15,8 +15,9 @@ namespace Flex.Services
         /// Cancelled is absent, as is every status at or past completion.
         /// </summary>
         public static bool IsBeforeCompleted(JobStatus status) =>
-            status is JobStatus.Pending or JobStatus.Estimated or JobStatus.Scheduled
-                   or JobStatus.InProgress or JobStatus.OnHold or JobStatus.WaitingForParts;
+            status is JobStatus.Draft or JobStatus.InspectionInProgress or JobStatus.Estimated
+                   or JobStatus.AwaitingOptionSelection or JobStatus.Scheduled or JobStatus.InProgress
+                   or JobStatus.Outstanding;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ public partial class JobTransferService : IJobTransferService
         if (job == null)
             return (null, 0, "Job not found.");
 
-        var remainingByJobItem = ComputeUnfulfilledByJobItem(job, deductTransit: true);
+        var remainingByJobItem = ComputeUnfulfilledByJobItem(job, countReservationsAsInTransit: true);
         var eligibleItems = job.Items.Where(ji => remainingByJobItem.ContainsKey(ji.Id)).ToList();
 
         if (!eligibleItems.Any())
@@ -230,7 +230,7 @@ public partial class JobTransferService : IJobTransferService
 
         // Lines absent from the unfulfilled map default to zero and are refused, as are lines
         // whose remainder is already covered by deliveries or transfers in transit.
-        var remaining = ComputeUnfulfilledByJobItem(job, deductTransit: true).GetValueOrDefault(jobItemId);
+        var remaining = ComputeUnfulfilledByJobItem(job, countReservationsAsInTransit: true).GetValueOrDefault(jobItemId);
         if (remaining <= 0)
             return (0, "Line is already fully consumed or in transit.");
 

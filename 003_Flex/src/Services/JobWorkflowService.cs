@@ -321,7 +321,7 @@ public class JobWorkflowService : IJobWorkflowService
         job.IsPendingSync = true;
 
         var actorName = (actor.FirstName + " " + actor.LastName).Trim();
-        var note = "Job scheduled for " + Scheduling.ScheduleWindow.Format(scheduledDate, job.ScheduledDurationMinutes, formatDate: true);
+        var note = "Job scheduled for " + Scheduling.ScheduleWindow.Format(scheduledDate, job.ScheduledDurationMinutes, includeYear: true);
         if (assignedNames.Count > 0) note += ". Assigned: " + string.Join(", ", assignedNames);
 
         // Staged before SaveChanges so the audit row commits in the same save as the status
@@ -386,12 +386,12 @@ public class JobWorkflowService : IJobWorkflowService
         // visit date), so it budgets a regeneration as well.
         job.IsPendingSync = true;
 
-        var newWindow = Scheduling.ScheduleWindow.Format(scheduledDate, job.ScheduledDurationMinutes, formatDate: true);
+        var newWindow = Scheduling.ScheduleWindow.Format(scheduledDate, job.ScheduledDurationMinutes, includeYear: true);
         // If only the window length changed the note says so; otherwise it reads "from old to
         // new", with "unscheduled" when there was no earlier date.
         var rescheduleNote = oldStart == scheduledDate && oldDuration != job.ScheduledDurationMinutes
             ? "Arrival window changed to " + newWindow
-            : "Job rescheduled from " + Scheduling.ScheduleWindow.Format(oldStart, oldDuration, emptyLabel: "unscheduled", formatDate: true) + " to " + newWindow;
+            : "Job rescheduled from " + Scheduling.ScheduleWindow.Format(oldStart, oldDuration, none: "unscheduled", includeYear: true) + " to " + newWindow;
         if (!string.IsNullOrWhiteSpace(reason))
             rescheduleNote += ". Reason: " + reason;
 
@@ -845,7 +845,7 @@ public class JobWorkflowService : IJobWorkflowService
             else if (job.Status == JobStatus.Scheduled)
             {
                 successMessage = (job.CreatedAs == JobCreationOrigin.Job ? "Job" : "Estimate") +
-                    " published and scheduled for " + Scheduling.ScheduleWindow.Format(job.ScheduledDate, job.ScheduledDurationMinutes, emptyLabel: "Not scheduled", formatDate: true) + ".";
+                    " published and scheduled for " + Scheduling.ScheduleWindow.Format(job.ScheduledDate, job.ScheduledDurationMinutes, none: "Not scheduled", includeYear: true) + ".";
             }
             else
             {
@@ -903,7 +903,7 @@ public class JobWorkflowService : IJobWorkflowService
             && !await _context.CustomerAddresses.AnyAsync(a => a.Id == request.CustomerAddressId.Value && a.CustomerId == customer.Id))
             return JobWorkflowResult.Invalid(0, "Invalid customer address selected.", "customerAddressId");
 
-        var isTaxExempt = customer.IsTaxExempt;
+        var isTaxExempt = customer.IsTaxExempt == true;
 
         var job = new Job
         {

@@ -10,12 +10,12 @@ namespace Flex.Services;
 public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmentService
 {
     /// <inheritdoc />
-    public async Task<(int? TransferId, SalesOrderFulfillmentResult? Failure)> ResolvePickingTransferAsync(
+    public async Task<(int? TransferId, SalesOrderFulfillmentResult? Failure)> ResolveOrderTransferAsync(
         int salesOrderId,
-        int organizationId,
         int? transferId,
-        Func<TransferStatus, bool> eligible,
+        int organizationId,
         string verb,
+        Func<TransferStatus, bool> eligible,
         CancellationToken ct = default)
     {
         // Checked first, so an order in another organisation gets the same NotFound as one that

@@ -243,7 +243,7 @@ public class TransferApprovalService : ITransferApprovalService
                 $"{approval.Requester.FirstName} {approval.Requester.LastName}",
                 approval.Transfer.Id,
                 approved: true,
-                reason: null,
+                rejectionReason: null,
                 approval.Transfer.OrganizationId);
         }
         catch (Exception ex)

@@ -1,4 +1,3 @@
-using Flex.Models.Enums;
 
 namespace Flex.ViewModels;
 

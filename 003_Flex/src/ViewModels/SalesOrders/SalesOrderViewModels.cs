@@ -42,18 +42,18 @@ public sealed class SalesOrderWriteResult
     public static SalesOrderWriteResult Ok(
         SalesOrder salesOrder,
         string? message = null,
-        string? newStatus = null,
+        string? status = null,
         int? transferId = null,
-        int addedCount = 0)
+        int itemsAdded = 0)
     {
         return new SalesOrderWriteResult
         {
             Outcome = SalesOrderWriteOutcome.Success,
             SalesOrder = salesOrder,
             Message = message,
-            NewStatus = newStatus,
+            NewStatus = status,
             TransferId = transferId,
-            AddedCount = addedCount
+            AddedCount = itemsAdded
         };
     }
 

@@ -1,0 +1,10 @@
+namespace Flex.ViewModels.Customers;
+
+public enum CustomerAddressWriteOutcome
+{
+    Success,
+    NotFound,
+    ValidationFailed,
+    ConcurrencyConflict,
+    InUse
+}

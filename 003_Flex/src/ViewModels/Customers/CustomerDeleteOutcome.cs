@@ -1,0 +1,10 @@
+namespace Flex.ViewModels.Customers;
+
+public enum CustomerDeleteOutcome
+{
+    Success,
+    NotFound,
+    Blocked,
+    InUse,
+    SaveFailed
+}

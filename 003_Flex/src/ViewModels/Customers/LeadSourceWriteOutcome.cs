@@ -1,0 +1,9 @@
+namespace Flex.ViewModels.Customers;
+
+public enum LeadSourceWriteOutcome
+{
+    Success,
+    NotFound,
+    ValidationFailed,
+    Duplicate
+}
