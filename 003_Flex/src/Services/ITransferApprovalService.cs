@@ -61,4 +61,19 @@ namespace Flex.Services;
         /// <param name="organizationId">Organization ID</param>
         /// <returns>Count of pending approvals</returns>
         Task<int> GetPendingApprovalsCount(int organizationId);
+
+        /// <summary>
+        /// Persists a pending approval row and flags the transfer, without sending any email.
+        /// </summary>
+        Task<TransferApproval> RecordApprovalRequestAsync(LocationTransferLog transfer, string requesterId);
+
+        /// <summary>
+        /// Sends the approval-request emails to the organization's managers and admins.
+        /// </summary>
+        Task NotifyApprovalRequestedAsync(LocationTransferLog transfer, string requesterId);
+
+        /// <summary>
+        /// The reason the approval cannot go ahead (its units are on other active transfers), or null.
+        /// </summary>
+        Task<string?> ApprovalConflictAsync(int approvalId);
     }
