@@ -87,7 +87,7 @@ public partial class FinancialReportService : IFinancialReportService
             };
 
             // Get Expenses for this period
-            await PopulateExpenseDataAsync(organizationId, periodStart, periodEnd, periodData);
+            await AddPeriodCostsAsync(organizationId, periodStart, periodEnd, periodData);
 
             // Get Revenue for this period
             await PopulateRevenueDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
@@ -96,65 +96,12 @@ public partial class FinancialReportService : IFinancialReportService
             await PopulateProfitDataAsync(organizationId, periodStart, periodEnd, periodData, counterSalesMode);
 
             // Get Losses for this period
-            await PopulateLossDataAsync(organizationId, periodStart, periodEnd, periodData);
+            await CalculateCancelledAndConsolidatedLossesAsync(organizationId, periodStart, periodEnd, periodData);
 
             periods.Add(periodData);
         }
 
         return periods;
-    }
-
-    /// <summary>
-    /// Sales order material cost is tied to the order date, and job costs to the job creation or
-    /// completion date. These anchors are not the delivery-based dates that revenue uses.
-    /// </summary>
-    private async Task PopulateExpenseDataAsync(
-        int organizationId, 
-        DateTime startDate, 
-        DateTime endDate, 
-        FinancialPeriodData data)
-    {
-        // Job Material Costs (Book Rule: use JobItem.TotalCost; shipping is its own expense)
-        var jobItems = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                        (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                         (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .ToListAsync();
-
-        // Job queries match a job whose creation date or completion date falls in the window. A
-        // job created in one period and completed in a later one therefore adds its costs to both
-        // periods.
-        data.JobMaterialCosts += jobItems.Sum(i => i.TotalCost);
-
-        // Sales Order Material Costs (Book Rule: Based on UnitCost * QtyOrdered)
-        var soItems = await _context.SalesOrderItems
-            .Where(sdi => sdi.SalesOrder.OrganizationId == organizationId &&
-                         (sdi.SalesOrder.OrderDate >= startDate && sdi.SalesOrder.OrderDate < endDate))
-            .ToListAsync();
-
-        data.SalesOrderMaterialCosts += soItems.Sum(i => i.UnitCost * i.QuantityOrdered);
-
-        // Labor Costs
-        var laborItems = await _context.LaborItems
-            .Where(l => l.Job.OrganizationId == organizationId &&
-                       (l.Job.CreatedAt >= startDate && l.Job.CreatedAt < endDate ||
-                        (l.Job.CompletionDate != null && l.Job.CompletionDate >= startDate && l.Job.CompletionDate < endDate)))
-            .ToListAsync();
-
-        // Match Dashboard logic: actual cost if time logged, else estimate
-        data.LaborCosts += laborItems.Sum(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost);
-
-        // Shipping Costs (Book Rule: shipping is its own expense)
-        var jobShipping = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                         (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                          (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .Select(ji => ji.ActualItem!.ShippingCost * ji.Quantity)
-            .ToListAsync();
-
-        // This assigns rather than adds, unlike the other totals here. Calling it twice on the
-        // same data object leaves only the last window's shipping.
-        data.ShippingCosts = jobShipping.Sum();
     }
 
     private async Task PopulateRevenueDataAsync(
@@ -386,147 +333,6 @@ public partial class FinancialReportService : IFinancialReportService
             }
             data.SalesOrderItemRevenue += so.SubTotal;
         }
-    }
-
-    private async Task PopulateLossDataAsync(
-        int organizationId, 
-        DateTime startDate, 
-        DateTime endDate, 
-        FinancialPeriodData data)
-    {
-        // Bad Debt/Write-offs
-        var writeOffs = await _context.Invoices
-            .Where(i => i.OrganizationId == organizationId &&
-                       i.Status == InvoiceStatus.Cancelled &&
-                       i.CreatedAt >= startDate && i.CreatedAt < endDate)
-            .ToListAsync();
-
-        data.BadDebtWriteOffs += writeOffs.Sum(i => i.Total);
-
-        // Track Refunds
-        var refunds = await _context.PaymentTransactions
-            .Where(pt => pt.Invoice!.OrganizationId == organizationId &&
-                        pt.TransactionType == "Refund" &&
-                        pt.CreatedAt >= startDate && pt.CreatedAt < endDate)
-            .ToListAsync();
-
-        data.RefundsIssued += refunds.Sum(pt => pt.Amount);
-
-        // Track Late Fees (Penalties)
-        var lateFees = await _context.FinancialAuditLogs
-            .Where(log => log.OrganizationId == organizationId &&
-                         log.ActionType == nameof(FinancialActionType.InvoiceInterestApplied) &&
-                         log.CreatedAt >= startDate && log.CreatedAt < endDate)
-            .SumAsync(log => log.ValueAfter ?? 0);
-
-        data.LateFeesRevenue += lateFees;
-    }
-
-    public async Task<List<ExpenseBreakdown>> GetExpenseBreakdownAsync(
-        int organizationId, 
-        DateTime startDate, 
-        DateTime endDate)
-    {
-        var expenses = new List<ExpenseBreakdown>();
-
-        // Material Costs (Common bucket for all item-based expenses)
-        var materialTotal = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                        (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                         (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .SumAsync(i => (decimal?)i.TotalCost) ?? 0;
-
-        // A category appears only when its total is above zero, so the list can be empty.
-        if (materialTotal > 0)
-        {
-            expenses.Add(new ExpenseBreakdown { Category = "Material Costs", Amount = materialTotal, ColorHex = "#3B82F6" });
-        }
-
-        // Labor Costs (Job + SalesOrder)
-        var laborTotal = await _context.LaborItems
-            .Where(l => l.Job.OrganizationId == organizationId &&
-                       (l.Job.CreatedAt >= startDate && l.Job.CreatedAt < endDate ||
-                        (l.Job.CompletionDate != null && l.Job.CompletionDate >= startDate && l.Job.CompletionDate < endDate)))
-            .SumAsync(l => l.ActualHours > 0 ? l.ActualCost : l.EstimatedCost);
-
-        var soLaborTotal = await _context.SalesOrderLaborEntries
-            .Where(sle => sle.SalesOrder.OrganizationId == organizationId &&
-                         sle.CreatedAt >= startDate && sle.CreatedAt < endDate)
-            .SumAsync(sle => (decimal?)sle.Cost) ?? 0;
-
-        if (laborTotal + soLaborTotal > 0)
-        {
-            expenses.Add(new ExpenseBreakdown { Category = "Labor Costs", Amount = laborTotal + soLaborTotal, ColorHex = "#10B981" });
-        }
-
-        // Shipping Costs
-        var shippingTotal = await _context.JobItems
-            .Where(ji => ji.Job.OrganizationId == organizationId &&
-                         (ji.Job.CreatedAt >= startDate && ji.Job.CreatedAt < endDate ||
-                          (ji.Job.CompletionDate != null && ji.Job.CompletionDate >= startDate && ji.Job.CompletionDate < endDate)))
-            .Select(ji => ji.ActualItem!.ShippingCost * ji.Quantity)
-            .ToListAsync();
-
-        if (shippingTotal.Sum() > 0)
-        {
-            expenses.Add(new ExpenseBreakdown { Category = "Shipping Costs", Amount = shippingTotal.Sum(), ColorHex = "#F59E0B" });
-        }
-
-        // Outsourced (Job charges)
-        var outsourcedTotal = await _context.JobCharges
-            .Where(jc => jc.Job.OrganizationId == organizationId &&
-                        jc.ChargeType == ChargeType.Outsourced &&
-                        (jc.Job.CreatedAt >= startDate && jc.Job.CreatedAt < endDate ||
-                         (jc.Job.CompletionDate != null && jc.Job.CompletionDate >= startDate && jc.Job.CompletionDate < endDate)))
-            .SumAsync(jc => (decimal?)jc.Cost) ?? 0;
-
-        if (outsourcedTotal > 0)
-        {
-            expenses.Add(new ExpenseBreakdown { Category = "Outsourced Jobs", Amount = outsourcedTotal, ColorHex = "#8B5CF6" });
-        }
-
-        // Sales Overhead Calculation
-        // material_unassigned + sales_unassigned + (equipment - custom charges)
-        
-        var salesMaterialAmount = await _context.SalesOrderItems
-            .Where(sdi => sdi.SalesOrder.OrganizationId == organizationId &&
-                         (sdi.SalesOrder.OrderDate >= startDate && sdi.SalesOrder.OrderDate < endDate))
-            .SumAsync(i => (decimal?)(i.UnitCost * i.QuantityOrdered)) ?? 0;
-            
-        // These cost queries have no organization filter. Each cost is prorated to the window. A
-        // cost tagged None falls into both the sales and equipment sums.
-        var salesOverhead = await _context.MiscCosts
-            .Where(c => (c.AssignmentType == "Sales" || c.AssignmentType == "None") &&
-                         (c.StartDate >= startDate && c.StartDate < endDate ||
-                         (c.EndDate != null && c.EndDate >= startDate && c.EndDate < endDate)))
-            .SumAsync(c => c.GetProratedAmount(startDate, endDate));
-            
-        var jobCustomChargeCosts = await _context.CustomCharges
-            .Include(cc => cc.Job)
-            .Where(cc => cc.Job.OrganizationId == organizationId &&
-                        (cc.Job.CreatedAt >= startDate && cc.Job.CreatedAt < endDate ||
-                         (cc.Job.CompletionDate != null && cc.Job.CompletionDate >= startDate && cc.Job.CompletionDate < endDate)))
-            .SumAsync(cc => (decimal?)cc.Cost) ?? 0;
-
-        var unassignedEquipmentCosts = await _context.MiscCosts
-            .Where(c => (c.AssignmentType == "Equipment" || c.AssignmentType == "None") &&
-                         (c.StartDate >= startDate && c.StartDate < endDate ||
-                         (c.EndDate != null && c.EndDate >= startDate && c.EndDate < endDate)))
-            .SumAsync(c => c.GetProratedAmount(startDate, endDate));
-
-        // Custom charge costs on jobs are subtracted from unassigned equipment costs, and the
-        // result is floored at zero, so charges above the equipment total cannot push Sales &
-        // Admin down. Example: 500 of equipment minus 800 of charges gives 0, not -300.
-        var unattributedEquipmentCost = Math.Max(0, unassignedEquipmentCosts - jobCustomChargeCosts);
-        var totalSalesAndOverhead = salesMaterialAmount + salesOverhead + unattributedEquipmentCost;
-
-        if (totalSalesAndOverhead > 0)
-        {
-            expenses.Add(new ExpenseBreakdown { Category = "Sales & Admin", Amount = totalSalesAndOverhead, ColorHex = "#EF4444" });
-        }
-
-        // Categories are ordered from largest to smallest amount.
-        return expenses.OrderByDescending(e => e.Amount).ToList();
     }
 
     public async Task<List<RevenueBreakdown>> GetRevenueBreakdownAsync(
