@@ -66,5 +66,5 @@ public interface IMcpCallerContext
     Task<ApplicationUser> RequireActorAsync(CancellationToken ct = default);
 
     /// <summary>Appends the attribution tail ("via API key 'NAME'") to free text.</summary>
-    string AuditNote(string text);
+    string AuditNote(string? text = null);
 }

@@ -38,10 +38,3 @@ public sealed record McpInvoiceLine(
     decimal DiscountPercent,
     decimal Total,
     int SortOrder);
-
-public sealed record McpInvoicePayment(
-    int Id,
-    decimal Amount,
-    DateTime PaymentDate,
-    string PaymentMethod,
-    string? ReferenceNumber);

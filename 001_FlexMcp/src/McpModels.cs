@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flex.Extensions;
 using Flex.Models;
 using ModelContextProtocol;
 
@@ -34,41 +33,8 @@ public sealed record McpJobSummary(
     /// <summary>The job's descriptive tag names (case-insensitive, ascending), empty when none.</summary>
     IReadOnlyList<string> Tags = null);
 
-/// <summary>Full job view: labor/material lines, assignees, and charges.</summary>
-public sealed record McpJobDetail(
-    int Id,
-    string JobNumber,
-    string JobType,
-    string StatusToken,
-    string StatusName,
-    string PaymentStatus,
-    int CustomerId,
-    string CustomerName,
-    string Description,
-    string Notes,
-    McpJobSiteAddress SiteAddress,
-    DateTime? ScheduledDate,
-    int? Duration,
-    DateTime? StartDate,
-    DateTime? CompletedDate,
-    decimal MaterialTotal,
-    decimal LaborTotal,
-    decimal ChargesTotal,
-    decimal Total,
-    IReadOnlyList<McpJobAssignee> Assignees,
-    IReadOnlyList<McpJobMaterialLine> MaterialLines,
-    IReadOnlyList<McpJobLaborLine> LaborLines,
-    IReadOnlyList<McpJobCharge> Charges,
-    DateTime CreatedDate,
-    DateTime ModifiedDate,
-    string PublicToken = null,
-    /// <summary>The job's single work-phase overlay, null when none is set.</summary>
-    McpJobProgressTag ProgressTag = null,
-    /// <summary>The job's descriptive tag names (case-insensitive, ascending), empty when none.</summary>
-    IReadOnlyList<string> Tags = null);
-
 /// <summary>A user assigned to the job, with the schedule group of the assignment.</summary>
-public sealed record McpJobAssignee(int UserId, string Name, int? ScheduleGroupId, string ScheduleGroupName);
+public sealed record McpJobAssignee(string UserId, string Name, int? ScheduleGroupId, string ScheduleGroupName);
 
 /// <summary>A job material line.</summary>
 public sealed record McpJobMaterialLine(
@@ -139,14 +105,14 @@ public sealed record McpCustomer(
     string PostalCode,
     string Country,
     string TaxId,
-    bool IsTaxExempt,
+    bool? IsTaxExempt,
     string CustomerStatus,
     decimal CreditLimit,
     decimal CurrentBalance,
     decimal StoreCreditBalance,
     bool IsActive,
     DateTime CreatedDate,
-    DateTime ModifiedDate,
+    DateTime? ModifiedDate,
     bool IsMember,
     DateOnly? MembershipExpiresOn,
     /// <summary>The customer's descriptive tag names (case-insensitive, ascending), empty when none.</summary>
@@ -171,9 +137,12 @@ public sealed record McpCustomerLocation(
     bool IsActive,
     string Notes,
     DateTime CreatedDate,
-    DateTime ModifiedDate,
+    DateTime? ModifiedDate,
     /// <summary>True when the location is the customer's primary location.</summary>
     bool IsPrimary = false);
+
+/// <summary>The soft-deleted customer and the service's message.</summary>
+public sealed record McpCustomerDeleted(int Id, string Message);
 
 /// <summary>Schedule group detail with member rows.</summary>
 public sealed record McpScheduleGroup(
@@ -186,35 +155,12 @@ public sealed record McpScheduleGroup(
     int DisplayOrder,
     IReadOnlyList<McpScheduleGroupMember> Members,
     DateTime CreatedAt,
-    DateTime UpdatedAt);
+    DateTime? UpdatedAt);
 
 /// <summary>
 /// A schedule group member: the user, the display name, and whether the member leads the group.
 /// </summary>
 public sealed record McpScheduleGroupMember(
-    int UserId,
+    string UserId,
     string Name,
     bool IsLead);
-
-/// <summary>Compact invoice listing row; carries the resolved customer/job display strings.</summary>
-public sealed record McpInvoiceSummary(
-    int Id,
-    string InvoiceNumber,
-    string StatusName,
-    int CustomerId,
-    string CustomerName,
-    int? JobId,
-    string JobNumber,
-    string Description,
-    DateTime InvoiceDate,
-    DateTime? DueDate,
-    decimal Subtotal,
-    decimal TaxAmount,
-    decimal Total,
-    decimal AmountPaid,
-    decimal StoreCreditApplied,
-    decimal BalanceDue,
-    DateTime? SentDate,
-    DateTime? PaidDate,
-    DateTime CreatedDate,
-    DateTime ModifiedDate);

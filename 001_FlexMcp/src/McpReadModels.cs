@@ -6,30 +6,6 @@ namespace Flex.Mcp;
 /// subsequent calls, no Flex-specific jargon.
 /// </summary>
 
-public sealed record McpItem(
-    int Id,
-    string Name,
-    string? Description,
-    int? CategoryId,
-    string? CategoryName,
-    decimal? UnitPrice,
-    decimal? Cost,
-    decimal OnHand,
-    bool IsMiscItem,
-    bool IsParentTemplate,
-    bool SellByUnits,
-    string? UnitName,
-    DateTime CreatedAt,
-    DateTime? UpdatedAt);
-
-/// <summary>
-/// Per-location stock is a whole number, while item-level OnHand and TotalOnHand are decimal.
-/// </summary>
-public sealed record McpItemLocationStock(
-    int LocationId,
-    string LocationName,
-    int OnHand);
-
 /// <summary>
 /// MinQuantity is the lowest quantity at which this UnitPrice applies.
 /// </summary>

@@ -9,6 +9,6 @@ public sealed record McpSalesOrderStepResult(
     string FulfillmentStatus,
     int? TransferId,
     string Message,
-    int UnitsPicked,
-    int ItemsReturned,
-    int TransfersCancelled);
+    int UnitsPicked = 0,
+    int ItemsReturned = 0,
+    int TransfersCancelled = 0);

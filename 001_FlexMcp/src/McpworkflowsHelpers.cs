@@ -1,8 +1,3 @@
-using Flex.Core.Helpers;
-using Flex.Data.Common;
-using Flex.Data.Context;
-using Flex.Data.Entities;
-using Flex.Data.Types;
 using Microsoft.EntityFrameworkCore;
 namespace Flex.Mcp;
 

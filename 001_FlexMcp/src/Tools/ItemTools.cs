@@ -6,6 +6,7 @@ using Flex.Services;
 using Flex.ViewModels.Items;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol;
+using ModelContextProtocol.Server;
 
 namespace Flex.Mcp.Tools;
 

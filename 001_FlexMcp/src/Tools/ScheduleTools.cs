@@ -57,7 +57,7 @@ public sealed class ScheduleTools(
         }
 
         // Each event's Url becomes this API path, so job 42 gives "/api/v1/jobs/42".
-        var events = await jobWorkflow.GetCalendarEventsAsync(
+        IEnumerable<CalendarEventDto> events = await jobWorkflow.GetCalendarEventsAsync(
             caller.OrganizationId, from, to,
             jobId => $"/api/v1/jobs/{jobId}");
 
