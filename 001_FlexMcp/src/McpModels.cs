@@ -114,7 +114,7 @@ public sealed record McpCustomer(
     DateTime CreatedDate,
     DateTime? ModifiedDate,
     bool IsMember,
-    DateOnly? MembershipExpiresOn,
+    DateTime? MembershipExpiresOn,
     /// <summary>The customer's descriptive tag names (case-insensitive, ascending), empty when none.</summary>
     IReadOnlyList<string> Tags,
     /// <summary>The customer's lead-source name, null when none.</summary>
