@@ -64,7 +64,7 @@ public static class CursorPaging
 
         return new PagedResponse<TDto>
         {
-            Data = page.Select(map).ToList(),
+            Items = page.Select(map).ToList(),
             NextCursor = nextCursor,
             HasMore = hasMore,
             // Echo the clamped limit, so a client that sent limit=500 sees 200

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Flex.Api;
-using Flex.Areas.Jobs.Services;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels.Api.V1.Jobs;

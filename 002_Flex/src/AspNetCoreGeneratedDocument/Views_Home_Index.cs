@@ -25,21 +25,18 @@ using Flex;
 #nullable disable
 #nullable restore
 #line 2 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\_ViewImports.cshtml"
-using Flex.Core;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 3 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\_ViewImports.cshtml"
-using Flex.Core.DTOs;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 4 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\_ViewImports.cshtml"
-using Flex.Core.Search;
 
 #line default
 #line hidden
@@ -74,14 +71,12 @@ using Flex.Services;
 #nullable disable
 #nullable restore
 #line 9 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\_ViewImports.cshtml"
-using Flex.Services.Documents;
 
 #line default
 #line hidden
 #nullable disable
 #nullable restore
 #line 10 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\_ViewImports.cshtml"
-using Flex.Services.Integrations;
 
 #line default
 #line hidden
@@ -102,7 +97,6 @@ using Microsoft.AspNetCore.Identity;
 #nullable disable
 #nullable restore
 #line 1 "C:\dev\Quavarix\Quavarix.Flex\Flex\Views\Home\Index.cshtml"
-using Flex.Core.Constants;
 
 #line default
 #line hidden

@@ -22,7 +22,6 @@ using Flex.Models;
 #nullable disable
 #nullable restore
 #line 3 "/Users/melnovel/code/flex/Flex/Views/_ViewImports.cshtml"
-using Flex.Authorization;
 
 #line default
 #line hidden

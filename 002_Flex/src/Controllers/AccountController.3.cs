@@ -494,7 +494,7 @@ namespace Flex.Controllers
                 }
 
                 // Perform sync
-                var result = await _syncService.SyncAsync(user.OrganizationId, user.Id, triggerImmediateCleaning: immediate);
+                var result = await _syncService.SyncAsync(user.OrganizationId, user.Id, forceSync: immediate);
 
                 return Json(new
                 {
@@ -643,7 +643,7 @@ namespace Flex.Controllers
                 }
 
                 // Background runs never ask for immediate cleaning.
-                var result = await syncService.SyncAsync(organizationId, userId, triggerImmediateCleaning: false);
+                var result = await syncService.SyncAsync(organizationId, userId, forceSync: false);
 
                 if (result.Success)
                 {

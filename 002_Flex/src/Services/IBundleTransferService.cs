@@ -1,5 +1,3 @@
-using Flex.Areas.Identity.Data;
-using Flex.Constants;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels;

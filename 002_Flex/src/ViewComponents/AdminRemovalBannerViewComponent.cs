@@ -97,7 +97,7 @@ public class AdminRemovalBannerViewComponent : ViewComponent
         try
         {
             var result = await _removals.ListAsync(
-                user, managingUsers: false, cancellationToken: cts.Token);
+                user, includeClosed: false, ct: cts.Token);
 
             var pending = result.Requests
                 .Where(r => r.IsPending

@@ -38,7 +38,7 @@ public class ExportScheduleStatusViewComponent : ViewComponent
         // webHosted is always true whatever Hosting:WebHosted says.
         if (_configuration.GetValue<bool>("Hosting:Sandbox"))
         {
-            return View(new ExportScheduleStatusModel(new ExportScheduleView(), webHosted: true, sandbox: true));
+            return View(new ExportScheduleStatusModel(new ExportScheduleView(), IsWebHosted: true, IsSandbox: true));
         }
 
         // With no user record the schedule is still read, with a null email. A missing
@@ -48,7 +48,7 @@ public class ExportScheduleStatusViewComponent : ViewComponent
 
         return View(new ExportScheduleStatusModel(
             view,
-            webHosted: _configuration.GetValue<bool>("Hosting:WebHosted"),
-            sandbox: false));
+            IsWebHosted: _configuration.GetValue<bool>("Hosting:WebHosted"),
+            IsSandbox: false));
     }
 }

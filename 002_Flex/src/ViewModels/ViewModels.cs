@@ -657,6 +657,12 @@ namespace Flex.ViewModels
         public string? Notes { get; set; }
     }
 
+    /// <summary>A custom charge line on the new-job form.</summary>
+    public class CustomChargeViewModel
+    {
+        public decimal Price { get; set; }
+    }
+
     public class LaborItemViewModel
     {
         public int? Id { get; set; }

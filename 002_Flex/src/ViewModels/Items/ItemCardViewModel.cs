@@ -80,16 +80,4 @@ namespace Flex.ViewModels.Items
             _ => 4
         };
     }
-    
-    /// <summary>
-    /// Stock level status shown on an item card.
-    /// </summary>
-    public enum StockStatus
-    {
-        None = 0,
-        LowStock = 1,
-        CriticallyLow = 2,
-        OutOfStock = 3,
-        NegativeStock = 4
-    }
 }

@@ -63,7 +63,7 @@ public class ChecklistItemViewModel
     {
         // Override options apply only when the override type is CustomOptions and the list is not
         // null; otherwise the template options are returned, even if an override list is present.
-        if (StatusFieldTypeOverride == InspectionStatusFieldType.CustomOptions && 
+        if (StatusFieldTypeOverride == InspectionStatusFieldType.Custom && 
             CustomStatusOptionsOverride != null)
         {
             return CustomStatusOptionsOverride;

@@ -23,9 +23,6 @@ public sealed record AutomationUserOption(string Id, string Name);
 /// <summary>A picklist option for the status-change target select, scoped by <see cref="Type"/>.</summary>
 public sealed record AutomationStatusOption(int Id, string Name, string Type);
 
-/// <summary>A picklist option for the add-labor-from-template select.</summary>
-public sealed record AutomationLaborRateOption(int Id, string Name);
-
 /// <summary>
 /// Drives the automation rule form: name, trigger, conditions, one action and that action's
 /// configuration fields, plus the picklists the form offers.

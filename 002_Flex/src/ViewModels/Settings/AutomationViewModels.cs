@@ -6,13 +6,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 namespace Flex.ViewModels.Settings;
 
 /// <summary>
-/// A status the rule's condition can fire on: the job-status table's own id
-/// (the BCL-sync only mirrors those ids, so they're safe to store) and its name.
-/// Loaded from the database so the choices reflect the tenant's own board.
-/// </summary>
-public sealed record AutomationStatusOption(int Id, string Name);
-
-/// <summary>
 /// A labor rate (or the flat call-out fee) the rule can put on the job — its id
 /// and display name, plus the price and whether it's the flat fee. Loaded from
 /// the database, like the status choices.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Flex.Core;
 using Flex.Models;
 
 namespace Flex.ViewModels.Api.V1.Items
@@ -100,5 +99,19 @@ namespace Flex.ViewModels.Api.V1.Items
         /// Empty array default, so Properties is never null unless set.
         /// </summary>
         public IReadOnlyList<ItemUnitPropertyDto> Properties { get; init; } = System.Array.Empty<ItemUnitPropertyDto>();
+    }
+
+    /// <summary>One property of an item unit, flagged like <see cref="ItemPropertyDto"/>.</summary>
+    public sealed record ItemUnitPropertyDto
+    {
+        public int Id { get; init; }
+        public string Name { get; init; } = string.Empty;
+        public string Value { get; init; } = string.Empty;
+        [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+        public PropertyDataType DataType { get; init; }
+        public bool IsCalculated { get; init; }
+        public bool IsCustomized { get; init; }
+        public bool IsItemLevel { get; init; }
+        public bool IsPricing { get; init; }
     }
 }

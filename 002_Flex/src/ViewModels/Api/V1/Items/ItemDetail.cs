@@ -1,4 +1,3 @@
-using Flex.Core.Api.V1;
 
 namespace Flex.ViewModels.Api.V1.Items;
 
