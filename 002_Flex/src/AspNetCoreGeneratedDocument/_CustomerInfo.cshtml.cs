@@ -21,7 +21,6 @@ using Flex.Models;
 #nullable disable
 #nullable restore
 #line 3 "/Users/melnovel/code/flex/Flex/Views/_ViewImports.cshtml"
-using Flex.Authorization;
 
 #line default
 #line hidden
