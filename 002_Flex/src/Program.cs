@@ -4,12 +4,12 @@ using System.Reflection;
 using Flex;
 using Flex.Api;
 using Flex.Api.Authentication;
+using Flex.Api.Csv;
 using Flex.Data;
 using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
 using Flex.Services.Automations;
-using Flex.Services.Payments;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -36,14 +36,12 @@ services.AddDistributedMemoryCache();
 services.AddSession();
 services.AddDataProtection();
 
-// Database: one PostgreSQL database; the ledger and webhook interceptors watch every save.
+// Database: one PostgreSQL database; the webhook interceptor watches every save.
 var automationSandbox = new AutomationSandboxOptions();
 services.AddSingleton(automationSandbox);
 services.AddDbContext<ApplicationDbContext>((provider, options) => options
     .UseNpgsql(configuration.GetConnectionString("RemoteConnection"))
-    .AddInterceptors(
-        new InvoiceLedgerInterceptor(provider.GetRequiredService<ILogger<InvoiceLedgerInterceptor>>()),
-        new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox)));
+    .AddInterceptors(new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox)));
 services.AddScoped<ITenantContext, HttpTenantContext>();
 
 // Identity: local users and roles, the organization claim, the password rule, replay-protected authenticator codes.
@@ -84,10 +82,11 @@ services.AddSingleton(new FlexApiRateLimitState(
     configuration.GetValue<int?>("Api:RateLimit:AnonymousPerMinute") ?? FlexApiRateLimitingExtensions.DefaultAnonymousPerMinute));
 
 // The code's own registrations.
-services.AddFlexApiServices();
+services.AddMemoryCache();
+services.AddSingleton<ApiKeyCache>();
+services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
-services.AddFlexMcp();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
@@ -114,14 +113,14 @@ app.UseSession();
 app.UseAuthentication();
 app.UseApiKeyPrincipal();
 app.UseAppDevicePrincipal();
-app.UseTwoFactorEnrollmentGate();
+app.UseBillingStatusGate();
 app.UseRateLimiter();
 app.UseFlexApiRateLimitHeaders();
 app.UseAuthorization();
 
 app.MapFlexHealth(BuildInfo.FromAssembly(typeof(Program).Assembly));
 app.UseFlexApiDocs();
-app.MapMcp("/mcp").RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = ApiKeyAuthenticationOptions.Scheme });
+app.MapMcp("/mcp").RequireAuthorization(new AuthorizeAttribute { AuthenticationSchemes = ApiKeyAuthenticationDefaults.Scheme });
 app.MapControllers();
 app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
 

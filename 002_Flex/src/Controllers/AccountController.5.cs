@@ -373,7 +373,7 @@ namespace Flex.Controllers
             var returnUrl = HttpContext.Request.Query["ReturnUrl"].ToString();
             // Sends the user to the shared error handler as a 403, passing along the path they
             // were trying to reach.
-            return RedirectToAction("HttpStatusCodeHandler", "Error", new { code = 403, originalPath = returnUrl });
+            return RedirectToAction("HttpStatusCodeHandler", "Error", new { statusCode = 403, requestedPath = returnUrl });
         }
 
         // ── Private DTOs for sync pull deserialization ──

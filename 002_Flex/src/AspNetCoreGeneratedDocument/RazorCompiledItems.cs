@@ -1,0 +1,5 @@
+// The compiled views in this folder carry only their class-level metadata; these assembly-level items
+// register them so MVC finds them at the paths they were compiled from.
+using Microsoft.AspNetCore.Razor.Hosting;
+
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), "mvc.1.0.view", "/Views/Home/Index.cshtml")]
