@@ -16,6 +16,21 @@ public class SyncResult
 
     /// <summary>Rows the server refused one by one during the push.</summary>
     public List<SyncEntityFailure> FailedEntities { get; set; } = new();
+
+    /// <summary>Push conflicts that were not settled by taking the server's copy, with the reason.</summary>
+    public List<(SyncPushConflict Conflict, string Reason)> UnresolvedConflicts { get; set; } = new();
+}
+
+/// <summary>
+/// A push conflict as reported to the user: the row, both versions and what happened to it.
+/// </summary>
+public class SyncConflict
+{
+    public string EntityType { get; set; } = string.Empty;
+    public Guid SyncId { get; set; }
+    public int LocalVersion { get; set; }
+    public int RemoteVersion { get; set; }
+    public string Description { get; set; } = string.Empty;
 }
 
 /// <summary>

@@ -240,8 +240,8 @@ public partial class SyncService : ISyncService
                     }
                 }
 
-                var ignoreFiltersMethod = typeof(EntityFrameworkQueryableExtensions)
-                    .GetMethod(nameof(EntityFrameworkQueryableExtensions.IgnoreQueryFilters))!
+                var ignoreFiltersMethod = typeof(EntityFrameworkQueryableExtensions).GetMethods()
+                    .Single(m => m.Name == nameof(EntityFrameworkQueryableExtensions.IgnoreQueryFilters) && m.GetParameters().Length == 1)
                     .MakeGenericMethod(entityType);
                 var queryable = ignoreFiltersMethod.Invoke(null, [dbSetObj]);
 

@@ -288,7 +288,7 @@ namespace Flex.Services
         {
             var existing = await _context.CalculationDependencies.FirstOrDefaultAsync(e => e.SyncId == entityData.SyncId, cancellationToken);
             var data = entityData.Data;
-            int? propertyReferenceId = null;
+            Guid? propertyReferenceId = null;
             var propRefSyncId = GetGuidFromData(data, "propertyReferenceSyncId");
             // With no sync id in the data the query is skipped and propertyReferenceId stays null.
             if (propRefSyncId != null)

@@ -90,6 +90,36 @@ public static class UserAddressOwnership
     }
 
     /// <summary>
+    /// The sync server no longer knows this address: end the synced sessions of the local user
+    /// who holds it, so the next sign-in goes to the server under the account's current address.
+    /// The user's stored sync session token and offline sign-in tokens are removed, and the
+    /// security stamp is rotated so sign-in cookies issued before fail their next validation.
+    /// Returns the number of user rows signed out.
+    /// </summary>
+    public static async Task<int> EndSyncedSessionsAsync(
+        ApplicationDbContext db, string email, CancellationToken ct = default)
+    {
+        var normalized = email.Trim().ToUpperInvariant();
+        var userIds = await db.Users.IgnoreQueryFilters()
+            .Where(u => u.NormalizedEmail == normalized)
+            .Select(u => u.Id)
+            .ToListAsync(ct);
+        if (userIds.Count == 0) return 0;
+
+        await db.UserTokens
+            .Where(t => userIds.Contains(t.UserId) && t.LoginProvider == SyncUserSessionStore.LoginProvider)
+            .ExecuteDeleteAsync(ct);
+        await db.LocalAuthTokens
+            .Where(t => t.UserEmail.ToUpper() == normalized)
+            .ExecuteDeleteAsync(ct);
+
+        var stamp = Guid.NewGuid().ToString();
+        return await db.Users.IgnoreQueryFilters()
+            .Where(u => userIds.Contains(u.Id))
+            .ExecuteUpdateAsync(s => s.SetProperty(u => u.SecurityStamp, stamp), ct);
+    }
+
+    /// <summary>
     /// Delete a stale row so a new account can take its identity.
     /// </summary>
     public static Task ParkAsync(ApplicationDbContext db, ApplicationUser row, CancellationToken ct = default)
