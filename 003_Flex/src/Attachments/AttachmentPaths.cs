@@ -160,4 +160,18 @@ public static class AttachmentPaths
         // Exact, case-sensitive comparison against the already-lowered candidate.
         return AllowedExtensions.Contains(candidate) ? candidate : null;
     }
+
+    /// <summary>
+    /// The allowed extension for image content, read from its signature bytes: "jpg" for JPEG
+    /// (FF D8 FF), "png" for PNG (89 'PNG' 0D 0A 1A 0A). Null for anything else.
+    /// </summary>
+    public static string? DetectImageExtension(byte[]? bytes)
+    {
+        if (bytes is { Length: >= 3 } && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF)
+        {
+            return "jpg";
+        }
+        ReadOnlySpan<byte> png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+        return bytes is not null && bytes.AsSpan().StartsWith(png) ? "png" : null;
+    }
 }

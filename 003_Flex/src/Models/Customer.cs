@@ -201,6 +201,17 @@ namespace Flex.Models
         [StringLength(1000)]
         public string? WarningNotes { get; set; }
 
+        /// <summary>
+        /// Gets or sets whether the customer holds a membership (member pricing applies while active).
+        /// </summary>
+        [Display(Name = "Member")]
+        public bool IsMember { get; set; } = false;
+
+        /// <summary>
+        /// Gets or sets the date the membership expires (inclusive); null means no expiry.
+        /// </summary>
+        [Display(Name = "Membership Expires On")]
+        public DateTime? MembershipExpiresOn { get; set; }
 
 
 
@@ -210,6 +221,17 @@ namespace Flex.Models
         [Display(Name = "Store Credit Notes")]
         public string? StoreCreditNotes { get; set; }
 
+        /// <summary>
+        /// Gets or sets the lead source (how the customer came to the organization).
+        /// </summary>
+        public int? LeadSourceId { get; set; }
+
+        /// <summary>
+        /// SyncId of the lead source for cross-database sync.
+        /// </summary>
+        public Guid? LeadSourceSyncId { get; set; }
+
+        public LeadSource? LeadSource { get; set; }
 
 
 

@@ -758,7 +758,13 @@ public enum TransferStatus
     InTransitToDestination = 5,
     Completed = 6,
     Cancelled = 7,
-    Failed = 8
+    Failed = 8,
+    // Approval and receiving steps the transfer validation and stock queries still use
+    Approved = 9,
+    PendingAtDestination = 10,
+    Received = 11,
+    Rejected = 12,
+    Delivered = 13
 }
 
 public enum TransferTemplateType

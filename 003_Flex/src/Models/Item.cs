@@ -50,6 +50,7 @@ namespace Flex.Models
 
         public DateTime CreatedAt { get; set; }
         public DateTime? UpdatedAt { get; set; }
+        public string? UpdatedBy { get; set; } // UserId who last changed the item
 
         public virtual ICollection<ItemProperty> Properties { get; set; }
 

@@ -108,6 +108,18 @@ namespace Flex.Models
         /// </summary>
         [NotMapped]
         public bool IsSubUnit => SubUnitParentTemplateSyncId.HasValue;
+
+        /// <summary>
+        /// SyncId of the preferred vendor for reordering; null means no preferred vendor.
+        /// </summary>
+        public Guid? PreferredVendorSyncId { get; set; }
+
+        /// <summary>
+        /// The preferred vendor's part number for this item.
+        /// </summary>
+        [MaxLength(100)]
+        public string? VendorPartNumber { get; set; }
+
         public bool IsDeleted { get; set; } = false;
 
         public DateTime CreatedAt { get; set; }

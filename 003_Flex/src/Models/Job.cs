@@ -41,6 +41,30 @@ public class Job : ISyncable
 
     public JobStatusDefinition? JobStatusDefinition { get; set; }
 
+    /// <summary>
+    /// The organization's progress tag on this job (references JobProgressTag.Id); null when none.
+    /// </summary>
+    [Display(Name = "Progress Tag")]
+    public int? ProgressTagId { get; set; }
+
+    /// <summary>
+    /// SyncId of the progress tag for cross-database sync.
+    /// </summary>
+    public Guid? ProgressTagSyncId { get; set; }
+
+    public JobProgressTag? ProgressTag { get; set; }
+
+    /// <summary>
+    /// When the progress tag was last set or cleared (UTC).
+    /// </summary>
+    public DateTime? ProgressTagChangedUtc { get; set; }
+
+    /// <summary>
+    /// Whether the record was started as an estimate or as a job.
+    /// </summary>
+    [Display(Name = "Created As")]
+    public JobCreationOrigin CreatedAs { get; set; } = JobCreationOrigin.Estimate;
+
     [Required]
     [Display(Name = "Customer")]
     public int CustomerId { get; set; }

@@ -38,6 +38,8 @@ public class JobEstimateOptionLabor : ISyncable
     [DataType(DataType.Currency)]
     public decimal CustomerRate { get; set; }
 
+    public bool IsMemberPrice { get; set; }
+
     [Display(Name = "Overhead Factor")]
     public decimal OverheadFactor { get; set; } = 1m;
 

@@ -41,6 +41,8 @@ public class JobEstimateOptionMaterial : ISyncable
     [Range(0, 100, ErrorMessage = "Discount must be between 0 and 100")]
     public decimal DiscountPercent { get; set; } = 0;
 
+    public bool IsMemberPrice { get; set; }
+
     [Display(Name = "Total Cost")]
     public decimal TotalCost => Quantity * UnitCost;
 

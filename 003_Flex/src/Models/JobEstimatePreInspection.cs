@@ -28,6 +28,9 @@ public class JobEstimatePreInspection : ISyncable
 
     public DateTime? LockedDate { get; set; }
 
+    /// <summary>When every item was last answered (restamped on each save that completes it).</summary>
+    public DateTime? CompletedDate { get; set; }
+
     public string? CreatedBy { get; set; }
     public DateTime CreatedDate { get; set; } = DateTime.UtcNow;
     public string? ModifiedBy { get; set; }

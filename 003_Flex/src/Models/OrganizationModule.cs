@@ -65,6 +65,11 @@ public class OrganizationModule : ISyncable
     /// </summary>
     public bool IsActive => !IsDeleted && Status == ModuleActivationStatus.Active;
 
+    /// <summary>
+    /// Switched off but still on until its paid term ends: Active with an end date set.
+    /// </summary>
+    public bool IsEnding => IsActive && DeactivatedUtc.HasValue;
+
     public Guid SyncId { get; set; }
     public DateTime? LastSyncedUtc { get; set; }
     public int SyncVersion { get; set; }

@@ -75,9 +75,36 @@ public class OrganizationSettings : ISyncable
     [StringLength(50)]
     public string SalesOrdersDisplayName { get; set; } = "Sales Orders";
 
+    [Display(Name = "Require Completion Notes")]
+    public bool RequireCompletionNotes { get; set; }
+
+    // Schedule Settings
+    /// <summary>
+    /// Default arrival-window length in minutes; null or 0 means none is set (two hours is used).
+    /// </summary>
+    [Display(Name = "Default Schedule Window (minutes)")]
+    public int? DefaultScheduleWindowMinutes { get; set; }
+
+    /// <summary>
+    /// Extra time slots in their stored form, e.g. "08:00-12:00,13:00-16:00".
+    /// </summary>
+    [Display(Name = "Schedule Time Slots")]
+    [StringLength(500)]
+    public string? ScheduleTimeSlots { get; set; }
+
     // Payment Processing Settings
     [Display(Name = "Enable Payment Processing")]
     public bool PaymentProcessingEnabled { get; set; }
+
+    /// <summary>
+    /// Pay Now link on invoices: a pay-page URL template with placeholders, shared by the organization.
+    /// </summary>
+    [Display(Name = "Show Pay Now Link")]
+    public bool PaymentLinkEnabled { get; set; }
+
+    [Display(Name = "Pay Now Link Template")]
+    [StringLength(1000)]
+    public string? PaymentLinkTemplate { get; set; }
 
     [Display(Name = "Payment Processor")]
     public PaymentProcessor PaymentProcessor { get; set; } = PaymentProcessor.None;

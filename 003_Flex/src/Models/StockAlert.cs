@@ -19,6 +19,14 @@ public class StockAlert : ISyncable
 
     public StockAlertStatus Status { get; set; } = StockAlertStatus.Active;
 
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+
+    /// <summary>When and by whom (user name) the alert was acknowledged or dismissed.</summary>
+    public DateTime? AcknowledgedAt { get; set; }
+    public string? AcknowledgedBy { get; set; }
+
+    public string? Notes { get; set; }
+
     public Guid SyncId { get; set; }
     public DateTime? LastSyncedUtc { get; set; }
     public int SyncVersion { get; set; }
