@@ -40,7 +40,7 @@ internal static class McpPaging
             // this list resolves to nothing and also restarts from the beginning.
             var resolved = await query
                 .Where(e => e.SyncId == afterSyncId)
-                .Select(e => (int?)e.Id)
+                .Select(e => (int?)EF.Property<int>(e, "Id"))
                 .FirstOrDefaultAsync(ct);
             afterIdValue = resolved ?? 0;
         }
@@ -49,7 +49,7 @@ internal static class McpPaging
         // One extra row is fetched to learn whether another page exists without a count query.
         // With limit 50, up to 51 rows are read, and a 51st row means hasMore.
         var rows = await query
-            .Where(e => e.Id > afterIdValue)
+            .Where(e => EF.Property<int>(e, "Id") > afterIdValue)
             .Take(take + 1)
             .ToListAsync(ct);
         var hasMore = rows.Count > take;

@@ -186,7 +186,7 @@ public sealed class CustomerTools
                 // Success is trusted to carry a Customer.
                 return McpMappers.Customer(result.Customer!);
             case CustomerWriteOutcome.ValidationFailed:
-                throw new McpException("Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.Field + ": " + e.Message)));
+                throw new McpException("Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.field + ": " + e.message)));
             default:
                 // This covers every outcome besides Success and ValidationFailed, and prefers the
                 // service's own message.
@@ -294,7 +294,7 @@ public sealed class CustomerTools
             case CustomerWriteOutcome.NotFound:
                 throw new McpException("The requested customer does not exist.");
             case CustomerWriteOutcome.ValidationFailed:
-                throw new McpException("Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.Field + ": " + e.Message)));
+                throw new McpException("Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.field + ": " + e.message)));
             // Raised when the re-asserted RowVersion no longer matches the stored row.
             case CustomerWriteOutcome.ConcurrencyConflict:
                 throw new McpException(result.Message ?? "The customer was changed by someone else; read it again and retry.");
@@ -525,7 +525,7 @@ public sealed class CustomerTools
     private static string LocationFailure(CustomerAddressWriteResult result) => result.Outcome switch
     {
         CustomerAddressWriteOutcome.NotFound => "The requested customer location does not exist.",
-        CustomerAddressWriteOutcome.ValidationFailed => "Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.Field + ": " + e.Message)),
+        CustomerAddressWriteOutcome.ValidationFailed => "Validation failed: " + string.Join("; ", result.ValidationErrors.Select(e => e.field + ": " + e.message)),
         _ => result.Message ?? "The location could not be saved.",
     };
 

@@ -44,13 +44,13 @@ public sealed class ItemLifecycleTools
         ApplicationUser actor = await _caller.RequireActorAsync(ct);
 
         DeactivateTemplateResult result = await _bulkActions.DeactivateAsync(itemId, cascadeChildren, actor, ct);
-        // Only NotFound and ParentHasChildren become errors; every other outcome falls through and
+        // Only NotFound and RequiresCascade become errors; every other outcome falls through and
         // is reported as a success carrying the service's own message.
         switch (result.Outcome)
         {
             case DeactivateTemplateOutcome.NotFound:
                 throw new McpException("The requested item does not exist.");
-            case DeactivateTemplateOutcome.ParentHasChildren:
+            case DeactivateTemplateOutcome.RequiresCascade:
                 // The service's refusal text is kept, and the appended hint tells the agent the
                 // one parameter that turns this refusal into a cascade.
                 throw new McpException(result.Message + " Repeat with cascadeChildren=true to deactivate the group and its items together.");

@@ -277,11 +277,11 @@ public sealed class ItemPropertyTools
         var result = await _templates.DeletePropertyAsync(
             propertyId, itemId, user, false, ct);
 
-        // Only Error carries a usable message. Every other non-success status is reported as a
+        // Only Conflict carries a usable message. Every other non-success status is reported as a
         // missing property.
-        if (result.Status == PropertyEditStatus.Error)
+        if (result.Status == PropertyEditStatus.Conflict)
             throw new McpException(result.Message ?? "The property cannot be deleted.");
-        if (result.Status != PropertyEditStatus.Success)
+        if (result.Status != PropertyEditStatus.Ok)
             throw new McpException("The requested property does not exist.");
 
         // The template delete reports no propagation count, so 0 is returned.

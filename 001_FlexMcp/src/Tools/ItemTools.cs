@@ -184,12 +184,12 @@ public sealed class ItemTools
             case CatalogItemWriteOutcome.NotFound:
                 throw new McpException("The requested item does not exist.");
 
-            case CatalogItemWriteOutcome.ServerError:
+            case CatalogItemWriteOutcome.SaveFailed:
                 throw new McpException(ServerErrorText);
 
             // A validation failure that carries no individual messages falls through to the
             // default case and its single Message.
-            case CatalogItemWriteOutcome.ValidationError when result.ValidationErrors.Count > 0:
+            case CatalogItemWriteOutcome.ValidationFailed when result.ValidationErrors.Count > 0:
                 throw new McpException(string.Join(" ",
                     result.ValidationErrors.Select(static e => e.Message)));
 
@@ -483,7 +483,7 @@ public sealed class ItemTools
 
         // A server error replaces the service's message with the generic text; any other failure
         // passes the service's message through, including the offending operation's index.
-        if (result.Outcome == StockChangeOutcome.ServerError)
+        if (result.Outcome == StockChangeOutcome.SaveFailed)
         {
             throw new McpException(ServerErrorText);
         }
@@ -534,7 +534,7 @@ public sealed class ItemTools
     {
         // Same mapping as for the batch: a server error gets the generic text, other failures the
         // service's message.
-        if (result.Outcome == StockChangeOutcome.ServerError)
+        if (result.Outcome == StockChangeOutcome.SaveFailed)
         {
             throw new McpException(ServerErrorText);
         }

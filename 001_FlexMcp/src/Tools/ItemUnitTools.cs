@@ -79,7 +79,7 @@ public sealed class ItemUnitTools(ApplicationDbContext db, IMcpCallerContext cal
             // missing unit.
             var message = result.Status switch
             {
-                TemplatePropertyWriteStatus.NotFound or TemplatePropertyWriteStatus.UnitNotFound =>
+                TemplatePropertyWriteStatus.NotFound =>
                     result.Message == "Property not found" ? "The unit has no property with this name." : "The requested unit does not exist on this item.",
                 _ => result.Message ?? "The value could not be changed.",
             };

@@ -102,8 +102,8 @@ public sealed class JobPhotoTools(IMcpCallerContext caller, IJobPhotoService pho
         var result = await photos.AddPhotoAsync(jobId, actor, caller.Principal, new JobPhotoUpload { Bytes = bytes, Caption = caption }, ct);
         return result.Status switch
         {
-            JobPhotoStatus.Success => new McpJobPhotoAdded(ToMcp(result.Update!), result.Publish.ToString()!),
-            JobPhotoStatus.JobNotFound => throw new McpException("The requested job does not exist."),
+            JobPhotoStatus.Added => new McpJobPhotoAdded(ToMcp(result.Update!), result.Publish.ToString()!),
+            JobPhotoStatus.NotFound => throw new McpException("The requested job does not exist."),
             JobPhotoStatus.TooLarge => throw new McpException(TooLargeMessage),
             JobPhotoStatus.UnsupportedType => throw new McpException(UnsupportedTypeMessage),
             _ => throw new McpException(result.ErrorMessage ?? "The photo could not be added."),
@@ -126,8 +126,8 @@ public sealed class JobPhotoTools(IMcpCallerContext caller, IJobPhotoService pho
         var result = await photos.DeletePhotoAsync(jobId, photoId, actor, caller.Principal, ct);
         return result.Status switch
         {
-            JobPhotoDeleteStatus.Success => new McpJobPhotoDeleted(jobId, photoId, result.DeletedSyncId ?? Guid.Empty, "Photo deleted."),
-            JobPhotoDeleteStatus.PhotoNotFound => throw new McpException("No such photo on this job."),
+            JobPhotoDeleteStatus.Deleted => new McpJobPhotoDeleted(jobId, photoId, result.DeletedSyncId ?? Guid.Empty, "Photo deleted."),
+            JobPhotoDeleteStatus.NotFound => throw new McpException("No such photo on this job."),
             _ => throw new McpException(result.ErrorMessage ?? "The photo could not be deleted."),
         };
     }

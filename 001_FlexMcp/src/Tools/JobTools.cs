@@ -208,7 +208,7 @@ public sealed class JobTools
         // gives Draft, and anything else gives Estimate.
         var status = statusDefinition is not null
             ? JobWorkflowService.StatusFor(statusDefinition)
-            : isDraft || publishImmediately ? JobStatus.Draft : JobStatus.Estimate;
+            : isDraft || publishImmediately ? JobStatus.Draft : JobStatus.Estimated;
 
         // Publishing starts from a draft, so a named status other than Draft cannot be combined
         // with publishImmediately. This check runs after resolution, so naming the Draft status by
@@ -348,7 +348,7 @@ public sealed class JobTools
 
         // Any non-Success status is surfaced with the service's message, or with a generic one
         // when the service gives none.
-        if (result.Status != JobEditStatus.Success)
+        if (result.Status != JobEditStatus.Ok)
             throw new McpException(result.Message ?? "The job could not be updated.");
 
         return new McpJobOperationResult(jobId, "Job updated.", null);
@@ -782,7 +782,7 @@ public sealed class JobTools
                 throw new McpException(result.Message ?? "The requested line does not exist.");
             case JobEditStatus.Forbidden:
                 throw new McpException(result.Message ?? "You do not have access to this line.");
-            case JobEditStatus.Invalid:
+            case JobEditStatus.BadRequest:
                 throw new McpException(result.Message ?? "The line could not be changed.");
             default:
                 return new McpJobOperationResult(jobId, successMessage, result.Warning);

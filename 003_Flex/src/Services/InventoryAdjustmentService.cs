@@ -220,7 +220,7 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
             // One row per unit, after the save.
             foreach (var unit in moved)
                 await _changeLog.LogItemChangeAsync(unit, ChangeType.LocationChanged, actor.Id, null, note,
-                    fromLocationId: source.Id, toLocationId: destination.Id);
+                    oldLocationId: source.Id, newLocationId: destination.Id);
         }
         catch (Exception ex)
         {

@@ -84,7 +84,7 @@ namespace Flex.Services
                     // entries are not read after that.
                     var lastChildRelationship = await _context.ItemChangeLogs
                         .Where(log => log.ItemId == id && 
-                                    log.ChangeType == ChangeType.Modified &&
+                                    log.ChangeType == ChangeType.Updated &&
                                     (
                                         // Case 1: Standard format with PreviouslyChildOf
                                         (log.OldValues != null && 
@@ -206,12 +206,12 @@ namespace Flex.Services
                     // prefix parsing below reads back.
                     await _changeLogService.LogItemChangeAsync(
                         item,
-                        ChangeType.Modified,
+                        ChangeType.Updated,
                         actor.Id ?? string.Empty,
                         parentIdSource ?? $"PreviouslyChildOf:{newParentId}|{newParentName}",
                         $"Parent relationship preserved to deleted parent: {newParentId}",
-                        parentItemId: item.ParentItemId,
-                        OriginalParentItemId: null
+                        oldParentId: item.ParentItemId,
+                        newParentId: null
                     );
                     
                     // Keep the parent relationship (already checked)
@@ -232,7 +232,7 @@ namespace Flex.Services
                 {
                     // 1. Find child items that were orphaned when this parent was deleted
                     var orphanedChildLogs = await _context.ItemChangeLogs
-                        .Where(log => log.ChangeType == ChangeType.Modified &&
+                        .Where(log => log.ChangeType == ChangeType.Updated &&
                                     log.OldValues != null && 
                                     (log.OldValues.Contains($"OrphanedByParentDelete:{id}") ||
                                      log.OldValues.Contains($"ParentOrphanedByRestore:{id}") ||
@@ -245,7 +245,7 @@ namespace Flex.Services
                     
                     // 2. Find children that were preserved with their parent relationship intact
                     var parentPreservedChildLogs = await _context.ItemChangeLogs
-                        .Where(log => log.ChangeType == ChangeType.Modified &&
+                        .Where(log => log.ChangeType == ChangeType.Updated &&
                                     log.NewValues != null &&
                                     log.NewValues.Contains($"Parent relationship preserved to deleted parent: {id}"))
                         .ToListAsync();
@@ -334,12 +334,12 @@ namespace Flex.Services
                                 // 6. Log the parent relationship change
                                 await _changeLogService.LogItemChangeAsync(
                                     childItem,
-                                    ChangeType.Modified,
+                                    ChangeType.Updated,
                                     actor.Id ?? string.Empty,
                                     $"Parent: {previousParentName} {(previousParentId.HasValue ? $"(ID: {previousParentId})" : "(None)")}",
                                     $"Parent: {item.Name} (ID: {id}) (Relationship restored)",
-                                    parentItemId: previousParentId,
-                                    OriginalParentItemId: id
+                                    oldParentId: previousParentId,
+                                    newParentId: id
                                 );
                                 
                                 _logger.LogInformation($"Reconnected child item {childItem.Id} ({childItem.Name}) to parent {id} ({item.Name})");
@@ -380,12 +380,12 @@ namespace Flex.Services
                                 // Log relationship restoration
                                 await _changeLogService.LogItemChangeAsync(
                                     child,
-                                    ChangeType.Modified,
+                                    ChangeType.Updated,
                                     actor.Id ?? string.Empty,
                                     $"Parent: None (Orphaned)",
                                     $"Parent: {item.Name} (Restored from DB property)",
-                                    parentItemId: null,
-                                    OriginalParentItemId: item.Id
+                                    oldParentId: null,
+                                    newParentId: item.Id
                                 );
                                 // Clear the Original parent reference
                                 try

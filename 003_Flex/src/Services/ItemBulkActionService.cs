@@ -366,8 +366,8 @@ public partial class ItemBulkActionService : IItemBulkActionService
             // Log parent change if parent was copied
             if (newItem.ParentItemId.HasValue)
             {
-                await _changeLogService.LogItemChangeAsync(newItem, Models.ChangeType.AddedToParent, actor.Id,
-                    newItemParentId: newItem.ParentItemId);
+                await _changeLogService.LogItemChangeAsync(newItem, Models.ChangeType.ParentChanged, actor.Id,
+                    newParentId: newItem.ParentItemId);
             }
 
             // The commit happens only after every copy step and change-log call has succeeded.

@@ -161,7 +161,7 @@ internal sealed class ModulesIndexView : RazorPage<ModulesIndexViewModel>
         {
             WriteLiteral("                            <span class=\"fw-semibold\">Included</span> <span class=\"text-muted\">with your subscription</span>\n");
         }
-        else if (mod.PricingTier == ModulePricingTier.Premium)
+        else if (mod.PricingTier == ModulePricingTier.Enterprise)
         {
             WriteLiteral("                            <span class=\"fw-semibold\">Custom pricing</span> <span class=\"text-muted\">— contact us</span>\n");
         }
