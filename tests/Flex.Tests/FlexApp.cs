@@ -1,8 +1,12 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Flex.Models;
+using Flex.Services;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
 namespace Flex.Tests;
@@ -25,7 +29,7 @@ public sealed class FlexApp : WebApplicationFactory<Program>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseEnvironment("Development");
+        builder.UseEnvironment("Testing");
         builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:RemoteConnection"] = ConnectionString,
@@ -44,6 +48,20 @@ public sealed class FlexApp : WebApplicationFactory<Program>
         var response = await PostFormAsync(client, "/Account/Login", "/Account/Login",
             new() { ["Email"] = email, ["Password"] = password });
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return client;
+    }
+
+    /// <summary>An API key of the first admin's organization with the given permissions, and a client that sends it.</summary>
+    public async Task<HttpClient> ApiClientAsync(params string[] permissions)
+    {
+        using var scope = Services.CreateScope();
+        var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+        var admin = (await users.FindByEmailAsync(AdminEmail))!;
+        var created = await scope.ServiceProvider.GetRequiredService<IApiKeyService>().CreateAsync(
+            admin.OrganizationId, "tests", permissions, FlexRoles.DefaultPermissions["OrganizationAdmin"], admin.Id);
+        Assert.True(created.Succeeded, created.Error);
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", created.Plaintext);
         return client;
     }
 

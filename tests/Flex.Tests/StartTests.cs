@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 
 namespace Flex.Tests;
 
@@ -36,5 +38,34 @@ public class StartTests(FlexApp app)
         var response = await app.Browser().GetAsync("/health");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task An_api_key_reads_me_and_lists_the_mcp_tools()
+    {
+        var client = await app.ApiClientAsync("ViewJobs");
+
+        var me = await client.GetFromJsonAsync<JsonElement>("/api/v1/me");
+        Assert.Equal("My Organization", me.GetProperty("organizationName").GetString());
+        Assert.Contains("ViewJobs", me.GetProperty("permissions").EnumerateArray().Select(p => p.GetString()));
+
+        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        {
+            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method = "tools/list" })
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        var tools = await client.SendAsync(request);
+        Assert.Equal(HttpStatusCode.OK, tools.StatusCode);
+        Assert.Contains("\"tools\"", await tools.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Api_and_mcp_refuse_a_caller_without_a_key()
+    {
+        var client = app.CreateClient();
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/v1/me")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/mcp", JsonContent.Create(new { jsonrpc = "2.0", id = 1, method = "tools/list" }))).StatusCode);
     }
 }

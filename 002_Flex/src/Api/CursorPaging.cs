@@ -9,7 +9,7 @@ public static class CursorPaging
     public const int DefaultLimit = 50;
     public const int MaxLimit = 200;
 
-    private const string IdProperty = nameof(ISyncable.Id);
+    private const string IdProperty = "Id";
     private const string SyncIdProperty = nameof(ISyncable.SyncId);
 
     /// <summary>
@@ -38,7 +38,7 @@ public static class CursorPaging
             // looked up first and then compared.
             int? afterId = await query
                 .Where(e => e.SyncId == afterSyncId)
-                .Select(e => (int?)e.Id)
+                .Select(e => (int?)EF.Property<int>(e, IdProperty))
                 .FirstOrDefaultAsync(ct);
 
             // Unknown cursor: hand the caller back the start rather than an empty set,
@@ -48,13 +48,13 @@ public static class CursorPaging
                 int afterIdValue = afterId.Value;
                 // The value is copied into a local so EF sends a plain parameter instead of
                 // capturing the nullable.
-                filtered = filtered.Where(e => e.Id > afterIdValue);
+                filtered = filtered.Where(e => EF.Property<int>(e, IdProperty) > afterIdValue);
             }
         }
 
         // Reading one row beyond the page size shows whether more rows exist without a separate
         // count query.
-        List<T> page = await filtered.OrderBy(e => e.Id).Take(pageSize + 1).ToListAsync(ct);
+        List<T> page = await filtered.OrderBy(e => EF.Property<int>(e, IdProperty)).Take(pageSize + 1).ToListAsync(ct);
 
         bool hasMore = page.Count > pageSize;
         if (hasMore)

@@ -80,8 +80,8 @@ namespace Flex.Controllers
                 .FirstOrDefaultAsync(os => os.OrganizationId == user.OrganizationId);
 
             // Set inventory and setting flags
-            var opMode = settings?.OperationMode ?? BusinessOperationMode.Goods;
-            viewModel.ShowJobsSections = opMode != BusinessOperationMode.Inventory;
+            var opMode = settings?.OperationMode ?? BusinessOperationMode.Hybrid;
+            viewModel.ShowJobsSections = opMode != BusinessOperationMode.Distributor;
             viewModel.CounterSalesMode = settings?.CounterSalesMode ?? true;
             viewModel.HasInventory = await _context.Items
                 .AnyAsync(i => i.OrganizationId == user.OrganizationId && !i.IsDeleted);
@@ -124,43 +124,42 @@ namespace Flex.Controllers
 
                 viewModel.OpenJobs = await _context.Jobs
                     .Where(j => j.OrganizationId == user.OrganizationId &&
-                               j.Status != JobStatus.Deleted &&
                                (
                                  // ── Not paid yet, or a non-counter-sales job still before completion ──
                                  j.PaymentStatus != "Paid" ||
                                  (!counterSales &&
-                                    (j.Status == JobStatus.Open ||
-                                     j.Status == JobStatus.WaitingForInspection ||
-                                     j.Status == JobStatus.Estimate ||
-                                     j.Status == JobStatus.AwaitingApproval ||
+                                    (j.Status == JobStatus.Draft ||
+                                     j.Status == JobStatus.InspectionInProgress ||
+                                     j.Status == JobStatus.Estimated ||
+                                     j.Status == JobStatus.AwaitingOptionSelection ||
                                      j.Status == JobStatus.Scheduled ||
                                      j.Status == JobStatus.InProgress)) ||
                                  // ── OR an included job item not yet on a finalized invoice ──────
-                                 j.Items.Any(i => i.Status != JobItemStatus.Excluded &&
+                                 j.Items.Any(i => i.Status != JobItemStatus.Cancelled &&
                                      !_context.InvoiceLineItems.Any(li =>
                                          // Match by local id OR by sync id
                                          (li.JobItemId == (int?)i.Id ||
                                           (i.SyncId != Guid.Empty && li.JobItemSyncId == (Guid?)i.SyncId)) &&
                                          li.Invoice!.Status != InvoiceStatus.Draft &&
-                                         li.Invoice!.Status != InvoiceStatus.Deleted)) ||
+                                         li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                                  // ── OR labor / custom charges not yet on a finalized invoice ────
                                  ((j.LaborItems.Any(l =>
                                        !_context.InvoiceLineItems.Any(li =>
                                            li.LaborItemSyncId == (Guid?)l.SyncId &&
                                            li.Invoice!.Status != InvoiceStatus.Draft &&
-                                           li.Invoice!.Status != InvoiceStatus.Deleted)) ||
+                                           li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                                    j.CustomCharges.Any(c =>
                                        !_context.InvoiceLineItems.Any(li =>
                                            li.CustomChargeSyncId == (Guid?)c.SyncId &&
                                            li.Invoice!.Status != InvoiceStatus.Draft &&
-                                           li.Invoice!.Status != InvoiceStatus.Deleted))) &&
+                                           li.Invoice!.Status != InvoiceStatus.Cancelled))) &&
                                   // ...unless the job's invoices hold labor/charge lines without a sync id
                                   !_context.InvoiceLineItems.Any(li =>
                                       li.Invoice!.JobId == j.Id &&
                                       li.Invoice!.Status != InvoiceStatus.Draft &&
-                                      li.Invoice!.Status != InvoiceStatus.Deleted &&
+                                      li.Invoice!.Status != InvoiceStatus.Cancelled &&
                                       (li.ItemType == InvoiceLineItemType.Labor ||
-                                       li.ItemType == InvoiceLineItemType.CustomCharge) &&
+                                       li.ItemType == InvoiceLineItemType.Other) &&
                                       li.LaborItemSyncId == null &&
                                       li.CustomChargeSyncId == null))
                                ))
@@ -177,44 +176,44 @@ namespace Flex.Controllers
                         PaymentStatus = j.PaymentStatus,
                         ScheduledDate = j.ScheduledDate,
                         ChecklistCompleted = j.PreInspection != null
-                            ? (bool?)(j.PreInspection.Status == Models.EstimatePreInspectionStatus.Submitted)
+                            ? (bool?)(j.PreInspection.Status == InspectionCompletionStatus.Completed)
                             : null,
                         HasAnyCharges = j.Items.Any() || j.LaborItems.Any() || j.CustomCharges.Any(),
                         HasAnyInvoices = j.Invoices.Any(),
-                        HasFinalizedInvoices = j.Invoices.Any(i => i.Status != Models.InvoiceStatus.Draft && i.Status != Models.InvoiceStatus.Deleted),
+                        HasFinalizedInvoices = j.Invoices.Any(i => i.Status != Models.InvoiceStatus.Draft && i.Status != Models.InvoiceStatus.Cancelled),
                         HasDraftInvoice = j.Invoices.Any(i => i.Status == Models.InvoiceStatus.Draft),
                         HasUnbilledLines =
                             // Job-level charges not yet tied to a finalized invoice line.
                             // Job items match by local id or sync id; labor and custom charges match
                             // by sync id, unless the job's invoices hold labor/charge lines without one.
-                            j.Items.Any(i => i.Status != JobItemStatus.Excluded &&
+                            j.Items.Any(i => i.Status != JobItemStatus.Cancelled &&
                                 !_context.InvoiceLineItems.Any(li =>
                                     (li.JobItemId == (int?)i.Id ||
                                      (i.SyncId != Guid.Empty && li.JobItemSyncId == (Guid?)i.SyncId)) &&
                                     li.Invoice!.Status != InvoiceStatus.Draft &&
-                                    li.Invoice!.Status != InvoiceStatus.Deleted)) ||
+                                    li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                             ((j.LaborItems.Any(l =>
                                   !_context.InvoiceLineItems.Any(li =>
                                       li.LaborItemSyncId == (Guid?)l.SyncId &&
                                       li.Invoice!.Status != InvoiceStatus.Draft &&
-                                      li.Invoice!.Status != InvoiceStatus.Deleted)) ||
+                                      li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                               j.CustomCharges.Any(c =>
                                   !_context.InvoiceLineItems.Any(li =>
                                       li.CustomChargeSyncId == (Guid?)c.SyncId &&
                                       li.Invoice!.Status != InvoiceStatus.Draft &&
-                                      li.Invoice!.Status != InvoiceStatus.Deleted))) &&
+                                      li.Invoice!.Status != InvoiceStatus.Cancelled))) &&
                              !_context.InvoiceLineItems.Any(li =>
                                  li.Invoice!.JobId == j.Id &&
                                  li.Invoice!.Status != InvoiceStatus.Draft &&
-                                 li.Invoice!.Status != InvoiceStatus.Deleted &&
+                                 li.Invoice!.Status != InvoiceStatus.Cancelled &&
                                  (li.ItemType == InvoiceLineItemType.Labor ||
-                                  li.ItemType == InvoiceLineItemType.CustomCharge) &&
+                                  li.ItemType == InvoiceLineItemType.Other) &&
                                  li.LaborItemSyncId == null &&
                                  li.CustomChargeSyncId == null)),
                         FirstUnpaidInvoiceId = j.Invoices
                             .Where(i => i.Status != InvoiceStatus.Draft &&
-                                i.Status != InvoiceStatus.Deleted &&
-                                i.Status != InvoiceStatus.Void &&
+                                i.Status != InvoiceStatus.Cancelled &&
+                                i.Status != InvoiceStatus.Consolidated &&
                                 i.Status != InvoiceStatus.Paid)
                             .OrderBy(i => i.Id)
                             .Select(i => (int?)i.Id)
@@ -272,31 +271,31 @@ namespace Flex.Controllers
                 var hasAccess = false;
                 switch (notification.Type)
                 {
-                    case NotificationType.TransferThresholdExceeded:
-                    case NotificationType.TransferActivity:
+                    case NotificationType.TransferApprovalNeeded:
+                    case NotificationType.TransferInProgress:
                         var transferPermission = await _authorizationService.AuthorizeAsync(User, "ManageTransfers");
                         hasAccess = transferPermission.Succeeded;
                         break;
-                    case NotificationType.JobLaborExceeded:
-                    case NotificationType.JobStatusChange:
+                    case NotificationType.JobInProgress:
+                    case NotificationType.JobScheduled:
                         var jobPermission = await _authorizationService.AuthorizeAsync(User, "ViewJobs");
                         hasAccess = jobPermission.Succeeded;
                         break;
-                    case NotificationType.PaymentLinkSent:
-                    case NotificationType.InvoiceMarkedPaid:
+                    case NotificationType.PaymentDue:
+                    case NotificationType.PaymentOverdue:
                         var invoicePermission = await _authorizationService.AuthorizeAsync(User, "ViewInvoices");
                         hasAccess = invoicePermission.Succeeded;
                         break;
-                    case NotificationType.PurchaseOrderDue:
+                    case NotificationType.ShipmentDeliveryToday:
                         var poPermission = await _authorizationService.AuthorizeAsync(User, "ViewInventory");
                         hasAccess = poPermission.Succeeded;
                         break;
-                    case NotificationType.OutOfStockInventory:
+                    case NotificationType.LowStock:
                         var oosPermission = await _authorizationService.AuthorizeAsync(User, "ViewInventory");
                         hasAccess = oosPermission.Succeeded;
                         break;
                     case NotificationType.General:
-                    case NotificationType.Repair:
+                    case NotificationType.SystemAlert:
                         hasAccess = true;
                         break;
                 }
@@ -331,27 +330,27 @@ namespace Flex.Controllers
             var hasPermission = false;
             switch (notification.Type)
             {
-                case NotificationType.TransferThresholdExceeded:
-                case NotificationType.TransferActivity:
+                case NotificationType.TransferApprovalNeeded:
+                case NotificationType.TransferInProgress:
                     var transferPermission = await _authorizationService.AuthorizeAsync(User, "ManageTransfers");
                     hasPermission = transferPermission.Succeeded;
                     break;
-                case NotificationType.JobLaborExceeded:
-                case NotificationType.JobStatusChange:
+                case NotificationType.JobInProgress:
+                case NotificationType.JobScheduled:
                     var jobPermission = await _authorizationService.AuthorizeAsync(User, "ViewJobs");
                     hasPermission = jobPermission.Succeeded;
                     break;
-                case NotificationType.PaymentLinkSent:
-                case NotificationType.InvoiceMarkedPaid:
+                case NotificationType.PaymentDue:
+                case NotificationType.PaymentOverdue:
                     var invoicePermission = await _authorizationService.AuthorizeAsync(User, "ViewInvoices");
                     hasPermission = invoicePermission.Succeeded;
                     break;
-                case NotificationType.PurchaseOrderDue:
+                case NotificationType.ShipmentDeliveryToday:
                     var poPermission = await _authorizationService.AuthorizeAsync(User, "ViewInventory");
                     hasPermission = poPermission.Succeeded;
                     break;
                 case NotificationType.General:
-                case NotificationType.Repair:
+                case NotificationType.SystemAlert:
                     hasPermission = true;
                     break;
             }
@@ -428,14 +427,14 @@ namespace Flex.Controllers
 
             var (message, color) = j.Status switch
             {
-                JobStatus.Open => !j.HasAnyCharges
+                JobStatus.Draft => !j.HasAnyCharges
                     ? ("Add charges to the estimate", "text-danger")
                     : counterSales
                         ? ("Publish to take payment or add/remove charges", "dash-step-mid")
                         : ("Publish the estimate", "dash-step-mid"),
-                JobStatus.WaitingForInspection => ("Finish the inspection checklist", "text-danger"),
-                JobStatus.AwaitingApproval => ("Customer needs to select an option", "dash-step-mid"),
-                JobStatus.Estimate => counterSales
+                JobStatus.InspectionInProgress => ("Finish the inspection checklist", "text-danger"),
+                JobStatus.AwaitingOptionSelection => ("Customer needs to select an option", "dash-step-mid"),
+                JobStatus.Estimated => counterSales
                     ? ("Awaiting next step", "dash-step-mid")
                     : ("Schedule, transfer items, or complete the job", "dash-step-mid"),
                 JobStatus.Scheduled => !j.HasAnyCharges
@@ -447,10 +446,9 @@ namespace Flex.Controllers
                     ? ("Add charges to complete the job", "text-danger")
                     : ("Complete outstanding tasks to finish", "dash-step-mid"),
                 JobStatus.Completed => ("Generate an invoice to bill the customer", "text-success"),
-                JobStatus.InvoiceSent => j.PaymentStatus == "Partial"
+                JobStatus.Invoiced => j.PaymentStatus == "Partial"
                     ? ("Partial payment received — collect the balance", "text-success")
                     : ("Invoice sent — awaiting payment", "text-success"),
-                JobStatus.PaymentOverdue => ("Payment overdue — collect the balance", "text-success"),
                 _ => ("", "text-muted")
             };
             j.NextStepsColor = color;
@@ -461,15 +459,13 @@ namespace Flex.Controllers
         {
             return updateType switch
             {
-                JobUpdateType.Complete => "fa-check-circle",
-                JobUpdateType.Exception => "fa-exclamation-triangle",
-                JobUpdateType.Customer => "fa-user-comment",
-                JobUpdateType.Rework => "fa-file-alt",
-                JobUpdateType.Status => "fa-clock",
-                JobUpdateType.Completion => "fa-flag-checkered",
-                JobUpdateType.Transfer => "fa-exchange-alt",
-                JobUpdateType.Scheduling => "fa-calendar-alt",
-                JobUpdateType.Charges => "fa-box",
+                JobUpdateType.Issue => "fa-exclamation-triangle",
+                JobUpdateType.CustomerRequest => "fa-user-comment",
+                JobUpdateType.ChangeOrder => "fa-file-alt",
+                JobUpdateType.StatusChange => "fa-clock",
+                JobUpdateType.CompletionNote => "fa-flag-checkered",
+                JobUpdateType.ScheduleChange => "fa-calendar-alt",
+                JobUpdateType.MaterialNote => "fa-box",
                 _ => "fa-comment"
             };
         }
@@ -478,14 +474,12 @@ namespace Flex.Controllers
         {
             return updateType switch
             {
-                JobUpdateType.Complete => "text-success",
-                JobUpdateType.Exception => "text-danger",
-                JobUpdateType.Customer => "text-info",
-                JobUpdateType.Rework => "text-warning",
-                JobUpdateType.Status => "text-danger",
-                JobUpdateType.Completion => "text-success",
-                JobUpdateType.Transfer => "text-primary",
-                JobUpdateType.Scheduling => "text-warning",
+                JobUpdateType.Issue => "text-danger",
+                JobUpdateType.CustomerRequest => "text-info",
+                JobUpdateType.ChangeOrder => "text-warning",
+                JobUpdateType.StatusChange => "text-danger",
+                JobUpdateType.CompletionNote => "text-success",
+                JobUpdateType.ScheduleChange => "text-warning",
                 _ => "text-secondary"
             };
         }

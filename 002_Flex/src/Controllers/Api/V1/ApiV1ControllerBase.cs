@@ -269,26 +269,26 @@ public abstract class ApiV1ControllerBase : ControllerBase
     {
         switch (result.Outcome)
         {
-            // The guard matters: a Created outcome with no invoice falls through to the next case
+            // The guard matters: a Success outcome with no invoice falls through to the next case
             // and answers 500 rather than a 201 with an empty body.
-            case CreateFromJobOutcome.Created when result.Invoice is not null:
+            case CreateFromJobOutcome.Success when result.Invoice is not null:
                 return CreatedResult(map(result.Invoice), location);
 
-            case CreateFromJobOutcome.Created:
+            case CreateFromJobOutcome.Success:
                 return ServerErrorProblem();
 
-            case CreateFromJobOutcome.NotFound:
+            case CreateFromJobOutcome.JobNotFound:
                 return NotFoundProblem("The requested job does not exist.");
 
-            case CreateFromJobOutcome.InvalidState:
+            case CreateFromJobOutcome.GenerationBlocked:
                 return ConflictProblem(result.Message ?? "This job cannot be invoiced in its current state.");
 
             // DraftExists and DuplicateNumber are both 409, but they differ in detail so a client
             // can tell a pending draft from a number clash.
-            case CreateFromJobOutcome.DraftExists:
+            case CreateFromJobOutcome.PendingDraftExists:
                 return ConflictProblem(result.Message ?? "A draft invoice for this job is already pending.");
 
-            case CreateFromJobOutcome.DuplicateNumber:
+            case CreateFromJobOutcome.InvoiceNumberExists:
                 return ConflictProblem(result.Message ?? "An invoice with that number already exists.");
 
             // NothingToBill is a 422, not a 409: the request is well formed, but the job has no
@@ -311,11 +311,11 @@ public abstract class ApiV1ControllerBase : ControllerBase
     {
         switch (result.Outcome)
         {
-            case CreateStandaloneOutcome.Created when result.Invoice is not null:
+            case CreateStandaloneOutcome.Success when result.Invoice is not null:
                 return CreatedResult(map(result.Invoice), location);
 
-            // Same guard as the job case: Created without an invoice is a 500.
-            case CreateStandaloneOutcome.Created:
+            // Same guard as the job case: Success without an invoice is a 500.
+            case CreateStandaloneOutcome.Success:
                 return ServerErrorProblem();
 
             // The customerId leg of the UnprocessableEntity shape, singular.
@@ -336,22 +336,22 @@ public abstract class ApiV1ControllerBase : ControllerBase
     {
         switch (result.Outcome)
         {
-            case RecordPaymentOutcome.Recorded when result.Invoice is not null:
+            case RecordPaymentOutcome.Success when result.Invoice is not null:
                 return Ok(map(result.Invoice));
 
-            // Recorded without an invoice falls here and answers 500.
-            case RecordPaymentOutcome.Recorded:
+            // Success without an invoice falls here and answers 500.
+            case RecordPaymentOutcome.Success:
                 return ServerErrorProblem();
 
-            case RecordPaymentOutcome.NotFound:
+            case RecordPaymentOutcome.InvoiceNotFound:
                 return NotFoundProblem("The requested invoice does not exist.");
 
             // Member and draft invoices are state conflicts (409); overpayment and bad fields are
             // 422.
-            case RecordPaymentOutcome.MemberInvoice:
+            case RecordPaymentOutcome.Consolidated:
                 return ConflictProblem(result.Message ?? "Payments are recorded on the consolidated invoice, not on its members.");
 
-            case RecordPaymentOutcome.DraftInvoice:
+            case RecordPaymentOutcome.Draft:
                 return ConflictProblem(result.Message ?? "Payments cannot be recorded on a draft invoice.");
 
             // The validation errors keyed by field; the message stands in when
@@ -374,7 +374,7 @@ public abstract class ApiV1ControllerBase : ControllerBase
 
                 return ValidationProblem(statusCode: StatusCodes.Status422UnprocessableEntity, modelStateDictionary: errors);
 
-            case RecordPaymentOutcome.ExceedsBalance:
+            case RecordPaymentOutcome.Overpayment:
                 return UnprocessableProblem(result.Message ?? "The payment exceeds the balance due.");
 
             default:
@@ -396,8 +396,8 @@ public abstract class ApiV1ControllerBase : ControllerBase
     {
         switch (result.Outcome)
         {
-            case CustomerWriteOutcome.Saved:
-                // Saved without a customer answers 500, so neither map nor locationOf is ever
+            case CustomerWriteOutcome.Success:
+                // Success without a customer answers 500, so neither map nor locationOf is ever
                 // handed null.
                 if (result.Customer is null)
                 {
@@ -429,7 +429,7 @@ public abstract class ApiV1ControllerBase : ControllerBase
 
                 return ValidationProblem(statusCode: StatusCodes.Status422UnprocessableEntity, modelStateDictionary: errors);
 
-            case CustomerWriteOutcome.Conflict:
+            case CustomerWriteOutcome.ConcurrencyConflict:
                 // The 409 here means a concurrent modification, while a stale If-Match on an ETag
                 // is answered with 412 through PreconditionFailedProblem.
                 return ConflictProblem(result.Message ?? "The customer was modified by another user. Reload and try again.");
