@@ -20,12 +20,12 @@ public sealed class FlexApp : WebApplicationFactory<Program>
     public const string AdminEmail = "admin@flex.test";
     public const string AdminPassword = "Admin#2026test";
 
-    private static readonly string Server =
+    private static readonly string PostgresServer =
         Environment.GetEnvironmentVariable("FLEX_TEST_PG") ?? "Host=localhost;Port=5432;Username=flex;Password=flex";
 
     public string Database { get; } = "flex_test_" + Guid.NewGuid().ToString("N")[..12];
 
-    public string ConnectionString => $"{Server};Database={Database}";
+    public string ConnectionString => $"{PostgresServer};Database={Database}";
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -79,7 +79,7 @@ public sealed class FlexApp : WebApplicationFactory<Program>
         base.Dispose(disposing);
         if (!disposing) return;
         NpgsqlConnection.ClearAllPools();
-        using var connection = new NpgsqlConnection($"{Server};Database=postgres");
+        using var connection = new NpgsqlConnection($"{PostgresServer};Database=postgres");
         connection.Open();
         using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{Database}\" WITH (FORCE)", connection);
         drop.ExecuteNonQuery();
