@@ -77,13 +77,10 @@ services.AddScoped<IOrgTwoFactorPolicy, OrgTwoFactorPolicy>();
 services.AddControllersWithViews(options => options.AddCsvListFormat());
 services.AddFlexApiDocs();
 services.AddFlexApiRateLimiting(configuration);
-services.AddSingleton(new FlexApiRateLimitState(
-    configuration.GetValue<int?>("Api:RateLimit:DefaultPerKeyPerMinute") ?? FlexApiRateLimitingExtensions.DefaultPerKeyPerMinute,
-    configuration.GetValue<int?>("Api:RateLimit:AnonymousPerMinute") ?? FlexApiRateLimitingExtensions.DefaultAnonymousPerMinute));
 
 // The code's own registrations.
-services.AddMemoryCache();
-services.AddSingleton<ApiKeyCache>();
+services.AddFlexApiServices();
+services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
@@ -92,6 +89,11 @@ services.AddMcpServer()
     .WithToolsFromAssembly()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
+
+// Background work: webhook deliveries, queued automations, log retention.
+services.AddHostedService<WebhookDeliveryService>();
+services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
+services.AddHostedService<ApiRequestLogRetentionService>();
 
 // Every other interface the code resolves, with its one implementation.
 AddSingleImplementations(services, typeof(Program).Assembly);
@@ -112,6 +114,7 @@ app.UseRouting();
 app.UseSession();
 app.UseAuthentication();
 app.UseApiKeyPrincipal();
+app.UseMiddleware<ApiRequestLogMiddleware>();
 app.UseAppDevicePrincipal();
 app.UseBillingStatusGate();
 app.UseRateLimiter();

@@ -88,7 +88,7 @@ public class BillingController : Controller
         // Only active, non-deleted modules are loaded. Zero-priced ones are dropped further down,
         // so free modules never appear as lines or in the estimate.
         var moduleLines = await _context.OrganizationModules.AsNoTracking()
-            .Where(m => m.OrganizationId == org.Id && !m.IsDeleted && (int)m.Status == (int)ModuleStatus.Active)
+            .Where(m => m.OrganizationId == org.Id && !m.IsDeleted && m.Status == ModuleActivationStatus.Active)
             .Select(m => new { m.ModuleKey, m.MonthlyPrice })
             .ToListAsync();
 

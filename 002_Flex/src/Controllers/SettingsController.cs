@@ -166,8 +166,8 @@ namespace Flex.Controllers
                 _context.OrganizationSettings.Add(settings);
             }
 
-            // Update business operations settings (operation mode is fixed to Flex)
-            settings.OperationMode = BusinessOperationMode.Flex;
+            // Update business operations settings (operation mode is fixed to Hybrid, the all-in-one mode)
+            settings.OperationMode = BusinessOperationMode.Hybrid;
             settings.ShowJobsMenu = true;
             settings.ShowSalesOrdersMenu = false;
             settings.AllowNegativeInventory = allowNegativeInventory;

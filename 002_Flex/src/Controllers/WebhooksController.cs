@@ -220,7 +220,7 @@ namespace Flex.Controllers
                     SalesOrderId = entityInfo.SalesOrderId,
                     CustomerId = entityInfo.CustomerId,
                     OrganizationId = entityInfo.OrganizationId,
-                    ProcessedById = "square-webhook",
+                    ProcessedById = null, // no user took this payment (the column is a key to AspNetUsers)
                     Notes = $"Payment via Square payment link. Order: {orderId}"
                 };
 
@@ -274,7 +274,7 @@ namespace Flex.Controllers
                         }
                         else if (invoice.AmountPaid > 0)
                         {
-                            invoice.Status = InvoiceStatus.Partial;
+                            invoice.Status = InvoiceStatus.PartiallyPaid;
                             if (invoice.Job != null)
                                 invoice.Job.PaymentStatus = "Partial";
                         }

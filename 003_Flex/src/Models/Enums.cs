@@ -733,7 +733,8 @@ public enum TransactionType
     Deposit = 1, // For mobile billing - deposit upfront
     BalancePayment = 2, // For mobile billing - remaining balance
     PartialPayment = 3, // Customer-chosen amount
-    Refund = 4
+    Refund = 4,
+    Manual = 5 // Recorded from a Square webhook for a payment made outside Flex's own checkout
 }
 
 public enum TransferItemStatus

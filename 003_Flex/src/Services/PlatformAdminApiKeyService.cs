@@ -168,6 +168,20 @@ public sealed partial class PlatformAdminApiKeyService : IPlatformAdminApiKeySer
             .OrderByDescending(k => k.CreatedUtc)
             .ToListAsync(ct);
 
+    /// <summary>
+    /// Writes the key's last use straight to its row, at most once per <see cref="LastUsedStampInterval"/>,
+    /// without the change tracker.
+    /// </summary>
+    private async Task StampLastUsedAsync(int id, DateTime? lastUsedUtc, CancellationToken ct)
+    {
+        var now = UtcNow;
+        if (lastUsedUtc is { } last && now - last < LastUsedStampInterval)
+            return;
+        await _context.PlatformAdminApiKeys
+            .Where(k => k.Id == id)
+            .ExecuteUpdateAsync(s => s.SetProperty(k => k.LastUsedUtc, now), ct);
+    }
+
     public static string GeneratePlaintext()
     {
         var sb = new StringBuilder("flx_admin_", "flx_admin_".Length + 32);

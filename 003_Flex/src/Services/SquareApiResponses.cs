@@ -54,6 +54,9 @@ namespace Flex.Services
 
         [JsonPropertyName("url")]
         public string Url { get; set; } = string.Empty;
+
+        [JsonPropertyName("order_id")]
+        public string? OrderId { get; set; }
     }
 
     public class SquareLocationResponse

@@ -633,7 +633,9 @@ namespace Flex.Services
                 return new PaymentLinkResult
                 {
                     Success = true,
-                    PaymentLinkId = squareResponse.PaymentLink.Id,
+                    // The link's order id: Square's payment webhooks name the order, and the
+                    // webhook finds the invoice, job or sales order by this stored value.
+                    PaymentLinkId = squareResponse.PaymentLink.OrderId,
                     PaymentLinkUrl = squareResponse.PaymentLink.Url
                 };
             }

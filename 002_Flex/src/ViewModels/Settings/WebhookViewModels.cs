@@ -65,3 +65,10 @@ public class WebhookDeliveryItemViewModel
     public DateTime CreatedUtc { get; set; }
     public DateTime? DeliveredUtc { get; set; }
 }
+
+/// <summary>The one-time display of a new subscription's signing secret.</summary>
+public class WebhookCreatedViewModel
+{
+    public string Url { get; set; } = string.Empty;
+    public string Secret { get; set; } = string.Empty;
+}

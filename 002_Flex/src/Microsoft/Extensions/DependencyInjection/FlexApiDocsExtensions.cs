@@ -129,6 +129,7 @@ public static class FlexApiDocsExtensions
         options.SupportNonNullableReferenceTypes();
         options.DescribeAllParametersInCamelCase();
         options.DocumentFilter<LowercasePathsDocumentFilter>();
+        options.DocumentFilter<Flex.Api.Docs.WebhooksDocumentFilter>();
         options.SchemaFilter<EnumAsStringSchemaFilter>();
         options.SchemaFilter<ProblemDetailsSchemaFilter>();
 

@@ -27,35 +27,16 @@ public static class FlexApiRateLimitingExtensions
         var perOrg = Positive(section.GetValue<int?>("PerOrgPerMinute"), DefaultPerOrgPerMinute);
         var anonymous = Positive(section.GetValue<int?>("AnonymousPerMinute"), DefaultAnonymousPerMinute);
 
+        var state = new Flex.Api.FlexApiRateLimitState(perKeyDefault, anonymous);
+        services.AddSingleton(state);
+
         services.AddRateLimiter(options =>
         {
             options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
 
-            var perKey = PartitionedRateLimiter.Create<HttpContext, string>(context =>
-            {
-                // Only API calls (the /api/v1/... controllers and the /mcp endpoint).
-                if (!IsApi(context))
-                {
-                    return RateLimitPartition.GetNoLimiter("none");
-                }
-
-                // Set by the API key handler; absent on anonymous calls, which drop to per-IP
-                // limiting.
-                var keyId = context.User.FindFirst("ApiKeyId")?.Value;
-                if (!string.IsNullOrEmpty(keyId))
-                {
-                    // Key the limiter by both the key id and the resolved limit, so
-                    // raising or lowering a key's limit takes effect on its next call.
-                    var limit = int.TryParse(context.User.FindFirst("ApiKeyRateLimitPerMinute")?.Value, out var configured) && configured > 0 ? configured : perKeyDefault;
-                    // e.g. key 7 at 120/min uses "key:7:120"; changing to 300 starts a fresh
-                    // "key:7:300" window, so counts are not carried over.
-                    return RateLimitPartition.GetFixedWindowLimiter($"key:{keyId}:{limit}", _ => Window(limit));
-                }
-
-                // Calls with no remote address share one "unknown" bucket.
-                var ip = context.Connection.RemoteIpAddress?.ToString() ?? "unknown";
-                return RateLimitPartition.GetFixedWindowLimiter($"ip:{ip}", _ => Window(anonymous));
-            });
+            // The per-key (or per-IP) buckets live in FlexApiRateLimitState, which also reports
+            // them in the X-RateLimit-* headers, so the headers show what this limiter counts.
+            var perKey = state.PerKey;
 
             var perOrgLimiter = PartitionedRateLimiter.Create<HttpContext, string>(context =>
             {
