@@ -87,6 +87,9 @@ services.AddSingleton<ApiKeyCache>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddScoped<ApiActor>();
+services.AddFlexPurchasingServices();
+services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

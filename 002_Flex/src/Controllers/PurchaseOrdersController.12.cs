@@ -4,7 +4,6 @@ using Flex.Models;
 using Markdig;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
-using Flex.Utilities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -106,7 +105,7 @@ public partial class PurchaseOrdersController : Controller
                 }
                 if (poItem.UnitPrice != null)
                 {
-                    item.Properties.Add(new ItemProperty { PropertyName = "Cost", PropertyValue = poItem.UnitPrice.Value.ToString("F2"), DataType = PropertyDataType.Decimal });
+                    item.Properties.Add(new ItemProperty { PropertyName = "Cost", PropertyValue = poItem.UnitPrice.Value.ToString("F2"), DataType = PropertyDataType.Number });
                 }
                 if (shipment != null)
                 {

@@ -139,8 +139,8 @@ public partial class PurchaseOrdersController : Controller
             {
                 id = vbt.BundleTemplateId,
                 name = vbt.BundleTemplate!.Name,
-                vendorSku = vbt.VendorSku,
-                costPrice = vbt.CostPrice
+                vendorSku = vbt.VendorPartNumber,
+                costPrice = vbt.VendorPrice
             })
             .ToListAsync();
 
@@ -226,7 +226,7 @@ public partial class PurchaseOrdersController : Controller
         if (!string.IsNullOrWhiteSpace(search))
         {
             query = query.Where(it => it.Name.Contains(search) || 
-                                      (it.SKU != null && it.SKU.Contains(search)));
+                                      (it.VendorPartNumber != null && it.VendorPartNumber.Contains(search)));
         }
 
         // If editing an existing PO, exclude templates that are already added
@@ -247,9 +247,9 @@ public partial class PurchaseOrdersController : Controller
             {
                 id = it.Id,
                 name = it.Name,
-                sku = it.SKU,
+                sku = it.VendorPartNumber,
                 categoryName = it.Category != null ? it.Category.Name : null,
-                uom = it.UnitOfMeasure,
+                uom = it.UnitName,
                 properties = it.Properties.ToList()
             })
             .ToListAsync();
@@ -297,50 +297,6 @@ public partial class PurchaseOrdersController : Controller
             }
         }
         return null;
-    }
-
-    [HttpGet]
-    public async Task<IActionResult> GetBundleTemplates(string? search, int? purchaseOrderId = null)
-    {
-        var user = await _userManager.GetUserAsync(User);
-        if (user == null)
-            return Json(new List<object>());
-
-        var query = _context.BundleTemplates
-            .Include(bt => bt.Category)
-            .Where(bt => bt.OrganizationId == user.OrganizationId);
-
-        if (!string.IsNullOrWhiteSpace(search))
-        {
-            query = query.Where(bt => bt.Name.Contains(search) || 
-                                      (bt.SKU != null && bt.SKU.Contains(search)));
-        }
-
-        // If editing an existing PO, exclude bundles that are already added
-        if (purchaseOrderId.HasValue)
-        {
-            var existingBundleIds = await _context.PurchaseOrderItems
-                .Where(i => i.PurchaseOrderId == purchaseOrderId.Value && i.BundleTemplateId != null)
-                .Select(i => i.BundleTemplateId!.Value)
-                .ToListAsync();
-
-            query = query.Where(bt => !existingBundleIds.Contains(bt.Id));
-        }
-
-        var bundles = await query
-            .OrderBy(bt => bt.Name)
-            .Take(20)
-            .Select(bt => new
-            {
-                id = bt.Id,
-                name = bt.Name,
-                sku = bt.SKU,
-                categoryName = bt.Category != null ? bt.Category.Name : null,
-                unitPrice = (decimal?)null
-            })
-            .ToListAsync();
-
-        return Json(bundles);
     }
 
     [HttpPost]
@@ -399,12 +355,12 @@ public partial class PurchaseOrdersController : Controller
             ItemTemplateId = model.ItemTemplateId,
             BundleTemplateId = model.BundleTemplateId,
             Description = model.Description,
-            SKU = model.SKU,
+            VendorPartNumber = model.SKU,
             CategoryName = model.CategoryName,
             QuantityOrdered = model.QuantityOrdered,
             UnitOfMeasure = model.UnitOfMeasure,
             UnitCost = model.UnitCost,
-            ExtendedCost = model.QuantityOrdered * model.UnitCost,
+            LineTotal = model.QuantityOrdered * model.UnitCost,
             UnitPrice = model.UnitPrice,
             CreatedById = user.Id
         };
@@ -414,7 +370,7 @@ public partial class PurchaseOrdersController : Controller
         // Update PO total
         purchaseOrder.TotalCost = await _context.PurchaseOrderItems
             .Where(i => i.PurchaseOrderId == model.PurchaseOrderId)
-            .SumAsync(i => i.ExtendedCost) + item.ExtendedCost;
+            .SumAsync(i => i.LineTotal) + item.LineTotal;
         
         await _context.SaveChangesAsync();
 
@@ -423,12 +379,12 @@ public partial class PurchaseOrdersController : Controller
             item = new {
                 id = item.Id,
                 description = item.Description,
-                sku = item.SKU,
+                sku = item.VendorPartNumber,
                 categoryName = item.CategoryName,
                 quantityOrdered = item.QuantityOrdered,
                 unitOfMeasure = item.UnitOfMeasure,
                 unitCost = item.UnitCost,
-                extendedCost = item.ExtendedCost,
+                extendedCost = item.LineTotal,
                 unitPrice = item.UnitPrice,
                 itemTemplateId = item.ItemTemplateId,
                 bundleTemplateId = item.BundleTemplateId

@@ -129,14 +129,14 @@ public partial class PurchaseOrdersController : Controller
 
         // Orders that are Completed or PartiallyReceived are never soft-deleted, whatever
         // cancelShipments says.
-        if (purchaseOrder.Status == PurchaseOrderStatus.Completed || purchaseOrder.Status == PurchaseOrderStatus.PartiallyReceived)
+        if (purchaseOrder.Status == PurchaseOrderStatus.Received || purchaseOrder.Status == PurchaseOrderStatus.PartialReceived)
         {
             return Json(new { success = false, error = "Cannot delete orders that have been received" });
         }
 
         // Check if there are active shipments
         bool hasActiveShipments = purchaseOrder.Shipments.Any(s => 
-            s.Status != ShipmentStatus.Received && 
+            s.Status != ShipmentStatus.Delivered && 
             s.Status != ShipmentStatus.Cancelled &&
             s.Status != ShipmentStatus.Returned);
 
@@ -156,7 +156,7 @@ public partial class PurchaseOrdersController : Controller
             // active are the ones cancelled. Received, Cancelled and Returned shipments keep their
             // state and are not soft-deleted.
             foreach (var shipment in purchaseOrder.Shipments.Where(s => 
-                s.Status != ShipmentStatus.Received && 
+                s.Status != ShipmentStatus.Delivered && 
                 s.Status != ShipmentStatus.Cancelled &&
                 s.Status != ShipmentStatus.Returned))
             {
@@ -222,7 +222,7 @@ public partial class PurchaseOrdersController : Controller
                 item.QuantityShipped = item.QuantityOrdered;
             }
         }
-        else if (status == ShipmentStatus.Received && oldStatus != ShipmentStatus.Received)
+        else if (status == ShipmentStatus.Delivered && oldStatus != ShipmentStatus.Delivered)
         {
             // Auto-set delivery date when received
             shipment.ActualDeliveryDate = DateTime.UtcNow;
@@ -261,7 +261,7 @@ public partial class PurchaseOrdersController : Controller
 
         // Only update purchase order status if not going to Received
         // (Received status is already set above)
-        if (status != ShipmentStatus.Received)
+        if (status != ShipmentStatus.Delivered)
         {
             // Skipped for Received so the explicit Received order status set above is not
             // recomputed and overwritten.

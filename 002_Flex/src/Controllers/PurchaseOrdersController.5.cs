@@ -1,10 +1,7 @@
 using System.Text.Json;
 using Flex.Data;
 using Flex.Models;
-using Flex.Services.Logos;
-using Flex.Services.Storage;
 using Flex.Services;
-using Flex.Utilities;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -48,14 +45,14 @@ public partial class PurchaseOrdersController : Controller
             var oldStatus = shipment.Status;
             shipment.Status = (ShipmentStatus)request.Status.Value;
 
-            if (shipment.Status == ShipmentStatus.Received && oldStatus != ShipmentStatus.Received)
+            if (shipment.Status == ShipmentStatus.Delivered && oldStatus != ShipmentStatus.Delivered)
             {
                 foreach (var item in shipment.Items)
                 {
                     item.QuantityShipped = item.QuantityOrdered;
                 }
             }
-            else if (shipment.Status != ShipmentStatus.Received && oldStatus == ShipmentStatus.Received)
+            else if (shipment.Status != ShipmentStatus.Delivered && oldStatus == ShipmentStatus.Delivered)
             {
                 foreach (var item in shipment.Items)
                 {
@@ -192,6 +189,7 @@ public partial class PurchaseOrdersController : Controller
             PurchaseOrderId = purchaseOrderId,
             StartedAt = DateTime.UtcNow,
             ReceivedById = user.Id,
+            OrganizationId = user.OrganizationId,
             Status = ReceivingStatus.InProgress,
             Notes = notes
         };

@@ -35,7 +35,7 @@ namespace Flex.Controllers
             if (shipmentId == 0)
             {
                 // Process all delivered shipments
-                var deliveredShipments = purchaseOrder.Shipments.Where(s => s.Status == ShipmentStatus.Received);
+                var deliveredShipments = purchaseOrder.Shipments.Where(s => s.Status == ShipmentStatus.Delivered);
                 // Only the "no received shipments" case returns early here; with received
                 // shipments present, the item query below runs for the whole order and is not
                 // limited to those shipments.
@@ -56,7 +56,7 @@ namespace Flex.Controllers
 
                 // A shipment that exists but is not yet Received is answered with NotFound, the
                 // same as a missing one, so the caller cannot tell the two apart.
-                if (shipment == null || shipment.Status != ShipmentStatus.Received)
+                if (shipment == null || shipment.Status != ShipmentStatus.Delivered)
                 {
                     return NotFound();
                 }
@@ -155,7 +155,7 @@ namespace Flex.Controllers
             if (model.ShipmentId != 0)
             {
                 var shipment = purchaseOrder.Shipments.FirstOrDefault(s => s.Id == model.ShipmentId);
-                if (shipment == null || shipment.Status != ShipmentStatus.Received)
+                if (shipment == null || shipment.Status != ShipmentStatus.Delivered)
                 {
                     return BadRequest("Shipment must be delivered before items can be redistributed");
                 }
@@ -163,7 +163,7 @@ namespace Flex.Controllers
             else
             {
                 // For All Items option, verify there's at least one delivered shipment
-                var hasDeliveredShipments = purchaseOrder.Shipments.Any(s => s.Status == ShipmentStatus.Received);
+                var hasDeliveredShipments = purchaseOrder.Shipments.Any(s => s.Status == ShipmentStatus.Delivered);
                 if (!hasDeliveredShipments)
                 {
                     return BadRequest("No delivered shipments found for redistribution");

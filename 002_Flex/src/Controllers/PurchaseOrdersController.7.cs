@@ -33,7 +33,7 @@ namespace Flex.Controllers
             switch (shipment.ShippingCostAllocationMethod)
             {
                 case ShippingCostAllocationMethod.Manual:
-                case ShippingCostAllocationMethod.ByCost:
+                case ShippingCostAllocationMethod.ByItemCost:
                 case ShippingCostAllocationMethod.ByWeight:
                     // Allocate by cost (default for Manual, ByCost, and ByWeight)
                     var totalShipmentCost = shipmentItems.Sum(i => (i.UnitPrice ?? 0) * i.QuantityOrdered);
@@ -41,7 +41,7 @@ namespace Flex.Controllers
                     // weights are useless, so the split falls back to an even share per unit
                     // ordered.
                     if (totalShipmentCost <= 0)
-                        goto case ShippingCostAllocationMethod.ByQuantity; // Fallback to quantity if no cost
+                        goto case ShippingCostAllocationMethod.ByItemCount; // Fallback to quantity if no cost
 
                     // The item's unit price is divided by the total extended cost, so the result
                     // is a per-unit share. Example: shipping 10.00, items 2 x 5.00 and 1 x 10.00,
@@ -58,7 +58,7 @@ namespace Flex.Controllers
                 // Every unit ordered in the shipment gets the same share, whatever its price.
                 // Example: 10.00 over 3 units gives 3.33 each, so rounding to cents can leave the
                 // shares a cent short of the total.
-                case ShippingCostAllocationMethod.ByQuantity:
+                case ShippingCostAllocationMethod.ByItemCount:
                     // Allocate by quantity
                     var totalQuantity = shipmentItems.Sum(i => i.QuantityOrdered);
                     if (totalQuantity <= 0)
@@ -111,7 +111,7 @@ namespace Flex.Controllers
             {
                 PropertyName = "Shipping Cost",
                 PropertyValue = shippingCostPerItem.ToString("F2"),
-                DataType = PropertyDataType.Decimal
+                DataType = PropertyDataType.Number
             });
             
             // Add total cost property (item cost + shipping cost)
@@ -123,7 +123,7 @@ namespace Flex.Controllers
             {
                 PropertyName = "Total Cost",
                 PropertyValue = totalCost.ToString("F2"),
-                DataType = PropertyDataType.Decimal
+                DataType = PropertyDataType.Number
             });
         }
 
@@ -299,7 +299,7 @@ namespace Flex.Controllers
 
             // PartiallyShipped orders are also accepted, so the whole order is marked Delivered
             // though only shipments in Shipped status get a delivery date.
-            if (po.Status != PurchaseOrderStatus.Shipped && po.Status != PurchaseOrderStatus.PartiallyShipped)
+            if (po.Status != PurchaseOrderStatus.Shipped && po.Status != PurchaseOrderStatus.PartialShipped)
             {
                 return Json(new { ok = false, message = "Order must be shipped before marking as delivered" });
             }
@@ -340,7 +340,7 @@ namespace Flex.Controllers
 
             // Only received states block cancelling; Draft, Ordered, Shipped and Delivered orders
             // can all be cancelled.
-            if (po.Status == PurchaseOrderStatus.Received || po.Status == PurchaseOrderStatus.PartiallyReceived)
+            if (po.Status == PurchaseOrderStatus.Received || po.Status == PurchaseOrderStatus.PartialReceived)
             {
                 return Json(new { ok = false, message = "Cannot cancel orders that have been received" });
             }

@@ -679,7 +679,8 @@ public enum ShipmentStatus
     OutForDelivery = 4,
     Delivered = 5,
     Cancelled = 6,
-    Returned = 7
+    Returned = 7,
+    Processing = 8
 }
 
 public enum ShippingCostAllocationMethod

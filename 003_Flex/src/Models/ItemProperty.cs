@@ -31,7 +31,7 @@ namespace Flex.Models
         
         public PropertyDataType DataType { get; set; } = PropertyDataType.Text;
         
-        public string Options { get; set; }
+        public string? Options { get; set; }
 
         public virtual ICollection<PropertyCalculation> Calculations { get; set; }
         /// <summary>

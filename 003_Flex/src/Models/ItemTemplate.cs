@@ -120,6 +120,12 @@ namespace Flex.Models
         [MaxLength(100)]
         public string? VendorPartNumber { get; set; }
 
+        /// <summary>
+        /// Dollar amount of one item of this template, shown when adding it to a purchase order.
+        /// </summary>
+        [Column(TypeName = "decimal(18,2)")]
+        public decimal? DollarAmountPerItem { get; set; }
+
         public bool IsDeleted { get; set; } = false;
 
         public DateTime CreatedAt { get; set; }

@@ -22,7 +22,7 @@ namespace Flex.Models
         public string PropertyName { get; set; }
         public string PropertyValue { get; set; }
         public PropertyDataType DataType { get; set; } = PropertyDataType.Text;
-        public string Options { get; set; }
+        public string? Options { get; set; }
 
         public virtual ICollection<PropertyCalculation> Calculations { get; set; }
         /// <summary>

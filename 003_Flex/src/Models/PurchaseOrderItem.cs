@@ -71,6 +71,21 @@ public class PurchaseOrderItem : ISyncable
     // Notes
     public string? Notes { get; set; }
 
+    // Line entry on the purchase-order edit screen: position, category and unit as entered, the
+    // vendor's unit cost (LineTotal = QuantityOrdered x UnitCost) and who added the line.
+    public int DisplayOrder { get; set; }
+
+    [StringLength(200)]
+    public string? CategoryName { get; set; }
+
+    [StringLength(50)]
+    public string? UnitOfMeasure { get; set; }
+
+    [Column(TypeName = "decimal(18,2)")]
+    public decimal UnitCost { get; set; }
+
+    public string? CreatedById { get; set; }
+
     // Audit
     public DateTime CreatedAt { get; set; }
     public DateTime? UpdatedAt { get; set; }

@@ -11,18 +11,18 @@ public class Vendor : ISyncable
     [StringLength(100)]
     public string Name { get; set; }
     [StringLength(500)]
-    public string Description { get; set; }
+    public string? Description { get; set; }
     [StringLength(100)]
-    public string ContactName { get; set; }
+    public string? ContactName { get; set; }
     [StringLength(100)]
     [EmailAddress]
-    public string ContactEmail { get; set; }
+    public string? ContactEmail { get; set; }
     [StringLength(20)]
-    public string ContactPhone { get; set; }
+    public string? ContactPhone { get; set; }
     [StringLength(500)]
-    public string Website { get; set; }
+    public string? Website { get; set; }
     [StringLength(100)]
-    public string DefaultShippingCompany { get; set; }
+    public string? DefaultShippingCompany { get; set; }
     /// <summary>
     /// IsActive defaults to true, so new vendors can be selected right away; there is no
     /// soft-delete flag on this entity.

@@ -17,6 +17,204 @@ public sealed partial class PurchaseOrderService : IPurchaseOrderService
         _context = context;
     }
 
+    public async Task<PurchaseOrderReceiveResult> ReceiveAsync(
+        int purchaseOrderId,
+        ReceivePurchaseOrderRequest request,
+        ApplicationUser actor,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(actor);
+
+        var purchaseOrder = await _context.PurchaseOrders
+            .Include(po => po.Items).ThenInclude(i => i.ItemTemplate!).ThenInclude(t => t.Barcodes)
+            .Include(po => po.Items).ThenInclude(i => i.ItemTemplate!).ThenInclude(t => t.Properties)
+            .Include(po => po.Items).ThenInclude(i => i.BundleTemplate)
+            .Include(po => po.Shipments)
+            .AsSplitQuery()
+            .FirstOrDefaultAsync(po => po.Id == purchaseOrderId && po.OrganizationId == actor.OrganizationId && !po.IsDeleted, ct);
+        if (purchaseOrder is null)
+        {
+            return PurchaseOrderReceiveResult.MissingRow();
+        }
+
+        if (!IsReceivable(purchaseOrder.Status))
+        {
+            return PurchaseOrderReceiveResult.WrongStatus(purchaseOrder.Status);
+        }
+
+        if (request.Lines is null || request.Lines.Count == 0)
+        {
+            return PurchaseOrderReceiveResult.Fail("lines", "At least one line is required.");
+        }
+
+        // Every line is checked before anything is written: one bad line and nothing is received.
+        var legs = new List<(PurchaseOrderItem Line, int Quantity, int LocationId, string Field)>();
+        for (var index = 0; index < request.Lines.Count; index++)
+        {
+            var line = request.Lines[index];
+            var field = $"lines[{index}]";
+            if (line is null)
+            {
+                return PurchaseOrderReceiveResult.Fail(field, "Every line needs a lineId and a quantity.");
+            }
+
+            var poItem = purchaseOrder.Items.FirstOrDefault(i => i.Id == line.LineId);
+            if (poItem is null)
+            {
+                if (request.SkipUnknownLines)
+                {
+                    continue;
+                }
+
+                return PurchaseOrderReceiveResult.Fail(field + ".lineId", $"Line {line.LineId} is not on this purchase order.");
+            }
+
+            if (legs.Any(l => l.Line.Id == poItem.Id))
+            {
+                return PurchaseOrderReceiveResult.Fail(field + ".lineId", $"Line {poItem.Id} is listed more than once.");
+            }
+
+            // A cancelled line is not live and is skipped.
+            if (poItem.Status == ItemReceivingStatus.Cancelled)
+            {
+                continue;
+            }
+
+            if (line.Quantity < 1)
+            {
+                return PurchaseOrderReceiveResult.Fail(field + ".quantity", "Quantity must be at least 1.");
+            }
+
+            var remaining = poItem.QuantityOrdered - poItem.QuantityReceived;
+            var quantity = line.Quantity;
+            if (quantity > remaining)
+            {
+                if (!request.ClampToRemaining)
+                {
+                    return PurchaseOrderReceiveResult.Fail(field + ".quantity", $"Cannot receive more than {Math.Max(0, remaining)} remaining units of line {poItem.Id}.");
+                }
+
+                quantity = remaining;
+            }
+
+            if (quantity <= 0)
+            {
+                continue;
+            }
+
+            var locationId = line.LocationId ?? purchaseOrder.ReceivingLocationId;
+            var locationExists = await _context.Locations.AnyAsync(
+                l => l.Id == locationId && l.OrganizationId == actor.OrganizationId && !l.IsDeleted, ct);
+            if (!locationExists)
+            {
+                return PurchaseOrderReceiveResult.Fail(field + ".locationId", "No location with this id exists in your organization.");
+            }
+
+            legs.Add((poItem, quantity, locationId, field));
+        }
+
+        if (legs.Count == 0)
+        {
+            return PurchaseOrderReceiveResult.Fail("lines", "No line of this purchase order is left to receive.");
+        }
+
+        await using var tx = _context.Database.IsRelational() ? await _context.Database.BeginTransactionAsync(ct) : null;
+
+        ReceivingSession? session = null;
+        if (request.RecordReceivingSession)
+        {
+            session = new ReceivingSession
+            {
+                PurchaseOrderId = purchaseOrder.Id,
+                StartedAt = DateTime.UtcNow,
+                OrganizationId = purchaseOrder.OrganizationId,
+                ReceivedById = actor.Id,
+                Status = ReceivingStatus.InProgress,
+                Notes = string.IsNullOrWhiteSpace(request.Notes) ? null : request.Notes.Trim()
+            };
+            _context.ReceivingSessions.Add(session);
+        }
+
+        var outcomes = new List<ReceivedLineOutcome>();
+        foreach (var (poItem, quantity, locationId, field) in legs)
+        {
+            // The count is raised in the database only while it stays within the ordered quantity,
+            // so a concurrent receipt of the same line that got there first refuses this one.
+            if (_context.Database.IsRelational())
+            {
+                var raised = await _context.PurchaseOrderItems
+                    .Where(i => i.Id == poItem.Id && i.QuantityReceived + quantity <= i.QuantityOrdered)
+                    .ExecuteUpdateAsync(s => s.SetProperty(i => i.QuantityReceived, i => i.QuantityReceived + quantity), ct);
+                if (raised == 0)
+                {
+                    return PurchaseOrderReceiveResult.Fail(field + ".quantity", $"Line {poItem.Id} was received meanwhile; fewer units remain.");
+                }
+            }
+
+            poItem.QuantityReceived += quantity;
+            if (_context.Database.IsRelational())
+            {
+                _context.Entry(poItem).Property(i => i.QuantityReceived).OriginalValue = poItem.QuantityReceived;
+            }
+
+            if (poItem.QuantityReceived >= poItem.QuantityOrdered)
+            {
+                poItem.Status = ItemReceivingStatus.Received;
+                poItem.ReceivedDate = DateTime.UtcNow;
+            }
+
+            var outcome = new ReceivedLineOutcome
+            {
+                LineId = poItem.Id,
+                ItemName = poItem.ItemTemplate?.Name ?? poItem.BundleTemplate?.Name ?? poItem.Description,
+                QuantityReceivedNow = quantity,
+                QuantityReceived = poItem.QuantityReceived,
+                QuantityOrdered = poItem.QuantityOrdered
+            };
+            await CreateStockAsync(purchaseOrder, poItem, quantity, locationId, actor, outcome, ct);
+            outcomes.Add(outcome);
+
+            session?.ReceivedItems.Add(new ReceivedItem
+            {
+                PurchaseOrderItemId = poItem.Id,
+                QuantityReceived = quantity,
+                DestinationLocationId = locationId,
+                CreatedBundleId = outcome.CreatedBundleIds.Count > 0 ? outcome.CreatedBundleIds[0] : null,
+                ReceivedAt = DateTime.UtcNow
+            });
+        }
+
+        // The status is recomputed from the shipments: Received when every unit is received and
+        // every shipment delivered, otherwise PartialReceived.
+        var fullyReceived = purchaseOrder.Items.All(i => i.QuantityReceived >= i.QuantityOrdered);
+        purchaseOrder.Status = purchaseOrder.CalculateStatus() == PurchaseOrderStatus.Received
+            ? PurchaseOrderStatus.Received
+            : PurchaseOrderStatus.PartialReceived;
+        if (purchaseOrder.Status == PurchaseOrderStatus.Received)
+        {
+            purchaseOrder.ReceivedDate = DateTime.UtcNow;
+            purchaseOrder.ReceivedById = actor.Id;
+        }
+
+        purchaseOrder.UpdatedAt = DateTime.UtcNow;
+        purchaseOrder.UpdatedById = actor.Id;
+
+        if (session is not null)
+        {
+            session.CompletedAt = DateTime.UtcNow;
+            session.Status = ReceivingStatus.Completed;
+        }
+
+        await _context.SaveChangesAsync(ct);
+        if (tx is not null)
+        {
+            await tx.CommitAsync(ct);
+        }
+
+        return PurchaseOrderReceiveResult.Ok(purchaseOrder.Id, purchaseOrder.Status, fullyReceived, outcomes);
+    }
+
     /// <summary>
     /// Only orders in Delivered or PartialReceived status accept received stock.
     /// </summary>

@@ -74,7 +74,7 @@ namespace Flex.Controllers.Api.V1
 
             if (updatedSince.HasValue)
             {
-                var since = updatedSince.Value.AsUtc();
+                var since = ApiQueryHelpers.AsUtc(updatedSince.Value);
                 // Orders that were never updated have no UpdatedAt, so CreatedAt stands in.
                 // Without this fallback, new orders would never match updatedSince.
                 query = query.Where(p => (p.UpdatedAt ?? p.CreatedAt) >= since);

@@ -132,7 +132,7 @@ public sealed class ReorderController : ApiV1ControllerBase
             case ReorderPointWriteOutcome.ItemNotFound:
                 return NotFoundProblem(ItemNotFoundDetail);
 
-            case ReorderPointWriteOutcome.InvalidLocation:
+            case ReorderPointWriteOutcome.LocationNotFound:
                 // A bad location gives 422 on the locationId field, not 400.
                 return FieldValidationProblem("locationId", service.Message!, StatusCodes.Status422UnprocessableEntity);
 
