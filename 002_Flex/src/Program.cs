@@ -84,7 +84,6 @@ services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
-services.AddScoped<ApiActor>();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddMcpServer()
