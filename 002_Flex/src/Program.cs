@@ -87,6 +87,8 @@ services.AddSingleton<ApiKeyCache>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddFlexCustomerServices();
+services.AddFlexLeadServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

@@ -719,7 +719,7 @@ namespace Flex.Controllers
                 IsActive = true,
                 CreditLimit = 0,
                 CurrentBalance = 0,
-                PriceTier = PriceTier.Retail,
+                PriceTier = PriceTier.Standard,
                 RowVersion = BitConverter.GetBytes(0)
             };
 
@@ -1012,7 +1012,7 @@ namespace Flex.Controllers
                     _context.JobUpdates.Add(new JobUpdate
                     {
                         JobId = jobForCreditNote.Id,
-                        UpdateType = JobUpdateType.Financial,
+                        UpdateType = JobUpdateType.Payment,
                         Description = $"Store credit of {amount:C} issued to {customer.Name} by {senderName}. Reason: {reason.Trim()}",
                         IsInternal = false,
                         CreatedBy = user.Email,
@@ -1034,7 +1034,7 @@ namespace Flex.Controllers
 
             await _context.SaveChangesAsync();
 
-            return Json(new { success = true, newBalance = customer.StoreCreditBalance, formattedBalance = customer.StoreCreditBalance.ToString("C") });
+            return Json(new { success = true, newBalance = customer.StoreCreditBalance, newBalanceFormatted = customer.StoreCreditBalance.ToString("C") });
         }
 
         [HttpPost]
@@ -1189,7 +1189,7 @@ namespace Flex.Controllers
                 _context.JobUpdates.Add(new JobUpdate
                 {
                     JobId = request.EntityId,
-                    UpdateType = JobUpdateType.Financial,
+                    UpdateType = JobUpdateType.Payment,
                     Description = $"Store credit of {request.Amount:C} issued to {customer.Name} by {userName}. Reason: {reason}",
                     IsInternal = false,
                     CreatedBy = user.Email,
@@ -1213,7 +1213,7 @@ namespace Flex.Controllers
                 _context.SalesOrderUpdates.Add(new SalesOrderUpdate
                 {
                     SalesOrderId = request.EntityId,
-                    UpdateType = SalesOrderUpdateType.Financial,
+                    UpdateType = SalesOrderUpdateType.PaymentUpdate,
                     Description = $"Store credit of {request.Amount:C} issued to {customer.Name} by {userName}. Reason: {reason}",
                     IsInternal = false,
                     CreatedBy = user.Email,

@@ -36,7 +36,7 @@ public class LeadsController : Controller
     /// Both the filter and the search are echoed back so the view can keep them in its links and
     /// search box.
     /// </summary>
-    public async Task<IActionResult> Index(LeadInboxFilter filter = LeadInboxFilter.Inbox, string? search = null, int page = 1)
+    public async Task<IActionResult> Index(LeadInboxFilter filter = LeadInboxFilter.Open, string? search = null, int page = 1)
     {
         var user = await _userManager.GetUserAsync(User);
         if (user is null)

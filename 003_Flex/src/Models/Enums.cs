@@ -405,7 +405,8 @@ public enum LeadMessageChannel
     /// Other is 9, which leaves 6 to 8 free. LeadMessageParticipant and LeadType also put their
     /// catch-all at 9.
     /// </summary>
-    Other = 9
+    Other = 9,
+    System = 10
 }
 
 public enum LeadMessageParticipant
@@ -430,7 +431,8 @@ public enum LeadStatus
     [Display(Name = "Contacted")] Contacted = 1,
     [Display(Name = "Converted")] Converted = 2,
     [Display(Name = "Lost")] Lost = 3,
-    [Display(Name = "Spam")] Spam = 4
+    [Display(Name = "Spam")] Spam = 4,
+    [Display(Name = "No response")] NoResponse = 5
 }
 
 public enum LeadType
@@ -440,7 +442,8 @@ public enum LeadType
     [Display(Name = "Booking")] Booking = 2,
     [Display(Name = "Coupon")] Coupon = 3,
     [Display(Name = "Walk-in")] WalkIn = 4,
-    [Display(Name = "Other")] Other = 9
+    [Display(Name = "Other")] Other = 9,
+    [Display(Name = "Dispute")] Dispute = 10
 }
 
 public enum LeadWriteBackStatus

@@ -584,6 +584,128 @@ public sealed class LeadService : ILeadService
         }
     }
 
+    // ------------------------------------------------------------------
+    // Conversion
+    // ------------------------------------------------------------------
+
+    /// <summary>
+    /// Turns the lead into a customer (a new one, or the existing one picked from the matches)
+    /// and, when asked, a draft job for it, and marks the lead Converted. All of it commits
+    /// together or not at all.
+    /// </summary>
+    public async Task<LeadConvertResult> ConvertAsync(
+        int leadId, ConvertLeadRequest request, int orgId, ApplicationUser actor,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(actor);
+
+        var lead = await _context.Leads
+            .FirstOrDefaultAsync(l => l.Id == leadId && l.OrganizationId == orgId && !l.IsDeleted, ct);
+        if (lead is null)
+        {
+            return LeadConvertResult.Fail(LeadWriteOutcome.NotFound);
+        }
+
+        if (lead.Status == LeadStatus.Converted)
+        {
+            return AlreadyConverted(lead.CustomerId, lead.JobId);
+        }
+
+        var newName = Clean(request.NewCustomerName, 200);
+        if (request.ExistingCustomerId is null && newName is null)
+        {
+            return LeadConvertResult.Fail(LeadWriteOutcome.Invalid, "Enter the new customer's name or pick an existing customer.");
+        }
+
+        await using var tx = await _context.Database.BeginTransactionAsync(ct);
+        try
+        {
+            Customer? customer;
+            var created = false;
+            if (request.ExistingCustomerId is int existingId)
+            {
+                customer = await _context.Customers
+                    .FirstOrDefaultAsync(c => c.Id == existingId && c.OrganizationId == orgId && !c.IsDeleted, ct);
+                if (customer is null)
+                {
+                    return await AbortAsync(tx, LeadConvertResult.Fail(LeadWriteOutcome.Invalid, "That customer no longer exists."));
+                }
+            }
+            else
+            {
+                // A typed phone that does not fit the customer's column gives way to the lead's own.
+                var phone = Clean(request.NewCustomerPhone, int.MaxValue);
+                var saved = await _customers.CreateAsync(new SaveCustomerRequest
+                {
+                    Name = newName!,
+                    CompanyName = Clean(request.NewCustomerCompanyName, 200),
+                    Phone = phone is { Length: <= 20 } ? phone : FitPhone(lead),
+                    Email = Clean(request.NewCustomerEmail, 256),
+                }, orgId, actor.Id, ct);
+                if (saved.Outcome != CustomerWriteOutcome.Success)
+                {
+                    var reason = saved.ValidationErrors.Count > 0
+                        ? string.Join(" ", saved.ValidationErrors.Select(e => e.message))
+                        : saved.Message;
+                    return await AbortAsync(tx, LeadConvertResult.Fail(LeadWriteOutcome.Invalid, reason ?? "The customer could not be saved."));
+                }
+                customer = saved.Customer!;
+                created = true;
+            }
+
+            int? jobId = null;
+            Guid? jobSyncId = null;
+            string? warning = null;
+            if (request.CreateJob)
+            {
+                var fullDescription = Clean(request.JobDescription, 4000) ?? Clean(lead.Summary, 4000);
+                var job = await _jobs.CreateAsync(new CreateJobRequest
+                {
+                    CustomerId = customer.Id,
+                    IsDraft = true,
+                    Status = JobStatus.Draft,
+                    CreatedAs = JobCreationOrigin.Job,
+                    JobType = Clean(request.JobType, 100) ?? new CreateJobRequest().JobType,
+                    Description = Clean(fullDescription ?? ServiceText(lead), JobDescriptionMax),
+                    Notes = BuildJobNotes(lead, fullDescription),
+                }, actor);
+                if (job.ErrorMessage != null || job.NotFound)
+                {
+                    return await AbortAsync(tx, LeadConvertResult.Fail(LeadWriteOutcome.Invalid, job.ErrorMessage ?? "The job could not be created."));
+                }
+                jobId = job.JobId;
+                jobSyncId = await _context.Jobs.Where(j => j.Id == job.JobId).Select(j => (Guid?)j.SyncId).FirstOrDefaultAsync(ct);
+                warning = job.WarningMessage;
+            }
+
+            lead.Status = LeadStatus.Converted;
+            lead.CustomerId = customer.Id;
+            lead.CustomerSyncId = customer.SyncId;
+            lead.JobId = jobId;
+            lead.JobSyncId = jobSyncId;
+            lead.ConvertedUtc = DateTime.UtcNow;
+            lead.ConvertedByUserId = actor.Id;
+            lead.ModifiedBy = actor.Email;
+            await _context.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+
+            return new LeadConvertResult
+            {
+                Outcome = LeadWriteOutcome.Ok,
+                CustomerId = customer.Id,
+                JobId = jobId,
+                CustomerCreated = created,
+                Warning = warning
+            };
+        }
+        catch (DbUpdateException ex)
+        {
+            _logger.LogError(ex, "Failed to convert lead {LeadId}", leadId);
+            return await AbortAsync(tx, LeadConvertResult.Fail(LeadWriteOutcome.SaveFailed, "The lead could not be converted."));
+        }
+    }
+
     private async Task<LeadConvertResult> AbortAsync(
         IDbContextTransaction tx, LeadConvertResult result)
     {

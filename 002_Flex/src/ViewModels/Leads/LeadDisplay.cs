@@ -27,7 +27,7 @@ public static class LeadDisplay
     /// </summary>
     public static string TypeIcon(Flex.Models.LeadType type) => type switch
     {
-        Flex.Models.LeadType.Call => "fas fa-phone",
+        Flex.Models.LeadType.PhoneCall => "fas fa-phone",
         Flex.Models.LeadType.Message => "fas fa-comment",
         Flex.Models.LeadType.Booking => "fas fa-calendar-check",
         Flex.Models.LeadType.Dispute => "fas fa-ticket-alt",
@@ -86,8 +86,8 @@ public static class LeadDisplay
     /// </summary>
     public static string ChannelIcon(Flex.Models.LeadMessageChannel channel) => channel switch
     {
-        Flex.Models.LeadMessageChannel.Call => "fas fa-phone",
-        Flex.Models.LeadMessageChannel.Chat => "fas fa-comment",
+        Flex.Models.LeadMessageChannel.PhoneCall => "fas fa-phone",
+        Flex.Models.LeadMessageChannel.Message => "fas fa-comment",
         Flex.Models.LeadMessageChannel.Email => "fas fa-envelope",
         Flex.Models.LeadMessageChannel.Sms => "fas fa-sms",
         Flex.Models.LeadMessageChannel.WhatsApp => "fab fa-whatsapp",
