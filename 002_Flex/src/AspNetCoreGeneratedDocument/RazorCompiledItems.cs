@@ -3,3 +3,4 @@
 using Microsoft.AspNetCore.Razor.Hosting;
 
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), "mvc.1.0.view", "/Views/Home/Index.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Customers__CustomerAddressRows), "mvc.1.0.view", "/Views/Customers/_CustomerAddressRows.cshtml")]

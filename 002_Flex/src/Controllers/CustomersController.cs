@@ -158,7 +158,8 @@ namespace Flex.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [Authorize(Policy = "ManageCustomers")]
-        public async Task<IActionResult> Create(Customer model)
+        public async Task<IActionResult> Create(Customer model,
+            [Bind(Prefix = CustomerAddressRowsModel.Prefix)] List<CustomerAddressInput>? addressRows = null, bool addressRowsPosted = false)
         {
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Challenge();
@@ -174,7 +175,10 @@ namespace Flex.Controllers
                 return View(model);
             }
 
-            CustomerWriteResult result = await _customerService.CreateAsync(ToSaveRequest(model), user.OrganizationId, user.Id);
+            // The page's address rows (the _CustomerAddressRows partial) replace the flat address.
+            var request = ToSaveRequest(model);
+            if (addressRowsPosted) request.Addresses = addressRows ?? new();
+            CustomerWriteResult result = await _customerService.CreateAsync(request, user.OrganizationId, user.Id);
             if (result.Outcome == CustomerWriteOutcome.Success)
             {
                 TempData["Success"] = "Customer created successfully!";
