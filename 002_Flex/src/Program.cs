@@ -84,6 +84,7 @@ services.AddSingleton(new FlexApiRateLimitState(
 // The code's own registrations.
 services.AddMemoryCache();
 services.AddSingleton<ApiKeyCache>();
+services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
