@@ -86,6 +86,8 @@ services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
+services.AddFlexCustomerServices();
+services.AddFlexLeadServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

@@ -158,7 +158,8 @@ namespace Flex.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [Authorize(Policy = "ManageCustomers")]
-        public async Task<IActionResult> Create(Customer model)
+        public async Task<IActionResult> Create(Customer model,
+            [Bind(Prefix = CustomerAddressRowsModel.Prefix)] List<CustomerAddressInput>? addressRows = null, bool addressRowsPosted = false)
         {
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Challenge();
@@ -174,7 +175,10 @@ namespace Flex.Controllers
                 return View(model);
             }
 
-            CustomerWriteResult result = await _customerService.CreateAsync(ToSaveRequest(model), user.OrganizationId, user.Id);
+            // The page's address rows (the _CustomerAddressRows partial) replace the flat address.
+            var request = ToSaveRequest(model);
+            if (addressRowsPosted) request.Addresses = addressRows ?? new();
+            CustomerWriteResult result = await _customerService.CreateAsync(request, user.OrganizationId, user.Id);
             if (result.Outcome == CustomerWriteOutcome.Success)
             {
                 TempData["Success"] = "Customer created successfully!";
@@ -719,7 +723,7 @@ namespace Flex.Controllers
                 IsActive = true,
                 CreditLimit = 0,
                 CurrentBalance = 0,
-                PriceTier = PriceTier.Retail,
+                PriceTier = PriceTier.Standard,
                 RowVersion = BitConverter.GetBytes(0)
             };
 
@@ -1012,7 +1016,7 @@ namespace Flex.Controllers
                     _context.JobUpdates.Add(new JobUpdate
                     {
                         JobId = jobForCreditNote.Id,
-                        UpdateType = JobUpdateType.Financial,
+                        UpdateType = JobUpdateType.Payment,
                         Description = $"Store credit of {amount:C} issued to {customer.Name} by {senderName}. Reason: {reason.Trim()}",
                         IsInternal = false,
                         CreatedBy = user.Email,
@@ -1034,7 +1038,7 @@ namespace Flex.Controllers
 
             await _context.SaveChangesAsync();
 
-            return Json(new { success = true, newBalance = customer.StoreCreditBalance, formattedBalance = customer.StoreCreditBalance.ToString("C") });
+            return Json(new { success = true, newBalance = customer.StoreCreditBalance, newBalanceFormatted = customer.StoreCreditBalance.ToString("C") });
         }
 
         [HttpPost]
@@ -1189,7 +1193,7 @@ namespace Flex.Controllers
                 _context.JobUpdates.Add(new JobUpdate
                 {
                     JobId = request.EntityId,
-                    UpdateType = JobUpdateType.Financial,
+                    UpdateType = JobUpdateType.Payment,
                     Description = $"Store credit of {request.Amount:C} issued to {customer.Name} by {userName}. Reason: {reason}",
                     IsInternal = false,
                     CreatedBy = user.Email,
@@ -1213,7 +1217,7 @@ namespace Flex.Controllers
                 _context.SalesOrderUpdates.Add(new SalesOrderUpdate
                 {
                     SalesOrderId = request.EntityId,
-                    UpdateType = SalesOrderUpdateType.Financial,
+                    UpdateType = SalesOrderUpdateType.PaymentUpdate,
                     Description = $"Store credit of {request.Amount:C} issued to {customer.Name} by {userName}. Reason: {reason}",
                     IsInternal = false,
                     CreatedBy = user.Email,
