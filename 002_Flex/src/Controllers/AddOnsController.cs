@@ -386,14 +386,14 @@ namespace Flex.Controllers
             group.SelectionMode = (ModifierSelectionMode)request.SelectionMode;
             // A quantity cap only has meaning for Multi groups; every other mode stores null
             // whatever was sent.
-            group.MaxTotalQuantity = group.SelectionMode != ModifierSelectionMode.Multi
+            group.MaxTotalQuantity = group.SelectionMode != ModifierSelectionMode.ChooseManyWithQuantity
                 ? null
                 : request.MaxTotalQuantity;
             group.DisplayOrder = request.DisplayOrder;
 
             // Exclusive modes keep at most one default: the first by display
             // order stays, the rest are cleared.
-            if (group.Id > 0 && group.SelectionMode != ModifierSelectionMode.Multi)
+            if (group.Id > 0 && group.SelectionMode != ModifierSelectionMode.ChooseManyWithQuantity)
             {
                 var defaults = await Options
                     .Where(o => o.ModifierGroupId == group.Id && !o.IsDeleted && o.IsDefault)
@@ -534,7 +534,7 @@ namespace Flex.Controllers
 
                     group.Name = g.Name.Trim();
                     group.SelectionMode = (ModifierSelectionMode)g.SelectionMode;
-                    group.MaxTotalQuantity = group.SelectionMode != ModifierSelectionMode.Multi
+                    group.MaxTotalQuantity = group.SelectionMode != ModifierSelectionMode.ChooseManyWithQuantity
                         ? null
                         : g.MaxTotalQuantity;
                     group.DisplayOrder = g.DisplayOrder;
@@ -549,7 +549,7 @@ namespace Flex.Controllers
                     var orderedOptions = (g.Options ?? new List<SaveAllOption>()).OrderBy(o => o.DisplayOrder).ToList();
                     foreach (var o in orderedOptions)
                     {
-                        if (group.SelectionMode != ModifierSelectionMode.Multi && o.IsDefault)
+                        if (group.SelectionMode != ModifierSelectionMode.ChooseManyWithQuantity && o.IsDefault)
                         {
                             if (sawDefault) o.IsDefault = false;
                             sawDefault = true;
@@ -669,7 +669,7 @@ namespace Flex.Controllers
             option.DisplayOrder = request.DisplayOrder;
 
             // Exclusive modes keep exactly one default.
-            if (option.IsDefault && group.SelectionMode != ModifierSelectionMode.Multi)
+            if (option.IsDefault && group.SelectionMode != ModifierSelectionMode.ChooseManyWithQuantity)
             {
                 var others = await Options
                     .Where(o => o.ModifierGroupId == group.Id && !o.IsDeleted && o.IsDefault && o.Id != option.Id)

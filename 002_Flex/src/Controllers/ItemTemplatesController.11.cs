@@ -32,9 +32,9 @@ namespace Flex.Controllers
                 .Include(i => i.Properties)
                 .Where(i => templateIds.Contains(i.TemplateId ?? 0) && !i.IsDeleted
                     && (i.ActiveTransferId == null || !_context.LocationTransferLogs.Any(lt => lt.Id == i.ActiveTransferId
-                        && lt.Status != LocationTransferStatus.Accepted
-                        && lt.Status != LocationTransferStatus.Rejected
-                        && lt.Status != LocationTransferStatus.Recalled))
+                        && lt.Status != TransferStatus.Received
+                        && lt.Status != TransferStatus.Rejected
+                        && lt.Status != TransferStatus.Cancelled))
                     && !_context.JobItems.Any(ji => ji.ActualItemId == i.Id)
                     && !_context.Locations.Any(l => l.Id == i.LocationId && l.LocationType != null
                         && (l.LocationType.IsJobSite || l.LocationType.ConsumesInventory))

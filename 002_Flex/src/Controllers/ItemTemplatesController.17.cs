@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Flex.Data;
 using Flex.Filters;
 using Flex.Models;
-using Flex.Services.Capabilities;
-using Flex.Hubs;
 
 namespace Flex.Controllers;
 
@@ -113,9 +111,9 @@ public partial class ItemTemplatesController : Controller
                         (i.ActiveTransferId == null ||
                          !_context.LocationTransferLogs.Any(t =>
                              t.Id == i.ActiveTransferId &&
-                             t.Status != LocationTransferStatus.Cancelled &&
-                             t.Status != LocationTransferStatus.Completed &&
-                             t.Status != LocationTransferStatus.Declined)) &&
+                             t.Status != TransferStatus.Cancelled &&
+                             t.Status != TransferStatus.Completed &&
+                             t.Status != TransferStatus.Rejected)) &&
                         !_context.JobItems.Any(ji => ji.ActualItemId == i.Id) &&
                         !_context.Locations.Any(l =>
                             l.Id == i.LocationId && l.LocationType != null &&

@@ -1,10 +1,7 @@
 using System.Linq;
 using System.Security.Claims;
-using Flex.Attributes;
 using Flex.Data;
-using Flex.Hubs;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -12,7 +9,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using QuestPDF.Helpers;
-using Flex.Models.Enums;
 using Flex.Extensions;
 
 namespace Flex.Controllers
@@ -37,7 +33,7 @@ namespace Flex.Controllers
                 {
                     // A chosen location also covers its sub-locations, so stock held in child
                     // locations counts toward the parent.
-                    locIdList = await ExpandLocationIdsWithDescendants(user.OrganizationId, locIdList);
+                    locIdList = await GetSelfAndDescendantLocationIdsAsync(user.OrganizationId, locIdList);
                 }
 
                 // Counted in the database: a unit is in stock only if not deleted, not on an open
@@ -87,10 +83,10 @@ namespace Flex.Controllers
                 // either, the raw in-stock counts stay.
                 if (jobId.HasValue || salesOrderId.HasValue)
                 {
-                    data = await AdjustStockForAllPlannedItems(data, locIdList, user.OrganizationId, jobId, salesOrderId);
+                    data = await ApplyPreferredAllocationsAsync(data, user.OrganizationId, locIdList, jobId, salesOrderId);
                 }
 
-                var enriched = await EnrichWithTemplateFlagsAsync(data, user.OrganizationId);
+                var enriched = await EnrichTemplatesWithComboInfoAsync(data, user.OrganizationId);
                 // Oversold flags run last, on the enriched and adjusted rows, under the same
                 // location filter.
                 enriched = await ApplyOversoldToRowsAsync(enriched, user.OrganizationId, locIdList);

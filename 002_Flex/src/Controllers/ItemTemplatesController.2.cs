@@ -61,14 +61,14 @@ namespace Flex.Controllers
                 // Pre-populate properties from categories
                 foreach (var property in categoryProperties)
                 {
-                    var isDropdownProperty = property.DataType == PropertyDataType.SelectList;
+                    var isDropdownProperty = property.DataType == PropertyDataType.Dropdown;
                     var propertyName = property.PropertyName;
                     // A missing default becomes an empty string so the view always gets a non-null
                     // value.
                     var propertyValue = property.DefaultValue ?? string.Empty;
                     List<string>? options = null;
                     
-                    // Options are parsed only for SelectList properties with a non-empty Options
+                    // Options are parsed only for Dropdown properties with a non-empty Options
                     // string. Entries are split on commas, empties dropped and the rest trimmed,
                     // so "Red, Green,,Blue" gives ["Red", "Green", "Blue"].
                     if (isDropdownProperty && !string.IsNullOrEmpty(property.Options))

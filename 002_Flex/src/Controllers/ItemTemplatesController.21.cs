@@ -10,11 +10,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Flex.Controllers;
 
 [Authorize(Policy = "ViewTemplates")]
-public partial class ItemTemplatesController(ApplicationDbContext context, UserManager<ApplicationUser> userManager) : Controller
+public partial class ItemTemplatesController : Controller
 {
-    private readonly ApplicationDbContext _context = context;
-    private readonly UserManager<ApplicationUser> _userManager = userManager;
-
     // ═══════════════════════════════════════════════
     // LIST TEMPLATES — returns Inventory-shaped JSON with template metadata
     // ═══════════════════════════════════════════════
@@ -45,7 +42,7 @@ public partial class ItemTemplatesController(ApplicationDbContext context, UserM
 
     /// <summary>
     /// Stock excludes deleted items, items whose active transfer log is in any status other than
-    /// Transferred, Cancelled or Completed, items linked to a job, and items at a job-site or
+    /// Received, Cancelled or Completed, items linked to a job, and items at a job-site or
     /// consuming location.
     /// </summary>
     private async Task<List<object>> GetTemplateInventoryAsync(ApplicationUser user, List<int> catIdList, List<int> locIdList)
@@ -95,7 +92,7 @@ public partial class ItemTemplatesController(ApplicationDbContext context, UserM
                     && (i.ActiveTransferId == null
                         || !_context.LocationTransferLogs.Any(log =>
                             log.Id == i.ActiveTransferId
-                            && log.Status != TransferStatus.Transferred
+                            && log.Status != TransferStatus.Received
                             && log.Status != TransferStatus.Cancelled
                             && log.Status != TransferStatus.Completed))
                     && !_context.JobItems.Any(ji => ji.ActualItemId == i.Id)

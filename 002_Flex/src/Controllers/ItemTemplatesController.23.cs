@@ -37,7 +37,7 @@ namespace Flex.Controllers
                 }
                 
                 // Stock counts only items that are not deleted, not on a transfer still under way
-                // (a transfer that arrived, was cancelled or was withdrawn does not count), not
+                // (a transfer that was received, cancelled or rejected does not count), not
                 // the actual item of any job item, and not at a location whose type is a job site
                 // or consumes inventory. An item with no location type is counted.
                 var templatesProjection = templatesQuery.OrderBy(t => t.Name)
@@ -48,7 +48,7 @@ namespace Flex.Controllers
                         Description = t.Description,
                         Properties = t.Properties.ToList(),
                         InStock = _context.Items.Count(i => i.TemplateId == t.Id && !i.IsDeleted
-                            && (i.ActiveTransferId == null || !_context.LocationTransferLogs.Any(lt => lt.Id == i.ActiveTransferId && lt.Status != LocationTransferStatus.Arrived && lt.Status != LocationTransferStatus.Cancelled && lt.Status != LocationTransferStatus.Withdrawn))
+                            && (i.ActiveTransferId == null || !_context.LocationTransferLogs.Any(lt => lt.Id == i.ActiveTransferId && lt.Status != TransferStatus.Received && lt.Status != TransferStatus.Cancelled && lt.Status != TransferStatus.Rejected))
                             && !_context.JobItems.Any(ji => ji.ActualItemId == (int?)i.Id)
                             && !_context.Locations.Any(l => l.Id == i.LocationId && l.LocationType != null && (l.LocationType.IsJobSite || l.LocationType.ConsumesInventory)))
                     });

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Flex.Data;
 using Flex.Models;
-using Flex.Repositories;
 using Flex.Services;
 using Flex.ViewModels;
 using System.Text.Json;
@@ -93,5 +92,12 @@ namespace Flex.Controllers
         public string Name { get; set; }
         public string Description { get; set; }
         public int? CategoryId { get; set; }
+    }
+
+    /// <summary>Body of ListTemplates: an empty or missing list filters nothing.</summary>
+    public class TemplateListFilter
+    {
+        public List<int>? CategoryIds { get; set; }
+        public List<int>? LocationIds { get; set; }
     }
 }

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Flex.Data;
 using Flex.Models;
-using Flex.Models.Forms;
 using Flex.Services;
 using Flex.Services.Permissions;
 using Flex.ViewModels;
@@ -207,8 +206,8 @@ public partial class ItemTemplatesController : Controller
         {
             case DeleteTemplateOutcome.NotFound:
                 return NotFound();
-            case DeleteTemplateOutcome.Conflict:
-            case DeleteTemplateOutcome.Failed:
+            case DeleteTemplateOutcome.RequiresCascade:
+            case DeleteTemplateOutcome.Error:
                 TempData["ErrorMessage"] = result.Message;
                 return RedirectToAction(nameof(Delete), new { id });
             default:

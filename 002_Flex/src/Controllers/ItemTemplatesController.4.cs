@@ -1,7 +1,6 @@
 using Flex.Data;
 using Flex.Models;
 using Flex.Services;
-using Flex.Utilities;
 using Flex.ViewModels;
 using Flex.ViewModels.Items;
 using Microsoft.AspNetCore.Authorization;
@@ -188,7 +187,7 @@ public async Task<IActionResult> ChangePropertyDataType([FromBody] ChangeTemplat
         return Conflict(new { error = "Cannot change data type: property has enabled calculations. Disable or remove calculations first." });
 
     property.DataType = request.NewDataType;
-    if (request.NewDataType != PropertyDataType.Calculation)
+    if (request.NewDataType != PropertyDataType.Number)
         property.PropertyValue = string.Empty;
 
     await _context.SaveChangesAsync();
@@ -208,7 +207,7 @@ public async Task<IActionResult> ChangePropertyDataType([FromBody] ChangeTemplat
 
         return result.Status switch
         {
-            PropertyEditStatus.Unauthorized => Forbid(),
+            PropertyEditStatus.Forbidden => Forbid(),
             PropertyEditStatus.BadRequest => BadRequest(result.Message),
             _ => Ok()
         };
@@ -231,9 +230,9 @@ public async Task<IActionResult> ChangePropertyDataType([FromBody] ChangeTemplat
         return result.Status switch
         {
             PropertyEditStatus.NotFound => NotFound(),
-            PropertyEditStatus.Unauthorized => Forbid(),
+            PropertyEditStatus.Forbidden => Forbid(),
             PropertyEditStatus.Conflict => Conflict(new { message = result.Message }),
-            PropertyEditStatus.Success => Ok(new { success = true, nowDeletablePropertyIds = result.NowDeletablePropertyIds }),
+            PropertyEditStatus.Ok => Ok(new { success = true, nowDeletablePropertyIds = result.NowDeletablePropertyIds }),
             _ => Ok(new { success = true, nowDeletablePropertyIds = result.NowDeletablePropertyIds })
         };
     }

@@ -62,7 +62,7 @@ namespace Flex.Controllers
             var locIdList = ParseIntList(locationIds);
             // Expand locations to include all descendants so selecting "Warehouse" includes child bins
             if (locIdList.Any())
-                locIdList = await ExpandLocationIdsWithDescendants(user.OrganizationId, locIdList);
+                locIdList = await GetSelfAndDescendantLocationIdsAsync(user.OrganizationId, locIdList);
 
             List<object> results;
 
@@ -71,22 +71,22 @@ namespace Flex.Controllers
             if (!string.IsNullOrWhiteSpace(query))
             {
                 // Text search mode
-                results = await SearchInventoryByText(user, query.Trim().ToLower(), catIdList, locIdList);
+                results = await GetMatchingResults(user, query.Trim().ToLower(), catIdList, locIdList);
             }
             else if (templateBuilderId.HasValue)
             {
                 // TB exact match mode
-                results = await SearchInventoryByTemplateBuilder(user, templateBuilderId.Value, optionIds, catIdList, locIdList);
+                results = await SearchInventoryTemplatesAsync(user, templateBuilderId.Value, optionIds, catIdList, locIdList);
             }
             else if (unassigned)
             {
                 // Show all unassigned items (no template)
-                results = await SearchInventoryUnassigned(user, catIdList, locIdList);
+                results = await GetTemplateInventoryAsync(user, catIdList, locIdList);
             }
             else if (catIdList.Any())
             {
                 // Browse by category
-                results = await SearchInventoryByCategory(user, catIdList, locIdList);
+                results = await GetMatchingResults(user, string.Empty, catIdList, locIdList);
             }
             else
             {
@@ -103,10 +103,10 @@ namespace Flex.Controllers
 
             // Adjust stock for items already planned for this job/SO
             if (jobId.HasValue || salesOrderId.HasValue)
-                results = await AdjustStockForAllPlannedItems(results, locIdList, user.OrganizationId, jobId, salesOrderId);
+                results = await ApplyPreferredAllocationsAsync(results, user.OrganizationId, locIdList, jobId, salesOrderId);
 
             // Add the render flags to every row
-            var enriched = await EnrichWithTemplateFlagsAsync(results, user.OrganizationId);
+            var enriched = await EnrichTemplatesWithComboInfoAsync(results, user.OrganizationId);
 
             // Sort misc items first, then parents
             enriched = enriched

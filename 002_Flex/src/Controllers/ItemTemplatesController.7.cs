@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using Flex.Data;
 using Flex.Models;
-using Flex.Models.ItemTemplateModels;
 using Flex.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -464,7 +463,7 @@ public partial class ItemTemplatesController : Controller
     }
 
     // Parse a JSON array of int from a string
-    internal static List<int>? ParseIntList(string? json)
+    internal static List<int>? ParsePreferredLocationIds(string? json)
     {
         if (string.IsNullOrEmpty(json)) return null;
         // Null, an empty string, or JSON that is not an int array all give null, never an empty

@@ -27,7 +27,7 @@ namespace Flex.Controllers
                 .Include(ji => ji.Job)
                 .Where(ji => ji.Job.OrganizationId == orgId
                     && !ji.IsDeleted
-                    && ji.Status == JobItemStatus.Active)
+                    && (ji.Status == JobItemStatus.Planned || ji.Status == JobItemStatus.Reserved))
                 .Select(ji => new
                 {
                     ji.Id,
@@ -64,7 +64,7 @@ namespace Flex.Controllers
             var templateIds = results.Select(r => ((dynamic)r).id).Cast<int>().Distinct().ToList();
 
             // An item counts as in transit while it has an active transfer that is not Completed,
-            // IntoService or Cancelled. Deleted items and items without a template are excluded.
+            // Received or Cancelled. Deleted items and items without a template are excluded.
             var itemsQuery = _context.Items
                 .Include(i => i.Properties)
                 .Where(i =>
@@ -75,7 +75,7 @@ namespace Flex.Controllers
                     _context.LocationTransferLogs.Any(lt =>
                         lt.Id == i.ActiveTransferId &&
                         lt.Status != TransferStatus.Completed &&
-                        lt.Status != TransferStatus.IntoService &&
+                        lt.Status != TransferStatus.Received &&
                         lt.Status != TransferStatus.Cancelled))
                 .ToListAsync();
             var items = await itemsQuery;
@@ -117,7 +117,7 @@ namespace Flex.Controllers
                     // A list that parses to null or empty gets no cache entry.
                     if (ids != null && ids.Any())
                     {
-                        var expanded = await ExpandLocationIdsWithDescendants(orgId, ids);
+                        var expanded = await GetSelfAndDescendantLocationIdsAsync(orgId, ids);
                         expandedLocCache[locIdsStr] = expanded;
                     }
                 }
@@ -125,6 +125,19 @@ namespace Flex.Controllers
 
             // Stays false when no location filter is given, without querying.
             var singleWarehouseOrg = hasLocFilter && await IsSingleWarehouseOrgAsync(orgId);
+
+            // How much of a line's outstanding quantity reserves the stock shown. Without a location
+            // filter every open line reserves all it still needs. With one, a line reserves only
+            // when one of its preferred source locations (descendants included) is among the
+            // filtered locations; a line naming no location reserves only in a single-warehouse
+            // organization, where the filtered stock is all the stock there is.
+            int CalculatePreferredItemCount(int needed, string? preferredSourceLocationIds)
+            {
+                if (!hasLocFilter) return needed;
+                if (string.IsNullOrEmpty(preferredSourceLocationIds)) return singleWarehouseOrg ? needed : 0;
+                return expandedLocCache.TryGetValue(preferredSourceLocationIds, out var preferred)
+                    && preferred.Any(locIdList.Contains) ? needed : 0;
+            }
 
             // ========== CALCULATE PREFERRED ITEM COUNTS ==========
             // Job / Order = current job or sales order, AGJob / AGOrder = all other jobs or sales orders

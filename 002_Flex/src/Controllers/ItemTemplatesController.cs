@@ -7,7 +7,6 @@ using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels;
 using Flex.ViewModels.Items;
-using Flex.Shared;
 
 namespace Flex.Controllers;
 
@@ -68,36 +67,6 @@ public partial class ItemTemplatesController : Controller
         _subUnits = subUnits;
         _itemMaterializationService = itemMaterializationService;
         _itemTemplateService = itemTemplateService;
-    }
-
-    // GET: ItemTemplates
-    public async Task<IActionResult> Index()
-    {
-        var user = await _userManager.GetUserAsync(User);
-        
-        // Templates are scoped to the signed-in user's organization; the projection runs in the
-        // database, so only the listed columns come back, with PropertyCount computed there rather
-        // than by loading properties.
-        var templates = await _context.ItemTemplates
-            .Include(it => it.Category)
-            .Include(it => it.Categories)
-            .Include(it => it.Properties)
-            .Where(it => it.OrganizationId == user.OrganizationId)
-            .OrderBy(it => it.Name)
-            .Select(it => new 
-            {
-                it.Id,
-                it.Name,
-                it.Description,
-                CategoryName = it.Categories != null && it.Categories.Any() 
-                    ? string.Join(", ", it.Categories.Select(c => c.Name)) 
-                    : it.Category.Name,
-                PropertyCount = it.Properties.Count,
-                it.CreatedAt
-            })
-            .ToListAsync();
-
-        return View(templates);
     }
 
     // GET: ItemTemplates/Details/5
@@ -209,7 +178,7 @@ public partial class ItemTemplatesController : Controller
         var user = await _userManager.GetUserAsync(User);
         var itemTemplate = await _context.ItemTemplates
             .Include(it => it.Properties)
-            .ThenInclude(tp => tp.Options)
+            .ThenInclude(tp => tp.Calculations)
             .FirstOrDefaultAsync(it => it.Id == id && it.OrganizationId == user.OrganizationId);
 
         if (itemTemplate == null)
@@ -241,13 +210,7 @@ public partial class ItemTemplatesController : Controller
                 IsCalculated = _calculationService.IsCalculatedProperty(tp), // Check both new and legacy formats
                 CalculationExpression = _calculationService.GetCalculationExpression(tp), // Handle both formats
                 IsDeleted = false, // Initialize as not deleted
-                Options = tp.Options.Select(o => new Flex.ViewModels.ItemTemplatePropertyViewModel
-                {
-                    Id = o.Id,
-                    Value = o.Value,
-                    DisplayOrder = o.DisplayOrder,
-                    IsActive = o.IsActive
-                }).ToList()
+                Options = tp.Options
             }).ToList()
         };
 
@@ -342,29 +305,6 @@ public partial class ItemTemplatesController : Controller
         return View(result.ViewModel);
     }
 
-    // POST: ItemTemplates/Edit/5
-    [HttpPost]
-    [ValidateAntiForgeryToken]
-    [Authorize(Policy = "ManageTemplates")]
-    public async Task<IActionResult> Edit(int id, EditItemTemplateViewModel viewModel)
-    {
-        var result = await _itemTemplateService.UpdateTemplateAsync(id, viewModel, HttpContext.RequestAborted);
-        if (result.NotFound)
-        {
-            return NotFound();
-        }
-
-        if (result.Success)
-        {
-            return RedirectToAction(nameof(Index));
-        }
-
-        ModelState.AddModelError(string.Empty, "An error occurred while updating the item template: " + result.ErrorMessage);
-        // On failure the submitted view model is shown again as posted, with the service's error
-        // message added as a model-wide error.
-        return View(viewModel);
-    }
-
     [HttpPost]
     [ValidateAntiForgeryToken]
     [Authorize(Policy = "ManageTemplates")]
@@ -374,7 +314,7 @@ public partial class ItemTemplatesController : Controller
         var user = await _userManager.GetUserAsync(User);
 
         // Checks that the template belongs to the user's organization before propagation, since
-        // PropagateTemplateNameToItemsAsync is given only the id.
+        // PropagateItemTemplateNameChangeAsync is given only the id and name.
         var template = await _context.ItemTemplates
             .FirstOrDefaultAsync(it => it.Id == id && it.OrganizationId == user.OrganizationId);
 
@@ -383,34 +323,11 @@ public partial class ItemTemplatesController : Controller
             return NotFound();
         }
 
-        var updatedCount = await _namePropagationService.PropagateTemplateNameToItemsAsync(id);
+        var updatedCount = (await _namePropagationService.PropagateItemTemplateNameChangeAsync(id, template.Name)).UpdatedCount;
 
         // The count reported is whatever the propagation service returns as the number of items
         // updated.
         TempData["SuccessMessage"] = $"Item names propagated successfully. {updatedCount} items updated.";
-        return RedirectToAction(nameof(Details), new { id });
-    }
-
-    [HttpPost]
-    [ValidateAntiForgeryToken]
-    [Authorize(Policy = "ManageTemplates")]
-    public async Task<IActionResult> Delete(int id)
-    {
-        var result = await _itemTemplateService.DeleteTemplateAsync(id, HttpContext.RequestAborted);
-        if (result.NotFound)
-        {
-            return NotFound();
-        }
-
-        if (result.Success)
-        {
-            TempData["SuccessMessage"] = result.Message;
-            // Both outcomes redirect to the template's details page, with the service's message
-            // stored under a success or error key.
-            return RedirectToAction(nameof(Details), new { id });
-        }
-
-        TempData["ErrorMessage"] = result.Message;
         return RedirectToAction(nameof(Details), new { id });
     }
 

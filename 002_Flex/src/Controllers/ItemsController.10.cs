@@ -44,8 +44,8 @@ public async Task<IActionResult> GenerateInternalBarcode(int itemTemplateId)
             var barcode = await _templateBarcodeService.AddBarcodeAsync(
                 itemTemplateId,
                 barcodeValue,
-                barcode_type: "Internal",
-                syncToInventory: true,
+                type: "Internal",
+                isPrimary: false,
                 organizationId: user.OrganizationId);
 
             // Runs after the barcode is added so matching stock items receive the new code.

@@ -153,18 +153,18 @@ public partial class ItemsController : Controller
             .ToHashSet();
 
         // Cost and Unit Price are excluded here because they are shown through the separate Cost
-        // and Price fields. Rows are ordered by name, and the "tprop_" prefix with the template
-        // property id gives each row its key. For example, property 12 becomes "tprop_12".
+        // and Price fields. Rows are ordered by name, and the template property id gives each row
+        // its key.
         var editableProperties = itemTemplate.Properties
             .Where(prop => prop.PropertyName != "Cost" && prop.PropertyName != "Unit Price")
             .OrderBy(prop => prop.PropertyName)
             .Select(prop => new InstantiatePropertyRow
             {
-                PropertyId = $"tprop_{prop.Id}",
-                PropertyName = prop.PropertyName,
-                SuggestedValue = prop.PropertyValue ?? "",
+                Id = prop.Id,
+                Name = prop.PropertyName,
+                Value = prop.PropertyValue ?? "",
                 BuilderOptions = null,
-                IsCalculationProperty = hasCalcPropertyIds.Contains(prop.Id)
+                HasCalculation = hasCalcPropertyIds.Contains(prop.Id)
             })
             .ToList();
 

@@ -38,7 +38,8 @@ namespace Flex.Controllers
             if (!await _inventoryStockService.AllowsNegativeInventoryAsync(organizationId))
                 return new List<int>();
 
-            var oversold = await _inventoryStockService.GetOversoldByTemplateAsync(organizationId);
+            var oversold = await _inventoryStockService.GetOversoldByTemplateAsync(organizationId,
+                _context.ItemTemplates.Where(t => t.OrganizationId == organizationId).Select(t => t.Id));
             if (oversold.Count == 0) return new List<int>();
             // The list's Contains becomes a SQL IN filter in the query below.
             var ids = oversold.Keys.ToList();

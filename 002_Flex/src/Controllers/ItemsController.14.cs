@@ -14,10 +14,7 @@ using Flex.Helpers;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using QueryFilterPagedResult = Flex.Helpers.QueryFilterPagedResult<Flex.Models.QueryFilter.ItemsFilter, Flex.Models.Item>;
 using Microsoft.Extensions.Logging;
-using Flex.Models.Print;
-using Flex.Models.MCP;
 using Flex.Services;
 
 namespace Flex.Controllers

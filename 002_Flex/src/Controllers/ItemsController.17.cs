@@ -159,33 +159,4 @@ public partial class ItemsController : Controller
 
         return Json(new { success = true, items });
     }
-
-    /// <summary>
-    /// Quick-update an ItemTemplate's name inline from the item view.
-    /// Syncs the new name to any linked Items (which own the Name).
-    /// </summary>
-    [HttpPost]
-    public async Task<IActionResult> UpdateItemName([FromBody] UpdateItemNameRequest request)
-    {
-        var user = await _userManager.GetUserAsync(User);
-        if (user?.OrganizationId == null)
-            return Unauthorized();
-
-        try
-        {
-            // The organisation id is passed so the rename is confined to the user's own templates.
-            var result = await _templateBuilderService.UpdateTemplateNameAsync(request.ItemTemplateId, user.OrganizationId, request.Name);
-            // Validation failures come back as a result rather than an exception, and their error
-            // text is shown to the user.
-            if (!result.Success)
-                return Json(new { success = false, message = result.Error });
-
-            return Json(new { success = true });
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error updating name for ItemTemplate {ItemTemplateId}", request.ItemTemplateId);
-            return Json(new { success = false, message = "Failed to update item name" });
-        }
-    }
 }

@@ -1,5 +1,4 @@
 using Flex.Models;
-using Flex.Services.Inventory;
 using Flex.ViewModels.Items;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -19,12 +18,12 @@ public partial class ItemsController : Controller
 
         // Passing RequestAborted lets the service stop work when the client disconnects.
         var result = await _itemEditService.UpdateTemplateNameAsync(request, user, HttpContext.RequestAborted);
-        // Any status other than NotFound or Conflict, including ones added later, falls through to
+        // Any status other than NotFound or BadRequest, including ones added later, falls through to
         // 200 OK.
         return result.Status switch
         {
             ItemEditStatus.NotFound => NotFound(result.Response),
-            ItemEditStatus.Conflict => BadRequest(result.Response),
+            ItemEditStatus.BadRequest => BadRequest(result.Response),
             _ => Ok(result.Response)
         };
     }

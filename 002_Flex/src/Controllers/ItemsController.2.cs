@@ -105,9 +105,11 @@ namespace Flex.Controllers
 
         private async Task<List<int>> GetOversoldOutOfStockTemplateIdsAsync(int organizationId)
         {
-            var overbooked = await _context.OverbookedItems
-                .Where(o => o.OrganizationId == organizationId && o.TotalOverbooked > 0)
-                .ToListAsync();
+            var overbooked = (await _inventoryStockService.GetOversoldByTemplateAsync(organizationId,
+                    _context.ItemTemplates.Where(t => t.OrganizationId == organizationId).Select(t => t.Id)))
+                .Select(o => new { ItemTemplateId = o.Key, TotalOverbooked = o.Value })
+                .Where(o => o.TotalOverbooked > 0)
+                .ToList();
             // Returns early so no item count query runs when nothing is overbooked.
             if (!overbooked.Any()) return new();
 
@@ -116,8 +118,8 @@ namespace Flex.Controllers
             var overbookedTemplateIds = overbooked.Select(o => o.ItemTemplateId).Distinct().ToList();
 
             var currentCounts = await _context.Items
-                .Where(it => overbookedTemplateIds.Contains(it.TemplateId) && !it.IsDeleted)
-                .GroupBy(it => it.TemplateId)
+                .Where(it => it.TemplateId != null && overbookedTemplateIds.Contains(it.TemplateId.Value) && !it.IsDeleted)
+                .GroupBy(it => it.TemplateId!.Value)
                 .Select(g => new { TemplateId = g.Key, Count = g.Count() })
                 .ToListAsync();
             var countByTemplate = currentCounts.ToDictionary(x => x.TemplateId, x => x.Count);

@@ -222,7 +222,7 @@ namespace Flex.Controllers
         [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> ConvertToMiscItem(int id)
         {
-            var result = await ConvertTemplateAsync(id, toMiscItem: true);
+            var result = await ConvertTemplateAsync(id, toMisc: true);
             return result;
         }
 
@@ -231,7 +231,7 @@ namespace Flex.Controllers
         [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> ConvertToParentTemplate(int id)
         {
-            var result = await ConvertTemplateAsync(id, toMiscItem: false);
+            var result = await ConvertTemplateAsync(id, toMisc: false);
             return result;
         }
 

@@ -118,19 +118,13 @@ namespace Flex.Controllers
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Unauthorized();
 
-            // Load all items with navigation properties needed by ItemProjector
+            // Load the deactivated items with what the page shows of them
             var items = await _context.ItemTemplates
                 .IgnoreQueryFilters()
                 .Where(it => it.OrganizationId == user.OrganizationId && it.IsDeleted)
                 .Include(it => it.Category)
-                .Include(it => it.SubCategory)
-                .Include(it => it.Location)
-                .Include(it => it.FolderColor)
                 .Include(it => it.Barcodes)
-                    .ThenInclude(b => b.GridLabels)
-                .Include(it => it.Media)
                 .Include(it => it.Properties)
-                    .ThenInclude(p => p.OverrideType)
                 .ToListAsync();
 
             // Build category tree for hierarchical grid rendering
@@ -247,7 +241,7 @@ namespace Flex.Controllers
             var locations = await _context.Locations
                 .Include(l => l.LocationType)
                 .Where(l => l.OrganizationId == user.OrganizationId
-                    && l.Status == ItemStatus.Active
+                    && l.Status == LocationStatus.Active
                     && !l.IsSystemLocation
                     && (l.LocationType == null || !l.LocationType.IsJobSite))
                 .OrderBy(l => l.Name)
@@ -295,8 +289,8 @@ namespace Flex.Controllers
             return result.Outcome switch
             {
                 RestoreTemplateOutcome.NotFound => Json(new { success = false, message = result.Message }),
-                RestoreTemplateOutcome.RequiresChildConfirmation => Json(new { success = false, requiresChildConfirmation = true, childCount = result.ChildCount, message = result.Message }),
-                RestoreTemplateOutcome.RequiresParentConfirmation => Json(new { success = false, requiresParentConfirmation = true, parentName = result.ParentName, message = result.Message }),
+                RestoreTemplateOutcome.RequiresCascade => Json(new { success = false, requiresChildConfirmation = true, childCount = result.ChildCount, message = result.Message }),
+                RestoreTemplateOutcome.RequiresParentRestore => Json(new { success = false, requiresParentConfirmation = true, parentName = result.ParentName, message = result.Message }),
                 _ => Json(new { success = true, message = result.Message, cascaded = result.Cascaded })
             };
         }
@@ -422,7 +416,7 @@ namespace Flex.Controllers
                 // descendants are cut off even if those descendants are active.
                 var childLocations = await _context.Locations
                     .IgnoreQueryFilters()
-                    .Where(l => l.OrganizationId == orgId && l.ParentLocationId == currentId && l.Status == ItemStatus.Active)
+                    .Where(l => l.OrganizationId == orgId && l.ParentLocationId == currentId && l.Status == LocationStatus.Active)
                     .Select(l => l.Id)
                     .ToListAsync();
 

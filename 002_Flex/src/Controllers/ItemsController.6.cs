@@ -1,5 +1,4 @@
 using System.Web;
-using Flex.Constants;
 using Flex.Controllers;
 using Flex.Data;
 using Flex.Models;
@@ -7,7 +6,6 @@ using Flex.ViewModels;
 using Flex.ViewModels.Items;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using QuestPDF.Fluent;
 using Document = QuestPDF.Fluent.Document;

@@ -1,17 +1,12 @@
 using System.Linq.Expressions;
 using System.Text.RegularExpressions;
-using Flex.Attributes;
-using Flex.Services.AI;
-using Flex.Services.Associations;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Flex.ViewModels;
 using Flex.ViewModels.Items;
-using Flex.ViewModels.ItemTemplate;
 using Flex.Models;
 using Flex.Services;
 using Microsoft.EntityFrameworkCore.Query;
-using Flex.ViewModels.TeamPurchases;
 
 namespace Flex.Controllers;
 

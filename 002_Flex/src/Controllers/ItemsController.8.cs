@@ -1,4 +1,3 @@
-using Flex.Core.Services.Interfaces;
 using Flex.Models;
 using Flex.ViewModels.Items;
 using Microsoft.AspNetCore.Authorization;

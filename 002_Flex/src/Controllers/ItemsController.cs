@@ -6,7 +6,6 @@ using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels.Items;
 using Flex.Services;
-using Flex.ViewModels.Shared;
 
 namespace Flex.Controllers
 {
@@ -97,18 +96,20 @@ namespace Flex.Controllers
                 ShowUnassigned = showUnassigned
             };
 
-            viewModel.Filters = await _itemTemplateService.BuildFiltersAsync(templateBuilderId, user.OrganizationId, HttpContext.RequestAborted);
+            viewModel.Filters = templateBuilderId.HasValue
+                ? await BuildFiltersForTemplateBuilder(templateBuilderId.Value, user.OrganizationId)
+                : await BuildFiltersForAllItems(user.OrganizationId, showUnassigned);
 
             ViewData["TemplateBuilderId"] = templateBuilderId;
             ViewData["UserOrganizationId"] = user.OrganizationId;
             ViewData["ShowUnassigned"] = showUnassigned;
             ViewData["SearchString"] = search;
 
-            viewModel.Search = search;
+            viewModel.SearchTerm = search;
             // Pages below 1 are clamped to 1; pageSize is not applied here.
-            viewModel.Page = page < 1 ? 1 : page;
+            viewModel.CurrentPage = page < 1 ? 1 : page;
 
-            await _itemTemplateService.PopulateDataAsync(viewModel, user.OrganizationId, templateBuilderId, showUnassigned, HttpContext.RequestAborted);
+            await PopulateDataAsync(viewModel, user.OrganizationId, templateBuilderId, showUnassigned);
 
             return View(viewModel);
         }
@@ -120,7 +121,7 @@ namespace Flex.Controllers
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Unauthorized();
 
-            var result = await _itemTemplateService.GetFilteredItemsAsync(request, user.OrganizationId, HttpContext.RequestAborted);
+            var result = await GetFilteredItemsAsync(request, user.OrganizationId);
 
             if (result.Error != null)
             {
@@ -171,10 +172,9 @@ namespace Flex.Controllers
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Unauthorized();
 
-            var result = await _itemMaterializationService.GetInstantiateModalAsync(id, user, HttpContext.RequestAborted);
             // A template outside the user's organization or missing yields 404, not an empty
             // modal.
-            return result.NotFoundResult ? NotFound() : PartialView("_InstantiateModal", result.Model);
+            return await Instantiate(id);
         }
         [HttpPost]
         [Authorize(Policy = "ManageInventory")]
@@ -307,19 +307,6 @@ namespace Flex.Controllers
             return Json(result);
         }
 
-
-        [HttpPost]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> UpdateItemName([FromBody] UpdateItemNameRequest request)
-        {
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Unauthorized();
-
-            var result = await _itemEditService.UpdateItemNameAsync(request, user, HttpContext.RequestAborted);
-            return result.NotFoundResult
-                ? NotFound()
-                : Json(new { success = true, name = result.Name, updatedInventoryCount = result.UpdatedInventoryCount, displayName = result.DisplayName });
-        }
         // GET: api/Items/5/barcodes
         [HttpGet]
         [Route("api/Items/{itemTemplateId}/barcodes")]
@@ -334,7 +321,7 @@ namespace Flex.Controllers
             if (itemTemplate == null) return NotFound();
 
             // The primary barcode comes first, then the rest by value.
-            var barcodes = await _context.ItemBarcodes
+            var barcodes = await _context.ItemTemplateBarcodes
                 .Where(ib => ib.ItemTemplateId == itemTemplateId)
                 .OrderByDescending(ib => ib.IsPrimary)
                 .ThenBy(ib => ib.BarcodeValue)
@@ -342,39 +329,15 @@ namespace Flex.Controllers
                 {
                     ib.Id,
                     ib.BarcodeValue,
-                    ib.BarcodeType,
+                    BarcodeType = ib.Type,
                     ib.IsPrimary,
-                    ib.DateCreated
+                    DateCreated = ib.CreatedAt
                 })
                 .ToListAsync();
 
             return Json(barcodes);
         }
 
-
-        // GET: Items/GetBarcodeTypes
-        [HttpGet]
-        public async Task<IActionResult> GetBarcodeTypes()
-        {
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Unauthorized();
-
-            // Default types come first so a picker can preselect the first entry.
-            var barcodeTypes = await _context.BarcodeTypes
-                .Where(bt => bt.OrganizationId == user.OrganizationId)
-                .OrderByDescending(bt => bt.IsDefault)
-                .ThenBy(bt => bt.Name)
-                .Select(bt => new
-                {
-                    code = bt.Name,
-                    name = $"{bt.Name} - {bt.Description}",
-                    description = bt.Description,
-                    isDefault = bt.IsDefault
-                })
-                .ToListAsync();
-
-            return Json(barcodeTypes);
-        }
 
         // POST: Items/AddBarcode
         [HttpPost]
@@ -398,7 +361,7 @@ namespace Flex.Controllers
             }
 
             // Check if barcode already exists in this organization
-            var existingBarcodeOrg = await _context.ItemBarcodes
+            var existingBarcodeOrg = await _context.ItemTemplateBarcodes
                 .Include(ib => ib.ItemTemplate)
                 .FirstOrDefaultAsync(ib => ib.BarcodeValue == barcodeValue.Trim() && ib.ItemTemplate!.OrganizationId == user.OrganizationId);
 
@@ -417,7 +380,7 @@ namespace Flex.Controllers
             // barcode type if one is created first.
             if (isPrimary)
             {
-                var primaryBarcode = await _context.ItemBarcodes.FirstOrDefaultAsync(ib => ib.ItemTemplateId == itemTemplateId && ib.IsPrimary);
+                var primaryBarcode = await _context.ItemTemplateBarcodes.FirstOrDefaultAsync(ib => ib.ItemTemplateId == itemTemplateId && ib.IsPrimary);
                 if (primaryBarcode != null)
                 {
                     primaryBarcode.IsPrimary = false;
@@ -446,17 +409,18 @@ namespace Flex.Controllers
                 await _context.SaveChangesAsync(); // Save to get the ID
             }
 
-            var newBarcode = new ItemBarcode
+            var newBarcode = new ItemTemplateBarcode
             {
                 ItemTemplateId = itemTemplateId,
+                OrganizationId = user.OrganizationId,
                 BarcodeValue = barcodeValue.Trim(),
-                BarcodeType = barcodeTypeCode,
+                Type = barcodeTypeCode,
                 BarcodeTypeId = barcodeTypeRecord.Id,
                 IsPrimary = isPrimary,
-                DateCreated = DateTime.UtcNow
+                CreatedAt = DateTime.UtcNow
             };
 
-            _context.ItemBarcodes.Add(newBarcode);
+            _context.ItemTemplateBarcodes.Add(newBarcode);
             await _context.SaveChangesAsync();
 
             return Json(new
@@ -467,7 +431,7 @@ namespace Flex.Controllers
                 {
                     newBarcode.Id,
                     newBarcode.BarcodeValue,
-                    newBarcode.BarcodeType,
+                    BarcodeType = newBarcode.Type,
                     newBarcode.IsPrimary
                 }
             });
@@ -483,7 +447,7 @@ namespace Flex.Controllers
 
             // The join to the template limits deletion to barcodes in the user's organization; an
             // id from another organization reads as not found.
-            var barcode = await _context.ItemBarcodes
+            var barcode = await _context.ItemTemplateBarcodes
                 .Include(ib => ib.ItemTemplate)
                 .FirstOrDefaultAsync(ib => ib.Id == barcodeId && ib.ItemTemplate!.OrganizationId == user.OrganizationId);
 
@@ -492,69 +456,10 @@ namespace Flex.Controllers
                 return NotFound(new { success = false, message = "Barcode not found" });
             }
 
-            _context.ItemBarcodes.Remove(barcode);
+            _context.ItemTemplateBarcodes.Remove(barcode);
             await _context.SaveChangesAsync();
 
             return Json(new { success = true, message = "Barcode removed successfully" });
-        }
-
-        // POST: Items/SetPrimaryBarcode
-        [HttpPost]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> SetPrimaryBarcode(int barcodeId, int itemTemplateId)
-        {
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Unauthorized();
-
-            // First, clear all primary flags for this item
-            var allBarcodes = await _context.ItemBarcodes
-                .Where(ib => ib.ItemTemplateId == itemTemplateId && ib.ItemTemplate!.OrganizationId == user.OrganizationId)
-                .ToListAsync();
-
-            foreach (var bc in allBarcodes)
-            {
-                bc.IsPrimary = false;
-            }
-
-            // Set the new primary
-            var primaryBarcode = allBarcodes.FirstOrDefault(b => b.Id == barcodeId);
-            // Returning here skips SaveChangesAsync, so the cleared flags are not persisted when
-            // the id does not belong to this template.
-            if (primaryBarcode == null)
-            {
-                return NotFound(new { success = false, message = "Barcode not found" });
-            }
-
-            primaryBarcode.IsPrimary = true;
-            await _context.SaveChangesAsync();
-
-            return Json(new { success = true, message = "Primary barcode updated successfully" });
-        }
-
-        // POST: Items/GenerateInternalBarcode
-        [HttpPost]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> GenerateInternalBarcode(int itemTemplateId)
-        {
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Unauthorized();
-
-            // Checks organization ownership before generating, since the service receives the
-            // template id directly.
-            var itemTemplate = await _context.ItemTemplates.FirstOrDefaultAsync(it => it.Id == itemTemplateId && it.OrganizationId == user.OrganizationId);
-            if (itemTemplate == null)
-            {
-                return NotFound(new { success = false, message = "Item not found" });
-            }
-
-            var barcodeValue = await _templateBarcodeService.GenerateInternalBarcodeAsync(itemTemplateId, user.OrganizationId);
-
-            return Json(new
-            {
-                success = true,
-                message = "Internal barcode generated successfully",
-                barcodeValue = barcodeValue
-            });
         }
 
         // Builds the base query of top-level, non-draft item templates for an organization
@@ -628,18 +533,18 @@ namespace Flex.Controllers
 
             // Blank category names are removed before Distinct so they never appear as filter
             // options.
-            filters.Categories = await _context.ItemCategories
-                .Where(c => templateIds.Contains(c.ItemTemplateId))
-                .Select(c => c.Name)
+            filters.Categories = await _context.ItemTemplateCategoryAssignments
+                .Where(a => templateIds.Contains(a.ItemTemplateId))
+                .Select(a => a.Category.Name)
                 .Where(name => !string.IsNullOrWhiteSpace(name)) // Filter out null and empty/whitespace names
                 .Distinct()
                 .OrderBy(name => name)
                 .ToListAsync();
 
             // Get category hierarchy for grouping
-            var categoryHierarchy = (await _context.ItemCategories
-                .Include(c => c.ParentCategory)
-                .Where(c => templateIds.Contains(c.ItemTemplateId) && c.ParentCategoryId != null)
+            var categoryHierarchy = (await _context.ItemTemplateCategoryAssignments
+                .Where(a => templateIds.Contains(a.ItemTemplateId) && a.Category.ParentCategoryId != null)
+                .Select(a => a.Category)
                 .Select(c => new { 
                     ChildName = c.Name, 
                     ParentName = c.ParentCategory!.Name 
@@ -653,8 +558,8 @@ namespace Flex.Controllers
             filters.CategoryHierarchy = categoryHierarchy;
 
             // Get price range
-            var prices = await _context.ItemProperties
-                .Where(ip => templateIds.Contains(ip.ItemTemplateId ?? 0) 
+            var prices = await _context.ItemTemplateProperties
+                .Where(ip => templateIds.Contains(ip.ItemTemplateId) 
                             && ip.PropertyName.ToLower() == "unit price" 
                             && ip.PropertyValue != null)
                 .Select(ip => ip.PropertyValue)

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels.TemplateBuilder;
+using Flex.ViewModels.Items;
 using Flex.Services;
 
 namespace Flex.Controllers;
@@ -875,7 +876,7 @@ public class TemplateBuilderController : Controller
                 return Json(new { success = false, message = validationResult.ErrorMessage });
 
             // Change datatype with cleanup
-            var success = await _datatypeChangeService.ChangeDatatypeAsync(request.PropertyId, request.NewDataType, performCleanup: true);
+            var success = await _datatypeChangeService.ChangeDatatypeAsync(request.PropertyId, request.NewDataType, cleanupOptions: true);
 
             if (success)
             {

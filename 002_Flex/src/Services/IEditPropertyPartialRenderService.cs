@@ -1,4 +1,3 @@
-using Flex.Constants;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels;

@@ -75,6 +75,20 @@ namespace Flex.ViewModels
         public Dictionary<int, int> DeletedItemsPerTemplate { get; set; } = new();
     }
 
+    /// <summary>
+    /// The delete confirmation page of one item template: how many of its items are active or
+    /// already deleted (with up to ten names of each) and the properties it holds.
+    /// </summary>
+    public class DeleteItemTemplateViewModel
+    {
+        public Models.ItemTemplate ItemTemplate { get; set; } = null!;
+        public int ActiveItemsCount { get; set; }
+        public int DeletedItemsCount { get; set; }
+        public List<string> ActiveItemNames { get; set; } = new();
+        public List<string> DeletedItemNames { get; set; } = new();
+        public List<ItemPropertyViewModel> Properties { get; set; } = new();
+    }
+
     public class ItemTemplateSummary
     {
         public int Id { get; set; }
@@ -500,6 +514,7 @@ namespace Flex.ViewModels
     public class CreateItemFromTemplateViewModel
     {
         public int TemplateId { get; set; }
+        public string? TemplateName { get; set; }
 
         [Required]
         [StringLength(100, ErrorMessage = "Name cannot be longer than 100 characters.")]

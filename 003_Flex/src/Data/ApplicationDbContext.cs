@@ -144,6 +144,8 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<ItemTemplate> ItemTemplates { get; set; }
     public DbSet<ItemTemplateProperty> ItemTemplateProperties { get; set; }
     public DbSet<ItemTemplateBarcode> ItemTemplateBarcodes { get; set; }
+    public DbSet<BarcodeType> BarcodeTypes { get; set; }
+    public DbSet<SubUnitConfig> SubUnitConfigs { get; set; }
     public DbSet<ItemTemplateSimilarity> ItemTemplateSimilarities { get; set; }
     public DbSet<ItemTemplatePriceTier> ItemTemplatePriceTiers { get; set; }
     public DbSet<PriceTierGroup> PriceTierGroups { get; set; }

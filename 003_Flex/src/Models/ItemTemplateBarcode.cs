@@ -42,6 +42,12 @@ namespace Flex.Models
         /// </summary>
         public bool IsPrimary { get; set; }
 
+        /// <summary>
+        /// The organization's BarcodeType record for Type, when the barcode was added through the
+        /// item page.
+        /// </summary>
+        public int? BarcodeTypeId { get; set; }
+
         // Soft delete support (32422354)
         public bool IsDeleted { get; set; } = false;
         /// <summary>

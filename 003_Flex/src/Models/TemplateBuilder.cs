@@ -62,6 +62,12 @@ namespace Flex.Models
         public decimal? LastUsedPrice { get; set; }
 
         /// <summary>
+        /// The unit its items are issued in (e.g. "each", "box"), shown when picking a child builder
+        /// </summary>
+        [StringLength(50)]
+        public string? UnitOfIssue { get; set; }
+
+        /// <summary>
         /// Optional global category that will be applied to all generated ItemTemplates
         /// </summary>
         public int? CategoryId { get; set; }

@@ -38,6 +38,12 @@ public class CalculationService : ICalculationService
         return _loggerFactory.CreateLogger<T>();
     }
 
+    public bool IsCalculatedProperty(ItemTemplateProperty property) =>
+        property.Calculations != null && property.Calculations.Any();
+
+    public string? GetCalculationExpression(ItemTemplateProperty property) =>
+        property.Calculations?.OrderByDescending(c => c.IsEnabled).ThenBy(c => c.Priority).FirstOrDefault()?.Expression;
+
     public async Task<Item> GetItemAsync(int itemId)
     {
         return await this._context.Items

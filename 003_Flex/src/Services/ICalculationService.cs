@@ -46,5 +46,13 @@ namespace Flex.Services
         Task<decimal> EvaluateMathFunctionAsync(string functionName, IEnumerable<decimal> arguments, Item contextItem);
         ILogger<T> GetLogger<T>();
         Task<Item?> GetItemAsync(int itemId);
+        /// <summary>
+        /// True when the template property carries a calculation (its Calculations must be loaded).
+        /// </summary>
+        bool IsCalculatedProperty(ItemTemplateProperty property);
+        /// <summary>
+        /// The expression of the property's calculation, enabled ones first; null when it has none.
+        /// </summary>
+        string? GetCalculationExpression(ItemTemplateProperty property);
     }
 }

@@ -60,6 +60,18 @@ namespace Flex.Services
         Task<EditItemTemplateResult> EditTemplateAsync(EditItemTemplateRequest request, ApplicationUser actor, CancellationToken ct = default);
 
         /// <summary>
+        /// Loads a template of the signed-in user's organization into the Edit form's model (name,
+        /// description, category, row version and properties).
+        /// </summary>
+        Task<TemplateForEditResult> GetTemplateForEditAsync(int id, CancellationToken ct = default);
+
+        /// <summary>
+        /// The organization's active Template Builders, narrowed to those using one of the
+        /// categories and to those with stock at one of the locations; a null list filters nothing.
+        /// </summary>
+        Task<List<TemplateBuilderOption>> GetTemplateBuilderOptionsAsync(int organizationId, List<int>? categoryIds, List<int>? locationIds, CancellationToken ct = default);
+
+        /// <summary>
         /// Removes the template; with cascade also removes its item-hierarchy subtree (parent + children>grandchildren).
         /// </summary>
         Task<DeleteItemTemplateResult> DeleteAsync(int id, bool cascade, ApplicationUser actor, CancellationToken ct = default);

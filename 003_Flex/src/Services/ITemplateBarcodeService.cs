@@ -59,6 +59,12 @@ namespace Flex.Services
         /// Format: {prefix}{number} e.g. INT0001
         /// </summary>
         Task<string> GenerateNextInternalBarcodeAsync(int organizationId, string prefix = "INT");
+
+        /// <summary>
+        /// The template's barcode label as a PDF: its name and its barcodes, the primary one first.
+        /// Null when the template is missing or not in the signed-in user's organization.
+        /// </summary>
+        Task<byte[]?> GenerateBarcodeAsync(int templateId, CancellationToken ct = default);
         
         /// <summary>
         /// Syncs barcodes from all ItemTemplate barcodes to all generated Items.

@@ -19,6 +19,7 @@ namespace Flex.Services
         private readonly IChangeLogService _changeLogService;
         private readonly IItemToTBAssignmentService _itemToTBAssignmentService;
         private readonly ILogger<ItemTemplateService> _logger;
+        private readonly ITenantContext _tenant;
 
         public ItemTemplateService(
             ApplicationDbContext context,
@@ -28,8 +29,10 @@ namespace Flex.Services
             INamePropagationService namePropagationService,
             IChangeLogService changeLogService,
             IItemToTBAssignmentService itemToTBAssignmentService,
-            ILogger<ItemTemplateService> logger)
+            ILogger<ItemTemplateService> logger,
+            ITenantContext tenant)
         {
+            _tenant = tenant;
             _context = context;
             _categoryService = categoryService;
             _defaultCategoryService = defaultCategoryService;
@@ -572,6 +575,69 @@ namespace Flex.Services
             return ConvertTemplateResult.Ok(
                 $"\"{template.Name}\" is now a {(toMisc ? "misc item" : "parent item")}."
                 + (activeItems.Count > 0 ? $" {activeItems.Count} inventory item(s) were removed." : ""));
+        }
+
+        public async Task<List<TemplateBuilderOption>> GetTemplateBuilderOptionsAsync(int organizationId, List<int>? categoryIds, List<int>? locationIds, CancellationToken ct = default)
+        {
+            var query = _context.TemplateBuilders.Where(tb => tb.OrganizationId == organizationId && !tb.IsDeleted);
+            if (categoryIds != null)
+                query = query.Where(tb => (tb.CategoryId != null && categoryIds.Contains(tb.CategoryId.Value))
+                    || tb.GlobalCategories.Any(gc => categoryIds.Contains(gc.CategoryId)));
+            if (locationIds != null)
+                query = query.Where(tb => _context.Items.Any(i => !i.IsDeleted && i.LocationId != null && locationIds.Contains(i.LocationId.Value)
+                    && i.Template != null && i.Template.TemplateBuilderId == tb.Id));
+
+            var builders = await query.OrderBy(tb => tb.Name)
+                .Select(tb => new
+                {
+                    tb.Id,
+                    tb.Name,
+                    tb.Description,
+                    Category = tb.Category != null ? tb.Category.Name : null,
+                    ParentCategory = tb.Category != null && tb.Category.ParentCategory != null ? tb.Category.ParentCategory.Name : null,
+                    Location = _context.Items
+                        .Where(i => !i.IsDeleted && i.Location != null && i.Template != null && i.Template.TemplateBuilderId == tb.Id
+                            && (locationIds == null || locationIds.Contains(i.LocationId!.Value)))
+                        .GroupBy(i => i.Location!.Name)
+                        .OrderByDescending(g => g.Count())
+                        .Select(g => g.Key)
+                        .FirstOrDefault()
+                })
+                .ToListAsync(ct);
+            return builders.Select(b => new TemplateBuilderOption(b.Id, b.Name, b.Description,
+                b.ParentCategory ?? b.Category, b.ParentCategory != null ? b.Category : null, b.Location)).ToList();
+        }
+
+        public async Task<TemplateForEditResult> GetTemplateForEditAsync(int id, CancellationToken ct = default)
+        {
+            var template = await _context.ItemTemplates
+                .Include(t => t.Properties).ThenInclude(p => p.Calculations)
+                .FirstOrDefaultAsync(t => t.Id == id && t.OrganizationId == _tenant.OrganizationId, ct);
+            if (template == null)
+                return new TemplateForEditResult { NotFound = true };
+
+            return new TemplateForEditResult
+            {
+                ViewModel = new Flex.ViewModels.ItemTemplateViewModel
+                {
+                    Id = template.Id,
+                    Name = template.Name,
+                    Description = template.Description,
+                    CategoryId = template.CategoryId,
+                    RowVersion = template.RowVersion,
+                    Properties = template.Properties.OrderBy(p => p.PropertyName).Select(p => new Flex.ViewModels.ItemPropertyViewModel
+                    {
+                        Id = p.Id,
+                        PropertyName = p.PropertyName,
+                        PropertyValue = p.PropertyValue,
+                        DataType = p.DataType,
+                        Options = p.Options,
+                        IsDropdownProperty = p.DataType == PropertyDataType.Dropdown,
+                        HasCalculation = p.Calculations != null && p.Calculations.Any(),
+                        IsOverwritten = p.IsOverwritten
+                    }).ToList()
+                }
+            };
         }
 
         public async Task<EditItemTemplateResult> EditTemplateAsync(EditItemTemplateRequest viewModel, ApplicationUser user, CancellationToken ct = default)

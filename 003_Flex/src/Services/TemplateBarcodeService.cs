@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Flex.Data;
 using Flex.Models;
+using QuestPDF.Fluent;
 
 namespace Flex.Services
 {
@@ -13,13 +14,42 @@ namespace Flex.Services
     {
         private readonly ApplicationDbContext _context;
         private readonly ILogger<TemplateBarcodeService> _logger;
+        private readonly ITenantContext _tenant;
 
         public TemplateBarcodeService(
             ApplicationDbContext context,
-            ILogger<TemplateBarcodeService> logger)
+            ILogger<TemplateBarcodeService> logger,
+            ITenantContext tenant)
         {
             _context = context;
+            _tenant = tenant;
             _logger = logger;
+        }
+
+        public async Task<byte[]?> GenerateBarcodeAsync(int templateId, CancellationToken ct = default)
+        {
+            var template = await _context.ItemTemplates
+                .Include(t => t.Barcodes)
+                .FirstOrDefaultAsync(t => t.Id == templateId && t.OrganizationId == _tenant.OrganizationId, ct);
+            if (template == null)
+                return null;
+
+            var barcodes = template.Barcodes.OrderByDescending(b => b.IsPrimary).ThenBy(b => b.BarcodeValue).ToList();
+            return QuestPDF.Fluent.Document.Create(container => container.Page(page =>
+            {
+                page.Size(QuestPDF.Helpers.PageSizes.Letter);
+                page.Margin(40);
+                page.Content().Column(column =>
+                {
+                    column.Item().Text(template.Name).FontSize(20).Bold();
+                    if (!string.IsNullOrWhiteSpace(template.Description))
+                        column.Item().Text(template.Description).FontSize(11);
+                    if (barcodes.Count == 0)
+                        column.Item().Text("No barcode").FontSize(14);
+                    foreach (var barcode in barcodes)
+                        column.Item().PaddingTop(12).Text($"{barcode.BarcodeValue}  ({barcode.Type}{(barcode.IsPrimary ? ", primary" : "")})").FontSize(barcode.IsPrimary ? 26 : 14);
+                });
+            })).GeneratePdf();
         }
 
         /// <summary>

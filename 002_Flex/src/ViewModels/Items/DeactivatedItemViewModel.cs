@@ -21,4 +21,14 @@ namespace Flex.ViewModels.Items
         /// </summary>
         public int InventoryCount { get; set; }
     }
+
+    /// <summary>
+    /// The Deactivated page: the organization's deactivated item templates and the category tree
+    /// they are grouped under.
+    /// </summary>
+    public class DeactivatedItemsGridViewModel
+    {
+        public List<Flex.Models.ItemTemplate> Items { get; set; } = new();
+        public List<CategorySelectionViewModel> CategoryTree { get; set; } = new();
+    }
 }

@@ -46,6 +46,26 @@ namespace Flex.ViewModels.Items
         /// Either bound can be null, which leaves that side of the range open.
         /// </summary>
         public decimal? MaxPrice { get; set; }
+
+        /// <summary>
+        /// A Template Builder's property names with the distinct values its items hold
+        /// </summary>
+        public Dictionary<string, List<string>> PropertyValues { get; set; } = new();
+        /// <summary>
+        /// Category names used by a Template Builder's items, and each parent name with its child names
+        /// </summary>
+        public List<string> Categories { get; set; } = new();
+        public Dictionary<string, List<string>> CategoryHierarchy { get; set; } = new();
+        /// <summary>
+        /// Lowest and highest unit price among the items; null when none parses
+        /// </summary>
+        public PriceRange? PriceRange { get; set; }
+    }
+
+    public class PriceRange
+    {
+        public decimal Min { get; set; }
+        public decimal Max { get; set; }
     }
     
     /// <summary>

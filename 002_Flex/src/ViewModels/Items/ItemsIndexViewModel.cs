@@ -36,6 +36,11 @@ namespace Flex.ViewModels.Items
         /// Available Template Builders with their item counts
         /// </summary>
         public List<TemplateBuilderListItem> TemplateBuilders { get; set; } = new();
+
+        /// <summary>
+        /// The organization's Template Builders for the sidebar; null when the user holds no role
+        /// </summary>
+        public List<Flex.Models.TemplateBuilder>? AssignedTemplateBuilders { get; set; }
         
         /// <summary>
         /// Items displayed for the current filter
@@ -91,5 +96,11 @@ namespace Flex.ViewModels.Items
         public int Id { get; set; }
         public string Name { get; set; } = string.Empty;
         public int ItemCount { get; set; }
+        public string? Description { get; set; }
+        public int PropertyCount { get; set; }
+        public int GeneratedItemCount { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public DateTime? DeletedAt { get; set; }
     }
 }

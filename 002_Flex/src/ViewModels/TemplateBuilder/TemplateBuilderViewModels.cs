@@ -1,4 +1,5 @@
 using Flex.Models;
+using Flex.ViewModels.Items;
 using System.ComponentModel.DataAnnotations;
 
 namespace Flex.ViewModels.TemplateBuilder
@@ -245,5 +246,111 @@ namespace Flex.ViewModels.TemplateBuilder
     public class TemplateBuilderId
     {
         public int Id { get; set; }
+    }
+
+    public class TemplateBuilderIndexViewModel
+    {
+        public List<TemplateBuilderListItem> TemplateBuilders { get; set; } = new();
+        public int UnassignedItemCount { get; set; }
+    }
+
+    public class DeletedTemplateBuildersViewModel
+    {
+        public List<TemplateBuilderListItem> TemplateBuilders { get; set; } = new();
+    }
+
+    public class TemplateBuilderCreateViewModel
+    {
+        [Required(ErrorMessage = "Name is required")]
+        [StringLength(255)]
+        public string Name { get; set; } = string.Empty;
+
+        public string? Description { get; set; }
+    }
+
+    public class TemplateBuilderEditViewModel
+    {
+        public int Id { get; set; }
+
+        [Required(ErrorMessage = "Name is required")]
+        [StringLength(255)]
+        public string Name { get; set; } = string.Empty;
+
+        public string? Description { get; set; }
+        public bool AdminOnlyCost { get; set; }
+        public bool AdminOnlyPrice { get; set; }
+        public List<int> GlobalCategoryIds { get; set; } = new();
+        public List<CategorySelectItem> AvailableCategories { get; set; } = new();
+        public List<PropertyViewModel> Properties { get; set; } = new();
+    }
+
+    public class TemplateBuilderDetailsViewModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string? Description { get; set; }
+        public bool AdminOnlyCost { get; set; }
+        public bool AdminOnlyPrice { get; set; }
+        public decimal? LastUsedCost { get; set; }
+        public decimal? LastUsedPrice { get; set; }
+        public int? CategoryId { get; set; }
+        public string? CategoryName { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public int GeneratedItemCount { get; set; }
+        public int DeletedPropertyCount { get; set; }
+        public List<PropertyViewModel> Properties { get; set; } = new();
+        public List<GlobalCategoryViewModel> GlobalCategories { get; set; } = new();
+        public List<CategorySelectItem> AvailableCategories { get; set; } = new();
+    }
+
+    public class PropertyViewModel
+    {
+        public int Id { get; set; }
+        public string PropertyName { get; set; } = string.Empty;
+        public PropertyDataType DataType { get; set; }
+        public bool ExcludeFromName { get; set; }
+        public bool ExcludeFromCombinations { get; set; }
+        public string? DefaultValue { get; set; }
+        public int DisplayOrder { get; set; }
+        public List<OptionViewModel> Options { get; set; } = new();
+    }
+
+    /// <summary>
+    /// One category in the hierarchical picker: Level is its depth from the root.
+    /// </summary>
+    public class CategorySelectItem
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public int? ParentCategoryId { get; set; }
+        public int Level { get; set; }
+        public List<int> AncestorIds { get; set; } = new();
+        public List<int> DescendantIds { get; set; } = new();
+    }
+
+    public class UpdateBasicInfoRequest
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public string? Description { get; set; }
+    }
+
+    public class UnassignedItemViewModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string? CategoryName { get; set; }
+        public int PropertyCount { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class GenerationResultViewModel
+    {
+        public bool Success { get; set; }
+        public int CreatedCount { get; set; }
+        public int SkippedCount { get; set; }
+        public List<string> Errors { get; set; } = new();
+        public string? Message { get; set; }
     }
 }

@@ -248,6 +248,20 @@ public sealed class CreateItemTemplateResult
     public string SuccessMessage { get; set; } = string.Empty;
 }
 
+/// <summary>
+/// One active Template Builder offered when creating an item: its description as context, its
+/// category (split into parent category and sub-category when the category has a parent), and the
+/// location holding most of its stock within the filter.
+/// </summary>
+public sealed record TemplateBuilderOption(int Id, string Name, string? TemplateContext, string? CategoryName, string? SubCategoryName, string? LocationName);
+
+/// <summary>The template's edit form, or NotFound when it is missing or in another organization.</summary>
+public sealed class TemplateForEditResult
+{
+    public bool NotFound { get; init; }
+    public Flex.ViewModels.ItemTemplateViewModel? ViewModel { get; init; }
+}
+
 /// <summary>LD013: outcome of EditItemTemplateAsync.</summary>
 public sealed class EditItemTemplateResult
 {

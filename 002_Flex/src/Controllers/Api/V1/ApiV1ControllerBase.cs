@@ -85,6 +85,12 @@ public abstract class ApiV1ControllerBase : ControllerBase
     protected IReadOnlyList<string> KeyPermissions => User.FindAll("Permission").Select(c => c.Value).ToList();
 
     /// <summary>
+    /// True when the key carries the named permission.
+    /// </summary>
+    [NonAction]
+    protected bool KeyHasPermission(string permission) => KeyPermissions.Contains(permission);
+
+    /// <summary>
     /// The cursor-paging envelope, bounds enforced. A malformed cursor is a
     /// field error on the query string, not a 500.
     /// </summary>
@@ -166,6 +172,13 @@ public abstract class ApiV1ControllerBase : ControllerBase
     [NonAction]
     protected ActionResult ConflictProblem(string detail)
         => Problem(detail: detail, title: "Conflict", statusCode: StatusCodes.Status409Conflict);
+
+    /// <summary>
+    /// 403 as ProblemDetails.
+    /// </summary>
+    [NonAction]
+    protected ActionResult ForbiddenProblem(string detail)
+        => Problem(detail: detail, title: "Forbidden", statusCode: StatusCodes.Status403Forbidden);
 
     /// <summary>
     /// 422 as ProblemDetails.

@@ -258,11 +258,11 @@ public sealed class ItemPropertiesController(ApplicationDbContext db, IItemEditS
         }
 
         Flex.ViewModels.Items.DeleteTemplatePropertyResult result = await templates.DeletePropertyAsync(propertyId, id, user, false, ct);
-        // Only Saved and Invalid are told apart here; every other status answers 404.
+        // Only Ok and Conflict are told apart here; every other status answers 404.
         return result.Status switch
         {
-            Flex.ViewModels.Items.PropertyEditStatus.Saved => Ok(await BuildAsync(id, 0, ct)),
-            Flex.ViewModels.Items.PropertyEditStatus.Invalid => ConflictProblem(result.Message ?? "The property cannot be deleted."),
+            Flex.ViewModels.Items.PropertyEditStatus.Ok => Ok(await BuildAsync(id, 0, ct)),
+            Flex.ViewModels.Items.PropertyEditStatus.Conflict => ConflictProblem(result.Message ?? "The property cannot be deleted."),
             _ => NotFoundProblem("The requested property does not exist.")
         };
     }
@@ -274,7 +274,7 @@ public sealed class ItemPropertiesController(ApplicationDbContext db, IItemEditS
     {
         switch (result.Status)
         {
-            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.Saved:
+            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.Ok:
                 {
                     // Null here means the item left scope after a successful write (deleted,
                     // drafted or moved), which is answered as a server error.
@@ -288,8 +288,8 @@ public sealed class ItemPropertiesController(ApplicationDbContext db, IItemEditS
                 // other message, including null, is reported as a missing property.
                 return NotFoundProblem(result.Message == "Item not found" ? "The requested item does not exist." : "The requested property does not exist.");
 
-            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.NotEditable:
-            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.Referenced:
+            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.ReadOnly:
+            case Flex.ViewModels.Items.TemplatePropertyWriteStatus.Conflict:
                 return ConflictProblem(result.Message ?? "The property cannot be changed.");
 
             case Flex.ViewModels.Items.TemplatePropertyWriteStatus.Invalid when invalidIsConflict:

@@ -113,33 +113,30 @@ public sealed class ItemUnitsController : ApiV1ControllerBase
 
         switch (outcome.Status)
         {
-            case TemplatePropertyWriteStatus.Updated:
+            case TemplatePropertyWriteStatus.Ok:
                 // The response is reloaded through the same scoped query as Get, so both return
                 // the same shape. A unit that cannot be read back after a reported update gives a
                 // server error, not a 404.
                 var updated = await LoadAsync(id, unitId, ct);
                 return updated is null ? ServerErrorProblem() : Ok(updated);
 
-            // ItemNotFound covers two cases told apart only by the exact message text. Any other
+            // NotFound covers two cases told apart only by the exact message text. Any other
             // wording falls back to the unit-not-found detail.
-            case TemplatePropertyWriteStatus.ItemNotFound:
+            case TemplatePropertyWriteStatus.NotFound:
                 return NotFoundProblem(outcome.Message == "Property not found"
                     ? "The unit has no property with this name."
                     : UnitNotFoundDetail);
 
             // A rejected value is a 422 tied to the field the service names, or to "value" when it
             // names none.
-            case TemplatePropertyWriteStatus.InvalidValue:
+            case TemplatePropertyWriteStatus.Invalid:
                 return FieldValidationProblem(outcome.Field ?? "value", outcome.Message ?? "The value is not valid.", 422);
 
             // A disallowed value and a locked property both map to 409, because the request is
             // well formed but the unit's state refuses it.
-            case TemplatePropertyWriteStatus.ValueNotAllowed:
-            case TemplatePropertyWriteStatus.PropertyLocked:
+            case TemplatePropertyWriteStatus.Conflict:
+            case TemplatePropertyWriteStatus.ReadOnly:
                 return ConflictProblem(outcome.Message ?? "The value cannot be changed.");
-
-            case TemplatePropertyWriteStatus.UnitNotFound:
-                return NotFoundProblem(UnitNotFoundDetail);
 
             // Any status without its own case becomes a server error rather than a success.
             default:
@@ -198,8 +195,8 @@ public sealed class ItemUnitsController : ApiV1ControllerBase
         SyncId = i.SyncId,
         Name = i.Name,
         Status = i.IsInTransit ? ItemUnitStatus.InTransit
-            : i.Location?.LocationType?.IsJobSite == true ? ItemUnitStatus.CheckedOut
-            : i.BundleId != null ? ItemUnitStatus.Bundled
+            : i.Location?.LocationType?.IsJobSite == true ? ItemUnitStatus.AtJobSite
+            : i.BundleId != null ? ItemUnitStatus.InBundle
             : ItemUnitStatus.Available,
         LocationId = i.LocationId,
         LocationName = i.Location?.Name,

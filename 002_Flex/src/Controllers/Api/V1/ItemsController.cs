@@ -69,7 +69,7 @@ public sealed class ItemsController : ApiV1ControllerBase
         {
             // Never-updated items fall back to CreatedAt, so new items still appear in a sync
             // since that time.
-            var sinceUtc = since.AsUtc();
+            var sinceUtc = ApiQueryHelpers.AsUtc(since);
             query = query.Where(t => (t.UpdatedAt ?? t.CreatedAt) >= sinceUtc);
         }
 

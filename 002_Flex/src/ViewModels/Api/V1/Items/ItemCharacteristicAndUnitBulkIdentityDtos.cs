@@ -56,6 +56,11 @@ namespace Flex.ViewModels.Api.V1.Items
         [System.ComponentModel.DataAnnotations.StringLength(4000)] public string? Value { get; set; }
     }
 
+    public sealed class SetItemUnitPropertyApiRequest
+    {
+        [System.ComponentModel.DataAnnotations.StringLength(4000)] public string? Value { get; set; }
+    }
+
     public sealed class CreateItemPropertyApiRequest
     {
         /// <summary>
