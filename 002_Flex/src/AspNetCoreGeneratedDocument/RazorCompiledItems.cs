@@ -3,3 +3,6 @@
 using Microsoft.AspNetCore.Razor.Hosting;
 
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), "mvc.1.0.view", "/Views/Home/Index.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Items__BulkPricingModal), "mvc.1.0.view", "/Views/Items/_BulkPricingModal.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Items__BulkEditPricingModal), "mvc.1.0.view", "/Views/Items/_BulkEditPricingModal.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_SimilarItems_Index), "mvc.1.0.view", "/Views/SimilarItems/Index.cshtml")]

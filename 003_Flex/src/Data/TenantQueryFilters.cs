@@ -22,6 +22,7 @@ internal static class TenantQueryFilters
         typeof(LocalAuthToken),
         typeof(PendingFkResolution),
         typeof(SyncDeletionLog),
+        typeof(SubUnitConfig),
     ];
 
     private static readonly HashSet<Type> ExcludedPrincipals =
