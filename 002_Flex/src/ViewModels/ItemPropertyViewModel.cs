@@ -49,7 +49,7 @@ namespace Flex.ViewModels
         /// <summary>
         /// Starts as null! and is not created here, so check or assign it before adding options.
         /// </summary>
-        public List<string> DropdownOptions { get; set; } = null!;
+        public List<string>? DropdownOptions { get; set; }
         
         // Property definition fields
         public PropertyDataType DataType { get; set; }

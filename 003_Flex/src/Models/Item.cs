@@ -28,7 +28,7 @@ namespace Flex.Models
         public bool IsDeleted { get; set; }
 
 
-        public string Description { get; set; }
+        public string? Description { get; set; }
 
         // Parent-child relationship
         public int? ParentItemId { get; set; }

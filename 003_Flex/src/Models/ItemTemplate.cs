@@ -18,7 +18,7 @@ namespace Flex.Models
         [MaxLength(100)]
         public string Name { get; set; }
 
-        public string Description { get; set; }
+        public string? Description { get; set; }
         
         public int? CategoryId { get; set; }
         /// <summary>

@@ -47,7 +47,7 @@ namespace Flex.Models
         public decimal SimilarityScore { get; set; } = 0.5m; // 0.0 to 1.0
 
         [StringLength(500)]
-        public string Notes { get; set; }
+        public string? Notes { get; set; }
 
         /// <summary>
         /// The 450-character limit matches user id columns and is longer than CreatedBy on
@@ -60,7 +60,7 @@ namespace Flex.Models
         public DateTime CreatedDate { get; set; }
 
         [StringLength(450)]
-        public string UpdatedBy { get; set; } // User ID who last updated
+        public string? UpdatedBy { get; set; } // User ID who last updated
         
         // ISyncable implementation - skip OrganizationId (use NameBasedSyncIdGenerator instead)
         public Guid SyncId { get; set; }
