@@ -9,6 +9,7 @@ using Flex.Data;
 using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
+using Flex.Services.Assistant;
 using Flex.Services.Automations;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -88,6 +89,26 @@ services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
+// The in-app assistant: with an API key, the Anthropic provider and the sync server's wallet; else the
+// code's own sandbox pair. Conversations and drafted changes are held in memory; every tool is registered.
+var assistantOptions = configuration.GetSection("Assistant").Get<AssistantOptions>() ?? new AssistantOptions();
+services.AddSingleton(assistantOptions);
+if (assistantOptions.IsConfigured)
+{
+    services.AddHttpClient<IAssistantProvider, ClaudeAssistantProvider>();
+    services.AddScoped<IAssistantBalanceClient, SyncApiAssistantBalanceClient>();
+}
+else
+{
+    services.AddSingleton<IAssistantProvider, SandboxAssistantProvider>();
+    services.AddSingleton<IAssistantBalanceClient, SandboxAssistantBalanceClient>();
+}
+services.AddSingleton<IAssistantConversationStore, InMemoryAssistantConversationStore>();
+services.AddSingleton<IAssistantPendingActionStore, InMemoryAssistantPendingActionStore>();
+foreach (var tool in typeof(Program).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && typeof(IAssistantTool).IsAssignableFrom(t)))
+    services.AddScoped(typeof(IAssistantTool), tool);
+services.AddScoped<AssistantConversationService>();
+services.AddScoped<AssistantChatService>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

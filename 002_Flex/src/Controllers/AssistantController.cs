@@ -135,7 +135,7 @@ namespace Flex.Controllers
                 .Where(m => m.OrganizationId == user.OrganizationId
                     && m.ModuleKey == "ai-assistant"
                     && !m.IsDeleted
-                    && m.Status == OrganizationModuleStatus.Active
+                    && m.Status == ModuleActivationStatus.Active
                     && m.DeactivatedUtc > now)
                 .Select(m => m.DeactivatedUtc)
                 .FirstOrDefaultAsync(ct);

@@ -534,7 +534,7 @@ public sealed class AssistantChatService
             .AnyAsync(m => m.OrganizationId == organizationId
                            && m.ModuleKey == "ai-assistant"
                            && !m.IsDeleted
-                           && m.Status == ModuleStatus.Active
+                           && m.Status == ModuleActivationStatus.Active
                            && m.DeactivatedUtc > now);
     }
 

@@ -86,9 +86,9 @@ public sealed class ListStockAtLocationTool : IAssistantTool
         var itemQuery = StockToolRules.StringInput(input, "itemQuery");
         var terms = AssistantSearch.Terms(itemQuery);
 
-        // The top of 25 must match the count in Description. includeValues follows the same check
+        // The take of 25 must match the count in Description. includeValue follows the same check
         // that later decides whether the value fields are sent.
-        var page = await _stock.GetStockAtLocationsAsync(orgId, locationIds, terms, top: 25, includeValues: showValues, ct);
+        var page = await _stock.GetStockAtLocationsAsync(orgId, locationIds, terms, take: 25, includeValue: showValues, ct);
         if (page.TotalItems == 0)
         {
             // The "or its sub-locations" wording is added only when more than the root id was
