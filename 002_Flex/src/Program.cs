@@ -87,11 +87,21 @@ services.AddSingleton<ApiKeyCache>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+// The sync server's organization admin client; the sandbox host swaps in its local one.
+services.AddScoped<IOrgAdminApiClient, OrgAdminApiClient>();
+services.AddFlexSandboxServices(configuration);
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
+
+// Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
+// direct-write notifications (each stands down unless its mode is on).
+services.AddHostedService<SyncHostedService>();
+services.AddHostedService<OfflineTokenRefreshService>();
+services.AddHostedService<PendingAttachmentUploadService>();
+services.AddHostedService<DirectWriteNotifier>();
 
 // Every other interface the code resolves, with its one implementation.
 AddSingleImplementations(services, typeof(Program).Assembly);
@@ -113,6 +123,7 @@ app.UseSession();
 app.UseAuthentication();
 app.UseApiKeyPrincipal();
 app.UseAppDevicePrincipal();
+app.UseTwoFactorEnrollmentGate();
 app.UseBillingStatusGate();
 app.UseRateLimiter();
 app.UseFlexApiRateLimitHeaders();

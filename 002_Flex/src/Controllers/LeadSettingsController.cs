@@ -194,7 +194,7 @@ public class LeadSettingsController : Controller
         // text.
         var message = response.Status switch
         {
-            OrgAdminApiStatus.NotConfigured => "This device isn't connected to Flex Sync, so Google can't be connected from here.",
+            OrgAdminApiStatus.NotConnected => "This device isn't connected to Flex Sync, so Google can't be connected from here.",
             OrgAdminApiStatus.Unreachable => "Couldn't reach the Flex sync service. Please try again in a moment.",
             _ => response.ServerError switch
             {

@@ -16,4 +16,10 @@ public interface IJobAttachmentStore
         Guid syncId,
         string extension,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Uploads up to <paramref name="max"/> saved attachments whose publish was deferred, oldest first, and
+    /// returns how many settled (uploaded, or refused for good); the others stay pending.
+    /// </summary>
+    Task<int> UploadPendingAsync(int max, CancellationToken cancellationToken = default);
 }

@@ -18,9 +18,14 @@ public sealed class JobAttachmentResult
 /// Disk-cached proxy for job-sync photos. Each image lives at
 /// <c>{root}/{organizationId}/{syncId:D}.{ext}</c> and is fetched from the sync client once — a cache hit
 /// is served from disk with no call upstream, so browsing a job's evidence doesn't re-download photos.
+/// It is also the writer of new photos: they are saved at the same path and published to the sync client;
+/// a publish that can't settle now leaves a <c>.pending</c> marker beside the file, retried by
+/// <see cref="UploadPendingAsync"/>.
 /// </summary>
-public sealed class JobAttachmentStore : IJobAttachmentStore
+public sealed class JobAttachmentStore : IJobAttachmentStore, IJobAttachmentWriter
 {
+    private const string PendingSuffix = ".pending";
+
     private readonly ISyncAttachmentClient _client;
     private readonly ILogger<JobAttachmentStore> _logger;
     private readonly string _rootPath;
@@ -108,5 +113,60 @@ public sealed class JobAttachmentStore : IJobAttachmentStore
 
         // The downloaded bytes are returned even when the cache write failed.
         return new JobAttachmentResult { Status = SyncAttachmentStatus.Ok, Bytes = download.Bytes, ContentType = contentType };
+    }
+
+    private string PathOf(int organizationId, Guid syncId, string extension) =>
+        Path.Combine(_rootPath, organizationId.ToString(), $"{syncId:D}.{AttachmentPaths.NormaliseExtension(extension)}");
+
+    public async Task SaveAsync(int organizationId, Guid syncId, string extension, byte[] bytes, CancellationToken cancellationToken = default)
+    {
+        var path = PathOf(organizationId, syncId, extension);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        await File.WriteAllBytesAsync(path + ".tmp", bytes, cancellationToken);
+        File.Move(path + ".tmp", path, overwrite: true);
+    }
+
+    public void Delete(int organizationId, Guid syncId, string extension)
+    {
+        var path = PathOf(organizationId, syncId, extension);
+        File.Delete(path + PendingSuffix);
+        File.Delete(path);
+    }
+
+    public async Task<AttachmentPublishOutcome> PublishAsync(int organizationId, Guid syncId, string extension, CancellationToken cancellationToken = default)
+    {
+        var path = PathOf(organizationId, syncId, extension);
+        if (!File.Exists(path)) return AttachmentPublishOutcome.Rejected;
+        var status = await _client.UploadAsync(syncId, extension, await File.ReadAllBytesAsync(path, cancellationToken), cancellationToken);
+        if (status is SyncAttachmentUploadStatus.Uploaded or SyncAttachmentUploadStatus.Rejected)
+        {
+            File.Delete(path + PendingSuffix);
+            return status == SyncAttachmentUploadStatus.Uploaded ? AttachmentPublishOutcome.Uploaded : AttachmentPublishOutcome.Rejected;
+        }
+        await File.WriteAllTextAsync(path + PendingSuffix, DateTime.UtcNow.ToString("o"), CancellationToken.None);
+        return AttachmentPublishOutcome.Queued;
+    }
+
+    public async Task<int> UploadPendingAsync(int max, CancellationToken cancellationToken = default)
+    {
+        if (!Directory.Exists(_rootPath)) return 0;
+        var settled = 0;
+        var pending = Directory.EnumerateFiles(_rootPath, "*" + PendingSuffix, SearchOption.AllDirectories)
+            .OrderBy(File.GetLastWriteTimeUtc).Take(max).ToList();
+        foreach (var marker in pending)
+        {
+            var path = marker[..^PendingSuffix.Length];
+            var name = Path.GetFileNameWithoutExtension(path);
+            if (!int.TryParse(Path.GetFileName(Path.GetDirectoryName(path)), out var organizationId)
+                || !Guid.TryParse(name, out var syncId) || !File.Exists(path))
+            {
+                File.Delete(marker);
+                settled++;
+                continue;
+            }
+            var outcome = await PublishAsync(organizationId, syncId, Path.GetExtension(path), cancellationToken);
+            if (outcome != AttachmentPublishOutcome.Queued) settled++;
+        }
+        return settled;
     }
 }
