@@ -365,27 +365,16 @@ namespace Flex.Services
             // stays pending for the next push. Otherwise we'd silently lose that
             // edit on every push that raced with it.
 
-            // Convert to ISO 8601 format in UTC (suffix 'Z') so SQLite's datetime() can parse it
-            var syncTimeStr = syncTime.ToString("o"); // "o" = ISO 8601 format
-
             int totalRowsAffected = 0;
             // One UPDATE per entity, because each row has its own expected SyncVersion.
             foreach (var (syncId, syncVersion) in syncIdVersions)
             {
                 var sql = $@"UPDATE ""{tableName}""
-                             SET ""IsPendingSync"" = 0, ""LastSyncedUtc"" = @p0
-                             WHERE ""SyncId"" = @p1 AND ""SyncVersion"" = @p2";
-                // Parameters are bound by the names used in the SQL.
+                             SET ""IsPendingSync"" = FALSE, ""LastSyncedUtc"" = {{0}}
+                             WHERE ""SyncId"" = {{1}} AND ""SyncVersion"" = {{2}}";
+                // The values are bound as parameters of the database's own types.
                 var rowsAffected = await _context.Database.ExecuteSqlRawAsync(
-                    sql,
-                    new object[]
-                    {
-                        new Microsoft.Data.Sqlite.SqliteParameter("@p0", syncTimeStr),
-                        new Microsoft.Data.Sqlite.SqliteParameter("@p1", syncId.ToString()),
-                        new Microsoft.Data.Sqlite.SqliteParameter("@p2", syncVersion)
-                    },
-                    cancellationToken
-                );
+                    sql, new object[] { syncTime, syncId, syncVersion }, cancellationToken);
                 totalRowsAffected += rowsAffected;
             }
 
@@ -445,7 +434,10 @@ namespace Flex.Services
 
             try
             {
-                // Pulled rows may reference parents that arrive later in the batch
+                // Pulled rows may reference parents that arrive later in the batch. PostgreSQL has no
+                // per-connection switch for this, so there such a row fails its batch and is retried
+                // alone or deferred (below).
+                if (_context.Database.IsSqlite())
                 using (var pragmaCmd = conn.CreateCommand())
                 {
                     // This setting has no effect if issued inside an open transaction, so it must
@@ -613,6 +605,7 @@ namespace Flex.Services
                 // Clearing the tracker stops pulled entities from leaking into later saves.
                 _context.ChangeTracker.Clear();
 
+                if (_context.Database.IsSqlite())
                 using (var pragmaCmd = conn.CreateCommand())
                 {
                     // Re-enables FK enforcement before the connection is closed.

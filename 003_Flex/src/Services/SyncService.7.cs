@@ -238,10 +238,10 @@ public partial class SyncService : ISyncService
                     var ps = new string[take];
                     for (var p = 0; p < take; p++)
                     {
-                        ps[p] = "$p" + p;
+                        ps[p] = "@p" + p;
                         var prm = cmd.CreateParameter();
                         prm.ParameterName = ps[p];
-                        prm.Value = missing[i + p].ToString();
+                        prm.Value = missing[i + p];
                         cmd.Parameters.Add(prm);
                     }
                     cmd.CommandText =
@@ -285,6 +285,23 @@ public partial class SyncService : ISyncService
     private static bool IsSafeIdentifier(string? name) =>
         !string.IsNullOrEmpty(name) && Regex.IsMatch(name, "^[A-Za-z_][A-Za-z0-9_]*$");
 
+    /// <summary>A SyncId held as text, bound as the uuid the column holds (text that is no Guid stays text).</summary>
+    private static object SyncIdValue(string syncId) => Guid.TryParse(syncId, out var id) ? id : syncId;
+
+    /// <summary>
+    /// The table's columns in order, one row each with the name at index 1 (as SQLite's table_info lists
+    /// them), from PostgreSQL's catalog.
+    /// </summary>
+    private static void SetTableInfoCommand(System.Data.Common.DbCommand cmd, string tableName)
+    {
+        cmd.CommandText = "SELECT ordinal_position, column_name FROM information_schema.columns " +
+                          "WHERE table_schema = current_schema() AND table_name = @table ORDER BY ordinal_position";
+        var table = cmd.CreateParameter();
+        table.ParameterName = "@table";
+        table.Value = tableName;
+        cmd.Parameters.Add(table);
+    }
+
     private async Task<HashSet<string>> GetTableColumnsAsync(string tableName, CancellationToken cancellationToken)
     {
         if (_tableColumnsCache.TryGetValue(tableName, out var cached))
@@ -301,14 +318,14 @@ public partial class SyncService : ISyncService
                 try
                 {
                     using var cmd = conn.CreateCommand();
-                    cmd.CommandText = "PRAGMA table_info(\"" + tableName + "\")";
+                    SetTableInfoCommand(cmd, tableName);
                     using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
                     while (await reader.ReadAsync(cancellationToken))
                         cols.Add(reader.GetString(1));
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, "PRAGMA table_info failed for {Table}", tableName);
+                    _logger.LogWarning(ex, "Column list failed for {Table}", tableName);
                 }
             }
             finally
@@ -335,10 +352,10 @@ public partial class SyncService : ISyncService
         try
         {
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = "SELECT \"Id\" FROM \"" + targetTable + "\" WHERE \"SyncId\" = $sid LIMIT 1";
+            cmd.CommandText = "SELECT \"Id\" FROM \"" + targetTable + "\" WHERE \"SyncId\" = @sid LIMIT 1";
             var p = cmd.CreateParameter();
-            p.ParameterName = "$sid";
-            p.Value = targetSyncId;
+            p.ParameterName = "@sid";
+            p.Value = SyncIdValue(targetSyncId);
             cmd.Parameters.Add(p);
             var v = await cmd.ExecuteScalarAsync(cancellationToken);
             // ExecuteScalarAsync gives null for no row and DBNull for a NULL Id, and both map to
@@ -505,7 +522,7 @@ public partial class SyncService : ISyncService
                 // {0}/{1}, which ExecuteSqlRawAsync binds as parameters. Every row with that
                 // SyncId is updated.
                 var q = $"UPDATE \"{p.TableName}\" SET \"{p.FkColumn}\" = {{0}} WHERE \"SyncId\" = {{1}}";
-                await _context.Database.ExecuteSqlRawAsync(q, new object[] { localId, p.RowSyncId }, cancellationToken);
+                await _context.Database.ExecuteSqlRawAsync(q, new object[] { localId, SyncIdValue(p.RowSyncId) }, cancellationToken);
                 if (isPersisted) _context.PendingFkResolutions.Remove(p);
                 resolved++;
             }
@@ -539,10 +556,10 @@ public partial class SyncService : ISyncService
         try
         {
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = $"SELECT \"{column}\" FROM \"{table}\" WHERE \"SyncId\" = $sid LIMIT 1";
+            cmd.CommandText = $"SELECT \"{column}\" FROM \"{table}\" WHERE \"SyncId\" = @sid LIMIT 1";
             var p = cmd.CreateParameter();
-            p.ParameterName = "$sid";
-            p.Value = rowSyncId;
+            p.ParameterName = "@sid";
+            p.Value = SyncIdValue(rowSyncId);
             cmd.Parameters.Add(p);
             using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
             if (!await reader.ReadAsync(cancellationToken))
@@ -581,10 +598,10 @@ public partial class SyncService : ISyncService
             string? rawSyncIds;
             using (var read = conn.CreateCommand())
             {
-                read.CommandText = $"SELECT \"{syncIdsCol}\" FROM \"{table}\" WHERE \"SyncId\" = $sid LIMIT 1";
+                read.CommandText = $"SELECT \"{syncIdsCol}\" FROM \"{table}\" WHERE \"SyncId\" = @sid LIMIT 1";
                 var prm = read.CreateParameter();
-                prm.ParameterName = "$sid";
-                prm.Value = rowSyncId;
+                prm.ParameterName = "@sid";
+                prm.Value = SyncIdValue(rowSyncId);
                 read.Parameters.Add(prm);
                 var v = await read.ExecuteScalarAsync(cancellationToken);
                 rawSyncIds = v == null || v == DBNull.Value ? null : v.ToString();
@@ -604,7 +621,7 @@ public partial class SyncService : ISyncService
             {
                 var q = $"UPDATE \"{table}\" SET \"{fkIdsCol}\" = {{0}} WHERE \"SyncId\" = {{1}}";
                 await _context.Database.ExecuteSqlRawAsync(
-                    q, new object[] { SerializeLocalIdArray(localIds, isCommaSeparated), rowSyncId }, cancellationToken);
+                    q, new object[] { SerializeLocalIdArray(localIds, isCommaSeparated), SyncIdValue(rowSyncId) }, cancellationToken);
             }
             return localIds.Count == members.Count;
         }
@@ -648,10 +665,10 @@ public partial class SyncService : ISyncService
                 var ps = new string[take];
                 for (var p = 0; p < take; p++)
                 {
-                    ps[p] = "$p" + p;
+                    ps[p] = "@p" + p;
                     var prm = cmd.CreateParameter();
                     prm.ParameterName = ps[p];
-                    prm.Value = guidList[i + p].ToString();
+                    prm.Value = guidList[i + p];
                     cmd.Parameters.Add(prm);
                 }
                 cmd.CommandText =

@@ -308,7 +308,7 @@ public partial class SyncService : ISyncService
             try
             {
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText = $"PRAGMA table_info(\"{tableName}\")";
+                SetTableInfoCommand(cmd, tableName);
                 using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
                 while (await reader.ReadAsync(cancellationToken))
                 {
@@ -352,14 +352,14 @@ public partial class SyncService : ISyncService
                         $"                                CASE WHEN \"{fkCol}\" = 0 THEN NULL ELSE \"{fkCol}\" END\n" +
                         $"                            )";
 
-                    // IS NOT is SQLite's null-safe comparison. Only rows whose value would
+                    // IS DISTINCT FROM is the null-safe comparison. Only rows whose value would
                     // actually change are written, so the returned count is the number of FKs that
                     // really changed.
                     var sql = $"UPDATE \"{tableName}\"\n" +
                         $"                            SET \"{fkCol}\" = {fkValue}\n" +
                         $"                            WHERE \"{syncIdCol}\" IS NOT NULL\n" +
                         $"                              AND \"{syncIdCol}\" != '00000000-0000-0000-0000-000000000000'\n" +
-                        $"                              AND \"{fkCol}\" IS NOT {fkValue}";
+                        $"                              AND \"{fkCol}\" IS DISTINCT FROM {fkValue}";
 
                     var resolved = await _context.Database.ExecuteSqlRawAsync(sql, cancellationToken);
                     if (resolved > 0)

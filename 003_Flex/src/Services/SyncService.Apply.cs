@@ -330,7 +330,7 @@ public partial class SyncService
         var parentId = $"(SELECT p.\"Id\" FROM \"{tableName}\" AS p WHERE p.\"SyncId\" = \"{tableName}\".\"{syncIdColumn}\" LIMIT 1)";
         var sql = $"UPDATE \"{tableName}\" SET \"{fkColumn}\" = {parentId} " +
                   $"WHERE \"{syncIdColumn}\" IS NOT NULL AND \"{syncIdColumn}\" != '00000000-0000-0000-0000-000000000000' " +
-                  $"AND {parentId} IS NOT NULL AND \"{fkColumn}\" IS NOT {parentId}";
+                  $"AND {parentId} IS NOT NULL AND \"{fkColumn}\" IS DISTINCT FROM {parentId}";
         var changed = await _context.Database.ExecuteSqlRawAsync(sql, cancellationToken);
         if (changed > 0)
             _logger.LogInformation("Resolved {Count} self-referential {Column} link(s) in {Table}", changed, fkColumn, tableName);
