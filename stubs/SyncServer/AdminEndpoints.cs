@@ -469,17 +469,31 @@ public static class AdminEndpoints
             var file = form.Files["installer"];
             var version = form["version"].ToString().Trim();
             if (file == null || file.Length == 0 || version.Length == 0) return Store.Error(400, "An installer file and a version are required.");
-            await using var stream = file.OpenReadStream();
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream)).ToLowerInvariant();
+            using var buffer = new MemoryStream();
+            await file.CopyToAsync(buffer);
+            var bytes = buffer.ToArray();
+            var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
             lock (s.Gate)
             {
                 if (s.Updates.Any(u => u.Version == version)) return Store.Error(409, $"Version {version} is already uploaded.");
                 s.Updates.Add(new AppUpdate
                 {
                     Id = s.Updates.Count + 1, Version = version, FileName = file.FileName, FileSize = file.Length, FileHash = hash,
-                    ReleaseNotes = form["releaseNotes"].ToString(), IsMandatory = form["isMandatory"] == "true", UploadedBy = me.Email
+                    ReleaseNotes = form["releaseNotes"].ToString(), IsMandatory = form["isMandatory"] == "true", UploadedBy = me.Email,
+                    Bytes = bytes
                 });
                 return Results.Json(new { success = true, version, fileHash = hash });
+            }
+        });
+
+        // The installer itself, for a device's self-update (device token).
+        updates.MapGet("/download/{version}", (string version, Store s, HttpContext ctx) =>
+        {
+            lock (s.Gate)
+            {
+                if (s.Device(ctx, out _) is { } refused) return refused;
+                var update = s.Updates.FirstOrDefault(u => u.Version == version);
+                return update == null ? Store.Error(404, $"Version {version} is not uploaded.") : Results.File(update.Bytes, "application/octet-stream", update.FileName);
             }
         });
 

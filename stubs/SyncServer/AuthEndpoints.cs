@@ -153,7 +153,7 @@ public static class AuthEndpoints
                 var u = s.UserByEmail(Store.Holder(s.UserTokens, ctx.Request.Headers["X-User-Token"].ToString()));
                 var org = s.OrgBySyncId(u?.OrgSyncId);
                 if (u is not { IsActive: true } || org == null) return Store.Error(401, "Your session has expired.", "user_session_expired");
-                return Results.Json(new { success = true, userId = u.Id, organizationId = org.Id, email = u.Email });
+                return Results.Json(new { success = true, userId = u.Id, organizationId = org.InstallId ?? org.Id, email = u.Email });
             }
         });
 

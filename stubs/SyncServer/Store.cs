@@ -23,6 +23,8 @@ public sealed class User
 public sealed class Org
 {
     public int Id;
+    /// <summary>The id the installs that push this organization's rows give it, once a push told it.</summary>
+    public int? InstallId;
     public Guid SyncId = Guid.NewGuid();
     public string Name = "";
     public DateTime UpdatedUtc = DateTime.UtcNow;
@@ -98,6 +100,7 @@ public sealed class AppUpdate
     public long FileSize;
     public bool IsMandatory, IsLatest;
     public DateTime UploadedAt = DateTime.UtcNow;
+    public byte[] Bytes = Array.Empty<byte>();
 }
 
 /// <summary>All state of the stand-in. Every handler takes <see cref="Gate"/> while it reads or writes.</summary>
@@ -117,6 +120,7 @@ public sealed class Store
     public readonly Dictionary<Guid, Wallet> Wallets = new();
     public readonly Dictionary<Guid, (byte[] Bytes, string ContentType)> Attachments = new();
     public readonly Dictionary<Guid, Dictionary<Guid, JsonElement>> Ledger = new();
+    public readonly List<Guid> Notified = new();
     public readonly Dictionary<string, string> SupersededTokens = new();
     public readonly Dictionary<string, (string Email, DateTime Expires)> AdminTokens = new(), OfflineTokens = new(),
         UserTokens = new(), Tickets = new();

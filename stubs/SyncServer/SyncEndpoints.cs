@@ -12,6 +12,7 @@ public record PullIn(string? DeviceId, string? UserEmail, Guid? OrganizationSync
     DateTime? LastSyncedUtc, DateTime? LastSyncTimestamp, List<string>? EntityTypes, string? ContinuationToken);
 public record FetchIn(Guid OrganizationSyncId, Dictionary<string, List<Guid>>? Entities);
 public record OrgCallIn(string? UserEmail, Guid OrganizationSyncId, List<JsonElement>? Entries);
+public record NotifyIn(List<Guid>? OrganizationIds);
 public record StatusReportIn(bool Success, string? Error, string? AppVersion, int SkippedEntities);
 public record BillingIn(string? AccountEmail, Guid? OrganizationId, string? ReturnUrl);
 public record WalletIn(Guid OrganizationSyncId, string? UserEmail, decimal CostUsd, Guid? TurnId, bool AutoTopUpEnabled,
@@ -60,7 +61,11 @@ public static class SyncEndpoints
             lock (s.Gate)
             {
                 if (s.DeviceForOrg(ctx, r.OrganizationSyncId, out var device) is { } refused) return refused;
-                KnownOrg(s, r.OrganizationSyncId, r);
+                var pushedOrg = KnownOrg(s, r.OrganizationSyncId, r);
+                // The organization's id as the pushing install holds it, for the app-device check (whoami).
+                pushedOrg.InstallId ??= r.Entities?.SelectMany(e => e.Value).Select(e => e.Data)
+                    .Select(d => d is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty("organizationId", out var id) && id.TryGetInt32(out var n) ? n : (int?)null)
+                    .FirstOrDefault(n => n != null);
                 var now = DateTime.UtcNow;
                 var accepted = new List<Guid>();
                 var conflicts = new List<object>();
@@ -126,6 +131,15 @@ public static class SyncEndpoints
                 }
                 return Results.Json(new { success = true, entities, notFound });
             }
+        });
+
+        // Direct-writer installs announce the organizations they wrote to; the stand-in keeps the list.
+        app.MapPost("/api/sync/notify", (NotifyIn r, Store s, IConfiguration config, HttpContext ctx) =>
+        {
+            var key = config["NotifyKey"];
+            if (string.IsNullOrEmpty(key) || ctx.Request.Headers["X-Internal-Key"] != key) return Store.Error(401, "Invalid internal key.");
+            lock (s.Gate) s.Notified.AddRange(r.OrganizationIds ?? new());
+            return Results.Json(new { success = true });
         });
 
         app.MapPost("/api/sync/finalize-push", (OrgCallIn r, Store s, HttpContext ctx) =>

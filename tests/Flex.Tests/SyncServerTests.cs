@@ -1,0 +1,578 @@
+extern alias standin;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Flex.Attachments;
+using Flex.Data;
+using Flex.Models;
+using Flex.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using StandIn = standin::SyncServer;
+
+namespace Flex.Tests;
+
+/// <summary>
+/// The jobs that go through the sync server, run against its stand-in (stubs/SyncServer) hosted in this
+/// process on a free port. Each install is a host of the program on the rig's own database with its own
+/// content root, where it keeps its device registration and sync state. The collection runs apart from the
+/// others because the program keeps the sync server's address process-wide.
+/// </summary>
+[CollectionDefinition(nameof(SyncCollection), DisableParallelization = true)]
+public sealed class SyncCollection : ICollectionFixture<SyncRig> { }
+
+public sealed class SyncRig : IAsyncLifetime
+{
+    public const string SysAdmin = "sysadmin@standin.local", SysAdminPassword = "StandIn-Admin-1!", Key = "STANDIN-LOCAL-KEY";
+    public const string Owner = "owner@acme.test", Password = "Owner#2026test";
+
+    private readonly FlexApp _database = new();
+    private readonly List<string> _roots = new();
+    private WebApplication _standIn = null!;
+
+    public string Url { get; private set; } = "";
+    public StandIn.Store Store => _standIn.Services.GetRequiredService<StandIn.Store>();
+    public StandIn.Org Acme { get; private set; } = null!;
+
+    /// <summary>A desktop install that syncs, registered with the stand-in.</summary>
+    public WebApplicationFactory<Program> Desktop { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var root = Directory.CreateTempSubdirectory("standin-").FullName;
+        _roots.Add(root);
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = root });
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["SeedAdmin:Email"] = SysAdmin, ["SeedAdmin:Password"] = SysAdminPassword, ["SeedAdmin:RegistrationKey"] = Key,
+        });
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddSingleton<StandIn.Store>();
+        _standIn = builder.Build();
+        StandIn.AuthEndpoints.MapAuth(_standIn);
+        StandIn.SyncEndpoints.MapSync(_standIn);
+        StandIn.AdminEndpoints.MapAdmin(_standIn);
+        await _standIn.StartAsync();
+        Url = _standIn.Urls.First();
+
+        Acme = AddServerUser(Owner, Password, "OrganizationAdmin", null);
+        Desktop = Install();
+    }
+
+    /// <summary>A user the sync server knows, in its organization Acme Plumbing unless another is given.</summary>
+    public StandIn.Org AddServerUser(string email, string password, string role, StandIn.Org? org)
+    {
+        lock (Store.Gate)
+        {
+            org ??= Store.Orgs.FirstOrDefault(o => o.Name == "Acme Plumbing") ?? Store.AddOrg("Acme Plumbing");
+            Store.Users.Add(new StandIn.User { Email = email, PasswordHash = StandIn.Store.Hash(password), Role = role, OrgSyncId = org.SyncId, FirstName = email.Split('@')[0] });
+            return org;
+        }
+    }
+
+    /// <summary>Another install of the program on the rig's database: sync on, desktop mode, plus the given settings.</summary>
+    public WebApplicationFactory<Program> Install(bool registered = true, params (string Key, string? Value)[] settings)
+    {
+        var root = Directory.CreateTempSubdirectory("flex-install-").FullName;
+        var source = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(source, "Flex.sln"))) source = Path.GetDirectoryName(source)!;
+        File.Copy(Path.Combine(source, "002_Flex", "src", "appsettings.json"), Path.Combine(root, "appsettings.json"));
+        var values = new Dictionary<string, string?> { ["Sync:Enabled"] = "true", ["Sync:ApiBaseUrl"] = Url, ["Hosting:WebHosted"] = "false" };
+        foreach (var (key, value) in settings) values[key] = value;
+        // Settings, not app configuration: the start reads these before the host is built.
+        var app = _database.WithWebHostBuilder(b =>
+        {
+            b.UseContentRoot(root);
+            foreach (var (key, value) in values) b.UseSetting(key, value);
+        });
+        _roots.Add(root);
+        if (registered)
+        {
+            using var scope = app.Services.CreateScope();
+            var result = scope.ServiceProvider.GetRequiredService<IDeviceRegistrationService>().RegisterDeviceAsync(Key).GetAwaiter().GetResult();
+            Assert.True(result.Success, result.Error);
+        }
+        return app;
+    }
+
+    /// <summary>Reads the stand-in's state while no request changes it.</summary>
+    public T Read<T>(Func<StandIn.Store, T> read)
+    {
+        lock (Store.Gate) return read(Store);
+    }
+
+    /// <summary>The names of the customers the server holds.</summary>
+    public List<string?> ServerCustomers() => Read(s => s.Rows
+        .Where(r => r.Type == "customers" && r.Data is { ValueKind: JsonValueKind.Object } d && d.TryGetProperty("name", out _))
+        .Select(r => r.Data!.Value.GetProperty("name").GetString()).ToList());
+
+    /// <summary>Registers a device the way another install would, and returns its token.</summary>
+    public async Task<string> OtherDeviceTokenAsync(string name)
+    {
+        using var http = new HttpClient();
+        var reply = await http.PostAsJsonAsync(Url + "/api/sync/register", new { registrationKey = Key, deviceName = name, hardwareId = name });
+        return (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("apiToken").GetString()!;
+    }
+
+    public async Task DisposeAsync()
+    {
+        // Disposing the rig's database factory disposes every install made from it.
+        _database.Dispose();
+        await _standIn.DisposeAsync();
+        foreach (var root in _roots) Directory.Delete(root, true);
+    }
+}
+
+[Collection(nameof(SyncCollection))]
+public class SyncServerTests(SyncRig rig)
+{
+    private static HttpClient Browser(WebApplicationFactory<Program> install) =>
+        install.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    private static async Task<HttpClient> SignInAsync(WebApplicationFactory<Program> install, string email, string password, string expectedLocation)
+    {
+        var client = Browser(install);
+        var response = await FlexApp.PostFormAsync(client, "/Account/Login", "/Account/Login", new() { ["Email"] = email, ["Password"] = password });
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal(expectedLocation, response.Headers.Location?.OriginalString);
+        return client;
+    }
+
+    private static Task<HttpClient> SysAdminAsync(WebApplicationFactory<Program> install) =>
+        SignInAsync(install, SyncRig.SysAdmin, SyncRig.SysAdminPassword, "/SystemAdmin");
+
+    private static async Task<List<string>> MessagesAsync(HttpClient client, string page) =>
+        Regex.Matches(await client.GetStringAsync(page), "<p class=\"(?:success|error)\">([^<]*)</p>")
+            .Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+
+    private static async Task<HttpResponseMessage> PostAsync(HttpClient client, string formPage, string action, Dictionary<string, string>? fields = null) =>
+        await FlexApp.PostFormAsync(client, formPage, action, fields ?? new());
+
+    /// <summary>Waits out the sync that a sign-in starts, then runs one and returns its answer.</summary>
+    private static async Task<JsonElement> SyncNowAsync(HttpClient client)
+    {
+        for (var attempt = 0; attempt < 60; attempt++)
+        {
+            var status = await client.GetFromJsonAsync<JsonElement>("/Account/SyncStatus");
+            if (!status.GetProperty("syncing").GetBoolean())
+            {
+                var reply = await PostAsync(client, "/", "/Account/TriggerSync", new() { ["immediate"] = "true" });
+                var result = await reply.Content.ReadFromJsonAsync<JsonElement>();
+                if (result.GetProperty("durationMs").GetDouble() > 0) return result;
+            }
+            await Task.Delay(500);
+        }
+        throw new TimeoutException("The install never got to sync.");
+    }
+
+    private static async Task<HttpClient> McpClientAsync(WebApplicationFactory<Program> install, string email, params string[] permissions)
+    {
+        using var scope = install.Services.CreateScope();
+        var user = (await scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>().FindByEmailAsync(email))!;
+        var key = await scope.ServiceProvider.GetRequiredService<IApiKeyService>().CreateAsync(
+            user.OrganizationId, "sync tests", permissions, FlexRoles.DefaultPermissions["OrganizationAdmin"], user.Id);
+        var client = install.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", key.Plaintext);
+        return client;
+    }
+
+    private static async Task<string> CallToolAsync(HttpClient client, string tool, object arguments)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        {
+            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments } })
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+    }
+
+    private T Db<T>(WebApplicationFactory<Program> install, Func<ApplicationDbContext, T> read)
+    {
+        using var scope = install.Services.CreateScope();
+        return read(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>());
+    }
+
+    [Fact]
+    public async Task A_new_install_registers_with_a_key_and_a_wrong_key_is_refused()
+    {
+        var install = rig.Install(registered: false);
+        var client = Browser(install);
+
+        var wrong = await PostAsync(client, "/Account/DeviceRegistration", "/Account/DeviceRegistration", new() { ["RegistrationKey"] = "NOT-A-KEY" });
+        Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
+        Assert.Contains("Registration failed", await wrong.Content.ReadAsStringAsync());
+
+        var devices = rig.Read(s => s.Devices.Count);
+        var right = await PostAsync(client, "/Account/DeviceRegistration", "/Account/DeviceRegistration", new() { ["RegistrationKey"] = SyncRig.Key });
+        Assert.Equal("/Account/Login", right.Headers.Location?.OriginalString);
+        Assert.Equal(devices + 1, rig.Read(s => s.Devices.Count));
+        Assert.Equal("/Account/Login", (await client.GetAsync("/Account/DeviceRegistration")).Headers.Location?.OriginalString);
+    }
+
+    [Fact]
+    public async Task A_sync_pushes_new_customers_and_pulls_another_devices_customers()
+    {
+        var client = await SignInAsync(rig.Desktop, SyncRig.Owner, SyncRig.Password, "/");
+        var mcp = await McpClientAsync(rig.Desktop, SyncRig.Owner, "ManageCustomers", "ViewCustomers");
+        await CallToolAsync(mcp, "create_customer", new { name = "Pushed One" });
+        await CallToolAsync(mcp, "create_customer", new { name = "Pushed Two" });
+
+        var pushed = await SyncNowAsync(client);
+        Assert.True(pushed.GetProperty("success").GetBoolean(), pushed.ToString());
+        Assert.True(pushed.GetProperty("entitiesPushed").GetInt32() >= 2);
+        var names = rig.ServerCustomers();
+        Assert.Contains("Pushed One", names);
+        Assert.Contains("Pushed Two", names);
+
+        using var other = new HttpClient();
+        other.DefaultRequestHeaders.Authorization = new("Bearer", await rig.OtherDeviceTokenAsync("other-desktop"));
+        var now = DateTime.UtcNow;
+        var remote = new[] { "Pulled Three", "Pulled Four" }.Select(name => new
+        {
+            syncId = Guid.NewGuid(), syncVersion = 1, lastModifiedUtc = now, isDeleted = false,
+            data = new { name, customerType = 0, priceTier = 0, paymentTerms = 0, isActive = true, customerStatus = 0, createdDate = now }
+        });
+        (await other.PostAsJsonAsync(rig.Url + "/api/sync/push", new { organizationSyncId = rig.Acme.SyncId, entities = new { customers = remote } })).EnsureSuccessStatusCode();
+
+        var pulled = await SyncNowAsync(client);
+        Assert.True(pulled.GetProperty("entitiesPulled").GetInt32() >= 2, pulled.ToString());
+        var local = Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Select(c => c.Name).ToList());
+        Assert.Contains("Pulled Three", local);
+        Assert.Contains("Pulled Four", local);
+
+        var status = await client.GetFromJsonAsync<JsonElement>("/Account/SyncStatus");
+        Assert.True(status.GetProperty("isRegistered").GetBoolean());
+        Assert.Equal(0, status.GetProperty("pendingPushCount").GetInt32());
+        var hub = await client.GetFromJsonAsync<JsonElement>("/Account/GetSignalRInfo");
+        Assert.Equal(rig.Url + "/hubs/sync", hub.GetProperty("hubUrl").GetString());
+    }
+
+    [Fact]
+    public async Task A_system_admin_does_not_sync()
+    {
+        var client = await SysAdminAsync(rig.Desktop);
+
+        var reply = await (await PostAsync(client, "/SystemAdmin", "/Account/TriggerSync")).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("Sync disabled for SystemAdmin", reply.GetProperty("message").GetString());
+        Assert.True(reply.GetProperty("skipped").GetBoolean());
+    }
+
+    [Fact]
+    public async Task The_periodic_sync_pushes_what_is_pending()
+    {
+        // An organization this install never synced, with a member and a customer waiting to be pushed.
+        Db(rig.Desktop, db =>
+        {
+            var org = new Organization { Name = "Periodic Co", SyncId = Guid.NewGuid() };
+            db.Organizations.Add(org);
+            db.SaveChanges();
+            db.Users.Add(new ApplicationUser { UserName = "member@periodic.test", Email = "member@periodic.test", OrganizationId = org.Id, IsActive = true });
+            db.Customers.Add(new Customer { Name = "Periodic Push", OrganizationId = org.Id });
+            return db.SaveChanges();
+        });
+        var periodic = rig.Desktop.Services.GetServices<IHostedService>().OfType<SyncHostedService>().Single();
+
+        await periodic.SyncAllAsync(CancellationToken.None);
+
+        Assert.Contains("Periodic Push", rig.ServerCustomers());
+    }
+
+    [Fact]
+    public async Task The_desktop_shuts_down_from_its_page_and_a_web_host_has_no_such_page()
+    {
+        // Without sync, so that nothing of the stopped install is left to stop when the rig ends.
+        var desktop = rig.Install(registered: false, ("Sync:Enabled", "false"));
+        var client = Browser(desktop);
+        Assert.Contains("Shut down", await client.GetStringAsync("/Home/Shutdown"));
+        var stopping = desktop.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
+
+        var reply = await PostAsync(client, "/Home/Shutdown", "/Home/DoShutdown");
+
+        Assert.Contains("\"success\":true", await reply.Content.ReadAsStringAsync());
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        Assert.True(stopping.IsCancellationRequested);
+        var web = rig.Install(registered: false, ("Hosting:WebHosted", "true"));
+        Assert.Equal(HttpStatusCode.NotFound, (await Browser(web).GetAsync("/Home/Shutdown")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_system_admin_creates_organizations_and_users_on_the_server()
+    {
+        var client = await SysAdminAsync(rig.Desktop);
+
+        await PostAsync(client, "/SystemAdmin/CreateOrganization", "/SystemAdmin/CreateOrganization", new() { ["Name"] = "Beta Heating" });
+        Assert.Contains("Organization 'Beta Heating' created on server.", await MessagesAsync(client, "/SystemAdmin"));
+        await PostAsync(client, "/SystemAdmin/CreateOrganization", "/SystemAdmin/CreateOrganization", new() { ["Name"] = "Gamma Cooling" });
+        var empty = await PostAsync(client, "/SystemAdmin/CreateOrganization", "/SystemAdmin/CreateOrganization", new() { ["Name"] = "" });
+        Assert.Contains("The Name field is required.", await empty.Content.ReadAsStringAsync());
+
+        var beta = rig.Read(s => s.Orgs.Single(o => o.Name == "Beta Heating"));
+        Assert.Contains($"value=\"{beta.SyncId}\"", await client.GetStringAsync("/SystemAdmin/CreateUser"));
+        var user = new Dictionary<string, string>
+        {
+            ["Email"] = "lead@beta.test", ["FirstName"] = "Lee", ["LastName"] = "Lead", ["Password"] = "Lead#2026test",
+            ["SelectedRole"] = "Manager", ["OrganizationSyncId"] = beta.SyncId.ToString()
+        };
+        await PostAsync(client, "/SystemAdmin/CreateUser", "/SystemAdmin/CreateUser", new(user));
+        Assert.Contains("User lead@beta.test created on server with role Manager.", await MessagesAsync(client, "/SystemAdmin"));
+        await PostAsync(client, "/SystemAdmin/CreateUser", "/SystemAdmin/CreateUser", new(user));
+        Assert.Contains("Failed to create user on server: A user with this email already exists.", await MessagesAsync(client, "/SystemAdmin"));
+
+        var remote = await client.GetFromJsonAsync<JsonElement>("/SystemAdmin/GetRemoteUsers");
+        Assert.Contains(remote.GetProperty("users").EnumerateArray(), u => u.GetProperty("email").GetString() == "lead@beta.test"
+            && u.GetProperty("organizationName").GetString() == "Beta Heating");
+    }
+
+    [Fact]
+    public async Task A_system_admin_resets_a_server_password_and_an_edit_the_server_refuses_changes_nothing()
+    {
+        rig.AddServerUser("reset@acme.test", "Reset#2026test", "User", null);
+        var target = rig.Read(s => s.UserByEmail("reset@acme.test")!);
+        var client = await SysAdminAsync(rig.Desktop);
+
+        await PostAsync(client, "/SystemAdmin", "/SystemAdmin/ResetRemoteUserPassword", new() { ["userSyncId"] = target.SyncId.ToString(), ["email"] = target.Email });
+        var page = await client.GetStringAsync("/SystemAdmin");
+        var password = WebUtility.HtmlDecode(Regex.Match(page, "New password of reset@acme.test: <code>([^<]*)</code>").Groups[1].Value);
+        Assert.True(rig.Read(_ => StandIn.Store.CheckPassword(target, password)));
+        await PostAsync(client, "/SystemAdmin", "/SystemAdmin/ResetRemoteUserPassword", new() { ["userSyncId"] = Guid.Empty.ToString(), ["email"] = "" });
+        Assert.Contains("Invalid user information.", await MessagesAsync(client, "/SystemAdmin"));
+
+        var local = Db(rig.Desktop, db => db.Users.Single(u => u.Email == FlexApp.AdminEmail));
+        await PostAsync(client, $"/SystemAdmin/EditUser/{local.Id}", "/SystemAdmin/EditUser", new()
+        {
+            ["Id"] = local.Id, ["FirstName"] = "Renamed", ["LastName"] = "Admin", ["OrganizationId"] = local.OrganizationId.ToString(),
+            ["IsActive"] = "true", ["SelectedRole"] = "OrganizationAdmin"
+        });
+        Assert.Contains(await MessagesAsync(client, "/SystemAdmin"), m => m.StartsWith("Failed to update user on server:"));
+        Assert.NotEqual("Renamed", Db(rig.Desktop, db => db.Users.Single(u => u.Email == FlexApp.AdminEmail).FirstName));
+    }
+
+    [Fact]
+    public async Task A_system_admin_generates_emails_and_revokes_registration_keys()
+    {
+        var client = await SysAdminAsync(rig.Desktop);
+
+        await PostAsync(client, "/SystemAdmin/RegistrationKeys", "/SystemAdmin/GenerateRegistrationKeys", new() { ["count"] = "2" });
+        var keys = WebUtility.HtmlDecode(Regex.Match(await client.GetStringAsync("/SystemAdmin"), "<pre>([^<]*)</pre>").Groups[1].Value)
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(2, keys.Length);
+        var list = await client.GetStringAsync("/SystemAdmin/RegistrationKeys");
+        Assert.All(keys, key => Assert.Contains(key, list));
+
+        await PostAsync(client, "/SystemAdmin/RegistrationKeys", "/SystemAdmin/EmailRegistrationKey", new() { ["registrationKey"] = keys[0], ["recipientEmail"] = "new@device.test" });
+        Assert.Contains("Registration key emailed to new@device.test.", await MessagesAsync(client, "/SystemAdmin/RegistrationKeys"));
+        await PostAsync(client, "/SystemAdmin/RegistrationKeys", "/SystemAdmin/EmailRegistrationKey", new() { ["registrationKey"] = keys[0], ["recipientEmail"] = "" });
+        Assert.Contains("Registration key and recipient email are required.", await MessagesAsync(client, "/SystemAdmin/RegistrationKeys"));
+
+        var id = rig.Read(s => s.Keys.Single(k => k.Key == keys[1]).Id);
+        await PostAsync(client, "/SystemAdmin/RegistrationKeys", "/SystemAdmin/RevokeKey", new() { ["keyId"] = id.ToString() });
+        Assert.Contains("Registration key revoked successfully.", await MessagesAsync(client, "/SystemAdmin/RegistrationKeys"));
+        Assert.False(rig.Read(s => s.Keys.Single(k => k.Id == id).IsActive));
+    }
+
+    [Fact]
+    public async Task A_system_admin_lists_devices_and_revokes_one()
+    {
+        var token = await rig.OtherDeviceTokenAsync("revoke-me");
+        var device = rig.Read(s => s.Devices.Single(d => d.Token == token));
+        var client = await SysAdminAsync(rig.Desktop);
+        Assert.Contains($"revoke-me ({device.Id})", await client.GetStringAsync("/SystemAdmin/Devices"));
+
+        await PostAsync(client, "/SystemAdmin/Devices", $"/SystemAdmin/RevokeDevice?deviceId={device.Id}");
+        Assert.Contains("Device access revoked successfully.", await MessagesAsync(client, "/SystemAdmin/Devices"));
+        Assert.False(device.IsActive);
+        await PostAsync(client, "/SystemAdmin/Devices", "/SystemAdmin/RevokeDevice");
+        Assert.Contains("Invalid device ID.", await MessagesAsync(client, "/SystemAdmin/Devices"));
+    }
+
+    [Fact]
+    public async Task A_system_admin_inspects_sync_status_and_organization_data_and_wipes_a_local_copy()
+    {
+        var client = await SysAdminAsync(rig.Desktop);
+        Assert.Contains("<dt>Connected</dt><dd>Yes</dd>", await client.GetStringAsync("/SystemAdmin/SyncStatus"));
+
+        var orgId = Db(rig.Desktop, db =>
+        {
+            var org = new Organization { Name = "Wiped Co", SyncId = Guid.NewGuid() };
+            db.Organizations.Add(org);
+            db.SaveChanges();
+            db.Customers.Add(new Customer { Name = "To be wiped", OrganizationId = org.Id });
+            db.SaveChanges();
+            return org.Id;
+        });
+        var syncId = Db(rig.Desktop, db => db.Organizations.Single(o => o.Id == orgId).SyncId);
+        lock (rig.Store.Gate)
+            rig.Store.Rows.Add(new StandIn.Row { Org = syncId, SyncId = Guid.NewGuid(), Type = "Customers", SyncVersion = 1, Data = JsonSerializer.SerializeToElement(new { name = "On the server" }) });
+
+        Assert.Contains("Customers", await client.GetStringAsync($"/SystemAdmin/OrganizationData/{orgId}"));
+        var rows = await client.GetFromJsonAsync<JsonElement>($"/SystemAdmin/OrganizationTableData?organizationId={orgId}&organizationSyncId={syncId}&tableName=Customers");
+        Assert.Equal("On the server", rows.GetProperty("rows")[0].GetProperty("name").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/SystemAdmin/CompareOrganizationData/{orgId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/SystemAdmin/OrganizationData")).StatusCode);
+
+        var wiped = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = orgId.ToString() }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(wiped.GetProperty("rowsDeleted").GetInt32() >= 1);
+        Assert.False(Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Any(c => c.OrganizationId == orgId)));
+        var unknown = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = "999999" }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Organization not found.", unknown.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task A_system_admin_uploads_app_updates_sets_the_latest_and_pushes_one()
+    {
+        var client = await SysAdminAsync(rig.Desktop);
+        async Task Upload(string fileName)
+        {
+            var page = await client.GetStringAsync("/SystemAdmin/AppUpdates");
+            var form = new MultipartFormDataContent
+            {
+                { new StringContent(Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value), "__RequestVerificationToken" },
+                { new StringContent("Fixes"), "releaseNotes" },
+                { new ByteArrayContent("MZ installer"u8.ToArray()), "installerFile", fileName }
+            };
+            await client.PostAsync("/SystemAdmin/UploadUpdate", form);
+        }
+
+        await Upload("FlexSetup_2.1.0.exe");
+        Assert.Contains($"Version 2.1.0 uploaded to 127.0.0.1.", await MessagesAsync(client, "/SystemAdmin/AppUpdates"));
+        await Upload("FlexSetup_2.2.0+build7.exe");
+        await Upload("installer.zip");
+        Assert.Contains("Invalid installer filename. Expected format: FlexSetup_x.x.x.exe", await MessagesAsync(client, "/SystemAdmin/AppUpdates"));
+
+        var latest = await (await PostAsync(client, "/SystemAdmin/AppUpdates", "/SystemAdmin/SetLatestVersion", new() { ["version"] = "2.2.0" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(latest.GetProperty("success").GetBoolean());
+        await PostAsync(client, "/SystemAdmin/AppUpdates", "/SystemAdmin/PushUpdate", new() { ["version"] = "2.1.0" });
+        Assert.Contains("Update notification sent to devices on 127.0.0.1.", await MessagesAsync(client, "/SystemAdmin/AppUpdates"));
+        Assert.Contains("Latest on the server: 2.2.0.", await client.GetStringAsync("/SystemAdmin/AppUpdates"));
+        Assert.True(rig.Read(s => s.Devices.Any(d => d.TargetVersion == "2.1.0")));
+    }
+
+    [Fact]
+    public async Task The_sandbox_acts_as_a_user_and_back_and_is_closed_elsewhere()
+    {
+        var sandbox = rig.Install(registered: true, ("Hosting:Sandbox", "true"));
+        var client = await SysAdminAsync(sandbox);
+        var admin = Db(sandbox, db => db.Users.Single(u => u.Email == FlexApp.AdminEmail).Id);
+        var self = Db(sandbox, db => db.Users.Single(u => u.Email == SyncRig.SysAdmin).Id);
+
+        await PostAsync(client, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = self });
+        Assert.Contains("Pick a non-SystemAdmin user to act as.", await MessagesAsync(client, "/SystemAdmin"));
+        await PostAsync(client, "/SystemAdmin", "/Sandbox/SyncOrg", new() { ["organizationId"] = "1" });
+        Assert.Contains("Sandbox:SourceConnection is not configured on this host.", await MessagesAsync(client, "/SystemAdmin"));
+
+        var acting = await PostAsync(client, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = admin });
+        Assert.Equal("/", acting.Headers.Location?.OriginalString);
+        Assert.Contains($"Stop acting as {FlexApp.AdminEmail}", await client.GetStringAsync("/"));
+        var back = await PostAsync(client, "/", "/Sandbox/StopActingAs");
+        Assert.Equal("/SystemAdmin", back.Headers.Location?.OriginalString);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/SystemAdmin")).StatusCode);
+
+        var desktop = await SysAdminAsync(rig.Desktop);
+        Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(desktop, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = admin })).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_organization_admin_adds_a_user_on_the_server_once()
+    {
+        var client = await SignInAsync(rig.Desktop, SyncRig.Owner, SyncRig.Password, "/");
+        var fields = new Dictionary<string, string> { ["Email"] = "new.hire@acme.test", ["FirstName"] = "New", ["LastName"] = "Hire", ["Password"] = "Hire#2026test", ["SelectedRole"] = "Manager" };
+
+        var created = await PostAsync(client, "/", "/Account/Register", new(fields));
+        Assert.Equal("/Account/UserList", created.Headers.Location?.OriginalString);
+        var user = rig.Read(s => s.UserByEmail("new.hire@acme.test")!);
+        Assert.Equal(("Manager", rig.Acme.SyncId), (user.Role, user.OrgSyncId!.Value));
+        Assert.True(Db(rig.Desktop, db => db.Users.Any(u => u.Email == "new.hire@acme.test")));
+
+        await PostAsync(client, "/", "/Account/Register", new(fields));
+        Assert.Equal(1, rig.Read(s => s.Users.Count(u => u.Email == "new.hire@acme.test")));
+    }
+
+    [Fact]
+    public async Task A_password_change_reaches_the_server_first()
+    {
+        rig.AddServerUser("clerk@acme.test", "Clerk#2026test", "User", null);
+        var client = await SignInAsync(rig.Desktop, "clerk@acme.test", "Clerk#2026test", "/");
+
+        var changed = await PostAsync(client, "/", "/Account/Settings", new()
+        {
+            ["FirstName"] = "Clara", ["LastName"] = "Clerk", ["Email"] = "clerk@acme.test", ["CurrentPassword"] = "Clerk#2026test", ["NewPassword"] = "Clerk#2027test"
+        });
+
+        Assert.Equal(HttpStatusCode.Redirect, changed.StatusCode);
+        Assert.True(rig.Read(s => StandIn.Store.CheckPassword(s.UserByEmail("clerk@acme.test")!, "Clerk#2027test")));
+        await SignInAsync(rig.Desktop, "clerk@acme.test", "Clerk#2027test", "/");
+    }
+
+    [Fact]
+    public async Task The_update_api_reports_the_version_and_proxies_an_installer_from_the_server()
+    {
+        lock (rig.Store.Gate)
+            rig.Store.Updates.Add(new StandIn.AppUpdate { Id = 90, Version = "9.0.0", FileName = "FlexSetup_9.0.0.exe", Bytes = "MZ nine"u8.ToArray() });
+        Assert.Equal(HttpStatusCode.OK, (await Browser(rig.Desktop).GetAsync("/api/UpdateApi/version")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Browser(rig.Desktop).GetAsync("/api/UpdateApi/status")).StatusCode);
+        var client = await SignInAsync(rig.Desktop, SyncRig.Owner, SyncRig.Password, "/");
+
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/UpdateApi/status");
+        Assert.False(status.GetProperty("isUpdating").GetBoolean());
+        var installer = await client.GetByteArrayAsync($"/api/UpdateApi/download?url={Uri.EscapeDataString(rig.Url + "/api/sync/updates/download/9.0.0")}&filename=setup.exe");
+        Assert.Equal("MZ nine"u8.ToArray(), installer);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/UpdateApi/start", new { version = "" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task An_app_device_is_let_in_only_with_a_session_the_server_confirms()
+    {
+        var install = rig.Install(registered: true, ("Api:AppDevice:Enabled", "true"));
+        await SignInAsync(install, SyncRig.Owner, SyncRig.Password, "/");
+        var local = Db(install, db => db.Users.Single(u => u.Email == SyncRig.Owner));
+        lock (rig.Store.Gate) rig.Acme.InstallId = local.OrganizationId;
+        using var http = new HttpClient();
+        var session = await (await http.PostAsJsonAsync(rig.Url + "/api/auth/validate", new { email = SyncRig.Owner, password = SyncRig.Password })).Content.ReadFromJsonAsync<JsonElement>();
+        var device = await rig.OtherDeviceTokenAsync("phone");
+        async Task<HttpResponseMessage> StatusAs(string userToken)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/UpdateApi/status");
+            request.Headers.Authorization = new("Bearer", device);
+            request.Headers.Add("X-User-Token", userToken);
+            return await install.CreateClient().SendAsync(request);
+        }
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await StatusAs("not-a-session")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await StatusAs(session.GetProperty("userToken").GetString()!)).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_photo_saved_while_offline_is_uploaded_by_the_pending_pass()
+    {
+        var install = rig.Install(registered: false);
+        var syncId = Guid.NewGuid();
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+        using (var scope = install.Services.CreateScope())
+        {
+            var writer = scope.ServiceProvider.GetRequiredService<IJobAttachmentWriter>();
+            await writer.SaveAsync(1, syncId, "png", png);
+            Assert.Equal(AttachmentPublishOutcome.Queued, await writer.PublishAsync(1, syncId, "png"));
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IDeviceRegistrationService>().RegisterDeviceAsync(SyncRig.Key)).Success);
+        }
+
+        // Markers of other runs on this machine may come first; passes go on until this one is settled.
+        for (var pass = 0; pass < 10 && !rig.Read(s => s.Attachments.ContainsKey(syncId)); pass++)
+        {
+            using var scope = install.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<IJobAttachmentStore>().UploadPendingAsync(50);
+        }
+
+        Assert.Equal(png, rig.Read(s => s.Attachments[syncId].Bytes));
+    }
+}
