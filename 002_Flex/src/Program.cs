@@ -77,16 +77,17 @@ services.AddScoped<IOrgTwoFactorPolicy, OrgTwoFactorPolicy>();
 services.AddControllersWithViews(options => options.AddCsvListFormat());
 services.AddFlexApiDocs();
 services.AddFlexApiRateLimiting(configuration);
-services.AddSingleton(new FlexApiRateLimitState(
-    configuration.GetValue<int?>("Api:RateLimit:DefaultPerKeyPerMinute") ?? FlexApiRateLimitingExtensions.DefaultPerKeyPerMinute,
-    configuration.GetValue<int?>("Api:RateLimit:AnonymousPerMinute") ?? FlexApiRateLimitingExtensions.DefaultAnonymousPerMinute));
 
 // The code's own registrations.
-services.AddMemoryCache();
-services.AddSingleton<ApiKeyCache>();
+services.AddFlexApiServices();
+services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddFlexPurchasingServices();
+services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
+services.AddFlexCustomerServices();
+services.AddFlexLeadServices();
 // The sync server's organization admin client; the sandbox host swaps in its local one.
 services.AddScoped<IOrgAdminApiClient, OrgAdminApiClient>();
 services.AddFlexSandboxServices(configuration);
@@ -96,6 +97,10 @@ services.AddMcpServer()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
 
+// Background work: webhook deliveries, queued automations, log retention.
+services.AddHostedService<WebhookDeliveryService>();
+services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
+services.AddHostedService<ApiRequestLogRetentionService>();
 // Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
 // direct-write notifications (each stands down unless its mode is on).
 services.AddHostedService<SyncHostedService>();
@@ -122,6 +127,7 @@ app.UseRouting();
 app.UseSession();
 app.UseAuthentication();
 app.UseApiKeyPrincipal();
+app.UseMiddleware<ApiRequestLogMiddleware>();
 app.UseAppDevicePrincipal();
 app.UseTwoFactorEnrollmentGate();
 app.UseBillingStatusGate();
