@@ -226,8 +226,8 @@ public class SyncServerTests(SyncRig rig)
         await CallToolAsync(mcp, "create_customer", new { name = "Pushed Two" });
 
         var pushed = await SyncNowAsync(client);
+        // The sync the sign-in started, or the periodic one, may have taken some of the rows already.
         Assert.True(pushed.GetProperty("success").GetBoolean(), pushed.ToString());
-        Assert.True(pushed.GetProperty("entitiesPushed").GetInt32() >= 2);
         var names = rig.ServerCustomers();
         Assert.Contains("Pushed One", names);
         Assert.Contains("Pushed Two", names);
@@ -243,7 +243,7 @@ public class SyncServerTests(SyncRig rig)
         (await other.PostAsJsonAsync(rig.Url + "/api/sync/push", new { organizationSyncId = rig.Acme.SyncId, entities = new { customers = remote } })).EnsureSuccessStatusCode();
 
         var pulled = await SyncNowAsync(client);
-        Assert.True(pulled.GetProperty("entitiesPulled").GetInt32() >= 2, pulled.ToString());
+        Assert.True(pulled.GetProperty("success").GetBoolean(), pulled.ToString());
         var local = Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Select(c => c.Name).ToList());
         Assert.Contains("Pulled Three", local);
         Assert.Contains("Pulled Four", local);
@@ -512,6 +512,22 @@ public class SyncServerTests(SyncRig rig)
         Assert.Equal(HttpStatusCode.Redirect, changed.StatusCode);
         Assert.True(rig.Read(s => StandIn.Store.CheckPassword(s.UserByEmail("clerk@acme.test")!, "Clerk#2027test")));
         await SignInAsync(rig.Desktop, "clerk@acme.test", "Clerk#2027test", "/");
+    }
+
+    [Fact]
+    public async Task Billing_links_lead_to_the_servers_page_that_takes_no_payment()
+    {
+        var client = await SignInAsync(rig.Desktop, SyncRig.Owner, SyncRig.Password, "/");
+
+        foreach (var action in new[] { "StartSubscription", "ManageBilling" })
+        {
+            var link = await PostAsync(client, "/Billing", "/Billing/" + action);
+            Assert.StartsWith(rig.Url + "/billing/no-payment?returnUrl=", link.Headers.Location?.OriginalString);
+        }
+
+        using var http = new HttpClient();
+        Assert.Contains("No payment is taken here", await http.GetStringAsync(rig.Url + "/billing/no-payment"));
+        Assert.Equal(OrganizationBillingStatus.Trial, Db(rig.Desktop, db => db.Organizations.Single(o => o.SyncId == rig.Acme.SyncId).BillingStatus));
     }
 
     [Fact]
