@@ -35,6 +35,7 @@ public sealed class SyncRig : IAsyncLifetime
 
     private readonly FlexApp _database = new();
     private readonly List<string> _roots = new();
+    private readonly List<FlexApp> _databases = new();
     private WebApplication _standIn = null!;
 
     public string Url { get; private set; } = "";
@@ -78,7 +79,25 @@ public sealed class SyncRig : IAsyncLifetime
     }
 
     /// <summary>Another install of the program on the rig's database: sync on, desktop mode, plus the given settings.</summary>
-    public WebApplicationFactory<Program> Install(bool registered = true, params (string Key, string? Value)[] settings)
+    public WebApplicationFactory<Program> Install(bool registered = true, params (string Key, string? Value)[] settings) =>
+        InstallOn(_database, registered, settings);
+
+    /// <summary>An install on a database of its own.</summary>
+    public WebApplicationFactory<Program> InstallOnOwnDatabase(out FlexApp database, params (string Key, string? Value)[] settings)
+    {
+        database = new FlexApp();
+        _databases.Add(database);
+        return InstallOn(database, true, settings);
+    }
+
+    /// <summary>The rig's database as libpq (dblink) names it.</summary>
+    public string SourceConnection()
+    {
+        var server = new Npgsql.NpgsqlConnectionStringBuilder(_database.ConnectionString);
+        return $"host={server.Host} port={server.Port} dbname={server.Database} user={server.Username} password={server.Password}";
+    }
+
+    private WebApplicationFactory<Program> InstallOn(FlexApp database, bool registered, (string Key, string? Value)[] settings)
     {
         var root = Directory.CreateTempSubdirectory("flex-install-").FullName;
         var source = AppContext.BaseDirectory;
@@ -87,7 +106,7 @@ public sealed class SyncRig : IAsyncLifetime
         var values = new Dictionary<string, string?> { ["Sync:Enabled"] = "true", ["Sync:ApiBaseUrl"] = Url, ["Hosting:WebHosted"] = "false" };
         foreach (var (key, value) in settings) values[key] = value;
         // Settings, not app configuration: the start reads these before the host is built.
-        var app = _database.WithWebHostBuilder(b =>
+        var app = database.WithWebHostBuilder(b =>
         {
             b.UseContentRoot(root);
             foreach (var (key, value) in values) b.UseSetting(key, value);
@@ -123,8 +142,9 @@ public sealed class SyncRig : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        // Disposing the rig's database factory disposes every install made from it.
+        // Disposing a database's factory disposes every install made from it.
         _database.Dispose();
+        foreach (var database in _databases) database.Dispose();
         await _standIn.DisposeAsync();
         foreach (var root in _roots) Directory.Delete(root, true);
     }
@@ -459,27 +479,56 @@ public class SyncServerTests(SyncRig rig)
     }
 
     [Fact]
-    public async Task The_sandbox_acts_as_a_user_and_back_and_is_closed_elsewhere()
+    public async Task The_sandbox_pulls_an_organization_from_production_and_acts_as_its_user_and_is_closed_elsewhere()
     {
-        var sandbox = rig.Install(registered: true, ("Hosting:Sandbox", "true"));
+        // Production is the rig's database; an organization of it with a member and two customers.
+        var production = Db(rig.Desktop, db =>
+        {
+            var org = new Organization { Id = 7000 + Random.Shared.Next(1000), Name = "Demo Source Co", SyncId = Guid.NewGuid() };
+            db.Organizations.Add(org);
+            db.SaveChanges();
+            db.Customers.AddRange(new Customer { Name = "Demo Alpha", OrganizationId = org.Id }, new Customer { Name = "Demo Beta", OrganizationId = org.Id });
+            db.SaveChanges();
+            return org.Id;
+        });
+        using (var scope = rig.Desktop.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            var member = new ApplicationUser { UserName = "demo@source.test", Email = "demo@source.test", OrganizationId = production, IsActive = true };
+            Assert.True((await users.CreateAsync(member, "Demo#2026test")).Succeeded);
+            await users.AddToRoleAsync(member, FlexRoles.Manager);
+        }
+        var sandbox = rig.InstallOnOwnDatabase(out var sandboxDb, ("Hosting:Sandbox", "true"), ("Sandbox:SourceConnection", rig.SourceConnection()));
+        var source = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(source.FullName, "Flex.sln"))) source = source.Parent!;
+        await using (var connection = new Npgsql.NpgsqlConnection(sandboxDb.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var install = new Npgsql.NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(source.FullName, "002_Flex", "src", "Sandbox", "sandbox_sync.sql")), connection);
+            await install.ExecuteNonQueryAsync();
+        }
         var client = await SysAdminAsync(sandbox);
-        var admin = Db(sandbox, db => db.Users.Single(u => u.Email == FlexApp.AdminEmail).Id);
-        var self = Db(sandbox, db => db.Users.Single(u => u.Email == SyncRig.SysAdmin).Id);
 
+        await PostAsync(client, "/SystemAdmin", "/Sandbox/SyncOrg", new() { ["organizationId"] = "0" });
+        Assert.Contains("Enter a production organization ID.", await MessagesAsync(client, "/SystemAdmin"));
+        await PostAsync(client, "/SystemAdmin", "/Sandbox/SyncOrg", new() { ["organizationId"] = production.ToString() });
+        Assert.Contains(await MessagesAsync(client, "/SystemAdmin"), m => m.StartsWith("Demo Source Co: pulled "));
+        Assert.Equal(new[] { "Demo Alpha", "Demo Beta" }, Db(sandbox, db => db.Customers.IgnoreQueryFilters()
+            .Where(c => c.OrganizationId == production).Select(c => c.Name).OrderBy(n => n).ToArray()));
+
+        var self = Db(sandbox, db => db.Users.Single(u => u.Email == SyncRig.SysAdmin).Id);
         await PostAsync(client, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = self });
         Assert.Contains("Pick a non-SystemAdmin user to act as.", await MessagesAsync(client, "/SystemAdmin"));
-        await PostAsync(client, "/SystemAdmin", "/Sandbox/SyncOrg", new() { ["organizationId"] = "1" });
-        Assert.Contains("Sandbox:SourceConnection is not configured on this host.", await MessagesAsync(client, "/SystemAdmin"));
-
-        var acting = await PostAsync(client, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = admin });
+        var pulled = Db(sandbox, db => db.Users.Single(u => u.Email == "demo@source.test").Id);
+        var acting = await PostAsync(client, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = pulled });
         Assert.Equal("/", acting.Headers.Location?.OriginalString);
-        Assert.Contains($"Stop acting as {FlexApp.AdminEmail}", await client.GetStringAsync("/"));
+        Assert.Contains("Stop acting as demo@source.test", await client.GetStringAsync("/"));
         var back = await PostAsync(client, "/", "/Sandbox/StopActingAs");
         Assert.Equal("/SystemAdmin", back.Headers.Location?.OriginalString);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/SystemAdmin")).StatusCode);
 
         var desktop = await SysAdminAsync(rig.Desktop);
-        Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(desktop, "/SystemAdmin", "/Sandbox/ActAs", new() { ["userId"] = admin })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await PostAsync(desktop, "/SystemAdmin", "/Sandbox/SyncOrg", new() { ["organizationId"] = production.ToString() })).StatusCode);
     }
 
     [Fact]
@@ -590,5 +639,41 @@ public class SyncServerTests(SyncRig rig)
         }
 
         Assert.Equal(png, rig.Read(s => s.Attachments[syncId].Bytes));
+    }
+}
+
+[Collection(nameof(AppCollection))]
+public class TwoFactorGateTests(FlexApp app)
+{
+    [Fact]
+    public async Task A_member_of_an_organization_that_requires_two_factor_is_sent_to_set_it_up_first()
+    {
+        const string email = "member@twofactor.test", password = "Member#2026test";
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var org = new Organization { Name = "Two-factor Co", SyncId = Guid.NewGuid() };
+            db.Organizations.Add(org);
+            await db.SaveChangesAsync();
+            var settings = OrganizationSettings.CreateDefault(org.Id, email, false);
+            settings.RequireTwoFactor = true;
+            db.OrganizationSettings.Add(settings);
+            await db.SaveChangesAsync();
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            var member = new ApplicationUser { UserName = email, Email = email, OrganizationId = org.Id, IsActive = true };
+            Assert.True((await users.CreateAsync(member, password)).Succeeded);
+            await users.AddToRoleAsync(member, FlexRoles.User);
+        }
+        var client = await app.SignInAsync(email, password);
+
+        var page = await client.GetAsync("/");
+        Assert.Equal("/Account/EnableAuthenticator", page.Headers.Location?.OriginalString);
+        var script = new HttpRequestMessage(HttpMethod.Get, "/Account/SyncStatus");
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(script)).StatusCode);
+        var fetch = new HttpRequestMessage(HttpMethod.Get, "/Customers");
+        fetch.Headers.Add("Sec-Fetch-Mode", "cors");
+        var refused = await client.SendAsync(fetch);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Equal("two_factor_required", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
 }
