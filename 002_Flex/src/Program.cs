@@ -84,6 +84,7 @@ services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddFlexItemServices();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
