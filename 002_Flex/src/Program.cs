@@ -110,6 +110,9 @@ foreach (var tool in typeof(Program).Assembly.GetTypes().Where(t => t is { IsCla
     services.AddScoped(typeof(IAssistantTool), tool);
 services.AddScoped<AssistantConversationService>();
 services.AddScoped<AssistantChatService>();
+// The sync server's organization admin client; the sandbox host swaps in its local one.
+services.AddScoped<IOrgAdminApiClient, OrgAdminApiClient>();
+services.AddFlexSandboxServices(configuration);
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
@@ -120,6 +123,12 @@ services.AddMcpServer()
 services.AddHostedService<WebhookDeliveryService>();
 services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
 services.AddHostedService<ApiRequestLogRetentionService>();
+// Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
+// direct-write notifications (each stands down unless its mode is on).
+services.AddHostedService<SyncHostedService>();
+services.AddHostedService<OfflineTokenRefreshService>();
+services.AddHostedService<PendingAttachmentUploadService>();
+services.AddHostedService<DirectWriteNotifier>();
 
 // Every other interface the code resolves, with its one implementation.
 AddSingleImplementations(services, typeof(Program).Assembly);
@@ -142,6 +151,7 @@ app.UseAuthentication();
 app.UseApiKeyPrincipal();
 app.UseMiddleware<ApiRequestLogMiddleware>();
 app.UseAppDevicePrincipal();
+app.UseTwoFactorEnrollmentGate();
 app.UseBillingStatusGate();
 app.UseRateLimiter();
 app.UseFlexApiRateLimitHeaders();
