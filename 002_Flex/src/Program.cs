@@ -87,6 +87,9 @@ services.AddSingleton<ApiKeyCache>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddScoped<ApiActor>();
+services.AddSingleton<HelpRenderer>();
+services.AddHostedService<AdminRemovalBackgroundService>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

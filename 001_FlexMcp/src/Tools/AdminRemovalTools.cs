@@ -174,15 +174,15 @@ public sealed class AdminRemovalTools
     }
 
     /// <summary>
-    /// An Invalid outcome with a field is prefixed with it, for example "reason: &lt;message&gt;".
-    /// A NotFound without a message falls back to a fixed text, and ApplyFailed adds that nothing
+    /// A ValidationFailed outcome with a field is prefixed with it, for example "reason: &lt;message&gt;".
+    /// A NotFound without a message falls back to a fixed text, and RemoteUnavailable adds that nothing
     /// was changed.
     /// </summary>
     private static string Failure(AdminRemovalOutcome outcome, string? message, string? field) => outcome switch
     {
         AdminRemovalOutcome.NotFound => message ?? "The requested removal request does not exist.",
-        AdminRemovalOutcome.Invalid when field is not null => $"{field}: {message}",
-        AdminRemovalOutcome.ApplyFailed => message + " Nothing was changed; try again later.",
+        AdminRemovalOutcome.ValidationFailed when field is not null => $"{field}: {message}",
+        AdminRemovalOutcome.RemoteUnavailable => message + " Nothing was changed; try again later.",
         _ => message ?? "The operation could not be completed."
     };
 

@@ -263,7 +263,7 @@ public sealed class UserAdminTools
         // failing step.
         return result.Outcome switch
         {
-            CustomRoleDeleteOutcome.Deleted => new McpRoleDeleted(roleId, result.AssignedUserCount, result.Message),
+            CustomRoleDeleteOutcome.Success => new McpRoleDeleted(roleId, result.AssignedUserCount, result.Message),
             CustomRoleDeleteOutcome.NotFound => throw new McpException("The requested role does not exist."),
             CustomRoleDeleteOutcome.InUse => throw new McpException(result.Message + " Remove it from them first (update_user customRoleIds), or repeat with unassignUsers=true to remove it from them and delete it."),
             _ => throw new McpException("The role could not be deleted; nothing after the failing step ran. Try again."),
@@ -271,12 +271,12 @@ public sealed class UserAdminTools
     }
 
     /// <summary>
-    /// Only Saved with a role present counts as success. A Saved outcome with no role falls through
+    /// Only Success with a role present counts as success. A Success outcome with no role falls through
     /// to the error messages below.
     /// </summary>
     private static McpRole RoleResult(CustomRoleWriteResult result)
     {
-        if (result.Outcome == CustomRoleWriteOutcome.Saved && result.Role is not null)
+        if (result.Outcome == CustomRoleWriteOutcome.Success && result.Role is not null)
         {
             // The saved role goes through the same summary mapping that list_roles output is built
             // from, so a created or edited role has the same shape as a listed one.
@@ -288,7 +288,7 @@ public sealed class UserAdminTools
         {
             CustomRoleWriteOutcome.NotFound => "The requested role does not exist.",
             CustomRoleWriteOutcome.DuplicateName => result.Message ?? "A role with this name already exists.",
-            _ when result.Errors.Count > 0 => string.Join("; ", result.Errors.Select(e => string.IsNullOrEmpty(e.Field) ? e.Reason : $"{e.Field}: {e.Reason}")),
+            _ when result.Errors.Count > 0 => string.Join("; ", result.Errors.Select(e => string.IsNullOrEmpty(e.Property) ? e.Message : $"{e.Property}: {e.Message}")),
             _ => result.Message ?? "The role is not valid.",
         };
 
@@ -310,14 +310,14 @@ public sealed class UserAdminTools
     }
 
     /// <summary>
-    /// An Invalid result without a field falls to the last arm and shows the bare message. Gated
+    /// A ValidationFailed result without a field falls to the last arm and shows the bare message. Unavailable
     /// failures say nothing changed, so a retry is safe to suggest.
     /// </summary>
     private static string Failure(UserAdminResult result) => result.Outcome switch
     {
         UserAdminOutcome.NotFound => "The requested user does not exist.",
-        UserAdminOutcome.Invalid when result.Field is not null => $"{result.Field}: {result.Message}",
-        UserAdminOutcome.Gated => $"{result.Message} Nothing was changed; try again later.",
+        UserAdminOutcome.ValidationFailed when result.Field is not null => $"{result.Field}: {result.Message}",
+        UserAdminOutcome.RemoteUnavailable => $"{result.Message} Nothing was changed; try again later.",
         _ => result.Message ?? "The operation could not be completed.",
     };
 

@@ -39,6 +39,12 @@ public interface IRoleAdministrationService
     Task<IReadOnlySet<string>> PermissionsForRolesAsync(IEnumerable<string> roleNames, int organizationId, CancellationToken ct = default);
 
     /// <summary>
+    /// The first of the granted permissions an API key does not hold (catalog order), or null when
+    /// the key holds them all.
+    /// </summary>
+    Task<string?> FirstUngrantedAsync(IEnumerable<string> granted, IReadOnlyCollection<string> keyPermissions, CancellationToken ct = default);
+
+    /// <summary>
     /// keyPermissions is the requested grant set. The actor is passed so the escalation guard can
     /// refuse any key the actor does not hold itself.
     /// </summary>

@@ -181,6 +181,10 @@ public sealed class RoleAdministrationService : IRoleAdministrationService
         return granted;
     }
 
+    public Task<string?> FirstUngrantedAsync(
+        IEnumerable<string> granted, IReadOnlyCollection<string> keyPermissions, CancellationToken ct = default)
+        => Task.FromResult(UserAdminRules.BeyondLimit(granted, keyPermissions).FirstOrDefault());
+
     // ---- Custom-role maintenance ------------------------------------------
 
     public async Task<CustomRoleWriteResult> CreateCustomRoleAsync(

@@ -168,6 +168,13 @@ public abstract class ApiV1ControllerBase : ControllerBase
         => Problem(detail: detail, title: "Conflict", statusCode: StatusCodes.Status409Conflict);
 
     /// <summary>
+    /// 403 as ProblemDetails.
+    /// </summary>
+    [NonAction]
+    protected ActionResult ForbiddenProblem(string detail)
+        => Problem(detail: detail, title: "Forbidden", statusCode: StatusCodes.Status403Forbidden);
+
+    /// <summary>
     /// 422 as ProblemDetails.
     /// </summary>
     [NonAction]

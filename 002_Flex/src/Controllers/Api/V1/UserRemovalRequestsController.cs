@@ -193,18 +193,18 @@ namespace Flex.Controllers.Api.V1
         }
 
         /// <summary>
-        /// NotFound maps to 404, NotPermitted to 403, Conflict to 409, Invalid to 422 on the named
-        /// field, and Failed to 503. Any other outcome maps to 502. A not-found with no message
+        /// NotFound maps to 404, Forbidden to 403, Conflict to 409, ValidationFailed to 422 on the named
+        /// field, and RemoteUnavailable to 503. Any other outcome maps to 502. A not-found with no message
         /// uses the user wording, even when a removal request was being resolved.
         /// </summary>
         private ActionResult FromFailure(AdminRemovalOutcome outcome, string? message, string? field = null) => outcome switch
         {
             AdminRemovalOutcome.NotFound => NotFoundProblem(message ?? UserNotFoundDetail),
-            AdminRemovalOutcome.NotPermitted => ForbiddenProblem(message ?? "This change is not allowed."),
+            AdminRemovalOutcome.Forbidden => ForbiddenProblem(message ?? "This change is not allowed."),
             AdminRemovalOutcome.Conflict => ConflictProblem(message ?? "The removal request cannot change now."),
-            AdminRemovalOutcome.Invalid => FieldValidationProblem(field ?? string.Empty,
+            AdminRemovalOutcome.ValidationFailed => FieldValidationProblem(field ?? string.Empty,
                 message ?? "The request is not valid.", StatusCodes.Status422UnprocessableEntity),
-            AdminRemovalOutcome.Failed => Problem(message,
+            AdminRemovalOutcome.RemoteUnavailable => Problem(message,
                 statusCode: StatusCodes.Status503ServiceUnavailable, title: "Service Unavailable"),
             _ => Problem(message, statusCode: StatusCodes.Status502BadGateway, title: "Bad Gateway"),
         };
