@@ -113,6 +113,9 @@ services.AddScoped<AssistantChatService>();
 // The sync server's organization admin client; the sandbox host swaps in its local one.
 services.AddScoped<IOrgAdminApiClient, OrgAdminApiClient>();
 services.AddFlexSandboxServices(configuration);
+services.AddScoped<ApiActor>();
+services.AddSingleton<HelpRenderer>();
+services.AddHostedService<AdminRemovalBackgroundService>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
