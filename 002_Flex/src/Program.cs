@@ -110,8 +110,8 @@ foreach (var tool in typeof(Program).Assembly.GetTypes().Where(t => t is { IsCla
     services.AddScoped(typeof(IAssistantTool), tool);
 services.AddScoped<AssistantConversationService>();
 services.AddScoped<AssistantChatService>();
-// The sync server's organization admin client; the sandbox host swaps in its local one.
-services.AddScoped<IOrgAdminApiClient, OrgAdminApiClient>();
+// User administration and the sync server's organization admin client; the sandbox host swaps in its local one.
+services.AddFlexUserAdminServices();
 services.AddFlexSandboxServices(configuration);
 services.AddScoped<ApiActor>();
 services.AddSingleton<HelpRenderer>();
