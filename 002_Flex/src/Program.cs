@@ -87,6 +87,7 @@ services.AddSingleton<ApiKeyCache>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddFlexInvoiceServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

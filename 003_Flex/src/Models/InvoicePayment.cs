@@ -39,6 +39,10 @@ namespace Flex.Models
         [Display(Name = "Processor")]
         public PaymentProcessor Processor { get; set; }
 
+        [Display(Name = "Processor Name")]
+        [StringLength(50)]
+        public string? ProcessorName { get; set; }
+
         [Display(Name = "Processor Transaction")]
         [StringLength(100)]
         public string? ProcessorTransactionId { get; set; }

@@ -2029,11 +2029,11 @@ public class InvoiceService : IInvoiceService
 		payment.ProcessorName = model.ProcessorName?.Trim();
 		payment.ProcessorTransactionId = transactionId;
 		payment.ProcessorFee = model.ProcessorFee;
-		// A payment recorded without a fee is marked Unknown rather than zero, so a fee of 0 and a
+		// A payment recorded without a fee is marked Pending rather than zero, so a fee of 0 and a
 		// missing fee stay distinct.
 		payment.FeeStatus = model.ProcessorFee is null
-			? PaymentFeeStatus.Unknown
-			: PaymentFeeStatus.Final;
+			? PaymentFeeStatus.Pending
+			: PaymentFeeStatus.Known;
 	}
 
 	public async Task<Invoice?> MarkSentAsync(int invoiceId, int orgId, string actorUserId)
@@ -2163,7 +2163,7 @@ public class InvoiceService : IInvoiceService
 		}
 
 		// The published status depends only on whether a scheduled date is set.
-		var publishedStatus = job.ScheduledDate.HasValue ? JobStatus.Scheduled : JobStatus.NotScheduled;
+		var publishedStatus = job.ScheduledDate.HasValue ? JobStatus.Scheduled : JobStatus.Estimated;
 		if (job.JobStatusDefinitionId != null)
 		{
 			var publishedStatusDefinition = await _jobStatusService.GetSystemStatusDefinitionAsync(job.OrganizationId, publishedStatus);

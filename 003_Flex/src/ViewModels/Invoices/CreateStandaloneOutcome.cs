@@ -9,5 +9,6 @@ public enum CreateStandaloneOutcome
 {
     Success,
     CustomerNotFound,
-    SaveFailed
+    SaveFailed,
+    DuplicateNumber
 }

@@ -13,5 +13,7 @@ public enum RecordPaymentOutcome
     Draft,
     ValidationFailed,
     Overpayment,
-    SaveFailed
+    SaveFailed,
+    Cancelled,
+    TransactionConflict
 }
