@@ -88,6 +88,7 @@ services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
 services.AddFlexInvoiceServices();
+services.AddFlexAutomationServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

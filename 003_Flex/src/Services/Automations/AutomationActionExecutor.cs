@@ -186,11 +186,11 @@ public sealed class AutomationActionExecutor : IAutomationActionExecutor
 
             // These outcomes mean there is nothing to do, so they skip. Any other outcome is a
             // failure.
-            case CreateFromJobOutcome.LostRace:
-            case CreateFromJobOutcome.HasOpenDraft:
+            case CreateFromJobOutcome.InvoiceNumberExists:
+            case CreateFromJobOutcome.PendingDraftExists:
             case CreateFromJobOutcome.NothingToBill:
-            case CreateFromJobOutcome.NotFound:
-            case CreateFromJobOutcome.Forbidden:
+            case CreateFromJobOutcome.JobNotFound:
+            case CreateFromJobOutcome.GenerationBlocked:
                 return AutomationExecutionResult.Skip(result.Message ?? result.Outcome.ToString());
 
             default:
@@ -462,7 +462,7 @@ public sealed class AutomationActionExecutor : IAutomationActionExecutor
             // stored on the new line.
             var customerRate = await _context.LaborItems.AsNoTracking()
                 .Where(l => l.Id == newLineId)
-                .Select(l => l.CustomerRate)
+                .Select(l => (decimal?)l.CustomerRate)
                 .FirstOrDefaultAsync(ct);
             unitPrice = customerRate ?? rate.HourlyRate;
         }
