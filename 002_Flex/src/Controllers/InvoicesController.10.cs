@@ -32,8 +32,7 @@ public partial class InvoicesController : Controller
             {
                 id = a.Id,
                 name = a.Name,
-                displayText = string.Format("{0} - {1}, {2}, {3} {4}",
-                    a.Name, a.Address, a.City, a.State, a.PostalCode),
+                displayText = $"{a.Name} - {a.Address}, {a.City}, {a.State} {a.PostalCode}",
                 isMailingAddress = a.IsMailingAddress,
                 address = a.Address,
                 address2 = a.Address2,

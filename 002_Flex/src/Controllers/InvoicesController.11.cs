@@ -34,7 +34,7 @@ namespace Flex.Controllers
             var existingInvoices = (job.Invoices?.OrderBy(i => i.InvoiceSequenceNumber ?? 1).ToList()) ?? new List<Invoice>();
             // Any invoice that is neither Draft nor Void counts as billed, so one issued invoice
             // switches the rest of this method to delta mode.
-            var invoicedStatuses = existingInvoices.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Void).ToList();
+            var invoicedStatuses = existingInvoices.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled).ToList();
             bool fullyInvoiced = invoicedStatuses.Any();
             bool hasDraftUnbilled = existingInvoices.Any(i => i.Status == InvoiceStatus.Draft);
 

@@ -15,7 +15,6 @@ public partial class InvoicesController : Controller
             .Include(s => s.Customer)
             .Include(s => s.Items).ThenInclude(i => i.ItemTemplate)
             .Include(s => s.Invoices)
-            .Include(s => s.Organization)
             .FirstOrDefaultAsync(s => s.Id == salesOrderId && s.OrganizationId == user.OrganizationId);
 
         if (salesOrder is null) return NotFound();

@@ -1,10 +1,6 @@
 using System.Text.Json;
-using Flex.Attributes;
 using Flex.Extensions;
 using Flex.Models;
-using Flex.Services.Customers;
-using Flex.Services.Invoices;
-using Flex.Services.Numbering;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
@@ -15,9 +11,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.EntityFrameworkCore;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
-using Flex.Models.Locations.Counties;
-using Flex.PdfDocuments;
-using Flex.Services.PDF;
 
 namespace Flex.Controllers
 {
@@ -121,7 +114,7 @@ namespace Flex.Controllers
                     jobLineDtos.Add(new
                     {
                         description = (item.ItemTemplate?.Name ?? "Item")
-                                    + DiscountLabel(item.DiscountPercent, item.DiscountAmount)
+                                    + FormatLineDiscountSuffix(item.DiscountPercent, item.DiscountAmount)
                                     + (string.IsNullOrEmpty(cfg) ? "" : " — " + cfg)
                                     + (string.IsNullOrEmpty(item.Notes) ? "" : " — " + item.Notes),
                         type = "Material",
@@ -139,7 +132,7 @@ namespace Flex.Controllers
                     jobLineDtos.Add(new
                     {
                         description = l.Description
-                                    + DiscountLabel(l.DiscountPercent, l.DiscountAmount)
+                                    + FormatLineDiscountSuffix(l.DiscountPercent, l.DiscountAmount)
                                     + (string.IsNullOrEmpty(l.Notes) ? "" : " — " + l.Notes),
                         type = "Labor",
                         quantity = 1m,
@@ -153,7 +146,7 @@ namespace Flex.Controllers
                     jobLineDtos.Add(new
                     {
                         description = cch.Name
-                                    + DiscountLabel(cch.DiscountPercent, cch.DiscountAmount)
+                                    + FormatLineDiscountSuffix(cch.DiscountPercent, cch.DiscountAmount)
                                     + (string.IsNullOrEmpty(cch.Description) ? "" : " — " + cch.Description),
                         type = "Charge",
                         quantity = 1m,
@@ -191,7 +184,7 @@ namespace Flex.Controllers
                 statusRaw = invoice.Status.ToString(),
                 status = invoice.Status.GetDisplayName(),
                 isDraft,
-                isVoid = invoice.Status == InvoiceStatus.Voided,
+                isVoid = invoice.Status == InvoiceStatus.Cancelled,
                 editFromDraft = derived,
                 invoiceDate = invoice.InvoiceDate.ToString("MM/dd/yyyy"),
                 dueDate = invoice.DueDate.ToString("MM/dd/yyyy"),

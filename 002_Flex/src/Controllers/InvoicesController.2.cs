@@ -97,7 +97,7 @@ namespace Flex.Controllers
             {
                 // The service can report a missing ticket even for a standalone invoice; it is
                 // answered with 404 rather than a form error.
-                case CreateStandaloneOutcome.TicketNotFound:
+                case CreateStandaloneOutcome.CustomerNotFound:
                     return NotFound();
 
                 case CreateStandaloneOutcome.Success:
@@ -266,20 +266,20 @@ namespace Flex.Controllers
                 case CreateFromJobOutcome.JobNotFound:
                     return NotFound();
 
-                case CreateFromJobOutcome.JobNotDone:
+                case CreateFromJobOutcome.GenerationBlocked:
                     TempData["Error"] = result.Message;
                     return RedirectToAction("Details", "Jobs", new { id = result.JobId });
 
-                case CreateFromJobOutcome.AlreadyBilled:
+                case CreateFromJobOutcome.InvoiceNumberExists:
                     TempData["Info"] = result.Message;
                     return RedirectToAction(nameof(Details), new { id = result.InvoiceId });
 
-                case CreateFromJobOutcome.DraftExists:
+                case CreateFromJobOutcome.PendingDraftExists:
                     TempData["Warning"] = result.Message;
                     return RedirectToAction(nameof(Details), new { id = result.InvoiceId });
 
                 // With nothing left to bill the user returns to the job rather than to an invoice.
-                case CreateFromJobOutcome.NoUnbilledAmount:
+                case CreateFromJobOutcome.NothingToBill:
                     TempData["Warning"] = result.Message;
                     return RedirectToAction("Details", "Jobs", new { id = result.JobId });
 

@@ -27,12 +27,12 @@ public partial class InvoicesController : Controller
         html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head>");
         html.Append("<body style=\"font-family:Arial,sans-serif;color:#333;margin:0;padding:0;\">");
         html.Append("<div style=\"max-width:600px;margin:0 auto;padding:20px;\">");
-        html.Append($"<div style=\"background-color:#0066cc;color:white;padding:20px;text-align:center;border-radius:5px 5px 0 0;\"><h1 style=\"margin:0;\">Invoice from {EscapeHtml(orgName)}</h1></div>");
+        html.Append($"<div style=\"background-color:#0066cc;color:white;padding:20px;text-align:center;border-radius:5px 5px 0 0;\"><h1 style=\"margin:0;\">Invoice from {HtmlEncodeSafe(orgName)}</h1></div>");
         html.Append("<div style=\"background-color:#f9f9f9;padding:30px;border:1px solid #ddd;border-top:none;\">");
-        html.Append($"<p>Hello {EscapeHtml(customerName)},</p>");
+        html.Append($"<p>Hello {HtmlEncodeSafe(customerName)},</p>");
         html.Append("<p>Please find your invoice details below.</p>");
         html.Append("<table style=\"margin:20px 0;\">");
-        html.Append($"<tr><td style=\"padding:5px 10px;font-weight:bold;color:#555;\">Invoice Number:</td><td style=\"padding:5px 10px;\">{EscapeHtml(invoice.InvoiceNumber)}</td></tr>");
+        html.Append($"<tr><td style=\"padding:5px 10px;font-weight:bold;color:#555;\">Invoice Number:</td><td style=\"padding:5px 10px;\">{HtmlEncodeSafe(invoice.InvoiceNumber)}</td></tr>");
         html.Append($"<tr><td style=\"padding:5px 10px;font-weight:bold;color:#555;\">Invoice Date:</td><td style=\"padding:5px 10px;\">{invoice.InvoiceDate:MMMM dd, yyyy}</td></tr>");
         html.Append($"<tr><td style=\"padding:5px 10px;font-weight:bold;color:#555;\">Due Date:</td><td style=\"padding:5px 10px;\">{invoice.DueDate:MMMM dd, yyyy}</td></tr>");
         html.Append("</table>");
@@ -51,7 +51,7 @@ public partial class InvoicesController : Controller
             foreach (var item in invoice.LineItems.OrderBy(li => li.SortOrder))
             {
                 var amount = item.Quantity * item.UnitPrice;
-                var isPart = item.ItemType == InvoiceLineItemType.Part;
+                var isPart = item.ItemType == InvoiceLineItemType.Material;
 
                 // A percent discount takes precedence: when both a percent and an amount are set,
                 // only the percent is shown.
@@ -63,14 +63,14 @@ public partial class InvoicesController : Controller
 
                 var configInfo = string.IsNullOrEmpty(item.ConfigurationSummary)
                     ? ""
-                    : $"<div style=\"font-size:0.85em;color:#666;\">{EscapeHtml(item.ConfigurationSummary)}</div>";
+                    : $"<div style=\"font-size:0.85em;color:#666;\">{HtmlEncodeSafe(item.ConfigurationSummary)}</div>";
 
                 var notesInfo = string.IsNullOrEmpty(item.Notes)
                     ? ""
-                    : $"<div style=\"font-size:0.85em;color:#666;\">{EscapeHtml(item.Notes)}</div>";
+                    : $"<div style=\"font-size:0.85em;color:#666;\">{HtmlEncodeSafe(item.Notes)}</div>";
 
                 html.Append("<tr>");
-                html.Append($"<td style=\"padding:8px 10px;text-align:left;border-bottom:1px solid #eee;font-size:13px;\">{EscapeHtml(item.Description)}{discountText}{configInfo}{notesInfo}</td>");
+                html.Append($"<td style=\"padding:8px 10px;text-align:left;border-bottom:1px solid #eee;font-size:13px;\">{HtmlEncodeSafe(item.Description)}{discountText}{configInfo}{notesInfo}</td>");
                 html.Append($"<td style=\"padding:8px 10px;text-align:left;border-bottom:1px solid #eee;font-size:13px;text-align:center;\">{(isPart ? item.Quantity.ToString("F2") : "-")}</td>");
                 // Part rows show the pre-discount unit price when one is stored, so the row's
                 // discount text explains the gap to the Total column, which uses the discounted
@@ -95,7 +95,7 @@ public partial class InvoicesController : Controller
                     : "Discount";
                 var noteText = string.IsNullOrEmpty(invoice.JobDiscountNote)
                     ? ""
-                    : $"<div style=\"font-size:0.85em;color:#666;\">{EscapeHtml(invoice.JobDiscountNote)}</div>";
+                    : $"<div style=\"font-size:0.85em;color:#666;\">{HtmlEncodeSafe(invoice.JobDiscountNote)}</div>";
 
                 html.Append("<tr>");
                 html.Append($"<td style=\"padding:8px 10px;text-align:left;border-bottom:1px solid #eee;font-size:13px;color:#c0392b;\">{discountLabel}{noteText}</td>");
@@ -154,7 +154,7 @@ public partial class InvoicesController : Controller
             html.Append("<div style=\"margin-top:20px;padding:15px;background-color:#f0f0f0;border-radius:5px;\">");
             html.Append("<strong>Payment Instructions:</strong>");
             // pre-line keeps the line breaks from the escaped text without using br tags.
-            html.Append($"<p style=\"white-space:pre-line;margin:5px 0 0 0;\">{EscapeHtml(invoice.PaymentInstructions)}</p>");
+            html.Append($"<p style=\"white-space:pre-line;margin:5px 0 0 0;\">{HtmlEncodeSafe(invoice.PaymentInstructions)}</p>");
             html.Append("</div>");
         }
 
@@ -163,7 +163,7 @@ public partial class InvoicesController : Controller
         {
             html.Append("<div style=\"margin-top:20px;padding:15px;background-color:#f0f0f0;border-radius:5px;\">");
             html.Append("<strong>Notes:</strong>");
-            html.Append($"<p style=\"white-space:pre-line;margin:5px 0 0 0;\">{EscapeHtml(invoice.Notes)}</p>");
+            html.Append($"<p style=\"white-space:pre-line;margin:5px 0 0 0;\">{HtmlEncodeSafe(invoice.Notes)}</p>");
             html.Append("</div>");
         }
 
@@ -183,7 +183,7 @@ public partial class InvoicesController : Controller
                 html.Append("<strong>Additional Notes:</strong>");
                 foreach (var note in externalNotes)
                 {
-                    html.Append($"<p style=\"margin:8px 0 0 0;\">{EscapeHtml(note.NoteText)}</p>");
+                    html.Append($"<p style=\"margin:8px 0 0 0;\">{HtmlEncodeSafe(note.NoteText)}</p>");
                 }
                 html.Append("</div>");
             }
@@ -192,7 +192,7 @@ public partial class InvoicesController : Controller
         html.Append("<p>If you have any questions about this invoice, please don't hesitate to contact us.</p>");
         html.Append("<div style=\"margin-top:30px;padding-top:20px;border-top:1px solid #ddd;font-size:12px;color:#666;\">");
         html.Append("<p>Thank you for your business!</p>");
-        html.Append($"<p>{EscapeHtml(orgName)}</p>");
+        html.Append($"<p>{HtmlEncodeSafe(orgName)}</p>");
         html.Append("</div>");
         html.Append("</div></div></body></html>");
 
@@ -277,19 +277,19 @@ public partial class InvoicesController : Controller
             ReferenceNumber = model.ReferenceNumber,
             ApplyStoreCredit = model.ApplyStoreCredit,
             StoreCreditToApply = model.StoreCreditToApply,
-            EntryPoint = PaymentEntryPoint.StandardControllerPost,
+            EntryPoint = PaymentEntryPoint.InvoicePage,
             CallerValidationFailed = !ModelState.IsValid
         };
 
         var result = await _invoiceService.RecordPaymentAsync(model.InvoiceId, user.OrganizationId, request, user.Id);
         var invoice = result.Invoice;
 
-        if (result.Outcome == RecordPaymentOutcome.NotFound) return NotFound();
+        if (result.Outcome == RecordPaymentOutcome.InvoiceNotFound) return NotFound();
 
-        // Conflict and InvalidState bounce back to the details page with the service's message
+        // Consolidated, draft and voided invoices bounce back to the details page with the service's message
         // instead of redisplaying the form. This dereferences result.Invoice, so these outcomes
         // are expected to return the invoice.
-        if (result.Outcome is RecordPaymentOutcome.Conflict or RecordPaymentOutcome.InvalidState)
+        if (result.Outcome is RecordPaymentOutcome.Consolidated or RecordPaymentOutcome.Draft or RecordPaymentOutcome.Cancelled)
         {
             TempData["Error"] = result.Message;
             return RedirectToAction(nameof(Details), new { id = invoice.Id });
@@ -300,7 +300,7 @@ public partial class InvoicesController : Controller
 
         _logger.LogInformation("ModelState.IsValid: {IsValid}, Errors: {ErrorCount}", ModelState.IsValid, ModelState.ErrorCount);
 
-        if (result.Outcome == RecordPaymentOutcome.Recorded)
+        if (result.Outcome == RecordPaymentOutcome.Success)
         {
             // The status is read after the service has applied the payment, so a payment that
             // clears the balance gets the paid-in-full message instead of the amount message.

@@ -124,13 +124,13 @@ namespace Flex.Controllers
             {
                 // An invoice linked to both a job and a sales order gets an entry on each
                 // timeline.
-                AddJobUpdate(invoice.JobId.Value, JobUpdateType.Invoicing,
+                AddJobUpdate(invoice.JobId.Value, JobUpdateType.Payment,
                     $"Invoice {invoice.InvoiceNumber} emailed to {emailAddress.Trim()}",
                     user.Email, fullName);
             }
             if (invoice.SalesOrderId.HasValue)
             {
-                AddSalesOrderUpdate(invoice.SalesOrderId.Value, SalesOrderUpdateType.Other,
+                AddSalesOrderUpdate(invoice.SalesOrderId.Value, SalesOrderUpdateType.GeneralNote,
                     $"Invoice {invoice.InvoiceNumber} emailed to {emailAddress.Trim()}",
                     user.Email, fullName);
             }
@@ -253,7 +253,7 @@ namespace Flex.Controllers
                 invoice.LineItems.Add(new InvoiceLineItem
                 {
                     Description = item.Description ?? "Item",
-                    ItemType = InvoiceLineItemType.Item,
+                    ItemType = InvoiceLineItemType.Material,
                     Quantity = item.QuantityOrdered,
                     UnitPrice = item.UnitPrice,
                     SortOrder = sortOrder++,
@@ -269,7 +269,7 @@ namespace Flex.Controllers
                 invoice.LineItems.Add(new InvoiceLineItem
                 {
                     Description = "Shipping & Handling",
-                    ItemType = InvoiceLineItemType.Shipping,
+                    ItemType = InvoiceLineItemType.Other,
                     Quantity = 1,
                     UnitPrice = shippingCost,
                     SortOrder = sortOrder++
@@ -311,12 +311,12 @@ namespace Flex.Controllers
             so.UpdatedDate = DateTime.UtcNow;
 
             var fullName = (user.FirstName + " " + user.LastName).Trim();
-            AddSalesOrderUpdate(salesOrderId, SalesOrderUpdateType.Other, $"Invoice {invoiceNumber} generated (Total: {invoice.Total:C})", user.Email, fullName);
+            AddSalesOrderUpdate(salesOrderId, SalesOrderUpdateType.GeneralNote, $"Invoice {invoiceNumber} generated (Total: {invoice.Total:C})", user.Email, fullName);
             // A second timeline entry is added only when the payment status really changed.
             // Regenerating on an order already marked Invoiced logs just the generation.
             if (so.PaymentStatus != oldPaymentStatus)
             {
-                AddSalesOrderUpdate(salesOrderId, SalesOrderUpdateType.PaymentStatus, $"Payment status changed from {oldPaymentStatus} to {so.PaymentStatus}", user.Email, fullName, oldPaymentStatus.ToString(), so.PaymentStatus.ToString());
+                AddSalesOrderUpdate(salesOrderId, SalesOrderUpdateType.PaymentUpdate, $"Payment status changed from {oldPaymentStatus} to {so.PaymentStatus}", user.Email, fullName, oldPaymentStatus.ToString(), so.PaymentStatus.ToString());
             }
 
             try

@@ -33,10 +33,10 @@ namespace Flex.Controllers
                 .Include(i => i.Job)
                 .Where(i => i.CustomerId == customerId
                     && i.OrganizationId == user.OrganizationId
-                    && (i.Status == InvoiceStatus.Issued
+                    && (i.Status == InvoiceStatus.Sent
                         || i.Status == InvoiceStatus.PartiallyPaid
                         || i.Status == InvoiceStatus.Overdue)
-                    && i.BalanceDue > 0)
+                    && i.Subtotal + (i.TaxAmountOverride ?? (i.TaxableSubtotal ?? i.Subtotal) * i.TaxRate / 100m) > i.AmountPaid + i.StoreCreditApplied)
                 .OrderBy(i => i.InvoiceDate)
                 .ToListAsync();
 
@@ -44,12 +44,12 @@ namespace Flex.Controllers
             var model = new CombineInvoicesViewModel
             {
                 CustomerId = customerId,
-                CustomerName = customer.FullName ?? customer.CompanyName,
+                CustomerName = customer.Name ?? customer.CompanyName,
                 AvailableInvoices = allInvoices,
                 // If selectAll is true (from the list page button), pre-select all invoices
                 SelectedInvoiceIds = selectAll ? allInvoices.Select(i => i.Id).ToList() : new List<int>(),
                 Terms = "Net 30", // Default
-                Notes = $"Consolidated Invoice for {customer.FullName ?? customer.CompanyName}"
+                Notes = $"Consolidated Invoice for {customer.Name ?? customer.CompanyName}"
             };
 
             // When selectAll is set, all listed invoices start selected. Otherwise the user picks
@@ -237,7 +237,7 @@ namespace Flex.Controllers
                         combinedInvoice.LineItems.Add(new InvoiceLineItem
                         {
                             Description = jobItem.ItemTemplate?.Name ?? "Item",
-                            ItemType = InvoiceLineItemType.Item,
+                            ItemType = InvoiceLineItemType.Material,
                             Quantity = (decimal)jobItem.Quantity,
                             UnitPrice = discountedUnitPrice,
                             DiscountPercent = jobItem.DiscountPercent,
@@ -282,7 +282,7 @@ namespace Flex.Controllers
                         combinedInvoice.LineItems.Add(new InvoiceLineItem
                         {
                             Description = charge.Name ?? "Charge",
-                            ItemType = InvoiceLineItemType.Charge,
+                            ItemType = InvoiceLineItemType.Other,
                             Quantity = 1,
                             UnitPrice = RoundMoney(charge.EffectivePrice * sourceFactor),
                             DiscountPercent = charge.DiscountPercent,
@@ -302,7 +302,7 @@ namespace Flex.Controllers
                         combinedInvoice.LineItems.Add(new InvoiceLineItem
                         {
                             Description = soItem.ItemTemplate?.Name ?? "Item",
-                            ItemType = InvoiceLineItemType.Item,
+                            ItemType = InvoiceLineItemType.Material,
                             Quantity = soItem.QuantityOrdered,
                             UnitPrice = soItem.UnitPrice,
                             SortOrder = sortOrder++,
@@ -487,7 +487,7 @@ namespace Flex.Controllers
                     else if (payment.Invoice.AmountPaid > 0 || payment.Invoice.StoreCreditApplied > 0)
                         payment.Invoice.Status = InvoiceStatus.PartiallyPaid;
                     else
-                        payment.Invoice.Status = InvoiceStatus.Issued;
+                        payment.Invoice.Status = InvoiceStatus.Sent;
                 }
             }
 

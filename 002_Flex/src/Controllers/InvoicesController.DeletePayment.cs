@@ -1,4 +1,3 @@
-using Flex.Core.Caching;
 using Flex.Data;
 using Flex.Models;
 using Flex.Services;
@@ -10,14 +9,8 @@ using System.Net;
 using System.Text.Encodings.Web;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
-using Flex.Services.Pdf;
-using Flex.Services.Job;
-using Flex.Services.SalesOrder;
-using Flex.Services.QboSync;
-using Flex.Services.QuoteShare;
 using Flex.ViewModels;
 using Flex.ViewModels.Invoices;
-using Flex.ViewModels.Orders;
 using Flex.ViewModels.SalesOrders;
 using Flex.Controllers;
 
@@ -72,12 +65,12 @@ namespace Flex.Controllers
                 if (payment.Invoice.BalanceDue <= 0)
                     payment.Invoice.Status = InvoiceStatus.Paid;
                 else if (payment.Invoice.AmountPaid > 0 || payment.Invoice.StoreCreditApplied > 0)
-                    payment.Invoice.Status = InvoiceStatus.Partial;
+                    payment.Invoice.Status = InvoiceStatus.PartiallyPaid;
                 else
                 {
                     // PaidDate is cleared only when nothing, neither cash nor store credit, is
                     // left on the invoice; a partially paid invoice keeps its earlier PaidDate.
-                    payment.Invoice.Status = InvoiceStatus.Pending;
+                    payment.Invoice.Status = InvoiceStatus.Sent;
                     payment.Invoice.PaidDate = null;
                 }
             }

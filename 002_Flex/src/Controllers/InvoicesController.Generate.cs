@@ -18,7 +18,7 @@ public partial class InvoicesController
     /// Generates an invoice for a job from the modal. Refuses blocked jobs, jobs that already have
     /// a draft, and jobs with nothing left to invoice; a draft with the same number is replaced.
     /// </summary>
-    [Authorize(Policy = Policies.SendInvoices)]
+    [Authorize(Policy = FlexPermissions.ManageInvoices)]
     [HttpPost]
     public async Task<IActionResult> GenerateFromModal(int jobId, string invoiceNumber,
         DateTime invoiceDate, DateTime dueDate, decimal subtotal, decimal taxRate,
@@ -82,7 +82,7 @@ public partial class InvoicesController
         // Once a non-draft, non-void invoice exists, the posted totals are replaced by the
         // unbilled delta, so an earlier invoice is never charged twice. With only drafts or voids,
         // the posted figures are used as sent.
-        if (top.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Void) == true)
+        if (top.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) == true)
         {
             var ranges = await _invoicedLineService.GetBilledLineSetsAsync(top.Id);
             var delta = await ComputeDeltaWithCreditsAsync(top, ranges);
@@ -155,16 +155,16 @@ public partial class InvoicesController
         if (appliedDownPayment) await UpdateJobPaymentStatusAsync(top, user.Email!);
 
         var userName = $"{user.FirstName} {user.LastName}".Trim();
-        AddJobUpdate(jobId, JobUpdateType.Invoice,
+        AddJobUpdate(jobId, JobUpdateType.Payment,
             $"Invoice {invoiceNumber} generated (Total: {invoice.Total:C})",
             user.Email!, userName);
         if (appliedDownPayment)
-            AddJobUpdate(jobId, JobUpdateType.Invoice,
+            AddJobUpdate(jobId, JobUpdateType.Payment,
                 $"Down payment of {top.DownPaymentAmount!.Value:C} applied to invoice {invoiceNumber}",
                 user.Email!, userName);
         if (top.Status != oldStatus)
         {
-            AddJobUpdate(jobId, JobUpdateType.Status,
+            AddJobUpdate(jobId, JobUpdateType.StatusChange,
                 $"Status changed from {oldStatus.GetDisplayName()} to {top.Status.GetDisplayName()}",
                 user.Email!, userName, oldStatus, top.Status);
         }

@@ -60,18 +60,18 @@ public partial class InvoicesController
         var iconClass = note.NoteType switch
         {
             InvoiceNoteType.Payment => "text-success",
-            InvoiceNoteType.Credit => "text-warning",
-            InvoiceNoteType.Discount => "text-info",
-            InvoiceNoteType.PriceChange => "text-danger",
+            InvoiceNoteType.Internal => "text-warning",
+            InvoiceNoteType.CustomerCommunication => "text-info",
+            InvoiceNoteType.BillingAdjustment => "text-danger",
             _ => "text-secondary"
         };
 
         var typeIcon = note.NoteType switch
         {
             InvoiceNoteType.Payment => "fa-dollar-sign",
-            InvoiceNoteType.Credit => "fa-lock",
-            InvoiceNoteType.Discount => "fa-comment",
-            InvoiceNoteType.PriceChange => "fa-calculator",
+            InvoiceNoteType.Internal => "fa-lock",
+            InvoiceNoteType.CustomerCommunication => "fa-comment",
+            InvoiceNoteType.BillingAdjustment => "fa-calculator",
             _ => "fa-sticky-note"
         };
 
@@ -149,7 +149,7 @@ public partial class InvoicesController
             customerName = customer?.Name,
             customerEmail = customer?.Email,
             availableCredit = customer?.StoreCreditBalance ?? 0m,
-            isVoided = invoice.Status == InvoiceStatus.Voided
+            isVoided = invoice.Status == InvoiceStatus.Cancelled
         });
     }
 
@@ -190,7 +190,7 @@ public partial class InvoicesController
 
         // A Failed outcome gets a generic message. Any other outcome that isn't Success passes the
         // service's own message on to the user.
-        if (result.Outcome == RecordPaymentOutcome.Failed)
+        if (result.Outcome == RecordPaymentOutcome.SaveFailed)
             return Json(new { success = false, error = "An error occurred while recording the payment." });
         if (result.Outcome != RecordPaymentOutcome.Success)
             return Json(new { success = false, error = result.Message });
@@ -233,9 +233,8 @@ public partial class InvoicesController
         // ones are left out whatever their balance. Invoices with no sequence number sort as 1, so
         // they sit with the first invoice.
         var outstanding = (job.Invoices ?? Enumerable.Empty<Invoice>())
-            .Where(i => i.Status != InvoiceStatus.Voided
-                     && i.Status != InvoiceStatus.Cancelled
-                     && i.Status != InvoiceStatus.Refunded
+            .Where(i => i.Status != InvoiceStatus.Cancelled
+                     && i.Status != InvoiceStatus.Consolidated
                      && i.BalanceDue > 0.005m)
             .OrderBy(i => i.InvoiceSequenceNumber ?? 1)
             .ToList();
@@ -284,9 +283,8 @@ public partial class InvoicesController
         // This must match the filter and order in GetJobPaymentData, so the invoices the modal
         // lists are the same ones that get paid, in the same order.
         var outstanding = (job.Invoices ?? Enumerable.Empty<Invoice>())
-            .Where(i => i.Status != InvoiceStatus.Voided
-                     && i.Status != InvoiceStatus.Cancelled
-                     && i.Status != InvoiceStatus.Refunded
+            .Where(i => i.Status != InvoiceStatus.Cancelled
+                     && i.Status != InvoiceStatus.Consolidated
                      && i.BalanceDue > 0.005m)
             .OrderBy(i => i.InvoiceSequenceNumber ?? 1)
             .ToList();

@@ -146,19 +146,11 @@ public partial class InvoicesController : Controller
         {
             // Unknown filter values fall through to the unfiltered query rather than failing, so a
             // stale or hand-edited link still shows a list. "Unbilled" is a view label that maps
-            // to Draft, which has no nameof entry in the status options.
-            invoicesQuery = statusFilter switch
-            {
-                nameof(InvoiceStatus.WorkInProgress) => invoicesQuery.Where(i => i.Status == InvoiceStatus.WorkInProgress),
-                nameof(InvoiceStatus.ReadyToInvoice) => invoicesQuery.Where(i => i.Status == InvoiceStatus.ReadyToInvoice),
-                nameof(InvoiceStatus.Processing) => invoicesQuery.Where(i => i.Status == InvoiceStatus.Processing),
-                nameof(InvoiceStatus.Invoiced) => invoicesQuery.Where(i => i.Status == InvoiceStatus.Invoiced),
-                nameof(InvoiceStatus.PartialPayment) => invoicesQuery.Where(i => i.Status == InvoiceStatus.PartialPayment),
-                nameof(InvoiceStatus.FullyPaid) => invoicesQuery.Where(i => i.Status == InvoiceStatus.FullyPaid),
-                nameof(InvoiceStatus.CreditMemo) => invoicesQuery.Where(i => i.Status == InvoiceStatus.CreditMemo),
-                "Unbilled" => invoicesQuery.Where(i => i.Status == InvoiceStatus.Draft),
-                _ => invoicesQuery
-            };
+            // to Draft.
+            if (statusFilter == "Unbilled")
+                invoicesQuery = invoicesQuery.Where(i => i.Status == InvoiceStatus.Draft);
+            else if (Enum.TryParse<InvoiceStatus>(statusFilter, out var status))
+                invoicesQuery = invoicesQuery.Where(i => i.Status == status);
         }
 
         if (dateFrom.HasValue)
@@ -188,17 +180,7 @@ public partial class InvoicesController : Controller
             .ToListAsync();
 
         ViewBag.Customers = customers;
-        ViewBag.StatusOptions = new[]
-        {
-            nameof(InvoiceStatus.WorkInProgress),
-            nameof(InvoiceStatus.ReadyToInvoice),
-            nameof(InvoiceStatus.Processing),
-            nameof(InvoiceStatus.Invoiced),
-            nameof(InvoiceStatus.CreditMemo),
-            nameof(InvoiceStatus.PartialPayment),
-            nameof(InvoiceStatus.FullyPaid),
-            "Unbilled"
-        };
+        ViewBag.StatusOptions = Enum.GetNames<InvoiceStatus>().Append("Unbilled").ToArray();
 
         // Tell the view whether the first (long) pull for this organization is still pending.
         ViewBag.SyncPending = IsFirstPullPending(user.OrganizationId);
@@ -307,7 +289,7 @@ public partial class InvoicesController : Controller
         // Fix invoice status - an invoice left in draft is moved on and flagged for sync
         if (invoice.Status == InvoiceStatus.Draft)
         {
-            invoice.Status = InvoiceStatus.WorkInProgress;
+            invoice.Status = InvoiceStatus.Draft;
             invoice.IsPendingSync = true; // Sync status back to Protractor
             await _context.SaveChangesAsync();
         }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Flex.Data;
-using Flex.DTOs;
 using Flex.Models;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Identity;

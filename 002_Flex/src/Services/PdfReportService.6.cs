@@ -10,7 +10,7 @@ namespace Flex.Services;
 
 public partial class PdfReportService : IPdfReportService
 {
-    public async Task<List<SalesOrderDetailedBreakdown>> GetSalesOrderProfitLossDetailedAsync(int organizationId, DateTime startDate, DateTime endDate)
+    public async Task<List<SalesOrderDetailedBreakdown>> GetDetailedSalesOrderBreakdownAsync(int organizationId, DateTime startDate, DateTime endDate)
     {
         // endDate is widened to the start of the next day and compared with "<", so orders at any
         // time on the end date count. For example, endDate 2024-03-31 15:00 becomes 2024-04-01

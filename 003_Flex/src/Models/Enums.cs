@@ -269,7 +269,8 @@ public enum InvoiceLineItemType
     [Display(Name = "Material")] Material = 0,
     [Display(Name = "Labor")] Labor = 1,
     [Display(Name = "Service")] Service = 2,
-    [Display(Name = "Other")] Other = 3
+    [Display(Name = "Other")] Other = 3,
+    [Display(Name = "Batch Header")] BatchHeader = 4
 }
 
 public enum InvoiceNoteType

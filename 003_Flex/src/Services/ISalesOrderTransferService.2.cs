@@ -47,5 +47,12 @@ namespace Flex.Services
         /// <param name="salesOrderId">The sales order to recalculate.</param>
         /// <returns>The resulting status string.</returns>
         Task<string> RecalculateSalesOrderStatusAsync(int salesOrderId);
+
+        /// <summary>
+        /// Queues a background pull of the organization's records of the requested classification
+        /// (the invoice list asks for "invoices") and returns at once; later page loads show what
+        /// the pull brought in.
+        /// </summary>
+        Task QueueSyncInvoicesForOrganizationAsync(int organizationId, string? requestedClassification = null);
     }
 }
