@@ -10,6 +10,7 @@ using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
 using Flex.Services.Automations;
+using Flex.Services.Payments;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -41,7 +42,9 @@ var automationSandbox = new AutomationSandboxOptions();
 services.AddSingleton(automationSandbox);
 services.AddDbContext<ApplicationDbContext>((provider, options) => options
     .UseNpgsql(configuration.GetConnectionString("RemoteConnection"))
-    .AddInterceptors(new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox)));
+    .AddInterceptors(
+        new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox),
+        new InvoiceLedgerInterceptor(provider.GetRequiredService<ILogger<InvoiceLedgerInterceptor>>())));
 services.AddScoped<ITenantContext, HttpTenantContext>();
 
 // Identity: local users and roles, the organization claim, the password rule, replay-protected authenticator codes.
@@ -89,6 +92,8 @@ services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
 services.AddFlexInvoiceServices();
 services.AddFlexAutomationServices();
+services.AddHostedService<OutstandingStatusBackgroundService>();
+services.AddHostedService<InvoiceLedgerCheckService>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

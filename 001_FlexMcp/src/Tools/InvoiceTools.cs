@@ -345,7 +345,7 @@ public sealed class InvoiceTools(
             // Success is assumed to carry the invoice.
             case CreateStandaloneOutcome.Success:
                 return McpMappers.InvoiceSummary(result.Invoice!, customer.Name, null);
-            case CreateStandaloneOutcome.InvoiceNumberConflict:
+            case CreateStandaloneOutcome.DuplicateNumber:
                 throw new McpException($"Invoice {number} already exists.");
             // The service may still find the customer missing after the check above.
             case CreateStandaloneOutcome.CustomerNotFound:
@@ -369,7 +369,7 @@ public sealed class InvoiceTools(
         if (header is null)
             throw new McpException("The requested invoice does not exist.");
         // These two statuses are refused here with specific messages before the service is called.
-        if (header.Status == InvoiceStatus.Voided)
+        if (header.Status == InvoiceStatus.Cancelled)
             throw new McpException("A voided invoice cannot be marked sent.");
         if (header.Status == InvoiceStatus.Consolidated)
             throw new McpException("This invoice was consolidated into another invoice; mark that one sent instead.");
@@ -449,7 +449,7 @@ public sealed class InvoiceTools(
                 var detail = paid.ValidationErrors.Select(e => e.Value).Where(m => !string.IsNullOrWhiteSpace(m)).ToList();
                 throw new McpException(detail.Count > 0 ? string.Join(" ", detail) : paid.Message ?? "The payment is not valid.");
             // A save conflict is reported without detail.
-            case RecordPaymentOutcome.PersistenceConflict:
+            case RecordPaymentOutcome.SaveFailed:
                 throw new McpException("The payment could not be saved.");
             default:
                 throw new McpException(paid.Message ?? "The payment could not be recorded.");

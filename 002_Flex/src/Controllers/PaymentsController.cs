@@ -119,14 +119,14 @@ public class PaymentsController : Controller
             return Json(new { success = false, message = "Invalid payment amount." });
         }
 
-        // Paying the whole remaining balance is recorded as a Payment, and anything less as a
-        // Deposit. With BalanceDue 120.00, paying 120.00 is a Payment and paying 50.00 is a
+        // Paying the whole remaining balance is recorded as a FullPayment, and anything less as a
+        // Deposit. With BalanceDue 120.00, paying 120.00 is a FullPayment and paying 50.00 is a
         // Deposit.
         var request = new ProcessPaymentRequest
         {
             Amount = amount,
             Currency = "USD",
-            Type = amount >= invoice.BalanceDue ? TransactionType.Payment : TransactionType.Deposit,
+            Type = amount >= invoice.BalanceDue ? TransactionType.FullPayment : TransactionType.Deposit,
             SourceNonce = sourceId,
             InvoiceId = invoice.Id,
             CustomerId = invoice.CustomerId.Value,
@@ -503,7 +503,7 @@ public class PaymentsController : Controller
         {
             Amount = amount,
             Currency = "USD",
-            Type = amount >= salesOrder.BalanceDue ? TransactionType.Payment : TransactionType.Deposit,
+            Type = amount >= salesOrder.BalanceDue ? TransactionType.FullPayment : TransactionType.Deposit,
             SourceNonce = sourceId,
             SalesOrderId = salesOrder.Id,
             CustomerId = salesOrder.CustomerId,
@@ -808,7 +808,7 @@ public class PaymentsController : Controller
             OrganizationId = user.OrganizationId,
             Amount = amount,
             Currency = "USD",
-            Type = amount >= invoice.BalanceDue ? TransactionType.Payment : TransactionType.Deposit,
+            Type = amount >= invoice.BalanceDue ? TransactionType.FullPayment : TransactionType.Deposit,
             Status = TransactionStatus.Completed,
             ProcessedById = user.Id,
             Notes = "Manual payment - marked as paid by user"
@@ -1002,7 +1002,7 @@ public class PaymentsController : Controller
             OrganizationId = user.OrganizationId,
             Amount = amount,
             Currency = "USD",
-            Type = amount >= salesOrder.BalanceDue ? TransactionType.Payment : TransactionType.Deposit,
+            Type = amount >= salesOrder.BalanceDue ? TransactionType.FullPayment : TransactionType.Deposit,
             Status = TransactionStatus.Completed,
             ProcessedById = user.Id,
             Notes = "Manual payment - marked as paid by user"
@@ -1047,7 +1047,7 @@ public class PaymentsController : Controller
 
         // Filter out VOIDED and CREDITED invoices, but INCLUDE PAID, PARTIALLY PAID, and SENT invoices
         var validInvoices = job.Invoices
-            .Where(i => i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Credited)
+            .Where(i => i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Consolidated)
             .ToList();
 
         // If all invoices are Credited (data corruption case), use them for payment calculation
@@ -1055,7 +1055,7 @@ public class PaymentsController : Controller
         {
             // The credited invoices are used only when no invoice remains after the filter above.
             // Void invoices are never used.
-            var creditedInvoices = job.Invoices.Where(i => i.Status == InvoiceStatus.Credited).ToList();
+            var creditedInvoices = job.Invoices.Where(i => i.Status == InvoiceStatus.Consolidated).ToList();
             if (creditedInvoices.Any())
             {
                 validInvoices = creditedInvoices;
@@ -1075,12 +1075,12 @@ public class PaymentsController : Controller
             // Check if ALL invoices are FULLY PAID (BalanceDue ~= 0)
             job.PaymentStatus = "Paid";
 
-            // Update job status to Completed if payment is complete
-            if (job.Status == JobStatus.Delivered || job.Status == JobStatus.PickedUp)
+            // Update job status to Paid if payment is complete
+            if (job.Status == JobStatus.Invoiced || job.Status == JobStatus.Outstanding)
             {
-                // Only Delivered or PickedUp jobs move to Completed. A job in any other status
+                // Only Invoiced or Outstanding jobs move to Paid. A job in any other status
                 // keeps it even when fully paid.
-                job.Status = JobStatus.Completed;
+                job.Status = JobStatus.Paid;
             }
         }
         else if (validInvoices.Any(i => i.AmountPaid > 0 || i.StoreCreditApplied > 0))
@@ -1088,12 +1088,12 @@ public class PaymentsController : Controller
             // If any invoice has payments (even if not fully paid)
             job.PaymentStatus = "Partial";
 
-            // Revert from Completed if payment is no longer complete
-            if (job.Status == JobStatus.Completed)
+            // Revert from Paid if payment is no longer complete
+            if (job.Status == JobStatus.Paid)
             {
-                // A Completed job whose invoices are no longer fully paid is moved back to
-                // Delivered, whichever of Delivered or PickedUp it came from.
-                job.Status = JobStatus.Delivered;
+                // A Paid job whose invoices are no longer fully paid is moved back to
+                // Invoiced, whichever of Invoiced or Outstanding it came from.
+                job.Status = JobStatus.Invoiced;
             }
         }
         else
@@ -1101,10 +1101,10 @@ public class PaymentsController : Controller
             // No payments on any invoices
             job.PaymentStatus = "Unpaid";
 
-            // Revert from Completed if payment is no longer complete
-            if (job.Status == JobStatus.Completed)
+            // Revert from Paid if payment is no longer complete
+            if (job.Status == JobStatus.Paid)
             {
-                job.Status = JobStatus.Delivered;
+                job.Status = JobStatus.Invoiced;
             }
         }
 

@@ -1,4 +1,3 @@
-using Flex.DBContext;
 using Flex.Models;
 using Flex.ViewModels;
 using Microsoft.EntityFrameworkCore;

@@ -116,7 +116,7 @@ public partial class FinancialReportService : IFinancialReportService
         var settings = await _context.OrganizationSettings
             .AsNoTracking()
             .Where(s => s.OrganizationId == organizationId)
-            .Select(s => s.CounterSalesMode)
+            .Select(s => (bool?)s.CounterSalesMode)
             .FirstOrDefaultAsync();
 
         // An organization with no settings row, or a null setting, is treated as counter-sales

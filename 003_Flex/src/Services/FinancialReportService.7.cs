@@ -79,7 +79,7 @@ namespace Flex.Services
                     && i.JobId == null
                     && i.SalesOrderId == null
                     && i.OrganizationId == organizationId
-                    && i.Status != InvoiceStatus.Void
+                    && i.Status != InvoiceStatus.Cancelled
                     && i.InvoiceDate >= thisMonthStart && i.InvoiceDate < endDateInclusive)
                 .Select(i => i.Subtotal)
                 .ToListAsync();
@@ -117,7 +117,7 @@ namespace Flex.Services
                     && i.JobId == null
                     && i.SalesOrderId == null
                     && i.OrganizationId == organizationId
-                    && i.Status != InvoiceStatus.Void
+                    && i.Status != InvoiceStatus.Cancelled
                     && i.InvoiceDate >= lastMonthStart && i.InvoiceDate < thisMonthStart)
                 .Select(i => i.Subtotal)
                 .ToListAsync();

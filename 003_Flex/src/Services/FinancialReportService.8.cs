@@ -1,6 +1,5 @@
 using Flex.ViewModels;
 using Flex.Models;
-using Flex.Models.Enums;
 using Flex.Data;
 using Microsoft.EntityFrameworkCore;
 

@@ -158,7 +158,7 @@ public sealed class InvoiceLedgerInterceptor : SaveChangesInterceptor
             if (credit != 0m)
                 Add(entry.State == EntityState.Deleted
                         ? InvoiceLedgerKind.InvoiceDeleted
-                        : credit > 0m ? InvoiceLedgerKind.CreditApplied : InvoiceLedgerKind.CreditWaived,
+                        : credit > 0m ? InvoiceLedgerKind.CreditApplied : InvoiceLedgerKind.CreditReleased,
                     paidDelta: 0m, creditDelta: credit);
 
             if (paid == 0m)
@@ -192,12 +192,12 @@ public sealed class InvoiceLedgerInterceptor : SaveChangesInterceptor
                 : entry.State == EntityState.Deleted
                     ? InvoiceLedgerKind.InvoiceDeleted
                     : entry.State == EntityState.Added && invoice.IsConsolidatedInvoice
-                        ? InvoiceLedgerKind.Reversal
+                        ? InvoiceLedgerKind.TransferIn
                         : invoice.Status == InvoiceStatus.Consolidated || invoice.ConsolidatedIntoInvoiceId.HasValue
-                            ? InvoiceLedgerKind.Consolidation
+                            ? InvoiceLedgerKind.ConsolidatedSettlement
                             : rest < 0m && customers.Any(c => c.Position == -rest || c.Position == -paidMoved)
-                                ? InvoiceLedgerKind.StoreCreditUsage
-                                : InvoiceLedgerKind.AdminCorrection;
+                                ? InvoiceLedgerKind.RefundToCredit
+                                : InvoiceLedgerKind.Adjustment;
 
             Add(kind, paidDelta: rest, payment: payment?.Entity.SyncId);
         }
@@ -212,12 +212,12 @@ public sealed class InvoiceLedgerInterceptor : SaveChangesInterceptor
                 OrganizationId = entry.Entity.OrganizationId,
                 CustomerSyncId = entry.Entity.SyncId,
                 Kind = position != 0m && position == -written
-                    ? written > 0m ? InvoiceLedgerKind.CreditApplied : InvoiceLedgerKind.CreditWaived
+                    ? written > 0m ? InvoiceLedgerKind.CreditApplied : InvoiceLedgerKind.CreditReleased
                     : position > 0m && position == -paidMoved
-                        ? InvoiceLedgerKind.StoreCreditUsage
+                        ? InvoiceLedgerKind.RefundToCredit
                         : position > 0m
-                            ? InvoiceLedgerKind.StoreCreditIssued
-                            : InvoiceLedgerKind.StoreCreditRedeemed,
+                            ? InvoiceLedgerKind.CreditIssued
+                            : InvoiceLedgerKind.CreditReduced,
                 Source = source,
                 CustomerCreditDelta = position,
                 CreatedDate = now

@@ -6,5 +6,6 @@ namespace Flex.ViewModels.Invoices;
 public enum PaymentEntryPoint
 {
     InvoicePage,
-    Modal
+    Modal,
+    Mcp
 }

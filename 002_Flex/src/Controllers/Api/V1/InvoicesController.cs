@@ -190,7 +190,7 @@ public sealed class InvoicesController : ApiV1ControllerBase
 		if (current == null) return NotFoundProblem("The requested invoice does not exist.");
 		// Void and Consolidated are rejected here with 409 before the service is called; only the
 		// status column is read for this check.
-		if (current == InvoiceStatus.Void) return ConflictProblem("A voided invoice cannot be marked sent.");
+		if (current == InvoiceStatus.Cancelled) return ConflictProblem("A voided invoice cannot be marked sent.");
 		if (current == InvoiceStatus.Consolidated)
 			return ConflictProblem("This invoice was consolidated into another invoice; mark that one sent instead.");
 
