@@ -5,3 +5,5 @@ using Microsoft.AspNetCore.Razor.Hosting;
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), "mvc.1.0.view", "/Views/Home/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(Flex.Views.Modules.ModulesIndexView), "mvc.1.0.view", "/Views/Modules/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Customers__CustomerAddressRows), "mvc.1.0.view", "/Views/Customers/_CustomerAddressRows.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Payments_PaymentSuccess), "mvc.1.0.view", "/Views/Payments/PaymentSuccess.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__EmailInvoiceModal), "mvc.1.0.view", "/Views/Shared/_EmailInvoiceModal.cshtml")]

@@ -10,7 +10,9 @@ namespace Flex.Controllers
         /// <summary>
         /// Preview only: nothing is saved here. Every outcome except a successful preview returns
         /// with hasErrors false and a logicalError code; the preview itself returns hasErrors true.
+        /// Routed apart from the Generate page (Generate/{id}), which shares the action name.
         /// </summary>
+        [HttpGet("/Invoices/GeneratePreview")]
         public async Task<IActionResult> Generate(int jobId)
         {
             var user = await _userManager.GetUserAsync(User);
