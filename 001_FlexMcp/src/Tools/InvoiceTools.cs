@@ -433,7 +433,7 @@ public sealed class InvoiceTools(
             ReferenceNumber = string.IsNullOrWhiteSpace(referenceNumber) ? null : referenceNumber.Trim(),
             ApplyStoreCredit = applyStoreCredit,
             StoreCreditToApply = applyStoreCredit ? storeCreditToApply : 0m,
-            EntryPoint = PaymentEntryPoint.Mcp,
+            EntryPoint = PaymentEntryPoint.Modal,
         };
 
         var paid = await invoices.RecordPaymentAsync(invoiceId, organizationId, request, actor.Id);

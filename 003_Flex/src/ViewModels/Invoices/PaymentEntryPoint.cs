@@ -6,6 +6,5 @@ namespace Flex.ViewModels.Invoices;
 public enum PaymentEntryPoint
 {
     InvoicePage,
-    Modal,
-    Mcp
+    Modal
 }
