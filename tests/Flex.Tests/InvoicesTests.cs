@@ -14,7 +14,7 @@ namespace Flex.Tests;
 
 /// <summary>Invoices, payments and financial reports (issue 7).</summary>
 [Collection(nameof(AppCollection))]
-public class InvoicesTests(FlexApp app)
+public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<SquareStandIn>
 {
     private sealed record Work(int CustomerId, int JobId, string Tag);
 
@@ -293,35 +293,10 @@ public class InvoicesTests(FlexApp app)
 
     // ---------------------------------------------------------------- card payments (Square stand-in)
 
-    private static readonly Lazy<string> SquareUrl = new(StartSquareStandIn);
-
-    /// <summary>Starts stubs/SquareStandIn on a free port for the test run and returns its address.</summary>
-    private static string StartSquareStandIn()
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Flex.sln"))) root = root.Parent!;
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"run --project stubs/SquareStandIn --urls {url}")
-            { WorkingDirectory = root.FullName, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        process.OutputDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill(true);
-        using var http = new HttpClient();
-        for (var i = 0; i < 120; i++)
-        {
-            try { if (http.GetAsync(url + "/v2/locations").Result.StatusCode == HttpStatusCode.Unauthorized) return url; }
-            catch (Exception) { Thread.Sleep(500); }
-        }
-        throw new InvalidOperationException("The Square stand-in did not start.");
-    }
-
     /// <summary>Points the program at the stand-in and saves Square credentials on the payment settings screen.</summary>
     private async Task<HttpClient> SquareConfiguredAsync()
     {
-        app.Services.GetRequiredService<IConfiguration>()["Square:ApiBaseUrl"] = SquareUrl.Value;
+        app.Services.GetRequiredService<IConfiguration>()["Square:ApiBaseUrl"] = square.Url;
         var client = await app.SignInAsync();
         var saved = await Post(client, "/Settings/PaymentSettings", "/Settings/PaymentSettings", new()
         {
@@ -354,7 +329,7 @@ public class InvoicesTests(FlexApp app)
         Assert.False(declined.GetProperty("success").GetBoolean());
         Assert.Equal(0m, (await InvoiceAsync(id)).AmountPaid);
 
-        using (var square = new HttpClient()) (await square.PostAsync($"{SquareUrl.Value}/_standin/sources/{source}/approve", null)).EnsureSuccessStatusCode();
+        using (var http = new HttpClient()) (await http.PostAsync($"{square.Url}/_standin/sources/{source}/approve", null)).EnsureSuccessStatusCode();
         var approved = await Json(await Post(client, page, "/Payments/ProcessInvoicePayment", new() { ["invoiceId"] = id.ToString(), ["sourceId"] = source, ["amount"] = "308" }));
         Assert.True(approved.GetProperty("success").GetBoolean());
         Assert.Equal(InvoiceStatus.Paid, (await InvoiceAsync(id)).Status);
@@ -369,7 +344,7 @@ public class InvoicesTests(FlexApp app)
         var work = await SeedJobAsync();
         var id = await InvoiceJobAsync(client, work);
         var link = await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/CreatePaymentLink", new() { ["invoiceId"] = id.ToString() }));
-        Assert.StartsWith(SquareUrl.Value + "/pay/", link.GetProperty("paymentLinkUrl").GetString());
+        Assert.StartsWith(square.Url + "/pay/", link.GetProperty("paymentLinkUrl").GetString());
         Assert.True((await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/EmailInvoiceWithPaymentLink", new() { ["invoiceId"] = id.ToString() }))).GetProperty("success").GetBoolean());
         Assert.NotNull((await InvoiceAsync(id)).EmailedAt);
 
@@ -467,5 +442,39 @@ public class InvoicesTests(FlexApp app)
         Assert.True(overpaid.GetProperty("isError").GetBoolean());
         Assert.Contains("\"status\":\"Paid\"", Text(await CallToolAsync(mcp, "record_payment", new { invoiceId = id, amount = 308, paymentMethod = "Cash" })));
         Assert.Contains("Trip fee", Text(await CallToolAsync(mcp, "get_invoice", new { id })));
+    }
+}
+
+/// <summary>stubs/SquareStandIn, started on a free port when a test first needs it and stopped after the class.</summary>
+public sealed class SquareStandIn : IDisposable
+{
+    private Process? _process;
+    private string? _url;
+
+    public string Url => _url ??= Start();
+
+    private string Start()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Flex.sln"))) root = root.Parent!;
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        _process = Process.Start(new ProcessStartInfo("dotnet", $"run --project stubs/SquareStandIn --urls {url}")
+            { WorkingDirectory = root.FullName, RedirectStandardOutput = true })!;
+        _process.BeginOutputReadLine();
+        using var http = new HttpClient();
+        for (var i = 0; i < 120; i++)
+        {
+            try { if (http.GetAsync(url + "/v2/locations").Result.StatusCode == HttpStatusCode.Unauthorized) return url; }
+            catch (Exception) { Thread.Sleep(500); }
+        }
+        throw new InvalidOperationException("The Square stand-in did not start.");
+    }
+
+    public void Dispose()
+    {
+        if (_process is { HasExited: false }) _process.Kill(entireProcessTree: true);
     }
 }
