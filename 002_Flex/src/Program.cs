@@ -11,6 +11,7 @@ using Flex.Models;
 using Flex.Services;
 using Flex.Services.Assistant;
 using Flex.Services.Automations;
+using Flex.Services.Payments;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -42,7 +43,9 @@ var automationSandbox = new AutomationSandboxOptions();
 services.AddSingleton(automationSandbox);
 services.AddDbContext<ApplicationDbContext>((provider, options) => options
     .UseNpgsql(configuration.GetConnectionString("RemoteConnection"))
-    .AddInterceptors(new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox)));
+    .AddInterceptors(
+        new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox),
+        new InvoiceLedgerInterceptor(provider.GetRequiredService<ILogger<InvoiceLedgerInterceptor>>())));
 services.AddScoped<ITenantContext, HttpTenantContext>();
 
 // Identity: local users and roles, the organization claim, the password rule, replay-protected authenticator codes.
@@ -86,6 +89,10 @@ services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
 services.AddFlexItemServices();
+services.AddFlexInvoiceServices();
+services.AddFlexAutomationServices();
+services.AddHostedService<OutstandingStatusBackgroundService>();
+services.AddHostedService<InvoiceLedgerCheckService>();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
