@@ -88,6 +88,7 @@ services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
+services.AddFlexSalesOrderServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()

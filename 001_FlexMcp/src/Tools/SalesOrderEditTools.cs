@@ -3,7 +3,6 @@ using Flex.Data;
 using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels.SalesOrders;
-using Flex.ViewModels.Transfers;
 using Flex.Mcp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -314,7 +313,7 @@ public sealed class SalesOrderEditTools
 
             switch (result.Outcome)
             {
-                case SalesOrderFulfillmentOutcome.Succeeded:
+                case SalesOrderFulfillmentOutcome.Success:
                     // Status is re-read after the write, so the response reflects what the service
                     // saved rather than a pre-call snapshot.
                     var (status, _) = await StateAsync(salesOrderId, ct);
@@ -507,7 +506,7 @@ public sealed class SalesOrderEditTools
 
             switch (result.Outcome)
             {
-                case SalesOrderFulfillmentOutcome.Succeeded:
+                case SalesOrderFulfillmentOutcome.Success:
                     var (status, fulfillment) = await StateAsync(salesOrderId, ct);
                     // This assumes the service always fills Return on a Succeeded outcome.
                     return new McpSalesOrderReturnResult(
@@ -526,7 +525,7 @@ public sealed class SalesOrderEditTools
                         ? NotFoundMessage
                         : "The requested transfer does not exist or does not belong to this sales order.");
                 // A concurrency conflict is reported as retryable with no partial change.
-                case SalesOrderFulfillmentOutcome.ConcurrencyConflict:
+                case SalesOrderFulfillmentOutcome.SaveFailed:
                     throw new McpException("The return could not be completed; nothing was changed. Try again.");
                 default:
                     throw new McpException(result.Message);
@@ -548,9 +547,9 @@ public sealed class SalesOrderEditTools
                 throw new McpException(result.Message == "Item not found" ? LineNotFoundMessage : NotFoundMessage);
             case SalesOrderWriteOutcome.ValidationFailed when result.ValidationErrors.Count > 0:
                 throw new McpException(string.Join("; ", result.ValidationErrors.Select(e => $"{e.Field}: {e.Message}")));
-            case SalesOrderWriteOutcome.ServerError:
+            case SalesOrderWriteOutcome.SaveFailed:
                 throw new McpException(ServerErrorMessage);
-            case SalesOrderWriteOutcome.Succeeded:
+            case SalesOrderWriteOutcome.Success:
                 var organizationId = _caller.OrganizationId;
                 // The order is re-read without tracking, filtered by organisation, with Customer
                 // and Items loaded, so the detail shows the state the service saved. If the order

@@ -137,7 +137,7 @@ public sealed class SalesOrderFulfillmentTools
                     SalesOrderWriteOutcome.Success => await ResultAsync(
                         salesOrderId, null, done.Message, null, ct),
                     SalesOrderWriteOutcome.NotFound => throw new McpException(NotFoundMessage),
-                    SalesOrderWriteOutcome.DatabaseError => throw new McpException(
+                    SalesOrderWriteOutcome.SaveFailed => throw new McpException(
                         "The operation could not be completed due to a server error. "
                         + "Try again; if it persists, contact support."),
                     _ => throw new McpException(
@@ -189,7 +189,7 @@ public sealed class SalesOrderFulfillmentTools
                         : "The requested transfer does not exist or does not belong to this sales order.");
                 // A validation error with no field errors falls through to the service's plain
                 // message below.
-                case SalesOrderFulfillmentOutcome.ValidationError when result.ValidationErrors.Count > 0:
+                case SalesOrderFulfillmentOutcome.ValidationFailed when result.ValidationErrors.Count > 0:
                     throw new McpException(string.Join("; ", result.ValidationErrors
                         .Select(e => e.Field + ": " + e.Message)));
             }

@@ -286,7 +286,7 @@ public sealed class SalesOrderTools(
                 return;
             case SalesOrderWriteOutcome.NotFound:
                 throw new McpException(NotFoundMessage);
-            case SalesOrderWriteOutcome.Validation:
+            case SalesOrderWriteOutcome.ValidationFailed:
                 // Field errors are joined into one message, e.g. two errors become "A: x; B: y".
                 // The service's general message is used only when no field errors are listed.
                 if (result.ValidationErrors.Count > 0)
@@ -296,8 +296,8 @@ public sealed class SalesOrderTools(
                 }
 
                 throw new McpException(result.Message ?? "The sales order is not valid.");
-            case SalesOrderWriteOutcome.Invalid:
-            case SalesOrderWriteOutcome.Conflict:
+            case SalesOrderWriteOutcome.InvalidTransition:
+            case SalesOrderWriteOutcome.TransferFailed:
                 throw new McpException(result.Message
                     ?? "The sales order cannot be changed in its current state.");
             // Unknown outcomes get the guard's generic server-error text. Being an McpException,

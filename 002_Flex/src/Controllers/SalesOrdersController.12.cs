@@ -1,10 +1,8 @@
 using Flex.Data;
 using Flex.Extensions;
 using System.Text.Json;
-using Flex.Hubs;
 using Flex.Models;
 using Flex.Services;
-using Flex.ViewModels.Shared;
 using Flex.ViewModels.SalesOrders;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -15,7 +13,7 @@ namespace Flex.Controllers
 {
     public partial class SalesOrdersController : Controller
     {
-        public async Task<IActionResult> Detail(int? id)
+        public async Task<IActionResult> Details(int? id)
         {
             // A request without an id gets NotFound before any claim or database work.
             if (id == null) return NotFound();
@@ -84,7 +82,7 @@ namespace Flex.Controllers
                 
                 // Only canceled transfers are skipped here, so quantities from rejected transfers
                 // still appear in the picking map.
-                foreach (var transfer in salesOrder.Transfers.Where(t => t.Transfer?.TransferItems != null && t.Transfer.Status != TransferStatus.Canceled))
+                foreach (var transfer in salesOrder.Transfers.Where(t => t.Transfer?.TransferItems != null && t.Transfer.Status != TransferStatus.Cancelled))
                 {
                     foreach (var transferItem in transfer.Transfer.TransferItems)
                     {
@@ -135,7 +133,7 @@ namespace Flex.Controllers
                     .Include(lti => lti.Transfer)
                     .Where(lti => lti.SalesOrderItemId != null
                         && soItemIds.Contains(lti.SalesOrderItemId.Value)
-                        && lti.Transfer.Status != TransferStatus.Canceled
+                        && lti.Transfer.Status != TransferStatus.Cancelled
                         && lti.Transfer.Status != TransferStatus.Rejected
                         && lti.Transfer.Status != TransferStatus.Completed)
                     .Select(lti => new { SoItemId = lti.SalesOrderItemId!.Value, TransferId = lti.Transfer.Id, lti.Quantity })
@@ -153,7 +151,7 @@ namespace Flex.Controllers
                     .Include(lti => lti.Transfer)
                     .Where(lti => lti.SalesOrderItemId != null
                         && soItemIds.Contains(lti.SalesOrderItemId.Value)
-                        && lti.Transfer.Status != TransferStatus.Canceled
+                        && lti.Transfer.Status != TransferStatus.Cancelled
                         && lti.Transfer.Status != TransferStatus.Rejected)
                     .Select(lti => lti.SalesOrderItemId!.Value)
                     .Distinct()
@@ -168,7 +166,7 @@ namespace Flex.Controllers
                     .Include(lti => lti.Transfer)
                     .Where(lti => lti.SalesOrderItemId != null
                         && soItemIds.Contains(lti.SalesOrderItemId.Value)
-                        && lti.Transfer.Status != TransferStatus.Canceled
+                        && lti.Transfer.Status != TransferStatus.Cancelled
                         && lti.Transfer.Status != TransferStatus.Rejected)
                     .GroupBy(lti => lti.SalesOrderItemId!.Value)
                     .Select(g => new { SoItemId = g.Key, TotalQuantity = g.Sum(x => x.Quantity) })
@@ -275,7 +273,7 @@ namespace Flex.Controllers
             ViewBag.TimelineViewModel = timelineViewModel;
 
             // Create invoices view model
-            var invoices = salesOrder.Invoices?.Where(i => i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Deleted).ToList() ?? new List<Invoice>();
+            var invoices = salesOrder.Invoices?.Where(i => i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Consolidated).ToList() ?? new List<Invoice>();
             // The totals use only invoices that are not Void or Deleted, but the Invoices list
             // below shows every invoice.
             var invoicesViewModel = new SalesOrderInvoicesViewModel

@@ -1,6 +1,5 @@
 using Flex.Data;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -1,13 +1,7 @@
 using System.Linq.Expressions;
 using System.Text.Json;
-using Flex.Core.Services.Interfaces;
-using Flex.Core.Services.Models;
 using Flex.Extensions;
 using Flex.Models;
-using Flex.Models.Enums;
-using Flex.Services.Interfaces;
-using Flex.Services.Models.SalesOrders;
-using Flex.Views.SalesOrders;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -29,7 +29,7 @@ namespace Flex.Controllers
                 .Where(x => x.ti.SalesOrderItemId == salesOrderItemId &&
                            x.tl.Status != TransferStatus.Completed &&
                            x.tl.Status != TransferStatus.Cancelled &&
-                           x.tl.Status != TransferStatus.Short)
+                           x.tl.Status != TransferStatus.Failed)
                 .Select(x => x.ti)
                 .Include(ti => ti.Item)
                 .ThenInclude(i => i.Location)

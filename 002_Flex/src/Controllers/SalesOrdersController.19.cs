@@ -4,11 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Flex.Services;
 using Microsoft.EntityFrameworkCore;
-using Flex.Areas.Identity.Data;
-using Flex.Core;
 using Flex.Models;
-using Flex.Models.Constants;
-using Flex.ViewModels.ItemTemplates;
 using Flex.ViewModels.SalesOrders;
 
 namespace Flex.Controllers

@@ -429,7 +429,7 @@ namespace Flex.Controllers
             var shippingDetail = !string.IsNullOrEmpty(request.TrackingNumber)
                 ? $"Shipment added — {request.Carrier} tracking {request.TrackingNumber}"
                 : $"Shipment added — {request.Carrier}";
-            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.Shipping,
+            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.ShipmentUpdate,
                 shippingDetail, user.Email!, userName);
 
             try
@@ -505,7 +505,7 @@ namespace Flex.Controllers
             salesOrder.UpdatedById = user.Id;
             salesOrder.UpdatedDate = DateTime.UtcNow;
             var userName = $"{user.FirstName} {user.LastName}".Trim();
-            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.Shipping,
+            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.ShipmentUpdate,
                 "Shipped without tracking", user.Email!, userName);
 
             try

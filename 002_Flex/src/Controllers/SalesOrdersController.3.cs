@@ -62,7 +62,7 @@ namespace Flex.Controllers
 
                 // There are already invoices - calculate what's been invoiced
                 var activeInvoices = existingInvoices.Where(i =>
-                    i.Status == InvoiceStatus.Issued ||
+                    i.Status == InvoiceStatus.Sent ||
                     i.Status == InvoiceStatus.PartiallyPaid ||
                     i.Status == InvoiceStatus.Paid ||
                     i.Status == InvoiceStatus.Overdue
@@ -215,7 +215,7 @@ namespace Flex.Controllers
                     Description = soItem.Description,
                     Quantity = soItem.QuantityOrdered,
                     UnitPrice = soItem.UnitPrice,
-                    ItemType = InvoiceLineItemType.Product,
+                    ItemType = InvoiceLineItemType.Material,
                     SortOrder = sortOrder++,
                     SalesOrderItemId = soItem.Id,
                     SalesOrderItemSyncId = soItem.SyncId
@@ -232,7 +232,7 @@ namespace Flex.Controllers
                     Description = "Shipping & Handling",
                     Quantity = 1,
                     UnitPrice = model.ShippingCost,
-                    ItemType = InvoiceLineItemType.Shipping,
+                    ItemType = InvoiceLineItemType.Service,
                     SortOrder = sortOrder++
                 };
                 invoice.LineItems.Add(shippingLineItem);
@@ -259,7 +259,7 @@ namespace Flex.Controllers
 
             // Track the update in sales order updates
             AddSOUpdateEntry(salesOrder.Id,
-                             SalesOrderUpdateType.Invoice,
+                             SalesOrderUpdateType.PaymentUpdate,
                              $"Invoice {model.InvoiceNumber} generated",
                              user.Email,
                              userName);
@@ -275,7 +275,7 @@ namespace Flex.Controllers
                 if (previousPaymentStatus != "Invoiced")
                 {
                     AddSOUpdateEntry(salesOrder.Id,
-                                     SalesOrderUpdateType.PaymentStatus,
+                                     SalesOrderUpdateType.PaymentUpdate,
                                      $"Payment status changed to Invoiced (was {previousPaymentStatus})",
                                      user.Email,
                                      userName);
@@ -352,7 +352,7 @@ namespace Flex.Controllers
                 .Where(t => t.SalesOrderId == salesOrderId && 
                          t.Status != TransferStatus.Delivered &&
                          t.Status != TransferStatus.Cancelled &&
-                         t.Status != TransferStatus.DeliveryConfirmed)
+                         t.Status != TransferStatus.Received)
                 .ToListAsync();
 
             if (!activeTransfers.Any())

@@ -27,7 +27,7 @@ namespace Flex.Controllers
             ViewBag.Customers = new SelectList(
                 await _context.Customers
                     .Where(c => c.OrganizationId == organizationId &&
-                               c.CustomerStatus != CustomerStatus.Lead && // Only Customers and Prospects
+                               c.CustomerStatus != CustomerStatus.Difficult && // Only Customers and Prospects
                                !c.IsDeleted)
                     .OrderBy(c => c.Name)
                     .ToListAsync(),
@@ -165,8 +165,8 @@ namespace Flex.Controllers
                     await _context.LocationTransferItems
                         .Where(lti => lti.SalesOrderItemId != null
                                       && soItemIds.Contains(lti.SalesOrderItemId.Value)
-                                      && lti.Transfer.Status != TransferStatus.PartiallyFulfilled
-                                      && lti.Transfer.Status != TransferStatus.Fulfilled
+                                      && lti.Transfer.Status != TransferStatus.Delivered
+                                      && lti.Transfer.Status != TransferStatus.Completed
                                       && lti.Transfer.Status != TransferStatus.Cancelled)
                         .Select(lti => lti.SalesOrderItemId!.Value)
                         .Distinct()
@@ -293,7 +293,7 @@ namespace Flex.Controllers
                 if (addedCount > 0)
                 {
                     var userName = $"{user.FirstName} {user.LastName}".Trim();
-                    AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.ItemAdded,
+                    AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.GeneralNote,
                         $"Added {addedCount} item(s)",
                         user.Email, userName);
                 }

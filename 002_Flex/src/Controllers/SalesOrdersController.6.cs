@@ -17,12 +17,8 @@ namespace Flex.Controllers;
 /// signed-in user's organization.
 /// </summary>
 [Authorize(Policy = Policies.ManageSalesOrders)]
-public class SalesOrdersController : Controller
+public partial class SalesOrdersController : Controller
 {
-    private readonly ApplicationDbContext _context;
-    private readonly UserManager<ApplicationUser> _userManager;
-    private readonly ILogger<SalesOrdersController> _logger;
-
     public class ShipWithoutTrackingRequest
     {
         public int SalesOrderId { get; set; }
@@ -119,7 +115,7 @@ public class SalesOrdersController : Controller
             // Check if part of an active transfer
             var isInActiveTransfer = await _context.LocationTransferItems
                 .AnyAsync(lti => lti.SalesOrderItemId == request.SalesOrderItemId
-                    && lti.Transfer.Status != TransferStatus.Complete
+                    && lti.Transfer.Status != TransferStatus.Completed
                     && lti.Transfer.Status != TransferStatus.Cancelled);
 
             // Transfers that are Complete or Cancelled do not block removal.
@@ -136,7 +132,7 @@ public class SalesOrdersController : Controller
             var userName = $"{user.FirstName} {user.LastName}".Trim();
 
             // This is only staged here and is written by the SaveChangesAsync below.
-            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.Note, $"Removed item '{soItem.Description}'", user.Email!, userName);
+            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.GeneralNote, $"Removed item '{soItem.Description}'", user.Email!, userName);
 
             // Recalc SO totals
             var allSoItems = await _context.SalesOrderItems
@@ -163,7 +159,7 @@ public class SalesOrdersController : Controller
             // Update unpaid invoices
             var soInvoices = await _context.Invoices
                 .Include(i => i.LineItems)
-                .Where(i => i.SalesOrderId == salesOrder.Id && i.Status == InvoiceStatus.Unpaid)
+                .Where(i => i.SalesOrderId == salesOrder.Id && i.Status == InvoiceStatus.Draft)
                 .ToListAsync();
 
             // Only unpaid invoices are rewritten. Invoices in any other status keep the amounts
@@ -286,10 +282,10 @@ public class SalesOrdersController : Controller
             // Field has already been validated above, so anything that is not "unitCost" here is
             // "unitPrice".
             var fieldLabel = request.Field == "unitCost" ? "unit cost" : "unit price";
-            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.Note, $"Updated {fieldLabel} on item '{soItem.Description}'", user.Email!, userName);
+            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.GeneralNote, $"Updated {fieldLabel} on item '{soItem.Description}'", user.Email!, userName);
 
             var soInvoices = await _context.Invoices
-                .Where(i => i.SalesOrderId == salesOrder.Id && i.Status == InvoiceStatus.Unpaid)
+                .Where(i => i.SalesOrderId == salesOrder.Id && i.Status == InvoiceStatus.Draft)
                 .ToListAsync();
 
             foreach (var invoice in soInvoices)

@@ -18,9 +18,9 @@ namespace Flex.Controllers
             var activeTransfer = await _context.LocationTransferLogs
                 .Include(t => t.TransferItems)
                 .FirstOrDefaultAsync(t => t.SalesOrderId == salesOrderItem.SalesOrderId && 
-                                         t.Status != (TransferLogStatus.Completed) && 
-                                         t.Status != (TransferLogStatus.Archived) && 
-                                         t.Status != (TransferLogStatus.Deleted));
+                                         t.Status != (TransferStatus.Completed) && 
+                                         t.Status != (TransferStatus.Cancelled) && 
+                                         t.Status != (TransferStatus.Failed));
 
             // When no open transfer exists, the service builds one and quantityToAdd is not used.
             // No items are added in this call.
@@ -144,7 +144,7 @@ namespace Flex.Controllers
                         GroupedItemIds = groupedItemIdsString,
                         SalesOrderItemId = salesOrderItem.Id,
                         DestinationLocationId = activeTransfer.DestinationLocationId,
-                        Status = TransferItemStatus.Selected
+                        Status = TransferItemStatus.Pending
                     };
 
                     _context.LocationTransferItems.Add(newTransferItem);

@@ -67,73 +67,6 @@ public partial class SalesOrdersController : Controller
         return View(salesOrders);
     }
 
-    // GET: SalesOrders/Details/5
-    public async Task<IActionResult> Details(int? id)
-    {
-        var orgId = User.FindFirst("OrganizationId")?.Value;
-        if (string.IsNullOrEmpty(orgId))
-        {
-            return Unauthorized();
-        }
-        int organizationId = int.Parse(orgId);
-        var salesOrder = await _context.SalesOrders
-            .Include(so => so.Customer)
-                .ThenInclude(c => c.Addresses)
-            .Include(so => so.CreatedByUser)
-            .Include(so => so.DeliveryAddress)
-            .Include(so => so.Items)
-                .ThenInclude(i => i.Item)
-                    .ThenInclude(item => item.Category)
-            .Include(so => so.Items)
-                .ThenInclude(i => i.Item)
-                    .ThenInclude(item => item.Supplier)
-            .Include(so => so.Items)
-                .ThenInclude(i => i.Item)
-                    .ThenInclude(item => item.Location)
-                .ThenInclude(l => l.LocationType)
-            .Include(so => so.AssignedJobSite)
-            .Include(so => so.Invoices)
-            .Include(so => so.Items)
-                .ThenInclude(i => i.DisplacedItems)
-                    .ThenInclude(di => di.OriginalItem)
-                    .ThenInclude(item => item.Category)
-            .Include(so => so.Items)
-                .ThenInclude(i => i.DisplacedItems)
-                    .ThenInclude(di => di.OriginalItem)
-                    .ThenInclude(item => item.Supplier)
-            .Include(so => so.UpdateHistory)
-                .ThenInclude(uh => uh.UpdatedByUser)
-            .Include(so => so.UpdateHistory)
-                .ThenInclude(uh => uh.Photos)
-            .Include(so => so.SourceLocations)
-            .FirstOrDefaultAsync(so => so.Id == id && so.OrganizationId == organizationId);
-
-        if (salesOrder == null)
-        {
-            return NotFound();
-        }
-
-        // Sort stack changes by version for display (newest first)
-        var stackChanges = salesOrder.Items.SelectMany(i => i.DisplacedItems).ToList();
-        var sortedStackChanges = stackChanges.OrderByDescending(sc => sc.StackVersion).ToList();
-
-        var originalItemIds = salesOrder.Items.Select(i => i.ItemId).ToList();
-
-        // Find alternative items for each displaced original (filter unauthorized ones)
-        var alternativeItemsForOriginals = await _context.Items
-            .Where(i => i.ReplacingItemId.HasValue
-                     && originalItemIds.Contains(i.ReplacingItemId.Value)
-                     && i.OrganizationId == organizationId
-                     && !i.IsDeleted)
-            .Select(i => new { i.Id, i.ReplacingItemId, i.ItemCode, i.Name, i.Quantity, LocationName = i.Location!.Name })
-            .ToListAsync();
-
-        ViewBag.SortedStackChanges = sortedStackChanges;
-        ViewBag.AlternativeItemsForOriginals = alternativeItemsForOriginals;
-
-        return View(salesOrder);
-    }
-
     // GET: SalesOrders/Create
     public async Task<IActionResult> Create()
     {
@@ -158,98 +91,13 @@ public partial class SalesOrdersController : Controller
         ViewBag.Customers = new SelectList(
             await _context.Customers
                 .Where(c => c.OrganizationId == organizationId
-                         && c.CustomerStatus != CustomerStatus.Inactive
+                         && c.CustomerStatus != CustomerStatus.Difficult
                          && !c.IsDeleted)
                 .OrderBy(c => c.Name)
                 .ToListAsync(),
             "Id", "Name");
 
         return View(model);
-    }
-
-    // POST: SalesOrders/Create
-    [HttpPost]
-    [ValidateAntiForgeryToken]
-    public async Task<IActionResult> Create(CreateSalesOrderViewModel model)
-    {
-        var orgId = User.FindFirst("OrganizationId")?.Value;
-        if (string.IsNullOrEmpty(orgId))
-        {
-            return Unauthorized();
-        }
-        int organizationId = int.Parse(orgId);
-        var user = await _userManager.GetUserAsync(User);
-        var userId = user!.Id;
-
-        if (!ModelState.IsValid)
-        {
-            // This failure path lists all customers of the organisation, including inactive and
-            // deleted ones, unlike the GET action.
-            ViewBag.Customers = new SelectList(
-                await _context.Customers
-                    .Where(c => c.OrganizationId == organizationId)
-                    .OrderBy(c => c.Name)
-                    .ToListAsync(),
-                "Id", "Name");
-            return View(model);
-        }
-
-        // Verify customer exists and belongs to organization
-        var customer = await _context.Customers
-            .FirstOrDefaultAsync(c => c.Id == model.CustomerId && c.OrganizationId == organizationId);
-        if (customer == null)
-        {
-            ModelState.AddModelError("CustomerId", "Selected customer does not exist.");
-            ViewBag.Customers = new SelectList(
-                await _context.Customers
-                    .Where(c => c.OrganizationId == organizationId)
-                    .OrderBy(c => c.Name)
-                    .ToListAsync(),
-                "Id", "Name");
-            return View(model);
-        }
-
-        // Generate order number if not provided
-        var nextOrderNumber = model.OrderNumber;
-        // A blank order number is replaced with one derived from the order with the highest Id in
-        // this organisation, not the highest number, and "SO-001" is used when the organisation
-        // has no orders yet or the latest has no number. Two requests creating orders at the same
-        // moment can read the same latest order and get the same number.
-        if (string.IsNullOrWhiteSpace(nextOrderNumber))
-        {
-            var latestOrder = await _context.SalesOrders
-                .Where(so => so.OrganizationId == organizationId)
-                .OrderByDescending(so => so.Id)
-                .FirstOrDefaultAsync();
-
-            nextOrderNumber = latestOrder?.OrderNumber != null
-                ? GenerateNextOrderNumber(latestOrder.OrderNumber)
-                : "SO-001";
-        }
-
-        var salesOrder = new SalesOrder
-        {
-            OrderNumber = nextOrderNumber,
-            OrderDate = model.OrderDate ?? DateTime.Now,
-            CustomerId = model.CustomerId,
-            Notes = model.Notes,
-            CreatedByUserId = userId,
-            CreatedAt = DateTime.Now,
-            OrganizationId = organizationId,
-            DeliveryAddressId = model.DeliveryAddressId,
-            ExpectedDeliveryDate = model.ExpectedDeliveryDate,
-            ExpectedDeliveryTime = model.ExpectedDeliveryTime,
-            AssignedJobSiteId = model.AssignedJobSiteId,
-            Reference = model.Reference,
-            PaymentTerms = model.PaymentTerms,
-            TaxRate = model.TaxRate,
-        };
-
-        _context.SalesOrders.Add(salesOrder);
-        await _context.SaveChangesAsync();
-
-        TempData["Success"] = $"Sales Order #{salesOrder.OrderNumber} has been created successfully.";
-        return RedirectToAction(nameof(Details), new { id = salesOrder.Id });
     }
 
     // GET: SalesOrders/Edit/5
@@ -264,107 +112,6 @@ public partial class SalesOrdersController : Controller
         return RedirectToAction(nameof(Details), new { id });
     }
 
-
-    // POST: SalesOrders/UpdateField
-    [HttpPost]
-    public async Task<IActionResult> UpdateField([FromBody] Flex.ViewModels.UpdateSalesOrderFieldRequest request)
-    {
-        var orgId = User.FindFirst("OrganizationId")?.Value;
-        if (string.IsNullOrEmpty(orgId))
-        {
-            return Unauthorized();
-        }
-        int organizationId = int.Parse(orgId);
-        var user = await _userManager.GetUserAsync(User);
-        var userId = user!.Id;
-
-        if (!ModelState.IsValid)
-        {
-            var errors = ModelState.Values
-                .SelectMany(v => v.Errors)
-                .Select(e => e.ErrorMessage)
-                .ToList();
-            return Json(new { success = false, message = string.Join(", ", errors) });
-        }
-
-        var salesOrder = await _context.SalesOrders
-            .FirstOrDefaultAsync(so => so.Id == request.Id && so.OrganizationId == organizationId);
-
-        if (salesOrder == null)
-        {
-            return Json(new { success = false, message = "Sales order not found" });
-        }
-
-        // Don't allow editing completed or cancelled orders
-        if (salesOrder.Status == "Complete" || salesOrder.Status == "Cancelled")
-        {
-            return Json(new { success = false, message = $"Cannot edit sales order with status: {salesOrder.Status}" });
-        }
-
-        // Normalise empty strings to null for nullable fields
-        var value = string.IsNullOrWhiteSpace(request.Value) ? null : request.Value;
-
-        // Apply the single field update
-        switch (request.Field)
-        {
-            case "ExpectedDeliveryDate":
-                if (value != null)
-                {
-                    // The date is parsed using the server's culture; only the date part is
-                    // compared with today, so today is accepted and the time of day is kept as
-                    // given.
-                    if (DateTime.TryParse(value, out var date))
-                    {
-                        if (date.Date < DateTime.Today)
-                            return Json(new { success = false, message = "Delivery date cannot be in the past" });
-                        salesOrder.ExpectedDeliveryDate = date;
-                    }
-                    else
-                        return Json(new { success = false, message = "Invalid date format" });
-                }
-                else
-                    salesOrder.ExpectedDeliveryDate = null;
-                break;
-
-            case "ExpectedDeliveryTime":
-                salesOrder.ExpectedDeliveryTime = value;
-                break;
-
-            // The DeliveryAddress field writes free text to CustomDeliveryAddress; it does not
-            // change DeliveryAddressId.
-            case "DeliveryAddress":
-                salesOrder.CustomDeliveryAddress = value;
-                break;
-
-            case "Reference":
-                salesOrder.Reference = value;
-                break;
-
-            case "DeliveryMethod":
-                salesOrder.DeliveryMethod = value;
-                break;
-
-            case "PaymentTerms":
-                salesOrder.PaymentTerms = value;
-                break;
-
-            case "Notes":
-                salesOrder.Notes = value;
-                break;
-
-            // Only the fields listed above can be changed this way; any other name is refused
-            // before anything is saved.
-            default:
-                return Json(new { success = false, message = $"Unknown field: {request.Field}" });
-        }
-
-        await _context.SaveChangesAsync();
-
-        // TempData is set even though this is a JSON call, so the message shows on the next full
-        // page load.
-        TempData["Success"] = $"Sales Order #{salesOrder.OrderNumber} has been updated successfully.";
-        return Json(new { success = true, message = "Sales order updated successfully" });
-    }
 
     /// <summary>
     /// Creates a transfer plan for a sales order
@@ -402,7 +149,7 @@ public partial class SalesOrdersController : Controller
 
             // Log transfer creation
             var userDisplayName = (user.FirstName + " " + user.LastName).Trim();
-            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.StatusChanged,
+            AddSOUpdateEntry(salesOrder.Id, SalesOrderUpdateType.StatusChange,
                 "Transfer created", user.Email, userDisplayName);
             // The transfer is created by the service first; the history entry is saved afterwards
             // in its own SaveChanges, so if that save fails the transfer exists with no history
@@ -452,7 +199,7 @@ public partial class SalesOrdersController : Controller
 
             // Only a Planned transfer can be dispatched; calling again once it is InTransit
             // returns an error rather than logging a second dispatch.
-            if (transfer.Status == TransferStatus.Planned)
+            if (transfer.Status == TransferStatus.Pending)
             {
                 transfer.Status = TransferStatus.InTransit;
                 transfer.UpdatedAt = DateTime.UtcNow;
@@ -463,7 +210,7 @@ public partial class SalesOrdersController : Controller
                 {
                     var dispatchUser = user!;
                     var dispatchUserName = (dispatchUser.FirstName + " " + dispatchUser.LastName).Trim();
-                    AddSOUpdateEntry(transfer.SalesOrderId.Value, SalesOrderUpdateType.StatusChanged,
+                    AddSOUpdateEntry(transfer.SalesOrderId.Value, SalesOrderUpdateType.StatusChange,
                         "Transfer dispatched", dispatchUser.Email, dispatchUserName);
                 }
 
@@ -523,7 +270,7 @@ public partial class SalesOrdersController : Controller
             // Loading is accepted as well as InTransit, so a transfer can be completed straight
             // from loading without going through CompleteTransferScanning; Planned, Complete and
             // other states are refused.
-            if (transfer.Status != TransferStatus.InTransit && transfer.Status != TransferStatus.Loading)
+            if (transfer.Status != TransferStatus.InTransit && transfer.Status != TransferStatus.AtWaypoint)
             {
                 return Json(new { success = false, message = $"Transfer must be In Transit to complete. Current status: {transfer.Status}" });
             }
@@ -560,7 +307,7 @@ public partial class SalesOrdersController : Controller
                                    || destinationLocation?.LocationType?.IsJobSite == true;
 
             // Mark transfer as completed
-            transfer.Status = TransferStatus.Complete;
+            transfer.Status = TransferStatus.Completed;
             transfer.UpdatedAt = DateTime.UtcNow;
             transfer.IsPendingSync = true;
 
@@ -572,7 +319,7 @@ public partial class SalesOrdersController : Controller
                 if (transferItem.DestinationLocationId.HasValue)
                 {
                     // Mark transfer item as complete
-                    transferItem.Status = TransferItemStatus.Complete;
+                    transferItem.Status = TransferItemStatus.Delivered;
                     // Delivered quantity falls back to the planned Quantity when nothing was
                     // recorded as picked, so a transfer completed without scanning reports full
                     // delivery.
@@ -653,7 +400,7 @@ public partial class SalesOrdersController : Controller
             if (transfer.SalesOrderId.HasValue)
             {
                 var completeUserName = (user!.FirstName + " " + user.LastName).Trim();
-                AddSOUpdateEntry(transfer.SalesOrderId.Value, SalesOrderUpdateType.StatusChanged,
+                AddSOUpdateEntry(transfer.SalesOrderId.Value, SalesOrderUpdateType.StatusChange,
                     "Transfer completed — items delivered", user.Email, completeUserName);
             }
 

@@ -27,6 +27,7 @@ public class SalesOrder : ISyncable
     public virtual CustomerAddress? DeliveryAddress { get; set; }
 
     public int OrganizationId { get; set; }
+    public virtual Organization? Organization { get; set; }
 
     // Dates
     public DateTime OrderDate { get; set; }
@@ -109,6 +110,7 @@ public class SalesOrder : ISyncable
     public virtual ICollection<SalesOrderTransfer> Transfers { get; set; } = new List<SalesOrderTransfer>();
     public virtual ICollection<SalesOrderSourceLocation> SourceLocations { get; set; } = new List<SalesOrderSourceLocation>();
     public virtual ICollection<Invoice> Invoices { get; set; } = new List<Invoice>();
+    public virtual ICollection<SalesOrderUpdate> Updates { get; set; } = new List<SalesOrderUpdate>();
 
     // ISyncable implementation
     public Guid SyncId { get; set; }

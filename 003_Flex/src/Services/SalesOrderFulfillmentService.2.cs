@@ -292,7 +292,7 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
             NewStatus = newStatus
         };
 
-    private static SalesOrderFulfillmentResult Rejected(string message, int? salesOrderId, int? transferId) =>
+    private static SalesOrderFulfillmentResult Rejected(string message, int? salesOrderId, int? transferId = null) =>
         SalesOrderFulfillmentResult.Fail(SalesOrderFulfillmentOutcome.Rejected, message, salesOrderId, transferId);
 
     /// <summary>
@@ -361,7 +361,7 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
         return await WriteLocks.RunAsync(
             WriteLocks.SalesOrderPick(organizationId, orderId.Value),
             WriteLocks.StockClaim(organizationId),
-            () => SetLinePickedQuantityLockedAsync(salesOrderId, salesOrderItemId, quantityPicked, organizationId, actor, ct),
+            () => SavePickAsync(salesOrderItemId, organizationId, salesOrderId, quantityPicked, actor, ct),
             ct);
     }
 

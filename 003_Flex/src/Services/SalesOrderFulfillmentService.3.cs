@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using Flex.Data;
 using Flex.Models;
-using Flex.Services.Interfaces;
 using Flex.ViewModels.SalesOrders;
 
 /*
@@ -559,7 +558,7 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
                 {
                     Outcome = result.Message ==
                               "An error occurred while processing the return."
-                        ? SalesOrderFulfillmentOutcome.Fault
+                        ? SalesOrderFulfillmentOutcome.SaveFailed
                         : SalesOrderFulfillmentOutcome.ValidationFailed,
                     Return = result
                 };

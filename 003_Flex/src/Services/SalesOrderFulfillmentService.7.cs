@@ -1,7 +1,4 @@
-using Flex.AuditLog;
 using Flex.Models;
-using Flex.Services.Contracts;
-using Flex.ViewModels.Inventories;
 using Flex.ViewModels.SalesOrders;
 using Microsoft.EntityFrameworkCore;
 

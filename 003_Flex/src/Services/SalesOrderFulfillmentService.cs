@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Flex.Data;
-using Flex.Domain.Inventory;
 using Flex.Models;
-using Flex.ViewModels.Sales;
 using Flex.ViewModels.SalesOrders;
 
 namespace Flex.Services;
@@ -179,8 +177,8 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
                     var pick = await _stock.PickLineAsync(
                         transfer.Id,
                         line.TransferItemId,
-                        barcode: null,
-                        itemId: null,
+                        itemId: 0,
+                        locationId: 0,
                         line.Quantity,
                         organizationId,
                         actor);

@@ -1,4 +1,3 @@
-using Flex.Api.Data;
 using Flex.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -67,7 +66,7 @@ namespace Flex.Services
                 
                 // The reserved set is passed in so the search can skip items taken by earlier
                 // lines. It is filled only after the search returns.
-                var itemsForLocation = await FindMatchingInventoryItemsAsync(orderItem, sourceLocations, quantityForThisTransfer, reservedItemIds);
+                List<(int itemId, int quantity, int locationId)> itemsForLocation = await FindMatchingInventoryItemsAsync(orderItem, reservedItemIds, (double)quantityForThisTransfer);
                 Console.WriteLine($"  Found {itemsForLocation.Count} inventory items");
                 
                 // Track all item IDs in this transfer to prevent double-booking
@@ -199,7 +198,7 @@ namespace Flex.Services
             // removed here.
             if (itemsAdded == 0)
             {
-                throw new InvalidOperationException("No items available for transfer. Please verify item availability and picked quantities.");
+                throw new SalesOrderTransferException("No items available for transfer. Please verify item availability and picked quantities.");
             }
         }
     }

@@ -57,7 +57,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
 
                 // Quantity is compared against a whole count: with 3 units ordered and 3 loose
                 // items at source, the line is skipped.
-                if (templateItems >= orderItem.Quantity)
+                if (templateItems >= orderItem.QuantityOrdered)
                 {
                     continue; // Sufficient items already at source location
                 }
@@ -69,7 +69,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
         return requiredTransfers;
     }
 
-    public async Task<decimal> CalculateAvailableInSourceLocationsAsync(int salesOrderItemId)
+    public async Task<decimal> GetAvailableQuantityAsync(int salesOrderItemId)
     {
         var orderItem = await _context.SalesOrderItems
             .Include(soi => soi.SalesOrder)
@@ -145,36 +145,5 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
         }
 
         return availableQuantity;
-    }
-
-    private async Task<Location?> GetDefaultDestinationLocationAsync(SalesOrder salesOrder)
-    {
-        // An order with no destination type, a global destination, or a type id that is not found
-        // all yield null.
-        if (!salesOrder.DestinationLocationTypeId.HasValue)
-            return null;
-
-        // Handle specific location by type
-        if (!salesOrder.IsGlobalDestination)
-        {
-            var locationType = await _context.LocationTypes
-                .Where(lt => lt.Id == salesOrder.DestinationLocationTypeId.Value)
-                .FirstOrDefaultAsync();
-
-            if (locationType != null)
-            {
-                // Try to find a specific location of this type
-                var specificLocation = await _context.Locations
-                    .Include(l => l.LocationType)
-                    .Where(l => l.LocationType != null && 
-                               l.LocationType.Name == locationType.Name && 
-                               !l.IsDeleted)
-                    .FirstOrDefaultAsync();
-
-                return specificLocation;
-            }
-        }
-
-        return null; // Global destination or no default found
     }
 }

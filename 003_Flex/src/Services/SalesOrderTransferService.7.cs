@@ -8,7 +8,7 @@ namespace Flex.Services
 {
     public partial class SalesOrderTransferService : ISalesOrderTransferService
     {
-        public async Task<string> UpdateSalesOrderStatusAsync(int salesOrderId)
+        public async Task<string> RecalculateSalesOrderStatusAsync(int salesOrderId)
         {
             var salesOrder = await _context.SalesOrders
                 .Include(so => so.Items.Where(i => !i.IsDeleted))

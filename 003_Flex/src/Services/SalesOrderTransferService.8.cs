@@ -1,6 +1,5 @@
 using Flex.Data;
 using Flex.Models;
-using Flex.Services.Inventory;
 using Microsoft.EntityFrameworkCore;
 
 namespace Flex.Services

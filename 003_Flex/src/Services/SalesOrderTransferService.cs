@@ -50,11 +50,11 @@ namespace Flex.Services
             // transaction starts or anything is written.
             if (!sourceLocations.Any())
             {
-                throw new InvalidOperationException("No source locations found for sales order");
+                throw new SalesOrderTransferException("No source locations found for sales order");
             }
 
             // Determine destination location
-            var destinationLocation = await GetDestinationLocationAsync(salesOrder);
+            var destinationLocation = await EnsureDeliveryLocationAsync(salesOrder);
 
             // Use the first source location as the primary source for the transfer (for backwards compatibility)
             var primarySourceLocation = sourceLocations.First();
@@ -123,56 +123,6 @@ namespace Flex.Services
                 await transaction.RollbackAsync();
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Finds inventory items that match the order requirements
-        /// </summary>
-        private async Task<List<(int itemId, int templateId, int locationId)>> FindMatchingInventoryItemsAsync(
-            SalesOrderItem orderItem,
-            List<Location> sourceLocations,
-            decimal quantityNeeded,
-            HashSet<int>? excludedItemIds = null)
-        {
-            // Find available items matching the product template
-            var query = _context.Items
-                .Where(i => i.ItemTemplateId == orderItem.ItemTemplateId)
-                .Where(i => i.Status == "Available")
-                .Where(i => !i.IsWrittenOff);
-
-            // Filter by source locations
-            var locationIds = sourceLocations.Select(l => l.Id).ToList();
-            // Only units whose current location is one of the source locations count. A unit with
-            // no current location is never picked.
-            query = query.Where(i => i.CurrentLocationId.HasValue &&
-                                     locationIds.Contains(i.CurrentLocationId.Value));
-
-            // Exclude items already allocated for rentable equipment to prevent dual counting
-            if (excludedItemIds != null && excludedItemIds.Any())
-            {
-                // The set is checked inside the query, so the exclusion is applied by the database
-                // rather than after loading.
-                query = query.Where(i => !excludedItemIds.Contains(i.Id));
-                _logger.LogDebug(
-                    "Excluding {Count} already allocated items from dual counting for template {TemplateId}",
-                    excludedItemIds.Count,
-                    orderItem.ItemTemplateId);
-            }
-
-            // The candidates are loaded here because the ordering below uses IndexOf on an
-            // in-memory list.
-            var candidates = await query.ToListAsync();
-
-            // Order by location order (first source location first), then by oldest first
-            var items = candidates
-                .OrderBy(i => locationIds.IndexOf(i.CurrentLocationId!.Value))  // Prefer first source location
-                .ThenBy(i => i.CreatedDate) // Oldest first (FIFO)
-                .Take((int)quantityNeeded)
-                .ToList();
-
-            // A null ItemTemplateId becomes 0 in the tuple. The query filtered on the order line's
-            // template, so that only happens when the order line itself has no template.
-            return items.Select(i => (i.Id, i.ItemTemplateId ?? 0, i.CurrentLocationId!.Value)).ToList();
         }
 
         /// <summary>
@@ -371,69 +321,11 @@ namespace Flex.Services
         }
 
         /// <summary>
-        /// Gets the destination location from the sales order
-        /// </summary>
-        private async Task<Location> GetDestinationLocationAsync(SalesOrder salesOrder)
-        {
-            // For delivery address, find the location at that address
-            if (salesOrder.DeliveryAddressId.HasValue)
-            {
-                // FindAsync checks entities already tracked by the context before querying the
-                // database.
-                var deliveryAddress = await _context.CustomerAddresses.FindAsync(salesOrder.DeliveryAddressId.Value);
-
-                // Try to find a location at the delivery address
-                var deliveryLocation = await _context.Locations
-                    .Where(l => l.OrganizationId == salesOrder.OrganizationId)
-                    .Where(l => l.Status == LocationStatus.Active)
-                    .Where(l => l.Address != null &&
-                               l.Address.Trim().ToLower() == deliveryAddress!.Street.Trim().ToLower() &&
-                               l.City!.Trim().ToLower() == deliveryAddress.City.Trim().ToLower())
-                    .FirstOrDefaultAsync();
-
-                if (deliveryLocation != null)
-                    return deliveryLocation;
-            }
-
-            // Fallback: Return the main warehouse or first active warehouse
-            var warehouse = await GetMainWarehouseLocationAsync(salesOrder.OrganizationId);
-            if (warehouse != null)
-                return warehouse;
-
-            throw new InvalidOperationException($"Could not determine destination location for sales order {salesOrder.Id}");
-        }
-
-        /// <summary>
         /// Synchronizes the transfer status with the sales order
         /// </summary>
         public async Task SyncTransferStatusAsync(int salesOrderId, string newStatus)
         {
             await UpdateFulfillmentStatusAsync(salesOrderId);
-        }
-
-        /// <summary>
-        /// Gets available quantity for a sales order item
-        /// </summary>
-        public async Task<decimal> GetAvailableQuantityAsync(int salesOrderItemId)
-        {
-            var orderItem = await _context.SalesOrderItems
-                .Include(i => i.ItemTemplate)
-                .FirstOrDefaultAsync(i => i.Id == salesOrderItemId);
-
-            if (orderItem == null || !orderItem.ItemTemplateId.HasValue)
-                return 0;
-
-            // Count available items in warehouse locations
-            var availableCount = await _context.Items
-                .Include(i => i.CurrentLocation)
-                .Where(i => i.ItemTemplateId == orderItem.ItemTemplateId)
-                .Where(i => i.Status == "Available")
-                .Where(i => i.CurrentLocation != null &&
-                           (i.CurrentLocation.Name.Contains("Warehouse") ||
-                            i.CurrentLocation.Name.Contains("Main Stock")))
-                .CountAsync();
-
-            return availableCount;
         }
 
         /// <summary>
@@ -495,79 +387,6 @@ namespace Flex.Services
             // for sync.
             salesOrder.IsPendingSync = true;
             await _context.SaveChangesAsync();
-        }
-
-        /// <summary>
-        /// Recalculates the SalesOrder status based on all associated transfers
-        /// Useful for repairing existing data or ensuring consistency
-        /// </summary>
-        public async Task<string> RecalculateSalesOrderStatusAsync(int salesOrderId)
-        {
-            // Get all transfers for this sales order
-            var transfers = await _context.SalesOrderTransfers
-                .Where(st => st.SalesOrderId == salesOrderId)
-                .Include(st => st.Transfer)
-                .ToListAsync();
-
-            if (!transfers.Any() || transfers.All(t => t.Transfer == null))
-            {
-                // The stored status is always written by UpdateFulfillmentStatusAsync. The value
-                // returned from this method comes from the counting below.
-                await UpdateFulfillmentStatusAsync(salesOrderId);
-                return SalesOrderFulfillmentStatus.None;
-            }
-
-            var activeTransfers = transfers.Where(t => t.Transfer != null && t.Transfer.Status != TransferStatus.Cancelled).ToList();
-
-            if (!activeTransfers.Any())
-            {
-                await UpdateFulfillmentStatusAsync(salesOrderId);
-                return SalesOrderFulfillmentStatus.Cancelled;
-            }
-
-            // Calculate fulfillment status based on transfer statuses
-            // Priority order: InProgress > Pending > Completed / Cancelled
-            var completedCount = 0;
-            var pendingCount = 0;
-            var inProgressCount = 0;
-            var cancelledCount = 0;
-
-            foreach (var transfer in activeTransfers)
-            {
-                var fulfillmentStatus = SalesOrderFulfillmentStatus.FromTransferStatus(transfer.Transfer!.Status);
-
-                switch (fulfillmentStatus)
-                {
-                    case SalesOrderFulfillmentStatus.Completed:
-                        completedCount++;
-                        break;
-                    case SalesOrderFulfillmentStatus.InProgress:
-                        inProgressCount++;
-                        break;
-                    case SalesOrderFulfillmentStatus.Pending:
-                        pendingCount++;
-                        break;
-                    case SalesOrderFulfillmentStatus.Cancelled:
-                        cancelledCount++;
-                        break;
-                }
-            }
-
-            // Determine overall status
-            string newStatus;
-            // In-progress outranks pending, and pending outranks completed. Cancelled is the
-            // result only when none of the other three counts is above zero.
-            if (inProgressCount > 0)
-                newStatus = SalesOrderFulfillmentStatus.InProgress;
-            else if (pendingCount > 0)
-                newStatus = SalesOrderFulfillmentStatus.Pending;
-            else if (completedCount > 0)
-                newStatus = SalesOrderFulfillmentStatus.Completed;
-            else
-                newStatus = SalesOrderFulfillmentStatus.Cancelled;
-
-            await UpdateFulfillmentStatusAsync(salesOrderId);
-            return newStatus;
         }
     }
 }

@@ -411,8 +411,8 @@ public sealed class SalesOrdersController(ApplicationDbContext db, ISalesOrderSe
         {
             SalesOrderFulfillmentOutcome.Success => await StepResponseAsync(id, result.TransferId, result.Message, ct, result),
             SalesOrderFulfillmentOutcome.NotFound => NotFoundProblem(result.Message == "Sales order not found" ? SalesOrderNotFoundDetail : "The requested transfer does not exist or does not belong to this sales order."),
-            SalesOrderFulfillmentOutcome.ValidationFailure => ValidationFailure(result.ValidationErrors, result.Message),
-            SalesOrderFulfillmentOutcome.UnexpectedFailure => ServerErrorProblem("The order could not be cancelled; nothing was changed. Retry with the same Idempotency-Key."),
+            SalesOrderFulfillmentOutcome.ValidationFailed => ValidationFailure(result.ValidationErrors, result.Message),
+            SalesOrderFulfillmentOutcome.SaveFailed => ServerErrorProblem("The order could not be cancelled; nothing was changed. Retry with the same Idempotency-Key."),
             _ => ConflictProblem(result.Message)
         };
 
@@ -958,11 +958,11 @@ public sealed class SalesOrdersController(ApplicationDbContext db, ISalesOrderSe
                 // that is missing or not this order's.
                 return NotFoundProblem(result.Message == "Sales order not found" ? SalesOrderNotFoundDetail : "The requested transfer does not exist or does not belong to this sales order.");
 
-            case SalesOrderFulfillmentOutcome.ValidationFailure:
+            case SalesOrderFulfillmentOutcome.ValidationFailed:
                 return ValidationFailure(result.ValidationErrors, result.Message);
 
             // An unexpected failure changed nothing, so the 500 tells the caller it may retry.
-            case SalesOrderFulfillmentOutcome.UnexpectedFailure:
+            case SalesOrderFulfillmentOutcome.SaveFailed:
                 return ServerErrorProblem("The return could not be completed; nothing was changed. Retry with the same Idempotency-Key.");
 
             default:
@@ -1043,7 +1043,7 @@ public sealed class SalesOrdersController(ApplicationDbContext db, ISalesOrderSe
                 // every other NotFound is reported as a missing line.
                 return NotFoundProblem(result.Message == "Sales order not found" ? SalesOrderNotFoundDetail : LineNotFoundDetail);
 
-            case SalesOrderFulfillmentOutcome.ValidationFailure:
+            case SalesOrderFulfillmentOutcome.ValidationFailed:
                 return ValidationFailure(result.ValidationErrors, result.Message);
 
             default:
@@ -1052,6 +1052,20 @@ public sealed class SalesOrdersController(ApplicationDbContext db, ISalesOrderSe
                 return ConflictProblem(result.Message ?? "The line cannot be picked.");
         }
     }
+
+    /// <summary>
+    /// Maps a failed sales-order write to the wire form (404, field-keyed 422, 409 or 500); null when the write
+    /// succeeded.
+    /// </summary>
+    private ActionResult? FromSalesOrderFailure(SalesOrderWriteResult result) =>
+        result.Outcome switch
+        {
+            SalesOrderWriteOutcome.Success => null,
+            SalesOrderWriteOutcome.NotFound => NotFoundProblem(SalesOrderNotFoundDetail),
+            SalesOrderWriteOutcome.ValidationFailed => ValidationFailure(result.ValidationErrors, result.Message),
+            SalesOrderWriteOutcome.SaveFailed => ServerErrorProblem(),
+            _ => ConflictProblem(result.Message ?? "The sales order cannot be changed.")
+        };
 
     /// <summary>A field-keyed 422 from the engine's validation errors — field names stay as the engine emits them.</summary>
     private ActionResult ValidationFailure(IEnumerable<(string Field, string Message)> errors, string? message)
