@@ -140,8 +140,7 @@ namespace Flex.Controllers
                         templateId,
                         transfer.Id);
 
-                    // Each transfer item counts as one unit here, whatever its Item.Quantity is.
-                    // IntelligentlyRemoveTransferItems instead subtracts the item's quantity.
+                    // Each transfer item counts as one unit here.
                     remainingToRemove--;
                 }
             }

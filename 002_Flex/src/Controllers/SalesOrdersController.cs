@@ -197,7 +197,7 @@ public partial class SalesOrdersController : Controller
                 return Json(new { success = false, message = "Transfer not found" });
             }
 
-            // Only a Planned transfer can be dispatched; calling again once it is InTransit
+            // Only a Pending transfer can be dispatched; calling again once it is InTransit
             // returns an error rather than logging a second dispatch.
             if (transfer.Status == TransferStatus.Pending)
             {
@@ -267,8 +267,8 @@ public partial class SalesOrdersController : Controller
                 return Json(new { success = false, message = "Transfer not found" });
             }
 
-            // Loading is accepted as well as InTransit, so a transfer can be completed straight
-            // from loading without going through CompleteTransferScanning; Planned, Complete and
+            // AtWaypoint is accepted as well as InTransit, so a transfer can be completed straight
+            // from a waypoint without going through CompleteTransferScanning; Pending, Completed and
             // other states are refused.
             if (transfer.Status != TransferStatus.InTransit && transfer.Status != TransferStatus.AtWaypoint)
             {
