@@ -13,13 +13,19 @@ namespace Flex.Services
     {
         private readonly ApplicationDbContext _context;
         private readonly ILogger<SalesOrderTransferService> _logger;
+        private readonly IServiceScopeFactory _scopeFactory;
+        private readonly IConfiguration _configuration;
 
         public SalesOrderTransferService(
             ApplicationDbContext context,
-            ILogger<SalesOrderTransferService> logger)
+            ILogger<SalesOrderTransferService> logger,
+            IServiceScopeFactory scopeFactory,
+            IConfiguration configuration)
         {
             _context = context;
             _logger = logger;
+            _scopeFactory = scopeFactory;
+            _configuration = configuration;
         }
 
         /// <summary>
