@@ -8,11 +8,8 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Flex.Data;
 using Flex.Helpers;
-using Flex.Helpers.Audit;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Flex.Services;
-using Flex.Services.Sharing;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -20,14 +17,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.StaticFiles;
-using Flex.Areas.Scanner.Services;
-using Flex.Services.Location;
-using Flex.Services.Headers;
-using Flex.Services.Html;
-using Flex.Services.Items;
-using Flex.Services.Inventory;
-using Flex.Services.Storage;
-using Flex.Services.Validation;
 
 namespace Flex.Controllers
 {

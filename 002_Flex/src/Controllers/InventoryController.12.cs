@@ -13,6 +13,7 @@ namespace Flex.Controllers
 {
     public partial class InventoryController : Controller
     {
+        [HttpPost]
         [Authorize(Policy = "DeleteItems")]
         public async Task<IActionResult> Delete(int id, string deleteChildren, int? returnToTemplateId = null)
         {
@@ -156,7 +157,7 @@ namespace Flex.Controllers
                 await _changeLogService.LogItemChangeAsync(
                     itemToDelete,
                     ChangeType.Deleted,
-                    changedById: currentUser?.Id ?? string.Empty,
+                    userId: currentUser?.Id ?? string.Empty,
                     oldValues: "Status: Active",
                     newValues: previouslyConnectedParentId.HasValue ? 
                         $"Status: Deleted (preserved relationship to deleted parent: {previouslyConnectedParentId})" : 
@@ -171,7 +172,7 @@ namespace Flex.Controllers
                     await _changeLogService.LogItemChangeAsync(
                         itemToDelete,
                         ChangeType.Updated,
-                        changedById: currentUser?.Id ?? string.Empty,
+                        userId: currentUser?.Id ?? string.Empty,
                         oldValues: $"Parent:{itemToDelete.ParentItemId}|PreviouslyChildOf:{previouslyConnectedParentId}|{previouslyConnectedParentName}",
                         newValues: $"Relationship preserved with deleted parent: {previouslyConnectedParentId}",
                         oldParentId: itemToDelete.ParentItemId,
@@ -215,7 +216,7 @@ namespace Flex.Controllers
                         await _changeLogService.LogItemChangeAsync(
                             childItem,
                             ChangeType.Updated,
-                            changedById: currentUser?.Id ?? string.Empty,
+                            userId: currentUser?.Id ?? string.Empty,
                             oldValues: $"OrphanedByParentDelete:{itemToDelete.Id}",
                             newValues: "Parent relationship removed due to parent deletion",
                             oldParentId: childItem.ParentItemId,

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Flex.Models;
-using Flex.Attributes;
 using Microsoft.AspNetCore.Authorization;
-using Flex.Classes.Data;
-using Flex.Classes.Hubs;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Flex.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Flex.Controllers
@@ -107,7 +103,7 @@ namespace Flex.Controllers
                 {
                     // Look up the change logs for this item
                     var childLogs = await _context.ItemChangeLogs
-                    .Where(log => log.ItemId == item.Id && log.ChangeType == ItemChangeType.ParentChanged &&
+                    .Where(log => log.ItemId == item.Id && log.ChangeType == ChangeType.ParentChanged &&
                     (log.OldValues != null && (log.OldValues.Contains("PreviouslyChildOf:") ||
                     log.OldValues.Contains("DeletedWithParent:") ||
                     log.OldValues.Contains("OrphanedByParentDelete:") ||

@@ -1,16 +1,10 @@
 using System.Text.Json;
-using Flex.Constants;
 using Flex.Data;
 using Flex.Models;
 using Flex.Services;
-using Flex.Services.Items;
-using Flex.Services.Locations;
-using Flex.Services.Pagination;
-using Flex.Utilities;
 using Flex.ViewModels;
 using Flex.ViewModels.Inventory;
 using Flex.ViewModels.Items;
-using Flex.ViewModels.Pagination;
 using Markdig;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -139,7 +133,7 @@ namespace Flex.Controllers
                     Id = c.Id,
                     Name = c.Name,
                     IsTemplateBuilderCategory = c.TemplateBuilderId.HasValue,
-                    Source = CategorySource.TemplateBuilder,
+                    Source = CategorySource.TBCategory,
                     DisplayOrder = (c.TemplateBuilderId.HasValue && c.TemplateBuilderId == tbId) ? 0 :
                                    c.TemplateBuilderId.HasValue ? 2 : 1
                 })

@@ -250,9 +250,9 @@ public partial class InventoryController : Controller
 
         return result.Status switch
         {
-            ChangePropertyValueStatus.BadRequest => BadRequest(result.Message),
+            ChangePropertyValueStatus.PropertyNotFound => BadRequest(result.Message),
             ChangePropertyValueStatus.Forbidden => Forbid(),
-            ChangePropertyValueStatus.Error => StatusCode(500, result.Message),
+            ChangePropertyValueStatus.ServerError => StatusCode(500, result.Message),
             _ => result.NoChange
                 ? Ok(new { success = true, message = "No change detected" })
                 : Ok(new

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Flex.Services;
 
 namespace Flex.Controllers;

@@ -65,13 +65,14 @@ namespace Flex.Controllers
 
             var query = _context.Items
                 .Include(i => i.Location)
+                .Include(i => i.SourcePurchaseOrder)
                 .Include(i => i.Categories)
                 .Include(i => i.Properties)
                 .Where(i => !i.IsDeleted && i.OrganizationId == orgId && i.BundleId == null
                     && (i.Location == null || !i.Location.LocationType.IsJobSite)
                     && (i.ActiveTransferId == null
                         || !_context.LocationTransferLogs.Any(lt =>
-                            lt.Id == i.ActiveTransferId && lt.Status != TransferStatus.Confirmed && lt.Status != TransferStatus.Rejected && lt.Status != TransferStatus.Cancelled)));
+                            lt.Id == i.ActiveTransferId && lt.Status != TransferStatus.Completed && lt.Status != TransferStatus.Rejected && lt.Status != TransferStatus.Cancelled)));
 
             if (itemTemplateId.HasValue)
                 query = query.Where(i => i.TemplateId == itemTemplateId.Value);
@@ -144,8 +145,8 @@ namespace Flex.Controllers
                 var activeJobItems = await _context.JobItems
                     .Include(ji => ji.Job)
                     .Where(ji => ji.Job.OrganizationId == orgId && !ji.IsDeleted && ji.ItemTemplateId == itemTemplateId.Value
-                        && ji.Status == JobItemStatus.Active
-                        && !(ji.Job.Status == JobStatus.Cancelled || ji.Job.Status == JobStatus.Complete || ji.Job.Status == JobStatus.DayEnd || ji.Job.Status == JobStatus.Closed))
+                        && (ji.Status == JobItemStatus.Planned || ji.Status == JobItemStatus.Reserved)
+                        && !(ji.Job.Status == JobStatus.Cancelled || ji.Job.Status == JobStatus.Completed || ji.Job.Status == JobStatus.Invoiced || ji.Job.Status == JobStatus.Paid))
                     .Select(ji => new { ji.Id, ji.JobId, ji.Quantity, ji.DeliveredQuantity, ji.PreferredSourceLocationIds, ji.PreferredItemIds, JobNumber = ji.Job.JobNumber })
                     .ToListAsync();
 
@@ -404,9 +405,9 @@ namespace Flex.Controllers
                         return new
                         {
                             Id = i.Id,
-                            UniqueId = i.UniqueId,
-                            ItemNumber = i.ItemNumber,
-                            ExternalPoNumber = i.ExternalPoNumber,
+                            UniqueId = i.SyncId,
+                            ItemNumber = i.Id,
+                            ExternalPoNumber = i.SourcePurchaseOrder?.ExternalOrderNumber,
                             ItemTemplateName = i.Name,
                             TemplateCats = directCats,
                             InheritedCats = inheritedCats,

@@ -73,7 +73,7 @@ namespace Flex.Controllers
                 // Record the parent change
                 await _actionHistoryService.RecordActionAsync(
                     request.ItemId,
-                    ActionType.Edited,
+                    ActionType.ParentItemChange,
                     $"Changed parent from {oldParentId} to {request.NewParentId}",
                     oldParentId,
                     request.NewParentId?.ToString() ?? "");

@@ -39,60 +39,6 @@ namespace Flex.Controllers
         }
         
         /// <summary>
-        /// Executes the shared logic for retrieving and preparing edit item data.
-        /// This eliminates duplication between Edit and GetRefreshedEditView actions.
-        /// </summary>
-        private async Task<EditItemViewModel?> GetEditItemViewModel(Item item, ApplicationUser user)
-        {
-            // With no user, 0 is used as the organization id, so the lists below come back empty
-            // or show only items whose organization is 0.
-            var organizationId = user?.OrganizationId ?? 0;
-            // Items that were never inventoried use their creation time as the reference date for
-            // container detection.
-            var inventoryForDate = item.LastInventoryAt ?? item.CreatedAt;
-            
-            // Parallelize independent operations
-            var containerTask = item.ParentItemId == null
-                ? GetContainerIdForItem(item.Template, item.Properties, inventoryForDate, organizationId)
-                : Task.FromResult<int?>(null);
-            
-            var categoriesTask = _context.ItemCategories
-                .Where(c => c.OrganizationId == organizationId)
-                .ToListAsync();
-            
-            // Both tasks were started before this point, so the awaits below only read results
-            // that have already finished. The remaining queries run one after another, because a
-            // single DbContext does not allow concurrent operations.
-            await Task.WhenAll(containerTask, categoriesTask);
-            var detectedContainerId = await containerTask;
-            var allCategories = await categoriesTask;
-            
-            var selectedCategoryIds = item.Categories?.Select(c => c.Id).ToHashSet() ?? new HashSet<int>();
-            var hierarchicalCategories = BuildHierarchicalCategoryList(allCategories, selectedCategoryIds);
-
-            // A new temporary id is created when the item has none, so each load of such an item
-            // gets a different value.
-            var effectiveTempId = GetTemporaryIdForItem(item) ?? Guid.NewGuid().ToString();
-            
-            var viewModel = new EditItemViewModel(
-                CreatedAt: item.CreatedAt,
-                Item: item,
-                Locations: await _context.Locations.Where(l => l.OrganizationId == organizationId).ToListAsync(),
-                Categories: hierarchicalCategories,
-                Items: await _context.Items
-                    .Include(i => i.Template)
-                    .Where(i => i.OrganizationId == organizationId && i.Id != item.Id && !i.IsDeleted)
-                    .ToListAsync(),
-                NextAuditDueDate: null,
-                DetectedContainerId: detectedContainerId,
-                TemporaryItemId: effectiveTempId,
-                ClassTemplateConflict: item.HasClassTemplateConflict,
-                ConflictingTemplateIds: item.ConflictingTemplateIds
-            );
-            return viewModel;
-        }
-
-        /// <summary>
         /// Builds a hierarchical category list with indentation for display
         /// </summary>
         private List<CategorySelectionViewModel> BuildHierarchicalCategoryList(
@@ -109,16 +55,17 @@ namespace Flex.Controllers
             void AddCategoryWithChildren(ItemCategory category, int depth)
             {
                 var indent = new string(' ', depth * 4);
-                result.Add(new CategorySelectionViewModel(
-                    Id: category.Id,
-                    Name: $"{indent}- {category.Name}",
-                    IsSelected: selectedIds.Contains(category.Id),
-                    OrganizationId: category.OrganizationId
-                ));
+                result.Add(new CategorySelectionViewModel
+                {
+                    Id = category.Id,
+                    Name = $"{indent}- {category.Name}",
+                    IsSelected = selectedIds.Contains(category.Id),
+                    OrganizationId = category.OrganizationId
+                });
 
                 // Find and add children
                 var children = allCategories
-                    .Where(c => c.ParentId == category.Id)
+                    .Where(c => c.ParentCategoryId == category.Id)
                     .OrderBy(c => c.Name)
                     .ToList();
 
@@ -130,7 +77,7 @@ namespace Flex.Controllers
 
             // Add top-level categories first
             var topLevel = allCategories
-                .Where(c => c.ParentId == null)
+                .Where(c => c.ParentCategoryId == null)
                 .OrderBy(c => c.Name)
                 .ToList();
 
@@ -212,8 +159,8 @@ namespace Flex.Controllers
                 return Forbid();
             }
             
-            var viewModel = await GetEditItemViewModel(item, user);
-            // GetEditItemViewModel never returns null as written, but the NotFound branch keeps
+            var viewModel = await LoadStandardEditViewModelAsync(user, item);
+            // LoadStandardEditViewModelAsync never returns null as written, but the NotFound branch keeps
             // the caller tolerant of that.
             return viewModel != null ? viewAction(viewModel) : NotFound();
         }
@@ -253,7 +200,7 @@ namespace Flex.Controllers
                 PropertyEditStatus.NotFound => NotFound(new { success = false, error = result.Error }),
                 PropertyEditStatus.Forbidden => Forbid(),
                 PropertyEditStatus.Conflict => Conflict(new { success = false, error = result.Error }),
-                PropertyEditStatus.Error => StatusCode(500, new { success = false, error = result.Error }),
+                PropertyEditStatus.ServerError => StatusCode(500, new { success = false, error = result.Error }),
                 _ => Ok(new
                 {
                     success = true,

@@ -186,7 +186,7 @@ namespace Flex.Controllers
                     return NotFound();
                 }
 
-                if (copyResult.Status == ItemBulkActionStatus.Success)
+                if (copyResult.Status == ItemBulkActionStatus.Ok)
                 {
                     TempData["SuccessMessage"] = $"Successfully created copy: {copyResult.ItemName}";
                     return RedirectToAction("ItemStock", new { templateId = copyResult.TemplateId });
@@ -305,7 +305,7 @@ namespace Flex.Controllers
                 // Log the change
                 await _changeLogService.LogItemChangeAsync(
                     item,
-                    ChangeType.Moved,
+                    ChangeType.LocationChanged,
                     currentUser.Id,
                     null,
                     null,
@@ -390,7 +390,7 @@ namespace Flex.Controllers
 
                     await _changeLogService.LogItemChangeAsync(
                         item,
-                        ChangeType.Moved,
+                        ChangeType.LocationChanged,
                         currentUser.Id,
                         null,
                         null,

@@ -8,7 +8,6 @@ using Flex.Data;
 using Markdig;
 using Flex.Models;
 using Flex.Services;
-using Flex.Services.Import;
 using Flex.ViewModels.Requests;
 using Microsoft.Extensions.Logging;
 

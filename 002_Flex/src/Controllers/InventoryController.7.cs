@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Flex.Services;
 using Flex.Helpers;
 using Flex.Data;
@@ -141,8 +140,8 @@ public partial class InventoryController : Controller
 
                     // Log the fix
                     await _changeLogService.LogItemChangeAsync(item, ChangeType.Updated, user.Id, 
-                        changes: $"TemplateId: null", 
-                        additionalInfo: $"TemplateId: {bundleTemplateItem.ItemTemplateId}");
+                        oldValues: $"TemplateId: null", 
+                        newValues: $"TemplateId: {bundleTemplateItem.ItemTemplateId}");
                 }
                 else
                 {
@@ -192,8 +191,8 @@ public partial class InventoryController : Controller
                 // The change entry is written before IsDeleted is set, so it records the item as
                 // it was while still active.
                 await _changeLogService.LogItemChangeAsync(item, ChangeType.Updated, user?.Id,
-                    changes: "Status: Active, Template: None",
-                    additionalInfo: "Status: Deleted (Cleanup - No Template)");
+                    oldValues: "Status: Active, Template: None",
+                    newValues: "Status: Deleted (Cleanup - No Template)");
 
                 // Mark the item as deleted
                 item.IsDeleted = true;

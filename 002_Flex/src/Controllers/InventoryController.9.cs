@@ -55,7 +55,7 @@ namespace Flex.Controllers
                 Level = level,
                 IsSelected = selectedIds.Contains(category.Id),
                 IsTemplateBuilderCategory = category.TemplateBuilderId.HasValue,
-                AncestorIds = GetAllAncestors(category.Id, categoryDict),
+                AncestorIds = GetAncestorIds(category.Id, categoryDict),
                 DescendantIds = GetAllDescendants(category.Id, allCategories)
             });
 

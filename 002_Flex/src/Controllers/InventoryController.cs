@@ -12,7 +12,7 @@ using Flex.Services;
 namespace Flex.Controllers;
 
 [Authorize(Policy = "ViewInventory")]
-public class InventoryController : Controller
+public partial class InventoryController : Controller
 {
     private readonly ApplicationDbContext _context;
     private readonly UserManager<ApplicationUser> _userManager;
@@ -188,9 +188,9 @@ public class InventoryController : Controller
                 await _changeLogService.LogItemChangeAsync(
                     item,
                     ChangeType.Updated,
-                    changedByUserId: user?.Id ?? string.Empty,
-                    oldValue: System.Text.Json.JsonSerializer.Serialize(oldValues),
-                    newValue: System.Text.Json.JsonSerializer.Serialize(newValues)
+                    userId: user?.Id ?? string.Empty,
+                    oldValues: System.Text.Json.JsonSerializer.Serialize(oldValues),
+                    newValues: System.Text.Json.JsonSerializer.Serialize(newValues)
                 );
             }
 
@@ -430,7 +430,7 @@ public class InventoryController : Controller
         // memory with no query per root.
         var allLocations = await _context.Locations
             .Where(l => l.OrganizationId == orgId)
-            .Select(l => new { l.Id, l.ParentLocationId, l.Status })
+            .Select(l => new Location { Id = l.Id, ParentLocationId = l.ParentLocationId, Status = l.Status })
             .ToListAsync();
 
         // The caller's list is changed in place. The copy taken here lets descendants be appended

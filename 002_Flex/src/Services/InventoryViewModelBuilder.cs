@@ -13,7 +13,7 @@ namespace Flex.Services;
 /// Implementation of IInventoryViewModelBuilder that consolidates all inventory
 /// view model building logic in one place
 /// </summary>
-public class InventoryViewModelBuilder : IInventoryViewModelBuilder
+public partial class InventoryViewModelBuilder : IInventoryViewModelBuilder
 {
     private readonly ApplicationDbContext _context;
     private readonly ILocationPathHelper _locationPathHelper;

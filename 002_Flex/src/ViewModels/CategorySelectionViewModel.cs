@@ -11,6 +11,7 @@ public class CategorySelectionViewModel
     public int Level { get; set; }
     public bool IsSelected { get; set; }
     public bool IsTemplateBuilderCategory { get; set; }
+    public int OrganizationId { get; set; }
     public List<int> AncestorIds { get; set; } = new();
     public List<int> DescendantIds { get; set; } = new();
 }

@@ -121,7 +121,8 @@ public enum ChangeType
     Deleted,
     LocationChanged,
     ParentChanged,
-    PropertyChanged
+    PropertyChanged,
+    StatusChanged = 6
 }
 
 public enum CustomerStatus

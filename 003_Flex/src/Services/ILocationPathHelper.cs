@@ -31,4 +31,11 @@ public interface ILocationPathHelper
     /// <param name="locationId">The location ID</param>
     /// <returns>List of locations from root to target (empty if unable to resolve)</returns>
     Task<List<Location>> GetLocationPathAsync(int locationId);
+
+    /// <summary>
+    /// Every location below locationId in the given set (the root itself left out), walking
+    /// ParentLocationId in memory; with onlyActive, inactive locations and what lies below them are
+    /// skipped.
+    /// </summary>
+    List<int> GetAllDescendantLocationIds(int locationId, IEnumerable<Location> locations, bool onlyActive = false);
 }

@@ -36,6 +36,28 @@ public class LocationPathHelper : ILocationPathHelper
         return await GetLocationPathFromDatabaseAsync(locationId);
     }
 
+    public List<int> GetAllDescendantLocationIds(int locationId, IEnumerable<Location> locations, bool onlyActive = false)
+    {
+        var children = locations
+            .Where(l => l.ParentLocationId.HasValue && (!onlyActive || l.Status == LocationStatus.Active))
+            .ToLookup(l => l.ParentLocationId!.Value, l => l.Id);
+        var result = new List<int>();
+        var seen = new HashSet<int> { locationId };
+        var queue = new Queue<int>(new[] { locationId });
+        while (queue.Count > 0)
+        {
+            foreach (var childId in children[queue.Dequeue()])
+            {
+                if (seen.Add(childId))
+                {
+                    result.Add(childId);
+                    queue.Enqueue(childId);
+                }
+            }
+        }
+        return result;
+    }
+
     private async Task<List<Location>> GetLocationPathFromDatabaseAsync(int locationId)
     {
         // The walk goes from the leaf upward, so the stack ends with the root on top.

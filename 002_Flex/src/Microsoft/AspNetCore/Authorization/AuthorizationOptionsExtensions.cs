@@ -23,6 +23,10 @@ public static class AuthorizationOptionsExtensions
             options.AddPolicy(permission.Name, policy => policy.RequirePermission(permission.Name));
         }
 
+        // "DeleteItems" (the inventory item delete) is no right of its own in the catalog: it asks
+        // for ManageInventory, the right every other inventory delete and restore asks for.
+        options.AddPolicy("DeleteItems", policy => policy.RequirePermission(FlexPermissions.ManageInventory));
+
         return options;
     }
 }
