@@ -229,7 +229,7 @@ namespace Flex.Controllers
                             }
                             
                             // Delete any ItemChangeLogs that reference this item
-                            var itemChangeLogs = await _context.ItemChangeLogs
+                            var itemChangeLogs = await _context.ItemChangeLogs.IgnoreQueryFilters() // a soft-deleted item's logs are hidden by the filters
                                 .Where(c => c.ItemId == item.Id)
                                 .ToListAsync();
                                 

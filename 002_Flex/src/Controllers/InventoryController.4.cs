@@ -49,7 +49,7 @@ namespace Flex.Controllers
                 .FirstOrDefaultAsync(i => i.Id == id && (isSystemAdmin || i.OrganizationId == currentUser.OrganizationId));
 
             // Load change logs for this item
-            var changeLogs = await _context.ItemChangeLogs
+            var changeLogs = await _context.ItemChangeLogs.IgnoreQueryFilters() // a soft-deleted item's logs are hidden by the filters
                 .Where(c => c.ItemId == id)
                 .ToListAsync();
 
@@ -201,7 +201,7 @@ namespace Flex.Controllers
                 );
                 
                 // Remove the change log entry just created for this item
-                var createdChangeLog = await _context.ItemChangeLogs
+                var createdChangeLog = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(l => l.ItemId == id && l.NewValues == "Status: Permanently Deleted")
                     .OrderByDescending(l => l.ChangedAt)
                     .FirstOrDefaultAsync();
@@ -331,7 +331,7 @@ namespace Flex.Controllers
                 }
 
                 // Delete this child item's change logs
-                var childChangeLogs = await _context.ItemChangeLogs
+                var childChangeLogs = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(c => c.ItemId == child.Id)
                     .ToListAsync();
                     
@@ -366,7 +366,7 @@ namespace Flex.Controllers
                 );
                 
                 // Remove the change log entry just created for this child
-                var deletionLog = await _context.ItemChangeLogs
+                var deletionLog = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(l => l.ItemId == child.Id && l.NewValues == "Status: Child Deleted")
                     .OrderByDescending(l => l.ChangedAt)
                     .FirstOrDefaultAsync();

@@ -189,7 +189,7 @@ namespace Flex.Controllers
                 if (copyResult.Status == ItemBulkActionStatus.Ok)
                 {
                     TempData["SuccessMessage"] = $"Successfully created copy: {copyResult.ItemName}";
-                    return RedirectToAction("ItemStock", new { templateId = copyResult.TemplateId });
+                    return RedirectToAction("ItemStock", new { id = copyResult.TemplateId });
                 }
 
                 ModelState.AddModelError("", $"Error copying item: {copyResult.ErrorMessage}");

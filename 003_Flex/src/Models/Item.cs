@@ -33,6 +33,8 @@ namespace Flex.Models
         // Parent-child relationship
         public int? ParentItemId { get; set; }
         public Guid? ParentItemSyncId { get; set; }
+        // The parent an orphaned item had; restoring that parent reads it to reattach the item.
+        public int? OriginalParentItemId { get; set; }
         [ForeignKey("ParentItemId")]
         public virtual Item ParentItem { get; set; }
 

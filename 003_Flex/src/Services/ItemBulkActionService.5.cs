@@ -444,6 +444,7 @@ namespace Flex.Services
                     _logger.LogInformation($"Found {deletedDescendantsCount} deleted descendants to restore");
 
                     await RestoreDescendantsRecursively(id, actor.Id ?? string.Empty, actor.OrganizationId, ct);
+                    await _context.SaveChangesAsync(ct);
 
                     if (deletedDescendantsCount > 0)
                     {
