@@ -102,7 +102,7 @@ namespace Flex.Controllers
                 if (!item.ParentItemId.HasValue) // This is a child of a deleted parent
                 {
                     // Look up the change logs for this item
-                    var childLogs = await _context.ItemChangeLogs
+                    var childLogs = await _context.ItemChangeLogs.IgnoreQueryFilters() // a deleted item's logs are hidden by the filters
                     .Where(log => log.ItemId == item.Id && log.ChangeType == ChangeType.ParentChanged &&
                     (log.OldValues != null && (log.OldValues.Contains("PreviouslyChildOf:") ||
                     log.OldValues.Contains("DeletedWithParent:") ||
