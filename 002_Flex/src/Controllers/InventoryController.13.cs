@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Flex.Models;
-using Flex.Attributes;
 using Microsoft.AspNetCore.Authorization;
-using Flex.Classes.Data;
-using Flex.Classes.Hubs;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Flex.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Flex.Controllers
@@ -106,8 +102,8 @@ namespace Flex.Controllers
                 if (!item.ParentItemId.HasValue) // This is a child of a deleted parent
                 {
                     // Look up the change logs for this item
-                    var childLogs = await _context.ItemChangeLogs
-                    .Where(log => log.ItemId == item.Id && log.ChangeType == ItemChangeType.ParentChanged &&
+                    var childLogs = await _context.ItemChangeLogs.IgnoreQueryFilters() // a deleted item's logs are hidden by the filters
+                    .Where(log => log.ItemId == item.Id && log.ChangeType == ChangeType.ParentChanged &&
                     (log.OldValues != null && (log.OldValues.Contains("PreviouslyChildOf:") ||
                     log.OldValues.Contains("DeletedWithParent:") ||
                     log.OldValues.Contains("OrphanedByParentDelete:") ||
