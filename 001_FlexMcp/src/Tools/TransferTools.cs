@@ -463,8 +463,8 @@ public sealed class TransferTools
     private static McpException Failure(TransferWorkflowResult result) => result.Outcome switch
     {
         TransferWorkflowOutcome.JobNotFound => new McpException("The requested job does not exist."),
-        TransferWorkflowOutcome.NotFound => new McpException("The requested transfer does not exist."),
-        TransferWorkflowOutcome.ServiceUnavailable => new McpException("The operation could not be completed due to a server error. Try again; if it persists, contact support."),
+        TransferWorkflowOutcome.TransferNotFound => new McpException("The requested transfer does not exist."),
+        TransferWorkflowOutcome.SaveFailed => new McpException("The operation could not be completed due to a server error. Try again; if it persists, contact support."),
         TransferWorkflowOutcome.ValidationFailed when result.Field is not null => new McpException(result.Field + ": " + result.Message),
         _ => new McpException(result.Message ?? "The transfer cannot be changed in its current state."),
     };

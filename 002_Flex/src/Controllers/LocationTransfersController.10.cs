@@ -311,9 +311,9 @@ namespace Flex.Controllers
                         }
                         else
                         {
-                            // Departing the last waypoint sets Arriving and clears the current
+                            // Departing the last waypoint sets InTransitToDestination and clears the current
                             // waypoint; Completed is not set here.
-                            transfer.Status = TransferStatus.Arriving;
+                            transfer.Status = TransferStatus.InTransitToDestination;
                             transfer.CurrentWaypointId = null;
                         }
                     }

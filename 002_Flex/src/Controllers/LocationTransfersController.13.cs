@@ -5,9 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Flex.Data;
 using Flex.Models;
 using Microsoft.AspNetCore.Authorization;
-using Flex.Models.ViewModels;
 using Flex.Services;
-using Flex.Services.Seeding.Data;
 
 namespace Flex.Controllers
 {
@@ -108,8 +106,8 @@ namespace Flex.Controllers
                     return Json(new { success = false, message = "Transfer not found" });
                 }
 
-                // Items can only be added while the transfer is Pending or InProgress.
-                if (transfer.Status != TransferStatus.Pending && transfer.Status != TransferStatus.InProgress)
+                // Items can only be added while the transfer is Pending or AtWaypoint.
+                if (transfer.Status != TransferStatus.Pending && transfer.Status != TransferStatus.AtWaypoint)
                 {
                     return Json(new { success = false, message = "Cannot add items to a transfer with status: " + transfer.Status.ToString() });
                 }
@@ -141,12 +139,12 @@ namespace Flex.Controllers
                     // The item ids already on the transfer are passed in so the same physical item
                     // is not attached twice; source locations go in ascending priority order, with
                     // the priority-1 location also passed separately.
-                    var bestItems = await FindBestItemsForTemplate(
+                    var bestItems = await GetAvailableItemsForTemplate(
                         templateRequest.TemplateId,
-                        templateRequest.Quantity,
-                        salesOrder.SourceLocations.OrderBy(sl => sl.Priority).Select(sl => sl.LocationId).ToList(),
+                        transfer.TransferItems.Where(ti => ti.ItemId.HasValue).Select(ti => ti.ItemId.Value).ToList(),
                         primaryLocationId,
-                        transfer.TransferItems.Where(ti => ti.ItemId.HasValue).Select(ti => ti.ItemId.Value).ToList()
+                        salesOrder.SourceLocations.OrderBy(sl => sl.Priority).Select(sl => sl.LocationId).ToList(),
+                        templateRequest.Quantity
                     );
 
                     // A shortfall does not fail the request; whatever was found is still added,

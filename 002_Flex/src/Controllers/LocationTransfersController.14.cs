@@ -227,67 +227,6 @@ namespace Flex.Controllers
             }
         }
 
-        private async Task<(bool success, List<int>? itemIds, Dictionary<int, int>? originalLocations)> ResolveTransferItemsAsync(MultiItemTransferViewModel vm, int orgId)
-        {
-            // Explicit item view models win. The selected-id path is used only when Items is null
-            // or empty.
-            if (vm.Items != null && vm.Items.Any())
-            {
-                return ResolveFromTransferItemViewModels(vm.Items);
-            }
-
-            return await ResolveFromSelectedItemIdsAsync(vm);
-        }
-
-        private async Task<LocationTransferLog?> PersistTransferAsync(
-            MultiItemTransferViewModel vm,
-            ApplicationUser user,
-            (bool success, List<int>? itemIds, Dictionary<int, int>? originalLocations) items)
-        {
-            var transfer = new LocationTransferLog
-            {
-                TransferNumber = await GenerateTransferNumberAsync(),
-                OrganizationId = user.OrganizationId,
-                SourceLocationId = vm.SourceLocationId,
-                DestinationLocationId = vm.DestinationLocationId,
-                SalesOrderId = vm.SalesOrderId,
-                JobId = vm.JobId,
-                Status = TransferStatus.Draft,
-                Priority = vm.Priority,
-                ReasonCode = vm.ReasonCode,
-                TransferNotes = vm.TransferNotes,
-                ScheduledShipDate = vm.ScheduledShipDate,
-                RequestedById = user.Id,
-                CreatedDate = DateTime.UtcNow,
-                ModifiedDate = DateTime.UtcNow
-            };
-
-            // Each resolved item id becomes a row of quantity 1. Zero rows aborts before anything
-            // is added to the context.
-            var itemsCount = await _subUnits.CreateTransferItemsAsync(transfer, items.itemIds.Select(id => (id, 1)));
-
-            if (itemsCount == 0)
-            {
-                ModelState.AddModelError("", "No valid items to transfer");
-                return null;
-            }
-
-            _logger.LogInformation("Creating transfer: TransferNumber={TransferNumber}, Items={ItemCount}, SourceLocationId={SourceLocationId}, DestinationLocationId={DestinationLocationId}",
-                transfer.TransferNumber, itemsCount, transfer.SourceLocationId, transfer.DestinationLocationId);
-
-            // The transfer is added before sub-unit lines are fulfilled, and one SaveChanges then
-            // writes both together.
-            _context.LocationTransferLogs.Add(transfer);
-
-            await _subUnits.FulfillSubUnitLinesAsync(transfer, "[CLAIMED by transfer - Sub-units stay at source location until transfer ships]");
-
-            await _context.SaveChangesAsync();
-
-            _logger.LogInformation("MultiItemTransfer created with {Count} items in LocationTransferItems table", transfer.TransferItems.Count);
-
-            return transfer;
-        }
-
         private async Task AutoCompleteTransferIfJobAsync(LocationTransferLog transfer, ApplicationUser user)
         {
             // The status is saved before the reload, so the query below sees the completed
@@ -309,12 +248,12 @@ namespace Flex.Controllers
                     // picked, since nothing is scanned for an auto-completed transfer.
                     transferItem.QuantityDelivered = transferItem.QuantityPicked ?? transferItem.Quantity;
 
-                    // Cancelled and sent-back rows keep their status. Their items are still
+                    // Failed and returned rows keep their status. Their items are still
                     // consumed below, because this loop does not check status.
-                    if (transferItem.Status != TransferItemStatus.Cancelled &&
-                        transferItem.Status != TransferItemStatus.SentBack)
+                    if (transferItem.Status != TransferItemStatus.Failed &&
+                        transferItem.Status != TransferItemStatus.Returned)
                     {
-                        transferItem.Status = TransferItemStatus.Received;
+                        transferItem.Status = TransferItemStatus.Delivered;
                     }
 
                     var itemIds = GetAllItemIdsForTransferItem(transferItem);
@@ -351,7 +290,7 @@ namespace Flex.Controllers
         {
             if (transfer.Status == TransferStatus.Completed)
                 return "Transfer created and auto-completed.";
-            if (transfer.Status == TransferStatus.PendingApproval)
+            if (transfer.Status == TransferStatus.Pending)
                 return "Transfer created and sent for approval.";
             return "Transfer created and ready to begin.";
         }

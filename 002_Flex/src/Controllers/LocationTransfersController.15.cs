@@ -47,9 +47,9 @@ public partial class LocationTransfersController : Controller
             }
         }
 
-        // Load available locations with full paths (only Available locations can be transfer destinations)
+        // Load available locations with full paths (only Active locations can be transfer destinations)
         var locationsData = await _context.Locations
-            .Where(l => l.OrganizationId == user.OrganizationId && l.Status == LocationStatus.Available)
+            .Where(l => l.OrganizationId == user.OrganizationId && l.Status == LocationStatus.Active)
             .OrderBy(l => l.Name)
             .ToListAsync();
 

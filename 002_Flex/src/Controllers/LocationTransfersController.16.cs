@@ -7,9 +7,7 @@ using System.Security.Cryptography;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
-using Flex.Hubs;
 using Flex.ViewModels;
-using Flex.Services.Audits;
 
 namespace Flex.Controllers;
 

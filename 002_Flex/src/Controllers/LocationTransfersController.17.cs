@@ -24,7 +24,7 @@ namespace Flex.Controllers
                 var job = await _context.Jobs.FindAsync(transfer.JobId.Value);
                 if (job != null && job.Status == JobStatus.InProgress)
                 {
-                    await DispatchTransferForJob(transfer, user);
+                    await AutoCompleteTransferIfJobAsync(transfer, user);
                     return;
                 }
             }

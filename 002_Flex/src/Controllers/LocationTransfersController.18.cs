@@ -1,6 +1,4 @@
 using Flex.Controllers;
-using Flex.Core.JobQueue;
-using Flex.Core.Settings;
 using Flex.Data;
 using Flex.Models;
 using Flex.Services;

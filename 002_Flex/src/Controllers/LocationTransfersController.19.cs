@@ -30,8 +30,8 @@ namespace Flex.Controllers
                 return Json(new { success = false, message = "Transfer not found" });
             }
 
-            // Check if transfer can be cancelled (only PendingBuild or BuildInProgress)
-            if (transfer.Status != TransferStatus.PendingBuild && transfer.Status != TransferStatus.BuildInProgress)
+            // Check if transfer can be cancelled (only Draft or Pending)
+            if (transfer.Status != TransferStatus.Draft && transfer.Status != TransferStatus.Pending)
             {
                 return Json(new { success = false, message = $"Cannot cancel a {transfer.Status} transfer" });
             }
@@ -148,7 +148,7 @@ namespace Flex.Controllers
                     }
                 }
 
-                // Reset JobItem back to Available so it can be selected again for a fresh transfer
+                // Reset JobItem back to Planned so it can be selected again for a fresh transfer
                 if (transfer.JobId != null)
                 {
                     // Distinct ids, so a job item referenced by several transfer lines is reset
@@ -167,7 +167,7 @@ namespace Flex.Controllers
 
                         foreach (var ji in jobItemsToReset)
                         {
-                            ji.Status = JobItemStatus.Available;
+                            ji.Status = JobItemStatus.Planned;
                             ji.ReservedDate = null;
                             ji.IsPendingSync = true;
                             _context.JobItems.Update(ji);

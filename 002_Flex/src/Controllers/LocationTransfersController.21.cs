@@ -203,7 +203,7 @@ namespace Flex.Controllers
                                 .ThenInclude(ti => ti.Item)
                             .Where(lt => lt.JobId == jobId.Value 
                                 && lt.OrganizationId == user.OrganizationId
-                                && (lt.Status == TransferStatus.Pending || lt.Status == TransferStatus.InProgress || lt.Status == TransferStatus.InTransit))
+                                && (lt.Status == TransferStatus.Pending || lt.Status == TransferStatus.AtWaypoint || lt.Status == TransferStatus.InTransit))
                             .ToListAsync();
                         
                         // Sum up what's in transit by template ID
@@ -230,14 +230,14 @@ namespace Flex.Controllers
                         
                         // Pass template IDs and quantities as JSON for JavaScript checking
                         ViewBag.JobItemTemplateIds = job.Items
-                            .Where(ji => ji.ItemTemplateId > 0 && ji.Status != JobItemStatus.Installed && ji.Status != JobItemStatus.Missing)
+                            .Where(ji => ji.ItemTemplateId > 0 && ji.Status != JobItemStatus.Used && ji.Status != JobItemStatus.Cancelled)
                             .Select(ji => new {
                                 TemplateId = ji.ItemTemplateId,
                                 NeededQuantity = ji.Quantity,
-                                ReceivedQuantity = ji.ReceivedQuantity,
+                                ReceivedQuantity = ji.DeliveredQuantity,
                                 InTransitQuantity = itemsInTransitByTemplate.GetValueOrDefault(ji.ItemTemplateId, 0),
-                                Quantity = ji.Quantity - ji.ReceivedQuantity - itemsInTransitByTemplate.GetValueOrDefault(ji.ItemTemplateId, 0), // Remaining quantity still needed
-                                Name = ji.Name
+                                Quantity = ji.Quantity - ji.DeliveredQuantity - itemsInTransitByTemplate.GetValueOrDefault(ji.ItemTemplateId, 0), // Remaining quantity still needed
+                                Name = ji.ItemTemplate.Name
                             })
                             .Where(x => x.Quantity > 0) // Only include items still needed
                             .ToList();

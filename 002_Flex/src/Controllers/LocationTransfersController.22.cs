@@ -1,6 +1,3 @@
-using Flex.Authorization;
-using Flex.Enums;
-using Flex.Hubs;
 using Flex.Models;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Authorization;

@@ -79,20 +79,5 @@ namespace Flex.Controllers
 
         #endregion Methods
 
-        #region Supporting Types
-
-        public class ItemSelection
-        {
-            #region Properties
-
-            public int TemplateId { get; set; }
-            public string Name { get; set; } = string.Empty;
-            public List<int>? LocationIds { get; set; }
-            public List<int>? ItemIds { get; set; }
-
-            #endregion Properties
-        }
-
-        #endregion Supporting Types
     }
 }

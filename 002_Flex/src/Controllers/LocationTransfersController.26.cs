@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using System.Text.Json.Nodes;
-using Flex.Models.Enums;
 
 namespace Flex.Controllers
 {
@@ -79,11 +78,11 @@ namespace Flex.Controllers
                             .ThenInclude(ti => ti.Item)
                         .Where(lt => lt.DestinationLocationId == job.JobSiteLocationId.Value && 
                                lt.JobId == jobId && 
-                               (lt.Status == TransferStatus.PendingApproval ||
+                               (lt.Status == TransferStatus.Pending ||
                                 lt.Status == TransferStatus.Approved ||
-                                lt.Status == TransferStatus.InProgress ||
+                                lt.Status == TransferStatus.AtWaypoint ||
                                 lt.Status == TransferStatus.InTransit ||
-                                lt.Status == TransferStatus.PartiallyFulfilled) &&
+                                lt.Status == TransferStatus.PartiallyReceived) &&
                                lt.OrganizationId == user.OrganizationId)
                         .ToListAsync();
 
@@ -117,7 +116,7 @@ namespace Flex.Controllers
 
                 // Get all pending job items (include items with any PreferredItemIds)
                 var pendingItems = job.Items
-                    .Where(ji => ji.Status == JobItemStatus.Pending && ji.ItemTemplateId != 0)
+                    .Where(ji => ji.Status == JobItemStatus.Reserved && ji.ItemTemplateId != 0)
                     .ToList();
                 
                 // Process pending items with preferred items first
@@ -352,7 +351,7 @@ namespace Flex.Controllers
                     success = true,
                     items = itemsToTransfer,
                     jobNumber = job.JobNumber,
-                    pendingItemsCount = job.Items.Count(ji => ji.Status == JobItemStatus.Pending),
+                    pendingItemsCount = job.Items.Count(ji => ji.Status == JobItemStatus.Reserved),
                     searchedLocationsCount = locationIds.Count,
                     includeChildLocations
                 });

@@ -3,7 +3,6 @@ using Flex.Data;
 using Flex.Extensions;
 using Flex.Helpers;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
@@ -131,11 +130,11 @@ public partial class LocationTransfersController : Controller
             // Get items currently in active transfers to exclude them
             var itemsInTransit = await _context.LocationTransferItems
                 .Include(lti => lti.Transfer)
-                .Where(lti => (lti.Transfer.Status == LocationTransferStatusConstants.InTransit ||
-                               lti.Transfer.Status == LocationTransferStatusConstants.Rejected ||
-                               lti.Transfer.Status == LocationTransferStatusConstants.PendingApproval ||
-                               lti.Transfer.Status == LocationTransferStatusConstants.Approved ||
-                               lti.Transfer.Status == LocationTransferStatusConstants.PartiallyReceived) && 
+                .Where(lti => (lti.Transfer.Status == TransferStatus.InTransit ||
+                               lti.Transfer.Status == TransferStatus.Rejected ||
+                               lti.Transfer.Status == TransferStatus.Pending ||
+                               lti.Transfer.Status == TransferStatus.Approved ||
+                               lti.Transfer.Status == TransferStatus.PartiallyReceived) && 
                               lti.Transfer.OrganizationId == user.OrganizationId)
                 .Select(lti => lti.ItemId)
                 .Distinct()

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.Json;
 using Flex.Attributes;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Flex.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

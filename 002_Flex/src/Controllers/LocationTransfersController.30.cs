@@ -3,10 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Flex.Models;
-using Flex.Models.Api.Finance;
-using Flex.Models.Banking;
-using Flex.Models.Hr;
-using Flex.Models.Hr.View_Models;
 using Flex.Services;
 
 using TrackingLabel =

@@ -64,8 +64,8 @@ namespace Flex.Controllers
             // If transfer has waypoints, handle multi-stop logic
             if (transfer.HasWaypoints && transfer.Waypoints.Any())
             {
-                // Only the transition out of Pending or Quoted into InTransit is rewritten. A
-                // request for InTransit is then stored as EnRoute, and CurrentWaypointId points at
+                // Only the transition out of Pending or Draft into InTransit is rewritten. A
+                // request for InTransit is then stored as InTransitToWaypoint, and CurrentWaypointId points at
                 // the lowest WaypointOrder.
                 switch (newStatus)
                 {
@@ -73,13 +73,13 @@ namespace Flex.Controllers
                     // transfer keeps its old status.
                     case TransferStatus.InTransit:
                         // Moving to "Ready for Delivery" - set current waypoint to first waypoint
-                        if (transfer.Status == TransferStatus.Pending || transfer.Status == TransferStatus.Quoted)
+                        if (transfer.Status == TransferStatus.Pending || transfer.Status == TransferStatus.Draft)
                         {
                             // Location is not included in the query, so the Name in the log line
                             // below can be null unless it is already tracked.
                             var firstWaypoint = transfer.Waypoints.OrderBy(w => w.WaypointOrder).First();
                             transfer.CurrentWaypointId = firstWaypoint.Id;
-                            transfer.Status = TransferStatus.EnRoute; // Set to EnRoute as actively delivering
+                            transfer.Status = TransferStatus.InTransitToWaypoint; // actively delivering
                             _logger.LogInformation($"Transfer {transfer.Id} moving to first waypoint {firstWaypoint.Id} ({firstWaypoint.Location?.Name})");
                         }
                         break;
@@ -89,13 +89,13 @@ namespace Flex.Controllers
                         // This handles the case where the user clicks "Mark Delivered" from the transfer list
                         // rather than clicking individual waypoint buttons
                         var uncompletedWaypoints = transfer.Waypoints
-                            .Where(w => w.Status != WaypointStatus.Completed && w.Status != WaypointStatus.Failed);
+                            .Where(w => w.Status != WaypointStatus.Departed && w.Status != WaypointStatus.Failed);
 
-                        // Waypoints already Completed keep their original DepartureTime, and
+                        // Waypoints already Departed keep their original DepartureTime, and
                         // Failed waypoints stay Failed. Only the open ones get the current time.
                         foreach (var wp in uncompletedWaypoints)
                         {
-                            wp.Status = WaypointStatus.Completed;
+                            wp.Status = WaypointStatus.Departed;
                             wp.DepartureTime = DateTime.UtcNow;
                         }
 
@@ -286,7 +286,7 @@ namespace Flex.Controllers
                     }
 
                     // Update transfer item status to delivered if not already
-                    if (transferItem.Status == TransferItemStatus.PickedUp || transferItem.Status == TransferItemStatus.Pending)
+                    if (transferItem.Status == TransferItemStatus.InTransit || transferItem.Status == TransferItemStatus.Pending)
                     {
                         transferItem.Status = TransferItemStatus.Delivered;
                         // QuantityPicked takes priority when set, so a short pick is recorded as a
@@ -590,7 +590,7 @@ namespace Flex.Controllers
                                     {
                                         exactLine.DeliveredQuantity += credit;
                                         if (exactLine.DeliveredQuantity >= exactLine.Quantity)
-                                            exactLine.Status = JobItemStatus.Delivered;
+                                            exactLine.Status = JobItemStatus.Used;
                                         _context.Entry(exactLine).State = EntityState.Modified;
                                         _logger.LogInformation($"[UpdateStatus] Credited JobItem {exactLine.Id} (line match): DeliveredQuantity +{credit} -> {exactLine.DeliveredQuantity}, Status: {exactLine.Status}");
                                     }
@@ -631,7 +631,7 @@ namespace Flex.Controllers
                                     deliveredByTemplate[req.ItemTemplateId] = deliveredQty - needed;
 
                                     if (req.DeliveredQuantity >= req.Quantity)
-                                        req.Status = JobItemStatus.Delivered;
+                                        req.Status = JobItemStatus.Used;
 
                                     _logger.LogInformation($"[UpdateStatus] Updated JobItem {req.Id} (Template {req.ItemTemplateId}): DeliveredQuantity {oldDelivered} -> {req.DeliveredQuantity} (added {needed}), Status: {req.Status}");
                                     _context.Entry(req).State = EntityState.Modified;

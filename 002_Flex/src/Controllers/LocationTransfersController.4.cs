@@ -1,4 +1,3 @@
-using Flex.Constants;
 using Flex.Data;
 using Flex.Models;
 using Flex.Services;
@@ -191,7 +190,7 @@ namespace Flex.Controllers
             try
             {
                 availableJobs = await _context.Jobs
-                    .Where(j => j.OrganizationId == user.OrganizationId && (j.Status == JobStatus.Created || j.Status == JobStatus.Confirmed || j.Status == JobStatus.Prepping || j.Status == JobStatus.OnSite))
+                    .Where(j => j.OrganizationId == user.OrganizationId && TransferWorkflowService.TransferableJobStatuses.Contains(j.Status))
                     .OrderBy(j => j.JobNumber)
                     .ToListAsync();
             }
@@ -312,202 +311,6 @@ namespace Flex.Controllers
             }
         }
 
-        [HttpPost]
-        [ValidateAntiForgeryToken]
-        [Obsolete("This method is deprecated. Use the Create method with MultiItemTransferViewModel instead.")]
-        public async Task<IActionResult> CreateOld(CreateTransferViewModel viewModel)
-        {
-            try
-            {
-                var user = await _userManager.GetUserAsync(User);
-                if (user == null)
-                {
-                    return Unauthorized(new { message = "User not authenticated" });
-                }
-
-                // Validate transfer type
-                var validationError = await TransferCreationService.ValidateTransferTypeAsync(
-                    _context,
-                    viewModel.TransferType,
-                    viewModel.ItemId,
-                    viewModel.KitIds,
-                    user.OrganizationId);
-
-                if (validationError != null)
-                {
-                    // The error is written both to ModelState for the form and to TempData for the
-                    // script notification. With several location errors, only the last one remains
-                    // in TempData.
-                    ModelState.AddModelError("", validationError);
-                    // Set TempData for JavaScript notification
-                    TempData["ErrorMessage"] = validationError;
-                    return View(viewModel.ToLocationTransferViewModel());
-                }
-
-                // Validate locations based on transfer type
-                var validationResult = await TransferCreationService.ValidateLocationsAsync(
-                    _context,
-                    viewModel.TransferType,
-                    viewModel.FromLocationId,
-                    viewModel.ToLocationId,
-                    user.OrganizationId);
-
-                if (!validationResult.IsValid)
-                {
-                    foreach (var error in validationResult.Errors)
-                    {
-                        ModelState.AddModelError("", error);
-                        // Set TempData for JavaScript notification
-                        TempData["ErrorMessage"] = error;
-                    }
-                    return View(viewModel.ToLocationTransferViewModel());
-                }
-
-                // Specific validation for CheckOut bulk item transfers
-                if (viewModel.TransferType == TransferType.CheckOut && viewModel.IsBulkItem)
-                {
-                    if (viewModel.Quantity <= 0)
-                    {
-                        ModelState.AddModelError("Quantity", "Quantity must be greater than 0 for bulk item transfers");
-                    }
-                    else if (viewModel.Quantity > (viewModel.MaxQuantity ?? 0))
-                    {
-                        ModelState.AddModelError("Quantity", $"Quantity cannot exceed available stock ({viewModel.MaxQuantity ?? 0})");
-                    }
-
-                    // Check if item exists at source location
-                    var bulkItem = await _context.Items
-                        .Include(i => i.AttributeValues!.Where(av => av.AttributeId == 1))
-                        .FirstOrDefaultAsync(i => i.Id == viewModel.ItemId && i.OrganizationId == user.OrganizationId);
-
-                    if (bulkItem == null)
-                    {
-                        ModelState.AddModelError("ItemId", "Selected bulk item not found");
-                    }
-                    else
-                    {
-                        // Stock is read from the attribute values loaded by the filtered Include
-                        // above, which keeps only AttributeId 1. Any other attribute is missing
-                        // from this item instance.
-                        var currentStock = bulkItem?.GetBulkStockQuantity() ?? 0;
-                        if (currentStock <= 0)
-                        {
-                            ModelState.AddModelError("ItemId", "Selected bulk item is out of stock");
-                        }
-                    }
-                }
-
-                // Handle validation errors
-                if (!ModelState.IsValid)
-                {
-                    return View(viewModel.ToLocationTransferViewModel());
-                }
-
-                // Generate transfer number (LocationTransferLog.Id will be used for physical bundling)
-                var transferNumber = $"TNR-{DateTime.UtcNow:yyyyMMdd}-{DateTime.UtcNow:HHmmssff}";
-
-                // For transport vehicles, we don't allow regular transfers
-                if (viewModel.TransferType == TransferType.Regular || viewModel.TransferType == TransferType.BulkItem)
-                {
-                    // Check if destination is a transport vehicle
-                    var destLocation = await _context.Locations
-                        .Include(l => l.LocationType)
-                        .FirstOrDefaultAsync(l => l.Id == viewModel.ToLocationId && l.OrganizationId == user.OrganizationId);
-
-                    // The JobDelivery test can never be true inside this block, because the outer
-                    // condition only allows Regular or BulkItem. Any Regular or BulkItem transfer
-                    // to a transport vehicle is rejected.
-                    if (destLocation != null && destLocation.LocationType.IsTransportVehicle && viewModel.TransferType != TransferType.JobDelivery)
-                    {
-                        ModelState.AddModelError("", "Regular transfers are not allowed to transport vehicles. Use the Check-Out function instead.");
-
-                        var locationsForVehicle = await _context.Locations
-                            .Where(l => l.IsActive && l.OrganizationId == user.OrganizationId)
-                            .OrderBy(l => l.Name)
-                            .ToListAsync();
-
-                        viewModel.AvailableLocations = locationsForVehicle;
-
-                        return View(viewModel.ToLocationTransferViewModel());
-                    }
-                }
-
-                // Create the transfer
-                var transfer = await TransferCreationService.CreateTransferAsync(
-                    _context,
-                    viewModel,
-                    user,
-                    transferNumber);
-
-                // Saving before workflow advancement gives the transfer its Id, which the
-                // advancement step and the redirect use.
-                await _context.SaveChangesAsync();
-
-                // Handle workflow advancement for kit-based templates
-                await TransferCreationService.HandleWorkflowAdvancementAsync(_context, transfer, user.Id);
-
-                // Set success message and redirect using service
-                TempData["Message"] = TransferCreationService.GetSuccessMessage(transfer);
-                return RedirectToAction(nameof(Details), new { id = transfer.Id });
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error processing transfer creation controller logic");
-
-                // The exception message is shown on the form as it is.
-                ModelState.AddModelError("", $"An error occurred during the transfer: {ex.Message}");
-
-                // Repopulate dropdowns for the view (view model is base class)
-                var user = await _userManager.GetUserAsync(User);
-                if (user != null)
-                {
-                    // Get available locations
-                    var locations = await _context.Locations
-                        .Where(l => l.IsActive && l.OrganizationId == user.OrganizationId)
-                        .OrderBy(l => l.Name)
-                        .ToListAsync();
-
-                    // Get all available items
-                    var items = await _context.Items
-                        .Where(i => i.OrganizationId == user.OrganizationId && !i.IsDeleted)
-                        .OrderBy(i => i.Name)
-                        .ToListAsync();
-
-                    // Get kits
-                    var kits = await _context.Kits
-                        .Where(k => k.IsActive && k.OrganizationId == user.OrganizationId)
-                        .OrderBy(k => k.Name)
-                        .ToListAsync();
-
-                    // Get templates
-                    var templates = await _context.TransferTemplates
-                        .Where(t => t.OrganizationId == user.OrganizationId && t.IsActive)
-                        .OrderBy(t => t.Name)
-                        .ToListAsync();
-
-                    // Set the properties on the view model
-                    viewModel.AvailableLocations = locations;
-                    viewModel.AvailableItems = items;
-                    viewModel.AvailableKits = kits;
-                    viewModel.AvailableTemplates = templates;
-
-                    // If we have a template, get the template name
-                    if (viewModel.TemplateId.HasValue)
-                    {
-                        var template = await _context.TransferTemplates
-                            .FirstOrDefaultAsync(t => t.Id == viewModel.TemplateId && t.OrganizationId == user.OrganizationId);
-
-                        if (template != null)
-                        {
-                            viewModel.TemplateName = template.Name;
-                        }
-                    }
-                }
-
-                return View(viewModel.ToLocationTransferViewModel());
-            }
-        }
-
         [Obsolete("This method is deprecated. Use the Create method instead.")]
         public async Task<IActionResult> CreateBatch()
         {
@@ -585,41 +388,41 @@ namespace Flex.Controllers
                 errorStage = 1;
 
                 // Validate the transfer
-                await ValidateTransferAsync(viewModel, user.OrganizationId);
+                await ValidateSalesOrderIntegrationAsync(viewModel, user.OrganizationId);
                 errorStage = 2;
 
                 // Clear ModelState before manual validation to allow TempData error reporting
                 ModelState.Clear();
 
                 // Manual validation (now that TransferItems are processed)
-                if (!ValidateMultiItemModel(viewModel))
+                if (!ValidateTransferVm(viewModel))
                 {
-                    DebugModelState();
+                    LogModelStateErrors();
                     errorStage = 3;
 
                     var errors = ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage).ToList();
                     TempData["ErrorMessage"] = string.Join("; ", errors);
 
-                    return await RedirectToCreateWithErrors(viewModel, user);
+                    return await LoadTransferViewModelDataAsync(viewModel, user);
                 }
 
                 // Validate the transfer context
-                var validationResult = await ValidateTransferContextAsync(viewModel, user.OrganizationId);
+                var validationResult = await ValidateMultiItemTransfer(viewModel, user.OrganizationId);
                 errorStage = 4;
 
                 // Item1 is the pass or fail flag. The whole tuple is handed on to
-                // CreateAndSaveTransferAsync, so that method relies on what the context validation
+                // CreateTransferWithWaypointsFromIds, so that method relies on what the context validation
                 // already worked out.
                 if (!validationResult.Item1)
                 {
                     errorStage = 5;
                     var errors = ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage).ToList();
                     TempData["ErrorMessage"] = $"Validation failed at stage {errorStage}: " + string.Join("; ", errors);
-                    return await RedirectToCreateWithErrors(viewModel, user);
+                    return await LoadTransferViewModelDataAsync(viewModel, user);
                 }
 
                 // Create and save transfer
-                var transfer = await CreateAndSaveTransferAsync(viewModel, user, validationResult);
+                var transfer = await CreateTransferWithWaypointsFromIds(validationResult, viewModel, user);
                 errorStage = 6;
 
                 // The transfer must be saved before the post-creation steps and the redirect.
@@ -629,7 +432,7 @@ namespace Flex.Controllers
                 errorStage = 7;
 
                 // Handle post-creation steps for the transfer
-                await HandleTransferCreatedAsync(transfer, user);
+                await FinalizeNewTransfer(transfer, user);
                 errorStage = 8;
 
                 TempData["Message"] = GetTransferSuccessMessage(transfer);
@@ -652,7 +455,7 @@ namespace Flex.Controllers
 
                 // The failure path runs the same redirect as a validation failure. The user always
                 // lands back on the create form, and never gets a 500 response.
-                return await RedirectToCreateWithErrors(viewModel, user);
+                return await LoadTransferViewModelDataAsync(viewModel, user);
             }
         }
 

@@ -50,7 +50,7 @@ namespace Flex.Controllers
             _logger.LogInformation($"Updating waypoint {waypoint.Id} status from {waypoint.Status} to {status}");
 
             // Validate status transition
-            if (!ValidateWaypointStatusTransition(waypoint.Status, status))
+            if (!StockTransferService.ValidateWaypointStatusTransition(waypoint.Status, status))
             {
                 // The transition is checked before any field is changed, so a rejected request
                 // leaves the tracked entities untouched.
@@ -80,8 +80,8 @@ namespace Flex.Controllers
                 case WaypointStatus.Arrived:
                     // Times are stored in UTC. The delivery note is also formatted from UTC.
                     waypoint.ActualArrivalTime = DateTime.UtcNow;
-                    transfer.Status = TransferStatus.InProgress;
-                    // Arriving makes this stop the current one and sets the transfer InProgress,
+                    transfer.Status = TransferStatus.AtWaypoint;
+                    // Arriving makes this stop the current one and sets the transfer AtWaypoint,
                     // even if it was InTransit.
                     transfer.CurrentWaypointId = waypoint.Id;
                     
@@ -262,9 +262,9 @@ namespace Flex.Controllers
             }
 
             // Completed counts as eligible, so items can still be flagged after the final stop.
-            if (transferItem.Transfer.Status != TransferStatus.Confirmed && 
+            if (transferItem.Transfer.Status != TransferStatus.Approved && 
                 transferItem.Transfer.Status != TransferStatus.InTransit &&
-                transferItem.Transfer.Status != TransferStatus.InProgress &&
+                transferItem.Transfer.Status != TransferStatus.AtWaypoint &&
                 transferItem.Transfer.Status != TransferStatus.Completed)
             {
                 return Json(new { success = false, message = "Transfer is not in transit" });

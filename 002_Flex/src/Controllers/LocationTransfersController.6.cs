@@ -41,12 +41,12 @@ public partial class LocationTransfersController : Controller
             
             // Check if all items are fully picked
             var unpickedItems = transfer.TransferItems
-                .Where(ti => ti.Status != TransferItemStatus.Completed 
-                          && ti.Status != TransferItemStatus.NotFound
+                .Where(ti => ti.Status != TransferItemStatus.Delivered 
+                          && ti.Status != TransferItemStatus.Failed
                           && (!ti.QuantityPicked.HasValue || ti.QuantityPicked.Value < ti.Quantity))
                 .ToList();
             
-            // Completed and NotFound rows are exempt from the pick check. Any other row counts as
+            // Delivered and Failed rows are exempt from the pick check. Any other row counts as
             // picked once QuantityPicked reaches Quantity, so 5 picked of 5 passes and 4 of 5
             // blocks.
             if (unpickedItems.Any())
@@ -61,13 +61,13 @@ public partial class LocationTransfersController : Controller
             
             // Mark all non-completed items as part of this transfer
             var bundleIds = new HashSet<int>();
-            // This loop skips the same Completed and NotFound rows as the pick check. Those rows
+            // This loop skips the same Delivered and Failed rows as the pick check. Those rows
             // keep their status, and their items are not flagged as in transit.
             foreach (var transferItem in transfer.TransferItems)
             {
-                if (transferItem.Status != TransferItemStatus.Completed && transferItem.Status != TransferItemStatus.NotFound)
+                if (transferItem.Status != TransferItemStatus.Delivered && transferItem.Status != TransferItemStatus.Failed)
                 {
-                    transferItem.Status = TransferItemStatus.InTransfer;
+                    transferItem.Status = TransferItemStatus.InTransit;
                     
                     // Get ALL item IDs for this transfer item (handles both single items and bundles)
                     var allItemIds = GetAllItemIdsForTransferItem(transferItem);

@@ -9,7 +9,6 @@ using Flex.Data;
 using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels;
-using Flex.Utilities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity;
 
@@ -66,7 +65,7 @@ public partial class LocationTransfersController : Controller
         };
 
         // Determine current stop based on transfer status and waypoint progress
-        if (transfer.Status == TransferStatus.InProgress && transfer.CurrentWaypointId.HasValue)
+        if (transfer.Status == TransferStatus.AtWaypoint && transfer.CurrentWaypointId.HasValue)
         {
             // Courier has started and is tracking a specific waypoint
             var currentWaypoint = transfer.Waypoints.FirstOrDefault(w => w.Id == transfer.CurrentWaypointId.Value);
@@ -86,7 +85,7 @@ public partial class LocationTransfersController : Controller
                     ActualArrival = currentWaypoint.ActualArrivalTime,
                     Notes = currentWaypoint.Notes,
                     IsArrived = currentWaypoint.Status == WaypointStatus.Arrived,
-                    IsCompleted = currentWaypoint.Status == WaypointStatus.Completed
+                    IsCompleted = currentWaypoint.Status == WaypointStatus.Departed
                 };
 
                 // Get items for this waypoint
@@ -212,7 +211,7 @@ public partial class LocationTransfersController : Controller
                     WaypointId = waypoint.Id,
                     LocationName = waypoint.Location?.Name ?? "Unknown",
                     ItemCount = itemCount,
-                    IsCompleted = waypoint.Status == WaypointStatus.Completed,
+                    IsCompleted = waypoint.Status == WaypointStatus.Departed,
                     IsCurrent = waypoint.Id == transfer.CurrentWaypointId,
                     EstimatedArrival = waypoint.EstimatedArrivalTime,
                     ActualArrival = waypoint.ActualArrivalTime

@@ -10,7 +10,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Flex.Services;
 using Task = System.Threading.Tasks.Task;
-using TaskStatus = Flex.Models.TaskStatus;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -443,11 +442,11 @@ namespace Flex.Controllers
                             // Update JobItem DeliveredQuantity and material cost
                             if (relatedJob != null && templateId.HasValue)
                             {
-                                // Only Ordered or Used job items for the same template can receive
+                                // Only Reserved or Used job items for the same template can receive
                                 // quantity. Returned job items never do.
                                 var jobItemsToUpdate = relatedJob.Items
                                     .Where(ji => ji.ItemTemplateId == templateId.Value
-                                        && (ji.Status == JobItemStatus.Ordered || ji.Status == JobItemStatus.Used))
+                                        && (ji.Status == JobItemStatus.Reserved || ji.Status == JobItemStatus.Used))
                                     .ToList();
 
                                 // Allocate consumed items to JobItems in order of DeliveredQuantity (FIFO - first need, first allocated)

@@ -1,6 +1,5 @@
 using Flex.Data;
 using Flex.Models;
-using Flex.Models.ViewModels;
 using Flex.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;

@@ -526,9 +526,9 @@ namespace Flex.Controllers
             // are finished and do not hold the location.
             var hasTransfers = await _context.LocationTransferLogs
                 .AnyAsync(t => (t.SourceLocationId == id || t.DestinationLocationId == id) &&
-                               t.Status != LocationTransferStatus.Received &&
-                               t.Status != LocationTransferStatus.Rejected &&
-                               t.Status != LocationTransferStatus.Cancelled);
+                               t.Status != TransferStatus.Received &&
+                               t.Status != TransferStatus.Rejected &&
+                               t.Status != TransferStatus.Cancelled);
 
             ViewBag.HasItems = hasItems;
             ViewBag.HasChildLocations = hasChildLocations;

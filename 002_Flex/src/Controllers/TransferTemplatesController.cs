@@ -803,7 +803,7 @@ namespace Flex.Controllers
             }
             
             // Redirect to the location transfer creation page with template types handled correctly
-            if (template.TemplateType == TransferTemplateType.KitBased && template.Kit != null)
+            if (template.TemplateType == TransferTemplateType.Kit && template.Kit != null)
             {
                 // For kit-based transfers, redirect to the KitTransfer page
                 _logger.LogInformation($"Using kit-based transfer template: {template.Id} with kit {template.KitId}");
@@ -1271,7 +1271,7 @@ namespace Flex.Controllers
             
             // A kit-based type alone is not enough. The template must also reference a kit, or the
             // user is sent back to Details.
-            if (template.TemplateType != TransferTemplateType.KitBased || template.Kit == null)
+            if (template.TemplateType != TransferTemplateType.Kit || template.Kit == null)
             {
                 TempData["ErrorMessage"] = "This template is not linked to a kit.";
                 return RedirectToAction(nameof(Details), new { id = template.Id });

@@ -764,7 +764,11 @@ public enum TransferStatus
     PendingAtDestination = 10,
     Received = 11,
     Rejected = 12,
-    Delivered = 13
+    Delivered = 13,
+    // Receipt and picking states the transfer screens and edits still name
+    PartiallyReceived = 14,
+    ReceivedWithExceptions = 15,
+    Picking = 16
 }
 
 public enum TransferTemplateType
@@ -804,5 +808,6 @@ public enum WaypointStatus
     Arrived,
     Departed,
     Skipped,
-    Cancelled
+    Cancelled,
+    Failed = 5
 }

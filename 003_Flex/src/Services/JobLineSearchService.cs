@@ -231,7 +231,7 @@ public class JobLineSearchService : IJobLineSearchService
     }
 
     // On-Hand count per template: non-deleted items that are not on an in-flight transfer (an active transfer that is already
-    // Completed/Cancelled/Declined is a leaked reservation and still counts), not already used on a job line, and not sitting
+    // Completed/Cancelled/Rejected is a leaked reservation and still counts), not already used on a job line, and not sitting
     // at a job-site or inventory-consuming location.
     private async Task<Dictionary<int, int>> CountOnHandAsync(List<int> templateIds, CancellationToken ct)
     {
@@ -246,9 +246,9 @@ public class JobLineSearchService : IJobLineSearchService
                         && (i.ActiveTransferId == null
                             || !_context.LocationTransferLogs.Any(tl =>
                                 tl.Id == i.ActiveTransferId
-                                && tl.Status != LocationTransferStatus.Completed
-                                && tl.Status != LocationTransferStatus.Cancelled
-                                && tl.Status != LocationTransferStatus.Declined))
+                                && tl.Status != TransferStatus.Completed
+                                && tl.Status != TransferStatus.Cancelled
+                                && tl.Status != TransferStatus.Rejected))
                         && !_context.JobItems.Any(ji => ji.ActualItemId == i.Id)
                         && !_context.Locations.Any(l => l.Id == i.LocationId
                                                         && l.LocationType != null

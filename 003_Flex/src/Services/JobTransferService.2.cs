@@ -34,7 +34,7 @@ public partial class JobTransferService : IJobTransferService
             return (null, 0, "All items are already delivered or in transit.");
 
         // 2. Item IDs that must not be picked again
-        var excludedItemIds = await BuildExclusionSetAsync(job);
+        var excludedItemIds = await GetItemsAtAuthorizedLocationsAsync(job);
 
         var now = DateTime.UtcNow;
 
@@ -241,7 +241,7 @@ public partial class JobTransferService : IJobTransferService
             .Select(s => s.AllowNegativeInventory)
             .FirstOrDefaultAsync();
 
-        var excludedItemIds = await BuildExclusionSetAsync(job);
+        var excludedItemIds = await GetItemsAtAuthorizedLocationsAsync(job);
         var now = DateTime.UtcNow;
         var isMisc = jobItem.ItemTemplate?.IsMiscItem ?? false;
         var isSubUnit = jobItem.ItemTemplate?.IsSubUnit ?? false;

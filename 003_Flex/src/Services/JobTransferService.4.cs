@@ -115,7 +115,7 @@ public partial class JobTransferService : IJobTransferService
             .Select(s => s.AllowNegativeInventory)
             .FirstOrDefaultAsync();
 
-        var excludedItemIds = await BuildExclusionSetAsync(job);
+        var excludedItemIds = await GetItemsAtAuthorizedLocationsAsync(job);
 
         // Units already heading to the job, summed per job line. This covers the pending transfer
         // plus every other transfer that is not cancelled, failed or completed, so stock is not

@@ -123,7 +123,7 @@ namespace Flex.Services
 			}
 
 			// Get all job items that need to be transferred (not already reserved or with active transfers)
-			var eligibleItems = job.Items.Where(ji => ji.Status == JobItemStatus.NotPicked && !ji.IsDeleted).ToList();
+			var eligibleItems = job.Items.Where(ji => ji.Status == JobItemStatus.Planned && !ji.IsDeleted).ToList();
 			
 			if (!eligibleItems.Any())
 			{
@@ -137,7 +137,7 @@ namespace Flex.Services
 				.FirstOrDefaultAsync();
 
 			// Get all currently excluded item IDs (items already in active transfers or reserved for other jobs)
-			var excludedItemIds = await BuildExclusionSetAsync(job);
+			var excludedItemIds = await GetItemsAtAuthorizedLocationsAsync(job);
 
 			// Calculate quantities already in in-transit transfers per job item
 			// This prevents over-transferring when adding items to an existing transfer
@@ -223,7 +223,7 @@ namespace Flex.Services
 							// Caps the line at the units that exist, and a negative available
 							// count is treated as zero; with 5 wanted and 2 available only 2 are
 							// queued, and with none available the line is skipped and the job item
-							// stays NotPicked.
+							// stays Planned.
 							forced = Math.Min(remainingToTransfer, Math.Max(0, availableSub));
 						}
 						if (forced > 0)
@@ -276,7 +276,7 @@ namespace Flex.Services
 						totalItemsAdded++;
 
 						// Mark job item as reserved since transfer exists and will fulfill
-						if (jobItem.Status == JobItemStatus.NotPicked)
+						if (jobItem.Status == JobItemStatus.Planned)
 						{
 							jobItem.Status = JobItemStatus.Reserved;
 							jobItem.ReservedDate = DateTime.UtcNow;

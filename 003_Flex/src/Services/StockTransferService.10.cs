@@ -47,10 +47,10 @@ namespace Flex.Services
                 switch (newStatus)
                 {
                     case TransferStatus.InTransit:
-                        // From Pending or Planned, InTransit becomes InTransitToWaypoint aimed at
+                        // From Pending or Draft, InTransit becomes InTransitToWaypoint aimed at
                         // the lowest WaypointOrder. From any other status, requesting InTransit on
                         // a waypoint transfer leaves the status unchanged.
-                        if (transfer.Status == TransferStatus.Pending || transfer.Status == TransferStatus.Planned)
+                        if (transfer.Status == TransferStatus.Pending || transfer.Status == TransferStatus.Draft)
                         {
                             var firstWaypoint = transfer.Waypoints.OrderBy(w => w.WaypointOrder).First();
                             transfer.CurrentWaypointId = firstWaypoint.Id;
@@ -294,7 +294,7 @@ namespace Flex.Services
                     if (StockTransferLines.WasDeliveredAtWaypoint(transferItem))
                     {
                         _logger.LogInformation($"Skipping transfer item {transferItem.Id} - already delivered to waypoint");
-                        await CloseLineDeliveredAtWaypointAsync(transfer, transferItem);
+                        await CompleteTransferItemDeliveryAsync(transfer, transferItem);
                         continue;
                     }
 

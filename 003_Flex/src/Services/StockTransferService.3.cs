@@ -16,7 +16,7 @@ public sealed partial class StockTransferService : IStockTransferService
 	/// line are dealt out in order; units that no longer leave with this transfer are released
 	/// from it, and lines left with nothing are removed.
 	/// </summary>
-	private async Task<(string Error, int OldTotal, int NewTotal)> SetLineUnitsAsync(LocationTransferLog transfer,
+	private async Task<(string Error, int PreviousTotal, int AppliedTotal)> SetLineUnitsAsync(LocationTransferLog transfer,
 		IReadOnlyList<LocationTransferItem> lines, int newTotal)
 	{
 		var rowsByLine = lines.Select(l => (Line: l, Ids: GetAllItemIdsForTransferItem(l))).ToList();
@@ -230,7 +230,7 @@ public sealed partial class StockTransferService : IStockTransferService
 		if (status == WaypointStatus.Skipped && transfer.TransferItems.Any(ti => ti.DestinationWaypointId == waypointId))
 		{
 			return new StockTransferWaypointResult(StockTransferActionOutcome.Rejected, transfer.Id,
-				"This waypoint still has items to drop off; redirect them before skipping it.", HasItemsToRedirect: true);
+				"This waypoint still has items to drop off; redirect them before skipping it.", NeedsSkipRedirect: true);
 		}
 
 		waypoint.Status = status;
@@ -405,7 +405,7 @@ public sealed partial class StockTransferService : IStockTransferService
 			? $"Skipped at {DateTime.UtcNow:yyyy-MM-dd HH:mm}. Items redirected."
 			: $"{waypoint.Notes}\nSkipped at {DateTime.UtcNow:yyyy-MM-dd HH:mm}. Items redirected.";
 
-		MoveToNextWaypoint(transfer, waypoint, isSkipping: true);
+		MoveToNextWaypoint(transfer, waypoint, pendingOnly: true);
 		await _context.SaveChangesAsync();
 
 		return new StockTransferActionResult(StockTransferActionOutcome.Success, transferId,

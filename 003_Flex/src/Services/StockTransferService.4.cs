@@ -55,7 +55,7 @@ public sealed partial class StockTransferService : IStockTransferService
                     _context.Entry(transfer.TransportVehicle).State = EntityState.Modified;
                 }
 
-                int itemsDelivered = await DropOffAtWaypointAsync(transfer, waypoint, isFinalDestination: true);
+                int itemsDelivered = await DropOffAtWaypointAsync(transfer, waypoint, skipEmptyLines: true);
                 successMessage = $"Arrival confirmed at {waypoint.Location?.Name}. {itemsDelivered} item(s) delivered.";
             }
             else
@@ -290,7 +290,7 @@ public sealed partial class StockTransferService : IStockTransferService
                         // beyond what is needed add no quantity or cost.
                         var matchingJobItems = relatedJob.Items
                             .Where(ji => ji.ItemTemplateId == templateId.Value
-                                && (ji.Status == JobItemStatus.Pending || ji.Status == JobItemStatus.Used))
+                                && (ji.Status == JobItemStatus.Reserved || ji.Status == JobItemStatus.Used))
                             .ToList();
 
                         int remainingDeliveryQty = items.Count;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Flex.Data;
-using Flex.Infrastructure;
 using Flex.Models;
 using Flex.ViewModels;
 using Microsoft.EntityFrameworkCore;
@@ -334,7 +333,7 @@ namespace Flex.Services
         private async Task<int> DropOffAtWaypointAsync(
             LocationTransferLog transfer,
             TransferWaypoint waypoint,
-            bool skipEmptyLines)
+            bool skipEmptyLines = false)
         {
             var itemsForWaypoint = transfer.TransferItems
                 .Where(ti => ti.DestinationWaypointId == waypoint.Id)
@@ -409,7 +408,7 @@ namespace Flex.Services
         private static void MoveToNextWaypoint(
             LocationTransferLog transfer,
             TransferWaypoint waypoint,
-            bool pendingOnly)
+            bool pendingOnly = false)
         {
             // With pendingOnly, stops already arrived at, departed or skipped are passed over. If
             // no later stop qualifies, the transfer heads to its final destination.

@@ -64,7 +64,7 @@ public sealed partial class StockTransferService : IStockTransferService
             {
                 Outcome = StockTransferCreateOutcome.Created,
                 Transfer = transfer,
-                Message = BuildSuccessMessage(transfer),
+                Message = GetCreationMessage(transfer),
                 AutoCompletedAtCompletedJob = shortageAlreadyCompleted,
                 ApprovalRequested = approvalRequested,
                 ApprovalNotificationDeferred = approvalNotificationDeferred

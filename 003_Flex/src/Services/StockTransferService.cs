@@ -52,7 +52,7 @@ public sealed partial class StockTransferService : IStockTransferService
         StockTransferCreateRequest request,
         int organizationId,
         ApplicationUser actor) =>
-        WriteLocks.RunAsync(WriteLocks.StockClaim(organizationId), () => this.CreateLockedAsync(request, organizationId, actor));
+        WriteLocks.RunAsync(WriteLocks.StockClaim(organizationId), () => this.CreateTransferAsync(organizationId, request, actor));
 
     /// <summary>
     /// Runs <paramref name="body"/> while holding the organization's sales-order pick lock when the

@@ -40,7 +40,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     private async Task<(TransferWaypoint? Waypoint, TransferWorkflowResult? Error)> InTransitWaypointGateAsync(
         int transferId, int waypointId, int organizationId, CancellationToken ct)
     {
-        (StandaloneState? state, TransferWorkflowResult? error) = await StandaloneGateAsync(transferId, organizationId, pendingOnly: false, ct);
+        (StandaloneState? state, TransferWorkflowResult? error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: false, ct);
         if (error != null)
         {
             return (null, error);
@@ -100,7 +100,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     private async Task<TransferWorkflowResult> CancelStandaloneAsync(
         int transferId, int organizationId, ApplicationUser actor, CancellationToken ct)
     {
-        (StandaloneState? state, TransferWorkflowResult? error) = await StandaloneGateAsync(transferId, organizationId, pendingOnly: false, ct);
+        (StandaloneState? state, TransferWorkflowResult? error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: false, ct);
         if (error != null)
         {
             return error;

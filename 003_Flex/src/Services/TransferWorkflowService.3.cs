@@ -10,11 +10,11 @@ namespace Flex.Services
         public async Task<TransferWorkflowResult> CompleteAsync(
             int transferId,
             int organizationId,
-            IReadOnlyList<TransferFailedLine>? failedLines,
             ApplicationUser? actor,
+            IReadOnlyList<TransferFailedLine>? failedLines,
             CancellationToken ct)
         {
-            var (state, failure) = await StandaloneGateAsync(transferId, organizationId, false, ct);
+            var (state, failure) = await LoadStandaloneTransferAsync(transferId, organizationId, false, ct);
             if (failure is not null) return failure;
 
             if (!StockTransferLines.InTransitStatuses.Contains(state.Status))

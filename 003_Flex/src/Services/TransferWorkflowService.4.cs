@@ -9,7 +9,7 @@ namespace Flex.Services;
 
 public sealed partial class TransferWorkflowService : ITransferWorkflowService
 {
-    public async Task<TransferWorkflowResult> CancelJobTransferAsync(
+    public async Task<TransferWorkflowResult> CancelAsync(
         int transferId, int organizationId, ApplicationUser actor, string? auditNote, CancellationToken ct)
     {
         try
@@ -22,7 +22,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                 .FirstOrDefaultAsync(ct);
 
             if (transfer is null)
-                return TransferWorkflowResult.Fail(TransferWorkflowOutcome.NotFound, TransferNotFoundMessage, null);
+                return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage, null);
             if (!transfer.IsJobTransfer)
             {
                 // Either the flag or a set SalesOrderId marks a sales-order transfer, which is
@@ -61,11 +61,11 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     }
 
     public async Task<TransferWorkflowResult> RedirectLineAsync(
-        int transferId, int lineId, TransferRedirectTarget target, string? reason, int organizationId, CancellationToken ct)
+        int transferId, int lineId, TransferRedirectTarget target, string? reason, int organizationId, ApplicationUser actor, CancellationToken ct)
     {
         // The standalone gate runs FIRST, before any validation, so a stale,
         // approval-blind client reads the state, never the resolution error.
-        var (gate, notStarted) = await StandaloneGateAsync(transferId, organizationId, mustBeStock: false, ct);
+        var (gate, notStarted) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: false, ct);
         if (notStarted is not null) return notStarted;
 
         var isPending = gate.Status == TransferStatus.Pending;
@@ -99,12 +99,12 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         if (reason?.Length > MaxReasonLength)
             return TransferWorkflowResult.Invalid("reason", $"reason must be at most {MaxReasonLength} characters.", transferId);
 
-        var (destinationType, destinationId, failure) = await ResolveTargetAsync(transferId, organizationId, target, excludeLineId: null, ct);
+        var (destinationType, destinationId, failure) = await ResolveDestinationRedirectAsync(organizationId, target, transferId, skipping: null, ct);
         if (failure is not null) return failure;
 
         // A blank reason is sent as null, any other is trimmed.
         var result = await _stockTransfers.RedirectLineAsync(
-            transferId, lineId, title: 0, destinationType, destinationId,
+            transferId, lineId, itemId: 0, destinationType, destinationId,
             string.IsNullOrWhiteSpace(reason) ? null : reason.Trim(), organizationId);
 
         return result.Succeeded

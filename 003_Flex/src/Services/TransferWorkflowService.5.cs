@@ -1,9 +1,7 @@
 using System.Linq.Expressions;
 using Flex.Data;
 using Flex.Models;
-using Flex.Services.Jobs;
 using Flex.ViewModels.Jobs;
-using Flex.ViewModels.Transfers;
 using Microsoft.EntityFrameworkCore;
 
 namespace Flex.Services;
@@ -72,7 +70,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     }
 
     public async Task<TransferWorkflowResult> CreateStandaloneAsync(
-        int organizationId, StandaloneTransferRequest? request,
+        StandaloneTransferRequest? request, int organizationId,
         ApplicationUser actor, CancellationToken ct)
     {
         try
@@ -155,8 +153,8 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                     // this branch did not run.
                     return 0;
                 }
-                created = await new JobTransferService(_db, _logger).CreateStandaloneAsync(
-                    organizationId, request, actor.Id, ct);
+                created = await CreateStandaloneTransferAsync(
+                    organizationId, request, actor.Id, templates, ct);
                 committedOwnTransaction = created.CommittedOwnTransaction;
                 return 0;
             }, ct);
@@ -211,61 +209,6 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
             return TransferWorkflowResult.Fail(
                 TransferWorkflowOutcome.SaveFailed,
                 "An error occurred while creating the transfer.");
-        }
-    }
-
-    /// <summary>
-    /// Confirm the arrival of an in-transit transfer: its lines move to the destination
-    /// and its status becomes Received.
-    /// </summary>
-    public async Task<(bool ok, int? statusCode, string message)> MarkArrivedAsync(
-        int transferId,
-        int organizationId,
-        CancellationToken ct)
-    {
-        try
-        {
-            // The nullable cast makes a missing row come back as null rather than the enum's
-            // default value, so it can be told apart from a real status.
-            var status = await _db.LocationTransferLogs
-                .Where(t => t.Id == transferId && t.OrganizationId == organizationId)
-                .Select(t => (TransferStatus?)t.Status)
-                .FirstOrDefaultAsync(ct);
-            if (status == null)
-                return (false, 404, "Transfer not found.");
-            if (status.Value != TransferStatus.InTransit)
-                return (false, 409, "Only an in-transit transfer can be marked arrived.");
-
-            // A high-value transfer awaiting approval cannot be received.
-            var approvalStatus = await _db.LocationTransferLogs
-                .Where(t => t.Id == transferId && t.OrganizationId == organizationId)
-                .Select(t => (ApprovalStatus?)t.ApprovalStatus)
-                .FirstOrDefaultAsync(ct);
-            // Only Pending blocks arrival. A null approval status, or any other value, lets the
-            // move go ahead.
-            if (approvalStatus == ApprovalStatus.Pending)
-                return (false, 409, "Transfer must be approved before it can be marked arrived.");
-
-            // The from-status passed here matches the InTransit check above. Any outcome other
-            // than Moved returns the move's own status code and message.
-            var move = await _jobTransfers.MoveStockAsync(
-                transferId, organizationId, TransferStatus.InTransit, TransferStatus.Received);
-            if (move.Outcome != JobTransferService.MoveOutcome.Moved)
-                return (false, move.StatusCode, move.Message ?? "Unable to mark arrived.");
-
-            // When ClaimReconciler.FailureMessage is set, it replaces the success text, but the
-            // result still reports ok with no status code.
-            return (true, null, ClaimReconciler.FailureMessage
-                ?? "Transfer marked as received. Lines moved to destination and stock claims pointed there.");
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error marking transfer {TransferId} arrived", transferId);
-            return (false, 500, "Error marking transfer as received");
         }
     }
 }

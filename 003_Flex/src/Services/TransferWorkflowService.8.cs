@@ -36,7 +36,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                 // Only a Pending waypoint qualifies. When a waypoint is being skipped, the target
                 // must also come strictly after it in WaypointOrder, so the skipped stop itself
                 // and earlier stops are refused.
-                if (w is null || w.Status != TransferWaypointStatus.Pending
+                if (w is null || w.Status != WaypointStatus.Pending
                     || (skipping is not null && (w.Id == skipping.Id || w.WaypointOrder <= skipping.WaypointOrder)))
                     return ("", 0, TransferWorkflowResult.Invalid("destinationId",
                         skipping is null
@@ -55,7 +55,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                 // The location must be Active and belong to the caller's organisation.
                 var exists = await _db.Locations.AnyAsync(
                     l => l.Id == target.DestinationId && l.OrganizationId == organizationId
-                    && (int)l.Status == (int)LocationStatuses.Active, ct);
+                    && l.Status == LocationStatus.Active, ct);
                 return exists
                     ? ("location", target.DestinationId.Value, null)
                     : ("", 0, TransferWorkflowResult.Invalid("destinationId",
@@ -70,7 +70,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
 
     // ─── Standalone-transfer lookup ─────────────────────────────────────────────
 
-    public async Task<(StandaloneState? State, TransferWorkflowResult? Failure)> LoadStandaloneTransferAsync(
+    private async Task<(StandaloneState? State, TransferWorkflowResult? Failure)> LoadStandaloneTransferAsync(
         int transferId, int organizationId, bool pendingOnly, CancellationToken ct)
     {
         var row = await _db.LocationTransferLogs
@@ -85,7 +85,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         // A transfer in another organisation is reported the same as a missing one, with no
         // transfer id.
         if (row is null)
-            return (null, TransferWorkflowResult.Fail(TransferWorkflowOutcome.NotFound,
+            return (null, TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound,
                 TransferNotFoundMessage, null));
         // Either the flag or the id marks a job or sales-order link, so both are checked.
         if (row.IsJobTransfer || row.JobId is not null || row.IsSalesOrderTransfer || row.SalesOrderId is not null)

@@ -89,171 +89,6 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     }
 
     /// <inheritdoc/>
-    /// <remarks>
-    /// Mirrors <c>JobsController.CancelTransfer</c> for a job-bound, non-completed transfer:
-    /// <see cref="IJobTransferService.ReverseTransferAsync"/> releases any approval-held stock and
-    /// reverses applied legs; for an <c>InProgress</c> transfer notified-but-unstarted, units
-    /// flagged <c>Sent/Authorized</c> are returned to <c>Available</c>.
-    /// For a <c>Draft</c> transfer, units flagged <c>Sent/Authorized</c> are reversed directly (the
-    /// <c>PreSubmitAudited</c> case, which <c>ReverseTransferAsync</c> does not cover). Then the
-    /// transfer is marked cancelled. Sales-order transfers cancel from the sales order instead.
-    /// </remarks>
-    public async Task<TransferWorkflowResult> CancelAsync(
-        int transferId, int organizationId, ApplicationUser actor, string? auditNote = null, CancellationToken ct = default)
-    {
-        auditNote ??= $"App: transfer #{transferId} cancelled";
-
-        // The lookup is scoped to the organisation, so another organisation's transfer id answers
-        // as not found, the same as a missing one.
-        var transfer = await _db.LocationTransferLogs
-            .SingleOrDefaultAsync(t => t.Id == transferId && t.OrganizationId == organizationId, ct);
-        if (transfer == null)
-        {
-            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
-        }
-
-        // Only job_to_job transfers cancel here; every other type is refused with the sales-order
-        // message, whatever its actual type.
-        if (transfer.TransferType != "job_to_job")
-        {
-            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.NotJobTransfer, NotJobTransferMessage, transferId);
-        }
-
-        // Completed is checked before the Draft branch so a completed transfer never reaches the
-        // reversal or the leg-exchange path.
-        if (transfer.Status == TransferStatus.Completed)
-        {
-            return TransferWorkflowResult.Fail(
-                TransferWorkflowOutcome.Rejected,
-                "This transfer has already been completed; cancel it from the job instead.",
-                transferId);
-        }
-
-        // Only Draft and Completed are separated out, so every other status takes the else branch,
-        // InProgress included. An InProgress transfer is therefore reversed there before the
-        // authorised-unit release further down. A Draft never calls ReverseTransferAsync, and a
-        // Draft that was not pre-submit audited goes straight to the cancellation marker with
-        // nothing reversed.
-        if (transfer.Status == TransferStatus.Draft)
-        {
-            // A Draft transfer can carry units already moved to Sent/Authorized by a
-            // "Transfer now" audit or the pre-submit full-depart commit. Reverse those directly so
-            // no limbo units are left after cancelling.
-            if (IStockTransferService.PreSubmitAudited(transfer))
-            {
-                // The rows are read only as values for the leg exchange, so they are not tracked.
-                // The includes supply the template mode, the waypoint type and the asset details
-                // the call needs.
-                var limboItems = await _db.LocationTransferItems
-                    .Include(ti => ti.ItemTemplate)
-                    .Include(ti => ti.DestinationWaypoint)
-                    .Include(ti => ti.Item)
-                    .Where(ti => ti.LocationTransferLogId == transferId && ti.OrganizationId == organizationId)
-                    .AsNoTracking()
-                    .ToListAsync(ct);
-                // KeepAway ids are loaded once for the whole organisation and turned into a set.
-                // This way each line's leg exchange checks membership without another query.
-                var keepAwayIds = await _db.Items
-                    .Where(i => i.OrganizationId == organizationId && i.KeepAway)
-                    .Select(i => i.Id)
-                    .ToListAsync(ct);
-                var keepAway = keepAwayIds.ToHashSet();
-                foreach (var item in limboItems)
-                {
-                    // A line with no positive quantity still reverses one unit, so a limbo unit is
-                    // never skipped. For example, QuantityNeeded 0 or -2 gives 1, and 3 gives 3.
-                    int qty = item.QuantityNeeded > 0 ? item.QuantityNeeded : 1;
-                    // Every explicit destination is null because this reverses units back rather
-                    // than delivering them onward. Delivery counts as arrived when the line has no
-                    // waypoint or its waypoint is the Destination stop. The timestamp is taken per
-                    // line, so lines reversed in one call can differ slightly.
-                    await _jobWorkflow.ApplyLegExchangeAsync(
-                        qty,
-                        sourceTransfer: transfer,
-                        locationTransferLogId: transferId,
-                        deliverToJobSiteId: item.DeliverToJobSiteId,
-                        fallbackSalesOrderId: item.SalesOrderId,
-                        destinationType: item.DestinationType,
-                        now: System.DateTime.UtcNow,
-                        destLocationId: null,
-                        destBuildingId: null,
-                        destUnitId: null,
-                        destRoomId: null,
-                        treeDestLocationId: null,
-                        waypointId: null,
-                        arrivalWaypointId: null,
-                        arriveDelivery: item.DestinationWaypoint == null
-                            || item.DestinationWaypoint.WaypointType == WaypointType.Destination,
-                        legPhase: item.LegPhase,
-                        ct: ct,
-                        itemTemplateMode: item.ItemTemplate?.InventoryMode,
-                        itemTemplateId: item.ItemTemplateId,
-                        itemAssetReference: item.Item?.AssetReference,
-                        itemSerialNumber: item.Item?.SerialNumber,
-                        deliveryRequestedAt: item.DeliveryRequestedAt,
-                        deliveryRequestedByUserName: item.DeliveryRequestedByUserName,
-                        orgId: organizationId,
-                        keepAwayItemIds: keepAway,
-                        authorised: IStockTransferService.CancellationMarkerOnLeg(transfer));
-                }
-            }
-        }
-        else
-        {
-            // Pending / Rejected — release approval-held stock and reverse any applied
-            // transfer only when the creation-time approval policy enabled it.
-            var result = await _jobTransfers.ReverseTransferAsync(
-                transferId, organizationId, actor.Id, actor.UserName, auditNote, ct);
-            // Returning here skips the marker and MarkCancelledAsync, so a failed reversal leaves
-            // the transfer in its current status rather than half-cancelled.
-            if (!result.IsSuccess)
-            {
-                return TransferWorkflowResult.Fail(
-                    TransferWorkflowOutcome.Rejected,
-                    result.Message ?? "The transfer could not be reversed.",
-                    transferId);
-            }
-        }
-
-        // An audit note that equals the actor's user name carries no extra information, so no
-        // annotation is stored. For example, actor "sam" with note "sam" gives null, while the
-        // default "App: transfer #7 cancelled" is kept.
-        var annotation = auditNote == actor.UserName ? null : auditNote;
-        // Only Draft and InProgress transfers get the cancellation marker; Pending and Rejected
-        // transfers are cancelled without it.
-        if (transfer.Status == TransferStatus.Draft || transfer.Status == TransferStatus.InProgress)
-        {
-            await _stockTransfers.SetCancellationMarkerAsync(transferId, organizationId, actor, annotation);
-
-            // An InProgress transfer notified drivers but was never started (no
-            // LegExchange applied). ReverseTransferAsync above released any approval hold; release
-            // only authorised qty per destination, never KeepAway, via the return-jump path.
-            if (transfer.Status == TransferStatus.InProgress && IStockTransferService.PreRelease(transfer))
-            {
-                var sentItems = await _db.LocationTransferItems
-                    .Where(ti => ti.LocationTransferLogId == transferId && ti.OrganizationId == organizationId)
-                    .AsNoTracking()
-                    .ToListAsync(ct);
-                // With no lines, the KeepAway query and the release call are both skipped.
-                if (sentItems.Count > 0)
-                {
-                    var keepAwayIds = await _db.Items
-                        .Where(i => i.OrganizationId == organizationId && i.KeepAway)
-                        .Select(i => i.Id)
-                        .ToListAsync(ct);
-                    await _stockTransfers.ReleaseAuthorizedUnitsAsync(transfer, sentItems, keepAwayIds.ToHashSet(), organizationId);
-                }
-            }
-        }
-
-        // Every path that reaches this point is cancelled: a Draft with or without reversed units,
-        // and a non-Draft whose reversal succeeded.
-        await _stockTransfers.MarkCancelledAsync(transferId, organizationId, actor);
-
-        return TransferWorkflowResult.Ok(transferId);
-    }
-
-    /// <inheritdoc/>
     public async Task<TransferWorkflowResult> ApproveAsync(
         int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default)
     {
@@ -261,7 +96,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         {
             // Exists false means no transfer in this organisation. Exists with a null id means the
             // transfer has no pending approval, and the accompanying reason becomes the message.
-            var (exists, approvalId, reason) = await PendingApprovalIdAsync(transferId, organizationId, ct);
+            var (exists, approvalId, reason) = await GetDecidableApprovalAsync(transferId, organizationId, ct);
             if (!exists)
             {
                 return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
@@ -315,7 +150,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
     {
         try
         {
-            var (exists, approvalId, pendingReason) = await PendingApprovalIdAsync(transferId, organizationId, ct);
+            var (exists, approvalId, pendingReason) = await GetDecidableApprovalAsync(transferId, organizationId, ct);
             if (!exists)
             {
                 return TransferWorkflowResult.Fail(TransferWorkflowOutcome.TransferNotFound, TransferNotFoundMessage);
@@ -361,212 +196,12 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         }
     }
 
-    /// <inheritdoc/>
-    /// <remarks>
-    /// Mirrors <c>JobsController.CreateTransfer</c>: transfer policy first, then the model
-    /// checks (<c>EnforceQuantityCap</c>, then destination completeness), then line resolution,
-    /// then <see cref="IJobTransferService.CreateStandaloneTransferAsync"/> — the exact service
-    /// entry point the MVC action uses.
-    ///
-    /// <paramref name="actor"/> supplies <see cref="ApplicationUser.Id"/> /
-    /// <see cref="ApplicationUser.UserName"/> for the audit trail.
-    /// </remarks>
-    public async Task<TransferWorkflowResult> CreateStandaloneAsync(
-        StandaloneTransferRequest request, int organizationId, ApplicationUser actor, CancellationToken ct = default)
-    {
-        // The destination model needs the parsed type before anything else, mirroring the MVC
-        // action (which switches on DestinationType and throws on an unknown one).
-        if (!StandaloneTransferDestinationModel.TryParseType(
-                request.DestinationType, out var requestedDestinationType, out var parseError))
-        {
-            // Parsing comes first, so an unknown destination type is answered before any database
-            // query.
-            return TransferWorkflowResult.Invalid("destinationType", parseError ?? "Unsupported destination type.");
-        }
-
-        // Transfer policy first — the MVC action's org lookup.
-        var organization = await _db.Organizations
-            .Where(o => o.Id == organizationId)
-            .Select(o => new { o.InventoryMode })
-            .FirstOrDefaultAsync(ct);
-        // A missing organisation row passes null to the normaliser, and the policy then follows
-        // whatever mode that yields.
-        var mode = CsvImportService.NormaliseInventoryMode(organization?.InventoryMode);
-        // Counter-sales is refused before the type check, so its own message wins over the list of
-        // allowed types.
-        if (mode == InventoryTracking.CounterSales)
-        {
-            return TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, CounterSalesModeMessage);
-        }
-
-        var allowedDestinations = Organization.GetTransferTypesFor(mode);
-        // The raw request value is matched against the mode's allowed list; labels are used only
-        // to build the message.
-        if (!allowedDestinations.Contains(request.DestinationType))
-        {
-            var allowed = string.Join(", ", allowedDestinations.Select(InventoryTracking.DestinationTypeLabel));
-            return TransferWorkflowResult.Fail(
-                TransferWorkflowOutcome.Refused,
-                $"Transfers of type '{InventoryTracking.DestinationTypeLabel(request.DestinationType)}' are not allowed in {mode} inventory mode. " +
-                $"Allowed transfer types: {allowed}.");
-        }
-
-        // A non-array value answers 415 here. Null / absent means no lines: the scanned value
-        // is resolved instead.
-        StandaloneTransferLine[] lines;
-        if (request.Lines == null)
-        {
-            lines = [];
-        }
-        else if (request.Lines is StandaloneTransferLine[] asLines)
-        {
-            lines = asLines;
-        }
-        else
-        {
-            return TransferWorkflowResult.Unsupported(
-                "Lines must be an array of line objects (each with a quantity and a job or item).");
-        }
-
-        // The MVC action's EnforceQuantityCap, in its exact order.
-        var (lineBad, headerBad) = StandaloneTransferValidator.EnforceQuantityCap(lines, request.Quantity, MaxLineQuantity);
-        if (lineBad != null)
-        {
-            return TransferWorkflowResult.Invalid(
-                nameof(StandaloneTransferRequest.Lines),
-                $"line {lineBad.Value + 1}: quantity must be between 1 and {MaxLineQuantity}.");
-        }
-
-        // The header quantity is reported only when every line passed, matching the cap's order.
-        if (headerBad)
-        {
-            return TransferWorkflowResult.Invalid(nameof(StandaloneTransferRequest.Quantity), $"quantity must be between 1 and {MaxLineQuantity}.");
-        }
-
-        // The destination model, after the quantity cap and before line resolution.
-        var model = new StandaloneTransferDestinationModel(
-            request.DestinationType,
-            request.LocationId, request.BuildingId, request.UnitId, request.RoomId,
-            request.JobSiteId, request.SalesOrderId);
-        var (destBad, destMessage) = StandaloneTransferValidator.EnforceDestinationCompleteness(model);
-        if (destBad)
-        {
-            // destBad is taken to come with a message, so the message is used without a fallback.
-            return TransferWorkflowResult.Invalid(nameof(StandaloneTransferRequest.DestinationType), destMessage!);
-        }
-
-        // Every named line, then the scanned value. The scanned value participates whenever the
-        // reference is present, whether it resolves alone or alongside named lines.
-        var candidates = new List<StandaloneTransferLine>(lines);
-        JobListSearch? unresolvedScan = null;
-        if (!string.IsNullOrWhiteSpace(request.AssetReference))
-        {
-            var scan = await JobAccessAsync(request.AssetReference, organizationId, ct);
-            if (scan == null)
-            {
-                // An unresolved scan keeps its search for suggestions. It only decides the answer
-                // when no named lines exist, and otherwise the named lines proceed alone.
-                unresolvedScan = StandaloneTransferValidator.TryCreateAssetReferenceSearch(request.AssetReference.Trim());
-            }
-            else if (scan.Id > 0)
-            {
-                candidates.Add(new StandaloneTransferLine { Quantity = request.Quantity ?? 1, JobId = scan.Id });
-            }
-        }
-
-        // With no candidates, an unresolved scan answers with its suggestions; otherwise the
-        // request names nothing to move.
-        if (candidates.Count == 0)
-        {
-            if (unresolvedScan != null)
-            {
-                return TransferWorkflowResult.Ambiguous(
-                    $"No exact job matched \"{unresolvedScan.Term}\"; choose one recent candidate, or transfer an item or JobCode instead.",
-                    unresolvedScan.Suggestions);
-            }
-
-            return TransferWorkflowResult.Invalid(null, "Either an asset reference or at least one line are required.");
-        }
-
-        // The plan's header quantity defaults to 0, unlike the scanned line's default of 1, and
-        // each single id becomes a one-element list or null.
-        var plan = new StandaloneTransferResolver.TransferLinePlan(
-            Quantity: request.Quantity ?? 0,
-            Assets: request.Asset != null ? [request.Asset] : null,
-            Jobs: request.JobId is int jobId ? [jobId] : null,
-            Items: request.ItemId is int itemId ? [itemId] : null,
-            ItemTemplateIds: request.ItemTemplateId is int templateId ? [templateId] : null,
-            HasExplicitTarget: request.HasAssetReference,
-            HasSalesOrder: request.HasSalesOrderReference,
-            Lines: candidates);
-
-        // The resolver is disposed when the method returns, after the creation call below.
-        using var resolver = new StandaloneTransferResolver(_db);
-        var resolved = await resolver.ResolveAsync(plan, organizationId, ct);
-        if (resolved.Ambiguous != null)
-        {
-            return TransferWorkflowResult.Ambiguous(resolved.Ambiguous.Message, resolved.Ambiguous.Suggestions);
-        }
-
-        // Anything other than a resolved job answers Ambiguous. "Multiple results found" appears
-        // only when a reference was scanned and did not resolve to one job, and otherwise the
-        // answer is "Item not found".
-        if (resolved.Selected is not StandaloneTransferResolver.ResolvedJob job)
-        {
-            var scanned = request.AssetReference?.Trim();
-            var scanHadMatches = !string.IsNullOrEmpty(scanned) && unresolvedScan != null;
-            return TransferWorkflowResult.Ambiguous(
-                scanHadMatches ? "Multiple results found" : "Item not found");
-        }
-
-        var creationOptions = StandaloneTransferMappings.BindingOptions();
-
-        JobTransferResult serviceResult;
-        try
-        {
-            serviceResult = await _jobTransfers.CreateStandaloneTransferAsync(
-                job.Id, job.OrganizationId, actor.Id, actor.UserName, resolved.ToCreationArguments(creationOptions), ct);
-        }
-        catch (Exception ex)
-        {
-            // Every exception from the creation call is logged with the job id and answered as
-            // Error, without the exception text.
-            _logger.LogError(ex, "Standalone transfer failed for job {JobId}", job.Id);
-            return TransferWorkflowResult.Fail(
-                TransferWorkflowOutcome.Error, "The transfer could not be recorded.");
-        }
-
-        if (serviceResult.IsSuccess)
-        {
-            return TransferWorkflowResult.Ok(job.Id, serviceResult.Message);
-        }
-
-        // Missing or invalid line data maps to Invalid, an empty or ambiguous selection maps to
-        // Rejected, and any other outcome maps to Refused.
-        return serviceResult.Outcome switch
-        {
-            JobTransferOutcome.JobNotFound => TransferWorkflowResult.Fail(TransferWorkflowOutcome.JobNotFound, JobNotFoundMessage),
-
-            JobTransferOutcome.StandaloneLineJobMissing or
-            JobTransferOutcome.AmountsMissing or
-            JobTransferOutcome.InvalidStandaloneQuantity or
-            JobTransferOutcome.UnsupportedDestination =>
-                TransferWorkflowResult.Invalid(null, serviceResult.Message ?? "The line could not be moved."),
-
-            JobTransferOutcome.EmptySelection or
-            JobTransferOutcome.AmbiguousTransferType =>
-                TransferWorkflowResult.Fail(TransferWorkflowOutcome.Rejected, serviceResult.Message ?? "The line could not be moved."),
-            _ =>
-                TransferWorkflowResult.Fail(TransferWorkflowOutcome.Refused, serviceResult.Message ?? "The transfer could not be recorded."),
-        };
-    }
-
     private async Task<TransferWorkflowResult> PendingLineGateAsync(
         int transferId, int lineId, int organizationId, CancellationToken ct)
     {
         // Line edits use the approved gate, so a transfer awaiting approval cannot have its lines
         // changed.
-        var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+        var (_, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: true, ct);
         if (error != null)
         {
             return error;
@@ -592,7 +227,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
         GuardedAsync(transferId, "picking", async () =>
         {
-            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            var (_, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: true, ct);
             if (error != null) { return error; }
 
             var result = await _stockTransfers.PickAllAsync(transferId, organizationId, actor);
@@ -616,35 +251,12 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         int transferId, int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
         GuardedAsync(transferId, "starting", async () =>
         {
-            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            var (_, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: true, ct);
             if (error != null) { return error; }
 
             var result = await _stockTransfers.MarkInTransitAsync(transferId, organizationId, actor);
             return result.Succeeded
                 ? TransferWorkflowResult.Ok(transferId, "Transfer is in transit.")
-                : FromStep(result, transferId);
-        });
-
-    /// <summary>
-    /// <c>JobsController.Depart</c> behind <see cref="StandaloneGateAsync"/>: failed lines are
-    /// no-stock dispositions.
-    /// </summary>
-    public Task<TransferWorkflowResult> CompleteAsync(
-        int transferId,
-        int organizationId,
-        ApplicationUser actor,
-        IReadOnlyList<TransferFailedLine>? failedLines = null,
-        CancellationToken ct = default) =>
-        GuardedAsync(transferId, "completing", async () =>
-        {
-            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
-            if (error != null) { return error; }
-
-            var result = await _stockTransfers.CompleteTransferAsync(
-                transferId, organizationId, actor, StandaloneTransferMappings.ToFailedLines(failedLines));
-
-            return result.Succeeded
-                ? TransferWorkflowResult.Ok(transferId, result.Message)
                 : FromStep(result, transferId);
         });
 
@@ -659,7 +271,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         {
             // Failing does not require approval; the in-transit status check below is the
             // precondition.
-            var (state, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: false, ct);
+            var (state, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: false, ct);
             if (error != null) { return error; }
 
             // State is non-null whenever the gate returned no error.
@@ -687,7 +299,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         GuardedAsync(transferId, "submitting", async () =>
         {
             // Submitting does not require approval, since submitting is what may request it.
-            var (state, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: false, ct);
+            var (state, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: false, ct);
             if (error != null) { return error; }
 
             if (state!.Status != TransferStatus.Draft)
@@ -810,7 +422,7 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
         CancellationToken ct = default) =>
         GuardedAsync(transferId, "scanning into", async () =>
         {
-            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
+            var (_, error) = await LoadStandaloneTransferAsync(transferId, organizationId, pendingOnly: true, ct);
             if (error != null) { return error; }
 
             if (string.IsNullOrWhiteSpace(barcode))
@@ -859,10 +471,10 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
             {
                 case TransferWaypointStep.Arrive:
                 case TransferWaypointStep.Depart:
-                    newStatus = step == TransferWaypointStep.Arrive ? WaypointStatus.Arrived : WaypointStatus.Completed;
+                    newStatus = step == TransferWaypointStep.Arrive ? WaypointStatus.Arrived : WaypointStatus.Departed;
                     // The transition is checked first so the refusal can name the required status.
                     // Arrive needs Pending and Depart needs Arrived, and Depart moves the waypoint
-                    // to Completed.
+                    // to Departed.
                     if (!StockTransferService.ValidateWaypointStatusTransition(waypoint!.Status, newStatus))
                     {
                         return TransferWorkflowResult.Fail(
@@ -939,8 +551,8 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                         $"{itemsBound} line(s) are still to be dropped off at this waypoint; give a destination to redirect them to.", transferId);
                 }
 
-                var (redirectType, redirectId, targetError) = await ResolveTargetAsync(
-                    transferId, organizationId, redirectTo, waypoint, ct);
+                var (redirectType, redirectId, targetError) = await ResolveDestinationRedirectAsync(
+                    organizationId, redirectTo, transferId, waypoint, ct);
                 if (targetError != null) { return targetError; }
 
                 // Every bound line goes to the one resolved target.
@@ -958,54 +570,4 @@ public sealed partial class TransferWorkflowService : ITransferWorkflowService
                 : FromStep(result, transferId);
         });
 
-    /// <inheritdoc/>
-    /// <remarks>
-    /// Redirects one still-pending line to a new destination by choice — the counterpart to the
-    /// redirection waypoint skipping causes.
-    /// </remarks>
-    public Task<TransferWorkflowResult> RedirectLineAsync(
-        int transferId, int lineId, TransferRedirectTarget target, string? reason,
-        int organizationId, ApplicationUser actor, CancellationToken ct = default) =>
-        GuardedAsync(transferId, "redirecting a line of", async () =>
-        {
-            var (_, error) = await StandaloneGateAsync(transferId, organizationId, needApproved: true, ct);
-            if (error != null) { return error; }
-
-            var line = await _db.LocationTransferItems.SingleOrDefaultAsync(
-                ti => ti.Id == lineId && ti.LocationTransferLogId == transferId, ct);
-            if (line == null)
-            {
-                return TransferWorkflowResult.Fail(
-                    TransferWorkflowOutcome.LineNotFound, LineNotFoundMessage, transferId);
-            }
-
-            // A delivered line cannot move; DroppedAt marks delivery.
-            if (line.DroppedAt != null)
-            {
-                return TransferWorkflowResult.Fail(
-                    TransferWorkflowOutcome.Rejected, $"Line {lineId} has already been delivered; it cannot be redirected.", transferId);
-            }
-
-            // No waypoint is passed, unlike the skip path, since a single-line redirect is not
-            // tied to a stop.
-            var (destType, destId, targetError) = await ResolveTargetAsync(
-                transferId, organizationId, target, null, ct);
-            if (targetError != null) { return targetError; }
-
-            // The reason is stored trimmed in brackets. For example, " late truck " becomes "[late
-            // truck]", and a blank reason stores no annotation.
-            string? annotation = string.IsNullOrWhiteSpace(reason) ? null : $"[{reason.Trim()}]";
-            // A redirection service is created for each call, over this request's context.
-            var service = await TransferRedirectionServiceFactory.CreateAsync(_db);
-            var result = await service.RedirectTransferItemAsync(
-                lineId, destType, destId, organizationId, annotation);
-
-            if (!result.Success)
-            {
-                return TransferWorkflowResult.Fail(
-                    TransferWorkflowOutcome.Rejected, result.Message ?? "The line could not be redirected.", transferId);
-            }
-
-            return TransferWorkflowResult.Ok(transferId, result.Message);
-        });
 }

@@ -29,4 +29,20 @@ namespace Flex.ViewModels.Api
         public string? LocationShortName { get; set; }
         public int ItemCount { get; set; }
     }
+
+    /// <summary>An item at a location, as the location item lookups list it.</summary>
+    public class ItemDto
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public string? Description { get; set; }
+        public int? CategoryId { get; set; }
+        public string? CategoryName { get; set; }
+        public int? LocationId { get; set; }
+        public string? LocationName { get; set; }
+        public string? LocationPath { get; set; }
+        public int? TemplateId { get; set; }
+        public string? TemplateName { get; set; }
+        public int Quantity { get; set; }
+    }
 }

@@ -21,4 +21,23 @@ namespace Flex.ViewModels.Api
         public int? DestinationLocationId { get; set; }
         public string? DestinationLocationName { get; set; }
     }
+
+    /// <summary>
+    /// A stock item matching a line of a transfer template's bundle or kit; Source names which
+    /// ("BundleTemplate" or "Kit") and SourceId its id.
+    /// </summary>
+    public class TemplateItemDto
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public string? Description { get; set; }
+        public int? CategoryId { get; set; }
+        public string? Category { get; set; }
+        public int? LocationId { get; set; }
+        public string? LocationPath { get; set; }
+        public int Quantity { get; set; }
+        public string? Source { get; set; }
+        public int? SourceId { get; set; }
+        public string? SourceName { get; set; }
+    }
 }

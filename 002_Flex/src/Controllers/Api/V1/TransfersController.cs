@@ -593,9 +593,9 @@ public sealed class TransfersController : ApiV1ControllerBase
         {
             case TransferWorkflowOutcome.Success:
                 // The id falls back to 0 when a successful result carries no id.
-                return Ok(new ApiOperationResponse(result.TransferId.GetValueOrDefault(), result.Message));
-            case TransferWorkflowOutcome.NotFound:
-                // Plain NotFound is worded as a missing job, not a missing transfer. Only return
+                return Ok(new ApiOperationResponse(result.TransferId.GetValueOrDefault(), result.Message, null));
+            case TransferWorkflowOutcome.JobNotFound:
+                // JobNotFound is worded as a missing job, not a missing transfer. Only return
                 // it where the job lookup is what failed.
                 return NotFoundProblem("The requested job does not exist.");
             case TransferWorkflowOutcome.TransferNotFound:
@@ -604,13 +604,13 @@ public sealed class TransfersController : ApiV1ControllerBase
                 return NotFoundProblem("The transfer has no line with that id.");
             case TransferWorkflowOutcome.WaypointNotFound:
                 return NotFoundProblem("The transfer has no waypoint with that id.");
-            case TransferWorkflowOutcome.Conflict:
-            case TransferWorkflowOutcome.NotPickable:
-            case TransferWorkflowOutcome.NotApproved:
-            case TransferWorkflowOutcome.ApprovalPending:
+            case TransferWorkflowOutcome.Rejected:
+            case TransferWorkflowOutcome.NotJobTransfer:
+            case TransferWorkflowOutcome.NotStandaloneTransfer:
+            case TransferWorkflowOutcome.NoPendingApproval:
                 return ConflictProblem(result.Message ?? "The transfer cannot be changed in its current state.");
-            case TransferWorkflowOutcome.BadRequest:
-                // A BadRequest that names a field is reported as a 422 on that field. One without
+            case TransferWorkflowOutcome.ValidationFailed:
+                // A ValidationFailed that names a field is reported as a 422 on that field. One without
                 // a field is reported as a 400 keyed to "reason", because the reject endpoint is
                 // where a reason is required.
                 return result.Field is not null
