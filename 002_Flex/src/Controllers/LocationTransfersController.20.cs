@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Flex.Models;
 using Flex.Services;
+using Flex.Services.Jobs;
 using Flex.ViewModels;
 
 namespace Flex.Controllers

@@ -1,3 +1,6 @@
+using Flex.Authorization;
+using Flex.Enums;
+using Flex.Hubs;
 using Flex.Models;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Authorization;

@@ -1,8 +1,13 @@
+using Flex.Core;
 using Flex.Data;
 using Flex.Helpers;
 using Flex.Models;
 using Flex.Services;
+using Flex.Services.ExportDomain;
+using Flex.Services.ImportDomain;
+using Flex.Services.ImportExport;
 using Flex.ViewModels;
+using Flex.ViewModels.Exports;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -12,8 +12,12 @@ using Microsoft.Extensions.Logging;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Flex.Areas.Identity.Data;
+using Flex.Core.Data;
+using Flex.Core.Repositories;
 using Flex.Models;
 using Flex.Extensions;
+using Flex.Configuration;
 
 namespace Flex.Controllers
 {
