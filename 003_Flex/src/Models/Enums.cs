@@ -679,7 +679,8 @@ public enum ShipmentStatus
     OutForDelivery = 4,
     Delivered = 5,
     Cancelled = 6,
-    Returned = 7
+    Returned = 7,
+    Processing = 8
 }
 
 public enum ShippingCostAllocationMethod
@@ -733,7 +734,8 @@ public enum TransactionType
     Deposit = 1, // For mobile billing - deposit upfront
     BalancePayment = 2, // For mobile billing - remaining balance
     PartialPayment = 3, // Customer-chosen amount
-    Refund = 4
+    Refund = 4,
+    Manual = 5 // Recorded from a Square webhook for a payment made outside Flex's own checkout
 }
 
 public enum TransferItemStatus
