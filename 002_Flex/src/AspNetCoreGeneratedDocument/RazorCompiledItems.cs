@@ -4,3 +4,5 @@ using Microsoft.AspNetCore.Razor.Hosting;
 
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Home_Index), "mvc.1.0.view", "/Views/Home/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(Flex.Views.Modules.ModulesIndexView), "mvc.1.0.view", "/Views/Modules/Index.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__CreateLocationModal), "mvc.1.0.view", "/Views/Shared/_CreateLocationModal.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__WaypointItemDistribution), "mvc.1.0.view", "/Views/Shared/_WaypointItemDistribution.cshtml")]

@@ -213,7 +213,7 @@ namespace Flex.Controllers
                         // only ever raised here, never lowered.
                         var allocated = await _context.LocationTransferItems
                             .Where(ti => ti.SalesOrderItemId == salesOrderItem.Id &&
-                                        ti.Transfer.Status != TransferStatus.Received &&
+                                        ti.Transfer.Status != TransferStatus.Completed &&
                                         ti.Transfer.Status != TransferStatus.Cancelled)
                             .SumAsync(ti => ti.Quantity);
 

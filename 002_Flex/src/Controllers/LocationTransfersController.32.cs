@@ -21,7 +21,7 @@ namespace Flex.Controllers
     {
         /// <summary>
         /// Changes a transfer's status and applies its effects. Cancelled or Failed frees items and
-        /// bundles and reverses sales order picks and job item reservations. Delivered returns
+        /// bundles and reverses sales order picks and job item reservations. Completed returns
         /// failed items, moves goods, credits job lines and may auto-start the job. All changes are
         /// saved in the single SaveChangesAsync call at the end, so nothing is written if an
         /// earlier step throws.
@@ -84,7 +84,7 @@ namespace Flex.Controllers
                         }
                         break;
 
-                    case TransferStatus.Delivered:
+                    case TransferStatus.Completed:
                         // For multi-stop: mark all waypoints that haven't been marked as failed as completed
                         // This handles the case where the user clicks "Mark Delivered" from the transfer list
                         // rather than clicking individual waypoint buttons
@@ -223,7 +223,7 @@ namespace Flex.Controllers
                 }
             }
 
-            if (newStatus == TransferStatus.Delivered)
+            if (newStatus == TransferStatus.Completed)
             {
                 // Set only on delivery. A cancel or failure leaves CompletedById unchanged.
                 transfer.CompletedById = user.Id;

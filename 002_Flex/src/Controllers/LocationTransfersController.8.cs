@@ -102,7 +102,7 @@ public partial class LocationTransfersController : Controller
                     .ToList();
             }
         }
-        else if (transfer.Status == TransferStatus.Delivered || 
+        else if (transfer.Status == TransferStatus.Completed || 
                  (transfer.Status == TransferStatus.Approved && !transfer.HasWaypoints))
         {
             // Either delivered or approved with no waypoints (direct transfer)

@@ -13,7 +13,7 @@ public class Location : ISyncable
     [Required]
     public string Name { get; set; }
 
-    public string Address { get; set; }
+    public string? Address { get; set; }
 
     // Hierarchy
     public int? ParentLocationId { get; set; }

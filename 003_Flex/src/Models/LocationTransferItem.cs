@@ -61,7 +61,7 @@ public class LocationTransferItem : ISyncable
     /// <summary>
     /// Notes about this specific item transfer
     /// </summary>
-    public string Notes { get; set; }
+    public string? Notes { get; set; }
 
     /// <summary>
     /// Quantity physically allocated from source at initiate. Null until initiate runs.

@@ -60,7 +60,7 @@ public class LocationTransferLog : ISyncable
     [Required]
     public DateTime TransferDate { get; set; }
 
-    public string Notes { get; set; }
+    public string? Notes { get; set; }
 
     public TransferStatus Status { get; set; }
     

@@ -211,7 +211,7 @@ namespace Flex.Services
                     && (i.ActiveTransferId == null
                         || !_context.LocationTransferLogs.Any(t =>
                             t.Id == i.ActiveTransferId
-                            && t.Status != TransferStatus.Delivered
+                            && t.Status != TransferStatus.Completed
                             && t.Status != TransferStatus.Received
                             && t.Status != TransferStatus.Cancelled))
                     && !_context.JobItems.Any(ji => ji.ActualItemId == (int?)i.Id)
