@@ -84,8 +84,11 @@ services.AddScoped<ApiActor>();
 services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
+services.AddFlexItemServices();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
+services.AddFlexCustomerServices();
+services.AddFlexLeadServices();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
