@@ -343,6 +343,35 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_job_transfer_takes_the_jobs_lines_from_warehouse_stock()
+    {
+        var s = await SeedAsync(drills: 3, ladders: 0);
+        var jobId = await QueryAsync(async db =>
+        {
+            var siteType = await db.LocationTypes.FirstAsync(t => t.OrganizationId == s.Org && t.IsJobSite);
+            var site = new Location { Name = "Site " + s.Tag, LocationTypeId = siteType.Id, OrganizationId = s.Org, Status = LocationStatus.Active };
+            var customer = new Customer { Name = "Customer " + s.Tag, OrganizationId = s.Org };
+            db.AddRange(site, customer);
+            await db.SaveChangesAsync();
+            var job = new Job { JobNumber = "J-" + s.Tag, JobType = "Installation", Status = JobStatus.Scheduled, CustomerId = customer.Id, OrganizationId = s.Org, JobSiteLocationId = site.Id };
+            job.Items.Add(new JobItem { ItemTemplateId = s.Drill, Quantity = 2, Status = JobItemStatus.Planned });
+            db.Jobs.Add(job);
+            await db.SaveChangesAsync();
+            return job.Id;
+        });
+        var api = await app.ApiClientAsync("ManageTransfers");
+        await WithoutCounterSalesAsync(s.Org, async () =>
+        {
+            var created = await ApiPost(api, $"/api/v1/jobs/{jobId}/transfer");
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            var line = (await Json(created)).GetProperty("lines")[0];
+            Assert.Equal(2, line.GetProperty("quantity").GetInt32());
+            Assert.Equal(HttpStatusCode.Conflict, (await ApiPost(api, $"/api/v1/jobs/{jobId}/transfer")).StatusCode);
+        });
+        Assert.Equal(JobItemStatus.Reserved, await QueryAsync(db => db.JobItems.Where(ji => ji.JobId == jobId).Select(ji => ji.Status).FirstAsync()));
+    }
+
+    [Fact]
     public async Task The_transfer_api_refuses_bad_requests()
     {
         var s = await SeedAsync(drills: 1, ladders: 0);
