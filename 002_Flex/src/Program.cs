@@ -9,6 +9,7 @@ using Flex.Data;
 using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
+using Flex.Services.Assistant;
 using Flex.Services.Automations;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -89,6 +90,32 @@ services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
+// The in-app assistant: with an API key, the Anthropic provider and the sync server's wallet; else the
+// code's own sandbox pair. Conversations and drafted changes are held in memory; every tool is registered.
+var assistantOptions = configuration.GetSection("Assistant").Get<AssistantOptions>() ?? new AssistantOptions();
+services.AddSingleton(assistantOptions);
+if (assistantOptions.IsConfigured)
+{
+    services.AddHttpClient<IAssistantProvider, ClaudeAssistantProvider>();
+    services.AddScoped<IAssistantBalanceClient, SyncApiAssistantBalanceClient>();
+}
+else
+{
+    services.AddSingleton<IAssistantProvider, SandboxAssistantProvider>();
+    services.AddSingleton<IAssistantBalanceClient, SandboxAssistantBalanceClient>();
+}
+services.AddSingleton<IAssistantConversationStore, InMemoryAssistantConversationStore>();
+services.AddSingleton<IAssistantPendingActionStore, InMemoryAssistantPendingActionStore>();
+foreach (var tool in typeof(Program).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && typeof(IAssistantTool).IsAssignableFrom(t)))
+    services.AddScoped(typeof(IAssistantTool), tool);
+services.AddScoped<AssistantConversationService>();
+services.AddScoped<AssistantChatService>();
+// User administration and the sync server's organization admin client; the sandbox host swaps in its local one.
+services.AddFlexUserAdminServices();
+services.AddFlexSandboxServices(configuration);
+services.AddScoped<ApiActor>();
+services.AddSingleton<HelpRenderer>();
+services.AddHostedService<AdminRemovalBackgroundService>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
@@ -99,6 +126,12 @@ services.AddMcpServer()
 services.AddHostedService<WebhookDeliveryService>();
 services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
 services.AddHostedService<ApiRequestLogRetentionService>();
+// Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
+// direct-write notifications (each stands down unless its mode is on).
+services.AddHostedService<SyncHostedService>();
+services.AddHostedService<OfflineTokenRefreshService>();
+services.AddHostedService<PendingAttachmentUploadService>();
+services.AddHostedService<DirectWriteNotifier>();
 
 // Every other interface the code resolves, with its one implementation.
 AddSingleImplementations(services, typeof(Program).Assembly);
@@ -121,6 +154,7 @@ app.UseAuthentication();
 app.UseApiKeyPrincipal();
 app.UseMiddleware<ApiRequestLogMiddleware>();
 app.UseAppDevicePrincipal();
+app.UseTwoFactorEnrollmentGate();
 app.UseBillingStatusGate();
 app.UseRateLimiter();
 app.UseFlexApiRateLimitHeaders();
