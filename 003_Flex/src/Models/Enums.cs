@@ -771,7 +771,11 @@ public enum TransferStatus
     PendingAtDestination = 10,
     Received = 11,
     Rejected = 12,
-    Delivered = 13
+    Delivered = 13,
+    // Receipt and picking states the transfer screens and edits still name
+    PartiallyReceived = 14,
+    ReceivedWithExceptions = 15,
+    Picking = 16
 }
 
 public enum TransferTemplateType
@@ -811,5 +815,6 @@ public enum WaypointStatus
     Arrived,
     Departed,
     Skipped,
-    Cancelled
+    Cancelled,
+    Failed = 5
 }
