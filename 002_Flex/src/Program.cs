@@ -10,6 +10,7 @@ using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
 using Flex.Services.Automations;
+using Flex.Services.ScheduledExport;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -88,14 +89,20 @@ services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
+services.AddFlexDataExportServices(configuration["ScheduledExport:StoragePath"]);
+services.AddSingleton(configuration.GetSection("ScheduledExport").Get<ScheduledExportOptions>() ?? new ScheduledExportOptions());
+services.AddScoped<IExportDestinationSender, EmailLinkExportSender>();
+services.AddScoped<IExportDestinationSender, S3ExportSender>();
+services.AddScoped<IExportDestinationSender, SftpExportSender>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
 
-// Background work: webhook deliveries, queued automations, log retention.
+// Background work: webhook deliveries, queued automations, log retention, scheduled exports.
 services.AddHostedService<WebhookDeliveryService>();
+services.AddHostedService<ScheduledExportBackgroundService>();
 services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
 services.AddHostedService<ApiRequestLogRetentionService>();
 

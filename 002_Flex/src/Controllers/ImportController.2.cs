@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Flex.Authorization;
 using Flex.Helpers;
 using Flex.Models;
 using Flex.Services;

@@ -348,7 +348,7 @@ namespace Flex.Controllers
 
             // Only completed jobs have a window to search. Other statuses are sent back to the
             // import list.
-            if (importJob.Status != ImportStatus.Completed && importJob.Status != ImportStatus.CompletedWithErrors)
+            if (importJob.Status != ImportStatus.Completed && importJob.Status != ImportStatus.PartiallyCompleted)
             {
                 TempData["ErrorMessage"] = "Results are only available for completed imports.";
                 return RedirectToAction(nameof(Index));

@@ -1,6 +1,5 @@
 using Flex.Data;
 using Flex.Helpers;
-using Flex.Interfaces.Services;
 using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels;
@@ -11,7 +10,6 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using System.IO.Compression;
-using AuditAction = Flex.Models.AuditAction;
 
 namespace Flex.Controllers
 {

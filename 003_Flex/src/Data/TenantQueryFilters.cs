@@ -166,6 +166,30 @@ internal static class TenantQueryFilters
     }
 
     /// <summary>
+    /// The same organization paths as <see cref="Apply"/>, fixed to one organization: each root entity type the tenant
+    /// filter scopes, with its predicate and a readable form of it. Exempt and underivable types are left out.
+    /// </summary>
+    public static Dictionary<IEntityType, (LambdaExpression, string)> ForOrganization(IEnumerable<IEntityType> entityTypes, int organizationId)
+    {
+        var builder = new Builder(Expression.Constant(organizationId, typeof(int?)));
+        var result = new Dictionary<IEntityType, (LambdaExpression, string)>();
+        foreach (var entityType in entityTypes)
+        {
+            if (entityType.BaseType is not null || entityType.IsOwned() || entityType.HasSharedClrType || IsExempt(entityType))
+            {
+                continue;
+            }
+            var predicate = builder.Derive(entityType);
+            if (predicate is not null)
+            {
+                var parameter = Expression.Parameter(entityType.ClrType, "e");
+                result[entityType] = (Expression.Lambda(predicate.Build(parameter), parameter), predicate.Describe("e").Replace("== t", "== org"));
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
     /// Identity role types and their generic forms, which share the IdentityRole namespace, are
     /// exempt along with the listed types.
     /// </summary>
