@@ -439,6 +439,9 @@ public partial class ImportController : Controller
                 }
             }
 
+            // UpdatePreview reads the mapping of the preview on screen from here.
+            TempData[$"ImportPreview_{importJob.Id}"] = JsonSerializer.Serialize(new { ImportJobId = importJob.Id, Mappings = columnMappings });
+
             // More than 50 duplicates switches the view to bulk duplicate handling.
             var model = new PreviewImportViewModel
             {

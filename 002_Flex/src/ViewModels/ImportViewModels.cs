@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Flex.Models;
 using Microsoft.AspNetCore.Mvc.Rendering;
 
@@ -85,10 +86,13 @@ namespace Flex.ViewModels
         public string? UnitSuffix { get; set; }
     }
 
+    /// <summary>Empty fields stay empty strings (not null): the duplicate checks compare them lower-cased.</summary>
     public class EditPresetViewModel
     {
         public int Id { get; set; }
+        [Required, DisplayFormat(ConvertEmptyStringToNull = false)]
         public string CsvColumnName { get; set; } = string.Empty;
+        [Required, DisplayFormat(ConvertEmptyStringToNull = false)]
         public string PropertyName { get; set; } = string.Empty;
         public string DataType { get; set; } = "Text";
     }

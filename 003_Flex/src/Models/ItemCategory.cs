@@ -21,7 +21,7 @@ namespace Flex.Models
         [StringLength(100)]
         public string Name { get; set; }
 
-        public string Description { get; set; }
+        public string? Description { get; set; }
 
         // Multi-tenant support
         public int OrganizationId { get; set; }
