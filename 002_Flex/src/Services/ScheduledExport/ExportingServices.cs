@@ -181,8 +181,9 @@ public sealed class S3ExportSender : IExportDestinationSender
             using var client = new AmazonS3Client(new BasicAWSCredentials(target.S3AccessKeyId, target.S3SecretAccessKey), config);
             using var transfer = new TransferUtility(client);
             // The caller owns the stream and disposes it, which deletes the temporary file.
-            // AutoCloseStream must therefore stay false.
-            await transfer.UploadAsync(new TransferUtilityUploadRequest { BucketName = target.S3Bucket, Key = key, InputStream = delivery.Content, AutoCloseStream = false, ContentType = "application/zip" }, ct);
+            // AutoCloseStream must therefore stay false. An S3-compatible endpoint (https only, checked above) gets the
+            // body unsigned and so unchunked: services without aws-chunked decoding would store the chunk headers too.
+            await transfer.UploadAsync(new TransferUtilityUploadRequest { BucketName = target.S3Bucket, Key = key, InputStream = delivery.Content, AutoCloseStream = false, ContentType = "application/zip", DisablePayloadSigning = !string.IsNullOrEmpty(target.S3EndpointUrl) }, ct);
         }
         catch (AmazonS3Exception ex)
         {

@@ -1,3 +1,4 @@
+#nullable disable
 using Flex.Models;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Rendering;
