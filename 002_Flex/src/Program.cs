@@ -12,6 +12,7 @@ using Flex.Services;
 using Flex.Services.Assistant;
 using Flex.Services.Automations;
 using Flex.Services.Payments;
+using Flex.Services.ScheduledExport;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -121,17 +122,22 @@ services.AddScoped<AssistantChatService>();
 // User administration and the sync server's organization admin client; the sandbox host swaps in its local one.
 services.AddFlexUserAdminServices();
 services.AddFlexSandboxServices(configuration);
-services.AddScoped<ApiActor>();
 services.AddSingleton<HelpRenderer>();
 services.AddHostedService<AdminRemovalBackgroundService>();
+services.AddFlexDataExportServices(configuration["ScheduledExport:StoragePath"]);
+services.AddSingleton(configuration.GetSection("ScheduledExport").Get<ScheduledExportOptions>() ?? new ScheduledExportOptions());
+services.AddScoped<IExportDestinationSender, EmailLinkExportSender>();
+services.AddScoped<IExportDestinationSender, S3ExportSender>();
+services.AddScoped<IExportDestinationSender, SftpExportSender>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
 
-// Background work: webhook deliveries, queued automations, log retention.
+// Background work: webhook deliveries, queued automations, log retention, scheduled exports.
 services.AddHostedService<WebhookDeliveryService>();
+services.AddHostedService<ScheduledExportBackgroundService>();
 services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
 services.AddHostedService<ApiRequestLogRetentionService>();
 // Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
