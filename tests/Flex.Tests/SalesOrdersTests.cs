@@ -13,9 +13,9 @@ namespace Flex.Tests;
 [Collection(nameof(AppCollection))]
 public class SalesOrdersTests(FlexApp app)
 {
-    private sealed record Stock(int Customer, int Warehouse, int Widget, int Gadget, string Tag);
+    private sealed record Stock(int Customer, int Warehouse, int Widget, int Gadget, string Tag, int Address);
 
-    /// <summary>A customer, a warehouse holding four units each of two catalogue items, all named apart.</summary>
+    /// <summary>A customer with a delivery address, a warehouse holding four units each of two catalogue items, all named apart.</summary>
     private async Task<Stock> SeedAsync()
     {
         using var scope = app.Services.CreateScope();
@@ -34,8 +34,10 @@ public class SalesOrdersTests(FlexApp app)
         foreach (var template in new[] { widget, gadget })
             for (var i = 0; i < 4; i++)
                 db.Items.Add(new Item { Name = template.Name, Description = "", OrganizationId = org, TemplateId = template.Id, LocationId = warehouse.Id });
+        var address = new CustomerAddress { CustomerId = customer.Id, Name = "Dock " + tag, Address = "1 Quay" };
+        db.Add(address);
         await db.SaveChangesAsync();
-        return new(customer.Id, warehouse.Id, widget.Id, gadget.Id, tag);
+        return new(customer.Id, warehouse.Id, widget.Id, gadget.Id, tag, address.Id);
     }
 
     private async Task<T> QueryAsync<T>(Func<ApplicationDbContext, Task<T>> query)
@@ -73,7 +75,7 @@ public class SalesOrdersTests(FlexApp app)
         var created = await FlexApp.PostFormAsync(client, "/SalesOrders/Create", "/SalesOrders/Create", new()
         {
             ["CustomerId"] = stock.Customer.ToString(), ["CustomerPONumber"] = "PO-" + stock.Tag, ["OrderDate"] = "2026-12-01",
-            ["PaymentTerms"] = "Net 30", ["TaxRate"] = "10",
+            ["PaymentTerms"] = "Net 30", ["TaxRate"] = "10", ["DeliveryAddressId"] = stock.Address.ToString(),
         });
         Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
         var id = int.Parse(created.Headers.Location!.OriginalString.Split('/').Last());
@@ -188,11 +190,13 @@ public class SalesOrdersTests(FlexApp app)
 
         var returnable = await JsonAsync(await client.GetAsync($"/SalesOrders/GetReturnableItems/{id}"));
         var unit = returnable.GetProperty("transfers")[0].GetProperty("items")[0].GetProperty("itemId").GetInt32();
-        var noReason = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = id, Items = new[] { new { ItemId = unit, Quantity = 1 } } });
+        var unknown = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = 987654, Reason = "Damaged", Items = new[] { new { ItemId = unit, Quantity = 1 } } });
         var one = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = id, Reason = "Damaged", Items = new[] { new { ItemId = unit, Quantity = 1 } } });
+        var again = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = id, Reason = "Damaged", Items = new[] { new { ItemId = unit, Quantity = 1 } } });
         var rest = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnAllItems", new { EntityId = id, Reason = "Not needed" });
 
-        Assert.False(noReason.GetProperty("success").GetBoolean());
+        Assert.False(unknown.GetProperty("success").GetBoolean());
+        Assert.Equal("These items have already been returned.", again.GetProperty("message").GetString());
         Assert.Equal(1, one.GetProperty("itemsReturned").GetInt32());
         Assert.Equal(1, rest.GetProperty("itemsReturned").GetInt32());
     }

@@ -57,4 +57,16 @@ public class InventoryStockService : IInventoryStockService
             g => g.GroupBy(r => r.PropertyName, StringComparer.OrdinalIgnoreCase)
                   .ToDictionary(p => p.Key, p => p.First().PropertyValue ?? string.Empty, StringComparer.OrdinalIgnoreCase));
     }
+
+    /// <summary>
+    /// True when an item's property differs from its template: a local property, one the template
+    /// lacks, or a value other than the template's. The "_baseline" marker is never a customization.
+    /// </summary>
+    public static bool IsCustomization(Models.ItemProperty property, IReadOnlyDictionary<string, string>? templateProps)
+    {
+        if (string.Equals(property.PropertyName, "_baseline", StringComparison.OrdinalIgnoreCase)) return false;
+        return property.IsLocalProperty || templateProps == null
+            || !templateProps.TryGetValue(property.PropertyName, out var templateValue)
+            || !string.Equals(templateValue, property.PropertyValue ?? string.Empty, StringComparison.Ordinal);
+    }
 }

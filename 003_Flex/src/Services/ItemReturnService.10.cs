@@ -77,7 +77,7 @@ public partial class ItemReturnService : IItemReturnService
                             li.Invoice != null
                             && li.Invoice.JobId == job.Id
                             && li.Invoice.Status != 0
-                            && li.Invoice.Status != 6)
+                            && li.Invoice.Status != InvoiceStatus.Cancelled)
                         .Select(li => new
                         {
                             li.ItemType,
@@ -118,10 +118,10 @@ public partial class ItemReturnService : IItemReturnService
                         // matched on JobItemId. A labor line is valued the same way as in
                         // LaborPrice so the two stay consistent.
                         var postSumLabor = labor
-                            .Where(l => undiscLines.Any(ud => ud.ItemType == InvoiceLineItemType.Labor && ud.LaborItemSyncId == l.LaborItemSyncId))
+                            .Where(l => undiscLines.Any(ud => ud.ItemType == InvoiceLineItemType.Labor && ud.LaborItemSyncId == l.SyncId))
                             .Sum(l => l.ActualHours > 0 ? l.ActualCustomerTotal : l.CustomerTotal);
                         var postSumCustom = charges
-                            .Where(c => undiscLines.Any(ud => ud.ItemType == InvoiceLineItemType.CustomCharge && ud.CustomChargeSyncId == c.CustomChargeSyncId))
+                            .Where(c => undiscLines.Any(ud => ud.ItemType == InvoiceLineItemType.Other && ud.CustomChargeSyncId == c.SyncId))
                             .Sum(c => c.EffectivePrice);
                         // This compares like with like: the current value of the matched children
                         // against what those same lines were invoiced at. Children with no

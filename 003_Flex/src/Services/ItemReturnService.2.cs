@@ -62,9 +62,8 @@ namespace Flex.Services
                         allItemIds,
                         request.EntityType);
 
-                    var returnedFromTransfer = await ProcessReturnForTransfer(
-                        transfer, items, allItemIds, request.OverrideLocationId,
-                        request.EntityId, request.EntityType);
+                    var returnedFromTransfer = await ReturnItemsToLocationAsync(
+                        allItemIds, request.OverrideLocationId, transfer, items);
                     totalReturned += returnedFromTransfer;
 
                     // Reverse the untracked half of the transfer too — a transfer
@@ -145,8 +144,8 @@ namespace Flex.Services
                 // reduced totals.
                 await RecalculateEntityTotalsAsync(request.EntityId, request.EntityType);
 
-                var (overpayment, custId, amtPaid) = await AdjustInvoiceLineItemsAsync(
-                    request.EntityId, request.EntityType, allDeductions, touchedInvoiceIds);
+                var (overpayment, custId, amtPaid) = await AdjustInvoicesAfterItemRemovalAsync(
+                    request.EntityType, request.EntityId, allDeductions, touchedInvoiceIds.ToList());
 
                 decimal credited = 0m;
                 // Amounts under half a cent are treated as rounding noise and are not credited.
@@ -241,9 +240,8 @@ namespace Flex.Services
                         .Where(i => allItemIds.Contains(i.Id) && i.OrganizationId == transfer.OrganizationId)
                         .ToListAsync();
 
-                    var returned = await ProcessReturnForTransfer(
-                        transfer, items, allItemIds, null,
-                        request.EntityId, request.EntityType);
+                    var returned = await ReturnItemsToLocationAsync(
+                        allItemIds, null, transfer, items);
 
                     totalReturned += returned;
 

@@ -286,7 +286,7 @@ public partial class ItemReturnService : IItemReturnService
             // Reserved quantity is reported for display only; it does not reduce the returnable
             // quantity.
             var reserved = ReservationLinesFor(ctx.Job, item.Id).Sum(x => x.Line.Quantity);
-            var unitPrice = await ComputeJobLineRefundUnitPriceAsync(item, ctx.Job.JobDiscountFactor);
+            var unitPrice = await ComputeLaborRefundAmountAsync(item, ctx.Job.JobDiscountFactor);
 
             var line = new ReturnableUndeliveredLine
             {

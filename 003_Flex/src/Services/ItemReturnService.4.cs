@@ -226,9 +226,9 @@ public partial class ItemReturnService : IItemReturnService
         // Jobs recalculate without tax and with payment applied, while sales orders include tax
         // and skip payment. Any entityType other than "Job" takes the order path.
         if (entityType == "Job")
-            await _jobService.RecalculateTotalsWithoutSave(entityId, includeTax: false, applyPayment: true);
+            await ItemSaveReturn(entityId, entityType);
         else
-            await _orderService.RecalculateTotalsWithoutSave(entityId, includeTax: true, applyPayment: false);
+            await ItemSaveReturn(entityId, entityType);
     }
 
     private static string BuildReturnMessage(int itemsReturned, int serviceRefunded, List<string> refundedNames, List<string> skippedService, decimal credited, string? baseMessage = null, int undeliveredReturned = 0)
@@ -387,140 +387,6 @@ public partial class ItemReturnService : IItemReturnService
         // A transfer with no items counts as fully returned, because All is true on an empty
         // sequence.
         return transfer.TransferItems.All(ti => ti.Status == TransferItemStatus.Returned);
-    }
-
-    #endregion
-
-    #region Service Line Refunds
-
-    /// <summary>
-    /// Builds the refundable sold-service lines ("Refund Services" section) from the actual
-    /// invoice lines, one entry per service line with its still-refundable amount.
-    /// </summary>
-    private async Task PopulateRefundableServiceLinesAsync(ReturnModalData data, int jobId, int organizationId)
-    {
-        // Every live sales invoice for the organization is loaded, and the entity match happens in
-        // memory below. AsNoTracking keeps these reads out of the change tracker.
-        var sales = await _context.Invoices
-            .Include(i => i.Lines)
-            .Where(i => i.OrganizationId == organizationId &&
-                        (i.Type == InvoiceType.Sales || i.Type == InvoiceType.SalesDirect) &&
-                        i.Status != InvoiceStatus.Cancelled &&
-                        !i.IsDeleted)
-            .AsNoTracking()
-            .ToListAsync();
-
-        if (data.EntityType == "Job")
-        {
-            foreach (var i in sales)
-            {
-                // Job invoices are matched by SalesOrderNumber against the entity number, not by
-                // SourceId.
-                if (i.SalesOrderNumber != data.EntityNumber) continue;
-                // Invoices already partly or fully refunded are still listed but never
-                // pre-checked.
-                var under = i.RefundStatus == InvoiceRefundStatus.RefundedFull ||
-                            i.RefundStatus == InvoiceRefundStatus.RefundedPartial;
-
-                foreach (var line in i.Lines.Where(l => l.LineClass == InvoiceLineClass.Service))
-                {
-                    // Only posted refunds count toward the amount already refunded. Lines on
-                    // non-posted refunds still look refundable, and one query runs per service
-                    // line.
-                    var already = await _context.InvoiceRefundLines
-                        .Where(rl => rl.SourceInvoiceLineId == line.Id && rl.RefundLine.Refund.Status == RefundStatus.Posted)
-                        .SumAsync(rl => (decimal?)rl.AmountExTax) ?? 0m;
-
-                    data.RefundableInvoiceLines.Add(new RefundableInvoiceLine
-                    {
-                        SourceInvoiceLineId = line.Id,
-                        SourceInvoiceId = i.Id,
-                        InvoiceNumber = i.Number,
-                        Description = line.Description,
-                        Quantity = line.Quantity,
-                        UnitPrice = line.UnitPrice,
-                        AmountExTax = line.AmountExTax,
-                        Refundable = line.AmountExTax - already,
-                        AlreadyRefunded = already,
-                        InvoiceUnderRefund = under,
-                        Checked = !under && (line.AmountExTax - already) > 0
-                    });
-                }
-            }
-            // A job never reaches the SalesOrder-family search below.
-            return;
-        }
-
-        // ── SalesOrder family ──
-        foreach (var i in sales)
-        {
-            // The jobId argument is compared with SourceId for both jobs and sales orders.
-            // SourceType is compared ignoring case, and a null SourceType never matches.
-            if (i.SourceId != jobId || i.SourceType?.ToLower() != "job") continue;
-            // Only orders, or job invoices flipped to the SalesOrder family
-            if (data.EntityType != "SalesOrder" && !(i.Lines?.Any(l => l.FlippedToSalesOrder) ?? false))
-                continue;
-
-            var under = i.RefundStatus == InvoiceRefundStatus.RefundedFull ||
-                        i.RefundStatus == InvoiceRefundStatus.RefundedPartial;
-
-            foreach (var line in i.Lines.Where(l => l.LineClass == InvoiceLineClass.Service))
-            {
-                var already = await _context.InvoiceRefundLines
-                    .Where(rl => rl.SourceInvoiceLineId == line.Id && rl.RefundLine.Refund.Status == RefundStatus.Posted)
-                    .SumAsync(rl => (decimal?)rl.AmountExTax) ?? 0m;
-
-                data.RefundableInvoiceLines.Add(new RefundableInvoiceLine
-                {
-                    SourceInvoiceLineId = line.Id,
-                    SourceInvoiceId = i.Id,
-                    InvoiceNumber = i.Number,
-                    Description = line.Description,
-                    Quantity = line.Quantity,
-                    UnitPrice = line.UnitPrice,
-                    AmountExTax = line.AmountExTax,
-                    Refundable = line.AmountExTax - already,
-                    AlreadyRefunded = already,
-                    InvoiceUnderRefund = under,
-                    Checked = !under && (line.AmountExTax - already) > 0
-                });
-            }
-        }
-
-        // Also pick up service lines invoiced directly against this order
-        if (data.EntityType == "SalesOrder")
-        {
-            foreach (var i in sales)
-            {
-                // This adds invoices whose source is the order itself. An invoice can't match both
-                // this loop and the job-sourced loop, since SourceType differs.
-                if (i.SourceId != jobId || i.SourceType?.ToLower() != "salesorder") continue;
-                var under = i.RefundStatus == InvoiceRefundStatus.RefundedFull ||
-                            i.RefundStatus == InvoiceRefundStatus.RefundedPartial;
-
-                foreach (var line in i.Lines.Where(l => l.LineClass == InvoiceLineClass.Service))
-                {
-                    var already = await _context.InvoiceRefundLines
-                        .Where(rl => rl.SourceInvoiceLineId == line.Id && rl.RefundLine.Refund.Status == RefundStatus.Posted)
-                        .SumAsync(rl => (decimal?)rl.AmountExTax) ?? 0m;
-
-                    data.RefundableInvoiceLines.Add(new RefundableInvoiceLine
-                    {
-                        SourceInvoiceLineId = line.Id,
-                        SourceInvoiceId = i.Id,
-                        InvoiceNumber = i.Number,
-                        Description = line.Description,
-                        Quantity = line.Quantity,
-                        UnitPrice = line.UnitPrice,
-                        AmountExTax = line.AmountExTax,
-                        Refundable = line.AmountExTax - already,
-                        AlreadyRefunded = already,
-                        InvoiceUnderRefund = under,
-                        Checked = !under && (line.AmountExTax - already) > 0
-                    });
-                }
-            }
-        }
     }
 
     #endregion

@@ -17,12 +17,12 @@ namespace Flex.Services
                 ? await _context.Invoices
                     .Include(i => i.LineItems)
                     .Include(i => i.Job)
-                    .Where(i => i.JobId == entityId && i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Voided)
+                    .Where(i => i.JobId == entityId && i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Cancelled)
                     .ToListAsync()
                 : await _context.Invoices
                     .Include(i => i.LineItems)
                     .Include(i => i.SalesOrder)
-                    .Where(i => i.SalesOrderId == entityId && i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Voided)
+                    .Where(i => i.SalesOrderId == entityId && i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Cancelled)
                     .ToListAsync();
 
             bool hasForceRecompute = forceRecomputeInvoiceIds != null && forceRecomputeInvoiceIds.Any();
@@ -224,7 +224,7 @@ namespace Flex.Services
                         // Cancelled invoices are included in the job totals. Only voided invoices
                         // are left out.
                         var jobInvoices = await _context.Invoices
-                            .Where(i => i.JobId == entityId && i.Status != InvoiceStatus.Voided)
+                            .Where(i => i.JobId == entityId && i.Status != InvoiceStatus.Cancelled)
                             .ToListAsync();
 
                         decimal jobTotal = jobInvoices.Sum(i => i.Total);
@@ -249,7 +249,7 @@ namespace Flex.Services
                     if (salesOrder != null)
                     {
                         var soInvoices = await _context.Invoices
-                            .Where(i => i.SalesOrderId == entityId && i.Status != InvoiceStatus.Voided)
+                            .Where(i => i.SalesOrderId == entityId && i.Status != InvoiceStatus.Cancelled)
                             .ToListAsync();
 
                         decimal soTotal = soInvoices.Sum(i => i.Total);

@@ -82,7 +82,7 @@ public partial class ItemReturnService : IItemReturnService
                             ji.Job.OrganizationId == organizationId);
                     if (jobItem != null)
                     {
-                        unitPrice = await ComputeJobLineRefundUnitPriceAsync(jobItem, jobDiscountFactor);
+                        unitPrice = await ComputeLaborRefundAmountAsync(jobItem, jobDiscountFactor);
                     }
                 }
                 else if (transferItem.SalesOrderItemId.HasValue)

@@ -133,7 +133,7 @@ public partial class ItemReturnService : IItemReturnService
             // quantity minus delivered units and units still moving.
             var preMove = jobItem.Quantity - requested;
             var lines = ReservationLinesFor(ctx.Job, jobItem.Id);
-            var reservation = lines.Sum(l => l.tli.Quantity);
+            var reservation = lines.Sum(l => l.Line.Quantity);
             // Clamped at zero, so a reservation that exceeds what the job still needs is released
             // in full. For example, with Quantity 10 and requested 3, preMove is 7. With 2
             // delivered and 1 moving, accounted is 4, so a reservation of 6 gives releaseTarget 2.
@@ -141,9 +141,9 @@ public partial class ItemReturnService : IItemReturnService
             var releaseTarget = Math.Max(0, reservation - accounted);
             var remaining = releaseTarget;
 
-            // First pass: only quantity on Loaded lines is reduced, in line order, until the
+            // First pass: only quantity on Pending (held) lines is reduced, in line order, until the
             // release target is used up.
-            foreach (var (transfer, tli) in lines.Where(l => l.tli.Status == TransferItemStatus.Loaded))
+            foreach (var (transfer, tli) in lines.Where(l => l.Line.Status == TransferItemStatus.Pending))
             {
                 if (remaining <= 0) break;
                 var reduce = Math.Min(remaining, tli.Quantity);
@@ -168,7 +168,7 @@ public partial class ItemReturnService : IItemReturnService
             // Release what is still left from the lines' tracked ids, last ids
             // first, and clear the transfer link on those items.
             foreach (var (transfer, tli) in lines
-                .Where(l => l.tli.Status == TransferItemStatus.Loaded))
+                .Where(l => l.Line.Status == TransferItemStatus.Pending))
             {
                 if (remaining <= 0) break;
 

@@ -49,11 +49,11 @@ public partial class ItemReturnService : IItemReturnService
             .Include(t => t.DestinationLocation)
             .ToListAsync();
 
-        var data = await BuildReturnModalData(completedTransfers, jobId, "Job", organizationId);
+        var data = await GetReturnModalDataAsync(jobId, organizationId, "Job", completedTransfers);
         // Only jobs gather undelivered and refundable service lines; the sales-order variant
         // returns transfer items alone.
         await PopulateUndeliveredLinesAsync(data, jobId, organizationId);
-        await PopulateRefundableServiceLinesAsync(data, jobId, organizationId);
+        await BuildRefundableGeneralServiceLines(data, jobId, organizationId);
         return data;
     }
 
@@ -73,7 +73,7 @@ public partial class ItemReturnService : IItemReturnService
             .Include(t => t.DestinationLocation)
             .ToListAsync();
 
-        return await BuildReturnModalData(completedTransfers, salesOrderId, "SalesOrder", organizationId);
+        return await GetReturnModalDataAsync(salesOrderId, organizationId, "SalesOrder", completedTransfers);
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ public partial class ItemReturnService : IItemReturnService
                 .ToListAsync();
 
             // Collect already-returned item IDs for the summary message
-            var alreadyReturned = items.Where(i => i.IsDeleted).Select(i => i.Id).ToHashSet();
+            var alreadyReturned = items.Where(i => !i.IsDeleted).Select(i => i.Id).ToHashSet();
             if (alreadyReturned.Any())
             {
                 _logger.LogWarning(
@@ -109,7 +109,7 @@ public partial class ItemReturnService : IItemReturnService
                 // Already-returned items are dropped from both the entity list and the ID list so
                 // later steps never restock or deduct them twice; the IDs stay in alreadyReturned
                 // only to pick the failure message.
-                items = items.Where(i => !i.IsDeleted).ToList();
+                items = items.Where(i => i.IsDeleted).ToList();
                 itemIdsToReturn = itemIdsToReturn.Where(id => !alreadyReturned.Contains(id)).ToList();
             }
 
@@ -168,13 +168,11 @@ public partial class ItemReturnService : IItemReturnService
 
             foreach (var transfer in transferLogs)
             {
-                var returnedCount = await ProcessReturnForTransfer(
-                    transfer,
-                    items,
+                var returnedCount = await ReturnItemsToLocationAsync(
                     itemIdsToReturn,
                     request.OverrideLocationId,
-                    request.EntityId,
-                    request.EntityType);
+                    transfer,
+                    items);
 
                 totalReturned += returnedCount;
                 // Every loaded transfer is recorded even when nothing on it was returned, so the
@@ -281,8 +279,8 @@ public partial class ItemReturnService : IItemReturnService
             await RecalculateEntityTotalsAsync(request.EntityId, request.EntityType);
 
             // Anything already collected beyond the new total is issued as store credit.
-            var (overpayment, custId, amtPaid) = await AdjustInvoiceLineItemsAsync(
-                request.EntityId, request.EntityType, deductionMap, touchedInvoiceIds);
+            var (overpayment, custId, amtPaid) = await AdjustInvoicesAfterItemRemovalAsync(
+                request.EntityType, request.EntityId, deductionMap, touchedInvoiceIds.ToList());
             decimal credited = 0m;
             // The 0.005 threshold ignores sub-cent rounding residue, so an overpayment of 0.004
             // issues no credit; with no customer on the entity no credit is issued and the whole
@@ -319,7 +317,7 @@ public partial class ItemReturnService : IItemReturnService
             {
                 Success = true,
                 Message = BuildReturnMessage(totalReturned, serviceRefunded, refundedNames,
-                    skippedService, credited, customProcessedMessage: null,
+                    skippedService, credited, baseMessage: null,
                     undeliveredReturned: undeliveredReturned),
                 ItemsReturned = totalReturned,
                 TransfersCancelled = transfersCancelled,
@@ -390,10 +388,9 @@ public partial class ItemReturnService : IItemReturnService
             var deductionMap = BuildItemToSourceItemMap(
                 transfer.TransferItems.ToList(), allItemIds, entityType);
 
-            // Process all tracked items through ProcessReturnForTransfer
-            var returnedCount = await ProcessReturnForTransfer(
-                transfer, items, allItemIds, overrideLocationId,
-                transfer.JobId ?? transfer.SalesOrderId ?? 0, entityType);
+            // Process all tracked items through ReturnItemsToLocationAsync
+            var returnedCount = await ReturnItemsToLocationAsync(
+                allItemIds, overrideLocationId, transfer, items);
 
             // Also return any untracked lines on the transfer.
             returnedCount += await ReturnAllUntrackedOnTransferAsync(transfer, entityType, deductionMap);
@@ -419,8 +416,8 @@ public partial class ItemReturnService : IItemReturnService
 
             await RecalculateEntityTotalsAsync(entityId, entityType);
 
-            var (overpayment, custId, amtPaid) = await AdjustInvoiceLineItemsAsync(
-                entityId, entityType, deductionMap, null);
+            var (overpayment, custId, amtPaid) = await AdjustInvoicesAfterItemRemovalAsync(
+                entityType, entityId, deductionMap, null);
             decimal credited = 0m;
             if (overpayment > 0.005m && custId.HasValue)
             {
@@ -437,7 +434,7 @@ public partial class ItemReturnService : IItemReturnService
                 Success = true,
                 Message = BuildReturnMessage(returnedCount, 0,
                     new List<string>(), new List<string>(),
-                    credited, customProcessedMessage: $"Successfully returned {returnedCount} item(s) and cancelled the transfer.",
+                    credited, baseMessage: $"Successfully returned {returnedCount} item(s) and cancelled the transfer.",
                     undeliveredReturned: 0),
                 ItemsReturned = returnedCount,
                 TransfersCancelled = 1,

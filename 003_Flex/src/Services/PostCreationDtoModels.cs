@@ -185,6 +185,9 @@ namespace Flex.Services
         public string? UniqueProperties { get; set; } // JSON or display string
         public decimal UnitPrice { get; set; }
         public decimal DiscountPercent { get; set; }
+        public string? ItemSerialNumber { get; set; }
+        public string? TransferItemLogMatchId { get; set; }
+        public string? UniqueValue { get; set; }
     }
 
     /// <summary>
@@ -226,6 +229,9 @@ namespace Flex.Services
         /// rows (both false).</summary>
         public bool IsUndelivered { get; set; }
         public int UndeliveredQuantity { get; set; }
+        public List<string> SerialNumbers { get; set; } = new();
+        public string? TransferItemLogMatchId { get; set; }
+        public string? UniqueValue { get; set; }
     }
 
     /// <summary>
