@@ -53,6 +53,7 @@ public partial class InvoicesController : Controller
             .Include(i => i.Job).ThenInclude(j => j!.Customer)
             .Include(i => i.SalesOrder).ThenInclude(so => so!.Customer)
             .Include(i => i.Customer)
+            .Include(i => i.Organization)
             .Include(i => i.LineItems)
             .FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
 
@@ -79,6 +80,7 @@ public partial class InvoicesController : Controller
             .Include(i => i.Job).ThenInclude(j => j!.Customer)
             .Include(i => i.SalesOrder).ThenInclude(so => so!.Customer)
             .Include(i => i.Customer)
+            .Include(i => i.Organization)
             .Include(i => i.LineItems)
             .FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
 

@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 using Flex.Data;
 using Flex.Models;
 using QuestPDF.Fluent;
+using QuestPDF.Helpers;
+using ZXing;
 
 namespace Flex.Services
 {
@@ -47,9 +49,41 @@ namespace Flex.Services
                     if (barcodes.Count == 0)
                         column.Item().Text("No barcode").FontSize(14);
                     foreach (var barcode in barcodes)
+                    {
                         column.Item().PaddingTop(12).Text($"{barcode.BarcodeValue}  ({barcode.Type}{(barcode.IsPrimary ? ", primary" : "")})").FontSize(barcode.IsPrimary ? 26 : 14);
+                        column.Item().PaddingTop(4).Element(slot => DrawSymbol(slot, barcode));
+                    }
                 });
             })).GeneratePdf();
+        }
+
+        /// <summary>
+        /// Draws the barcode's symbol as black bars from ZXing's module matrix: a QR type as a QR
+        /// code, every other type as Code 128, which carries any ASCII value, at most as wide as
+        /// the Letter page between its margins. A value the symbology cannot carry leaves the slot
+        /// empty; the value printed above it still names it.
+        /// </summary>
+        private static void DrawSymbol(QuestPDF.Infrastructure.IContainer slot, ItemTemplateBarcode barcode)
+        {
+            var qr = barcode.Type.StartsWith("QR", StringComparison.OrdinalIgnoreCase);
+            ZXing.Common.BitMatrix matrix;
+            try { matrix = new MultiFormatWriter().encode(barcode.BarcodeValue, qr ? BarcodeFormat.QR_CODE : BarcodeFormat.CODE_128, 0, qr ? 0 : 1); }
+            catch (ArgumentException) { return; }
+            var module = Math.Min(qr ? 3f : 1.5f, (612f - 2 * 40) / matrix.Width);
+            slot.Column(lines =>
+            {
+                for (var y = 0; y < matrix.Height; y++)
+                    lines.Item().Height(qr ? module : 50).Row(row =>
+                    {
+                        for (int x = 0, end; x < matrix.Width; x = end)
+                        {
+                            for (end = x; end < matrix.Width && matrix[end, y] == matrix[x, y]; end++) { }
+                            var run = row.ConstantItem((end - x) * module);
+                            if (matrix[x, y])
+                                run.Background(Colors.Black);
+                        }
+                    });
+            });
         }
 
         /// <summary>
