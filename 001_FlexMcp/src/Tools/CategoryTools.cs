@@ -220,8 +220,8 @@ public sealed class CategoryTools(
     private async Task<McpItemCategories> AssignResultAsync(int itemId, ItemCategoryAssignResult result, CancellationToken ct) =>
         result.Status switch
         {
-            ItemCategoryAssignStatus.Succeeded => await ReadItemAsync(itemId, ct),
-            ItemCategoryAssignStatus.NotFound => throw new McpException("The requested item does not exist."),
+            ItemCategoryAssignStatus.Ok => await ReadItemAsync(itemId, ct),
+            ItemCategoryAssignStatus.ItemNotFound => throw new McpException("The requested item does not exist."),
             ItemCategoryAssignStatus.CategoryNotFound => throw new McpException("The requested category does not exist."),
             _ => throw new McpException(result.Message ?? "This category cannot be assigned.")
         };

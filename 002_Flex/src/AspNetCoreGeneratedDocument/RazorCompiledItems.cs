@@ -8,3 +8,4 @@ using Microsoft.AspNetCore.Razor.Hosting;
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_SimilarItems_Index), "mvc.1.0.view", "/Views/SimilarItems/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(Flex.Views.Modules.ModulesIndexView), "mvc.1.0.view", "/Views/Modules/Index.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Customers__CustomerAddressRows), "mvc.1.0.view", "/Views/Customers/_CustomerAddressRows.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__GlobalVariablesModal), "mvc.1.0.view", "/Views/Shared/_GlobalVariablesModal.cshtml")]

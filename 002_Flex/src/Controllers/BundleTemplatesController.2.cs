@@ -243,7 +243,7 @@ public partial class BundleTemplatesController : Controller
             .Include(l => l.ParentLocation)
             .Include(l => l.LocationType)
             .Where(l => l.OrganizationId == organizationId 
-                     && l.Status == FlexStatus.Active 
+                     && l.Status == LocationStatus.Active 
                      && (l.LocationType == null || !l.LocationType.IsJobSite))
             .OrderBy(l => l.ParentLocationId ?? 0)
             .ThenBy(l => l.Name)

@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Flex.Utilities;
 using Flex.Services;
 using Flex.Filters;
 
@@ -499,45 +498,6 @@ namespace Flex.Controllers
                 // exception text from the caller.
                 return Json(new { success = false, message = "An unexpected error occurred" });
             }
-        }
-        [HttpGet]
-          public async Task<IActionResult> GetCategories()
-          {
-              int orgId = await GetUserOrganizationId();
-              // Categories are deduplicated and sorted within the user's organization only.
-              var categories = await _context.BundleTemplates
-                  .Where(bt => bt.OrganizationId == orgId)
-                  .Select(bt => bt.Category)
-                  .Distinct()
-                  .OrderBy(c => c)
-                  .ToListAsync();
-      
-              // An organization with no templates still gets a single "Default" category, so the
-              // list is never empty.
-              if (!categories.Any())
-              {
-                  categories = new List<string> { "Default" };
-              }
-      
-              return Json(categories);
-          }
-        [HttpGet]
-        public async Task<IActionResult> GetAvailableItemTemplates()
-        {
-            int orgId = await GetUserOrganizationId();
-            // Only Id, Name and Description are projected, and the results are ordered by Name.
-            var itemTemplates = await _context.ItemTemplates
-                .Where(it => it.OrganizationId == orgId)
-                .Select(it => new
-                {
-                    it.Id,
-                    it.Name,
-                    it.Description
-                })
-                .OrderBy(it => it.Name)
-                .ToListAsync();
-
-            return Json(itemTemplates);
         }
     }
 }

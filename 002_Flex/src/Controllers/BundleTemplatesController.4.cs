@@ -119,7 +119,7 @@ namespace Flex.Controllers
                     var effectiveProperties = await _categoryService.GetEffectivePropertiesAsync(templateItem.Category.Id);
                     // Only drop-down properties are candidates for clearing errors; errors on
                     // other data types are kept.
-                    var dropdownProperties = effectiveProperties.Where(cp => cp.DataType == PropertyDataType.DropDown).ToList();
+                    var dropdownProperties = effectiveProperties.Where(cp => cp.DataType == PropertyDataType.Dropdown).ToList();
                     
                     // Now process each property value
                     foreach (var prop in item.Properties)
@@ -211,7 +211,7 @@ namespace Flex.Controllers
                             // Use category service to get effective properties
                             var effectiveProperties = await _categoryService.GetEffectivePropertiesAsync(templateItem.Category.Id);
                             var categoryProperty = effectiveProperties.FirstOrDefault(cp => 
-                                cp.DataType == PropertyDataType.DropDown && 
+                                cp.DataType == PropertyDataType.Dropdown && 
                                 string.Equals(cp.PropertyName, property.PropertyName, StringComparison.OrdinalIgnoreCase));
                             
                             // If this is a non-required dropdown property, remove any validation errors
@@ -247,7 +247,7 @@ namespace Flex.Controllers
                 {
                     // Get ALL effective properties for the category (own + inherited) using the category service
                     var effectiveProperties = await _categoryService.GetEffectivePropertiesAsync(templateItem.Category.Id);
-                    var dropdownProperties = effectiveProperties.Where(cp => cp.DataType == PropertyDataType.DropDown).ToList();
+                    var dropdownProperties = effectiveProperties.Where(cp => cp.DataType == PropertyDataType.Dropdown).ToList();
                     _logger.LogInformation("Found {Count} dropdown properties for item {ItemIndex} (ID: {ItemId})", 
                         dropdownProperties.Count, i, item.Id);
                     

@@ -26,7 +26,7 @@ namespace Flex.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [Authorize(Policy = "SuperAdmin")]
-        public async Task<IActionResult> Create(BundleTemplateCreateViewModel viewModel)
+        public async Task<IActionResult> Create(BundleTemplateViewModel viewModel)
         {
             _logger.LogInformation("Create method called");
             _logger.LogInformation("Model state is valid: {Valid}", ModelState.IsValid);

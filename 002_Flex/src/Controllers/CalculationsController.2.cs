@@ -1,8 +1,5 @@
-using Flex.Core.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Flex.Core;
-using Flex.DTOs;
 using Flex.Models;
 using Flex.ViewModels;
 using Flex.Data;
@@ -278,7 +275,7 @@ public partial class CalculationsController : Controller
         }
 
         // Generate view model with all available properties
-        var viewModel = await GenerateCalculationViewModel(calculation!);
+        var viewModel = await LoadAvailableItemsAsync(calculation!);
         // Return partial view for modal (no layout)
         return PartialView("~/Views/Inventory/Edit/Properties/CalculationModal/_CalculationModalPartial.cshtml", viewModel);
     }
@@ -423,13 +420,14 @@ public partial class CalculationsController : Controller
             };
 
             _context.PropertyCalculations.Add(calculation);
-            // Unlike the modal actions, this draft is not reloaded, and the property's data type
-            // is left unchanged.
+            // Unlike the modal actions, only the draft's property is loaded (the view model reads
+            // its name), and the property's data type is left unchanged.
             await _context.SaveChangesAsync();
+            await _context.Entry(calculation).Reference(c => c.Property).LoadAsync();
         }
 
         // Generate view model with all available properties
-        var viewModel = await GenerateCalculationViewModel(calculation);
+        var viewModel = await LoadAvailableItemsAsync(calculation);
         // A full view with its layout is returned here, not the modal partial.
         return View(viewModel);
     }

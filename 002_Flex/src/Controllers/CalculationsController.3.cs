@@ -113,9 +113,9 @@ public partial class CalculationsController : Controller
 
             _logger.LogInformation($"Saved calculation {calculation.Id} for property {property.PropertyName}");
             TempData["Message"] = "Calculation saved successfully";
-            // A successful save always returns to Index, even when immediate evaluation failed and
-            // was only logged.
-            return RedirectToAction(nameof(Index));
+            // A successful save always returns to the editor, even when immediate evaluation failed
+            // and was only logged.
+            return RedirectToAction(nameof(Edit), new { id = calculation.Id });
         }
         catch (Exception ex)
         {
@@ -155,7 +155,8 @@ public partial class CalculationsController : Controller
             TempData["Error"] = "An error occurred while deleting the calculation";
         }
 
-        return RedirectToAction(nameof(Index));
+        // Back to the item whose property lost its calculation.
+        return RedirectToAction("Details", "Inventory", new { id = calculation.Property.ItemId });
     }
 
     [HttpGet]

@@ -102,9 +102,8 @@ namespace Flex.Controllers
                 return Json(new { success = false, error = "Invalid request parameters" });
             }
             
-            // Defaults are filled in before anything else so the service call always receives a
-            // direction and an order index.
-            request.Direction ??= "Backward";
+            // Defaults are filled in before anything else so the service call always receives an
+            // order index.
             request.OrderIndex ??= 0;
             
             try
@@ -263,7 +262,7 @@ namespace Flex.Controllers
                     referencedItemPropertyId: isTemplateProperty ? 0 : resolvedInstanceId,
                     referencedPropertyName: referencedInstanceProperty.PropertyName,
                     referencedPropertyValue: referencedInstanceProperty.PropertyValue,                    propertyRefId: request.PropertyRefId,
-                    direction: request.Direction ?? "Backward",
+                    direction: request.Direction,
                     orderIndex: request.OrderIndex ?? 0,
                     hierarchyPath: request.HierarchyPath,
                     referencedTemplateId: isTemplateProperty ? resolvedInstanceId : (int?)null,
@@ -408,104 +407,6 @@ namespace Flex.Controllers
             }
         }
 
-        [HttpPost]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> RemovePropertyReference([FromBody] RemovePropertyReferenceRequest request)
-        {
-            try
-            {
-                _logger.LogInformation("Attempting to remove reference {ReferenceId} from calculation {CalculationId}",
-                    request.ReferenceId, request.CalculationId);
-                
-                var user = await _userManager.GetUserAsync(User);
-                if (user == null)
-                {
-                    return Json(new { success = false, error = "User not authenticated" });
-                }
-
-                // Validate the calculation ID and get the calculation
-                if (request.CalculationId <= 0)
-                {
-                    _logger.LogError("Invalid calculation ID: {CalculationId}", request.CalculationId);
-                    return Json(new { success = false, error = "Invalid calculation ID" });
-                }
-                
-                var calculation = await _context.PropertyCalculations
-                    .Include(c => c.Property)
-                        .ThenInclude(p => p.Item)
-                    .Include(c => c.TemplateProperty)
-                        .ThenInclude(tp => tp.ItemTemplate)
-                    .FirstOrDefaultAsync(c => c.Id == request.CalculationId &&
-                        ((c.Property != null && c.Property.Item.OrganizationId == user.OrganizationId) ||
-                         (c.TemplateProperty != null && c.TemplateProperty.ItemTemplate.OrganizationId == user.OrganizationId)));
-                
-                if (calculation == null)
-                {
-                    _logger.LogError("Calculation not found: {CalculationId}", request.CalculationId);
-                    return Json(new { success = false, error = "Calculation not found" });
-                }
-                
-                // Find the reference with robust error logging
-                var reference = calculation.PropertyReferences.FirstOrDefault(r => r.Id == request.ReferenceId);
-                if (reference == null)
-                {
-                    _logger.LogError("Reference {ReferenceId} not found in calculation {CalculationId} with {ReferenceCount} references", 
-                        request.ReferenceId, request.CalculationId, calculation.PropertyReferences.Count());
-                    
-                    // Every reference id is logged so that a mismatch between the client's id and
-                    // the stored ids can be traced.
-                    foreach (var r in calculation.PropertyReferences)
-                    {
-                        _logger.LogInformation("Available reference: {RefId}, DisplayName: {DisplayName}", 
-                            r.Id, r.DisplayName);
-                    }
-                    
-                    return Json(new { success = false, error = "Reference not found" });
-                }
-
-                // Log information about the reference being removed
-                string propertyDisplayName = "Unknown Property";
-                
-                // The display name is used only for logging. Instance references are checked
-                // before template references.
-                if (reference.ReferencedProperty != null)
-                {
-                    propertyDisplayName = $"{reference.ReferencedProperty.PropertyName} ({reference.ReferencedProperty.PropertyValue})";
-                    _logger.LogInformation("Deleting reference to property: {PropertyName} (ID: {PropertyId}) from calculation {CalculationId}",
-                        propertyDisplayName, reference.ReferencedProperty.Id, request.CalculationId);
-                }
-                else if (reference.ReferencedTemplateProperty != null)
-                {
-                    propertyDisplayName = $"{reference.ReferencedTemplateProperty.PropertyName} ({reference.ReferencedTemplateProperty.PropertyValue})";
-                    _logger.LogInformation("Deleting reference to template property: {PropertyName} (ID: {PropertyId}) from calculation {CalculationId}",
-                        propertyDisplayName, reference.ReferencedTemplateProperty.Id, request.CalculationId);
-                }
-                      
-                // Use CalculationService to remove the reference
-                var result = await _calculationService.RemovePropertyReference(
-                    request.CalculationId, 
-                    request.ReferenceId);
-
-                // A failure result from the service is passed back to the client unchanged.
-                if (!result.Success)
-                {
-                    _logger.LogError("Failed to remove reference: {Error}", result.Error);
-                    return Json(result);
-                }
-
-                _logger.LogInformation("Successfully removed reference {ReferenceId} from calculation {CalculationId}",
-                    request.ReferenceId, request.CalculationId);
-
-                return Json(result);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error removing reference {ReferenceId} from calculation {CalculationId}",
-                    request.ReferenceId, request.CalculationId);
-                return Json(new { success = false, error = ex.Message });
-            }
-        }
-
         [HttpGet]
         [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> GetCalculationReferences(int calculationId)
@@ -579,151 +480,6 @@ namespace Flex.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting calculation references");
-                return Json(new { success = false, error = ex.Message });
-            }
-        }
-
-        // Finds a property by name when direct ID lookup fails
-        [Authorize(Policy = "ManageInventory")]
-        [HttpPost]
-        public async Task<IActionResult> FindPropertyByName([FromBody] FindPropertyByNameRequest request)
-        {
-            try
-            {
-                _logger.LogInformation("Searching for property by name: {PropertyName}, template: {IsTemplate}, context: {Context}", 
-                    request.PropertyName, request.IsTemplateProperty, request.ContextPropertyId);
-
-                var user = await _userManager.GetUserAsync(User);
-                if (user == null)
-                {
-                    return Json(new { success = false, error = "User not authenticated" });
-                }
-
-                ItemProperty? foundProperty = null;
-
-                // First try as instance property 
-                if (!request.IsTemplateProperty)
-                {
-                    // If we have a context property ID, try to find the property in the same context
-                    if (request.ContextPropertyId.HasValue)
-                    {
-                        // The context property is checked against the user's organization before
-                        // its item is used to narrow the search.
-                        var contextProperty = await _context.ItemProperties
-                            .FirstOrDefaultAsync(p => p.Id == request.ContextPropertyId.Value &&
-                                p.Item.OrganizationId == user.OrganizationId);
-                            
-                        // A context property with no ItemId cannot narrow the search, so the code
-                        // goes straight to the organization-wide lookup.
-                        if (contextProperty != null && contextProperty.ItemId.HasValue)
-                        {
-                            // Look for property with same name in the same item
-                            foundProperty = await _context.ItemProperties
-                                .Include(p => p.Item)
-                                .FirstOrDefaultAsync(p => 
-                                    p.PropertyName == request.PropertyName && 
-                                    p.ItemId == contextProperty.ItemId &&
-                                    p.Item.OrganizationId == user.OrganizationId);
-                        }
-                    }
-                    
-                    // If not found in context, try global search by name
-                    if (foundProperty == null)
-                    {
-                        // Without an ordering, if several properties in the organization share the
-                        // name, the database decides which one comes back.
-                        foundProperty = await _context.ItemProperties
-                            .Include(p => p.Item)
-                            .FirstOrDefaultAsync(p => 
-                                p.PropertyName == request.PropertyName && p.Item.OrganizationId == user.OrganizationId);
-                    }
-                    
-                    // A hit returns propertyId. The template branch returns templatePropertyId
-                    // instead, so the response shape tells the caller which kind was found.
-                    if (foundProperty != null)
-                    {
-                        _logger.LogInformation("Found instance property {PropertyName} with ID {PropertyId}", 
-                            foundProperty.PropertyName, foundProperty.Id);
-                        
-                        return Json(new { 
-                            success = true, 
-                            propertyId = foundProperty.Id, 
-                            propertyName = foundProperty.PropertyName 
-                        });
-                    }
-                }
-
-                // If instance search failed or this is a template property, try template search
-                if (foundProperty == null)
-                {
-                    // If we have a context property ID, try to find the template property in the same context
-                    if (request.ContextPropertyId.HasValue)
-                    {
-                        var contextProperty = await _context.ItemProperties
-                            .FirstOrDefaultAsync(p => p.Id == request.ContextPropertyId.Value);
-                            
-                        // Only context properties created from a child template instance can
-                        // narrow the template search.
-                        if (contextProperty != null && contextProperty.ChildTemplateInstanceId.HasValue)
-                        {
-                            // Get the child template instance
-                            var childTemplateInstance = await _context.ChildTemplateInstances
-                                .FirstOrDefaultAsync(ci => ci.Id == contextProperty.ChildTemplateInstanceId.Value);
-                                
-                            if (childTemplateInstance != null)
-                            {
-                                // Look for property with same name in the same child template instance
-                                var contextTemplateProperty = await _context.ItemTemplateProperties
-                                    .Include(p => p.ItemTemplate)
-                                    .FirstOrDefaultAsync(p => 
-                                        p.PropertyName == request.PropertyName && 
-                                        p.ChildTemplateInstanceId == contextProperty.ChildTemplateInstanceId &&
-                                        p.ItemTemplate.OrganizationId == user.OrganizationId);
-                                        
-                                if (contextTemplateProperty != null)
-                                {
-                                    _logger.LogInformation("Found template property {PropertyName} with ID {PropertyId} in child instance {ChildId}", 
-                                        contextTemplateProperty.PropertyName, contextTemplateProperty.Id, contextProperty.ChildTemplateInstanceId);
-                                    
-                                    return Json(new { 
-                                        success = true, 
-                                        templatePropertyId = contextTemplateProperty.Id, 
-                                        templatePropertyName = contextTemplateProperty.PropertyName 
-                                    });
-                                }
-                            }
-                        }
-                    }
-                    
-                    // If not found in context, try global search by name
-                    Task<ItemTemplateProperty> globalSearchTask = _context.ItemTemplateProperties
-                        .Include(tp => tp.ItemTemplate)
-                        .FirstOrDefaultAsync(tp => 
-                            tp.PropertyName == request.PropertyName && tp.ItemTemplate.OrganizationId == user.OrganizationId);
-
-                    var templateProperty = await globalSearchTask;
-
-                    if (templateProperty != null)
-                    {
-                        _logger.LogInformation("Found template property {PropertyName} with ID {PropertyId}", 
-                            templateProperty.PropertyName, templateProperty.Id);
-                        
-                        return Json(new { 
-                            success = true, 
-                            templatePropertyId = templateProperty.Id, 
-                            templatePropertyName = templateProperty.PropertyName 
-                        });
-                    }
-                }
-
-                // Both searches came up empty. The response reports success false rather than a
-                // 404.
-                _logger.LogWarning("Property not found: {PropertyName}", request.PropertyName);
-                return Json(new { success = false, error = "Property not found" });
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "Error finding property by name: {PropertyName}", request.PropertyName);
                 return Json(new { success = false, error = ex.Message });
             }
         }

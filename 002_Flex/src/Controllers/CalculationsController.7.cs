@@ -34,7 +34,7 @@ public partial class CalculationsController : Controller
                                         p.PropertyName == request.PropertyName &&
                                         p.Item.OrganizationId == user.OrganizationId);
             if (localProperty != null)
-                return Json(new { success = true, result = new { propertyId = localProperty.Id, direction = PropertyReferenceDirection.Local, alias = string.Empty } });
+                return Json(new { success = true, result = new { propertyId = localProperty.Id, direction = PropertyReferenceDirection.Self, alias = string.Empty } });
 
             var item = await _context.Items
                 .FirstOrDefaultAsync(i => i.Id == request.ItemId && i.OrganizationId == user.OrganizationId);

@@ -2,13 +2,8 @@ using Flex.Data;
 using Flex.Extensions;
 using Flex.Models;
 using Flex.Services;
-using Flex.Services.Calculations;
-using Flex.Services.Calculations.AST;
 using Flex.ViewModels;
 using Flex.ViewModels.Requests;
-using Flex.ViewModels.Responses;
-using Flex.ViewModels.Responses.Edit;
-using Flex.ViewModels.Responses.Assembly;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -16,7 +11,6 @@ using System.Data;
 
 using Flex.Helpers;
 using System.ComponentModel.DataAnnotations;
-using Flex.Services.Calculations.Ast;
 
 namespace Flex.Controllers
 {
@@ -123,93 +117,12 @@ namespace Flex.Controllers
             if (calculation.Property?.ItemId == null) return;
             await _actionHistoryService.RecordActionAsync(
                 calculation.Property.ItemId.Value,
-                ActionType.UpdatedFormula,
+                ActionType.CalculationChange,
                 $"Updated calculation expression for {calculation.Property.PropertyName}",
                 previousExpression ?? string.Empty,
                 newExpression ?? string.Empty,
                 System.Text.Json.JsonSerializer.Serialize(new { PropertyName = calculation.Property.PropertyName, CalculationId = calculation.Id })
             );
-        }
-
-        /// <summary>
-        /// Removes a property reference (variable) from a calculation expression.
-        /// This is intended to make variables consistently "go away" as long as the user
-        /// selected the same property instance that was inserted into the expression.
-        /// </summary>
-        [HttpPost("Calculations/RemovePropertyReference")]
-        public async Task<IActionResult> RemovePropertyReference([FromBody] RemovePropertyReferenceRequest request)
-        {
-            if (request == null) return BadRequest("Invalid request payload.");
-
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Challenge();
-
-            // Resolve calculation with tenant scoping (calculation -> property -> item -> org)
-            var calculation = await _context.PropertyCalculations
-                .Include(c => c.Property)
-                    .ThenInclude(p => p.Item)
-                .FirstOrDefaultAsync(c => c.Id == request.CalculationId &&
-                                          c.Property != null &&
-                                          c.Property.Item != null &&
-                                          c.Property.Item.OrganizationId == user.OrganizationId);
-
-            if (calculation == null) return NotFound();
-
-            // Resolve reference with scoping
-            var reference = await _context.CalculationPropertyReferences
-                .Include(r => r.ReferencedProperty)
-                    .ThenInclude(rp => rp.Item)
-                .FirstOrDefaultAsync(r => r.Id == request.ReferenceId &&
-                                          r.CalculationId == calculation.Id &&
-                                          r.ReferencedProperty != null &&
-                                          r.ReferencedProperty.Item != null &&
-                                          r.ReferencedProperty.Item.OrganizationId == user.OrganizationId);
-
-            if (reference == null) return NotFound();
-
-            var previousExpression = calculation.Expression ?? string.Empty;
-
-            // 1) Update DB reference rows
-            _context.CalculationPropertyReferences.Remove(reference);
-
-            // The reference row is saved before the expression is rewritten, so a failure while
-            // parsing or rewriting leaves the row deleted but the expression unchanged.
-            await _context.SaveChangesAsync();
-
-            // 2) Update in-memory Expression representation (Reference nodes)
-            var ast = CalculationExpressionHelper.ParseExpressionFromJson(calculation.Expression);
-            // An empty or unparsable expression becomes a literal 0, so the stored expression is
-            // replaced with "0" rather than left as is.
-            ast = ast ?? new LiteralNode("0");
-
-            if (request.RemoveFromEnd)
-            {
-                // With RemoveFromEnd the last reference in collection order is dropped, which may
-                // differ from the reference row just deleted.
-                var refs = EntityReferenceCollector.Collect(ast).ToList();
-                if (refs.Count > 0)
-                {
-                    var last = refs[refs.Count - 1];
-                    // Removal matches on item id and property name, so every occurrence of that
-                    // pair is affected by whatever RemoveSpecificReference does with duplicates.
-                    ast = RemoveSpecificReference(ast, last.ItemId, last.PropertyName);
-                }
-            }
-            else
-            {
-                // Here the referenced property's id is passed where the other branch passes an
-                // item id.
-                ast = RemoveSpecificReference(ast, reference!.ReferencedPropertyId, reference.ReferencedProperty!.PropertyName);
-            }
-
-            calculation.Expression = ast.ToJson();
-            await _context.SaveChangesAsync();
-            // Record action history
-            await RecordExpressionActionAsync(calculation, previousExpression, calculation.Expression);
-
-            // ReferenceId and ChipToken are echoed back so the client can match the response to
-            // the chip it removed.
-            return Ok(new { success = true, expression = calculation.Expression, referenceId = request.ReferenceId, chipToken = request.ChipToken });
         }
     }
 }

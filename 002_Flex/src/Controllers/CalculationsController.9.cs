@@ -4,19 +4,11 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Flex.Data;
 using Flex.Models;
-using Flex.Scripting;
-using Flex.Scripting.CSharp;
-using Flex.Adapters.Constructors.Core.Adapters.ConstructionInterface.Services;
-using Flex.Adapters.MsSql.Adapters.ConstructionInterface.Services;
 using Flex.Services;
-using Flex.Constructors.Properties.Calculations;
 using Flex.ViewModels;
 using Flex.ViewModels.Requests;
-using Flex.ViewModels.AIChat;
 using Flex.Helpers;
 using System.Text.Json;
-using Flex.Constructors.Items;
-using Flex.Adapters.Constructors.Core.Adapters.DataLayer.Services;
 
 namespace Flex.Controllers
 {

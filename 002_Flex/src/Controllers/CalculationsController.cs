@@ -102,7 +102,7 @@ public partial class CalculationsController : Controller
             {
                 // The original expression is passed so the delete can compare it to the default
                 // name.
-                return await DeleteCalculationAsync(calculation, originalExpression, request.AutoSave);
+                return await deleteCalculation(calculation, request.AutoSave, originalExpression);
             }
 
             // Validate expression format
@@ -113,7 +113,7 @@ public partial class CalculationsController : Controller
             }
 
             // Record update action history for the calculation
-            await RecordCalculationUpdate(calculation, originalExpression, request.ExpressionTemplate);
+            await RecordExpressionActionAsync(calculation, originalExpression, request.ExpressionTemplate);
 
             // Validate expression - skip validation only when explicitly disabled
             var skipValidation = request.IsEnabled == false;
@@ -186,7 +186,7 @@ public partial class CalculationsController : Controller
                             ? await _context.CalculationPropertyReferences
                                 .FirstOrDefaultAsync(r => r.PropertyCalculationId == viewModel.CalculationId &&
                                                        r.ReferencedPropertyId == prop.Id &&
-                                                       r.Direction == PropertyReferenceDirection.Current)
+                                                       r.Direction == PropertyReferenceDirection.Self)
                             : null;
 
                         var reference = new CalculationPropertyReference
@@ -200,8 +200,8 @@ public partial class CalculationsController : Controller
                             IsSaved = existingReference != null,
                             Generation = 1,
                             HierarchyPath = string.Empty,
-                            IsNumeric = prop.DataType == PropertyDataType.Numeric,
-                            Direction = PropertyReferenceDirection.Current
+                            IsNumeric = prop.DataType == PropertyDataType.Number,
+                            Direction = PropertyReferenceDirection.Self
                         };
                         await reference.WithCategoryDataAsync(_categoryService, _context);
 
@@ -279,7 +279,7 @@ public partial class CalculationsController : Controller
                                 ? await _context.CalculationPropertyReferences
                                     .FirstOrDefaultAsync(r => r.PropertyCalculationId == viewModel.CalculationId &&
                                                            r.ReferencedTemplatePropertyId == prop.Id &&
-                                                           r.Direction == PropertyReferenceDirection.Current)
+                                                           r.Direction == PropertyReferenceDirection.Self)
                                 : null;
 
                             var reference = new CalculationPropertyReference
@@ -293,8 +293,8 @@ public partial class CalculationsController : Controller
                                 IsSaved = existingReference != null,
                                 Generation = 1,
                                 HierarchyPath = string.Empty,
-                                IsNumeric = prop.DataType == PropertyDataType.Numeric,
-                                Direction = PropertyReferenceDirection.Current,
+                                IsNumeric = prop.DataType == PropertyDataType.Number,
+                                Direction = PropertyReferenceDirection.Self,
                                 CurrentValue = prop.PropertyValue ?? string.Empty,
                                 IsFromCategory = false  // Templates don't have category inheritance
                             };
@@ -469,7 +469,7 @@ public partial class CalculationsController : Controller
                         IsSaved = existingReference != null,
                         Generation = generation,
                         Direction = PropertyReferenceDirection.Child,
-                        IsNumeric = prop.DataType == PropertyDataType.Numeric
+                        IsNumeric = prop.DataType == PropertyDataType.Number
                     };
 
                     propertyReference.HierarchyPath = hierarchyPath;

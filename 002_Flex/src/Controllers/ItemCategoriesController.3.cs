@@ -6,7 +6,6 @@ using System.Security.Claims;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels;
-using Flex.ViewModels.Handlers;
 using Flex.Services;
 
 namespace Flex.Controllers
@@ -99,6 +98,9 @@ namespace Flex.Controllers
             category.OrganizationId = existingCategory.OrganizationId;
             category.CreatedAt = existingCategory.CreatedAt;
             category.IsSystemCategory = existingCategory.IsSystemCategory;
+            category.SyncId = existingCategory.SyncId;
+            category.TemplateBuilderId = existingCategory.TemplateBuilderId;
+            category.TemplateBuilderSyncId = existingCategory.TemplateBuilderSyncId;
 
             // Server-side validation
             if (category.ParentCategoryId.HasValue)

@@ -142,36 +142,6 @@ public partial class ItemCategoriesController : Controller
 
         return RedirectToAction(nameof(Index));
     }
-    public class UpdateCategoryRequest
-    {
-        public int Id { get; set; }
-        public string Name { get; set; } = string.Empty;
-        public string? Description { get; set; }
-        public int? ParentCategoryId { get; set; }
-    }
-
-    public class UpdateHierarchyRequest
-    {
-        public List<HierarchyChange> Changes { get; set; } = new();
-    }
-
-    public class HierarchyChange
-    {
-        public int CategoryId { get; set; }
-        public int? ParentCategoryId { get; set; }
-    }
-
-    public class UpdateGlobalCategoriesRequest
-    {
-        public List<GlobalCategoryChange> Changes { get; set; } = new();
-    }
-
-    public class GlobalCategoryChange
-    {
-        public int CategoryId { get; set; }
-        public int TemplateBuilderId { get; set; }
-        public bool Add { get; set; }
-    }
 
     internal static List<CategoryListItem> BuildHierarchicalList(IEnumerable<Models.ItemCategory> cats, Func<Models.ItemCategory, CategoryListItem> mapFunc)
     {
@@ -282,12 +252,5 @@ public partial class ItemCategoriesController : Controller
             _logger.LogError(ex, "Error creating category");
             return Json(new { success = false, error = "Failed to create category" });
         }
-    }
-
-    public class CreateCategoryRequest
-    {
-        public string Name { get; set; } = string.Empty;
-        public string? Description { get; set; }
-        public int? ParentCategoryId { get; set; }
     }
 }

@@ -19,4 +19,6 @@ public enum ActionType
     PropertyAdd = 7,
     PropertyDelete = 8,
     PropertyDataTypeChange = 9,
+    CalculationRemoved = 10,
+    ItemUpdated = 11,
 }

@@ -591,7 +591,10 @@ public enum PropertyDataType
     Date,
     Boolean,
     Dropdown,
-    MultiSelect
+    MultiSelect,
+    Category = 6,
+    ObjectGroup = 7,
+    MultiObjectGroup = 8
 }
 
 /// <summary>

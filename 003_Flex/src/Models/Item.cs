@@ -37,6 +37,7 @@ namespace Flex.Models
         public virtual Item ParentItem { get; set; }
 
         public virtual ICollection<Item> Components { get; set; }
+        public int? PrototypeId { get; set; } // The item this one was made from; searched like a child by the calculation editor
 
         // Location field - standard pages column
         public int? LocationId { get; set; }

@@ -21,11 +21,11 @@ namespace Flex.Models
         [StringLength(100)]
         public string Name { get; set; }
 
-        public string Description { get; set; }
+        public string? Description { get; set; }
 
         // Multi-tenant support
         public int OrganizationId { get; set; }
-        public virtual Organization Organization { get; set; }
+        public virtual Organization? Organization { get; set; }
 
         // Self-referencing for hierarchical categories (32422350)
         public int? ParentCategoryId { get; set; }
@@ -36,7 +36,7 @@ namespace Flex.Models
         /// ParentCategoryId and not with the sync column.
         /// </summary>
         [ForeignKey("ParentCategoryId")]
-        public virtual ItemCategory ParentCategory { get; set; }
+        public virtual ItemCategory? ParentCategory { get; set; }
         /// <summary>
         /// This starts as an empty list, so code that walks the tree can loop over children without
         /// a null check.
@@ -60,7 +60,7 @@ namespace Flex.Models
         /// integer ids differ.
         /// </summary>
         public Guid? TemplateBuilderSyncId { get; set; }
-        public virtual TemplateBuilder TemplateBuilder { get; set; }
+        public virtual TemplateBuilder? TemplateBuilder { get; set; }
 
         public DateTime CreatedAt { get; set; }
         public DateTime? UpdatedAt { get; set; }

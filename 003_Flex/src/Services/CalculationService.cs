@@ -1114,6 +1114,44 @@ public class CalculationService : ICalculationService
         return newReference;
     }
 
+    public async Task<CalculationReferenceResult> AddPropertyReferenceWithDirectionMerge(int calculationId, int referencedItemPropertyId,
+        string referencedPropertyName, string? referencedPropertyValue, string? propertyRefId, PropertyReferenceDirection direction,
+        int orderIndex, string? hierarchyPath, int? referencedTemplateId, bool usePrevious, bool useInitialCount)
+    {
+        var calculation = await GetCalculationWithReferencesAsync(calculationId);
+        if (calculation == null)
+        {
+            return new CalculationReferenceResult { Code = "CalculationNotFound", Error = "Calculation not found" };
+        }
+
+        // Merge: a second add of the same property in the same direction reuses the stored
+        // reference instead of creating a duplicate.
+        var existing = calculation.PropertyReferences.FirstOrDefault(r => r.Direction == direction &&
+            (referencedTemplateId.HasValue
+                ? r.ReferencedTemplatePropertyId == referencedTemplateId
+                : r.ReferencedPropertyId == referencedItemPropertyId));
+        var reference = existing ?? await AddPropertyReferenceAsync(new AddPropertyReferenceRequest
+        {
+            CalculationId = calculationId,
+            ReferencedPropertyId = referencedTemplateId ?? referencedItemPropertyId,
+            Direction = direction,
+            CurrentExpression = calculation.Expression ?? string.Empty
+        });
+
+        _logger.LogInformation("{Action} reference {ReferenceId} to {PropertyName} ({Alias}) in calculation {CalculationId}",
+            existing != null ? "Merged" : "Added", reference.Id, referencedPropertyName, propertyRefId, calculationId);
+
+        return new CalculationReferenceResult
+        {
+            Success = true,
+            Code = existing != null ? "Merged" : "Added",
+            ReferenceId = reference.Id,
+            InsertValue = reference.InsertValue,
+            DisplayName = propertyRefId ?? referencedPropertyName,
+            Expression = calculation.Expression
+        };
+    }
+
     public async Task SaveCalculationExpressionAsync(int calculationId, string expression)
     {
         var calculation = await this._context.PropertyCalculations

@@ -22,6 +22,13 @@ namespace Flex.Services
         Task<CalculationPropertyReference> GetPropertyReferenceAsync(Guid referenceId);
         Task<bool> RemovePropertyReferenceAsync(Guid referenceId);
         Task<CalculationPropertyReference> AddPropertyReferenceAsync(AddPropertyReferenceRequest request);
+        /// <summary>
+        /// Adds a reference the way the calculation editor asks for it, or returns the calculation's
+        /// existing reference to the same property in the same direction.
+        /// </summary>
+        Task<CalculationReferenceResult> AddPropertyReferenceWithDirectionMerge(int calculationId, int referencedItemPropertyId,
+            string referencedPropertyName, string? referencedPropertyValue, string? propertyRefId, PropertyReferenceDirection direction,
+            int orderIndex, string? hierarchyPath, int? referencedTemplateId, bool usePrevious, bool useInitialCount);
         Task SaveCalculationExpressionAsync(int calculationId, string expression);
         /// <summary>
         /// context and transaction are optional, so callers can evaluate inside their own context

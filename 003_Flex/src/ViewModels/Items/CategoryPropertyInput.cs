@@ -36,7 +36,7 @@ public sealed class CategoryPropertyWriteResult
     public const string PropertyNotFoundMessage = "Property not found";
 
     public CategoryPropertyWriteStatus Status { get; init; }
-    public bool Success => Status == CategoryPropertyWriteStatus.Ok;
+    public bool Success => Status == CategoryPropertyWriteStatus.Success;
     public string? Message { get; init; }
     public string? Field { get; init; }
     public Flex.Models.CategoryProperty? Property { get; init; }
@@ -46,7 +46,7 @@ public sealed class CategoryPropertyWriteResult
     /// </summary>
     public static CategoryPropertyWriteResult Ok(Flex.Models.CategoryProperty property) => new()
     {
-        Status = CategoryPropertyWriteStatus.Ok,
+        Status = CategoryPropertyWriteStatus.Success,
         Property = property
     };
 
@@ -82,7 +82,7 @@ public sealed class CategoryPropertyWriteResult
 }
 
 /// <summary>Which of the <see cref="CategoryPropertyWriteResult"/> factories produced the result.</summary>
-public enum CategoryPropertyWriteStatus { Ok, NotFound, Invalid, Conflict }
+public enum CategoryPropertyWriteStatus { Success, NotFound, Invalid, Conflict }
 
 /// <summary>
 /// A category property together with whether the category has it itself

@@ -40,6 +40,7 @@ public enum CategoryWriteProblem
     SystemCategory,
     TemplateBuilderCategory,
     HasChildren,
+    HasReferencingItems = 11,
 }
 
 public enum CategoryWriteStatus { Ok, NotFound, Invalid, Conflict }

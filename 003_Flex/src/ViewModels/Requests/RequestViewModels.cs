@@ -31,6 +31,17 @@ public class AddPropertyReferenceRequest
     /// The expression as the editor currently holds it, sent so the insert works on unsaved text.
     /// </summary>
     public string CurrentExpression { get; set; } = string.Empty;
+    // The editor's add-reference call (Calculations/AddPropertyReference) names the referenced
+    // property by PropertyId or, for a template calculation, TemplatePropertyId.
+    public int? PropertyId { get; set; }
+    public int? TemplatePropertyId { get; set; }
+    public int? ResolvedId { get; set; }
+    public string? PropertyRefId { get; set; }
+    public int? OrderIndex { get; set; }
+    public string? HierarchyPath { get; set; }
+    public bool IsInstanceReference { get; set; }
+    public bool UsePrevious { get; set; }
+    public bool UseInitialCount { get; set; }
 }
 
 public class ChangePropertyValueRequest

@@ -202,7 +202,7 @@ public sealed class CategoriesController : ApiV1ControllerBase
 
         // On success the response reports how many templates were reassigned and how many item
         // assignments were removed by the delete.
-        var result = await _categories.DeleteAsync(id, actor!, strictTemplateReplacements: true, ct);
+        var result = await _categories.DeleteAsync(id, actor!, strict: true, ct);
 
         return result.Success
             ? Ok(new CategoryDeletedResponse(id, result.ReassignedTemplateCount, result.RemovedAssignmentCount))
@@ -467,7 +467,7 @@ public sealed class CategoriesController : ApiV1ControllerBase
         ItemCategoryAssignResult result,
         CancellationToken ct) => result.Status switch
         {
-            ItemCategoryAssignStatus.Success
+            ItemCategoryAssignStatus.Ok
                 => await BuildItemCategoriesAsync(id, ct) is { } response
                     ? Ok(response)
                     : ServerErrorProblem(),

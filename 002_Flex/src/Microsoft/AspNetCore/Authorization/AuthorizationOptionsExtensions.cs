@@ -23,6 +23,9 @@ public static class AuthorizationOptionsExtensions
             options.AddPolicy(permission.Name, policy => policy.RequirePermission(permission.Name));
         }
 
+        // "SuperAdmin" (BundleTemplates Create) is the platform's top role, not a permission.
+        options.AddPolicy("SuperAdmin", policy => policy.RequireRole(FlexRoles.SystemAdmin));
+
         return options;
     }
 }
