@@ -9,7 +9,10 @@ using Flex.Data;
 using Flex.Middleware;
 using Flex.Models;
 using Flex.Services;
+using Flex.Services.Assistant;
 using Flex.Services.Automations;
+using Flex.Services.Payments;
+using Flex.Services.ScheduledExport;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -41,7 +44,9 @@ var automationSandbox = new AutomationSandboxOptions();
 services.AddSingleton(automationSandbox);
 services.AddDbContext<ApplicationDbContext>((provider, options) => options
     .UseNpgsql(configuration.GetConnectionString("RemoteConnection"))
-    .AddInterceptors(new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox)));
+    .AddInterceptors(
+        new WebhookChangeInterceptor(provider.GetRequiredService<ILoggerFactory>(), automationSandbox),
+        new InvoiceLedgerInterceptor(provider.GetRequiredService<ILogger<InvoiceLedgerInterceptor>>())));
 services.AddScoped<ITenantContext, HttpTenantContext>();
 
 // Identity: local users and roles, the organization claim, the password rule, replay-protected authenticator codes.
@@ -85,20 +90,64 @@ services.AddSingleton<IModuleCache, ModuleCache>();
 services.AddFlexSettingsServices();
 services.AddFlexWebhookServices();
 services.AddFlexItemServices();
+services.AddFlexInvoiceServices();
+services.AddFlexAutomationServices();
+services.AddHostedService<OutstandingStatusBackgroundService>();
+services.AddHostedService<InvoiceLedgerCheckService>();
 services.AddFlexPurchasingServices();
 services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
+services.AddFlexSalesOrderServices();
+// The in-app assistant: with an API key, the Anthropic provider and the sync server's wallet; else the
+// code's own sandbox pair. Conversations and drafted changes are held in memory; every tool is registered.
+var assistantOptions = configuration.GetSection("Assistant").Get<AssistantOptions>() ?? new AssistantOptions();
+services.AddSingleton(assistantOptions);
+if (assistantOptions.IsConfigured)
+{
+    services.AddHttpClient<IAssistantProvider, ClaudeAssistantProvider>();
+    services.AddScoped<IAssistantBalanceClient, SyncApiAssistantBalanceClient>();
+}
+else
+{
+    services.AddSingleton<IAssistantProvider, SandboxAssistantProvider>();
+    services.AddSingleton<IAssistantBalanceClient, SandboxAssistantBalanceClient>();
+}
+services.AddSingleton<IAssistantConversationStore, InMemoryAssistantConversationStore>();
+services.AddSingleton<IAssistantPendingActionStore, InMemoryAssistantPendingActionStore>();
+foreach (var tool in typeof(Program).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && typeof(IAssistantTool).IsAssignableFrom(t)))
+    services.AddScoped(typeof(IAssistantTool), tool);
+services.AddScoped<AssistantConversationService>();
+services.AddScoped<AssistantChatService>();
+// User administration and the sync server's organization admin client; the sandbox host swaps in its local one.
+services.AddFlexUserAdminServices();
+services.AddFlexSandboxServices(configuration);
+// The MCP tool and resource classes and the caller context (the server itself is added below).
+services.AddFlexMcp();
+services.AddSingleton<HelpRenderer>();
+services.AddHostedService<AdminRemovalBackgroundService>();
+services.AddFlexDataExportServices(configuration["ScheduledExport:StoragePath"]);
+services.AddSingleton(configuration.GetSection("ScheduledExport").Get<ScheduledExportOptions>() ?? new ScheduledExportOptions());
+services.AddScoped<IExportDestinationSender, EmailLinkExportSender>();
+services.AddScoped<IExportDestinationSender, S3ExportSender>();
+services.AddScoped<IExportDestinationSender, SftpExportSender>();
 services.AddMcpServer()
     .WithHttpTransport()
     .WithToolsFromAssembly()
     .WithResourcesFromAssembly()
     .WithPromptsFromAssembly();
 
-// Background work: webhook deliveries, queued automations, log retention.
+// Background work: webhook deliveries, queued automations, log retention, scheduled exports.
 services.AddHostedService<WebhookDeliveryService>();
+services.AddHostedService<ScheduledExportBackgroundService>();
 services.AddHostedService<Flex.Services.BackgroundJobs.AutomationProcessor>();
 services.AddHostedService<ApiRequestLogRetentionService>();
+// Background work that goes through the sync server: periodic sync, offline tokens, deferred photo uploads,
+// direct-write notifications (each stands down unless its mode is on).
+services.AddHostedService<SyncHostedService>();
+services.AddHostedService<OfflineTokenRefreshService>();
+services.AddHostedService<PendingAttachmentUploadService>();
+services.AddHostedService<DirectWriteNotifier>();
 
 // Every other interface the code resolves, with its one implementation.
 AddSingleImplementations(services, typeof(Program).Assembly);
@@ -121,6 +170,7 @@ app.UseAuthentication();
 app.UseApiKeyPrincipal();
 app.UseMiddleware<ApiRequestLogMiddleware>();
 app.UseAppDevicePrincipal();
+app.UseTwoFactorEnrollmentGate();
 app.UseBillingStatusGate();
 app.UseRateLimiter();
 app.UseFlexApiRateLimitHeaders();

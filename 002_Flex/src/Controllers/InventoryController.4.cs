@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Flex.Enums;
 using Flex.Helpers;
 
 namespace Flex.Controllers
@@ -50,7 +49,7 @@ namespace Flex.Controllers
                 .FirstOrDefaultAsync(i => i.Id == id && (isSystemAdmin || i.OrganizationId == currentUser.OrganizationId));
 
             // Load change logs for this item
-            var changeLogs = await _context.ItemChangeLogs
+            var changeLogs = await _context.ItemChangeLogs.IgnoreQueryFilters() // a soft-deleted item's logs are hidden by the filters
                 .Where(c => c.ItemId == id)
                 .ToListAsync();
 
@@ -202,7 +201,7 @@ namespace Flex.Controllers
                 );
                 
                 // Remove the change log entry just created for this item
-                var createdChangeLog = await _context.ItemChangeLogs
+                var createdChangeLog = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(l => l.ItemId == id && l.NewValues == "Status: Permanently Deleted")
                     .OrderByDescending(l => l.ChangedAt)
                     .FirstOrDefaultAsync();
@@ -332,7 +331,7 @@ namespace Flex.Controllers
                 }
 
                 // Delete this child item's change logs
-                var childChangeLogs = await _context.ItemChangeLogs
+                var childChangeLogs = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(c => c.ItemId == child.Id)
                     .ToListAsync();
                     
@@ -367,7 +366,7 @@ namespace Flex.Controllers
                 );
                 
                 // Remove the change log entry just created for this child
-                var deletionLog = await _context.ItemChangeLogs
+                var deletionLog = await _context.ItemChangeLogs.IgnoreQueryFilters()
                     .Where(l => l.ItemId == child.Id && l.NewValues == "Status: Child Deleted")
                     .OrderByDescending(l => l.ChangedAt)
                     .FirstOrDefaultAsync();
@@ -388,39 +387,6 @@ namespace Flex.Controllers
             }
         }
 
-        /// <summary>
-        /// Lists soft-deleted items. Query filters are bypassed because the deleted rows are
-        /// exactly what the normal filters hide.
-        /// </summary>
-        [Authorize(Policy = "ViewInventory")]
-        public async Task<IActionResult> DeletedItems()
-        {
-            // System Admins can see all deleted items, regular users only their org's items
-            var isSystemAdmin = User.IsInRole("SystemAdmin");
-            var currentUser = await _userManager.GetUserAsync(User);
-            // The organisation id is read from the Users table for the signed-in user and used to
-            // limit non-admins to their own organisation.
-            var orgId = await _context.Users
-                .Where(u => u.Id == currentUser!.Id)
-                .Select(u => u.OrganizationId)
-                .FirstOrDefaultAsync();
-            var query = _context.Items
-                .IgnoreQueryFilters()
-                .Include(i => i.Location)
-                .Where(i => i.IsDeleted)
-                .Where(i => isSystemAdmin || i.OrganizationId == orgId);
-
-            // Items with no DateDeleted fall back to DateTime.MinValue, so they sort after every
-            // dated item. Ties are then ordered by ModifiedDate, newest first.
-            var items = await query
-                .Include(i => i.Properties)
-                .OrderByDescending(i => i.DateDeleted ?? DateTime.MinValue)
-                .ThenByDescending(i => i.ModifiedDate)
-                .ToListAsync();
-
-            return View(items);
-        }
-        
         /// <summary>
         /// Soft-deletes the selected items in one transaction. In every outcome it redirects to
         /// ItemStock when returnToTemplateId is given, and to Index otherwise.
@@ -507,146 +473,6 @@ namespace Flex.Controllers
         }
 
         /// <summary>
-        /// Permanently deletes a comma-separated list of ids, such as "4,9,12". Each item goes
-        /// through the same clearing order as PermanentDelete.
-        /// </summary>
-        [HttpPost]
-        [ValidateAntiForgeryToken]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> BulkPermanentDelete(string selectedItems)
-        {
-            if (string.IsNullOrWhiteSpace(selectedItems))
-            {
-                TempData["ErrorMessage"] = "No items selected for deletion.";
-                return RedirectToAction(nameof(DeletedItems));
-            }
-            // Each entry must parse as an int, so "4,9,12" gives [4, 9, 12].
-            var itemIds = selectedItems.Split(',').Select(int.Parse).ToList();
-            var currentUser = await _userManager.GetUserAsync(User);
-            if (currentUser == null)
-            {
-                return NotFound();
-            }
-            var isSystemAdmin = User.IsInRole("SystemAdmin");
-            var itemsToDelete = await _context.Items
-                .IgnoreQueryFilters()
-                .Include(i => i.Properties)
-                .Include(i => i.Components)
-                .Include(i => i.Categories)
-                .Where(i => itemIds.Contains(i.Id) && (isSystemAdmin || i.OrganizationId == currentUser.OrganizationId))
-                .ToListAsync();
-            var deletedCount = 0;
-            var errors = new List<string>();
-            // There is no transaction here, and each item has its own try. An item that fails is
-            // recorded in errors while the items before and after it stay deleted. For example,
-            // with three ids and one failure, the user sees two successes and one error line.
-            foreach (var item in itemsToDelete)
-            {
-                try
-                {
-                    if (item.Components != null && item.Components.Any())
-                    {
-                        await PermanentlyDeleteChildrenRecursively(item.Components.ToList(), currentUser.Id);
-                    }
-                    if (item.TemplateId.HasValue)
-                    {
-                        item.TemplateId = null;
-                    }
-                    if (item.ParentItemId.HasValue)
-                    {
-                        item.ParentItemId = null;
-                    }
-                    if (item.Categories != null && item.Categories.Any())
-                    {
-                        item.Categories.Clear();
-                    }
-                    if (item.LocationId.HasValue)
-                    {
-                        item.LocationId = null;
-                    }
-                    await _context.SaveChangesAsync();
-                    var jobItemReferences = await _context.JobItems
-                        .Where(ji => ji.ActualItemId == item.Id)
-                        .ToListAsync();
-                    if (jobItemReferences.Any())
-                    {
-                        foreach (var jobItem in jobItemReferences)
-                        {
-                            jobItem.ActualItemId = null;
-                        }
-                        await _context.SaveChangesAsync();
-                    }
-                    if (item.BundleId.HasValue)
-                    {
-                        item.BundleId = null;
-                        await _context.SaveChangesAsync();
-                    }
-                    if (item.Properties != null && item.Properties.Any())
-                    {
-                        foreach (var property in item.Properties.ToList())
-                        {
-                            var calculations = await _context.PropertyCalculations
-                                .Where(c => c.ItemPropertyId == property.Id)
-                                .ToListAsync();
-                            if (calculations.Any())
-                            {
-                                _context.PropertyCalculations.RemoveRange(calculations);
-                            }
-                            _context.ItemProperties.Remove(property);
-                        }
-                        await _context.SaveChangesAsync();
-                    }
-                    var childChangeLogs = await _context.ItemChangeLogs
-                        .Where(c => c.ItemId == item.Id)
-                        .ToListAsync();
-                    if (childChangeLogs.Any())
-                    {
-                        _context.ItemChangeLogs.RemoveRange(childChangeLogs);
-                        await _context.SaveChangesAsync();
-                    }
-                    var transferItems = await _context.LocationTransferItems
-                        .Where(t => t.ItemId == item.Id)
-                        .ToListAsync();
-                    if (transferItems.Any())
-                    {
-                        _context.LocationTransferItems.RemoveRange(transferItems);
-                        await _context.SaveChangesAsync();
-                    }
-                    // The log row written here stays in place until the Items.Remove save below.
-                    // Unlike PermanentDelete, it is not searched for and removed first.
-                    await _changeLogService.LogItemChangeAsync(
-                        item,
-                        ChangeType.Deleted,
-                        currentUser.Id,
-                        "Status: Deleted (Soft)",
-                        "Status: Permanently Deleted",
-                        null, null, null, null
-                    );
-                    _context.Items.Remove(item);
-                    await _context.SaveChangesAsync();
-                    _logger.LogInformation($"Item {item.Id} permanently deleted by user {currentUser.Id}");
-                    deletedCount++;
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogError(ex, $"Error permanently deleting item {item.Id}");
-                    errors.Add($"Item '{item.Name}': {ex.Message}");
-                }
-            }
-            // The success and error messages can both be set, so a partly failed batch reports
-            // both.
-            if (deletedCount > 0)
-            {
-                TempData["SuccessMessage"] = $"{deletedCount} item(s) have been permanently deleted.";
-            }
-            if (errors.Any())
-            {
-                TempData["ErrorMessage"] = "Some items could not be deleted:\n" + string.Join("\n", errors);
-            }
-            return RedirectToAction(nameof(DeletedItems));
-        }
-
-        /// <summary>
         /// Walks the tree breadth-first from itemId and returns every non-deleted descendant id,
         /// excluding itemId itself. For a tree 1 → {2, 3} and 2 → {5}, calling it with 1 returns
         /// {2, 3, 5}.
@@ -711,89 +537,5 @@ namespace Flex.Controllers
             return View(item);
         }
 
-
-        // --- POST: Inventory/Delete/5 ---
-        [HttpPost, ActionName("Delete")]
-        [ValidateAntiForgeryToken]
-        [Authorize(Policy = "ManageInventory")]
-        public async Task<IActionResult> DeleteConfirmed(int id, string deleteChildren = "false", int? returnToTemplateId = null)
-        {
-            var user = await _userManager.GetUserAsync(User);
-            if (user == null) return Challenge();
-
-            // There is no IsDeleted filter, so confirming on an item that is already deleted sets
-            // DateDeleted again and writes another log entry.
-            var item = await _context.Items
-                .Include(i => i.Components)
-                .FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
-
-            if (item != null)
-            {
-                // Convert the string parameter to boolean
-                bool shouldDeleteChildren = deleteChildren.ToLower() == "true";
-                
-                if (shouldDeleteChildren)
-                {
-                    // Get all descendants
-                    var allDescendants = await Helpers.InventoryHelpers.GetAllDescendants(_context, id);
-                    
-                    // Soft delete all descendants
-                    foreach (var descendant in allDescendants)
-                    {
-                        descendant.IsDeleted = true;
-                        descendant.DateDeleted = DateTime.UtcNow;
-                        descendant.ModifiedDate = DateTime.UtcNow;
-                        
-                        // Log deletion for each descendant
-                        await _changeLogService.LogStatusChangeAsync(descendant, ItemStatus.Deleted, user.Id);
-                    }
-                    
-                    // Log deletion for the parent item
-                    await _changeLogService.LogStatusChangeAsync(item, ItemStatus.Deleted, user.Id);
-                }
-                else
-                {
-                    // If not deleting children, only delete direct children
-                    if (item.Components != null && item.Components.Any())
-                    {
-                        foreach (var child in item.Components)
-                        {
-                            child.IsDeleted = true;
-                            child.DateDeleted = DateTime.UtcNow;
-                            child.ModifiedDate = DateTime.UtcNow;
-                            
-                            // Log deletion for the child
-                            await _changeLogService.LogStatusChangeAsync(child, ItemStatus.Deleted, user.Id);
-                        }
-                    }
-                    
-                    // Log deletion for the parent item
-                    await _changeLogService.LogStatusChangeAsync(item, ItemStatus.Deleted, user.Id);
-                }
-                
-                // Soft delete the item itself
-                item.IsDeleted = true;
-                item.DateDeleted = DateTime.UtcNow;
-                item.ModifiedDate = DateTime.UtcNow;
-
-                // No explicit transaction is opened; this single save writes all the flag changes
-                // together with whatever the log service tracked.
-                await _context.SaveChangesAsync();
-
-                TempData["SuccessMessage"] = $"Item '{item.Name}' deleted successfully.";
-            }
-            else
-            {
-                TempData["ErrorMessage"] = $"Item with ID {id} not found.";
-            }
-            
-            if (returnToTemplateId.HasValue)
-            {
-                return RedirectToAction(nameof(ItemStock), new { id = returnToTemplateId });
-            }
-            
-            // Redirect back to index by default
-            return RedirectToAction(nameof(Index));
-        }
     }
 }

@@ -10,7 +10,9 @@ namespace Flex.Controllers
         /// <summary>
         /// Preview only: nothing is saved here. Every outcome except a successful preview returns
         /// with hasErrors false and a logicalError code; the preview itself returns hasErrors true.
+        /// Routed apart from the Generate page (Generate/{id}), which shares the action name.
         /// </summary>
+        [HttpGet("/Invoices/GeneratePreview")]
         public async Task<IActionResult> Generate(int jobId)
         {
             var user = await _userManager.GetUserAsync(User);
@@ -34,7 +36,7 @@ namespace Flex.Controllers
             var existingInvoices = (job.Invoices?.OrderBy(i => i.InvoiceSequenceNumber ?? 1).ToList()) ?? new List<Invoice>();
             // Any invoice that is neither Draft nor Void counts as billed, so one issued invoice
             // switches the rest of this method to delta mode.
-            var invoicedStatuses = existingInvoices.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Void).ToList();
+            var invoicedStatuses = existingInvoices.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled).ToList();
             bool fullyInvoiced = invoicedStatuses.Any();
             bool hasDraftUnbilled = existingInvoices.Any(i => i.Status == InvoiceStatus.Draft);
 

@@ -121,7 +121,8 @@ public enum ChangeType
     Deleted,
     LocationChanged,
     ParentChanged,
-    PropertyChanged
+    PropertyChanged,
+    StatusChanged = 6
 }
 
 public enum CustomerStatus
@@ -269,7 +270,8 @@ public enum InvoiceLineItemType
     [Display(Name = "Material")] Material = 0,
     [Display(Name = "Labor")] Labor = 1,
     [Display(Name = "Service")] Service = 2,
-    [Display(Name = "Other")] Other = 3
+    [Display(Name = "Other")] Other = 3,
+    [Display(Name = "Batch Header")] BatchHeader = 4
 }
 
 public enum InvoiceNoteType
@@ -772,7 +774,11 @@ public enum TransferStatus
     PendingAtDestination = 10,
     Received = 11,
     Rejected = 12,
-    Delivered = 13
+    Delivered = 13,
+    // Receipt and picking states the transfer screens and edits still name
+    PartiallyReceived = 14,
+    ReceivedWithExceptions = 15,
+    Picking = 16
 }
 
 public enum TransferTemplateType
@@ -812,5 +818,6 @@ public enum WaypointStatus
     Arrived,
     Departed,
     Skipped,
-    Cancelled
+    Cancelled,
+    Failed = 5
 }

@@ -26,6 +26,10 @@ public static class AuthorizationOptionsExtensions
         // "SuperAdmin" (BundleTemplates Create) is the platform's top role, not a permission.
         options.AddPolicy("SuperAdmin", policy => policy.RequireRole(FlexRoles.SystemAdmin));
 
+        // "DeleteItems" (the inventory item delete) is no right of its own in the catalog: it asks
+        // for ManageInventory, the right every other inventory delete and restore asks for.
+        options.AddPolicy("DeleteItems", policy => policy.RequirePermission(FlexPermissions.ManageInventory));
+
         return options;
     }
 }
