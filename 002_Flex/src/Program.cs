@@ -122,6 +122,8 @@ services.AddScoped<AssistantChatService>();
 // User administration and the sync server's organization admin client; the sandbox host swaps in its local one.
 services.AddFlexUserAdminServices();
 services.AddFlexSandboxServices(configuration);
+// The MCP tool and resource classes and the caller context (the server itself is added below).
+services.AddFlexMcp();
 services.AddSingleton<HelpRenderer>();
 services.AddHostedService<AdminRemovalBackgroundService>();
 services.AddFlexDataExportServices(configuration["ScheduledExport:StoragePath"]);
