@@ -205,17 +205,26 @@ public class AccountsTests(FlexApp app)
     [Fact]
     public async Task The_dashboard_shows_job_notifications_and_the_setup_checklist_and_dismisses_one_as_its_script_does()
     {
+        // An organization of its own, so the other tests' data never completes its setup checklist.
         var number = "N-" + Guid.NewGuid().ToString("N")[..6];
+        var email = $"dash.{number}@flex.test";
         using (var scope = app.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var customer = new Customer { Name = "Dash Customer", OrganizationId = 1 };
+            var org = new Organization { Name = "Dash " + number, BillingStatus = OrganizationBillingStatus.Trial, TrialEndsUtc = DateTime.UtcNow.AddDays(30) };
+            db.Add(org);
+            await db.SaveChangesAsync();
+            var customer = new Customer { Name = "Dash Customer", OrganizationId = org.Id };
             db.Customers.Add(customer);
             await db.SaveChangesAsync();
-            db.Jobs.Add(new Job { JobNumber = number, CustomerId = customer.Id, OrganizationId = 1, Status = JobStatus.InProgress, ScheduledDate = DateTime.UtcNow });
+            db.Jobs.Add(new Job { JobNumber = number, CustomerId = customer.Id, OrganizationId = org.Id, Status = JobStatus.InProgress, ScheduledDate = DateTime.UtcNow });
             await db.SaveChangesAsync();
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            var admin = new ApplicationUser { UserName = email, Email = email, FirstName = "Dash", LastName = "Admin", OrganizationId = org.Id, IsActive = true };
+            Assert.True((await users.CreateAsync(admin, Password)).Succeeded);
+            await users.AddToRoleAsync(admin, FlexRoles.OrganizationAdmin);
         }
-        var client = await app.SignInAsync();
+        var client = await app.SignInAsync(email, Password);
 
         var page = await client.GetStringAsync("/");
         Assert.Contains($"Job #{number}", page);

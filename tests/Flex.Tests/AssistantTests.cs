@@ -249,6 +249,38 @@ public class AssistantTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_job_is_invoiced_and_the_invoice_marked_sent_once_the_user_approves()
+    {
+        using var scope = app.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var customer = new Customer { Name = "Billed " + tag, OrganizationId = 1 };
+        db.Customers.Add(customer);
+        await db.SaveChangesAsync();
+        var job = new Job { JobNumber = "AJ-" + tag, CustomerId = customer.Id, OrganizationId = 1, Status = JobStatus.Completed, CompletedDate = DateTime.UtcNow, CustomChargesTotal = 40, PaymentStatus = "Unpaid", CustomCharges = [new CustomCharge { Name = "Visit", Price = 40 }] };
+        db.Jobs.Add(job);
+        await db.SaveChangesAsync();
+        var invoiceJob = Calls(("create_invoice_for_job", new { jobId = job.Id }));
+        var model = new ScriptedProvider(invoiceJob, invoiceJob, Says("Already drafted."), Calls(("create_invoice_for_job", new { jobId = 987654 })), Says("No such job."));
+        var service = Conversations(scope.ServiceProvider, model);
+        var context = await ContextAsync(scope.ServiceProvider);
+
+        var drafted = await service.AskAsync("Invoice that job", null, context, new AssistantTurnUsage());
+        Assert.Contains("AJ-" + tag, drafted.Pending!.Confirmation);
+        Assert.StartsWith("Done", (await service.ConfirmAsync(drafted.Pending.Id, true, context)).Text);
+        var invoice = await db.Invoices.AsNoTracking().SingleAsync(i => i.JobId == job.Id);
+        Assert.Null((await service.AskAsync("Again", null, context, new AssistantTurnUsage())).Pending);
+        Assert.Contains("already has a draft invoice", ToolResult(model.Requests[2], 0));
+        Assert.Null((await service.AskAsync("Another", null, context, new AssistantTurnUsage())).Pending);
+        Assert.Contains("couldn't find job", ToolResult(model.Requests[4], 0));
+
+        var sender = Conversations(scope.ServiceProvider, new ScriptedProvider(Calls(("mark_invoice_sent", new { invoiceNumber = invoice.InvoiceNumber }))));
+        var marking = await sender.AskAsync("Mark it sent", null, context, new AssistantTurnUsage());
+        Assert.StartsWith("Done", (await sender.ConfirmAsync(marking.Pending!.Id, true, context)).Text);
+        Assert.Equal(InvoiceStatus.Sent, (await db.Invoices.AsNoTracking().SingleAsync(i => i.Id == invoice.Id)).Status);
+    }
+
+    [Fact]
     public async Task Declined_withdrawn_refused_and_foreign_drafts_change_nothing()
     {
         var data = await SeedAsync();

@@ -111,10 +111,10 @@ public sealed class CreateInvoiceFromJobTool : IAssistantWriteTool
         {
             CreateFromJobOutcome.Success => $"Done — created draft invoice {result.Invoice?.InvoiceNumber} for job {job.JobNumber}.",
             CreateFromJobOutcome.JobNotFound
-            or CreateFromJobOutcome.CustomerNotFound
-            or CreateFromJobOutcome.DraftInvoiceAlreadyExists
-            or CreateFromJobOutcome.NothingToInvoice
-            or CreateFromJobOutcome.InvalidAmount => result.Message ?? "The invoice couldn't be created.",
+            or CreateFromJobOutcome.GenerationBlocked
+            or CreateFromJobOutcome.PendingDraftExists
+            or CreateFromJobOutcome.NothingToBill
+            or CreateFromJobOutcome.InvoiceNumberExists => result.Message ?? "The invoice couldn't be created.",
             _ => "The invoice couldn't be created."
         };
     }
