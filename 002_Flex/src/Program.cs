@@ -99,6 +99,8 @@ services.AddScoped<Flex.Mcp.Tools.PurchaseOrderTools>();
 services.AddFlexCustomerServices();
 services.AddFlexLeadServices();
 services.AddFlexSalesOrderServices();
+services.AddFlexJobsServices();
+services.AddScoped<JobDetailsViewModelBuilder>();
 // The in-app assistant: with an API key, the Anthropic provider and the sync server's wallet; else the
 // code's own sandbox pair. Conversations and drafted changes are held in memory; every tool is registered.
 var assistantOptions = configuration.GetSection("Assistant").Get<AssistantOptions>() ?? new AssistantOptions();

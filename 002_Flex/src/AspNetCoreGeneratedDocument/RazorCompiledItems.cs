@@ -12,3 +12,5 @@ using Microsoft.AspNetCore.Razor.Hosting;
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Customers__CustomerAddressRows), "mvc.1.0.view", "/Views/Customers/_CustomerAddressRows.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Payments_PaymentSuccess), "mvc.1.0.view", "/Views/Payments/PaymentSuccess.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__EmailInvoiceModal), "mvc.1.0.view", "/Views/Shared/_EmailInvoiceModal.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Jobs_Details__CustomCharges), "mvc.1.0.view", "/Views/Jobs/Details/_CustomCharges.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Jobs_Details__CustomerInfo), "mvc.1.0.view", "/Views/Jobs/Details/_CustomerInfo.cshtml")]

@@ -79,7 +79,7 @@ public class EstimatePreInspectionController : Controller
                     Name = model.Name,
                     Description = model.Description,
                     StatusFieldType = model.StatusFieldType,
-                    CustomStatusOptions = model.StatusFieldType == InspectionStatusFieldType.CustomOptions
+                    CustomStatusOptions = model.StatusFieldType == InspectionStatusFieldType.Custom
                         ? JsonSerializer.Serialize(model.CustomStatusOptions ?? new List<string>())
                         : null,
                     IsDefault = model.IsDefault,
@@ -136,7 +136,7 @@ public class EstimatePreInspectionController : Controller
             Name = template.Name,
             Description = template.Description,
             StatusFieldType = template.StatusFieldType,
-            CustomStatusOptions = template.StatusFieldType == InspectionStatusFieldType.CustomOptions &&
+            CustomStatusOptions = template.StatusFieldType == InspectionStatusFieldType.Custom &&
                 !string.IsNullOrEmpty(template.CustomStatusOptions)
                     ? JsonSerializer.Deserialize<List<string>>(template.CustomStatusOptions)
                     : new List<string>(),
@@ -154,7 +154,7 @@ public class EstimatePreInspectionController : Controller
                     DisplayOrder = i.DisplayOrder,
                     HasItemNotes = i.HasItemNotes,
                     StatusFieldTypeOverride = i.StatusFieldTypeOverride,
-                    CustomStatusOptionsOverride = i.StatusFieldTypeOverride == InspectionStatusFieldType.CustomOptions &&
+                    CustomStatusOptionsOverride = i.StatusFieldTypeOverride == InspectionStatusFieldType.Custom &&
                         !string.IsNullOrEmpty(i.CustomStatusOptionsOverride)
                             ? JsonSerializer.Deserialize<List<string>>(i.CustomStatusOptionsOverride)
                             : null
@@ -195,7 +195,7 @@ public class EstimatePreInspectionController : Controller
                 template.StatusFieldType = model.StatusFieldType;
                 // Custom options are stored as a JSON string array only for CustomOptions. Any
                 // other type stores null. With no options posted, "[]" is stored instead of null.
-                template.CustomStatusOptions = model.StatusFieldType == InspectionStatusFieldType.CustomOptions
+                template.CustomStatusOptions = model.StatusFieldType == InspectionStatusFieldType.Custom
                     ? JsonSerializer.Serialize(model.CustomStatusOptions ?? new List<string>())
                     : null;
                 template.ModifiedBy = user.Id;
@@ -242,7 +242,7 @@ public class EstimatePreInspectionController : Controller
                 DisplayOrder = i.DisplayOrder,
                 HasItemNotes = i.HasItemNotes,
                 StatusFieldTypeOverride = i.StatusFieldTypeOverride,
-                CustomStatusOptionsOverride = i.StatusFieldTypeOverride == InspectionStatusFieldType.CustomOptions &&
+                CustomStatusOptionsOverride = i.StatusFieldTypeOverride == InspectionStatusFieldType.Custom &&
                     !string.IsNullOrEmpty(i.CustomStatusOptionsOverride)
                         ? JsonSerializer.Deserialize<List<string>>(i.CustomStatusOptionsOverride)
                         : null
@@ -550,7 +550,7 @@ public class EstimatePreInspectionController : Controller
             DisplayOrder = displayOrder,
             HasItemNotes = false,
             StatusFieldTypeOverride = statusFieldTypeOverride,
-            CustomStatusOptionsOverride = statusFieldTypeOverride == InspectionStatusFieldType.CustomOptions ? customStatusOptionsOverride : null
+            CustomStatusOptionsOverride = statusFieldTypeOverride == InspectionStatusFieldType.Custom ? customStatusOptionsOverride : null
         };
 
         _context.EstimatePreInspectionTemplateItems.Add(newItem);
@@ -579,7 +579,7 @@ public class EstimatePreInspectionController : Controller
         // A null override clears any earlier override, so the item goes back to the template's
         // status type.
         item.StatusFieldTypeOverride = statusFieldTypeOverride;
-        item.CustomStatusOptionsOverride = statusFieldTypeOverride == InspectionStatusFieldType.CustomOptions ? customStatusOptionsOverride : null;
+        item.CustomStatusOptionsOverride = statusFieldTypeOverride == InspectionStatusFieldType.Custom ? customStatusOptionsOverride : null;
         await _context.SaveChangesAsync();
 
         return Json(new { success = true });

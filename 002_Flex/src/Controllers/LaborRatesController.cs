@@ -55,6 +55,8 @@ namespace Flex.Controllers
 
             ViewBag.LaborRates = laborRates;
             ViewBag.CurrentFilter = filter;
+            ViewBag.TaskTemplates = await _context.TaskTemplates
+                .Where(tt => tt.OrganizationId == user.OrganizationId).OrderBy(tt => tt.Name).ToListAsync();
             return View();
         }
 

@@ -24,7 +24,7 @@ public class JobDetailsViewModelBuilder
         // passes AmountDue to the invoices section as the ticket balance. Without a delta, the
         // invoices section always gets null.
         var hasFinalizedInvoices = precomputedDelta != null
-            ? (precomputedDelta.Subtotal > 0.05m || precomputedDelta.TierCredits.Count > 0) && (job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided) ?? false)
+            ? (precomputedDelta.Subtotal > 0.05m || precomputedDelta.TierCredits.Count > 0) && (job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) ?? false)
             : false;
 
         var vm = new JobDetailsViewModel
@@ -53,11 +53,11 @@ public class JobDetailsViewModelBuilder
         var hasPaidOrSentInvoices = job.Invoices?.Any(i =>
             i.Status == InvoiceStatus.Paid ||
             i.Status == InvoiceStatus.Sent ||
-            i.Status == InvoiceStatus.Partial ||
+            i.Status == InvoiceStatus.PartiallyPaid ||
             i.Status == InvoiceStatus.Overdue) == true;
 
-        var hasFinalizedInvoices = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided) == true;
-        var totalInvoiced = job.Invoices?.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided).Sum(i => i.Subtotal) ?? 0m;
+        var hasFinalizedInvoices = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) == true;
+        var totalInvoiced = job.Invoices?.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled).Sum(i => i.Subtotal) ?? 0m;
 
         // Uninvoiced amount is taken from the first source available: the precomputed delta, then
         // a fresh delta from the billed line sets, then job total minus finalized invoice
@@ -79,7 +79,7 @@ public class JobDetailsViewModelBuilder
             // In-transit counts only Pending, InProgress and InTransit transfers.
             // BuildTransferActions and BuildMaterials instead exclude Completed, Cancelled and
             // Rejected. The two sets differ for any other transfer status.
-            var activeTransfers = job.Transfers.Where(t => t.Status == TransferStatus.Pending || t.Status == TransferStatus.InProgress || t.Status == TransferStatus.InTransit);
+            var activeTransfers = job.Transfers.Where(t => t.Status == TransferStatus.Pending || t.Status == TransferStatus.Picking || t.Status == TransferStatus.InTransit);
             foreach (var transfer in activeTransfers)
             {
                 if (transfer.TransferItems != null)
@@ -124,7 +124,7 @@ public class JobDetailsViewModelBuilder
             HasInvoices = hasInvoices,
             LatestInvoiceId = latestInvoice?.Id,
             CanEdit = job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued,
-            CanCancel = (job.Status != JobStatus.Completed && job.Status != JobStatus.Cancelled && (job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.PaymentStatus != "Paid" && job.PaymentStatus != "Partial" || (job.DownPaymentAppliedUtc != null && (job.Invoices?.All(i => i.Status == InvoiceStatus.Draft || i.Status == InvoiceStatus.Voided) ?? false)))) && !hasFinalizedInvoices,
+            CanCancel = (job.Status != JobStatus.Completed && job.Status != JobStatus.Cancelled && (job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.PaymentStatus != "Paid" && job.PaymentStatus != "Partial" || (job.DownPaymentAppliedUtc != null && (job.Invoices?.All(i => i.Status == InvoiceStatus.Draft || i.Status == InvoiceStatus.Cancelled) ?? false)))) && !hasFinalizedInvoices,
             CanViewFinancials = user.HasPermission("ViewJobFinancials"),
             HasAnyCharges = job.Items?.Any() == true || job.LaborItems?.Any() == true || job.CustomCharges?.Any() == true,
             PaymentStatus = job.PaymentStatus,
@@ -132,14 +132,14 @@ public class JobDetailsViewModelBuilder
             TotalItemsRequired = totalItemsRequired,
             TotalItemsDelivered = totalItemsDelivered,
             TotalItemsInTransit = totalItemsInTransit,
-            HasOutstandingInvoiceBalance = job.Invoices?.Any(i => i.Status != InvoiceStatus.Void && i.Status != InvoiceStatus.Voided && i.Status != InvoiceStatus.Draft && i.BalanceDue > 0.005m) == true,
+            HasOutstandingInvoiceBalance = job.Invoices?.Any(i => i.Status != InvoiceStatus.Cancelled && i.Status != InvoiceStatus.Draft && i.BalanceDue > 0.005m) == true,
             HasTransfers = job.Transfers?.Any() == true,
             HasRealTransfers = job.Transfers?.Any(t => t.Notes == null || (!t.Notes.StartsWith("Counter sale for Job #") && !t.Notes.StartsWith("Direct sale for Job #"))) == true,
             HasCompletedTransfers = job.Transfers?.Any(t => t.Status == TransferStatus.Completed) == true,
             HasReturnableItems = job.Transfers?.Any(t => t.Status == TransferStatus.Completed) == true && totalItemsDelivered > 0
                                  || (orgSettings?.CounterSalesMode == false && billedLines != null && job.Items is { } jiList
-                                     && jiList.Any(i => !i.IsDeleted && (i.Status == JobItemStatus.Active || i.Status == JobItemStatus.Installed) && billedLines.IsBilled(i) && (i.Quantity - i.DeliveredQuantity - JobTransferStock.MovingQuantityFor(job, i.Id)) > 0)),
-            HasRefundableServiceLines = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided) == true &&
+                                     && jiList.Any(i => !i.IsDeleted && (i.Status == JobItemStatus.Active || i.Status == JobItemStatus.Used) && billedLines.IsBilled(i) && (i.Quantity - i.DeliveredQuantity - JobTransferStock.MovingQuantityFor(job, i.Id)) > 0)),
+            HasRefundableServiceLines = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) == true &&
                 (job.LaborItems?.Any(l => !l.IsDeleted) == true || job.CustomCharges?.Any(c => !c.IsDeleted) == true),
             TotalLaborItems = totalLaborItems,
             CompletedLaborItems = completedLaborItems,
@@ -187,7 +187,7 @@ public class JobDetailsViewModelBuilder
         foreach (var transfer in activeTransfers)
         {
             var activeItems = transfer.TransferItems?
-                .Where(ti => ti.Status != TransferItemStatus.Transferred && ti.Status != TransferItemStatus.Unavailable)
+                .Where(ti => ti.Status != TransferItemStatus.Delivered && ti.Status != TransferItemStatus.Failed)
                 .ToList() ?? new List<LocationTransferItem>();
 
             // An empty active-item list never counts as fully confirmed. A Pending transfer whose
@@ -221,7 +221,7 @@ public class JobDetailsViewModelBuilder
                     IconClass = "fa-shipping-fast"
                 });
             }
-            else if (transfer.Status == TransferStatus.InProgress || transfer.Status == TransferStatus.InTransit)
+            else if (transfer.Status == TransferStatus.Picking || transfer.Status == TransferStatus.InTransit)
             {
                 actions.Add(new TransferActionInfo
                 {
@@ -309,7 +309,7 @@ public class JobDetailsViewModelBuilder
         var materialsCost = job.Items?.Sum(m => m.UnitCost * m.Quantity) ?? 0;
         var materialsTotal = job.Items?.Sum(m => m.TotalPrice) ?? 0;
 
-        var hasFinalizedInvoices = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided) == true;
+        var hasFinalizedInvoices = job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) == true;
         if (hasFinalizedInvoices && precomputedDelta != null)
         {
             // Once invoices are finalized, the materials total is reduced by both the pending tier
@@ -376,7 +376,7 @@ public class JobDetailsViewModelBuilder
         {
             // Once everything is billed and no tier credits are pending, amount due becomes the
             // sum of finalized ticket balances instead of total minus paid.
-            amountDue = ticketInvoices?.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Voided).Sum(i => i.BalanceDue) ?? amountDue;
+            amountDue = ticketInvoices?.Where(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled).Sum(i => i.BalanceDue) ?? amountDue;
         }
 
         // Down payment: on a job that is not cancelled, a deposit not yet applied
@@ -592,8 +592,7 @@ public class JobDetailsViewModelBuilder
 
         // Only count non-voided invoices in totals
         var finalizedInvoices = invoices.Where(i =>
-            i.Status != InvoiceStatus.Voided &&
-            i.Status != InvoiceStatus.Void
+            i.Status != InvoiceStatus.Cancelled
         ).ToList();
 
         var canManageInvoices = user.HasPermission("ManageInvoices");

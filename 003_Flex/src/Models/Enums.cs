@@ -133,7 +133,9 @@ public enum CustomerStatus
     /// </summary>
     [Display(Name = "None")] None = 0,
     [Display(Name = "Preferred")] Preferred = 1,
-    [Display(Name = "Difficult")] Difficult = 2
+    [Display(Name = "Difficult")] Difficult = 2,
+    [Display(Name = "Alert")] Alert = 3,
+    [Display(Name = "Banned")] Banned = 4
 }
 
 public enum CustomerType
@@ -233,7 +235,8 @@ public enum InspectionStatusFieldType
     [Display(Name = "Pass/Fail")] PassFail = 1,
     [Display(Name = "Pass/Needs Attention/Fail")] PassNeedsAttentionFail = 2,
     [Display(Name = "Pass/Needs Attention/Fail/N/A")] PassNeedsAttentionFailNA = 3,
-    [Display(Name = "Custom")] Custom = 4
+    [Display(Name = "Custom")] Custom = 4,
+    [Display(Name = "Yes/No")] YesNo = 5
 }
 
 public enum InvoiceLedgerKind
@@ -320,7 +323,8 @@ public enum JobItemStatus
     /// </summary>
     [Display(Name = "Delivered")] Used = 2,
     [Display(Name = "Returned")] Returned = 3,
-    [Display(Name = "Cancelled")] Cancelled = 4
+    [Display(Name = "Cancelled")] Cancelled = 4,
+    [Display(Name = "Active")] Active = 5
 }
 
 public static class JobPaymentStatus
@@ -342,7 +346,6 @@ public enum JobStatus
     /// <summary>
     /// Numbers do not follow declaration order: InspectionInProgress is 9 and
     /// AwaitingOptionSelection is 10. Sorting by value therefore does not follow the listed flow.
-    /// The next free value is 11.
     /// </summary>
     [Display(Name = "Inspection In Progress")] InspectionInProgress = 9,
     [Display(Name = "Estimated")] Estimated = 1,
@@ -353,7 +356,10 @@ public enum JobStatus
     [Display(Name = "Invoiced")] Invoiced = 5,
     [Display(Name = "Paid")] Paid = 6,
     [Display(Name = "Cancelled")] Cancelled = 7,
-    [Display(Name = "Outstanding")] Outstanding = 8 // Active job with missing resources
+    [Display(Name = "Outstanding")] Outstanding = 8, // Active job with missing resources
+    [Display(Name = "Pending")] Pending = 11,
+    [Display(Name = "Queued")] Queued = 12,
+    [Display(Name = "Waiting For Approval")] WaitingForApproval = 13
 }
 
 public enum JobUpdateType
@@ -392,7 +398,8 @@ public enum LaborRateType
     [Display(Name = "After Hours")] AfterHours = 3,
     [Display(Name = "Skill Level Based")] SkillLevel = 4,
     [Display(Name = "Custom")] Custom = 5,
-    [Display(Name = "Flat Rate")] Flat = 6
+    [Display(Name = "Flat Rate")] Flat = 6,
+    [Display(Name = "Per Item")] PerItem = 7
 }
 
 public enum LeadMessageChannel
