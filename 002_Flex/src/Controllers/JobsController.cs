@@ -63,7 +63,8 @@ public class JobsController : Controller
             .Include(j => j.EstimateOptions).ThenInclude(o => o.LaborItems)
             .Include(j => j.EstimateOptions).ThenInclude(o => o.CustomCharges)
             .Include(j => j.SelectedOption)
-            .Include(j => j.PreInspection)
+            .Include(j => j.PreInspection).ThenInclude(p => p!.Template)
+            .Include(j => j.PreInspection).ThenInclude(p => p!.Items)
             .FirstOrDefaultAsync(j => j.Id == id && j.OrganizationId == user.OrganizationId);
         if (job == null) return NotFound();
         var settings = await _orgSettings.GetAsync(user.OrganizationId);

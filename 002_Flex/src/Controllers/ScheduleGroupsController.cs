@@ -75,11 +75,13 @@ public class ScheduleGroupsController : Controller
                     : (u.Email ?? "?")), email = u.Email })
             .ToList();
 
-        // Active upcoming workload per group (jobs whose schedule date is today or later)
+        // Active upcoming workload per group (jobs whose schedule date is today or later). Today is
+        // taken here so it goes to the query as a parameter through the model's UTC converter.
+        var today = DateTime.Today;
         var upcoming = await _context.JobAssignments
             .Where(a => a.OrganizationId == orgId
                      && a.ScheduleGroupId != null
-                     && a.Job.ScheduledDate >= DateTime.Today)
+                     && a.Job.ScheduledDate >= today)
             .GroupBy(a => a.ScheduleGroupId!.Value)
             .Select(x => new { groupId = x.Key, upcoming = x.Count() })
             .ToListAsync();

@@ -123,8 +123,8 @@ public class JobDetailsViewModelBuilder
             CompletedDate = job.CompletedDate,
             HasInvoices = hasInvoices,
             LatestInvoiceId = latestInvoice?.Id,
-            CanEdit = job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued,
-            CanCancel = (job.Status != JobStatus.Completed && job.Status != JobStatus.Cancelled && (job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.PaymentStatus != "Paid" && job.PaymentStatus != "Partial" || (job.DownPaymentAppliedUtc != null && (job.Invoices?.All(i => i.Status == InvoiceStatus.Draft || i.Status == InvoiceStatus.Cancelled) ?? false)))) && !hasFinalizedInvoices,
+            CanEdit = job.Status == JobStatus.Estimated || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued,
+            CanCancel = (job.Status != JobStatus.Completed && job.Status != JobStatus.Cancelled && (job.Status == JobStatus.Estimated || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.PaymentStatus != "Paid" && job.PaymentStatus != "Partial" || (job.DownPaymentAppliedUtc != null && (job.Invoices?.All(i => i.Status == InvoiceStatus.Draft || i.Status == InvoiceStatus.Cancelled) ?? false)))) && !hasFinalizedInvoices,
             CanViewFinancials = user.HasPermission("ViewJobFinancials"),
             HasAnyCharges = job.Items?.Any() == true || job.LaborItems?.Any() == true || job.CustomCharges?.Any() == true,
             PaymentStatus = job.PaymentStatus,
@@ -389,7 +389,7 @@ public class JobDetailsViewModelBuilder
                 amountDue -= Math.Min(job.DownPaymentAmount.Value, Math.Max(0m, amountDue));
         }
 
-        var showDetailedFinancials = job.Status != JobStatus.Pending && job.Status != JobStatus.Draft && job.Status != JobStatus.WaitingForApproval;
+        var showDetailedFinancials = job.Status != JobStatus.Estimated && job.Status != JobStatus.Draft && job.Status != JobStatus.WaitingForApproval;
 
         var downPaymentOnCancelledJob = job.Status == JobStatus.Cancelled
             && job.DownPaymentAmount is > 0
@@ -508,7 +508,7 @@ public class JobDetailsViewModelBuilder
         // Actual hours are shown only when counter-sales mode is explicitly off. A missing
         // settings object falls back to counter-sales mode elsewhere, so it hides actual hours.
         var showActualHours = orgSettings?.CounterSalesMode == false
-                              && job.Status != JobStatus.Pending
+                              && job.Status != JobStatus.Estimated
                               && job.Status != JobStatus.WaitingForApproval;
 
         return new JobLaborViewModel
@@ -624,7 +624,7 @@ public class JobDetailsViewModelBuilder
         // status, with Cancelled allowed. The null-forgiving dereference is reached only when
         // hasPreInspection is true.
         var isEditable = hasPreInspection &&
-                         (job.Status == JobStatus.Pending ||
+                         (job.Status == JobStatus.Estimated ||
                           job.Status == JobStatus.Draft ||
                           job.Status == JobStatus.Queued ||
                           job.Status == JobStatus.Cancelled ||
@@ -650,7 +650,7 @@ public class JobDetailsViewModelBuilder
         var canManage = user.HasPermission("ManageJobs");
         // Options stay editable through Scheduled, which is one status further than the job's own
         // CanEdit allows.
-        var canEdit = canManage && (job.Status == JobStatus.Pending || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.Status == JobStatus.Scheduled);
+        var canEdit = canManage && (job.Status == JobStatus.Estimated || job.Status == JobStatus.Draft || job.Status == JobStatus.Queued || job.Status == JobStatus.WaitingForApproval || job.Status == JobStatus.Scheduled);
 
         var options = new List<JobDetails.EstimateOptionDetailViewModel>();
         if (job.EstimateOptions != null)

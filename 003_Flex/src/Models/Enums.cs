@@ -357,9 +357,8 @@ public enum JobStatus
     [Display(Name = "Paid")] Paid = 6,
     [Display(Name = "Cancelled")] Cancelled = 7,
     [Display(Name = "Outstanding")] Outstanding = 8, // Active job with missing resources
-    [Display(Name = "Pending")] Pending = 11,
-    [Display(Name = "Queued")] Queued = 12,
-    [Display(Name = "Waiting For Approval")] WaitingForApproval = 13
+    [Display(Name = "Queued")] Queued = 11,
+    [Display(Name = "Waiting For Approval")] WaitingForApproval = 12
 }
 
 public enum JobUpdateType

@@ -186,7 +186,7 @@ public sealed class JobsController : ApiV1ControllerBase
             }
         }
 
-        // 4. The initial status. No statusId/statusKey → Draft or Pending by IsDraft.
+        // 4. The initial status. No statusId/statusKey → Draft or Estimated by IsDraft.
         var (resolved, statusError) = await ResolveStatusAsync(
             organizationId, request.StatusId, request.StatusKey, required: false, ct);
 
@@ -203,11 +203,11 @@ public sealed class JobsController : ApiV1ControllerBase
         }
 
         // A resolved definition decides the system status; without one, IsDraft picks Draft or
-        // Pending. IsDraft sent to the workflow is then recomputed from that status, so an
+        // Estimated. IsDraft sent to the workflow is then recomputed from that status, so an
         // explicit non-draft status overrides IsDraft true.
         var status = resolved is not null
             ? JobWorkflowService.StatusFor(resolved)
-            : request.IsDraft ? JobStatus.Draft : JobStatus.Pending;
+            : request.IsDraft ? JobStatus.Draft : JobStatus.Estimated;
 
         // Without an explicit status, link the organization's system definition for the default.
         var statusDefinitionId = resolved is not null
