@@ -15,3 +15,4 @@ using Microsoft.AspNetCore.Razor.Hosting;
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Shared__EmailInvoiceModal), "mvc.1.0.view", "/Views/Shared/_EmailInvoiceModal.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Jobs_Details__CustomCharges), "mvc.1.0.view", "/Views/Jobs/Details/_CustomCharges.cshtml")]
 [assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Jobs_Details__CustomerInfo), "mvc.1.0.view", "/Views/Jobs/Details/_CustomerInfo.cshtml")]
+[assembly: RazorCompiledItem(typeof(AspNetCoreGeneratedDocument.Views_Jobs_Details__JobModals), "mvc.1.0.view", "/Views/Jobs/Details/_JobModals.cshtml")]
