@@ -76,8 +76,12 @@ public sealed class FlexApp : WebApplicationFactory<Program>
 
     protected override void Dispose(bool disposing)
     {
-        base.Dispose(disposing);
-        if (!disposing) return;
+        try { base.Dispose(disposing); }
+        finally { if (disposing) DropDatabase(); }
+    }
+
+    private void DropDatabase()
+    {
         NpgsqlConnection.ClearAllPools();
         using var connection = new NpgsqlConnection($"{PostgresServer};Database=postgres");
         connection.Open();

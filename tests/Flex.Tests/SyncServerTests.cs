@@ -144,7 +144,12 @@ public sealed class SyncRig : IAsyncLifetime
     {
         // Disposing a database's factory disposes every install made from it.
         _database.Dispose();
-        foreach (var database in _databases) database.Dispose();
+        foreach (var database in _databases)
+        {
+            // An install that shut itself down from its page has already stopped its host, and the
+            // factory's second stop then meets disposed services.
+            try { database.Dispose(); } catch (ObjectDisposedException) { }
+        }
         await _standIn.DisposeAsync();
         foreach (var root in _roots) Directory.Delete(root, true);
     }
@@ -309,8 +314,8 @@ public class SyncServerTests(SyncRig rig)
     [Fact]
     public async Task The_desktop_shuts_down_from_its_page_and_a_web_host_has_no_such_page()
     {
-        // Without sync, so that nothing of the stopped install is left to stop when the rig ends.
-        var desktop = rig.Install(registered: false, ("Sync:Enabled", "false"));
+        // On a database of its own, without sync: the rig ends this install apart from the others.
+        var desktop = rig.InstallOnOwnDatabase(out _, ("Sync:Enabled", "false"));
         var client = Browser(desktop);
         Assert.Contains("Shut down", await client.GetStringAsync("/Home/Shutdown"));
         var stopping = desktop.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
