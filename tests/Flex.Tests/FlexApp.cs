@@ -76,8 +76,18 @@ public sealed class FlexApp : WebApplicationFactory<Program>
 
     protected override void Dispose(bool disposing)
     {
-        try { base.Dispose(disposing); }
+        try { End(() => base.Dispose(disposing)); }
         finally { if (disposing) DropDatabase(); }
+    }
+
+    /// <summary>
+    /// Disposes a host. The factory stops the host while the program's own app.Run() stops and then disposes it
+    /// too, so a hosted service may meet its disposed state; that is the end of the host either way.
+    /// </summary>
+    public static void End(Action dispose)
+    {
+        try { dispose(); }
+        catch (Exception e) when (e is ObjectDisposedException || e is AggregateException a && a.Flatten().InnerExceptions.All(i => i is ObjectDisposedException)) { }
     }
 
     private void DropDatabase()

@@ -36,6 +36,7 @@ public sealed class SyncRig : IAsyncLifetime
     private readonly FlexApp _database = new();
     private readonly List<string> _roots = new();
     private readonly List<FlexApp> _databases = new();
+    private readonly List<WebApplicationFactory<Program>> _installs = new();
     private WebApplication _standIn = null!;
 
     public string Url { get; private set; } = "";
@@ -112,6 +113,7 @@ public sealed class SyncRig : IAsyncLifetime
             foreach (var (key, value) in values) b.UseSetting(key, value);
         });
         _roots.Add(root);
+        _installs.Add(app);
         if (registered)
         {
             using var scope = app.Services.CreateScope();
@@ -142,14 +144,11 @@ public sealed class SyncRig : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        // Disposing a database's factory disposes every install made from it.
+        // Each install apart, so one whose host is already gone (it shut itself down from its page) doesn't
+        // keep the others running; then their databases.
+        foreach (var install in _installs) FlexApp.End(install.Dispose);
         _database.Dispose();
-        foreach (var database in _databases)
-        {
-            // An install that shut itself down from its page has already stopped its host, and the
-            // factory's second stop then meets disposed services.
-            try { database.Dispose(); } catch (ObjectDisposedException) { }
-        }
+        foreach (var database in _databases) database.Dispose();
         await _standIn.DisposeAsync();
         foreach (var root in _roots) Directory.Delete(root, true);
     }
