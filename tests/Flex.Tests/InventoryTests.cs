@@ -326,6 +326,44 @@ public class InventoryTests(FlexApp app)
         Assert.Equal(HttpStatusCode.NotFound, (await Post(client, "/ItemTemplates", "/ItemTemplates/AddBarcode", new() { ["templateId"] = "999999", ["barcodeValue"] = "x", ["barcodeType"] = "UPC" })).StatusCode);
     }
 
+    [Fact]
+    public async Task A_barcode_another_catalog_item_holds_is_added_to_a_template_only_when_confirmed()
+    {
+        var client = await app.SignInAsync();
+        var (s, t) = (await SeedAsync(client), await SeedAsync(client));
+        Dictionary<string, string> Add(int template, string type, bool force = false) =>
+            new() { ["itemTemplateId"] = template.ToString(), ["barcodeValue"] = "BC" + s.Tag, ["barcodeType"] = type, ["forceAdd"] = force.ToString() };
+
+        Assert.True((await PostJson(client, "/Items", "/Items/AddBarcodeToItemTemplate", Add(s.Template, "SKU"))).GetProperty("ok").GetBoolean());
+        var conflict = await PostJson(client, "/Items", "/Items/AddBarcodeToItemTemplate", Add(t.Template, "UPC"));
+        Assert.False(conflict.GetProperty("ok").GetBoolean());
+        Assert.Equal("Drill " + s.Tag, conflict.GetProperty("conflictingItemName").GetString());
+        Assert.True((await PostJson(client, "/Items", "/Items/AddBarcodeToItemTemplate", Add(t.Template, "UPC", force: true))).GetProperty("ok").GetBoolean());
+        Assert.Contains("BC" + s.Tag, await QueryAsync(db => db.ItemBarcodes.Where(b => b.ItemId == t.Items[0]).Select(b => b.BarcodeValue).ToListAsync()));
+    }
+
+    // ── inventory check (Reports/DebugInventoryCounts) ──────────────────
+
+    [Fact]
+    public async Task The_inventory_check_counts_stock_and_its_value_by_location()
+    {
+        var client = await app.SignInAsync();
+        async Task<JsonElement> Check() => await Json(await client.GetAsync("/Reports/DebugInventoryCounts"));
+        var before = await Check();
+        var s = await SeedAsync(client);
+        await QueryAsync(db =>
+        {
+            db.ItemProperties.AddRange(s.Items[..2].Select(i => new ItemProperty { ItemId = i, PropertyName = "Cost", PropertyValue = "12" }));
+            return db.SaveChangesAsync();
+        });
+
+        var after = await Check();
+        Assert.Equal(3, after.GetProperty("expectedInventoryCount").GetInt32() - before.GetProperty("expectedInventoryCount").GetInt32());
+        Assert.Equal(24m, after.GetProperty("expectedInventoryValue").GetDecimal() - before.GetProperty("expectedInventoryValue").GetDecimal());
+        var bay = after.GetProperty("itemsByLocationBreakdown").EnumerateArray().Single(l => l.GetProperty("locationName").GetString() == "Bay " + s.Tag);
+        Assert.Equal((2, 24m), (bay.GetProperty("count").GetInt32(), bay.GetProperty("totalCost").GetDecimal()));
+    }
+
     // ── MCP stock and lifecycle tools ───────────────────────────────────
 
     private static async Task<JsonElement> McpAsync(HttpClient client, string tool, object arguments)

@@ -13,6 +13,67 @@ namespace Flex.Controllers;
 public partial class ItemsController : Controller
 {
     /// <summary>
+    /// Adds a barcode to an item template and syncs it to the items based on that template
+    /// </summary>
+    [HttpPost]
+    public async Task<IActionResult> AddBarcodeToItemTemplate(int itemTemplateId, string barcodeValue, string barcodeType, bool forceAdd = false, bool isPrimary = false)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user?.OrganizationId == null) return Unauthorized();
+
+        try
+        {
+            var template = await _context.ItemTemplates.FirstOrDefaultAsync(t => t.Id == itemTemplateId && t.OrganizationId == user.OrganizationId);
+            if (template == null) return Json(new { ok = false, error = "Item not found" });
+
+            // Check for barcode conflicts first
+            var conflictInfo = await _templateBarcodeService.CheckBarcodeConflictAsync(barcodeValue, barcodeType, user.OrganizationId, itemTemplateId);
+            
+            // A null conflict result means the value is free for this template.
+            if (conflictInfo != null)
+            {
+                // An exact value-and-type match always blocks the add, and forceAdd cannot
+                // override it.
+                if (conflictInfo.HasExactMatch)
+                {
+                    return Json(new { ok = false, hasConflict = true, error = $"This barcode already exists for '{conflictInfo.ConflictingItemName}' with barcode type '{conflictInfo.ConflictingBarcodeType}'." });
+                }
+                else if (conflictInfo.HasValueMatch && !forceAdd)
+                {
+                    // A match on value only asks the user to confirm. Resending the request with
+                    // forceAdd = true skips this check.
+                    return Json(new { 
+                        ok = false, 
+                        hasConflict = true, 
+                        conflictingItemName = conflictInfo.ConflictingItemName,
+                        conflictingBarcodeType = conflictInfo.ConflictingBarcodeType,
+                        message = $"This barcode value already exists for '{conflictInfo.ConflictingItemName}' with barcode type '{conflictInfo.ConflictingBarcodeType}'. Do you want to add it anyway?"
+                    });
+                }
+            }
+
+            // Use TemplateBarcodeService to handle barcode addition and syncing
+            var barcode = await _templateBarcodeService.AddBarcodeAsync(itemTemplateId, barcodeValue, barcodeType, isPrimary, user.OrganizationId);
+            
+            // Sync barcode to all existing items based on this template
+            await _templateBarcodeService.SyncBarcodesToItemsAsync(itemTemplateId, user.OrganizationId);
+            
+            // The barcode is added before syncing, so the sync includes it in what is pushed to
+            // existing items.
+            _logger.LogInformation("Added barcode {BarcodeValue} to item {ItemId} and synced to inventory", barcodeValue, itemTemplateId);
+            
+            return Json(new { ok = true, barcodeId = barcode.Id });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error adding barcode to item {ItemId}", itemTemplateId);
+            // Failures in the add or the sync return ok = false. A barcode saved before a failed
+            // sync is not removed here.
+            return Json(new { ok = false, error = "Failed to add barcode: " + ex.Message });
+        }
+    }
+
+    /// <summary>
     /// Set a barcode as the primary barcode for an ItemTemplate.
     /// Syncs the template's barcodes to connected Items.
     /// </summary>

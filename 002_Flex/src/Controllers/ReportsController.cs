@@ -216,7 +216,7 @@ namespace Flex.Controllers
 
             // Unlike the other data endpoints, this one has no try/catch. Exceptions are not
             // turned into a JSON error and go on to the ASP.NET Core pipeline.
-            var debugInfo = await _financialReportService.GetInventoryDebugInfoAsync(user.OrganizationId);
+            var debugInfo = await _financialReportService.GetInventoryValueReport(user.OrganizationId);
             return Json(debugInfo);
         }
 

@@ -43,6 +43,7 @@ public interface IFinancialReportService
     /// </summary>
     Task<object> GetInventoryDebugInfoAsync(int organizationId);
     Task<object> GetExpenseBreakdownDebugAsync(int organizationId, DateTime startDate, DateTime endDate);
+    Task<object> GetInventoryValueReport(int organizationId);
     /// <summary>
     /// The dashboard summary takes no date range.
     /// </summary>

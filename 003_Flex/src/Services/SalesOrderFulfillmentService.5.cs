@@ -1,5 +1,4 @@
 using Flex.Models;
-using Flex.Services.Interfaces;
 using Microsoft.EntityFrameworkCore;
 
 namespace Flex.Services;
@@ -12,7 +11,7 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
     public async Task TriggerTransferForSaleOrderAsync(
         SalesOrderItem salesOrderItem,
         decimal        quantityToAdd,
-        User           actor,
+        ApplicationUser actor,
         CancellationToken ct = default)
     {
         // Any transfer for this order that is not Completed, Cancelled or Rejected counts as the
