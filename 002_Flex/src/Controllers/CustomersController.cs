@@ -151,7 +151,7 @@ namespace Flex.Controllers
             if (user == null) return Challenge();
             
             ViewBag.States = await _stateService!.GetAvailableStatesAsync(user.OrganizationId);
-            return View();
+            return View(new Customer());
         }
 
         // POST: Customers/Create

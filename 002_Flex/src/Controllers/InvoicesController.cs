@@ -330,10 +330,11 @@ public partial class InvoicesController : Controller
 
         string invoiceNumber;
         // The next number is taken from the most recently created standalone invoice, not the
-        // highest number. Only a purely numeric suffix continues the sequence: INV-SA-000041 gives
+        // highest number. A purely numeric suffix continues the sequence: INV-SA-000041 gives
         // INV-SA-000042 (six digits, zero padded). A dated number such as INV-SA-20240101-001
-        // fails int parsing on the dash, so every later call falls back to a new dated "-001"
-        // number.
+        // fails int parsing on the dash; it continues as -002 on the same day, and a new day
+        // starts again at -001.
+        var today = $"INV-SA-{DateTime.Now:yyyyMMdd}-";
         if (lastInvoice != null && lastInvoice.InvoiceNumber.StartsWith("INV-SA-"))
         {
             var lastNumberStr = lastInvoice.InvoiceNumber.Replace("INV-SA-", "");
@@ -343,10 +344,8 @@ public partial class InvoicesController : Controller
             }
             else
             {
-                // The fallback always ends in -001, so two invoices prepared on the same day
-                // before either is numbered in sequence get the same proposed number. Nothing here
-                // checks for uniqueness.
-                invoiceNumber = $"INV-SA-{DateTime.Now:yyyyMMdd}-001";
+                invoiceNumber = lastInvoice.InvoiceNumber.StartsWith(today) && int.TryParse(lastInvoice.InvoiceNumber[today.Length..], out int daily)
+                    ? $"{today}{daily + 1:D3}" : $"{today}001";
             }
         }
         else

@@ -244,6 +244,9 @@ namespace Flex.Controllers
 
             var user = await _userManager.GetUserAsync(User);
 
+            // As on create, property rows never block the save; the service skips rows without a name.
+            foreach (var key in ModelState.Keys.Where(k => k.StartsWith("Properties[")).ToList()) ModelState.Remove(key);
+
             if (ModelState.IsValid)
             {
                 try

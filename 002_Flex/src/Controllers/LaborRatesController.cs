@@ -170,6 +170,7 @@ namespace Flex.Controllers
                 return NotFound();
             }
 
+            ModelState.Remove("Organization");
             if (ModelState.IsValid)
             {
                 laborRate.Name = model.Name;
