@@ -51,6 +51,10 @@ public class CatalogTests(FlexApp app)
     private static Task<HttpResponseMessage> Post(HttpClient client, string page, string action, Dictionary<string, string> fields) =>
         FlexApp.PostFormAsync(client, page, action, fields);
 
+    /// <summary>Where a page's form (by id) or its button (by text) posts, as rendered.</summary>
+    private static string ActionOf(string html, string marker) =>
+        Regex.Match(html, $"id=\"{marker}\"[^>]*action=\"(?<a>[^\"]+)\"|formaction=\"(?<a>[^\"]+)\">{marker}<").Groups["a"].Value;
+
     /// <summary>A JSON call as the page's script makes it: the page's antiforgery token in the request header.</summary>
     private static async Task<HttpResponseMessage> Send(HttpClient client, string page, string path, object? body, string method = "POST")
     {
@@ -135,9 +139,10 @@ public class CatalogTests(FlexApp app)
         var c = await SeedAsync();
         var client = await app.SignInAsync();
 
-        Assert.Contains("Store " + c.Tag, await client.GetStringAsync($"/Items/GetInstantiateModal/{c.Table}"));
+        var modal = await client.GetStringAsync($"/Items/GetInstantiateModal/{c.Table}");
+        Assert.Contains("Store " + c.Tag, modal);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Items/GetInstantiateModal/999999")).StatusCode);
-        var created = await SendJson(client, "/Items", "/Items/CreateInventoryItems", new { itemTemplateId = c.Table, quantity = 2, locationId = c.Location });
+        var created = await SendJson(client, "/Items", ActionOf(modal, "instantiateForm"), new { itemTemplateId = c.Table, quantity = 2, locationId = c.Location });
         Assert.Equal(2, created.GetProperty("createdCount").GetInt32());
         var bulk = await SendJson(client, "/Items", "/Items/BulkCreateInventory", new { itemTemplateIds = new[] { c.Table, c.Chair }, quantity = 1, locationId = c.Location });
         Assert.Equal(2, bulk.GetProperty("createdCount").GetInt32());
@@ -226,10 +231,13 @@ public class CatalogTests(FlexApp app)
         Assert.Equal("120", await QueryAsync(db => PropertyAsync(db, desk, "Width")));
         Assert.Contains("The Name field is required.", await (await Post(client, "/ItemTemplates/Create", "/ItemTemplates/Create", new() { ["Name"] = "" })).Content.ReadAsStringAsync());
 
-        Assert.Contains("Desk " + tag, await client.GetStringAsync($"/ItemTemplates/Edit/{desk}"));
-        var edited = await Post(client, $"/ItemTemplates/Edit/{desk}", $"/ItemTemplates/Edit/{desk}", new()
+        var editPage = await client.GetStringAsync($"/ItemTemplates/Edit/{desk}");
+        Assert.Contains("Desk " + tag, editPage);
+        // The first of the page's blank rows takes the new property; the other blank rows are posted as rendered.
+        var row = Regex.Matches(editPage, "name=\"Properties\\[\\d+\\]\\.Id\"").Count;
+        var edited = await FlexApp.SubmitFormAsync(client, $"/ItemTemplates/Edit/{desk}", "Properties[", new()
         {
-            ["Id"] = desk.ToString(), ["Name"] = "Standing desk " + tag, ["Properties[0].PropertyName"] = "Height", ["Properties[0].PropertyValue"] = "110", ["Properties[0].DataType"] = "1",
+            ["Name"] = "Standing desk " + tag, [$"Properties[{row}].PropertyName"] = "Height", [$"Properties[{row}].PropertyValue"] = "110", [$"Properties[{row}].DataType"] = "1",
         });
         Assert.Equal(HttpStatusCode.Redirect, edited.StatusCode);
         Assert.Equal("110", await QueryAsync(db => PropertyAsync(db, desk, "Height")));
@@ -359,7 +367,7 @@ public class CatalogTests(FlexApp app)
 
         var preview = await SendJson(client, $"/TemplateBuilder/Generate/{id}", "/TemplateBuilder/PreviewGeneration", new { templateBuilderId = id, selectedOptions = options });
         Assert.Equal(4, preview.GetProperty("newCount").GetInt32());
-        var result = await SendJson(client, $"/TemplateBuilder/Generate/{id}", "/TemplateBuilder/GenerateVariations", new { templateBuilderId = id, selectedOptions = options, cost = 5, price = 12 });
+        var result = await SendJson(client, $"/TemplateBuilder/Generate/{id}", ActionOf(generate, "generateForm"), new { templateBuilderId = id, selectedOptions = options, cost = 5, price = 12 });
         Assert.Equal(4, result.GetProperty("createdCount").GetInt32());
         Assert.Equal(4, await QueryAsync(db => db.ItemTemplates.CountAsync(t => t.TemplateBuilderId == id)));
         Assert.Equal(HttpStatusCode.NotFound, (await Send(client, $"/TemplateBuilder/Generate/{id}", "/TemplateBuilder/GenerateVariations", new { templateBuilderId = 999999, selectedOptions = options })).StatusCode);
@@ -372,13 +380,14 @@ public class CatalogTests(FlexApp app)
         var client = await app.SignInAsync();
         var builder = await BuilderAsync(client, "Hats " + c.Tag);
 
-        Assert.Contains($"Table {c.Tag}", await client.GetStringAsync("/TemplateBuilder/UnassignedItems"));
-        var made = await SendJson(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/CreateFromItems", new { name = "Furniture " + c.Tag, itemTemplateIds = new[] { c.Table } });
+        var page = await client.GetStringAsync("/TemplateBuilder/UnassignedItems");
+        Assert.Contains($"Table {c.Tag}", page);
+        var made = await SendJson(client, "/TemplateBuilder/UnassignedItems", ActionOf(page, "Create builder"), new { name = "Furniture " + c.Tag, itemTemplateIds = new[] { c.Table } });
         Assert.True(made.GetProperty("success").GetBoolean());
         Assert.Equal(made.GetProperty("templateBuilderId").GetInt32(), await QueryAsync(db => db.ItemTemplates.Where(t => t.Id == c.Table).Select(t => t.TemplateBuilderId).FirstAsync()));
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/CreateFromItems", new { name = "", itemTemplateIds = new[] { c.Chair } })).StatusCode);
 
-        var assigned = await SendJson(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/AssignItems", new { templateBuilderId = builder, itemTemplateIds = new[] { c.Chair } });
+        var assigned = await SendJson(client, "/TemplateBuilder/UnassignedItems", ActionOf(page, "unassignedForm"), new { templateBuilderId = builder, itemTemplateIds = new[] { c.Chair } });
         Assert.Equal(1, assigned.GetProperty("assignedCount").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await Send(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/AssignItems", new { templateBuilderId = 999999, itemTemplateIds = new[] { c.Chair } })).StatusCode);
     }

@@ -68,14 +68,14 @@ public class CustomersTests(FlexApp app)
     }
 
     [Fact]
-    public async Task A_customer_without_a_name_is_refused_with_the_form_shown_again()
+    public async Task A_customer_is_saved_from_the_form_as_rendered_and_one_without_a_name_is_refused()
     {
         var client = await app.SignInAsync();
+        var saved = await FlexApp.SubmitFormAsync(client, "/Customers/Create", "CreditLimit", new() { ["Name"] = "Rita Rendered" });
+        Assert.Equal("/Customers", saved.Headers.Location?.OriginalString);
+        Assert.Contains(">Rita Rendered<", await client.GetStringAsync("/Customers?searchString=Rita"));
 
-        var response = await FlexApp.PostFormAsync(client, "/Customers/Create", "/Customers/Create", new()
-        {
-            ["Name"] = "", ["Email"] = "not-an-email", ["CustomerType"] = "0", ["PriceTier"] = "0", ["PaymentTerms"] = "0", ["CustomerStatus"] = "0", ["CreditLimit"] = "0",
-        });
+        var response = await FlexApp.SubmitFormAsync(client, "/Customers/Create", "CreditLimit", new() { ["Name"] = "", ["Email"] = "not-an-email" });
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var html = await response.Content.ReadAsStringAsync();

@@ -74,6 +74,28 @@ public sealed class FlexApp : WebApplicationFactory<Program>
         return await client.PostAsync(action, new FormUrlEncodedContent(fields));
     }
 
+    /// <summary>
+    /// Submits a page's form as a browser does: to its rendered action, with its rendered values (checked boxes, the
+    /// selected or first option, text areas; not the contents of a template) and the given fields in their place.
+    /// The form is the page's first post form that holds the given text (such as a field's name).
+    /// </summary>
+    public static async Task<HttpResponseMessage> SubmitFormAsync(HttpClient client, string page, string holding, Dictionary<string, string> fields)
+    {
+        static string Attr(string tag, string name) => WebUtility.HtmlDecode(Regex.Match(tag, $" {name}=\"([^\"]*)\"").Groups[1].Value);
+        var form = Regex.Matches(Regex.Replace(await client.GetStringAsync(page), "<template[\\s\\S]*?</template>", ""), "<form\\b[^>]*>[\\s\\S]*?</form>")
+            .Select(m => m.Value).First(f => Attr(Regex.Match(f, "^<[^>]*>").Value, "method") == "post" && f.Contains(holding));
+        var values = new List<KeyValuePair<string, string>>();
+        foreach (Match m in Regex.Matches(form, "<input [^>]*>|<select [^>]*>[\\s\\S]*?</select>|<textarea [^>]*>\\r?\\n?([^<]*)</textarea>"))
+        {
+            var tag = Regex.Match(m.Value, "^<[^>]*>").Value;
+            if (Attr(tag, "name") == "" || Attr(tag, "type") is "checkbox" or "radio" && !tag.Contains(" checked")) continue;
+            values.Add(new(Attr(tag, "name"), tag.StartsWith("<textarea") ? WebUtility.HtmlDecode(m.Groups[1].Value) : !tag.StartsWith("<select") ? Attr(tag, "value")
+                : Attr(Regex.Matches(m.Value, "<option[^>]*>").Select(o => o.Value).OrderBy(o => o.Contains(" selected") ? 0 : 1).FirstOrDefault() ?? "", "value")));
+        }
+        return await client.PostAsync(Attr(Regex.Match(form, "^<[^>]*>").Value, "action"),
+            new FormUrlEncodedContent(values.Where(v => !fields.ContainsKey(v.Key)).Concat(fields)));
+    }
+
     protected override void Dispose(bool disposing)
     {
         try { End(() => base.Dispose(disposing)); }

@@ -62,10 +62,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
     /// <summary>Generates the job's invoice on the Generate screen and finalizes it; returns its id.</summary>
     private static async Task<int> InvoiceJobAsync(HttpClient client, Work work)
     {
-        var page = await client.GetStringAsync($"/Invoices/Generate/{work.JobId}");
-        var fields = Regex.Matches(page, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"").Where(m => !m.Groups[1].Value.StartsWith("__"))
-            .GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => g.First().Groups[2].Value);
-        var created = await Post(client, $"/Invoices/Generate/{work.JobId}", "/Invoices/Generate", fields);
+        var created = await FlexApp.SubmitFormAsync(client, $"/Invoices/Generate/{work.JobId}", "InvoiceNumber", new());
         Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
         var id = IdFrom(created);
         Assert.True((await Json(await Post(client, $"/Invoices/Details/{id}", "/Invoices/FinalizeInvoiceModal", new() { ["invoiceId"] = id.ToString() }))).GetProperty("success").GetBoolean());
@@ -159,14 +156,29 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
     }
 
     [Fact]
+    public async Task Two_standalone_invoices_of_a_day_are_created_with_their_proposed_numbers()
+    {
+        var work = await SeedJobAsync();
+        var client = await app.SignInAsync();
+        var numbers = new List<string>();
+        for (var i = 0; i < 2; i++)
+        {
+            var created = await FlexApp.SubmitFormAsync(client, "/Invoices/Create", "InvoiceNumber", new()
+            {
+                ["CustomerId"] = work.CustomerId.ToString(), ["LineItems[0].Description"] = "Visit", ["LineItems[0].Quantity"] = "1", ["LineItems[0].UnitPrice"] = "40"
+            });
+            Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
+            numbers.Add((await InvoiceAsync(IdFrom(created))).InvoiceNumber);
+        }
+        Assert.NotEqual(numbers[0], numbers[1]);
+    }
+
+    [Fact]
     public async Task A_draft_is_edited_then_sent_by_email_and_an_empty_address_is_refused()
     {
         var work = await SeedJobAsync();
         var client = await app.SignInAsync();
-        var page = await client.GetStringAsync($"/Invoices/Generate/{work.JobId}");
-        var fields = Regex.Matches(page, "<input[^>]*name=\"([^\"]+)\"[^>]*value=\"([^\"]*)\"").Where(m => !m.Groups[1].Value.StartsWith("__"))
-            .GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => g.First().Groups[2].Value);
-        var id = IdFrom(await Post(client, $"/Invoices/Generate/{work.JobId}", "/Invoices/Generate", fields));
+        var id = IdFrom(await FlexApp.SubmitFormAsync(client, $"/Invoices/Generate/{work.JobId}", "InvoiceNumber", new()));
 
         var edit = await client.GetStringAsync($"/Invoices/Edit/{id}");
         var rowVersion = WebUtility.HtmlDecode(Regex.Match(edit, "name=\"RowVersion\" value=\"([^\"]*)\"").Groups[1].Value);
