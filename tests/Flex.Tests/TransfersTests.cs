@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Flex.Data;
 using Flex.Models;
 using Microsoft.EntityFrameworkCore;
@@ -180,13 +181,20 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
-    public async Task A_multi_stop_transfer_is_driven_stop_by_stop()
+    public async Task A_three_stop_transfer_is_driven_stop_by_stop()
     {
         var s = await SeedAsync(drills: 2, ladders: 0);
+        var shop = await QueryAsync(async db =>
+        {
+            var l = new Location { Name = "Shop " + s.Tag, LocationTypeId = (await db.Locations.FindAsync(s.To))!.LocationTypeId, OrganizationId = s.Org, Status = LocationStatus.Active };
+            db.Add(l);
+            await db.SaveChangesAsync();
+            return l.Id;
+        });
         var client = await app.SignInAsync();
-        var id = IdFrom(await CreateOnScreenAsync(client, s, s.From, s.To, s.Drills,
-            ("UseWaypoints", "true"), ("Waypoints[0].LocationId", s.Van.ToString()), ("Waypoints[0].WaypointOrder", "1")));
-        var stop = await QueryAsync(db => db.TransferWaypoints.FirstAsync(w => w.LocationTransferLogId == id));
+        var id = IdFrom(await CreateOnScreenAsync(client, s, s.From, s.To, s.Drills, ("UseWaypoints", "true"),
+            ("Waypoints[0].LocationId", s.Van.ToString()), ("Waypoints[0].WaypointOrder", "1"), ("Waypoints[1].LocationId", shop.ToString()), ("Waypoints[1].WaypointOrder", "2")));
+        var stops = await QueryAsync(db => db.TransferWaypoints.Where(w => w.LocationTransferLogId == id).OrderBy(w => w.WaypointOrder).Select(w => w.Id).ToListAsync());
         var details = $"/LocationTransfers/Details/{id}";
         await Post(client, details, "/LocationTransfers/PickAllItems", new() { ["transferId"] = id.ToString() });
         await Post(client, details, "/LocationTransfers/UpdateStatus", new() { ["id"] = id.ToString(), ["newStatus"] = "InTransit" });
@@ -194,10 +202,14 @@ public class TransfersTests(FlexApp app)
 
         var route = $"/LocationTransfers/WaypointDelivery/{id}";
         Assert.Contains($"Stop 1: Van {s.Tag}", await client.GetStringAsync(route));
-        Assert.Contains("Skip stop 1", await client.GetStringAsync($"/LocationTransfers/SkipWaypoint?id={id}&waypointId={stop.Id}"));
-        await Post(client, route, "/LocationTransfers/MarkStopArrived", new() { ["transferId"] = id.ToString(), ["waypointId"] = stop.Id.ToString() });
-        await Post(client, route, "/LocationTransfers/DepartFromStop", new() { ["transferId"] = id.ToString(), ["waypointId"] = stop.Id.ToString() });
-        Assert.Equal(WaypointStatus.Departed, await QueryAsync(db => db.TransferWaypoints.Where(w => w.Id == stop.Id).Select(w => w.Status).FirstAsync()));
+        Assert.Contains("Skip stop 1", await client.GetStringAsync($"/LocationTransfers/SkipWaypoint?id={id}&waypointId={stops[0]}"));
+        foreach (var (stop, next) in stops.Zip(new[] { $"Stop 2: Shop {s.Tag}", $"Final destination: Depot {s.Tag}" }))
+        {
+            await Post(client, route, "/LocationTransfers/MarkStopArrived", new() { ["transferId"] = id.ToString(), ["waypointId"] = stop.ToString() });
+            await Post(client, route, "/LocationTransfers/DepartFromStop", new() { ["transferId"] = id.ToString(), ["waypointId"] = stop.ToString() });
+            Assert.Contains(next, await client.GetStringAsync(route));
+        }
+        Assert.Equal(WaypointStatus.Departed, await QueryAsync(db => db.TransferWaypoints.Where(w => w.Id == stops[1]).Select(w => w.Status).FirstAsync()));
         await Post(client, route, "/LocationTransfers/MarkStopArrived", new() { ["transferId"] = id.ToString() });
         await Post(client, route, "/LocationTransfers/DeliverAllItemsAtStop", new() { ["transferId"] = id.ToString() });
 
@@ -240,6 +252,9 @@ public class TransfersTests(FlexApp app)
         var id = await QueryAsync(db => db.TransferTemplates.Where(t => t.Name == "Run " + s.Tag).Select(t => t.Id).FirstAsync());
         Assert.Contains($"Van {s.Tag}", await client.GetStringAsync($"/TransferTemplates/Details/{id}"));
         Assert.Contains("Run " + s.Tag, await client.GetStringAsync("/TransferTemplates"));
+        var form = await client.GetStringAsync((await client.GetAsync($"/TransferTemplates/Use/{id}")).Headers.Location!.OriginalString);
+        Assert.Contains($"name=\"SourceLocationId\" value=\"{s.From}\"", form);
+        Assert.Contains($"name=\"Waypoints[0].LocationId\" value=\"{s.Van}\"", form);
 
         var edited = await Post(client, $"/TransferTemplates/Edit/{id}", $"/TransferTemplates/Edit/{id}", new()
         {
@@ -268,13 +283,17 @@ public class TransfersTests(FlexApp app)
             k.Items!.Add(new KitItem { Name = $"Ladder {s.Tag}", Quantity = 1, ItemTemplateId = s.Ladder });
             db.AddRange(bundle, k);
             await db.SaveChangesAsync();
-            var bundleRun = new TransferTemplate { Name = "Bundle " + s.Tag, OrganizationId = s.Org, SourceLocationId = s.From, DestinationLocationId = s.To, BundleTemplateId = bundle.Id };
             var kitRun = new TransferTemplate { Name = "Kit run " + s.Tag, OrganizationId = s.Org, SourceLocationId = s.From, DestinationLocationId = s.Van, KitId = k.Id, TemplateType = TransferTemplateType.Kit };
-            db.AddRange(bundleRun, kitRun);
+            db.Add(kitRun);
             await db.SaveChangesAsync();
-            return ((bundle.Id, bundleRun.Id), (k.Id, kitRun.Id));
+            return ((bundle.Id, 0), (k.Id, kitRun.Id));
         });
         var client = await app.SignInAsync();
+        await Post(client, "/TransferTemplates/Create", "/TransferTemplates/Create", new()
+        {
+            ["Name"] = "Bundle " + s.Tag, ["TemplateType"] = "0", ["SourceLocationId"] = s.From.ToString(), ["DestinationLocationId"] = s.To.ToString(), ["BundleTemplateId"] = bundleTemplate.Item1.ToString(),
+        });
+        bundleTemplate.Item2 = await QueryAsync(db => db.TransferTemplates.Where(t => t.Name == "Bundle " + s.Tag && t.BundleTemplateId == bundleTemplate.Item1).Select(t => t.Id).SingleAsync());
 
         Assert.Contains($"InitiateBundleTransfer/{bundleTemplate.Item2}", (await client.GetAsync($"/TransferTemplates/Use/{bundleTemplate.Item2}")).Headers.Location!.OriginalString);
         var start = $"/TransferTemplates/InitiateBundleTransfer/{bundleTemplate.Item2}";
@@ -283,6 +302,7 @@ public class TransfersTests(FlexApp app)
             ["BundleTemplateId"] = bundleTemplate.Item1.ToString(), ["SourceLocationId"] = s.From.ToString(), ["DestinationLocationId"] = s.To.ToString(),
         })).Content.ReadAsStringAsync();
         Assert.Contains($"value=\"{s.Drills[0]}\"", matched);
+        Assert.Equal(2, Regex.Matches(matched, "checked=\"checked\"").Count); // two of the three drills, as the bundle needs
         var bundled = await Json(await Post(client, start, "/TransferTemplates/CompleteBundleTransfer", new()
         {
             ["BundleTemplateId"] = bundleTemplate.Item1.ToString(), ["SourceLocationId"] = s.From.ToString(), ["DestinationLocationId"] = s.To.ToString(),
@@ -291,7 +311,9 @@ public class TransfersTests(FlexApp app)
         Assert.True(bundled.GetProperty("success").GetBoolean());
 
         var kitPage = $"/TransferTemplates/InitiateKitTransfer/{kit.Item2}";
-        Assert.Contains($"value=\"{s.Ladders[0]}\"", await client.GetStringAsync(kitPage));
+        var kitForm = await client.GetStringAsync(kitPage);
+        Assert.Contains($"value=\"{s.Ladders[0]}\"", kitForm);
+        Assert.Single(Regex.Matches(kitForm, "checked=\"checked\"")); // one of the two ladders
         var kitted = await Json(await Post(client, kitPage, "/TransferTemplates/CompleteKitTransfer", new()
         {
             ["KitId"] = kit.Item1.ToString(), ["SourceLocationId"] = s.From.ToString(), ["DestinationLocationId"] = s.Van.ToString(),

@@ -154,6 +154,12 @@ namespace Flex.Controllers
                 return Unauthorized(new { message = "User not authenticated" });
             }
 
+            // A template from "Use" fills the ends and the stops it keeps.
+            var template = templateId.HasValue ? await _context.TransferTemplates.Include(t => t.Waypoints)
+                .FirstOrDefaultAsync(t => t.Id == templateId && t.OrganizationId == user.OrganizationId) : null;
+            sourceLocationId ??= template?.SourceLocationId;
+            destinationLocationId ??= template?.DestinationLocationId;
+
             string sourceLocationName = string.Empty;
             // The destination name is never looked up, so it is always empty even when
             // destinationLocationId is given.
@@ -238,6 +244,12 @@ namespace Flex.Controllers
 
             // Get a LocationTransferViewModel with MaxWaypointLevel set
             var locationTransferViewModel = viewModel.ToLocationTransferViewModel();
+            if (template is { HasWaypoints: true })
+            {
+                locationTransferViewModel.UseWaypoints = true;
+                locationTransferViewModel.Waypoints = template.Waypoints.OrderBy(w => w.WaypointOrder)
+                    .Select(w => new TransferWaypointViewModel { LocationId = w.LocationId, WaypointOrder = w.WaypointOrder, Notes = w.Notes }).ToList();
+            }
 
             return View(locationTransferViewModel);
         }

@@ -65,7 +65,8 @@ public partial class LocationTransfersController : Controller
         };
 
         // Determine current stop based on transfer status and waypoint progress
-        if (transfer.Status == TransferStatus.AtWaypoint && transfer.CurrentWaypointId.HasValue)
+        // Arriving at and departing from a stop keep the transfer InTransit on its current waypoint
+        if ((transfer.Status == TransferStatus.AtWaypoint || transfer.Status == TransferStatus.InTransit) && transfer.CurrentWaypointId.HasValue)
         {
             // Courier has started and is tracking a specific waypoint
             var currentWaypoint = transfer.Waypoints.FirstOrDefault(w => w.Id == transfer.CurrentWaypointId.Value);
@@ -102,17 +103,17 @@ public partial class LocationTransfersController : Controller
                     .ToList();
             }
         }
-        else if (transfer.Status == TransferStatus.Completed || 
+        else if (transfer.Status == TransferStatus.Completed || transfer.Status == TransferStatus.InTransitToDestination ||
                  (transfer.Status == TransferStatus.Approved && !transfer.HasWaypoints))
         {
-            // Either delivered or approved with no waypoints (direct transfer)
+            // Delivered, on the way from the last stop, or approved with no waypoints (direct transfer)
             viewModel.CurrentStop = new CurrentStopInfo
             {
                 LocationId = transfer.DestinationLocationId ?? 0,
                 LocationName = transfer.DestinationLocation?.Name ?? "Unknown",
                 Address = transfer.DestinationLocation?.Address ?? "",
                 IsWaypoint = false,
-                IsArrived = true,
+                IsArrived = transfer.Status != TransferStatus.InTransitToDestination,
                 Notes = "Final Destination"
             };
 

@@ -294,6 +294,7 @@ namespace Flex.Controllers
                 SourceLocationId = viewModel.SourceLocationId,
                 DestinationLocationId = viewModel.DestinationLocationId,
                 KitId = viewModel.KitId,
+                BundleTemplateId = viewModel.BundleTemplateId,
                 TemplateType = viewModel.TemplateType,
                 ItemFilters = viewModel.ItemFilters,
                 HasWaypoints = viewModel.HasWaypoints,
