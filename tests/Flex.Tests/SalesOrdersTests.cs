@@ -155,6 +155,7 @@ public class SalesOrdersTests(FlexApp app)
         var id = await CreateOrderAsync(client, stock, (stock.Widget, 2), (stock.Gadget, 1));
 
         var picking = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/UpdateStatus", new { Id = id, NewStatus = "Picking" });
+        var replan = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/UpdateStatus", new { Id = id, NewStatus = "Picking" });
         var transferId = await QueryAsync(db => db.LocationTransferLogs.Where(t => t.SalesOrderId == id).Select(t => t.Id).SingleAsync());
         var widgetLine = await QueryAsync(db => db.SalesOrderItems.Where(i => i.SalesOrderId == id && i.ItemTemplateId == stock.Widget).Select(i => i.Id).FirstAsync());
         Assert.Contains("Pick one", await client.GetStringAsync($"/SalesOrders/Fulfill/{id}"));
@@ -168,6 +169,8 @@ public class SalesOrdersTests(FlexApp app)
 
         Assert.Equal("Picking", picking.GetProperty("status").GetString());
         Assert.Equal(2, await QueryAsync(db => db.LocationTransferItems.CountAsync(ti => ti.LocationTransferLogId == transferId)));
+        Assert.False(replan.GetProperty("success").GetBoolean()); // the second plan finds nothing left to reserve
+        Assert.Equal(3, await QueryAsync(db => db.LocationTransferItems.Where(ti => ti.Transfer.SalesOrderId == id).SumAsync(ti => ti.Quantity)));
         Assert.True(scan.GetProperty("success").GetBoolean());
         Assert.Equal("error", unknown.GetProperty("status").GetString());
         Assert.Equal(2m, one.GetProperty("quantityPicked").GetDecimal());
@@ -199,6 +202,26 @@ public class SalesOrdersTests(FlexApp app)
         Assert.Equal("These items have already been returned.", again.GetProperty("message").GetString());
         Assert.Equal(1, one.GetProperty("itemsReturned").GetInt32());
         Assert.Equal(1, rest.GetProperty("itemsReturned").GetInt32());
+    }
+
+    [Fact]
+    public async Task An_order_made_over_the_rest_api_is_delivered_and_an_item_returned()
+    {
+        var stock = await SeedAsync();
+        var client = await app.SignInAsync();
+        var api = await app.ApiClientAsync("ViewSalesOrders", "ManageSalesOrders");
+        var created = await ApiAsync(api, HttpMethod.Post, "/api/v1/sales-orders", new { customerId = stock.Customer, lines = new[] { new { itemId = stock.Gadget, quantity = 2, unitPrice = 5m } } });
+        var id = (await JsonAsync(created)).GetProperty("id").GetInt32();
+        await DeliverOverApiAsync(api, id); // no delivery address: to the shipping dock, which does not consume stock
+
+        var units = (await JsonAsync(await client.GetAsync($"/SalesOrders/GetReturnableItems/{id}"))).GetProperty("transfers")[0].GetProperty("items");
+        var unit = units[0].GetProperty("itemId").GetInt32();
+        var one = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = id, Reason = "Damaged", Items = new[] { new { ItemId = unit, Quantity = 1 } } });
+        var again = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/ReturnItems", new { EntityId = id, Reason = "Damaged", Items = new[] { new { ItemId = unit, Quantity = 1 } } });
+
+        Assert.Equal(2, units.GetArrayLength());
+        Assert.Equal(1, one.GetProperty("itemsReturned").GetInt32());
+        Assert.Equal("These items have already been returned.", again.GetProperty("message").GetString());
     }
 
     /// <summary>Fulfils, picks, completes picking, ships and delivers an order over the REST API.</summary>
@@ -370,9 +393,10 @@ public class SalesOrdersTests(FlexApp app)
 
         var created = await CustomersTests.CallToolAsync(mcp, "create_sales_order", new { customerId = stock.Customer, lines = new[] { new { itemId = stock.Widget, quantity = 2, unitPrice = 5m } } });
         var updated = await CustomersTests.CallToolAsync(mcp, "update_sales_order", new { salesOrderId = id, notes = "mcp " + stock.Tag });
-        var fulfilled = await CustomersTests.CallToolAsync(mcp, "fulfill_sales_order", new { salesOrderId = id });
-        var picked = await CustomersTests.CallToolAsync(mcp, "pick_sales_order_lines", new { salesOrderId = id, action = "PickAll" });
-        var advanced = await CustomersTests.CallToolAsync(mcp, "advance_sales_order", new { salesOrderId = id, step = "Cancel", reason = "test" });
+        var made = await QueryAsync(db => db.SalesOrders.Where(o => o.CustomerId == stock.Customer && o.Id != id).Select(o => o.Id).SingleAsync());
+        var fulfilled = await CustomersTests.CallToolAsync(mcp, "fulfill_sales_order", new { salesOrderId = made });
+        var picked = await CustomersTests.CallToolAsync(mcp, "pick_sales_order_lines", new { salesOrderId = made, action = "PickAll" });
+        var advanced = await CustomersTests.CallToolAsync(mcp, "advance_sales_order", new { salesOrderId = made, step = "Cancel", reason = "test" });
         var listed = await CustomersTests.CallToolAsync(mcp, "list_sales_orders", new { customerId = stock.Customer });
         var missing = await CustomersTests.CallToolAsync(mcp, "get_sales_order", new { id = 987654 });
 

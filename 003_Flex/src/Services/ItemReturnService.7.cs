@@ -104,15 +104,16 @@ public partial class ItemReturnService : IItemReturnService
                     }
                 }
 
-                // Look up the delivered (deleted) items
-                var items = await _context.Items
+                // Look up the delivered items still out on this line: consumed (deleted) units, and
+                // live ones where the destination does not consume stock; a returned line has none
+                var items = transferItem.Status == TransferItemStatus.Returned ? new List<Item>() : await _context.Items
                     .IgnoreQueryFilters()
                     .Include(i => i.Properties)
-                    .Where(i => itemIds.Contains(i.Id) && i.IsDeleted && i.OrganizationId == organizationId)
+                    .Where(i => itemIds.Contains(i.Id) && i.OrganizationId == organizationId)
                     .ToListAsync();
 
-                // Only items that are soft-deleted and belong to this organization are listed
-                // here. Items still live in stock are skipped even if their ids are on the line.
+                // Only items of this organization are listed. Returned units are trimmed from the
+                // line's grouped ids, or the whole line is marked returned.
                 foreach (var item in items)
                 {
                     // Items without a template, or whose template has no map, get a null map for

@@ -99,8 +99,11 @@ public partial class ItemReturnService : IItemReturnService
                 .Where(i => itemIdsToReturn.Contains(i.Id) && i.OrganizationId == returnOrgId)
                 .ToListAsync();
 
-            // Collect already-returned item IDs for the summary message
-            var alreadyReturned = items.Where(i => !i.IsDeleted).Select(i => i.Id).ToHashSet();
+            // Collect already-returned item IDs for the summary message: live units no longer on an
+            // open line of a completed transfer (a unit delivered where stock is not consumed stays live)
+            var openItemIds = (await GetTransferItemsForItems(itemIdsToReturn, request.EntityId, request.EntityType))
+                .SelectMany(GetItemIdsFromTransferItem).ToHashSet();
+            var alreadyReturned = items.Where(i => !i.IsDeleted && !openItemIds.Contains(i.Id)).Select(i => i.Id).ToHashSet();
             if (alreadyReturned.Any())
             {
                 _logger.LogWarning(
@@ -109,7 +112,7 @@ public partial class ItemReturnService : IItemReturnService
                 // Already-returned items are dropped from both the entity list and the ID list so
                 // later steps never restock or deduct them twice; the IDs stay in alreadyReturned
                 // only to pick the failure message.
-                items = items.Where(i => i.IsDeleted).ToList();
+                items = items.Where(i => !alreadyReturned.Contains(i.Id)).ToList();
                 itemIdsToReturn = itemIdsToReturn.Where(id => !alreadyReturned.Contains(id)).ToList();
             }
 

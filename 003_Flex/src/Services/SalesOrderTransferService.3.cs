@@ -30,15 +30,15 @@ namespace Flex.Services
                 }
                 
                 // Sum quantities already on transfers for this specific order item
-                // Only exclude completed (7) and cancelled (8) transfers
+                // Only exclude completed and cancelled transfers
                 var existingTransferItems = await _context.LocationTransferItems
                     .Join(_context.LocationTransferLogs, 
                         ti => ti.LocationTransferLogId, 
                         tl => tl.Id, 
                         (ti, tl) => new { ti, tl })
                     .Where(x => x.ti.SalesOrderItemId == orderItem.Id && 
-                               ((int)x.tl.Status) != 7 && // Not completed
-                               ((int)x.tl.Status) != 8)   // Not cancelled
+                               x.tl.Status != TransferStatus.Completed &&
+                               x.tl.Status != TransferStatus.Cancelled)
                     .SumAsync(x => x.ti.Quantity);
                 Console.WriteLine($"  Existing transfer quantity: {existingTransferItems}");
                 
@@ -51,8 +51,8 @@ namespace Flex.Services
                 
                 Console.WriteLine($"  Quantity still needed: {quantityNeeded} (ordered: {orderItem.QuantityOrdered}, picked: {orderItem.QuantityPicked})");
                 
-                // Transfer what is still needed
-                var quantityForThisTransfer = quantityNeeded;
+                // Transfer what is still needed and not already on an open transfer
+                var quantityForThisTransfer = quantityNeeded - existingTransferItems;
                 Console.WriteLine($"  Existing transfer quantity: {existingTransferItems}");
                 Console.WriteLine($"  Quantity to transfer in this new transfer: {quantityForThisTransfer}");
                 
@@ -66,7 +66,7 @@ namespace Flex.Services
                 
                 // The reserved set is passed in so the search can skip items taken by earlier
                 // lines. It is filled only after the search returns.
-                List<(int itemId, int quantity, int locationId)> itemsForLocation = await FindMatchingInventoryItemsAsync(orderItem, reservedItemIds, (double)quantityForThisTransfer);
+                List<(int itemId, int quantity, int locationId)> itemsForLocation = await FindMatchingInventoryItemsAsync(orderItem, sourceLocations, reservedItemIds, (double)quantityForThisTransfer);
                 Console.WriteLine($"  Found {itemsForLocation.Count} inventory items");
                 
                 // Track all item IDs in this transfer to prevent double-booking

@@ -16,7 +16,7 @@ namespace Flex.Services
         /// quantity.
         /// </summary>
         private async Task<List<(int ItemId, int Source, int LocationId)>> FindMatchingInventoryItemsAsync(
-            SalesOrderItem orderItem,
+            SalesOrderItem orderItem, List<Location> orderSourceLocations,
             HashSet<int> excludedItemIds, double quantityNeeded)
         {
             Console.WriteLine($"FindMatchingInventoryItemsAsync - OrderItem: {orderItem.Id}, QuantityNeeded: {quantityNeeded}");
@@ -140,9 +140,10 @@ namespace Flex.Services
             {
                 Console.WriteLine($"  Looking for items with template ID: {orderItem.ItemTemplateId.Value}");
 
-                var sourceLocations = new List<Location>();
-                // With no valid preferred source locations the list stays empty, every later phase
-                // finds nothing, and the method returns only what earlier steps found.
+                // A line without preferred source locations searches the order's source locations
+                // (its chosen sources or the warehouses); with invalid preferred ones the list stays
+                // empty, every later phase finds nothing, and only what earlier steps found returns.
+                var sourceLocations = string.IsNullOrEmpty(orderItem.PreferredSourceLocationIds) ? orderSourceLocations : new List<Location>();
                 if (!string.IsNullOrEmpty(orderItem.PreferredSourceLocationIds))
                 {
                     try
