@@ -46,7 +46,7 @@ namespace Flex.Services
             {
                 try
                 {
-                    await AddItemsToTransferForSalesOrderItemAsync(item, pickDelta, actor, ct);
+                    await TriggerTransferForSaleOrderAsync(item, pickDelta, actor, ct);
                 }
                 catch (Exception ex) when (ex is SalesOrderTransferException or ArgumentException)
                 {

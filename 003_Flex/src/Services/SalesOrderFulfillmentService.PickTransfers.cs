@@ -5,7 +5,7 @@ namespace Flex.Services;
 
 /// <summary>
 /// Keeps an order line's open transfer lines in step with its picked quantity when picking progress is
-/// saved (SavePickAsync): more picked adds stock to the order's open transfer, less picked takes it off.
+/// saved (SavePickAsync): less picked takes it off here (more picked adds through TriggerTransferForSaleOrderAsync).
 /// Changes are only tracked here; the caller saves.
 /// </summary>
 public sealed partial class SalesOrderFulfillmentService
@@ -76,85 +76,6 @@ public sealed partial class SalesOrderFulfillmentService
             transfer.Status = TransferStatus.Cancelled;
             transfer.IsPendingSync = true;
             transfer.Notes += "\nAutomatically cancelled due to all items being removed.";
-        }
-    }
-
-    /// <summary>
-    /// Adds quantityToAdd units of the line's template to the order's open transfer, drawn from the order's
-    /// source locations and their children (primary location first, loose units before bundled ones), one
-    /// transfer row per location. With no open transfer, the order's first transfer is created instead from
-    /// its source locations, when it has any.
-    /// </summary>
-    private async Task AddItemsToTransferForSalesOrderItemAsync(SalesOrderItem salesOrderItem, decimal quantityToAdd,
-        ApplicationUser actor, CancellationToken ct)
-    {
-        var activeTransfer = await _context.LocationTransferLogs
-            .FirstOrDefaultAsync(t => t.SalesOrderId == salesOrderItem.SalesOrderId
-                                      && t.Status != TransferStatus.Completed
-                                      && t.Status != TransferStatus.Cancelled
-                                      && t.Status != TransferStatus.Rejected, ct);
-
-        if (activeTransfer == null)
-        {
-            var hasSources = await _context.SalesOrderSourceLocations
-                .AnyAsync(sl => sl.SalesOrderId == salesOrderItem.SalesOrderId, ct);
-            if (hasSources)
-                await _transfers.CreateTransferForSalesOrderAsync(salesOrderItem.SalesOrderId, actor.Id);
-            return;
-        }
-
-        var sourceLocationIds = await _context.SalesOrderSourceLocations
-            .Where(sl => sl.SalesOrderId == salesOrderItem.SalesOrderId)
-            .OrderBy(sl => sl.Priority)
-            .Select(sl => sl.LocationId)
-            .ToListAsync(ct);
-
-        var allLocationIds = new List<int>();
-        foreach (var locationId in sourceLocationIds)
-            allLocationIds.AddRange(await GetAllChildLocationIdsAsync(locationId, ct));
-
-        var available = await _context.Items
-            .Where(i => i.TemplateId == salesOrderItem.ItemTemplateId
-                        && allLocationIds.Contains(i.LocationId ?? 0)
-                        && i.ActiveTransferId == null
-                        && !i.IsDeleted)
-            .ToListAsync(ct);
-
-        var primaryLocationId = sourceLocationIds.FirstOrDefault();
-        var primaryLocationIds = primaryLocationId > 0
-            ? await GetAllChildLocationIdsAsync(primaryLocationId, ct)
-            : new List<int>();
-
-        // Whole units: 2.5 to add takes up to 3.
-        var picked = available
-            .OrderBy(i => primaryLocationIds.Contains(i.LocationId ?? 0) ? 0 : 1)
-            .ThenBy(i => i.BundleId.HasValue ? 1 : 0)
-            .Take((int)Math.Ceiling(quantityToAdd))
-            .ToList();
-
-        var templateSyncId = await _context.ItemTemplates
-            .Where(t => t.Id == salesOrderItem.ItemTemplateId)
-            .Select(t => (Guid?)t.SyncId)
-            .FirstOrDefaultAsync(ct);
-
-        foreach (var group in picked.GroupBy(i => i.LocationId ?? 0))
-        {
-            var units = group.ToList();
-            _context.LocationTransferItems.Add(new LocationTransferItem
-            {
-                LocationTransferLogId = activeTransfer.Id,
-                ItemId = units[0].Id,
-                ItemTemplateId = units[0].TemplateId ?? salesOrderItem.ItemTemplateId,
-                ItemTemplateSyncId = templateSyncId,
-                Quantity = units.Count,
-                GroupedItemIds = string.Join(",", units.Select(i => i.Id)),
-                SalesOrderItemId = salesOrderItem.Id,
-                DestinationLocationId = activeTransfer.DestinationLocationId,
-                Status = TransferItemStatus.Pending
-            });
-
-            foreach (var unit in units)
-                unit.ActiveTransferId = activeTransfer.Id;
         }
     }
 }
