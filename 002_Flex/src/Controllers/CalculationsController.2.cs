@@ -400,8 +400,8 @@ public partial class CalculationsController : Controller
         // If no calculation exists, create a draft one
         if (calculation == null)
         {
-            // If no calculation has this id, the same id is then looked up as an item property id.
-            // The draft below is tied to that property.
+            // If no calculation has this id, the same id is then looked up as an item property id:
+            // its calculation is opened, or a draft tied to that property is made (one per property).
             var propertyExists = await _context.ItemProperties
                 .AnyAsync(p => p.Id == id && p.Item.OrganizationId == user.OrganizationId);
 
@@ -410,7 +410,7 @@ public partial class CalculationsController : Controller
                 return NotFound();
             }
 
-            calculation = new PropertyCalculation
+            calculation = await _context.PropertyCalculations.FirstOrDefaultAsync(c => c.ItemPropertyId == id) ?? new PropertyCalculation
             {
                 ItemPropertyId = id,
                 Name = string.Empty,
@@ -419,7 +419,7 @@ public partial class CalculationsController : Controller
                 IsEnabled = true
             };
 
-            _context.PropertyCalculations.Add(calculation);
+            if (calculation.Id == 0) _context.PropertyCalculations.Add(calculation);
             // Unlike the modal actions, only the draft's property is loaded (the view model reads
             // its name), and the property's data type is left unchanged.
             await _context.SaveChangesAsync();

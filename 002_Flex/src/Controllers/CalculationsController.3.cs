@@ -62,7 +62,9 @@ public partial class CalculationsController : Controller
 
             // Now handle the calculation
             PropertyCalculation? calculation;
-            if (model.CalculationId.HasValue)
+            // Without a posted id the property's own calculation is edited: a property keeps one.
+            var calculationId = model.CalculationId ?? property.Calculations.FirstOrDefault()?.Id;
+            if (calculationId.HasValue)
             {
                 // An edited calculation is loaded by its own id and organization check only. It is
                 // not re-pointed at the property found above; only its expression, priority and
@@ -70,7 +72,7 @@ public partial class CalculationsController : Controller
                 calculation = await _context.PropertyCalculations
                     .Include(c => c.Property)
                         .ThenInclude(p => p.Item)
-                    .FirstOrDefaultAsync(c => c.Id == model.CalculationId.Value && c.Property.Item.OrganizationId == user.OrganizationId);
+                    .FirstOrDefaultAsync(c => c.Id == calculationId.Value && c.Property.Item.OrganizationId == user.OrganizationId);
 
                 if (calculation == null)
                     return NotFound();

@@ -129,6 +129,12 @@ namespace Flex.Controllers
                     return Json(new { success = false, error = "Calculation not found" });
                 }
 
+                // The referenced property may come as ReferencedPropertyId (the request's own name for
+                // it); a template calculation references a property of its template.
+                var referencedId = request.PropertyId is > 0 ? request.PropertyId : request.ReferencedPropertyId;
+                if (calculation.ItemTemplatePropertyId.HasValue) request.TemplatePropertyId ??= referencedId;
+                else request.PropertyId = referencedId;
+
                 // Determine which ID to use to find the property, prioritizing TemplatePropertyId
                 ItemProperty? referencedInstanceProperty = null; 
                 int resolvedInstanceId = 0; 

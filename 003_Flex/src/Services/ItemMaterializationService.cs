@@ -303,7 +303,7 @@ public class ItemMaterializationService : IItemMaterializationService
 
                             if (calculation != null)
                             {
-                                var value = await _calculationService.EvaluateCalculationAsync(calculation, _context, null);
+                                var value = await _calculationService.EvaluateCalculationAsync(calculation, _context, transaction);
                                 itemProperty.PropertyValue = value.ToString();
                             }
                         }
