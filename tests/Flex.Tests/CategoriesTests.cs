@@ -287,6 +287,63 @@ public class CategoriesTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_unit_price_formula_from_the_page_computes_each_item_and_keeps_one_calculation()
+    {
+        var s = await SeedAsync();
+        var client = await app.SignInAsync();
+        var rate = "Rate" + s.Tag;
+        Assert.Equal(HttpStatusCode.Created, (await client.PostAsJsonAsync("/api/GlobalVariables", new { name = rate, value = 3m })).StatusCode);
+        var panels = await QueryAsync(async db =>
+        {
+            ItemProperty Number(string name, string value) => new() { PropertyName = name, PropertyValue = value, DataType = PropertyDataType.Number };
+            var items = new[] { ("2", "3"), ("4", "5") }.Select(d => new Item
+            {
+                Name = "Panel " + s.Tag, OrganizationId = s.Org, Properties = [Number("Length", d.Item1), Number("Width", d.Item2), Number("Unit Price", "0.80")],
+            }).ToList();
+            db.Items.AddRange(items);
+            await db.SaveChangesAsync();
+            return items.Select(i => new[] { "Length", "Width", "Unit Price" }.Select(n => i.Properties.Single(p => p.PropertyName == n).Id).Prepend(i.Id).ToArray()).ToList();
+        });
+
+        // ids: the item, then its Length, Width and Unit Price.
+        foreach (var (ids, expected) in panels.Zip(new[] { 18m, 60m }))
+        {
+            // The page for the Unit Price property offers its references to add and the global as $Name.
+            var page = await client.GetStringAsync($"/Calculations/Edit/{ids[3]}");
+            Assert.Contains($"data-property=\"{ids[1]}\"", page);
+            Assert.Contains($"<code>${rate}</code>", page);
+            var calc = int.Parse(Regex.Match(page, "data-calculation-id=\"(\\d+)\"").Groups[1].Value);
+            var edit = $"/Calculations/Edit/{calc}";
+            async Task<string> Reference(int property) =>
+                (await SendJson(client, edit, "/Calculations/AddPropertyReference", new { calculationId = calc, referencedPropertyId = property })).GetProperty("insertValue").GetString()!;
+            var formula = $"{await Reference(ids[1])} * {await Reference(ids[2])} * ${rate}";
+            Assert.True(Ok(await SendJson(client, edit, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = formula })));
+            Assert.Equal(expected, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Id == ids[3]).Select(p => p.PropertyValue).FirstAsync())));
+        }
+
+        // Opened again from the property, and saved on the form without its id, it stays the property's one calculation.
+        var second = panels[1];
+        var again = await client.GetStringAsync($"/Calculations/Edit/{second[3]}");
+        var calculation = await QueryAsync(db => db.PropertyCalculations.SingleAsync(c => c.ItemPropertyId == second[3]));
+        Assert.Contains($"data-calculation-id=\"{calculation.Id}\"", again);
+        var form = new Dictionary<string, string>
+        {
+            ["ItemId"] = second[0].ToString(), ["PropertyId"] = second[3].ToString(), ["Name"] = "Unit Price", ["PropertyName"] = "Unit Price", ["Expression"] = calculation.Expression, ["Enabled"] = "true",
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await Post(client, $"/Calculations/Edit/{calculation.Id}", "/Calculations/Save", form)).StatusCode);
+        Assert.Equal(1, await QueryAsync(db => db.PropertyCalculations.CountAsync(c => c.ItemPropertyId == second[3])));
+
+        // Width changes on the item's page; refreshing computes it again (4 × 6 × 3).
+        var editPage = $"/Calculations/Edit/{calculation.Id}";
+        Assert.True(Ok(await SendJson(client, editPage, "/Inventory/ChangePropertyValue", new { propertyId = second[2], newValue = "6" }, "PUT")));
+        var refreshed = await SendJson(client, editPage, $"/Calculations/RefreshItemCalculations?itemId={second[0]}", null);
+        Assert.Equal(72m, decimal.Parse(refreshed.GetProperty("updatedProperties")[0].GetProperty("propertyValue").GetString()!));
+
+        var unbalanced = await SendJson(client, editPage, "/Calculations/SaveCalculationById", new { calculationId = calculation.Id, expressionTemplate = "(" + calculation.Expression });
+        Assert.Equal("Missing closing parenthesis in expression", unbalanced.GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task A_template_calculation_is_edited_in_its_modal()
     {
         var s = await SeedAsync();
@@ -309,6 +366,16 @@ public class CategoriesTests(FlexApp app)
         var reference = (await SendJson(client, "/ItemCategories", "/Calculations/AddPropertyReference", new { calculationId = calc, templatePropertyId = qty })).GetProperty("insertValue").GetString();
         Assert.True(Ok(await SendJson(client, "/ItemCategories", "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{reference} * 3" })));
         Assert.Equal("12", await QueryAsync(db => db.ItemTemplateProperties.Where(p => p.Id == total).Select(p => p.PropertyValue).FirstAsync()));
+
+        // An item made from the template on its page gets the calculation and its value (5 × 3).
+        var made = await Post(client, $"/ItemTemplates/CreateItem/{template}", "/ItemTemplates/CreateItem", new()
+        {
+            ["TemplateId"] = template.ToString(), ["Name"] = "Kit " + s.Tag, ["Quantity"] = "1",
+            ["Properties[0].TemplatePropertyId"] = qty.ToString(), ["Properties[0].PropertyName"] = "Qty", ["Properties[0].PropertyValue"] = "5", ["Properties[0].DataType"] = "Number",
+            ["Properties[1].TemplatePropertyId"] = total.ToString(), ["Properties[1].PropertyName"] = "Total", ["Properties[1].DataType"] = "Number", ["Properties[1].IsCalculated"] = "true",
+        });
+        Assert.Equal(HttpStatusCode.Redirect, made.StatusCode);
+        Assert.Equal(15m, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Item!.TemplateId == template && p.PropertyName == "Total").Select(p => p.PropertyValue).FirstAsync())));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/Calculations/EditCalculationModalForTemplate?templatePropertyId={total}&templateId=999999")).StatusCode);
     }
 
