@@ -1,8 +1,10 @@
 // First start on an empty database: builds the schema from the model (no migration set in the tree can), then adds
 // the four built-in roles, organization 1 on a free trial as a new organization begins, its three system location
-// types, and one OrganizationAdmin whose email and password come from the settings (FirstStart:AdminEmail/AdminPassword).
+// types, one OrganizationAdmin whose email and password come from the settings (FirstStart:AdminEmail/AdminPassword),
+// and the organization's default job statuses.
 using Flex.Data;
 using Flex.Models;
+using Flex.Services;
 using Flex.Services.Billing;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -57,7 +59,8 @@ public static class FirstStart
                     "Any work vehicle that moves items or workers between locations", isTransportVehicle: true));
             await db.SaveChangesAsync();
 
-            await AddAdminAsync(provider, configuration, organization.Id);
+            var adminId = await AddAdminAsync(provider, configuration, organization.Id);
+            await provider.GetRequiredService<IJobStatusService>().InitializeDefaultStatusesAsync(organization.Id, adminId);
         }
     }
 
@@ -74,7 +77,7 @@ public static class FirstStart
         CreatedAt = now,
     };
 
-    private static async Task AddAdminAsync(IServiceProvider provider, IConfiguration configuration, int organizationId)
+    private static async Task<string> AddAdminAsync(IServiceProvider provider, IConfiguration configuration, int organizationId)
     {
         var email = configuration["FirstStart:AdminEmail"];
         var password = configuration["FirstStart:AdminPassword"];
@@ -99,5 +102,6 @@ public static class FirstStart
                 string.Join(" ", created.Errors.Select(e => e.Description)));
         await users.AddToRoleAsync(admin, "OrganizationAdmin");
         await users.AddClaimAsync(admin, new System.Security.Claims.Claim("OrganizationId", organizationId.ToString()));
+        return admin.Id;
     }
 }

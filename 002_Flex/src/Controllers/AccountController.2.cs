@@ -265,6 +265,7 @@ public partial class AccountController : Controller
                     // Saving straight away gives newOrg its generated Id, which the user is then
                     // given as OrganizationId.
                     await _context.SaveChangesAsync();
+                    await InitializeJobStatusesAsync(newOrg.Id, remoteAuth.Email);
                     _logger.LogInformation("Created local organization {OrgName} (Id={OrgId}, SyncId={SyncId})",
                         newOrg.Name, newOrg.Id, newOrg.SyncId);
                     localOrgId = newOrg.Id;
@@ -279,6 +280,7 @@ public partial class AccountController : Controller
                     systemOrg = new Organization { Name = "System", SyncId = Guid.Empty };
                     _context.Organizations.Add(systemOrg);
                     await _context.SaveChangesAsync();
+                    await InitializeJobStatusesAsync(systemOrg.Id, remoteAuth.Email);
                     _logger.LogInformation("Created System organization for SystemAdmin user");
                 }
                 localOrgId = systemOrg.Id;
@@ -528,6 +530,7 @@ public partial class AccountController : Controller
             // call this only when no local organisation with this SyncId exists.
             _context.Organizations.Add(org);
             await _context.SaveChangesAsync();
+            await InitializeJobStatusesAsync(org.Id, userEmail);
 
             _logger.LogInformation("Successfully pulled and created organization {OrgName} (Id={OrgId}, SyncId={SyncId})",
                 org.Name, org.Id, org.SyncId);
@@ -539,6 +542,13 @@ public partial class AccountController : Controller
             return null;
         }
     }
+
+    /// <summary>
+    /// An organization created here gets the default job statuses, as every new organization does (the status
+    /// service waits for the first sync pull where sync is on).
+    /// </summary>
+    private Task InitializeJobStatusesAsync(int organizationId, string userId) =>
+        HttpContext.RequestServices.GetRequiredService<IJobStatusService>().InitializeDefaultStatusesAsync(organizationId, userId);
 
     private async Task SyncUserRolesFromRemoteAsync(ApplicationUser user, string password)
     {
