@@ -4,7 +4,9 @@
 #pragma warning disable 1591
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
+using Flex.Models;
 using Flex.ViewModels.Jobs.Details;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.AspNetCore.Razor.TagHelpers;
@@ -110,6 +112,14 @@ namespace AspNetCoreGeneratedDocument
 				Page.WriteLiteral("\" />");
 			}
 
+			// A select of the given choices, led by an empty one (required, or "leave unchanged" on an edit).
+			private static string Choice(string name, string id, bool required, IEnumerable<(int Id, string Name)> options) =>
+				"<select class=\"form-select\" name=\"" + name + "\"" + (id == null ? "" : " id=\"" + id + "\"") + (required ? " required" : "") + "><option value=\"\"></option>"
+				+ string.Concat(options.Select(o => "<option value=\"" + o.Id.ToString(CultureInfo.InvariantCulture) + "\">" + System.Net.WebUtility.HtmlEncode(o.Name) + "</option>")) + "</select>";
+
+			// The organization's active labor rates (filled by JobsController.Details).
+			private IEnumerable<(int, string)> Rates => Page.Model.Labor.AvailableLaborRates.Select(r => (r.Id, r.Name));
+
 			// The assignment picker mounts into the .fap element and posts the chosen people as "assignees".
 			private string Picker() =>
 				Field("People", "<div class=\"fap\" data-picker-job=\"" + JobId.ToString(CultureInfo.InvariantCulture) + "\"></div>");
@@ -142,7 +152,7 @@ namespace AspNetCoreGeneratedDocument
 			{
 				Hidden("jobId", JobId);
 				return Literal(Body(
-					Field("Labor rate id", "<input type=\"number\" class=\"form-control\" name=\"LaborRateId\" required />")
+					Field("Labor rate", Choice("LaborRateId", null, true, Rates))
 					+ Field("Description", "<input type=\"text\" class=\"form-control\" name=\"Description\" />")
 					+ Field("Estimated hours", "<input type=\"number\" class=\"form-control\" name=\"EstimatedHours\" min=\"0\" step=\"0.25\" />")
 					+ Field("Customer price", "<input type=\"number\" class=\"form-control\" name=\"CustomerPrice\" min=\"0\" step=\"0.01\" />")
@@ -183,7 +193,7 @@ namespace AspNetCoreGeneratedDocument
 			{
 				Hidden("laborItemId", "", "editLaborItemId");
 				return Literal(Body(
-					Field("Labor rate id", "<input type=\"number\" class=\"form-control\" name=\"LaborRateId\" id=\"editLaborRateId\" />")
+					Field("Labor rate", Choice("LaborRateId", "editLaborRateId", false, Rates))
 					+ Field("Estimated hours", "<input type=\"number\" class=\"form-control\" name=\"EstimatedHours\" id=\"editLaborEstimatedHours\" min=\"0\" step=\"0.25\" />")
 					+ Field("Actual hours", "<input type=\"number\" class=\"form-control\" name=\"ActualHours\" id=\"editLaborActualHours\" min=\"0\" step=\"0.25\" />")
 					+ Field("Notes", "<textarea class=\"form-control\" name=\"Notes\" id=\"editLaborNotes\" rows=\"2\"></textarea>")) + Footer("Save"));
@@ -195,7 +205,8 @@ namespace AspNetCoreGeneratedDocument
 			public Task RenderMoveToFixedOptionAsync() => Literal("Base job (no option)");
 
 			public Task RenderChangeStatusFormAsync() => Literal(Body(
-				Field("Status id", "<input type=\"number\" class=\"form-control\" name=\"statusDefinitionId\" required />")
+				Field("Status", Choice("statusDefinitionId", null, true,
+					((IEnumerable<JobStatusDefinition>)Page.ViewData["JobStatuses"] ?? []).Select(s => (s.Id, s.Name))))
 				+ Field("Note", "<textarea class=\"form-control\" name=\"note\" rows=\"2\"></textarea>")) + Footer("Change Status"));
 
 			public Task RenderEmailEstimateFormAsync()

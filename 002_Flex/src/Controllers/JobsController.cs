@@ -2,17 +2,20 @@ using Flex.Data;
 using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels.Customers;
+using Flex.ViewModels.Jobs;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 
 namespace Flex.Controllers;
 
 /// <summary>
-/// The jobs screens the rest of the program sends users to: the list (Index) and the job page
-/// (Details), which is built by <see cref="JobDetailsViewModelBuilder"/>, and the JSON endpoints the job
-/// page's modals call (the people picker, the customer edit and the single-charge discount).
+/// The jobs screens the rest of the program sends users to: the list (Index), the new-ticket screens
+/// (Create, StartEstimate) and the job page (Details), which is built by <see cref="JobDetailsViewModelBuilder"/>;
+/// the actions the job page's dialogs post to, and the JSON endpoints its modals call (the people picker,
+/// the customer edit and the single-charge discount).
 /// </summary>
 [Authorize(Policy = "ViewJobs")]
 public class JobsController : Controller
@@ -25,11 +28,18 @@ public class JobsController : Controller
     private readonly ICustomerService _customers;
     private readonly IJobPricingService _pricing;
     private readonly IInvoicedLineService _invoicedLines;
+    private readonly IJobLineService _lines;
+    private readonly IJobStatusService _statuses;
+    private readonly IEmailService _email;
 
     public JobsController(ApplicationDbContext context, UserManager<ApplicationUser> userManager,
         JobDetailsViewModelBuilder builder, IOrganizationSettingsService orgSettings,
-        IJobWorkflowService workflow, ICustomerService customers, IJobPricingService pricing, IInvoicedLineService invoicedLines)
+        IJobWorkflowService workflow, ICustomerService customers, IJobPricingService pricing, IInvoicedLineService invoicedLines,
+        IJobLineService lines, IJobStatusService statuses, IEmailService email)
     {
+        _lines = lines;
+        _statuses = statuses;
+        _email = email;
         _context = context;
         _userManager = userManager;
         _builder = builder;
@@ -79,8 +89,261 @@ public class JobsController : Controller
             .FirstOrDefaultAsync(j => j.Id == id && j.OrganizationId == user.OrganizationId);
         if (job == null) return NotFound();
         var settings = await _orgSettings.GetAsync(user.OrganizationId);
-        return View(_builder.Build(job, User, settings));
+        var model = _builder.Build(job, User, settings);
+        // The labor dialogs' rates and the Change Status dialog's statuses.
+        model.Labor.AvailableLaborRates = await _context.LaborRates.AsNoTracking()
+            .Where(r => r.OrganizationId == user.OrganizationId && r.IsActive).OrderBy(r => r.Name).ToListAsync();
+        ViewData["JobStatuses"] = await _statuses.GetStatusDefinitionsAsync(user.OrganizationId);
+        return View(model);
     }
+
+    // The REST API's JobsController has actions named Create, Reschedule and Assign too; these carry
+    // routes of their own, ordered first, so links and forms naming them resolve here and not to /api/v1/jobs.
+
+    /// <summary>The new-ticket screen: a customer and the work; the job starts as an estimate.</summary>
+    [HttpGet("Jobs/Create", Order = -1)]
+    [Authorize(Policy = "ManageJobs")]
+    public Task<IActionResult> Create() => TicketFormAsync(new CreateJobRequest(), false);
+
+    [HttpPost("Jobs/Create", Order = -1)]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public Task<IActionResult> Create(CreateJobRequest request) =>
+        CreateTicketAsync(request, JobStatus.Estimated, JobCreationOrigin.Job, false);
+
+    /// <summary>
+    /// The guided estimate (the setup checklist's link once active pre-inspection checklists exist): the
+    /// same form with a checklist, which CreateAsync copies into the job; the job starts its inspection.
+    /// </summary>
+    [HttpGet]
+    [Authorize(Policy = "ManageJobs")]
+    public Task<IActionResult> StartEstimate() => TicketFormAsync(new CreateJobRequest(), true);
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public Task<IActionResult> StartEstimate(CreateJobRequest request) =>
+        CreateTicketAsync(request, JobStatus.InspectionInProgress, JobCreationOrigin.Estimate, true);
+
+    private async Task<IActionResult> CreateTicketAsync(CreateJobRequest request, JobStatus status, JobCreationOrigin origin, bool estimate)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        request.Status = status;
+        request.CreatedAs = origin;
+        request.JobStatusDefinitionId = (await _statuses.GetSystemStatusDefinitionAsync(user.OrganizationId, status))?.Id;
+        var result = await _workflow.CreateAsync(request, user);
+        if (!result.Succeeded)
+        {
+            // The service's message stands for the form's (an empty customer is "Invalid customer selected.").
+            ModelState.Clear();
+            ModelState.AddModelError(string.Empty, result.ErrorMessage ?? "The job could not be created.");
+            return await TicketFormAsync(request, estimate);
+        }
+        return Back(result.JobId, result);
+    }
+
+    /// <summary>The ticket form (Views/Jobs/Create) with the organization's customers, job types and, for an estimate, its active checklists.</summary>
+    private async Task<IActionResult> TicketFormAsync(CreateJobRequest request, bool estimate)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var org = user.OrganizationId;
+        ViewBag.Customers = await _context.Customers.AsNoTracking().Where(c => c.OrganizationId == org && c.IsActive)
+            .OrderBy(c => c.Name).Select(c => new SelectListItem(c.Name, c.Id.ToString())).ToListAsync();
+        ViewBag.JobTypes = await _context.OrganizationJobTypes.AsNoTracking().Where(t => t.OrganizationId == org && t.IsActive)
+            .OrderBy(t => t.DisplayOrder).ThenBy(t => t.Name).Select(t => t.Name).ToListAsync();
+        if (estimate)
+            ViewBag.Checklists = await _context.EstimatePreInspectionTemplates.AsNoTracking().Where(t => t.OrganizationId == org && t.IsActive)
+                .OrderBy(t => t.Name).Select(t => new SelectListItem(t.Name, t.Id.ToString())).ToListAsync();
+        return View("Create", request);
+    }
+
+    // ---- The job page's dialogs (Views/Jobs/Details/_JobModals): each posts a form and comes back to the job page.
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> Schedule(int id, DateTime scheduledDate, int? durationMinutes, List<string> assignees)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return Back(id, await _workflow.ScheduleAsync(id, user, scheduledDate, durationMinutes, assignees));
+    }
+
+    [HttpPost("Jobs/Reschedule/{id}", Order = -1)]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> Reschedule(int id, DateTime scheduledDate, int? durationMinutes, string? reason)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return Back(id, await _workflow.RescheduleAsync(id, user, scheduledDate, reason, durationMinutes));
+    }
+
+    [HttpPost("Jobs/Assign/{id}", Order = -1)]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> Assign(int id, List<string> assignees)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return Back(id, await _workflow.AssignAsync(id, user, assignees));
+    }
+
+    /// <summary>Moves the job to the organization's Completed status; the completion notes are the change's note.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> Complete(int id, string? completionNotes)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var completed = await _statuses.GetSystemStatusDefinitionAsync(user.OrganizationId, JobStatus.Completed);
+        if (completed == null) return Back(id, null, "This organization has no Completed status.");
+        return Back(id, await _workflow.SetStatusAsync(id, user, completed.Id, completionNotes));
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> ChangeStatus(int id, int statusDefinitionId, string? note)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return Back(id, await _workflow.SetStatusAsync(id, user, statusDefinitionId, note));
+    }
+
+    /// <summary>A note on the job's timeline.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> AddUpdate(int jobId, string? description)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        if (!await _context.Jobs.AnyAsync(j => j.Id == jobId && j.OrganizationId == user.OrganizationId)) return NotFound();
+        if (string.IsNullOrWhiteSpace(description)) return Back(jobId, null, "Write the update first.");
+        _workflow.AddJobUpdateEntry(jobId, JobUpdateType.GeneralNote, description.Trim(), user.Email!, JobWorkflowService.UserDisplayName(user));
+        await _context.SaveChangesAsync();
+        return Back(jobId, "Update added.", null);
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> AddLabor(int jobId, AddJobLaborRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return LineBack(jobId, await _lines.AddLaborAsync(jobId, request, user, false), "Labor added.");
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> EditLabor(int laborItemId, UpdateJobLaborRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var jobId = await _context.LaborItems.Where(l => l.Id == laborItemId && l.Job!.OrganizationId == user.OrganizationId)
+            .Select(l => (int?)l.JobId).FirstOrDefaultAsync();
+        if (jobId == null) return NotFound();
+        return LineBack(jobId.Value, await _lines.UpdateLaborAsync(laborItemId, request, user, false), "Labor updated.");
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> EditMaterial(int jobItemId, UpdateJobItemRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var jobId = await _context.JobItems.Where(i => i.Id == jobItemId && i.Job!.OrganizationId == user.OrganizationId)
+            .Select(i => (int?)i.JobId).FirstOrDefaultAsync();
+        if (jobId == null) return NotFound();
+        return LineBack(jobId.Value, await _lines.UpdateItemAsync(jobItemId, request, user, false), "Item updated.");
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> AddCustomCharge(int jobId, AddJobChargeRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return LineBack(jobId, await _lines.AddChargeAsync(jobId, request, user, false), "Charge added.");
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> EditCustomCharge(int chargeId, UpdateJobChargeRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var jobId = await _context.CustomCharges.Where(c => c.Id == chargeId && c.Job!.OrganizationId == user.OrganizationId)
+            .Select(c => (int?)c.JobId).FirstOrDefaultAsync();
+        if (jobId == null) return NotFound();
+        return LineBack(jobId.Value, await _lines.UpdateChargeAsync(chargeId, request, user, false), "Charge updated.");
+    }
+
+    /// <summary>
+    /// Emails the estimate (its lines and total, with the sender's message) to the address given, through the
+    /// email service, and notes it on the timeline. The job page's dialog and the dashboard's job rows post here;
+    /// updateCustomerEmail also makes the address the customer's.
+    /// </summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> EmailEstimate(int id, string? email, string? message, bool updateCustomerEmail = false)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        var job = await _context.Jobs.AsSplitQuery().Include(j => j.Customer).Include(j => j.Organization)
+            .Include(j => j.Items).ThenInclude(i => i.ItemTemplate).Include(j => j.LaborItems).Include(j => j.CustomCharges)
+            .FirstOrDefaultAsync(j => j.Id == id && j.OrganizationId == user.OrganizationId);
+        if (job == null) return NotFound();
+        if (string.IsNullOrWhiteSpace(email)) return Back(id, null, "Email address is required.");
+        email = email.Trim();
+        if (updateCustomerEmail && job.Customer != null)
+        {
+            job.Customer.Email = email;
+            job.Customer.ModifiedDate = DateTime.UtcNow;
+            job.Customer.ModifiedBy = user.Email;
+            job.Customer.IsPendingSync = true;
+        }
+
+        static string H(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+        var org = job.Organization?.Name ?? "Our Company";
+        var lines = job.Items.Where(i => !i.IsDeleted).Select(i => (Name: i.Quantity + " × " + i.ItemTemplate?.Name, Amount: i.TotalPrice))
+            .Concat(job.LaborItems.Where(l => !l.IsDeleted).Select(l => (Name: l.Description, Amount: l.CustomerTotal)))
+            .Concat(job.CustomCharges.Where(c => !c.IsDeleted).Select(c => (Name: c.Name, Amount: c.EffectivePrice)));
+        var html = $"<p>Hello {H(job.Customer?.Name ?? "Customer")},</p>"
+            + (string.IsNullOrWhiteSpace(message) ? "" : $"<p>{H(message)}</p>")
+            + $"<p>Estimate {H(job.JobNumber)}: {H(job.Description)}</p><table>"
+            + string.Concat(lines.Select(l => $"<tr><td>{H(l.Name)}</td><td>{l.Amount:C}</td></tr>"))
+            + $"</table><p>Total: {job.TotalPrice:C}</p><p>{H(org)}</p>";
+        if (!await _email.SendOrgEmailAsync(job.OrganizationId, email, $"Estimate {job.JobNumber} from {org}", html))
+            return Back(id, null, $"Email to {email} could not be sent.");
+        _workflow.AddJobUpdateEntry(id, JobUpdateType.GeneralNote, $"Estimate emailed to {email}", user.Email!, JobWorkflowService.UserDisplayName(user));
+        await _context.SaveChangesAsync();
+        return Back(id, $"Estimate emailed to {email}.", null);
+    }
+
+    /// <summary>Back to the job page, with the outcome as its message.</summary>
+    private IActionResult Back(int jobId, string? success, string? error)
+    {
+        if (error != null) TempData["Error"] = error;
+        else TempData["Success"] = success;
+        return RedirectToAction(nameof(Details), new { id = jobId });
+    }
+
+    private IActionResult Back(int jobId, JobWorkflowResult result) => result.NotFound ? NotFound()
+        : Back(jobId, (result.SuccessMessage + " " + result.WarningMessage).Trim(), result.ErrorMessage);
+
+    private IActionResult LineBack(int jobId, JobLineResult result, string done) => result.Status == JobEditStatus.NotFound ? NotFound()
+        : Back(jobId, (done + " " + result.Warning).Trim(), result.Status == JobEditStatus.Ok ? null : result.Message);
 
     /// <summary>
     /// The people picker of the schedule and assign modals: the organization's active users, its schedule
