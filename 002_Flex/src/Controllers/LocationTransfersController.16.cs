@@ -94,8 +94,9 @@ public partial class LocationTransfersController : Controller
                 var customDest = customDestinations.GetValueOrDefault(i.Id);
                 if (customDest.DestinationWaypointId.HasValue)
                 {
-                    // Item is going to a waypoint - find its post-transfer location
-                    var waypoint = transfer.Waypoints.FirstOrDefault(w => w.Id == customDest.DestinationWaypointId.Value);
+                    // Item is going to a waypoint - find its post-transfer location. The form names
+                    // the stop by its order (the waypoints have no ids before the save below).
+                    var waypoint = transfer.Waypoints.FirstOrDefault(w => w.WaypointOrder == customDest.DestinationWaypointId.Value);
                     if (waypoint != null)
                     {
                         destinationLocationId = waypoint.LocationId;
@@ -226,6 +227,11 @@ public partial class LocationTransfersController : Controller
             });
         }
 
+        // The temporary waypoint indices are kept aside until the waypoints are saved, since the
+        // database checks DestinationWaypointId against the saved waypoints.
+        var waypointIndices = transfer.TransferItems.Where(t => t.DestinationWaypointId.HasValue).ToDictionary(t => t, t => t.DestinationWaypointId!.Value);
+        foreach (var item in waypointIndices.Keys) item.DestinationWaypointId = null;
+
         _context.Add(transfer);
         await _context.SaveChangesAsync();
 
@@ -240,9 +246,9 @@ public partial class LocationTransfersController : Controller
             );
 
             // Update all transfer items to use correct database waypoint IDs
-            foreach (var item in transfer.TransferItems.Where(t => t.DestinationWaypointId.HasValue))
+            foreach (var (item, waypointIndex) in waypointIndices)
             {
-                if (waypointIndexToId.TryGetValue(item.DestinationWaypointId.Value, out var actualWaypointId))
+                if (waypointIndexToId.TryGetValue(waypointIndex, out var actualWaypointId))
                 {
                     item.DestinationWaypointId = actualWaypointId;
                 }

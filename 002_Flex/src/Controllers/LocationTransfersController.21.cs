@@ -282,6 +282,7 @@ namespace Flex.Controllers
                     var template = await _context.TransferTemplates
                         .Include(t => t.SourceLocation)
                         .Include(t => t.DestinationLocation)
+                        .Include(t => t.Waypoints).ThenInclude(w => w.Location)
                         .FirstOrDefaultAsync(t => t.Id == templateId && t.OrganizationId == user.OrganizationId);
 
                     if (template != null)
@@ -306,6 +307,16 @@ namespace Flex.Controllers
                             viewModel.DestinationLocationId = template.DestinationLocationId.Value;
                             viewModel.DestinationLocationName = template.DestinationLocation?.Name ?? "Unknown";
                             _logger.LogInformation("Setting destination location to {DestinationLocationId} from template", template.DestinationLocationId.Value);
+                        }
+
+                        // A multi-stop template's stops become the form's route, numbered from 1,
+                        // so the item distribution can send items to them.
+                        if (template.HasWaypoints)
+                        {
+                            foreach (var stop in template.Waypoints.OrderBy(w => w.WaypointOrder))
+                            {
+                                viewModel.Waypoints.Add(new TransferWaypointViewModel { LocationId = stop.LocationId, LocationName = stop.Location?.Name, WaypointOrder = viewModel.Waypoints.Count + 1 });
+                            }
                         }
 
                         // Filter available items to those at the source location

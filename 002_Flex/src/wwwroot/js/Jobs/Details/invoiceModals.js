@@ -36,7 +36,11 @@ export function initializeInvoiceModals() {
         const submit = field('submitBtn');
         submit.disabled = true;
         try {
-            const response = await fetch('/Invoices/SendInvoiceModal', { method: 'POST', body: new FormData(form) });
+            // The dialog's form carries no antiforgery token of its own: the page's goes in the header.
+            const token = document.querySelector('input[name="__RequestVerificationToken"]');
+            const response = await fetch('/Invoices/SendInvoiceModal', {
+                method: 'POST', body: new FormData(form), headers: { RequestVerificationToken: token ? token.value : '' }
+            });
             const result = await response.json();
             if (result.success) { location.reload(); return; }
             field('error').textContent = result.message || 'The invoice could not be sent.';
