@@ -218,6 +218,39 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_three_stop_courier_run_leaves_each_unit_where_it_was_sent()
+    {
+        var s = await SeedAsync(drills: 4, ladders: 0);
+        var stops = await QueryAsync(async db =>
+        {
+            var type = (await db.Locations.FindAsync(s.To))!.LocationTypeId;
+            var added = new[] { "Shop", "Site" }.Select(n => new Location { Name = $"{n} {s.Tag}", LocationTypeId = type, OrganizationId = s.Org, Status = LocationStatus.Active }).ToList();
+            db.AddRange(added);
+            await db.SaveChangesAsync();
+            return added.Select(l => l.Id).Prepend(s.Van).ToArray();
+        });
+        var client = await app.SignInAsync();
+        var fields = stops.SelectMany((stop, i) => new[] { ($"Waypoints[{i}].LocationId", $"{stop}"), ($"Waypoints[{i}].WaypointOrder", $"{i + 1}") })
+            .Concat(s.Drills.SelectMany((d, i) => new[] { ("Items.index", $"{d}"), ($"Items[{d}].ItemId", $"{d}"), ($"Items[{d}].DestinationWaypointId", i < 3 ? $"{i + 1}" : "") }));
+        var id = IdFrom(await CreateOnScreenAsync(client, s, s.From, s.To, s.Drills, [("UseWaypoints", "true"), .. fields]));
+        var details = $"/LocationTransfers/Details/{id}";
+        await Post(client, details, "/LocationTransfers/PickAllItems", new() { ["transferId"] = id.ToString() });
+        await Post(client, details, "/LocationTransfers/MarkAsInTransit", new() { ["id"] = id.ToString() });
+        var route = $"/LocationTransfers/WaypointDelivery/{id}";
+        foreach (var button in new[] { ">Arrived<", ">Depart<", ">Arrived<", ">Depart<", ">Arrived<", ">Depart<", ">Arrived<" })
+            await FlexApp.SubmitFormAsync(client, route, button, new());
+
+        var units = await QueryAsync(db => db.Items.Where(i => s.Drills.Contains(i.Id)).OrderBy(i => i.Id).Select(i => new { i.LocationId, i.IsInTransit }).ToListAsync());
+        Assert.Equal(stops.Append(s.To).Select(l => (int?)l), units.Select(u => u.LocationId));
+        Assert.DoesNotContain(units, u => u.IsInTransit);
+        var lines = await QueryAsync(db => db.LocationTransferItems.Where(t => t.LocationTransferLogId == id).ToListAsync());
+        Assert.All(lines, l => Assert.Equal((TransferItemStatus.Delivered, (int?)l.Quantity), (l.Status, l.QuantityDelivered)));
+        var mcp = await app.ApiClientAsync("ManageInventory", "ViewInventory");
+        Assert.False((await McpAsync(mcp, "adjust_stock", new { itemId = s.Drill, delta = -1, locationId = stops[2] })).TryGetProperty("isError", out var adjustFailed) && adjustFailed.GetBoolean());
+        Assert.False((await McpAsync(mcp, "move_stock", new { itemId = s.Drill, fromLocationId = s.To, quantity = 1, toLocationId = s.From })).TryGetProperty("isError", out var moveFailed) && moveFailed.GetBoolean());
+    }
+
+    [Fact]
     public async Task A_valuable_transfer_waits_for_approval_and_is_approved_over_the_api()
     {
         var s = await SeedAsync(drills: 1, ladders: 0);

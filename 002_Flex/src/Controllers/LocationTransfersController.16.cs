@@ -100,10 +100,7 @@ public partial class LocationTransfersController : Controller
                     if (waypoint != null)
                     {
                         destinationLocationId = waypoint.LocationId;
-
-                        // Check if this is the final destination
-                        var maxOrder = transfer.Waypoints.Max(w => w.WaypointOrder);
-                        destinationWaypointId = waypoint.WaypointOrder == maxOrder ? null : customDest.DestinationWaypointId;
+                        destinationWaypointId = customDest.DestinationWaypointId;
                     }
                     else
                     {

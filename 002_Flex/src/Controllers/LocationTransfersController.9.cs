@@ -118,6 +118,7 @@ namespace Flex.Controllers
                             {
                                 var oldLocationId = item.LocationId;
                                 item.LocationId = waypoint.LocationId;
+                                item.IsInTransit = false;
                                 _context.Entry(item).State = EntityState.Modified;
                                 _logger.LogInformation($"Moved item {item.Id} ({item.Name}) from {oldLocationId} to waypoint {waypoint.LocationId}");
 
@@ -147,6 +148,11 @@ namespace Flex.Controllers
                             transferItem.Notes = string.IsNullOrEmpty(transferItem.Notes)
                                 ? notes
                                 : $"{transferItem.Notes}\n{notes}";
+                            if (transferItem.Status == TransferItemStatus.InTransit || transferItem.Status == TransferItemStatus.Pending)
+                            {
+                                transferItem.Status = TransferItemStatus.Delivered;
+                                transferItem.QuantityDelivered = transferItem.QuantityPicked ?? transferItem.Quantity;
+                            }
                             _context.Entry(transferItem).State = EntityState.Modified;
                         }
 
@@ -285,14 +291,14 @@ namespace Flex.Controllers
                                      ti.Status != TransferItemStatus.Returned)
                         .ToList();
 
-                    // Mark transfer items as delivered if they're still pending
+                    // Mark transfer items as delivered if they're still pending or in transit
                     decimal totalMaterialCost = 0;
                     foreach (var transferItem in itemsForWaypoint)
                     {
-                        // Only Pending items are promoted to Delivered. Items already in other
-                        // states keep their status but still move or are consumed below. If
+                        // Only Pending and InTransit items are promoted to Delivered. Items already
+                        // in other states keep their status but still move or are consumed below. If
                         // QuantityPicked is null, the ordered Quantity is used.
-                        if (transferItem.Status == TransferItemStatus.Pending)
+                        if (transferItem.Status == TransferItemStatus.Pending || transferItem.Status == TransferItemStatus.InTransit)
                         {
                             transferItem.Status = TransferItemStatus.Delivered;
                             transferItem.QuantityDelivered = transferItem.QuantityPicked ?? transferItem.Quantity;
@@ -583,6 +589,7 @@ namespace Flex.Controllers
                             {
                                 var oldLocationId = item.LocationId;
                                 item.LocationId = transfer.DestinationLocationId;
+                                item.IsInTransit = false;
                                 item.ActiveTransferId = null; // Clear transfer reference from item
                                 _context.Entry(item).State = EntityState.Modified;
                                 _logger.LogInformation($"Moved item {item.Id} ({item.Name}) from {oldLocationId} to {transfer.DestinationLocationId}");
