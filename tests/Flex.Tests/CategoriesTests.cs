@@ -249,6 +249,28 @@ public class CategoriesTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_saved_calculation_reopened_on_its_page_is_changed_and_saved()
+    {
+        var s = await SeedAsync();
+        var client = await app.SignInAsync();
+        var calc = int.Parse(Regex.Match(await client.GetStringAsync($"/Calculations/EditCalculationModal?propertyId={s.Area}"), "data-calculation-id=\"(\\d+)\"").Groups[1].Value);
+        var page = $"/Calculations/Edit/{calc}";
+        async Task<string> Reference(int property) =>
+            (await SendJson(client, page, "/Calculations/AddPropertyReference", new { calculationId = calc, propertyId = property })).GetProperty("insertValue").GetString()!;
+        Assert.True(Ok(await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{await Reference(s.Length)} * {await Reference(s.Width)}" })));
+
+        // Reopened: the page shows the display form and its script fills the box with the stored expression.
+        var reopened = await client.GetStringAsync(page);
+        Assert.Contains("<code>{Length} * {Width}</code>", reopened);
+        Assert.Contains("fetch('/Calculations/GetCalculationReferences?calculationId=' + calculationId)", reopened);
+        var expression = (await client.GetFromJsonAsync<JsonElement>($"/Calculations/GetCalculationReferences?calculationId={calc}")).GetProperty("expression").GetString();
+        Assert.True(Ok(await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = expression + " * 2" })));
+        Assert.Equal(60m, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Id == s.Area).Select(p => p.PropertyValue).FirstAsync())));
+        Assert.Equal("Missing closing parenthesis in expression",
+            (await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = "(" + expression })).GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task Calculations_are_found_refreshed_saved_on_the_form_and_removed()
     {
         var s = await SeedAsync();

@@ -71,7 +71,10 @@ public class CustomersTests(FlexApp app)
     public async Task A_customer_is_saved_from_the_form_as_rendered_and_one_without_a_name_is_refused()
     {
         var client = await app.SignInAsync();
-        var saved = await FlexApp.SubmitFormAsync(client, "/Customers/Create", "CreditLimit", new() { ["Name"] = "Rita Rendered" });
+        // The list's New customer link (not the quick action's) opens the form.
+        var link = Regex.Match(await client.GetStringAsync("/Customers"), "<a href=\"([^\"]+)\">New customer</a> \\|\\s*<a href=\"[^\"]+\">Deleted customers").Groups[1].Value;
+        Assert.Equal("/Customers/Create", link);
+        var saved = await FlexApp.SubmitFormAsync(client, link, "CreditLimit", new() { ["Name"] = "Rita Rendered" });
         Assert.Equal("/Customers", saved.Headers.Location?.OriginalString);
         Assert.Contains(">Rita Rendered<", await client.GetStringAsync("/Customers?searchString=Rita"));
 

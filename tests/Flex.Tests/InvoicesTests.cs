@@ -216,6 +216,21 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
     }
 
     [Fact]
+    public async Task The_view_pdf_of_a_draft_job_invoice_prints_the_jobs_lines()
+    {
+        var work = await SeedJobAsync();
+        var client = await app.SignInAsync();
+        var id = IdFrom(await FlexApp.SubmitFormAsync(client, $"/Invoices/Generate/{work.JobId}", "InvoiceNumber", new()));
+        Assert.Equal(InvoiceStatus.Draft, (await InvoiceAsync(id)).Status);
+
+        var view = Regex.Match(await client.GetStringAsync($"/Invoices/Details/{id}"), "<a href=\"([^\"]+)\">View PDF</a>").Groups[1].Value;
+        var (text, _) = PdfTests.Read(await client.GetByteArrayAsync(view));
+        Assert.Contains("Pipe " + work.Tag, text);
+        Assert.Contains("Install", text);
+        Assert.Contains("Trip fee", text);
+    }
+
+    [Fact]
     public async Task Payments_are_recorded_edited_and_deleted_and_the_ledger_stays_in_step()
     {
         var work = await SeedJobAsync();

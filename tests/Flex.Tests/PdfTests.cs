@@ -17,7 +17,7 @@ public class PdfTests(FlexApp app)
     /// Reads a PDF back with PDFsharp: the text of every page (the stand-in writes single-byte
     /// WinAnsi strings) and the count of rectangles drawn (bars, backgrounds).
     /// </summary>
-    private static (string Text, int Rectangles) Read(byte[] pdf)
+    internal static (string Text, int Rectangles) Read(byte[] pdf)
     {
         Assert.StartsWith("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         var text = new StringBuilder();

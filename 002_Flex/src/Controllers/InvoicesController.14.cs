@@ -53,7 +53,11 @@ public partial class InvoicesController : Controller
             .Include(i => i.Job).ThenInclude(j => j!.Customer)
             .Include(i => i.SalesOrder).ThenInclude(so => so!.Customer)
             .Include(i => i.Customer)
+            .Include(i => i.CustomerAddress)
             .Include(i => i.Organization)
+            .Include(i => i.Job).ThenInclude(j => j!.Items).ThenInclude(ji => ji.ItemTemplate)
+            .Include(i => i.Job).ThenInclude(j => j!.LaborItems)
+            .Include(i => i.Job).ThenInclude(j => j!.CustomCharges)
             .Include(i => i.LineItems)
             .FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
 
@@ -80,7 +84,11 @@ public partial class InvoicesController : Controller
             .Include(i => i.Job).ThenInclude(j => j!.Customer)
             .Include(i => i.SalesOrder).ThenInclude(so => so!.Customer)
             .Include(i => i.Customer)
+            .Include(i => i.CustomerAddress)
             .Include(i => i.Organization)
+            .Include(i => i.Job).ThenInclude(j => j!.Items).ThenInclude(ji => ji.ItemTemplate)
+            .Include(i => i.Job).ThenInclude(j => j!.LaborItems)
+            .Include(i => i.Job).ThenInclude(j => j!.CustomCharges)
             .Include(i => i.LineItems)
             .FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
 

@@ -176,6 +176,7 @@ namespace Flex.Controllers
                 laborRate.Name = model.Name;
                 laborRate.Description = model.Description;
                 laborRate.HourlyRate = model.HourlyRate;
+                laborRate.MemberRate = model.MemberRate;
                 laborRate.EmployeeCost = model.EmployeeCost;
                 laborRate.OverheadFactor = model.OverheadFactor;
                 laborRate.RateType = model.RateType;
