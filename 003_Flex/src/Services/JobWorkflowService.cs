@@ -509,12 +509,16 @@ public class JobWorkflowService : IJobWorkflowService
         note = ComposeAuditedNote(note, auditSuffix);
 
         // The stored definition is the requested one while the enum status is derived from it.
-        job.JobStatusDefinitionId = statusDefinitionId;
         job.Status = StatusFor(targetStatus);
-        job.ModifiedBy = actor.Email;
         // PROPOSAL WorkOrders.md §3.4 — a status change alters the work order output (new
         // status line on the PDF), so it counts toward the regeneration budget.
         job.IsPendingSync = true;
+        // A job moved to In Progress has started, as an automatic start stamps it (JobLifecycleService).
+        if (job.Status == JobStatus.InProgress) job.StartDate ??= DateTime.UtcNow;
+        // The status service stores the definition, stamps CompletedDate for a status that
+        // RequiresCompletionFields and refuses one that needs a schedule date the job lacks.
+        try { await _jobStatusService.UpdateJobStatusAsync(job, statusDefinitionId, actor.Email); }
+        catch (InvalidOperationException ex) { return JobWorkflowResult.Fail(job.Id, ex.Message); }
 
         // Progress auto-apply runs only when the enum status actually changes; moving between two
         // custom definitions that map to the same JobStatus applies nothing.
