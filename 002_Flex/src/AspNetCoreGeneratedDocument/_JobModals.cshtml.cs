@@ -339,6 +339,9 @@ namespace AspNetCoreGeneratedDocument
 				WriteLiteral("    <div class=\"modal fade\" id=\"editCustomerModal\" tabindex=\"-1\" aria-labelledby=\"editCustomerModalLabel\" aria-hidden=\"true\">\n        <div class=\"modal-dialog modal-lg\">\n            <div class=\"modal-content\">\n                ");
 				BeginFormTag("877820774fef972a6bb9e41ecb5b65685c2b3c0cdb4e7097b8c7543d97587215146338", editCustomer.RenderEditCustomerFormAsync);
 				__tagHelperExecutionContext.AddHtmlAttribute(__tagHelperAttribute_29);
+				// Opened as a post form, like the dialogs above, so the form helper writes the antiforgery
+				// token that UpdateJobCustomer validates into the FormData the script posts.
+				AddFormMethod(__tagHelperAttribute_1);
 				await EndTagHelperAsync();
 				WriteLiteral("\n            </div>\n        </div>\n    </div>\n");
 				// Submission is intercepted and posted with fetch. The Save button is disabled
