@@ -64,7 +64,7 @@ public class JobsController : Controller
         return View(jobs);
     }
 
-    public async Task<IActionResult> Details(int id)
+    public async Task<IActionResult> Details(int id, string? lineSearch, [FromServices] IJobLineSearchService search)
     {
         var user = await _userManager.GetUserAsync(User);
         if (user == null) return Challenge();
@@ -94,6 +94,9 @@ public class JobsController : Controller
         model.Labor.AvailableLaborRates = await _context.LaborRates.AsNoTracking()
             .Where(r => r.OrganizationId == user.OrganizationId && r.IsActive).OrderBy(r => r.Name).ToListAsync();
         ViewData["JobStatuses"] = await _statuses.GetStatusDefinitionsAsync(user.OrganizationId);
+        // The page's "Find items" search: catalog items to add as materials (AddMaterial).
+        if (!string.IsNullOrWhiteSpace(lineSearch))
+            ViewData["LineSearch"] = await search.SearchAsync(id, user.OrganizationId, lineSearch);
         return View(model);
     }
 
@@ -286,6 +289,55 @@ public class JobsController : Controller
             .Select(c => (int?)c.JobId).FirstOrDefaultAsync();
         if (jobId == null) return NotFound();
         return LineBack(jobId.Value, await _lines.UpdateChargeAsync(chargeId, request, user, false), "Charge updated.");
+    }
+
+    /// <summary>A catalog item found by the page's search, added as a material with its quantity.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> AddMaterial(int jobId, AddJobItemRequest request)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return LineBack(jobId, await _lines.AddItemAsync(jobId, request, user, false), "Item added.");
+    }
+
+    /// <summary>The Remove Line dialog (lineType "material", "labor" or "charge"), posted by wwwroot/js/Jobs/Details/lineModals.js.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> RemoveLine(int jobId, string? lineType, int lineId)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return LineBack(jobId, lineType switch
+        {
+            "material" => await _lines.RemoveItemAsync(lineId, user, false),
+            "labor" => await _lines.RemoveLaborAsync(lineId, user, false),
+            "charge" => await _lines.RemoveChargeAsync(lineId, user, false),
+            _ => JobLineResult.BadRequest("Unknown line type.")
+        }, "Line removed.");
+    }
+
+    /// <summary>
+    /// The Line Note dialog: the note goes through the line's own update (a charge's note is its description);
+    /// an empty note clears it.
+    /// </summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> SaveLineNote(int jobId, string? lineType, int lineId, string? note)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        note ??= "";
+        return LineBack(jobId, lineType switch
+        {
+            "material" => await _lines.UpdateItemAsync(lineId, new UpdateJobItemRequest { Notes = note }, user, false),
+            "labor" => await _lines.UpdateLaborAsync(lineId, new UpdateJobLaborRequest { Notes = note }, user, false),
+            "charge" => await _lines.UpdateChargeAsync(lineId, new UpdateJobChargeRequest { Description = note }, user, false),
+            _ => JobLineResult.BadRequest("Unknown line type.")
+        }, "Note saved.");
     }
 
     /// <summary>
