@@ -345,6 +345,98 @@ public class JobsController : Controller
     private IActionResult LineBack(int jobId, JobLineResult result, string done) => result.Status == JobEditStatus.NotFound ? NotFound()
         : Back(jobId, (done + " " + result.Warning).Trim(), result.Status == JobEditStatus.Ok ? null : result.Message);
 
+    // ---- Merging tickets and estimate options: the merge, new-option and move dialogs of _JobModals (their script
+    // is wwwroot/js/Jobs/Details/mergeAndOptions.js) and each option card's Select button.
+
+    private async Task<ApplicationUser?> JobOwnerAsync(int jobId)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        return user != null && await _context.Jobs.AnyAsync(j => j.Id == jobId && j.OrganizationId == user.OrganizationId) ? user : null;
+    }
+
+    /// <summary>This customer's other open tickets, each with why it can't be merged (null when it can).</summary>
+    [HttpGet]
+    public async Task<IActionResult> GetMergeCandidates(int jobId, [FromServices] IJobMergeService merge)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+        return Json(await merge.GetMergeCandidatesAsync(jobId, user.OrganizationId));
+    }
+
+    /// <summary>Moves the source ticket's lines into this one and cancels the source; the page shows the outcome.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> MergeTicket(int jobId, int sourceJobId, [FromServices] IJobMergeService merge)
+    {
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Json(new { success = false, message = "Unauthorized" });
+        var result = await merge.MergeAsync(jobId, sourceJobId, user.OrganizationId, user.Email!, JobWorkflowService.UserDisplayName(user));
+        if (result.Success) TempData["Success"] = result.Message;
+        return Json(new { success = result.Success, message = result.Message });
+    }
+
+    /// <summary>A new estimate option (the job then has multiple options); a recommended one is the job's only recommended.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> CreateOption(int jobId, string? name, string? description, bool isRecommended, [FromServices] IJobEstimateOptionService options)
+    {
+        if (await JobOwnerAsync(jobId) == null) return Json(new { success = false, message = "Job not found." });
+        if (string.IsNullOrWhiteSpace(name)) return Json(new { success = false, message = "The Option Name field is required." });
+        var option = await options.CreateOptionAsync(jobId, name.Trim(), description);
+        if (isRecommended) await options.UpdateOptionAsync(option.Id, option.Name, option.Description, true);
+        TempData["Success"] = $"Option {option.Name} created.";
+        return Json(new { success = true, id = option.Id });
+    }
+
+    /// <summary>
+    /// Moves the chosen lines from "base" (the job's own lines) or "option-{id}" to another of them, as the Move
+    /// dialog's selects name them; then the job's totals are worked out again.
+    /// </summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> MoveOptionLines(int jobId, string? from, string? to, List<int> materialIds, List<int> laborIds, List<int> chargeIds,
+        [FromServices] IJobEstimateOptionService options)
+    {
+        if (await JobOwnerAsync(jobId) == null) return Json(new { success = false, message = "Job not found." });
+        var all = await options.GetOptionsForJobAsync(jobId);
+        var source = all.FirstOrDefault(o => "option-" + o.Id == from);
+        var target = all.FirstOrDefault(o => "option-" + o.Id == to);
+        if (from == to || (from != "base" && source == null) || (to != "base" && target == null))
+            return Json(new { success = false, message = "Choose a source and a different destination." });
+        // A line moved off the job reaches only an option of its own job (the service checks); a line moved off an
+        // option must be one of the source option's.
+        var moved = 0;
+        foreach (var id in materialIds.Where(id => source == null || source.Materials.Any(m => m.Id == id)))
+            moved += (source == null ? await options.MoveJobItemToOptionAsync(id, target!.Id)
+                : target == null ? await options.MoveOptionMaterialToJobAsync(id) : (object?)await options.MoveOptionMaterialToOptionAsync(id, target.Id)) != null ? 1 : 0;
+        foreach (var id in laborIds.Where(id => source == null || source.LaborItems.Any(l => l.Id == id)))
+            moved += (source == null ? await options.MoveLaborItemToOptionAsync(id, target!.Id)
+                : target == null ? await options.MoveOptionLaborToJobAsync(id) : (object?)await options.MoveOptionLaborToOptionAsync(id, target.Id)) != null ? 1 : 0;
+        foreach (var id in chargeIds.Where(id => source == null || source.CustomCharges.Any(c => c.Id == id)))
+            moved += (source == null ? await options.MoveCustomChargeToOptionAsync(id, target!.Id)
+                : target == null ? await options.MoveOptionChargeToJobAsync(id) : (object?)await options.MoveOptionChargeToOptionAsync(id, target.Id)) != null ? 1 : 0;
+        await _pricing.RepriceJobAsync(jobId);
+        TempData["Success"] = $"{moved} line(s) moved to {target?.Name ?? "the job"}.";
+        return Json(new { success = true, moved });
+    }
+
+    /// <summary>The customer's choice: the option's lines become the job's.</summary>
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    [Authorize(Policy = "ManageJobs")]
+    public async Task<IActionResult> SelectOption(int jobId, int optionId, [FromServices] IJobEstimateOptionService options)
+    {
+        var user = await JobOwnerAsync(jobId);
+        if (user == null) return NotFound();
+        if (!await options.SelectOptionAsync(jobId, optionId, user.Email!))
+            return Back(jobId, null, "This option can't be selected (the job's status doesn't allow it, or the option isn't this job's).");
+        await _pricing.RepriceJobAsync(jobId);
+        return Back(jobId, "Option selected: its lines are now the job's.", null);
+    }
+
     /// <summary>
     /// The people picker of the schedule and assign modals: the organization's active users, its schedule
     /// groups with their members, and the job's current assignees as "userId|groupId" tokens (the values
