@@ -240,6 +240,7 @@ public class PurchasingTests(FlexApp app)
             [$"receivedQuantities[{lines[1]}]"] = "2", [$"locationIds[{lines[1]}]"] = stock.Warehouse.ToString(),
         });
         Assert.True((await Json(bulk)).GetProperty("success").GetBoolean());
+        Assert.Equal(PurchaseOrderStatus.Received, await QueryAsync(db => db.PurchaseOrders.Where(p => p.Id == id).Select(p => p.Status).FirstAsync()));
         Assert.True((await Json(await Post(client, $"/PurchaseOrders/Details/{id}", "/PurchaseOrders/CompleteReceiving", new() { ["purchaseOrderId"] = id.ToString() }))).GetProperty("success").GetBoolean());
         var live = await QueryAsync(db => db.Items.Where(i => i.SourcePurchaseOrderId == id && !i.IsDeleted).Select(i => new { i.Id, i.LocationId }).ToListAsync());
         Assert.Equal(6, live.Count);

@@ -210,6 +210,7 @@ namespace Flex.Controllers
                 .Include(c => c.SalesOrders)
                     .ThenInclude(so => so.Invoices)
                 .Include(c => c.Invoices)
+                .Include(c => c.CustomerTags).ThenInclude(t => t.Tag)
                 .FirstOrDefaultAsync(c => c.Id == id && c.OrganizationId == user.OrganizationId);
                 
             if (customer == null)

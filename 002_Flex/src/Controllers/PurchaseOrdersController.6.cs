@@ -417,16 +417,16 @@ namespace Flex.Controllers
 
          private void UpdatePurchaseOrderStatus(PurchaseOrder purchaseOrder)
         {
-            // Shipments and Items are loaded only when they are null, because CalculateStatus
-            // needs both of them.
-            if (purchaseOrder.Shipments == null)
+            // Shipments and Items are loaded when the query did not load them (they start as empty
+            // lists, never null), because CalculateStatus needs both of them.
+            if (!_context.Entry(purchaseOrder).Collection(po => po.Shipments).IsLoaded)
             {
                 _context.Entry(purchaseOrder)
                     .Collection(po => po.Shipments)
                     .Load();
             }
 
-            if (purchaseOrder.Items == null)
+            if (!_context.Entry(purchaseOrder).Collection(po => po.Items).IsLoaded)
             {
                 _context.Entry(purchaseOrder)
                     .Collection(po => po.Items)

@@ -26,3 +26,34 @@ document.querySelectorAll('form[data-json]').forEach(function (form) {
         form.querySelector('output').textContent = await response.text();
     });
 });
+
+// Posts each <form data-json-reply> with its fields as they are (form-encoded, antiforgery token included) to an
+// action that answers JSON, and shows the reply's message (or error) in the form's <output>. After a success the page
+// goes to the reply's redirectUrl, or to the attribute's address with {name} taken from the reply (such as
+// "/Items/Details/{newTemplateId}"), or reloads; the message is shown again at the top of the page it lands on.
+document.querySelectorAll('form[data-json-reply]').forEach(function (form) {
+    form.addEventListener('submit', async function (event) {
+        event.preventDefault();
+        var response = await fetch(form.action, {
+            method: 'POST',
+            headers: { 'Content-Type': 'application/x-www-form-urlencoded' },
+            body: new URLSearchParams(new FormData(form)).toString()
+        });
+        if (response.redirected) { location.href = response.url; return; }
+        var reply = (response.headers.get('Content-Type') || '').indexOf('json') >= 0 ? await response.json() : {};
+        var success = response.ok && reply.success !== false && reply.ok !== false;
+        var message = reply.message || reply.error || (success ? 'Done.' : response.status + ' ' + response.statusText);
+        (form.querySelector('output') || form.appendChild(document.createElement('output'))).textContent = message;
+        if (!success) return;
+        sessionStorage.setItem('jsonReply', message);
+        var next = reply.redirectUrl || form.dataset.jsonReply.replace(/\{(\w+)\}/g, function (_, name) { return reply[name]; });
+        if (next) location.href = next; else location.reload();
+    });
+});
+if (sessionStorage.getItem('jsonReply')) {
+    let shown = document.createElement('p');
+    shown.setAttribute('role', 'status');
+    shown.textContent = sessionStorage.getItem('jsonReply');
+    sessionStorage.removeItem('jsonReply');
+    document.querySelector('main').prepend(shown);
+}
