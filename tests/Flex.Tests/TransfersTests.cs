@@ -251,6 +251,17 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task The_stop_picked_for_an_item_is_posted_under_that_items_line()
+    {
+        var s = await SeedAsync(drills: 1, ladders: 0);
+        var page = await (await app.SignInAsync()).GetStringAsync($"/LocationTransfers/MultiItemTransfer?sourceLocationId={s.From}");
+        // Lines are keyed by item id; a field keyed by the row's place in the table lands on another item's line.
+        Assert.Contains($"name=\"Items[{s.Drills[0]}].ItemId\"", page);
+        Assert.Contains(".attr('name', 'Items[' + item.id + '].DestinationWaypointId')", page);
+        Assert.Contains("var inputName = 'Items[' + itemId + '].DestinationWaypointId';", page);
+    }
+
+    [Fact]
     public async Task A_valuable_transfer_waits_for_approval_and_is_approved_over_the_api()
     {
         var s = await SeedAsync(drills: 1, ladders: 0);
