@@ -296,6 +296,8 @@ public class TransfersTests(FlexApp app)
         var id = await QueryAsync(db => db.TransferTemplates.Where(t => t.Name == "Run " + s.Tag).Select(t => t.Id).FirstAsync());
         Assert.Contains($"Van {s.Tag}", await client.GetStringAsync($"/TransferTemplates/Details/{id}"));
         Assert.Contains("Run " + s.Tag, await client.GetStringAsync("/TransferTemplates"));
+        var fresh = await client.GetStringAsync("/LocationTransfers/MultiItemTransfer");
+        Assert.Matches($"<form method=\"get\" action=\"/LocationTransfers/MultiItemTransfer\">[\\s\\S]*<option value=\"{id}\">Run {s.Tag}</option>", fresh);
         var form = await client.GetStringAsync((await client.GetAsync($"/TransferTemplates/Use/{id}")).Headers.Location!.OriginalString);
         Assert.Contains($"name=\"SourceLocationId\" value=\"{s.From}\"", form);
         Assert.Contains($"name=\"Waypoints[0].LocationId\" value=\"{s.Van}\"", form);
