@@ -429,7 +429,20 @@ public class SyncServerTests(SyncRig rig)
             var org = new Organization { Name = "Wiped Co", SyncId = Guid.NewGuid() };
             db.Organizations.Add(org);
             db.SaveChanges();
-            db.Customers.Add(new Customer { Name = "To be wiped", OrganizationId = org.Id });
+            var customer = new Customer { Name = "To be wiped", OrganizationId = org.Id };
+            // Rows the wipe must take apart child first: a sales order line on a transfer at the second of its three
+            // stops, a job with its option chosen, a template builder and its category (each linked to the other), a deleted item.
+            var type = new LocationType { Name = "Store", Description = "", OrganizationId = org.Id };
+            var stops = new[] { "A", "B", "C" }.Select(n => new Location { Name = n, LocationType = type, OrganizationId = org.Id }).ToList();
+            var order = new SalesOrder { OrderNumber = "W-1", Customer = customer, OrganizationId = org.Id };
+            var transfer = new LocationTransferLog { OrganizationId = org.Id, SourceLocation = stops[0], DestinationLocation = stops[2], SalesOrder = order, HasWaypoints = true, InitiatedById = db.Users.First().Id };
+            transfer.TransferItems.Add(new LocationTransferItem { SalesOrderItem = new SalesOrderItem { SalesOrder = order }, Quantity = 1 });
+            stops.ForEach(stop => transfer.Waypoints.Add(new TransferWaypoint { Location = stop, WaypointOrder = stops.IndexOf(stop) }));
+            var option = new JobEstimateOption { Job = new Job { JobNumber = "W-1", Customer = customer, OrganizationId = org.Id }, Name = "Good" };
+            var builder = new TemplateBuilder { Name = "Pipes", OrganizationId = org.Id, Category = new ItemCategory { Name = "Pipes", OrganizationId = org.Id } };
+            db.AddRange(transfer, option, builder, new Item { Name = "Gone", OrganizationId = org.Id, Location = stops[1], IsDeleted = true });
+            db.SaveChanges();
+            (transfer.CurrentWaypoint, option.Job.SelectedOptionId, builder.Category.TemplateBuilderId) = (transfer.Waypoints.ElementAt(1), option.Id, builder.Id);
             db.SaveChanges();
             return org.Id;
         });
@@ -445,8 +458,10 @@ public class SyncServerTests(SyncRig rig)
 
         var wiped = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = orgId.ToString() }))
             .Content.ReadFromJsonAsync<JsonElement>();
-        Assert.True(wiped.GetProperty("rowsDeleted").GetInt32() >= 1);
-        Assert.False(Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Any(c => c.OrganizationId == orgId)));
+        Assert.True(wiped.GetProperty("success").GetBoolean(), wiped.ToString());
+        Assert.Equal(17, wiped.GetProperty("rowsDeleted").GetInt32());
+        Assert.False(Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Any(c => c.OrganizationId == orgId)
+            || db.Items.IgnoreQueryFilters().Any(i => i.OrganizationId == orgId) || db.Locations.IgnoreQueryFilters().Any(l => l.OrganizationId == orgId)));
         var unknown = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = "999999" }))
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Organization not found.", unknown.GetProperty("error").GetString());

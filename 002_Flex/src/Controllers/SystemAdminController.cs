@@ -1248,23 +1248,20 @@ namespace Flex.Controllers
                 totalDeleted += await _context.InvoiceNotes.Where(x => x.Invoice.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.SalesOrderShipments.Where(x => x.SalesOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.SalesOrderTransfers.Where(x => x.SalesOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.SalesOrderItems.Where(x => x.SalesOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.SalesOrderSourceLocations.Where(x => x.SalesOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.LocationTransferItems.Where(x => x.Transfer.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.SalesOrderItems.Where(x => x.SalesOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.TransferApprovals.Where(x => x.Transfer.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // A transfer points at its current waypoint, so that link is cleared before the waypoints go.
+                await _context.LocationTransferLogs.Where(x => x.OrganizationId == organizationId).ExecuteUpdateAsync(s => s.SetProperty(x => x.CurrentWaypointId, (int?)null));
                 totalDeleted += await _context.TransferWaypoints.Where(x => x.Transfer.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobEstimatePreInspectionItems.Where(x => x.JobInspection.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobEstimatePreInspectionSnapshots.Where(x => x.JobInspection.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobEstimateOptionMaterials.Where(x => x.EstimateOption.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobEstimateOptionLabors.Where(x => x.EstimateOption.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobEstimateOptionCharges.Where(x => x.EstimateOption.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.ReceivedItems.Where(x => x.ReceivingSession.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.PurchaseOrderShipments.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.PurchaseOrderItems.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Template child entities
-                totalDeleted += await _context.BundleTemplateItems.Where(x => x.BundleTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.KitItems.Where(x => x.Kit.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.TaskTemplateItems.Where(x => x.TaskTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.TaskTemplateLaborRates.Where(x => x.TaskTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.TemplateBuilderPropertyOptionCategories.Where(x => x.TemplateBuilderPropertyOption.TemplateBuilderProperty.TemplateBuilder.OrganizationId == organizationId).ExecuteDeleteAsync();
@@ -1274,14 +1271,25 @@ namespace Flex.Controllers
                 // A calculation can hang off either an item property or a template property. Both
                 // paths are checked, each after its own null test, so that references for either
                 // kind are caught.
-                totalDeleted += await _context.CalculationPropertyReferences.Where(x =>
+                totalDeleted += await _context.CalculationPropertyReferences.IgnoreQueryFilters().Where(x =>
                     (x.PropertyCalculation.Property != null && x.PropertyCalculation.Property.Item.OrganizationId == organizationId) ||
                     (x.PropertyCalculation.TemplateProperty != null && x.PropertyCalculation.TemplateProperty.ItemTemplate.OrganizationId == organizationId))
                     .ExecuteDeleteAsync();
                 totalDeleted += await _context.CalculationDependencies.Where(x => x.DependentItem.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.ItemProperties.Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // Property calculations are reached through item or template properties; an item property
+                // belongs to an item, a bundle template item or a kit item. They go before ItemProperties and
+                // before the bundle template and kit items, whose properties cascade with them.
+                totalDeleted += await _context.PropertyCalculations.IgnoreQueryFilters().Where(x =>
+                    (x.Property != null && x.Property.Item.OrganizationId == organizationId) ||
+                    (x.Property != null && x.Property.BundleTemplateItem.BundleTemplate.OrganizationId == organizationId) ||
+                    (x.Property != null && x.Property.KitItem.Kit.OrganizationId == organizationId) ||
+                    (x.TemplateProperty != null && x.TemplateProperty.ItemTemplate.OrganizationId == organizationId))
+                    .ExecuteDeleteAsync();
+                totalDeleted += await _context.BundleTemplateItems.Where(x => x.BundleTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.KitItems.Where(x => x.Kit.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.ItemProperties.IgnoreQueryFilters().Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ItemBarcodes.Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.ItemChangeLogs.Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.ItemChangeLogs.IgnoreQueryFilters().Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ItemStockThresholds.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ItemTemplateProperties.Where(x => x.ItemTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ItemTemplateBarcodes.Where(x => x.ItemTemplate.OrganizationId == organizationId).ExecuteDeleteAsync();
@@ -1295,6 +1303,8 @@ namespace Flex.Controllers
 
                 // 2nd-level parent entities (must be deleted before their Job parents)
                 totalDeleted += await _context.JobEstimatePreInspections.Where(x => x.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // A job points at its selected option, so that link is cleared before the options go.
+                await _context.Jobs.Where(x => x.OrganizationId == organizationId).ExecuteUpdateAsync(s => s.SetProperty(x => x.SelectedOptionId, (int?)null));
                 totalDeleted += await _context.JobEstimateOptions.Where(x => x.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.JobItems.Where(x => x.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.LaborItems.Where(x => x.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
@@ -1302,53 +1312,53 @@ namespace Flex.Controllers
                 totalDeleted += await _context.JobUpdates.Where(x => x.Job.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Transaction parents
-                totalDeleted += await _context.Invoices.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Payments.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.SalesOrders.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                // Receiving sessions are matched through their purchase order, and must be deleted
-                // before PurchaseOrders a few lines later.
-                totalDeleted += await _context.ReceivingSessions.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.Invoices.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.LocationTransferLogs.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.SalesOrders.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 // Action history is matched through its item, so it has to go before Items is
                 // deleted.
                 totalDeleted += await _context.ActionHistory.Where(x => x.Item.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Jobs.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.PurchaseOrders.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Item/Bundle
-                totalDeleted += await _context.Items.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.Bundles.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                // Property calculations are reached through item or template properties.
-                // ItemProperties were already removed above, so the Property branch of this filter
-                // may no longer match anything by this point.
-                totalDeleted += await _context.PropertyCalculations.Where(x =>
-                    (x.Property != null && x.Property.Item.OrganizationId == organizationId) ||
-                    (x.TemplateProperty != null && x.TemplateProperty.ItemTemplate.OrganizationId == organizationId))
-                    .ExecuteDeleteAsync();
+                totalDeleted += await _context.Items.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // Items point at the received item, shipment and purchase order they came from, so those follow.
+                totalDeleted += await _context.ReceivedItems.Where(x => x.ReceivingSession.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.PurchaseOrderItems.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.PurchaseOrderShipments.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // Receiving sessions are matched through their purchase order, and must be deleted
+                // before PurchaseOrders on the next line.
+                totalDeleted += await _context.ReceivingSessions.Where(x => x.PurchaseOrder.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.PurchaseOrders.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.Bundles.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Misc data
                 totalDeleted += await _context.StockAlerts.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Notifications.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.ImportJobs.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Template parents
-                totalDeleted += await _context.ItemTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.ItemTemplates.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.TransferTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.BundleTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Kits.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.TransferTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.TaskTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.ImportJobs.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ImportTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.EstimatePreInspectionTemplates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.CategoryProperties.Where(x => x.Category.OrganizationId == organizationId).ExecuteDeleteAsync();
 
                 // Root parent entities
-                totalDeleted += await _context.Locations.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.Locations.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.CustomerAddresses.Where(x => x.Customer.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Customers.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.VendorBundleTemplates.Where(x => x.Vendor.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.Vendors.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.ItemCategories.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
-                totalDeleted += await _context.TemplateBuilders.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                // A template builder and its category point at each other, so the category's link is cleared
+                // and the builders go first.
+                await _context.ItemCategories.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteUpdateAsync(s => s.SetProperty(x => x.TemplateBuilderId, (int?)null));
+                totalDeleted += await _context.TemplateBuilders.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
+                totalDeleted += await _context.ItemCategories.IgnoreQueryFilters().Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.LaborRates.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.PresetProperties.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
                 totalDeleted += await _context.ReferenceTables.Where(x => x.OrganizationId == organizationId).ExecuteDeleteAsync();
