@@ -20,7 +20,7 @@ internal static class McpPaging
 
     /// <summary>
     /// Applies the cursor (a row's <see cref="ISyncable.SyncId"/>), orders by id,
-    /// and fetches one extra row to compute <see cref="McpPage{T}.HasMore"/>.
+    /// and fetches one extra row to compute <see cref="McpPage{T}.NextCursor"/>.
     /// The query must already be organization-scoped and exclude deleted rows.
     /// </summary>
     public static async Task<McpPage<TDto>> PageAsync<T, TDto>(
@@ -77,7 +77,6 @@ internal static class McpPaging
 
         return new McpPage<TDto>(
             rows.Select(map).ToList(),
-            nextCursor,
-            nextCursor is not null);
+            nextCursor);
     }
 }
