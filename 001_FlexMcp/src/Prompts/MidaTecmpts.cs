@@ -333,7 +333,7 @@ public static class MidaTecmpts
             "Prepare an end-of-day summary for " + (day is not null ? day : "today (the organization's local date; ask the user if you are unsure which day that is)") + ".",
             ["ViewJobs"], optional: ["ViewInvoices", "ViewInventory"], readOnlyByDefault: true);
 
-        prompt.Step("Jobs done: call `list_jobs` with status Completed and updatedSince the day at 00:00:00Z, to the end. Count them and total their value.");
+        prompt.Step("Jobs done: call `list_jobs` with status Completed and updatedSince the day before at 00:00:00Z, to the end. Keep only jobs whose completed date, in the organization's local time, falls on the day (a later edit does not count). Count them and total their value.");
         prompt.Step("Scheduled vs done: call `get_schedule` for the day (from the day at 00:00:00 to 23:59:59, organization-local wall clock, no Z) and note which scheduled jobs are not yet Completed.");
         prompt.Step("Invoices (only if the key has ViewInvoices): call `list_invoices`, following nextCursor, and keep those created or paid on the day (createdAt or a payment today); split into raised and paid with totals.");
         prompt.Step("Transfers delivered: call `list_transfers` with status Completed and keep those completed on the day.");
