@@ -341,7 +341,7 @@ public sealed class JobTools
             JobType = jobType,
             Description = description,
             Notes = notes,
-            ScheduledDate = scheduledDate,
+            ScheduledDate = scheduledDate.HasValue ? ToLocalWallClock(scheduledDate.Value) : null,
             CustomerId = customerId,
             CustomerAddressId = customerAddressId
         }, actor, false, ct);
