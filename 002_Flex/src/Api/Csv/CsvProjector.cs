@@ -229,7 +229,7 @@ public static class CsvProjector
 
             // With MaxDepth 4, an object property d under "a.b.c" becomes the single column
             // "a.b.c.d" holding d's JSON, while objects at depths 1 to 3 are expanded.
-            if (!IsLeaf(propertyType) && path.Count < MaxDepth && !ancestors.Contains(propertyType))
+            if (property.CustomConverter is null && !IsLeaf(propertyType) && path.Count < MaxDepth && !ancestors.Contains(propertyType))
             {
                 AddColumns(json, propertyType, path, ancestors, columns);
             }
