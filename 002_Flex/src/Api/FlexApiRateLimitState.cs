@@ -27,7 +27,7 @@ public sealed class FlexApiRateLimitState
     /// <summary>
     /// Tick timestamp from _time at which each partition's limiter was created, keyed by partition.
     /// Describe reads it to estimate the reset, and an entry is written once for each new
-    /// partition.
+    /// partition and removed when that partition's limiter is disposed.
     /// </summary>
     private readonly ConcurrentDictionary<string, long> _windowStarts = new(StringComparer.Ordinal);
 
@@ -38,13 +38,15 @@ public sealed class FlexApiRateLimitState
         _time = time ?? TimeProvider.System;
         PerKey = PartitionedRateLimiter.Create<HttpContext, string>(context =>
             Partition(context) is var (key, limit)
-                ? RateLimitPartition.GetFixedWindowLimiter(key, _ =>
+                ? RateLimitPartition.Get(key, _ =>
                 {
                     // This runs only when a partition's limiter is first built, so it records the
                     // start of that partition's first window; later windows are taken to follow
                     // every WindowLength from it.
-                    _windowStarts[key] = _time.GetTimestamp();
-                    return Window(limit);
+                    var start = _time.GetTimestamp();
+                    _windowStarts[key] = start;
+                    return new TrackedLimiter(new FixedWindowRateLimiter(Window(limit)),
+                        () => _windowStarts.TryRemove(new KeyValuePair<string, long>(key, start)));
                 })
                 : RateLimitPartition.GetNoLimiter("none"));
     }
@@ -126,4 +128,40 @@ public sealed class FlexApiRateLimitState
         QueueLimit = 0, // reject immediately instead of queueing
         AutoReplenishment = true,
     };
+
+    /// <summary>Forwards to an inner limiter and runs a callback when it is disposed.</summary>
+    private sealed class TrackedLimiter : RateLimiter
+    {
+        private readonly RateLimiter _inner;
+        private readonly Action _onDispose;
+
+        public TrackedLimiter(RateLimiter inner, Action onDispose)
+        {
+            _inner = inner;
+            _onDispose = onDispose;
+        }
+
+        public override TimeSpan? IdleDuration => _inner.IdleDuration;
+
+        public override RateLimiterStatistics? GetStatistics() => _inner.GetStatistics();
+
+        protected override RateLimitLease AttemptAcquireCore(int permitCount) => _inner.AttemptAcquire(permitCount);
+
+        protected override ValueTask<RateLimitLease> AcquireAsyncCore(int permitCount, CancellationToken cancellationToken) =>
+            _inner.AcquireAsync(permitCount, cancellationToken);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) {
+                _onDispose();
+                _inner.Dispose();
+            }
+        }
+
+        protected override async ValueTask DisposeAsyncCore()
+        {
+            _onDispose();
+            await _inner.DisposeAsync().ConfigureAwait(false);
+        }
+    }
 }
