@@ -230,7 +230,9 @@ public sealed class IdempotencyFilter : IAsyncResourceFilter
         try
         {
             _db.ApiIdempotencyRecords.Update(record);
-            await _db.SaveChangesAsync(ct);
+            // CancellationToken.None is used so the outcome is still stored when the client has
+            // already disconnected after the action committed.
+            await _db.SaveChangesAsync(CancellationToken.None);
         }
         catch (DbUpdateException ex)
         {
