@@ -70,9 +70,10 @@ namespace AspNetCoreGeneratedDocument
             // If no row is flagged primary, the first row becomes primary. This mirrors
             // syncPrimary in the script, so the server render and the browser agree.
             if (!rows.Any(r => r.IsPrimary)) rows[0].IsPrimary = true;
-            // Errors are collected from every model-state key that starts with "Addresses". They
+            // Errors are collected from every model-state key that starts with "Addresses" or with
+            // the AddressRows prefix. They
             // are shown as one list above all rows, not next to the row they came from.
-            var addressErrors = ViewData.ModelState.Where(kv => kv.Key.StartsWith("Addresses")).SelectMany(kv => kv.Value.Errors.Select(e => e.ErrorMessage)).ToList();
+            var addressErrors = ViewData.ModelState.Where(kv => kv.Key.StartsWith("Addresses") || kv.Key.StartsWith(name)).SelectMany(kv => kv.Value.Errors.Select(e => e.ErrorMessage)).ToList();
 
             __tagHelperExecutionContext = __tagHelperScopeManager.Begin("link", global::Microsoft.AspNetCore.Razor.TagHelpers.TagMode.SelfClosing, "cbdf3486246bd8f62109973403b9fa9d809e7500852a09246de6cf61590d87d66146", async() => {
             }
