@@ -243,10 +243,19 @@ public partial class AccountController : Controller
                 // runs over the whole table and not as a single database query.
                 var orgs = await _context.Organizations.ToListAsync();
                 var localOrg = orgs.FirstOrDefault(o => o.SyncId == targetSyncId);
+                var existingUser = await _userManager.FindByEmailAsync(remoteAuth.Email);
+                existingUser ??= await _userManager.FindByIdAsync(remoteAuth.UserId);
+                var neverSyncedOrg = existingUser == null ? null
+                    : orgs.FirstOrDefault(o => o.Id == existingUser.OrganizationId && o.SyncId == Guid.Empty);
                 if (localOrg != null)
                 {
                     localOrgId = localOrg.Id;
                     _logger.LogInformation("Found local org {OrgId} by SyncId {SyncId}", localOrgId, remoteAuth.OrganizationSyncId);
+                }
+                else if (neverSyncedOrg != null)
+                {
+                    // The existing user's never-synced organization takes on the remote SyncId below
+                    localOrgId = neverSyncedOrg.Id;
                 }
                 else
                 {
