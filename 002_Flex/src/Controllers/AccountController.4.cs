@@ -403,6 +403,7 @@ public partial class AccountController : Controller
     }
 
     [HttpPost]
+    [ValidateAntiForgeryToken]
     [Authorize(Policy = "ManageUsers")]
     public async Task<IActionResult> ToggleUserStatus(string userId)
     {
