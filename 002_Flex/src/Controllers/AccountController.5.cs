@@ -125,7 +125,7 @@ namespace Flex.Controllers
             // C} removes A and adds C. An empty selection removes every built-in role the user
             // has.
             var rolesToRemove = existingNonCustom.Except(selectedRoles).ToList();
-            var rolesToAdd = selectedRoles.Except(existingNonCustom).ToList();
+            var rolesToAdd = selectedRoles.Except(existingNonCustom).Where(r => FlexRoles.AllRoles.Contains(r)).ToList();
 
             if (rolesToRemove.Any())
                 await _userManager.RemoveFromRolesAsync(user, rolesToRemove);
@@ -222,18 +222,13 @@ namespace Flex.Controllers
             user.LastName = model.LastName;
 
             var emailChanged = user.Email != model.Email;
-            // SetEmailAsync changes the email only. UserName is set to match so the new address is
-            // also the login name; both are persisted by UpdateAsync below.
+            // The email is set on the user object only. UserName is set to match so the new address is
+            // also the login name; both are persisted together once the request succeeds.
             if (user.Email != model.Email)
             {
-                var setEmailResult = await _userManager.SetEmailAsync(user, model.Email);
-                if (!setEmailResult.Succeeded)
-                {
-                    foreach (var error in setEmailResult.Errors)
-                        ModelState.AddModelError(string.Empty, error.Description);
-                    await PopulateSettingsDisplayFieldsAsync(model, user);
-                    return View(model);
-                }
+                user.Email = model.Email;
+                user.EmailConfirmed = false;
+                user.SecurityStamp = Guid.NewGuid().ToString();
                 user.UserName = model.Email;
             }
 
