@@ -212,7 +212,7 @@ public partial class AccountController : Controller
                     // The device was trusted but the remote server rejected the password. The role
                     // is removed for good, not just for this attempt, so a stale local hash cannot
                     // keep admin rights.
-                    if (localUserVerifiedAgainstSync)
+                    if (localUserVerifiedAgainstSync && !adminCheck.IsConnectionError)
                     {
                         _logger.LogWarning("SystemAdmin {Email} could not be verified against remote (device verified, password mismatch). Stripping SystemAdmin role.", model.Email);
                         await _userManager.RemoveFromRoleAsync(user, "SystemAdmin");
