@@ -177,6 +177,9 @@ public sealed class CustomerImportAdminController : ControllerBase
             if (!string.Equals(existing.ContentSha256, contentHash, StringComparison.OrdinalIgnoreCase))
                 return ProblemJson(StatusCodes.Status422UnprocessableEntity,
                     "This Idempotency-Key was already used with a different CSV/file.");
+            if (existing.TargetOrganizationId != orgId)
+                return ProblemJson(StatusCodes.Status422UnprocessableEntity,
+                    "This Idempotency-Key was already used for a different organization.");
             // A replay returns the stored serialized result and does not parse the file or call
             // the service again.
             if (existing.Status == "Completed")
@@ -257,7 +260,7 @@ public sealed class CustomerImportAdminController : ControllerBase
             // unchanged.
             record.ResultJson = JsonSerializer.Serialize(result);
             record.CompletedUtc = DateTime.UtcNow;
-            await _db.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(CancellationToken.None);
 
             _logger.LogWarning(
                 "Platform-admin import into org {OrgId} by key {KeyId}: {Created} created, {Updated} updated, {Skipped} skipped, {Failed} failed",
