@@ -157,6 +157,8 @@ namespace Flex.Controllers
 
                     // Dictionary to track template item ID to created item ID mappings
                     var templateItemToCreatedItemMap = new Dictionary<int, int>();
+                    // All created item IDs per template item, in creation order
+                    var createdIdsByTemplateItem = new Dictionary<int, List<int>>();
 
                     // First pass: Create items without parent relationships
                     _logger.LogInformation("Beginning first pass: creating items without parent relationships for bundle {BundleNumber}", bundleIndex + 1);
@@ -318,6 +320,13 @@ namespace Flex.Controllers
                                 }
                             }
 
+                            if (!createdIdsByTemplateItem.TryGetValue(templateItem.Id, out var trackedIds))
+                            {
+                                trackedIds = new List<int>();
+                                createdIdsByTemplateItem[templateItem.Id] = trackedIds;
+                            }
+                            trackedIds.Add(item.Id);
+
                             // Track the first created item's ID for parent-child relationship mapping
                             if (firstCreatedItemId == null)
                             {
@@ -459,7 +468,7 @@ namespace Flex.Controllers
                     
                     // Query the items created for this bundle (to establish parent-child relationships)
                     var allCreatedItems = await _context.Items
-                        .Where(i => i.OrganizationId == orgId && i.BundleId == bundle.Id && i.CreatedAt > DateTime.UtcNow.AddMinutes(-5))
+                        .Where(i => i.OrganizationId == orgId && i.BundleId == bundle.Id)
                         .OrderBy(i => i.Id)
                         .ToListAsync();
                         
@@ -473,8 +482,9 @@ namespace Flex.Controllers
                             var instanceIds = new List<int>();
                             
                             // Find all created items for this template item
+                            var createdIds = createdIdsByTemplateItem.TryGetValue(templateItem.Id, out var ids) ? ids : new List<int>();
                             var matchingItems = allCreatedItems
-                                .Where(i => i.Name == templateItemVM.Name)
+                                .Where(i => createdIds.Contains(i.Id))
                                 .OrderBy(i => i.Id)
                                 .Take(quantity)
                                 .ToList();
