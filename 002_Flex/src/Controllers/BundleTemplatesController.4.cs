@@ -252,7 +252,7 @@ namespace Flex.Controllers
                         dropdownProperties.Count, i, item.Id);
                     
                     // Match items to properties by name instead of ID
-                    for (int j = 0; j < item.Properties.Count; j++)
+                    for (int j = 0; j < (item.Properties?.Count ?? 0); j++)
                     {
                         var property = item.Properties[j];
                         var categoryProperty = dropdownProperties.FirstOrDefault(vp => 
