@@ -362,6 +362,7 @@ namespace Flex.Controllers {
             
             ViewBag.ParentDropdowns = new Dictionary<int, List<SelectListItem>>();
             
+            if (viewModel.Items != null)
             foreach (var itemVM in viewModel.Items) {
                 var parentOptions = new List<SelectListItem> {
                     new SelectListItem { Value = "", Text = "-- None --" }
