@@ -43,9 +43,9 @@ public partial class CalculationsController : Controller
 
             var property = item.Properties.FirstOrDefault(p => p.Id == model.PropertyId);
 
-            // When PropertyId matches no property of this item, a new property is created under
-            // PropertyName with a starting value of "0".
-            if (property == null)
+            // When a new calculation's PropertyId matches no property of this item, a new property
+            // is created under PropertyName with a starting value of "0".
+            if (property == null && !model.CalculationId.HasValue)
             {
                 // Create new property if it doesn't exist
                 property = new ItemProperty
@@ -66,9 +66,9 @@ public partial class CalculationsController : Controller
             var calculationId = model.CalculationId ?? property.Calculations.FirstOrDefault()?.Id;
             if (calculationId.HasValue)
             {
-                // An edited calculation is loaded by its own id and organization check only. It is
-                // not re-pointed at the property found above; only its expression, priority and
-                // enabled flag change.
+                // An edited calculation is loaded by its own id and organization check only. It
+                // keeps its own property, which receives the result; only its expression, priority
+                // and enabled flag change.
                 calculation = await _context.PropertyCalculations
                     .Include(c => c.Property)
                         .ThenInclude(p => p.Item)
@@ -77,6 +77,7 @@ public partial class CalculationsController : Controller
                 if (calculation == null)
                     return NotFound();
 
+                property = calculation.Property;
                 calculation.Expression = model.Expression;
                 calculation.Priority = model.Priority;
                 calculation.IsEnabled = model.IsEnabled;
