@@ -42,7 +42,8 @@ public partial class CalculationsController : Controller
 		if (calculation.Property != null)
 		{
 			calculation.Property.PropertyValue = string.Empty;
-			_context.ItemProperties.Update(calculation.Property);
+			_context.ItemProperties.Attach(calculation.Property);
+			_context.Entry(calculation.Property).Property(p => p.PropertyValue).IsModified = true;
 		}
 
 		// Only remove if this is not an auto-save operation
