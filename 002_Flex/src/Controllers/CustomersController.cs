@@ -318,6 +318,7 @@ namespace Flex.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Policy = "ManageCustomers")]
         public async Task<IActionResult> Delete(int id)
         {
@@ -403,6 +404,7 @@ namespace Flex.Controllers
 
         // POST: Customers/Restore/5
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Policy = "ManageDeletedCustomers")]
         public async Task<IActionResult> Restore(int id)
         {
