@@ -10,6 +10,7 @@ using System.Text.Json;
 namespace Flex.Controllers;
 
 [Authorize(Policy = "ManageJobs")]
+[AutoValidateAntiforgeryToken]
 public class EstimatePreInspectionController : Controller
 {
     private readonly ApplicationDbContext _context;
