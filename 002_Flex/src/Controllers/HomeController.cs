@@ -349,6 +349,10 @@ namespace Flex.Controllers
                     var poPermission = await _authorizationService.AuthorizeAsync(User, "ViewInventory");
                     hasPermission = poPermission.Succeeded;
                     break;
+                case NotificationType.LowStock:
+                    var oosPermission = await _authorizationService.AuthorizeAsync(User, "ViewInventory");
+                    hasPermission = oosPermission.Succeeded;
+                    break;
                 case NotificationType.General:
                 case NotificationType.SystemAlert:
                     hasPermission = true;
