@@ -470,18 +470,20 @@ namespace Flex.Controllers
                 return NotFound();
 
             // Check for duplicate preset properties (excluding current one)
+            var propertyNameLower = model.PropertyName?.ToLower();
             var existingProperty = await _context.PresetProperties
                 .AnyAsync(p => p.OrganizationId == user!.OrganizationId && p.Id != id
-                            && p.PropertyName.ToLower() == model.PropertyName.ToLower() && p.IsActive);
+                            && p.PropertyName.ToLower() == propertyNameLower && p.IsActive);
 
             if (existingProperty)
             {
                 ModelState.AddModelError("PropertyName", "A preset with this property name already exists.");
             }
 
+            var csvColumnNameLower = model.CsvColumnName?.ToLower();
             var existingCsvColumn = await _context.PresetProperties
                 .AnyAsync(p => p.OrganizationId == user!.OrganizationId && p.Id != id
-                            && p.CsvColumnName.ToLower() == model.CsvColumnName.ToLower() && p.IsActive);
+                            && p.CsvColumnName.ToLower() == csvColumnNameLower && p.IsActive);
 
             if (existingCsvColumn)
             {
