@@ -79,6 +79,18 @@ public partial class ImportController : Controller
             ModelState.AddModelError("Name", "An import template with this name already exists.");
         }
 
+        if (template.VendorId != null &&
+            !await _context.Vendors.AnyAsync(v => v.Id == template.VendorId && v.OrganizationId == user!.OrganizationId))
+        {
+            ModelState.AddModelError("VendorId", "The selected vendor was not found.");
+        }
+
+        if (template.DefaultCategoryId != null &&
+            !await _context.ItemCategories.AnyAsync(c => c.Id == template.DefaultCategoryId && c.OrganizationId == user!.OrganizationId))
+        {
+            ModelState.AddModelError("DefaultCategoryId", "The selected category was not found.");
+        }
+
         // Update basic properties
         existingTemplate.Name = template.Name;
         existingTemplate.Description = template.Description;
