@@ -1044,6 +1044,12 @@ public partial class ImportController : Controller
                 {
                     failedCount++;
                     _logger.LogError(ex, $"Error processing row {rowNumber}");
+                    foreach (var pendingEntry in _context.ChangeTracker.Entries()
+                        .Where(e => e.Entity != importJob && e.State != EntityState.Unchanged && e.State != EntityState.Detached)
+                        .ToList())
+                    {
+                        pendingEntry.State = EntityState.Detached;
+                    }
                 }
 
                 // Progress fields are updated every row but saved only every tenth row. Rows in
@@ -1161,6 +1167,12 @@ public partial class ImportController : Controller
             _logger.LogError(ex, "Error processing import");
             // Any exception that escapes the row loop lands here. The job is marked Failed, and
             // the uncommitted transaction is disposed without being committed.
+            foreach (var pendingEntry in _context.ChangeTracker.Entries()
+                .Where(e => e.Entity != importJob && e.State != EntityState.Unchanged && e.State != EntityState.Detached)
+                .ToList())
+            {
+                pendingEntry.State = EntityState.Detached;
+            }
             importJob.Status = ImportStatus.Failed;
             importJob.CompletedAt = DateTime.UtcNow;
             await _context.SaveChangesAsync();
