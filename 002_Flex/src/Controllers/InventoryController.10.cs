@@ -278,8 +278,11 @@ namespace Flex.Controllers
                             _logger.LogError(ex, errorMsg);
                             errorMessages.Add($"{item.Name} (ID: {item.Id})");
                             
-                            // Reset the item state to avoid affecting other items
-                            _context.Entry(item).State = EntityState.Unchanged;
+                            // Reset all pending changes to avoid affecting other items
+                            foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State != EntityState.Unchanged).ToList())
+                            {
+                                entry.State = entry.State == EntityState.Added ? EntityState.Detached : EntityState.Unchanged;
+                            }
                         }
                     }
                 }
