@@ -117,7 +117,7 @@ public partial class InventoryController : Controller
             {
                 query = query.Where(i => i.LocationId != null && selectedLocationIds.Contains(i.LocationId.Value));
             }
-            else
+            else if (selectedTemplateBuilderIds?.Any() != true)
             {
                 // showUnassigned only
                 query = query.Where(i => i.LocationId == null);
@@ -401,7 +401,7 @@ public partial class InventoryController : Controller
 
                         // Add any actual items in rooms that don't have ProductLists (orphaned items)
                         var orphanedItems = itemsInRooms
-                            .Where(i => !i.ProductListId.HasValue)
+                            .Where(i => !i.ProductListId.HasValue && !items.Any(x => x.ItemId == i.ItemId))
                             .ToList();
                         // Room items without a product list are added as they are, with
                         // ProductList not loaded beyond the Include.
