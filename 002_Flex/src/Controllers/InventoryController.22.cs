@@ -23,7 +23,7 @@ namespace Flex.Controllers
                 // Get the full child with its components
                 var fullChild = await _context.Items
                     .IgnoreQueryFilters() // Ignore soft delete filter to get all children
-                    .Include(i => i.Properties ?? Enumerable.Empty<ItemProperty>())
+                    .Include(i => i.Properties)
                         .ThenInclude(p => p.Calculations)
                     .Include(i => i.Components)
                     .Include(i => i.Categories)
