@@ -44,6 +44,22 @@ namespace Flex.Controllers
                     // needed.
                     if (!await CanUserAccessItem(request.NewParentId.Value))
                         return Json(new { success = false, error = "Parent item not found" });
+
+                    // Walk up from the new parent; reaching this item means the move would make it
+                    // its own ancestor. The walk stops at an id seen before, so a loop higher up
+                    // cannot keep it going.
+                    var ancestorId = request.NewParentId;
+                    var visitedIds = new HashSet<int>();
+                    while (ancestorId.HasValue && visitedIds.Add(ancestorId.Value))
+                    {
+                        var currentId = ancestorId.Value;
+                        if (currentId == item.Id)
+                            return Json(new { success = false, error = "An item cannot be moved under itself or one of its descendants" });
+                        ancestorId = await _context.Items
+                            .Where(i => i.Id == currentId)
+                            .Select(i => i.ParentItemId)
+                            .FirstOrDefaultAsync();
+                    }
                 }
 
                 // Captured before ParentItemId is overwritten so the history entry can show the
