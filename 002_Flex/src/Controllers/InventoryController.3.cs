@@ -338,16 +338,19 @@ namespace Flex.Controllers
                     
                     // A cycle that contains a deleted item is broken by sending its members that
                     // point at that item on to the item's own parent. If that parent is itself in
-                    // the cycle, the loop can remain.
+                    // the cycle, those members are made top-level instead.
                     if (deletedInCycle != null)
                     {
+                        var redirectParentId = deletedInCycle.ParentItemId.HasValue && cycle.Contains(deletedInCycle.ParentItemId.Value)
+                            ? null
+                            : deletedInCycle.ParentItemId;
                         // Find items pointing to the deleted item and redirect them
                         foreach (var itemId in cycle)
                         {
                             var item = allItems.First(i => i.Id == itemId);
                             if (item.ParentItemId == deletedInCycle.Id)
                             {
-                                item.ParentItemId = deletedInCycle.ParentItemId;
+                                item.ParentItemId = redirectParentId;
                                 fixedCount++;
                             }
                         }
