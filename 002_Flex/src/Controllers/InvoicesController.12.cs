@@ -65,9 +65,9 @@ public partial class InvoicesController : Controller
         }
 
         var taxRate = salesOrder.Customer?.IsTaxExempt == true ? 0m : salesOrder.TaxRate;
-        // Tax rate is a percentage; 450 at 8 gives 36. Tax applies only to the material figure, so
-        // on a first invoice shipping is untaxed.
-        var taxAmount = materialSubtotal * (taxRate / 100m);
+        // Tax rate is a percentage; 450 at 8 gives 36. Tax applies only to the part of the material
+        // figure within the order subtotal, so shipping is untaxed on every invoice.
+        var taxAmount = Math.Min(materialSubtotal, salesOrder.SubTotal) * (taxRate / 100m);
 
         var org = await _context.OrganizationSettings
             .FirstOrDefaultAsync(s => s.OrganizationId == user.OrganizationId);
