@@ -26,6 +26,13 @@ public partial class InvoicesController : Controller
             return Challenge();
         }
 
+        // Check page restriction
+        if (!User.HasPermission(FlexPermissions.ManageInvoices))
+        {
+            TempData["ErrorMessage"] = "You don't have permission to edit invoices.";
+            return RedirectToAction(nameof(Index));
+        }
+
         var invoice = await _context.Invoices.FirstOrDefaultAsync(i => i.Id == id && i.OrganizationId == user.OrganizationId);
         if (invoice == null)
         {
