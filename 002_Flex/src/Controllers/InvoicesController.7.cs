@@ -65,11 +65,30 @@ namespace Flex.Controllers
             var user = await _userManager.GetUserAsync(User);
             if (user == null) return Unauthorized();
 
-            // A null selection, or fewer than two invoices, is rejected before any query runs.
+            // Refills the customer name and open invoice list so the form can be shown again.
+            async Task<IActionResult> RedisplayCombineAsync()
+            {
+                var customer = await _context.Customers
+                    .FirstOrDefaultAsync(c => c.Id == model.CustomerId && c.OrganizationId == user.OrganizationId);
+                model.CustomerName = customer?.Name ?? customer?.CompanyName;
+                model.AvailableInvoices = await _context.Invoices
+                    .Include(i => i.Job)
+                    .Where(i => i.CustomerId == model.CustomerId
+                        && i.OrganizationId == user.OrganizationId
+                        && (i.Status == InvoiceStatus.Sent
+                            || i.Status == InvoiceStatus.PartiallyPaid
+                            || i.Status == InvoiceStatus.Overdue)
+                        && i.Subtotal + (i.TaxAmountOverride ?? (i.TaxableSubtotal ?? i.Subtotal) * i.TaxRate / 100m) > i.AmountPaid + i.StoreCreditApplied)
+                    .OrderBy(i => i.InvoiceDate)
+                    .ToListAsync();
+                return View(model);
+            }
+
+            // A null selection, or fewer than two invoices, is rejected before the source invoices are loaded.
             if (model.SelectedInvoiceIds == null || model.SelectedInvoiceIds.Count < 2)
             {
                 ModelState.AddModelError("", "Please select at least 2 invoices to consolidate.");
-                return View(model);
+                return await RedisplayCombineAsync();
             }
 
             // Get all source invoices with their items (LineItems) and job data for quantity extraction
@@ -89,14 +108,14 @@ namespace Flex.Controllers
             if (sourceInvoices.Count != model.SelectedInvoiceIds.Count)
             {
                 ModelState.AddModelError("", "One or more selected invoices could not be found.");
-                return View(model);
+                return await RedisplayCombineAsync();
             }
 
             // Sources already merged are refused, so an invoice cannot be consolidated twice.
             if (sourceInvoices.Any(i => i.Status == InvoiceStatus.Consolidated))
             {
                 ModelState.AddModelError("", "One or more selected invoices have already been consolidated.");
-                return View(model);
+                return await RedisplayCombineAsync();
             }
 
             // A consolidated invoice cannot itself be a source, which keeps consolidation one
@@ -104,14 +123,14 @@ namespace Flex.Controllers
             if (sourceInvoices.Any(i => i.IsConsolidatedInvoice))
             {
                 ModelState.AddModelError("", "Consolidated invoices cannot be combined into another consolidated invoice.");
-                return View(model);
+                return await RedisplayCombineAsync();
             }
 
             // Verify total balance is > 0
             if (sourceInvoices.All(i => i.BalanceDue <= 0))
             {
                  ModelState.AddModelError("", "Selected invoices have no outstanding balance to consolidate.");
-                 return View(model);
+                 return await RedisplayCombineAsync();
             }
 
 
