@@ -79,7 +79,7 @@ public partial class InvoicesController
         // client show or hide it on toggle without redrawing the note.
         var internalBadge = note.IsInternal ? "" : "display:none;";
 
-        // Only NoteText is HTML-encoded here. Every other value is put into the markup as it is.
+        // Only NoteText and CreatedBy are HTML-encoded here. Every other value is put into the markup as it is.
         return $@"
                 <div class='invoice-note mb-3 p-3 border rounded' data-note-id='{note.Id}'>
                     <div class='d-flex justify-content-between align-items-start'>
@@ -97,7 +97,7 @@ public partial class InvoicesController
                     </div>
                     <p class='mt-2 mb-1'>{System.Web.HttpUtility.HtmlEncode(note.NoteText)}</p>
                     <div class='d-flex justify-content-between align-items-center'>
-                        <small class='text-muted'>by {note.CreatedBy}</small>
+                        <small class='text-muted'>by {System.Web.HttpUtility.HtmlEncode(note.CreatedBy)}</small>
                         <div class='form-check form-switch'>
                             <input class='form-check-input note-visibility-toggle' type='checkbox' 
                                    id='internal-note-{note.Id}' data-note-id='{note.Id}' 
