@@ -209,7 +209,10 @@ public partial class ItemCategoriesController : Controller
                     {
                         // The existence check keeps one link per category and builder pair, so
                         // repeating an add does nothing more.
-                        var existing = await _context.Set<TemplateBuilderGlobalCategory>()
+                        var existing = _context.Set<TemplateBuilderGlobalCategory>().Local
+                            .FirstOrDefault(gc => gc.CategoryId == catId
+                                && gc.TemplateBuilderId == change.TemplateBuilderId)
+                            ?? await _context.Set<TemplateBuilderGlobalCategory>()
                             .FirstOrDefaultAsync(gc => gc.CategoryId == catId
                                 && gc.TemplateBuilderId == change.TemplateBuilderId);
 
