@@ -99,8 +99,15 @@ namespace Flex.Controllers
             category.CreatedAt = existingCategory.CreatedAt;
             category.IsSystemCategory = existingCategory.IsSystemCategory;
             category.SyncId = existingCategory.SyncId;
+            category.IsDeleted = existingCategory.IsDeleted;
+            category.SyncVersion = existingCategory.SyncVersion;
+            category.LastSyncedUtc = existingCategory.LastSyncedUtc;
             category.TemplateBuilderId = existingCategory.TemplateBuilderId;
             category.TemplateBuilderSyncId = existingCategory.TemplateBuilderSyncId;
+            category.ParentCategorySyncId = await _context.ItemCategories
+                .Where(c => c.Id == category.ParentCategoryId)
+                .Select(c => (Guid?)c.SyncId)
+                .FirstOrDefaultAsync();
 
             // Server-side validation
             if (category.ParentCategoryId.HasValue)
