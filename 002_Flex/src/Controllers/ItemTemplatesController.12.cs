@@ -43,7 +43,7 @@ public class ItemTemplatesController(ApplicationDbContext context, UserManager<A
         var validationErrors = ItemTemplateValidator.Validate(User, entity, user!.Id, context);
         if (validationErrors.Count > 0)
         {
-            return Forbid(string.Join(Environment.NewLine, validationErrors));
+            return StatusCode(403, string.Join(Environment.NewLine, validationErrors));
         }
 
         // Only categories passing the consent check for the view and edit permissions go to the
@@ -191,7 +191,7 @@ public class ItemTemplatesController(ApplicationDbContext context, UserManager<A
         var validationErrors = ItemTemplateValidator.Validate(User, entity, user!.Id, context);
         if (validationErrors.Count > 0)
         {
-            return Forbid(string.Join(Environment.NewLine, validationErrors));
+            return StatusCode(403, string.Join(Environment.NewLine, validationErrors));
         }
         return View(entity);
     }
@@ -217,7 +217,7 @@ public class ItemTemplatesController(ApplicationDbContext context, UserManager<A
         var validationErrors = ItemTemplateValidator.Validate(User, template, user!.Id, context);
         if (validationErrors.Count > 0)
         {
-            return Forbid(string.Join(Environment.NewLine, validationErrors));
+            return StatusCode(403, string.Join(Environment.NewLine, validationErrors));
         }
 
         // Check for dependent items
