@@ -9,6 +9,7 @@ using Flex.Models;
 using Flex.Services;
 using Flex.ViewModels;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
@@ -25,6 +26,7 @@ namespace Flex.Controllers
         /// the current one also switches the category and reapplies its properties before
         /// rendering.
         /// </summary>
+        [AutoValidateAntiforgeryToken]
         public async Task<IActionResult> Details(int id, int? categoryId = null)
         {
             var user = await _userManager.GetUserAsync(User);
@@ -40,8 +42,8 @@ namespace Flex.Controllers
                 return NotFound();
             }
 
-            // If category is changed, update the item template
-            if (categoryId.HasValue && itemTemplate.CategoryId != categoryId.Value)
+            // If category is changed through a validated POST, update the item template
+            if (HttpMethods.IsPost(Request.Method) && categoryId.HasValue && itemTemplate.CategoryId != categoryId.Value)
             {
                 // The target category must belong to the same organization, so a foreign or
                 // unknown id never reaches the template.
