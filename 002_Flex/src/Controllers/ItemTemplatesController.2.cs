@@ -41,7 +41,7 @@ namespace Flex.Controllers
             
             // Category properties are pre-filled only when a category was passed in the query.
             // Without one, the form starts with no properties.
-            if (categoryId.HasValue)
+            if (categoryId.HasValue && await _context.ItemCategories.AnyAsync(c => c.Id == categoryId.Value && c.OrganizationId == user.OrganizationId))
             {
                 ViewBag.DropdownProperties = await _categoryService.GetDropdownPropertiesAsync(categoryId.Value);
                 // ViewBag is dynamic, so the value is cast to read Count for the log entry.
