@@ -11,7 +11,7 @@ namespace Flex.Controllers
     /// HasItemMutationAccess, which checks write permissions on top of viewing.
     /// </summary>
     [Authorize(Policy = "ViewTemplates")]
-    public class ItemTemplatesController : Controller
+    public partial class ItemTemplatesController : Controller
     {
         /// <summary>
         /// Check if the user has at least one write permission
