@@ -41,8 +41,8 @@ public partial class ItemTemplatesController : Controller
                     e.name,
                     (e.type_name as string)!,
                     (e.properties as List<ItemTemplateProperty>)!.Select(x => x.text!)
-                ) && e.item_template_id != excludeId && user.CanViewTemplate(e))))
+                ) && e.item_template_id != excludeId && user.CanViewTemplate(e)))
             .Take(10)
-            .Select(e => new { id = e.item_template_id, name = e.name, type = e.type_name, color = e.color, });
+            .Select(e => new { id = e.item_template_id, name = e.name, type = e.type_name, color = e.color, }));
     }
 }
