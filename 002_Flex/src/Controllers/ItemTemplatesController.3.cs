@@ -318,6 +318,7 @@ public partial class ItemTemplatesController : Controller
     /// API endpoint to update pricing properties from embed functionality
     /// </summary>
     [HttpPost("api/ItemTemplates/UpdatePricingProperties")]
+    [Authorize(Policy = AuthorizationPolicies.ManageTemplates)]
     public async Task<IActionResult> UpdatePricingProperties([FromBody] UpdatePricingPropertiesRequest request)
     {
         try
