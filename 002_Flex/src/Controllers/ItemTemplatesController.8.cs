@@ -268,6 +268,7 @@ public partial class ItemTemplatesController : Controller
         var result = await _syncService.ExecuteQueryAsync("usp_LooseItemBalanceJob",  0, [ 0, orgId ]);
         var list = result.Values.Select(r => new ga<int, int, int, int, int, string?, string?>
         {
+            LotId       = r["lot_id"].AsInt(),
             ColorId     = r["color_id"].AsInt(),
             SizeId      = r["size_id"].AsInt(),
             ColorIndex  = r["color_index"].AsInt(),
