@@ -79,17 +79,17 @@ public partial class ItemTemplatesController : Controller
             .Include(it => it.Category)
             .Include(it => it.Categories)
             .Include(it => it.Properties)
+                .ThenInclude(p => p.Calculations)
             .Include(it => it.Barcodes)
             .FirstOrDefaultAsync(it => it.Id == id && it.OrganizationId == user.OrganizationId);
 
-        // Clears any loaded calculations on the template's properties, so the view model below
-        // always reports IsCalculated false and a null CalculationExpression for every property on
-        // this page.
+        // Gives any property without loaded calculations an empty list, so the view model below
+        // reports IsCalculated false and a null CalculationExpression only for those properties.
         if (itemTemplate != null)
         {
             foreach (var prop in itemTemplate.Properties)
             {
-                prop.Calculations = new List<Flex.Models.PropertyCalculation>();
+                prop.Calculations ??= new List<Flex.Models.PropertyCalculation>();
             }
         }
         if (itemTemplate == null)
