@@ -52,6 +52,47 @@ namespace Flex.Controllers
             return user.OrganizationId;
         }
 
+        // Helper to fill the kit list, kit item data and kit item categories used for sub-kit selection
+        private async Task PopulateKitSelectionViewBag(int organizationId, int? excludeKitId)
+        {
+            var existingKits = await _context.Kits
+                .AsNoTracking()
+                .Where(k => k.OrganizationId == organizationId && (excludeKitId == null || k.Id != excludeKitId))
+                .OrderBy(k => k.Name)
+                .ToListAsync();
+
+            ViewBag.KitTypes = new SelectList(existingKits, "Id", "Name");
+
+            var kitIds = existingKits.Select(k => k.Id).ToList();
+            var allKitItems = await _context.KitItems
+                .AsNoTracking()
+                .Include(ki => ki.Category)
+                .Where(ki => kitIds.Contains(ki.KitId))
+                .ToListAsync();
+
+            ViewBag.KitItemsData = JsonSerializer.Serialize(allKitItems
+                .GroupBy(ki => ki.KitId)
+                .ToDictionary(
+                    g => g.Key,
+                    g => g.Select(item => new {
+                        Id = item.ItemTemplateId,
+                        Name = item.Name,
+                        Quantity = item.Quantity,
+                        CategoryName = item.Category?.Name ?? "No category"
+                    }).Cast<object>().ToList()));
+
+            var kitCategoriesDict = new Dictionary<string, string>();
+            foreach (var item in allKitItems)
+            {
+                if (item.CategoryId.HasValue && item.Category != null)
+                {
+                    kitCategoriesDict[$"{item.KitId}_{item.Id}"] = item.Category.Name;
+                }
+            }
+
+            ViewBag.KitCategories = kitCategoriesDict;
+        }
+
         // GET: Kits
         public async Task<IActionResult> Index()
         {
@@ -252,6 +293,7 @@ namespace Flex.Controllers
                             var itemTemplate = await _context.ItemTemplates
                                 .Include(i => i.Category)
                                 .Include(i => i.Properties)
+                                    .ThenInclude(p => p.Calculations)
                                 .FirstOrDefaultAsync(i => i.Id == itemVM.ItemTemplateId.Value &&
                                                          i.OrganizationId == kit.OrganizationId);
 
@@ -492,6 +534,8 @@ namespace Flex.Controllers
             }
 
             ViewBag.ItemTemplateCategories = itemTemplateCategories;
+
+            await PopulateKitSelectionViewBag(organizationId, null);
 
             return View(viewModel);
         }
@@ -822,6 +866,7 @@ namespace Flex.Controllers
                                 var itemTemplate = await _context.ItemTemplates
                                     .Include(i => i.Category)
                                     .Include(i => i.Properties)
+                                        .ThenInclude(p => p.Calculations)
                                     .FirstOrDefaultAsync(i => i.Id == itemVM.ItemTemplateId.Value &&
                                                             i.OrganizationId == kit.OrganizationId);
 
@@ -1027,13 +1072,11 @@ namespace Flex.Controllers
             // Get item templates for item selection
             var userOrgId = await GetUserOrganizationId();
 
-            // This redisplay path fills ViewBag.ItemTypes from Items, leaving out deleted ones,
-            // and uses each item's first category. The GET path fills ViewBag.ItemTemplates from
-            // ItemTemplates instead.
-            var itemTemplates = await _context.Items
+            // This redisplay path fills ViewBag.ItemTemplates from ItemTemplates, as the GET path does.
+            var itemTemplates = await _context.ItemTemplates
                 .AsNoTracking()
-                .Include(i => i.Categories)
-                .Where(i => i.OrganizationId == userOrgId && !i.IsDeleted)
+                .Include(i => i.Category)
+                .Where(i => i.OrganizationId == userOrgId && i.SubUnitParentTemplateSyncId == null)
                 .ToListAsync();
 
             var itemTypesForSelect = itemTemplates
@@ -1041,13 +1084,13 @@ namespace Flex.Controllers
                 {
                     Id = i.Id,
                     Name = i.Name,
-                    CategoryId = i.Categories != null && i.Categories.Any() ? i.Categories.First().Id : (int?)null,
-                    CategoryName = i.Categories != null && i.Categories.Any() ? i.Categories.First().Name : null
+                    CategoryId = i.CategoryId,
+                    CategoryName = i.Category != null ? i.Category.Name : null
                 })
                 .OrderBy(i => i.Name)
                 .ToList();
 
-            ViewBag.ItemTypes = new SelectList(itemTypesForSelect, "Id", "Name");
+            ViewBag.ItemTemplates = new SelectList(itemTypesForSelect, "Id", "Name");
 
             // Create a dictionary of item template IDs to category names for easy lookup in JavaScript
             var itemTemplateCategories = new Dictionary<string, string>();
@@ -1060,6 +1103,8 @@ namespace Flex.Controllers
             }
 
             ViewBag.ItemTemplateCategories = itemTemplateCategories;
+
+            await PopulateKitSelectionViewBag(userOrgId, id);
 
             return View(viewModel);
         }
