@@ -124,16 +124,16 @@ namespace Flex.Controllers
                     {
                         if (kitItem.ItemTemplate != null)
                         {
-                            // Unlike the bundle query, this one filters on neither organization
-                            // nor a row limit; items are matched by template and source location
-                            // only. A null SourceLocationId compares against a null LocationId
-                            // here.
+                            // Unlike the bundle query, this one has no row limit; items are
+                            // matched by organization, template and source location. A null
+                            // SourceLocationId compares against a null LocationId here.
                             var matchingItems = await _context.Items
                                 .Include(i => i.Location)
                                 .Include(i => i.Categories)
                                 .Where(i => i.TemplateId == kitItem.ItemTemplateId &&
                                           i.LocationId == template.SourceLocationId &&
-                                          !i.IsDeleted)
+                                          !i.IsDeleted &&
+                                          i.OrganizationId == user.OrganizationId)
                                 .ToListAsync();
 
                             foreach (var matchingItem in matchingItems)
