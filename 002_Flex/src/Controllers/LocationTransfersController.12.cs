@@ -33,7 +33,7 @@ namespace Flex.Controllers
                 var oldDestinationLocationId = transfer.DestinationLocationId;
                 
                 // Track items going to final destination (not waypoints)
-                var itemsGoingToFinalDestination = transfer.TransferItems.Where(ti => !ti.DestinationWaypointId.HasValue).ToList();
+                var itemsGoingToFinalDestination = transfer.TransferItems.Where(ti => !ti.DestinationWaypointId.HasValue && (!ti.DestinationLocationId.HasValue || ti.DestinationLocationId == oldDestinationLocationId)).ToList();
                 
                 // First, set all waypoints to high temporary order
                 foreach (var waypoint in transfer.Waypoints)
