@@ -207,10 +207,10 @@ namespace Flex.Controllers
 
                         // Raise the sales order item's ordered quantity to what open transfers allocate
                         var ordered = salesOrderItem.QuantityOrdered;
-                        // This query runs against the database, so the transfer item added just
-                        // above is not counted until it is saved. For example, a fresh line with
-                        // one item gives allocated 0 and ordered stays 0. The ordered quantity is
-                        // only ever raised here, never lowered.
+                        // This query runs against the database, so the transfer items added so
+                        // far are saved first to be counted. The ordered quantity is only ever
+                        // raised here, never lowered.
+                        await _context.SaveChangesAsync();
                         var allocated = await _context.LocationTransferItems
                             .Where(ti => ti.SalesOrderItemId == salesOrderItem.Id &&
                                         ti.Transfer.Status != TransferStatus.Completed &&
