@@ -53,7 +53,8 @@ namespace Flex.Controllers
 
             // Expand to include related parent/child items
             var itemQuantities = vm.Items.Where(i => i.ItemId > 0)
-                .ToDictionary(i => i.ItemId, i => i.Quantity);
+                .GroupBy(i => i.ItemId)
+                .ToDictionary(g => g.Key, g => g.Sum(i => i.Quantity));
             if ((vm.IncludeParent || vm.IncludeChildren) && itemIds.Any())
             {
                 var relatedItems = await _validationService.GetItemsWithRelated(itemIds, vm.IncludeParent, vm.IncludeChildren);
