@@ -33,7 +33,7 @@ namespace Flex.Controllers
             // up as well as the plain one.
             foreach (var key in Request.Form.Keys.Where(k => k.StartsWith("SelectedItemIds")))
             {
-                var value = (string)Request.Form[key];
+                foreach (var value in Request.Form[key])
                 if (value.StartsWith("bundle_", StringComparison.OrdinalIgnoreCase))
                 {
                     // Skips the 7-character "bundle_" prefix, so "bundle_12" yields bundle 12; an
