@@ -128,9 +128,10 @@ namespace Flex.Controllers
                     await ReloadCreateVm(vm, user);
                     return View(vm);
                 }
-                // The service message is shown as a model-level error, and execution falls through
-                // to the final return without reloading the lists.
+                // The service message is shown as a model-level error, the lists are reloaded, and
+                // execution falls through to the final return.
                 ModelState.AddModelError("", message);
+                await ReloadCreateVm(vm, user);
             }
             else
             {
