@@ -293,8 +293,7 @@ namespace Flex.Controllers
                         viewModel.SelectedTemplate = template;
                         
                         // A source or destination given in the query string wins over the
-                        // template's. Note that the job's destination is set before this check and
-                        // can still be replaced by the template's.
+                        // template's. A job's destination, set before this check, is kept as well.
                         if (template.SourceLocationId.HasValue && sourceLocationId == null)
                         {
                             viewModel.SourceLocationId = template.SourceLocationId.Value;
@@ -302,7 +301,7 @@ namespace Flex.Controllers
                             _logger.LogInformation("Setting source location to {SourceLocationId} from template", template.SourceLocationId.Value);
                         }
 
-                        if (template.DestinationLocationId.HasValue && destinationLocationId == null)
+                        if (template.DestinationLocationId.HasValue && destinationLocationId == null && viewModel.DestinationLocationId == 0)
                         {
                             viewModel.DestinationLocationId = template.DestinationLocationId.Value;
                             viewModel.DestinationLocationName = template.DestinationLocation?.Name ?? "Unknown";
@@ -359,8 +358,8 @@ namespace Flex.Controllers
                                 continue;
 
                             // Takes up to the kit's quantity of separate inventory rows. Each row
-                            // is still given the full kit quantity, so a kit line of 3 can yield
-                            // three rows of quantity 3 each. If there is less stock, fewer rows
+                            // is given a quantity of 1, so a kit line of 3 yields three rows of
+                            // quantity 1 each. If there is less stock, fewer rows
                             // are added, with no warning.
                             var kitInventoryItems = await _context.Items
                                 .Include(i => i.Categories)
@@ -381,7 +380,7 @@ namespace Flex.Controllers
                                     CategoryName = kitInventoryItem.Categories?.FirstOrDefault()?.Name,
                                     LocationId = kitInventoryItem.LocationId ?? 0,
                                     LocationPath = kitInventoryItem.Location != null ? await _locationPathHelper.GetFullPathAsync(kitInventoryItem.Location) : "No location assigned", // Full path for transfer forms
-                                    Quantity = kitItem.Quantity,
+                                    Quantity = 1,
                                     HasParent = kitInventoryItem.ParentItemId != null,
                                     ParentItemId = kitInventoryItem.ParentItemId,
                                     Source = ItemSource.Kit,
@@ -393,7 +392,7 @@ namespace Flex.Controllers
                                 // The "item_{id}" key is the form's quantity field name. A later
                                 // item with the same id overwrites the earlier value.
                                 var kitQuantityKey = $"item_{kitInventoryItem.Id}";
-                                viewModel.RawQuantities[kitQuantityKey] = kitItem.Quantity.ToString();
+                                viewModel.RawQuantities[kitQuantityKey] = "1";
                             }
                         }
                     }
