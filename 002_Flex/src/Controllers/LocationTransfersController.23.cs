@@ -160,8 +160,8 @@ namespace Flex.Controllers
                     }
                     else
                     {
-                        // Auto-approved: set to InTransit and mark items
-                        transfer.Status = TransferStatus.InTransit;
+                        // Auto-approved: set to Ready and mark items
+                        transfer.Status = TransferStatus.Ready;
 
                         // Mark all items as in transit
                         foreach (var tItem in transfer.TransferItems)
@@ -179,7 +179,7 @@ namespace Flex.Controllers
                             }
                         }
 
-                        // Second save holds the InTransit status and item flags; it is separate
+                        // Second save holds the Ready status and item flags; it is separate
                         // from the first, so a failure here leaves a saved Pending transfer
                         // behind.
                         await _context.SaveChangesAsync();
