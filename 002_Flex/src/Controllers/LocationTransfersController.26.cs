@@ -89,11 +89,10 @@ namespace Flex.Controllers
                     // Get the items in transit by template ID
                     foreach (var transfer in activeTransfersToJobSite)
                     {
-                        foreach (var transferItem in transfer.TransferItems.Where(ti => ti.Item != null))
+                        foreach (var transferItem in transfer.TransferItems.Where(ti => ti.Item != null && ti.Item.TemplateId != null))
                         {
                             // Each transfer line counts as one unit of its template, whatever the
-                            // item's own quantity. Items with no TemplateId would throw here and
-                            // fall to the outer catch, failing the whole request with a 500.
+                            // item's own quantity. Items with no TemplateId are not counted.
                             var templateId = transferItem.Item!.TemplateId!.Value;
                             if (itemsInTransitToJobSite.ContainsKey(templateId))
                                 itemsInTransitToJobSite[templateId]++;
@@ -223,7 +222,7 @@ namespace Flex.Controllers
                     else
                     {
                         // Template-based selection
-                        var allMatchingItems = availableItems.Where(i => i.TemplateId == jobItem.ItemTemplateId).ToList();
+                        var allMatchingItems = availableItems.Where(i => i.TemplateId == jobItem.ItemTemplateId && !selectedItemIds.Contains(i.Id)).ToList();
                         
                         // Filter to preferred source locations if any are specified
                         var matchingItems = allMatchingItems;
