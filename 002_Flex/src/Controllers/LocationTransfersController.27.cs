@@ -208,8 +208,8 @@ namespace Flex.Controllers
             topLevelBundleTotals[-1] = missingItems.Cast<object>().ToList(); // -1 key for missing items section
 
             // The location entity is taken from a loaded bundle, or from a listed item's bundle.
-            // If no listed entry yields one, the request ends in 404 before any PDF is built.
-            var model = topLevelBundleTotals.Values.SelectMany(list => list).OfType<Bundle>().FirstOrDefault()?.Location ?? topLevelBundleTotals.Values.SelectMany(list => list).OfType<Item>().FirstOrDefault()?.Bundle?.Location;
+            // If no listed entry yields one, the requested location is used.
+            var model = topLevelBundleTotals.Values.SelectMany(list => list).OfType<Bundle>().FirstOrDefault()?.Location ?? topLevelBundleTotals.Values.SelectMany(list => list).OfType<Item>().FirstOrDefault()?.Bundle?.Location ?? location;
             if (model == null) return NotFound();
             var orgInfoService = HttpContext.RequestServices.GetRequiredService<Flex.Services.IOrganizationSettingsService>();
             var orgInfo = orgInfoService.OrganizationInfo;
@@ -279,15 +279,14 @@ namespace Flex.Controllers
                                 info.Item().Width(150).AlignCenter().Text(location.Name)
                                     .FontSize(14)
                                     .Bold();
-                                // The null-forgiving operator only silences the compiler. A
-                                // location without a BarCode throws here and does not render a
-                                // fallback.
-                                info.Item().Text($"{orgInfo.OrgName} Job: {job.JobNumber} - {location.BarCode!.Barcode}")
+                                // A location without a BarCode prints an empty barcode value
+                                // here.
+                                info.Item().Text($"{orgInfo.OrgName} Job: {job.JobNumber} - {location.BarCode?.Barcode}")
                                     .FontSize(9)
                                     .Style(TextStyle.Default.FontColor(Colors.Grey.Darken2));
                                 info.Item().Width(150).Height(70).Background(Colors.Grey.Lighten2).AlignMiddle().AlignCenter().Element(cont =>
                                 {
-                                    if (!string.IsNullOrEmpty(location.BarCode!.ImageBase64))
+                                    if (!string.IsNullOrEmpty(location.BarCode?.ImageBase64))
                                     {
                                         try
                                         {
