@@ -225,7 +225,7 @@ public partial class LocationTransfersController : Controller
                 .Include(b => b.Location)
                 .Include(b => b.BundleTemplate)
                 .Include(b => b.Items)
-                .Where(b => (isNullLocation ? (b.LocationId == 0 || !locationIds.Any()) : locationIds.Contains(b.LocationId))
+                .Where(b => (isNullLocation ? b.LocationId == 0 : locationIds.Contains(b.LocationId))
                            && !b.IsDeleted
                            && b.IsActive
                            && b.OrganizationId == user.OrganizationId)
