@@ -13,8 +13,7 @@ public partial class LocationTransfersController : Controller
     [HttpGet]
     public async Task<IActionResult> SearchAvailableItemsForTransfer(int transferId, int salesOrderId, string? searchTerm)
     {
-        // Any failure, including a duplicate ItemTemplateId in the sales order items when building
-        // the dictionary, ends in the generic error response below.
+        // Any failure ends in the generic error response below.
         try
         {
             // Every lookup below is scoped to this user's OrganizationId, so a missing user must
@@ -128,11 +127,17 @@ public partial class LocationTransfersController : Controller
 
             // Load all existing SalesOrderItems for this sales order to avoid repeated queries
             // Use query instead of navigation property to ensure we have the latest data from the database
-            var existingItems = await _context.SalesOrderItems
+            var existingItems = (await _context.SalesOrderItems
                 .Where(soi => soi.SalesOrderId == salesOrderId)
-                .ToDictionaryAsync(
-                    soi => soi.ItemTemplateId,
-                    soi => soi
+                .ToListAsync())
+                .GroupBy(soi => soi.ItemTemplateId)
+                .ToDictionary(
+                    g => g.Key,
+                    g => new
+                    {
+                        QuantityOrdered = g.Sum(soi => soi.QuantityOrdered),
+                        QuantityPicked = g.Sum(soi => soi.QuantityPicked)
+                    }
                 );
 
             // Build final result with quantity needed from sales order
