@@ -34,6 +34,7 @@ namespace Flex.Controllers
                     .ThenInclude(w => w.Location)
                 .Include(t => t.TransferItems)
                     .ThenInclude(ti => ti.Item)
+                .Include(t => t.TransportVehicle)
                 .FirstOrDefaultAsync(t => t.Id == id && t.OrganizationId == user.OrganizationId);
 
             if (transfer == null)
