@@ -209,7 +209,7 @@ namespace Flex.Controllers
                         locationPath = locationPath,
                         categoryId = item.Categories?.Any() == true ? item.Categories.First().Id : (int?)null,
                         categoryName = item.Categories?.Any() == true ? item.Categories.First().Name : null,
-                        hasChildren = item.ParentItemId != null,
+                        hasChildren = await _context.Items.AnyAsync(c => c.ParentItemId == item.Id && !c.IsDeleted),
                         parentItemId = item.ParentItemId
                     });
                 }
