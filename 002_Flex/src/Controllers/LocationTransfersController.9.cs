@@ -565,7 +565,7 @@ namespace Flex.Controllers
                                     _context.Entry(jobItem).State = EntityState.Modified;
 
                                     // Restore costs - subtract from ActualMaterialCost
-                                    var costToRestore = jobItem.UnitPrice * jobItem.Quantity;
+                                    var costToRestore = jobItem.UnitCost * jobItem.DeliveredQuantity;
                                     if (costToRestore > 0 && relatedJob.ActualMaterialCost > 0)
                                     {
                                         relatedJob.ActualMaterialCost -= costToRestore;
