@@ -128,14 +128,16 @@ public partial class PurchaseOrdersController : Controller
                 .Where(b => !b.IsDeleted && descendantLocationIds.Contains(b.LocationId))
                 .ToListAsync();
 
-            // One increment per non-deleted bundled item. For example, two bundles each holding
+            // One increment per non-deleted bundled item not already counted as a loose item. For example, two bundles each holding
             // three items of template 7 give 6.
             var achievableCounts = new Dictionary<int, int>();
             foreach (var bundle in achievableTemplates)
             {
-                // Only the item's own flags are checked here. The bundle's deleted flag and
+                // Only the item's own fields are checked here; an item whose own location is among
+                // these locations was already counted above. The bundle's deleted flag and
                 // location were already filtered in the query.
-                foreach (var item in bundle.Items.Where(i => !i.IsDeleted && i.TemplateId.HasValue))
+                foreach (var item in bundle.Items.Where(i => !i.IsDeleted && i.TemplateId.HasValue
+                    && !(i.LocationId.HasValue && descendantLocationIds.Contains(i.LocationId.Value))))
                 {
                     if (itemTemplateIds.Contains(item.TemplateId!.Value))
                     {
