@@ -205,6 +205,11 @@ public class ReorderController : Controller
         threshold.CreatedBy = User.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? User.Identity!.Name!;
         threshold.UpdatedBy = User.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? User.Identity!.Name!;
 
+        if (!await ThresholdReferencesBelongToOrganizationAsync(threshold, int.Parse(organizationId)))
+        {
+            ModelState.AddModelError(string.Empty, "The selected item template or location is not available.");
+        }
+
         if (ModelState.IsValid)
         {
             _context.Add(threshold);
@@ -303,6 +308,11 @@ public class ReorderController : Controller
         threshold.OrganizationId = int.Parse(organizationId);
         threshold.UpdatedBy = User.FindFirst(System.Security.Claims.ClaimTypes.Name)?.Value ?? User.Identity!.Name!;
 
+        if (!await ThresholdReferencesBelongToOrganizationAsync(threshold, int.Parse(organizationId)))
+        {
+            ModelState.AddModelError(string.Empty, "The selected item template or location is not available.");
+        }
+
         if (ModelState.IsValid)
         {
             try
@@ -375,5 +385,25 @@ public class ReorderController : Controller
     private bool ItemStockThresholdExists(int id)
     {
         return _context.ItemStockThresholds.Any(e => e.Id == id);
+    }
+
+    private async Task<bool> ThresholdReferencesBelongToOrganizationAsync(ItemStockThreshold threshold, int organizationId)
+    {
+        var itemTemplateId = (int?)threshold.ItemTemplateId;
+        var locationId = (int?)threshold.LocationId;
+
+        if (itemTemplateId != null && !await _context.ItemTemplates
+            .AnyAsync(t => t.Id == itemTemplateId && t.OrganizationId == organizationId))
+        {
+            return false;
+        }
+
+        if (locationId != null && !await _context.Locations
+            .AnyAsync(l => l.Id == locationId && l.OrganizationId == organizationId))
+        {
+            return false;
+        }
+
+        return true;
     }
 }
