@@ -71,6 +71,10 @@ namespace Flex.Controllers
             var taxRate = model.TaxRate > 0 ? model.TaxRate : (settings?.DefaultTaxRate ?? 0);
 
             var customer = await _context.Customers.FindAsync(model.CustomerId);
+            if (customer != null && customer.OrganizationId != organizationId)
+            {
+                return NotFound();
+            }
             if (customer?.IsTaxExempt == true)
             {
                 taxRate = 0;
