@@ -31,6 +31,7 @@ namespace Flex.Controllers
             allLocationIds = allLocationIds.Distinct().ToList();
 
             var shortItems = new List<string>();
+            var checkedTemplateIds = new HashSet<int>();
 
             foreach (var orderItem in orderItems)
             {
@@ -38,6 +39,8 @@ namespace Flex.Controllers
                 // always passes.
                 if (orderItem.ItemTemplateId == null)
                     continue; // skip non-template lines
+                if (!checkedTemplateIds.Add(orderItem.ItemTemplateId.Value))
+                    continue; // template already checked with its combined quantity
 
                 // Get the template name for the error message
                 var template = await _context.ItemTemplates.FindAsync(orderItem.ItemTemplateId.Value);
@@ -54,11 +57,13 @@ namespace Flex.Controllers
                         i.ActiveTransferId == null &&
                         !i.IsDeleted);
 
-                // Each line is checked on its own: two lines with the same template, each ordering
-                // 5 against 8 available, both pass although 10 are needed.
-                if (availableCount < orderItem.QuantityOrdered)
+                // Lines sharing a template are checked together against their combined quantity.
+                var neededQuantity = orderItems
+                    .Where(o => o.ItemTemplateId == orderItem.ItemTemplateId)
+                    .Sum(o => o.QuantityOrdered);
+                if (availableCount < neededQuantity)
                 {
-                    shortItems.Add($"{templateName} (need {orderItem.QuantityOrdered}, have {availableCount})");
+                    shortItems.Add($"{templateName} (need {neededQuantity}, have {availableCount})");
                 }
             }
 
