@@ -137,6 +137,12 @@ namespace Flex.Controllers
                 return NotFound();
             }
 
+            if (!IsValidStatusTransition(salesOrder.Status, "Cancelled"))
+            {
+                TempData["Error"] = $"Cannot transition from {salesOrder.Status} to Cancelled";
+                return RedirectToAction(nameof(Index));
+            }
+
             var oldStatus = salesOrder.Status;
             var userName = $"{user.FirstName} {user.LastName}".Trim();
 
