@@ -63,13 +63,16 @@ namespace Flex.Controllers
                 // There are already invoices - calculate what's been invoiced
                 var activeInvoices = existingInvoices.Where(i =>
                     i.Status == InvoiceStatus.Sent ||
+                    i.Status == InvoiceStatus.Viewed ||
+                    i.Status == InvoiceStatus.Outstanding ||
+                    i.Status == InvoiceStatus.Consolidated ||
                     i.Status == InvoiceStatus.PartiallyPaid ||
                     i.Status == InvoiceStatus.Paid ||
                     i.Status == InvoiceStatus.Overdue
                 ).ToList();
 
-                decimal totalInvoiced = existingInvoices.Sum(i => i.Total);            // Previous Invoice total
-                decimal invoicedSubtotal = existingInvoices.Sum(i => i.Subtotal);      // Previous invoice subtotal
+                decimal totalInvoiced = activeInvoices.Sum(i => i.Total);            // Previous Invoice total
+                decimal invoicedSubtotal = activeInvoices.Sum(i => i.Subtotal);      // Previous invoice subtotal
                 decimal soTotalAmount = salesOrder.TotalAmount;                        // Sales Order Total Amount
                 decimal uninvoicedAmount = soTotalAmount - totalInvoiced;              // Uninvoiced amount (should be > 0 in all cases)
 
