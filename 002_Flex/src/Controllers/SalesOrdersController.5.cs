@@ -218,7 +218,7 @@ namespace Flex.Controllers
                             {
                                 preferredItemIds = JsonSerializer.Serialize(itemIdList);
                                 var itemSyncIds = await _context.Items
-                                    .Where(i => itemIdList.Contains(i.Id))
+                                    .Where(i => i.OrganizationId == organizationId && itemIdList.Contains(i.Id))
                                     .Select(i => i.SyncId)
                                     .ToListAsync();
                                 if (itemSyncIds.Any())
@@ -302,7 +302,7 @@ namespace Flex.Controllers
 
                 // Recalculate totals
                 await _context.Entry(salesOrder).Collection(so => so.Items).LoadAsync();
-                salesOrder.SubTotal = salesOrder.Items.Sum(i => i.LineTotal);
+                salesOrder.SubTotal = salesOrder.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
                 salesOrder.TaxAmount = salesOrder.SubTotal * (salesOrder.TaxRate / 100);
                 salesOrder.TotalAmount = salesOrder.SubTotal + salesOrder.TaxAmount + salesOrder.ShippingCost;
 
