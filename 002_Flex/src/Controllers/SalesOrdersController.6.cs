@@ -257,6 +257,8 @@ public partial class SalesOrdersController : Controller
             // Percent discount first, then flat discount. For example, 3 × 20.00 × (1 − 10/100) −
             // 5.00 = 49.00.
             soItem.LineTotal = soItem.QuantityOrdered * soItem.UnitPrice * (1 - soItem.DiscountPercent / 100) - soItem.DiscountAmount;
+            soItem.IsPendingSync = true;
+            salesOrder.IsPendingSync = true;
 
 
 
@@ -294,6 +296,7 @@ public partial class SalesOrdersController : Controller
                 invoice.TaxRate = salesOrder.TaxRate;
                 invoice.ModifiedBy = user.Email;
                 invoice.ModifiedDate = DateTime.UtcNow;
+                invoice.IsPendingSync = true;
             }
 
             await _context.SaveChangesAsync();
