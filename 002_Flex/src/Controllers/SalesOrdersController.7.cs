@@ -152,7 +152,7 @@ namespace Flex.Controllers
         /// <summary>
         /// Unallocate i items from selected locations for SO Item.
         /// </summary>
-        [HttpPost]
+        [NonAction]
         [Route("api/salesorders/UnallocateItems")]
         public async Task<IActionResult> UnallocateItems([FromBody] List<int> ItemIds)
         {
