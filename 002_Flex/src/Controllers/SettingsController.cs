@@ -382,11 +382,8 @@ namespace Flex.Controllers
                     return NotFound();
                 }
 
-                // Delete old logo if exists
-                if (!string.IsNullOrEmpty(organization.LogoPath))
-                {
-                    DeleteOldLogo(organization.LogoPath);
-                }
+                // Remember old logo so it can be deleted once the new one is saved
+                var oldLogoPath = organization.LogoPath;
 
                 // Get temp file path (must resolve inside the uploads/temp folder)
                 var tempFolder = Path.GetFullPath(Path.Combine(_environment.WebRootPath, "uploads", "temp"));
@@ -449,6 +446,12 @@ namespace Flex.Controllers
                     organization.LogoPath = $"/uploads/logos/{mainLogoName}";
                     organization.LogoContentType = "image/jpeg";
                     await _context.SaveChangesAsync();
+
+                    // Delete old logo if exists
+                    if (!string.IsNullOrEmpty(oldLogoPath))
+                    {
+                        DeleteOldLogo(oldLogoPath);
+                    }
 
                     // Clean up temp file
                     if (System.IO.File.Exists(tempPath))
