@@ -75,9 +75,29 @@ namespace Flex.Services
                     {
                         // Array approach - there will be a corresponding PropertyValues[] field
                         valueFieldName = $"Items[{itemIndex}].PropertyValues[]";
-                        // In the array form only the first name and value are read, at
-                        // properties.Count.
+                        // In the array form every name is read with the value and id at the same position.
                         propertyIndex = properties.Count;
+                        var arrayNames = formCollection[fieldName];
+                        var arrayValues = formCollection[valueFieldName];
+                        var arrayIds = formCollection[$"Items[{itemIndex}].PropertyIds[]"];
+                        for (int i = 0; i < arrayNames.Count; i++)
+                        {
+                            int? arrayId = null;
+                            if (arrayIds.Count > i && int.TryParse(arrayIds[i], out int aid) && aid > 0)
+                            {
+                                arrayId = aid;
+                            }
+                            string arrayValue = arrayValues.Count > i ? arrayValues[i] : "";
+                            properties.Add(new ItemPropertyViewModel
+                            {
+                                Id = arrayId,
+                                PropertyName = arrayNames[i],
+                                PropertyValue = arrayValue
+                            });
+                            logger.LogInformation("Added property to model: {Name}={Value} (ID: {Id})", 
+                                arrayNames[i], arrayValue, arrayId);
+                        }
+                        continue;
                     }
                     else
                     {
