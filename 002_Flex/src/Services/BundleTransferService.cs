@@ -139,9 +139,8 @@ namespace Flex.Services
             foreach (var templateItem in bundleTemplate.Items)
             {
                 // The same inventory item can appear and be preselected under several template
-                // items, because candidates are not removed once chosen. The create step only
-                // skips duplicates when an item is already in a saved active transfer, not within
-                // this model.
+                // items, because candidates are not removed once chosen. The create step skips
+                // an item already in a saved active transfer or already added to the same transfer.
                 var bundleItem = new BundleTransferItemViewModel
                 {
                     BundleTemplateItemId = templateItem.Id,
@@ -360,7 +359,7 @@ namespace Flex.Services
                     }
                     
                     // Make sure the item isn't already in a transfer
-                    bool itemInOtherTransfer = await _context.LocationTransferItems
+                    bool itemInOtherTransfer = transfer.TransferItems.Any(ti => ti.ItemId == itemId) || await _context.LocationTransferItems
                         .Include(lti => lti.Transfer)
                         .AnyAsync(lti => lti.ItemId == itemId && 
                                (lti.Transfer.Status == TransferStatus.Pending || 
