@@ -207,7 +207,10 @@ public class KitTransferService : IKitTransferService
                     templateMatches.Count, itemTemplateId, kitItem.Name);
                     
                 matchingItems.AddRange(templateMatches);
-                
+            }
+            
+            if (matchingItems.Any())
+            {
                 // Assign score based on match type
                 foreach (var item in matchingItems)
                 {
@@ -984,6 +987,7 @@ public class KitTransferService : IKitTransferService
                 // Make sure we rollback on any error
                 await transaction.RollbackAsync();
                 _logger.LogError(ex, "Error updating transfer status - transaction rolled back. Transfer ID: {TransferId}", transfer.Id);
+                throw;
             }
             
             // Final verification to ensure transfer was properly saved with items
