@@ -7,7 +7,7 @@ namespace Flex.Services;
 /// Tag helper for displaying role names with friendly formatting
 /// Usage: <role-display role-name="OperationsManager"></role-display>
 /// </summary>
-[HtmlTargetElement("role-display", TagStructure = TagStructure.WithoutEndTag)]
+[HtmlTargetElement("role-display", TagStructure = TagStructure.NormalOrSelfClosing)]
 public class RoleDisplayTagHelper : TagHelper
 {
     private readonly IRoleDisplayService _roleDisplayService;
@@ -34,6 +34,7 @@ public class RoleDisplayTagHelper : TagHelper
         // The role-display element is output as a span carrying the "role-display" class.
         // SetContent HTML-encodes the display name.
         output.TagName = "span";
+        output.TagMode = TagMode.StartTagAndEndTag;
         output.Attributes.SetAttribute("class", "role-display");
         output.Content.SetContent(displayName);
         
