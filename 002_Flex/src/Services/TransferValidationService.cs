@@ -228,11 +228,11 @@ namespace Flex.Services
 
         public async Task<bool> ValidateItemsNotInOtherTransfers(List<int> itemIds, ModelStateDictionary modelState)
         {
-            // Only Pending and InTransit count as open here. Items in Approved or
-            // PendingAtDestination transfers are not blocked by this check.
+            // Pending, InTransit, Approved and PendingAtDestination count as open here.
             var incompleteTransferItems = await _context.LocationTransferItems
                 .Where(ti => ti.ItemId.HasValue && itemIds.Contains(ti.ItemId.Value))
-                .Where(ti => ti.Transfer.Status == TransferStatus.Pending || ti.Transfer.Status == TransferStatus.InTransit)
+                .Where(ti => ti.Transfer.Status == TransferStatus.Pending || ti.Transfer.Status == TransferStatus.InTransit
+                    || ti.Transfer.Status == TransferStatus.Approved || ti.Transfer.Status == TransferStatus.PendingAtDestination)
                 .Include(ti => ti.Item)
                 .Include(ti => ti.ItemTemplate)
                 .Include(ti => ti.Transfer)
