@@ -140,6 +140,12 @@ public class UpdateService : IUpdateService
 
         try
         {
+            if (IsUpdateInProgress)
+            {
+                _logger.LogWarning("Update already in progress, ignoring new update request");
+                return new UpdateStartResult { Success = false, AlreadyUpdating = true };
+            }
+
             _currentNotification = notification;
             _status = new UpdateStatus
             {
@@ -200,11 +206,11 @@ public class UpdateService : IUpdateService
     /// </summary>
     public async Task ApplyUpdateNowAsync()
     {
-        // Can run while the countdown loop is still ticking; the countdown is not cancelled here,
-        // so when it completes it calls ApplyUpdateAsync again unless the application has already
-        // stopped.
+        // Can run while the countdown loop is still ticking; the countdown is cancelled here,
+        // so it does not call ApplyUpdateAsync a second time.
         if (_status.State == UpdateState.Countdown || _status.State == UpdateState.ReadyToInstall)
         {
+            _downloadCts?.Cancel();
             await ApplyUpdateAsync();
         }
     }
