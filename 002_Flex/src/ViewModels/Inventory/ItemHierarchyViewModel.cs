@@ -196,9 +196,8 @@ public class ItemHierarchyViewModel
         // Build hierarchy
         var rootItems = new List<ItemHierarchyViewModel>();
 
-        // Depth is set from the parent's current depth, so a child placed before its parent is
-        // nested in the list can end up with a depth that is too low. Passing parents before
-        // children gives correct depths.
+        // Depth is set from the parent's current depth here and recomputed from the roots once
+        // all items are nested, so input order does not affect the final depths.
         foreach (var item in items)
         {
             var viewModel = viewModelDict[item.Id];
@@ -224,8 +223,22 @@ public class ItemHierarchyViewModel
             }
         }
 
+        foreach (var root in rootItems)
+        {
+            SetDepths(root, 0);
+        }
+
         // Roots are returned in input order; Flatten sorts them by name.
         return rootItems;
+    }
+
+    private static void SetDepths(ItemHierarchyViewModel item, int depth)
+    {
+        item.Depth = depth;
+        foreach (var child in item.Children)
+        {
+            SetDepths(child, depth + 1);
+        }
     }
 
     /// <summary>
