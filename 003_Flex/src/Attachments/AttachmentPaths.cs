@@ -29,9 +29,9 @@ public static class AttachmentPaths
 
     /// <summary>
     /// The cloud backgrounds endpoint's request size limit: 10 MiB image plus base64 inflation
-    /// plus envelope skew, about 11 MiB.
+    /// plus envelope skew, about 13.8 MiB.
     /// </summary>
-    public const long MaxUploadRequestBytes = 11_010_048L;
+    public const long MaxUploadRequestBytes = (MaxSizeBytes + 2L) / 3L * 4L + 512L * 1024L;
 
     /// <summary>Builds the path/URL for a synced attachment.</summary>
     public static string BuildUrl(Guid syncId, string ext)
