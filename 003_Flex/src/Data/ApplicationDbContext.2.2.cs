@@ -1420,7 +1420,8 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
         modelBuilder.Entity<Invoice>()
             .Property(i => i.JobDiscountFactor)
             .HasPrecision(9, 6)
-            .HasDefaultValue(1.000000m);
+            .HasDefaultValue(1.000000m)
+            .ValueGeneratedNever();
         // (5, 2) allows up to 999.99, enough for 100.00 percent with two decimals.
         modelBuilder.Entity<Invoice>()
             .Property(i => i.JobDiscountPercent)
