@@ -52,7 +52,7 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
     public DbSet<PendingApplyMarker> PendingApplyMarkers { get; set; }
 
     /// <summary>
-    /// Read only while the model is built, where it decides the tenant filter's comparison value;
+    /// Read by the tenant filter each time a query runs, where it decides the comparison value;
     /// null keeps every row.
     /// </summary>
     private readonly ITenantContext? _tenantContext;
@@ -719,20 +719,29 @@ public partial class ApplicationDbContext : IdentityDbContext<ApplicationUser>
             // through when the context didn't supply one. Individual
             // queries can opt out by calling .IgnoreQueryFilters().
             var param = System.Linq.Expressions.Expression.Parameter(clrType, "e");
-            // With a tenant context, the organization id becomes a constant at model-build time.
-            // Expression.Constant throws ArgumentException unless that value fits each entity's
-            // OrganizationId type, e.g. a Guid value fits a Guid? property.
+            // The organization id is read from the querying context's tenant context each time a
+            // query runs, converted to each entity's OrganizationId type.
             var prop = System.Linq.Expressions.Expression.Property(param, clrProp);
-            // entity.OrganizationId == (context != null ? context.OrganizationId : entity.OrganizationId)
-            // — the second term resolves to 'keep all' when the test
+            var tenantField = System.Linq.Expressions.Expression.Field(
+                System.Linq.Expressions.Expression.Constant(this, typeof(ApplicationDbContext)),
+                nameof(_tenantContext));
+            var hasTenant = System.Linq.Expressions.Expression.NotEqual(
+                tenantField,
+                System.Linq.Expressions.Expression.Constant(null, typeof(ITenantContext)));
+            // context == null || entity.OrganizationId == context.OrganizationId
+            // — the first term resolves to 'keep all' when the test
             // harness leaves _tenantContext null.
             System.Linq.Expressions.Expression otherSide =
-                _tenantContext is not null
-                    ? System.Linq.Expressions.Expression.Constant(
-                        _tenantContext.OrganizationId,
-                        clrProp.PropertyType)
-                    : prop;
-            var body = System.Linq.Expressions.Expression.Equal(prop, otherSide);
+                System.Linq.Expressions.Expression.Condition(
+                    hasTenant,
+                    System.Linq.Expressions.Expression.Convert(
+                        System.Linq.Expressions.Expression.Property(
+                            tenantField, nameof(ITenantContext.OrganizationId)),
+                        clrProp.PropertyType),
+                    System.Linq.Expressions.Expression.Default(clrProp.PropertyType));
+            var body = System.Linq.Expressions.Expression.OrElse(
+                System.Linq.Expressions.Expression.Not(hasTenant),
+                System.Linq.Expressions.Expression.Equal(prop, otherSide));
             var lambda = System.Linq.Expressions.Expression.Lambda(body, param);
 
             entityType.SetQueryFilter(lambda);
