@@ -307,6 +307,7 @@ internal static class TenantQueryFilters
         /// </summary>
         private readonly Dictionary<IReadOnlyEntityType, OrgPredicate?> _memo = new();
         private readonly HashSet<IReadOnlyEntityType> _inProgress = new();
+        private int _cycleCuts;
         private readonly List<string> _warnings = new();
 
         public Builder(Expression tenant)
@@ -328,13 +329,18 @@ internal static class TenantQueryFilters
             // A null from an in-progress type is a cycle cut, NOT a memoized answer.
             if (!_inProgress.Add(entityType))
             {
+                _cycleCuts++;
                 return null;
             }
 
             try
             {
+                var cutsBefore = _cycleCuts;
                 var result = DeriveCore(entityType);
-                _memo[entityType] = result;
+                if (_cycleCuts == cutsBefore || _inProgress.Count == 1)
+                {
+                    _memo[entityType] = result;
+                }
                 return result;
             }
             finally
