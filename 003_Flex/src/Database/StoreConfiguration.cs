@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Flex.Models;
 using Flex.Models.Enums;
 using System.Text.Json;
@@ -90,7 +91,11 @@ public class StoreConfiguration : IEntityTypeConfiguration<Store>
                 v => JsonSerializer.Serialize(v.Select(d => d.ToString()), (JsonSerializerOptions?)null),
                 v => JsonSerializer.Deserialize<List<string>>(v, (JsonSerializerOptions?)null)!
                     .Select(d => Enum.Parse<DayOfWeek>(d))
-                    .ToList());
+                    .ToList(),
+                new ValueComparer<List<DayOfWeek>>(
+                    (c1, c2) => c1 == null ? c2 == null : c2 != null && c1.SequenceEqual(c2),
+                    c => c == null ? 0 : c.Aggregate(0, (a, d) => HashCode.Combine(a, d.GetHashCode())),
+                    c => c == null ? null! : c.ToList()));
 
         // Deleting the default location clears the link instead of blocking the delete.
         builder.HasOne(s => s.DefaultLocation)
