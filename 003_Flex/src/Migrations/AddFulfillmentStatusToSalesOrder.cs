@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Flex.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20251208174249_AddFulfillmentStatusToSalesOrder")]
     public partial class AddFulfillmentStatusToSalesOrder : Migration
     {
     }
