@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Flex.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20260310052343_AddImportDuplicateAndPriceFields")]
     public partial class AddImportDuplicateAndPriceFields : Migration
     {
         /// <inheritdoc />
