@@ -18,14 +18,14 @@ namespace Flex.Migrations
             migrationBuilder.AddColumn<decimal>(
                 name: "NetAfterDiscountCash",
                 table: "DailyInvoices",
-                type: "jsonb",
+                type: "numeric",
                 nullable: false,
                 defaultValue: 0m);
 
             migrationBuilder.AddColumn<decimal>(
                 name: "RatePendingAmount",
                 table: "DailyInvoices",
-                type: "jsonb",
+                type: "numeric",
                 nullable: false,
                 defaultValue: 0m);
         }
