@@ -17,13 +17,18 @@ namespace Flex.Migrations
             // dropped here and added again below with SetNull under the same name.
             migrationBuilder.DropForeignKey(name: "FK_ItemTemplates_ItemCategories_CategoryId", table: "ItemTemplates");
 
-            // Link table between templates and categories. It is created without a key or foreign
-            // keys, so its columns themselves do not block duplicate pairs or dangling ids.
+            // Link table between templates and categories. Its composite key blocks duplicate pairs
+            // and its foreign keys remove link rows when a template or category is deleted.
             migrationBuilder.CreateTable(
                 name: "ItemTemplateCategoryAssignments",
                 columns: table => new {
                     ItemTemplatesId = table.Column<int>(type: "INTEGER", nullable: false),
                     CategoriesId = table.Column<int>(type: "INTEGER", nullable: false)
+                },
+                constraints: table => {
+                    table.PrimaryKey("PK_ItemTemplateCategoryAssignments", x => new { x.CategoriesId, x.ItemTemplatesId });
+                    table.ForeignKey(name: "FK_ItemTemplateCategoryAssignments_ItemCategories_CategoriesId", column: x => x.CategoriesId, principalTable: "ItemCategories", principalColumn: "Id", onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(name: "FK_ItemTemplateCategoryAssignments_ItemTemplates_ItemTemplatesId", column: x => x.ItemTemplatesId, principalTable: "ItemTemplates", principalColumn: "Id", onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateIndex(name: "IX_ItemTemplateCategoryAssignments_ItemTemplatesId", table: "ItemTemplateCategoryAssignments", column: "ItemTemplatesId");
