@@ -18,8 +18,8 @@ namespace Flex.Migrations
             // value.
             migrationBuilder.AddColumn<string>(
                 name: "PreferredSourceLocationIds",
-                table: "sales_order_items",
-                type: "nvarchar(max)",
+                table: "SalesOrderItems",
+                type: "TEXT",
                 nullable: true);
         }
 
@@ -30,7 +30,7 @@ namespace Flex.Migrations
             // leaves the field NULL on all rows.
             migrationBuilder.DropColumn(
                 name: "PreferredSourceLocationIds",
-                table: "sales_order_items");
+                table: "SalesOrderItems");
         }
     }
 }
