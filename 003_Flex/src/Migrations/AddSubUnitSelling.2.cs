@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Flex.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20260902234009_AddSubUnitSelling")]
     public partial class AddSubUnitSelling : Migration
     {
         /// <inheritdoc />
