@@ -62,6 +62,7 @@ namespace Flex.Migrations
                 UPDATE Locations
                 SET LocationTypeId = (SELECT Id FROM LocationTypes WHERE Name = 'Transport Vehicle' AND IsSystemType = 1)
                 WHERE LocationTypeId IN (SELECT Id FROM LocationTypes WHERE IsTransportVehicle = 1 AND IsSystemType = 0)
+                  AND EXISTS (SELECT 1 FROM LocationTypes WHERE Name = 'Transport Vehicle' AND IsSystemType = 1)
             ");
             
             // Update Job Site locations to use the system Job Site type
@@ -69,6 +70,7 @@ namespace Flex.Migrations
                 UPDATE Locations
                 SET LocationTypeId = (SELECT Id FROM LocationTypes WHERE Name = 'Job Site' AND IsSystemType = 1)
                 WHERE LocationTypeId IN (SELECT Id FROM LocationTypes WHERE IsJobSite = 1 AND IsSystemType = 0)
+                  AND EXISTS (SELECT 1 FROM LocationTypes WHERE Name = 'Job Site' AND IsSystemType = 1)
             ");
             
             // Update Fixed Company Location locations to use the system Fixed Company Location type
@@ -76,11 +78,13 @@ namespace Flex.Migrations
                 UPDATE Locations
                 SET LocationTypeId = (SELECT Id FROM LocationTypes WHERE Name = 'Fixed Company Location' AND IsSystemType = 1)
                 WHERE LocationTypeId IN (SELECT Id FROM LocationTypes WHERE IsTransportVehicle = 0 AND IsJobSite = 0 AND IsSystemType = 0)
+                  AND EXISTS (SELECT 1 FROM LocationTypes WHERE Name = 'Fixed Company Location' AND IsSystemType = 1)
             ");
             
-            // Delete user-created location types (keep only system types)
+            // Delete user-created location types that no location still uses
             migrationBuilder.Sql(@"
                 DELETE FROM LocationTypes WHERE IsSystemType = 0
+                  AND Id NOT IN (SELECT LocationTypeId FROM Locations WHERE LocationTypeId IS NOT NULL)
             ");
         }
 
