@@ -8,7 +8,7 @@ namespace Flex.Migrations
     /// <inheritdoc />
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Flex.Data.ApplicationDbContext))]
     [Migration("20250929155931_InitialSQLiteCreate")]
-    public class InitialSQLiteCreate : Migration
+    public partial class InitialSQLiteCreate : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
