@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Flex.Migrations
 {
-    [DbContext(typeof(ApplicationDbContext))]
-    [Migration("20251025210603_MakeTransferLocationsNullable")]
     public partial class MakeTransferLocationsNullable : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
