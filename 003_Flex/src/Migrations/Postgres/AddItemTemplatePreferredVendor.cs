@@ -7,8 +7,6 @@ using Flex.Data;
 
 namespace Flex.Migrations.Postgres
 {
-    [DbContext(typeof(PostgresApplicationDbContext))]
-    [Migration("20260923131838_AddItemTemplatePreferredVendor")]
     /// <inheritdoc />
     public partial class AddItemTemplatePreferredVendor : Migration
     {
