@@ -53,6 +53,11 @@ namespace Flex.Migrations
                 table: "BundleTemplateItems",
                 newName: "ItemTemplateId");
 
+            migrationBuilder.RenameColumn(
+                name: "BundleTemplateItemBundleTemplateId",
+                table: "BundleTemplateItems",
+                newName: "BundleTemplateId");
+
             migrationBuilder.RenameIndex(
                 name: "IX_BundleTemplateItems_BundleTemplateItemBundleTemplateId",
                 table: "BundleTemplateItems",
@@ -141,6 +146,11 @@ namespace Flex.Migrations
                 name: "ItemTemplateId",
                 table: "BundleTemplateItems",
                 newName: "BundleTemplateItemCatalogItemId");
+
+            migrationBuilder.RenameColumn(
+                name: "BundleTemplateId",
+                table: "BundleTemplateItems",
+                newName: "BundleTemplateItemBundleTemplateId");
 
             migrationBuilder.RenameIndex(
                 name: "IX_BundleTemplateItems_BundleTemplateId",
