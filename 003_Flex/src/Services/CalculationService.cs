@@ -64,10 +64,9 @@ public class CalculationService : ICalculationService
         {
             try
             {
-                // On a retry the old transaction has been rolled back but the variable still holds
-                // it, so this branch runs only on the first attempt. The retry then reuses that
-                // rolled-back transaction, and when a caller's transaction was passed in, the
-                // retry runs inside the caller's rolled-back transaction.
+                // On a retry the old transaction opened here has been rolled back and cleared, so
+                // this branch opens a new one. When a caller's transaction was passed in, the
+                // retry runs inside the caller's transaction.
                 if (transaction == null)
                 {
                     transaction = await localContext.Database.BeginTransactionAsync();
@@ -95,7 +94,11 @@ public class CalculationService : ICalculationService
                         _logger.LogInformation($"Template calculation {calculation.Id} cannot be evaluated - no item context");
                         // The early return runs the finally block below, so the key is still
                         // removed from the stack. No transaction is committed, and when this
-                        // method opened the transaction it is left uncommitted here.
+                        // method opened the transaction it is disposed here.
+                        if (!inPreviousTransaction)
+                        {
+                            await transaction.DisposeAsync();
+                        }
                         return 0;
                     }
 
@@ -161,12 +164,22 @@ public class CalculationService : ICalculationService
 
                         return result;
                     }
-                    catch (DbUpdateConcurrencyException)
+                    catch (DbUpdateConcurrencyException concurrencyEx)
                     {
                         // Handle concurrency issues with retry
-                        await transaction.RollbackAsync();
+                        if (!inPreviousTransaction)
+                        {
+                            await transaction.RollbackAsync();
+                            await transaction.DisposeAsync();
+                            transaction = null;
+                        }
                         retryCount++;
                         if (retryCount >= 3) throw;
+
+                        foreach (var entry in concurrencyEx.Entries)
+                        {
+                            await entry.ReloadAsync();
+                        }
 
                         // Waits 100 ms after the first conflict and 200 ms after the second. A
                         // third conflict rethrows at the line above before any wait.
@@ -1260,16 +1273,15 @@ public class CalculationService : ICalculationService
 
             if (variableDictionary.TryGetValue(variableName, out var value))
             {
-                // The replace is plain text, so "$Rate" also replaces the start of "$RateMax" when
-                // "$Rate" is processed first. This is why the order of the matches matters.
-                substituted = substituted.Replace(placeholder, value.ToString());
+                // The replace only matches whole names, so "$Rate" does not touch "$RateMax".
+                substituted = Regex.Replace(substituted, Regex.Escape(placeholder) + @"(?![A-Za-z0-9_])", _ => value.ToString());
                 _logger.LogDebug("Replaced global variable {Placeholder} with value {Value}", placeholder, value);
             }
             else
             {
                 _logger.LogWarning("Global variable '{Name}' not found for organization {OrganizationId}", variableName, organizationId);
                 // An unknown variable becomes 0 rather than failing the evaluation.
-                substituted = substituted.Replace(placeholder, "0");
+                substituted = Regex.Replace(substituted, Regex.Escape(placeholder) + @"(?![A-Za-z0-9_])", _ => "0");
             }
         }
 
