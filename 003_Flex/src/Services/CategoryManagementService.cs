@@ -293,6 +293,17 @@ namespace Flex.Services
 
                     foreach (int catId in categoryIdsToAdd)
                     {
+                        // A link removed earlier in this request is kept instead of being removed.
+                        var pendingRemoval = _context.ChangeTracker.Entries<TemplateBuilderGlobalCategory>()
+                            .FirstOrDefault(e => e.State == EntityState.Deleted
+                                && e.Entity.CategoryId == catId
+                                && e.Entity.TemplateBuilderId == change.TemplateBuilderId);
+                        if (pendingRemoval != null)
+                        {
+                            pendingRemoval.State = EntityState.Unchanged;
+                            continue;
+                        }
+
                         // Check both the stored links and the links added but not yet saved.
                         bool exists = await links.AnyAsync(
                             gc => gc.CategoryId == catId && gc.TemplateBuilderId == change.TemplateBuilderId,
