@@ -513,9 +513,13 @@ public class CategoryPropagationService : ICategoryPropagationService
             // Update ItemTemplates - re-inherit ancestors with the new hierarchy
             foreach (var template in itemTemplates)
             {
+                // Templates with a builder are rebuilt from their sources first, so ancestors from
+                // the old tree are dropped. Templates without one keep their current links as the base.
+                if (template.TemplateBuilderId != null)
+                {
+                    await RecalculateItemTemplateCategoriesAsync(template.Id);
+                }
                 var currentCategoryIds = template.Categories.Select(c => c.Id).ToHashSet();
-                // Only ancestors are added here. Ancestors from the old tree that are no longer
-                // parents stay linked, because the current links are the base.
                 var fullCategorySet = await CalculateFullCategorySetAsync(currentCategoryIds);
 
                 template.Categories.Clear();
@@ -544,7 +548,17 @@ public class CategoryPropagationService : ICategoryPropagationService
 
             foreach (var item in orgItems)
             {
-                var currentCategoryIds = item.Categories.Select(c => c.Id).ToHashSet();
+                // Base is the template's categories plus the item's direct picks, as in the sync.
+                var currentCategoryIds = GetDirectCategoryIds(item);
+                if (item.TemplateId.HasValue)
+                {
+                    var templateId = item.TemplateId.Value;
+                    currentCategoryIds.UnionWith(await _context.ItemTemplates
+                        .IgnoreQueryFilters()
+                        .Where(t => t.Id == templateId)
+                        .SelectMany(t => t.Categories.Select(c => c.Id))
+                        .ToListAsync());
+                }
                 var fullCategorySet = await CalculateFullCategorySetAsync(currentCategoryIds);
 
                 item.Categories.Clear();
@@ -1012,6 +1026,36 @@ public class CategoryPropagationService : ICategoryPropagationService
                     }
                 }
             }
+        }
+
+        // 2b. Add the builder's own category and direct picks, which the sync also assigns
+        var ownCategory = await _context.ItemCategories
+            .FirstOrDefaultAsync(c => c.TemplateBuilderId == templateBuilder.Id);
+        var extraSources = GetDirectCategoryIds(itemTemplate)
+            .Select(id => (Id: id, Source: "Direct Assignment"))
+            .ToList();
+        if (ownCategory != null)
+        {
+            extraSources.Add((ownCategory.Id, "Template Builder"));
+        }
+        foreach (var (extraId, source) in extraSources)
+        {
+            if (!categorySourceMap.TryGetValue(extraId, out var sourceInfo))
+            {
+                var cat = await _context.ItemCategories.FindAsync(extraId);
+                sourceInfo = new CategorySourceInfo
+                {
+                    CategoryId = extraId,
+                    CategoryName = cat?.Name ?? $"Category {extraId}",
+                    Sources = new List<string>()
+                };
+                categorySourceMap[extraId] = sourceInfo;
+            }
+            if (source == "Direct Assignment")
+            {
+                sourceInfo.IsFromDirectAssignment = true;
+            }
+            sourceInfo.Sources.Add(source);
         }
 
         // 3. Check for ancestor categories that will be inherited
