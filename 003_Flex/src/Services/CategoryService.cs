@@ -432,9 +432,9 @@ namespace Flex.Services
             // Check if any of the item's categories define this property
             foreach (var category in item.Categories)
             {
-                // One query per assigned category; the loop stops at the first match.
-                if (await _context.CategoryProperties
-                    .AnyAsync(cp => cp.CategoryId == category.Id && cp.PropertyName == propertyName))
+                // One inheritance-chain lookup per assigned category; the loop stops at the first match.
+                if ((await GetEffectivePropertiesAsync(category.Id))
+                    .Any(cp => cp.PropertyName == propertyName))
                 {
                     return true;
                 }
@@ -466,10 +466,9 @@ namespace Flex.Services
             // Collect all property names from all categories
             foreach (var category in item.Categories)
             {
-                var categoryProperties = await _context.CategoryProperties
-                    .Where(cp => cp.CategoryId == category.Id)
+                var categoryProperties = (await GetEffectivePropertiesAsync(category.Id))
                     .Select(cp => cp.PropertyName)
-                    .ToListAsync();
+                    .ToList();
                 
                 foreach (var propertyName in categoryProperties)
                 {
