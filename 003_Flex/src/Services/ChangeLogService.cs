@@ -33,13 +33,14 @@ namespace Flex.Services
             int? newParentId = null)
         {
             int retryCount = 0;
+            ItemChangeLog changeLog = null;
             while (retryCount < 3)
             {
                 try
                 {
-                    // A new record is built each attempt, and the earlier one stays tracked, so a
-                    // later save can still include it.
-                    var changeLog = new ItemChangeLog
+                    // A new record is built each attempt; the earlier one is detached after a
+                    // conflict, so a later save does not include it.
+                    changeLog = new ItemChangeLog
                     {
                         ItemId = item.Id,
                         ChangeType = changeType,
@@ -59,6 +60,10 @@ namespace Flex.Services
                 }
                 catch (DbUpdateConcurrencyException)
                 {
+                    if (changeLog != null)
+                    {
+                        _context.Entry(changeLog).State = EntityState.Detached;
+                    }
                     retryCount++;
                     if (retryCount >= 3)
                     {
