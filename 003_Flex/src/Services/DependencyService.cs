@@ -424,11 +424,10 @@ namespace Flex.Services
                 .Include(cd => cd.ReferencedItem)
                 .Include(cd => cd.PropertyReference)
                 .Where(cd => cd.PropertyReferenceId == propertyReferenceId)
-                .OrderBy(cd => cd.PropertyReference.Generation)
+                .OrderBy(cd => cd.Generation)
                 .ToListAsync();
 
-            // The order follows the reference's Generation. Rows of the same reference share that
-            // value, so the ancestor order is not defined by it.
+            // The order follows each row's Generation.
             return dependencies.Select(d => d.ReferencedItem).ToList();
         }
 
@@ -440,7 +439,7 @@ namespace Flex.Services
             var dependencies = await _context.CalculationDependencies
                 .Include(cd => cd.PropertyReference)
                 .Where(cd => cd.PropertyReferenceId == propertyReferenceId)
-                .OrderBy(cd => cd.PropertyReference.Generation)
+                .OrderBy(cd => cd.Generation)
                 .ToListAsync();
 
             // A reference with no rows is treated as valid.
@@ -464,7 +463,8 @@ namespace Flex.Services
                 // The expected value is i+1 for Parent and count−i for other directions. With
                 // three rows, Child expects 3, 2, 1.
                 var expectedGeneration = direction == PropertyReferenceDirection.Parent ? i + 1 : dependencies.Count - i;
-                if (dependencies[i].PropertyReference.Generation != expectedGeneration)
+                var pathRow = direction == PropertyReferenceDirection.Parent ? dependencies[i] : dependencies[dependencies.Count - 1 - i];
+                if (pathRow.Generation != expectedGeneration)
                 {
                     _logger.LogWarning("Generation mismatch for reference {ReferenceId} at index {Index}", 
                         propertyReferenceId, i);
@@ -643,7 +643,7 @@ namespace Flex.Services
             // If the moving item is the one being referenced as parent, check if it would still be an ancestor
             if (dependency.ReferencedItemId == movingItemId)
             {
-                return await WillBeAncestorAsync(movingItemId, dependency.DependentItemId, newParentId);
+                return await WillBeAncestorAsync(movingItemId, dependency.DependentItemId, dependency.DependentItem.ParentItemId);
             }
             
             // Otherwise, the reference is still valid as long as the hierarchy relationship is maintained
@@ -663,8 +663,8 @@ namespace Flex.Services
         }
 
         /// <summary>
-        /// Walks the stored parent chain upward from descendantId and reports whether
-        /// potentialAncestorId is met. An item counts as its own ancestor.
+        /// Walks the parent chain upward from descendantId, taking newParentId as the parent of
+        /// descendantId, and reports whether potentialAncestorId is met. An item counts as its own ancestor.
         /// </summary>
         private async Task<bool> WillBeAncestorAsync(int potentialAncestorId, int descendantId, int? newParentId)
         {
@@ -678,10 +678,12 @@ namespace Flex.Services
                 if (currentId == potentialAncestorId)
                     return true;
 
-                var parentId = await _context.Items
-                    .Where(i => i.Id == currentId)
-                    .Select(i => i.ParentItemId)
-                    .FirstOrDefaultAsync();
+                var parentId = currentId == descendantId
+                    ? newParentId
+                    : await _context.Items
+                        .Where(i => i.Id == currentId)
+                        .Select(i => i.ParentItemId)
+                        .FirstOrDefaultAsync();
 
                 if (!parentId.HasValue)
                     break;
