@@ -125,12 +125,12 @@ public partial class FinancialReportService : IFinancialReportService
 
     public async Task<Dictionary<string, int>> GetJobsByStatusAsync(int organizationId, DateTime startDate, DateTime endDate)
     {
-        // Unlike the trend methods, endDate is inclusive here, so a date-only endDate counts only
-        // rows stamped at exactly midnight of that day.
+        // The whole of endDate's day is counted, so any time of day on endDate is dropped.
+        var endExclusive = endDate.Date.AddDays(1);
         var jobs = await _context.Jobs
             .Where(j => j.OrganizationId == organizationId && 
                        j.CreatedDate >= startDate && 
-                       j.CreatedDate <= endDate)
+                       j.CreatedDate < endExclusive)
             .ToListAsync();
 
         var result = new Dictionary<string, int>();
@@ -153,7 +153,7 @@ public partial class FinancialReportService : IFinancialReportService
         var salesOrders = await _context.SalesOrders
             .Where(so => so.OrganizationId == organizationId && 
                         so.OrderDate >= startDate && 
-                        so.OrderDate <= endDate)
+                        so.OrderDate < endDate.Date.AddDays(1))
             .ToListAsync();
 
         // Complete orders are counted under Delivered, and any status not named here is never
