@@ -511,12 +511,12 @@ public class FinancialReportService : IFinancialReportService
     {
         using (var _context = new Flex.Data.ApplicationDbContext())
         {
-            // Each year runs from 1 Jan 00:00 to 31 Dec 00:00. Because the end bound is midnight,
-            // records later in the day on 31 Dec fall outside the year.
+            // Each year runs from 1 Jan 00:00 through the last moment of 31 Dec, so records made
+            // at any time on 31 Dec fall inside the year.
             var currentStart = new DateTime(currentYear, 1, 1);
-            var currentEnd = new DateTime(currentYear, 12, 31);
+            var currentEnd = new DateTime(currentYear, 12, 31).AddDays(1).AddTicks(-1);
             var compStart = new DateTime(comparisonYear, 1, 1);
-            var compEnd = new DateTime(comparisonYear, 12, 31);
+            var compEnd = new DateTime(comparisonYear, 12, 31).AddDays(1).AddTicks(-1);
 
             var currentRevenue = await GetTotalRevenueAsync(currentStart, currentEnd);
             var currentExpenses = await GetTotalExpensesAsync(currentStart, currentEnd);
@@ -583,9 +583,9 @@ public class FinancialReportService : IFinancialReportService
                 .Where(i => !i.IsDeleted)
                 .ToListAsync();
 
-            // This total adds up per-unit cost for each item without multiplying by quantity.
-            // Every bucket below uses GetItemTotalCost, which does multiply by quantity.
-            var totalValue = allItems.Sum(i => GetItemCost(i));
+            // This total multiplies each item's unit cost by its quantity, in the same way as
+            // every bucket below, which also uses GetItemTotalCost.
+            var totalValue = allItems.Sum(i => GetItemTotalCost(i));
             var totalItems = allItems.Count;
 
             // Only items with a positive cost are grouped. The job-site flag and parent of each
