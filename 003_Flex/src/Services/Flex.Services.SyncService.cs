@@ -166,6 +166,8 @@ public partial class SyncService : ISyncService
                 // Pre-warm existing-entity lookup for this batch instead of one lookup per row.
                 await PrewarmExistingEntitiesAsync(entityType, entityList, cancellationToken);
 
+                var appliedFirstPass = new HashSet<SyncEntityData>(ReferenceEqualityComparer.Instance);
+                var failedFirstPass = new HashSet<SyncEntityData>(ReferenceEqualityComparer.Instance);
                 // Per-row error scope: a failure on one row is logged and counted as a
                 // conflict so the rest of the batch still applies.
                 foreach (var entityData in entityList)
@@ -185,12 +187,16 @@ public partial class SyncService : ISyncService
                         // applied counts only rows that ApplySingleEntityAsync reports as changed.
                         // Rows that throw are counted as conflicts instead.
                         if (await ApplySingleEntityAsync(entityType, entityData, cancellationToken))
+                        {
                             applied++;
+                            appliedFirstPass.Add(entityData);
+                        }
                     }
                     catch (Exception ex)
                     {
                         _logger.LogWarning(ex, "Failed to apply {EntityType} {SyncId}", entityType, entityData.SyncId);
                         conflicts++;
+                        failedFirstPass.Add(entityData);
                     }
                 }
                 // Save once per entity-type, then add the saved rows to the SyncId cache.
@@ -260,7 +266,8 @@ public partial class SyncService : ISyncService
                             }
                             // Failed retry rows are taken back out of the applied count built up
                             // in the first pass.
-                            applied--;
+                            if (appliedFirstPass.Contains(entityData))
+                                applied--;
 
                             // Hand the row to the caller's deferred sink when one is supplied.
                             if (deferredSink != null)
@@ -272,7 +279,8 @@ public partial class SyncService : ISyncService
                             }
                             // Without a sink the row is dropped for this pull and counted as a
                             // conflict.
-                            conflicts++;
+                            if (!failedFirstPass.Contains(entityData))
+                                conflicts++;
                             _logger.LogWarning(rowEx,
                                 "Dropped one {EntityType} entity during pull (no deferred sink): {Message}",
                                 entityType, rowEx.GetBaseException().Message);
@@ -352,7 +360,7 @@ public partial class SyncService : ISyncService
             // Resume PRAGMA foreign_keys = ON; only valid outside a transaction.
             using var fkCmd = conn.CreateCommand();
             fkCmd.CommandText = "PRAGMA foreign_keys = ON";
-            await fkCmd.ExecuteNonQueryAsync(cancellationToken);
+            await fkCmd.ExecuteNonQueryAsync(CancellationToken.None);
             // The connection is closed even if it was already open on entry, since it was
             // deliberately held open for the pull.
             await conn.CloseAsync();
