@@ -11,7 +11,7 @@ namespace Flex.Services
     /// 'retired' if the industry default is false, else optional. The per-org row always wins over
     /// any default; rows are seeded at org creation and on every industry change.
     /// </summary>
-    public interface IModuleService
+    public partial interface IModuleService
     {
         /// <summary>Live state: active/activated = true; inactive/not_in_use or no row = false; retired = false.</summary>
         Task<bool> IsActiveAsync(int organizationId, string moduleKey, CancellationToken ct = default);
