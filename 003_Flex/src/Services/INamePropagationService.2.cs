@@ -6,7 +6,7 @@ namespace Flex.Services
     /// Service for propagating item name changes from templates to generated items.
     /// Handles both Template Builder generated items and manual ItemTemplate generated items.
     /// </summary>
-    public interface INamePropagationService
+    public partial interface INamePropagationService
     {
         /// <summary>
         /// Regenerates names for all items generated from a Template Builder.
