@@ -237,7 +237,7 @@ public static class ImportFileReader
         DateTime d => d.TimeOfDay == TimeSpan.Zero
             ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
             : d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        TimeSpan t => t.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture),
+        TimeSpan t => string.Create(CultureInfo.InvariantCulture, $"{(t < TimeSpan.Zero ? "-" : "")}{(long)Math.Abs(t.TotalHours):00}:{Math.Abs(t.Minutes):00}:{Math.Abs(t.Seconds):00}"),
         bool b => b ? "TRUE" : "FALSE",
         double d => FormatNumber(d),
         float f => FormatNumber(f),
