@@ -526,6 +526,12 @@ public class InvoiceService : IInvoiceService
                 stdCredCustomer.ModifiedDate = DateTime.UtcNow;
                 stdCredCustomer.ModifiedBy = user.Email;
                 stdCredCustomer.IsPendingSync = true;
+
+                if (storeCreditAmount > 0 && invoice.BalanceDue <= 0.005m)
+                {
+                    invoice.Status = InvoiceStatus.Paid;
+                    invoice.PaidDate = DateTime.UtcNow;
+                }
             }
         }
 
@@ -677,6 +683,7 @@ public class InvoiceService : IInvoiceService
                     .ThenInclude(j => j!.Customer)
                 .Include(i => i.Customer)
                 .Include(i => i.SalesOrder)
+                    .ThenInclude(so => so!.Customer)
                 .Include(i => i.ConsolidatedIntoInvoice)
                 .FirstOrDefaultAsync(i => i.Id == invoiceId && i.OrganizationId == orgId);
 
@@ -942,7 +949,7 @@ public class InvoiceService : IInvoiceService
             {
                 var customer = invoice.IsStandalone
                     ? invoice.Customer
-                    : invoice.Job?.Customer;
+                    : invoice.Job?.Customer ?? invoice.SalesOrder?.Customer;
 
                 if (customer != null && customer.StoreCreditBalance >= model.StoreCreditToApply)
                 {
@@ -1157,11 +1164,13 @@ public class InvoiceService : IInvoiceService
         // ---------------------------------------------------------------
         // Save + recalculate
         // ---------------------------------------------------------------
+        var paymentSaved = false;
         try
         {
             if (isModal)
             {
                 await _context.SaveChangesAsync();
+                paymentSaved = true;
 
                 if (modalSalesOrderId.HasValue)
                 {
@@ -1174,6 +1183,7 @@ public class InvoiceService : IInvoiceService
                     invoice.Id, invoice.AmountPaid, invoice.Status);
 
                 var changeCount = await _context.SaveChangesAsync();
+                paymentSaved = true;
 
                 _logger.LogInformation("SaveChangesAsync completed - {ChangeCount} entities modified", changeCount);
 
@@ -1199,6 +1209,12 @@ public class InvoiceService : IInvoiceService
         }
         catch (Exception ex)
         {
+            if (paymentSaved)
+            {
+                _logger.LogError(ex, "Post-save step failed after recording payment for invoice {InvoiceId}", invoice.Id);
+                result.Outcome = RecordPaymentOutcome.Success;
+                return result;
+            }
             if (isModal)
             {
                 _logger.LogError(ex, "Error recording modal payment for invoice {InvoiceId}", invoice.Id);
