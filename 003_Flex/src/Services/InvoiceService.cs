@@ -1562,7 +1562,7 @@ public class InvoiceService : IInvoiceService
 					// sources in the cascade.
 					isConsolidatedFullyPaid = invoice.IsConsolidatedInvoice;
 				}
-				else if (invoice.AmountPaid > 0)
+				else if (invoice.AmountPaid > 0 || invoice.StoreCreditApplied > 0)
 				{
 					invoice.Status = InvoiceStatus.PartiallyPaid;
 				}
