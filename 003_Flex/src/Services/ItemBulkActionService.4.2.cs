@@ -31,9 +31,12 @@ namespace Flex.Services
             var orphanedChildren = await _context.ItemChangeLogs
                 .Where(log => log.ChangeType == ChangeType.Moved &&
                        log.OldValues != null &&
-                       (log.OldValues.StartsWith($"OrphanedByParentDelete:{parentId}") ||
-                        log.OldValues.Contains($"DeletedWithParent:{parentId}") ||
-                        log.OldValues.Contains($"PreviouslyChildOf:{parentId}")) &&
+                       (log.OldValues == $"OrphanedByParentDelete:{parentId}" ||
+                        log.OldValues.StartsWith($"OrphanedByParentDelete:{parentId}|") ||
+                        log.OldValues.Contains($"DeletedWithParent:{parentId}|") ||
+                        log.OldValues.EndsWith($"DeletedWithParent:{parentId}") ||
+                        log.OldValues.Contains($"PreviouslyChildOf:{parentId}|") ||
+                        log.OldValues.EndsWith($"PreviouslyChildOf:{parentId}")) &&
                        log.NewParentId == null)
                 .Select(log => log.ItemId)
                 .Distinct()
@@ -98,9 +101,12 @@ namespace Flex.Services
                 var orphanedChildIds = await _context.ItemChangeLogs
                     .Where(log => log.ChangeType == ChangeType.Moved && 
                            log.OldValues != null &&
-                           (log.OldValues.StartsWith($"OrphanedByParentDelete:{currentId}") ||
-                            log.OldValues.Contains($"DeletedWithParent:{currentId}") ||
-                            log.OldValues.Contains($"PreviouslyChildOf:{currentId}")) &&
+                           (log.OldValues == $"OrphanedByParentDelete:{currentId}" ||
+                            log.OldValues.StartsWith($"OrphanedByParentDelete:{currentId}|") ||
+                            log.OldValues.Contains($"DeletedWithParent:{currentId}|") ||
+                            log.OldValues.EndsWith($"DeletedWithParent:{currentId}") ||
+                            log.OldValues.Contains($"PreviouslyChildOf:{currentId}|") ||
+                            log.OldValues.EndsWith($"PreviouslyChildOf:{currentId}")) &&
                            log.NewParentId == null)
                     .Select(log => log.ItemId)
                     .Distinct()
@@ -239,7 +245,7 @@ namespace Flex.Services
                     .FirstOrDefaultAsync();
                 
                 // If this is an orphaned child or was deleted with its parent, reconnect it
-                if (logEntry != null && logEntry.OldParentId.HasValue)
+                if (logEntry != null && logEntry.OldParentId.HasValue && descendant.ParentItemId == null)
                 {
                     // Unlike direct children, indirect descendants take their parent from the
                     // OldParentId column, not by parsing OldValues.
