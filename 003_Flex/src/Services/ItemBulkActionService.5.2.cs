@@ -53,6 +53,7 @@ namespace Flex.Services
 
                 // If this item has a parent, check if the parent is still deleted
                 bool parentRemainsDeleted = false;
+                bool parentIsLive = false;
                 string parentNameToMentionLater = string.Empty;
                 int? parentIdToMentionLater = null;
                 string parentOrphaningMessage = string.Empty;
@@ -63,8 +64,10 @@ namespace Flex.Services
                         .IgnoreQueryFilters()
                         .FirstOrDefaultAsync(i => i.Id == item.ParentItemId && i.OrganizationId == actor.OrganizationId);
 
-                    // A parent that is not deleted, or that is in another organisation, is left
-                    // attached and the log fallback below is still tried.
+                    // A parent that is not deleted is left attached and the log fallback below is
+                    // skipped. A parent in another organisation is left attached and the fallback
+                    // is still tried.
+                    parentIsLive = parentItem != null && !parentItem.IsDeleted;
                     if (parentItem != null && parentItem.IsDeleted)
                     {
                         parentRemainsDeleted = true;
@@ -75,7 +78,7 @@ namespace Flex.Services
                 }
 
                 // Otherwise, look for a deleted former parent recorded in the change log
-                if (!parentRemainsDeleted)
+                if (!parentRemainsDeleted && !parentIsLive)
                 {
                     // Only reached when the current ParentItemId does not point to a deleted
                     // parent in this organisation. It scans this item's Modified logs for markers
@@ -205,6 +208,12 @@ namespace Flex.Services
                                       log.OldValues.Contains($"DeletedWithParent:{id}")) &&
                                      log.NewParentId == null)
                         .ToListAsync();
+                    childrenLogs = childrenLogs
+                        .Where(log => HasExactIdAfter(log.OldValues, $"OrphanedByParentDelete:{id}") ||
+                                      HasExactIdAfter(log.OldValues, $"ParentOrphanedByRestore:{id}") ||
+                                      HasExactIdAfter(log.OldValues, $"PreviouslyChildOf:{id}") ||
+                                      HasExactIdAfter(log.OldValues, $"DeletedWithParent:{id}"))
+                        .ToList();
 
                     _logger.LogInformation("Found {Count} orphaned child logs for parent ID {ParentId}", childrenLogs.Count, id);
 
@@ -214,6 +223,9 @@ namespace Flex.Services
                                      log.NewValues != null &&
                                      log.NewValues.Contains($"Parent relationship preserved to deleted parent: {id}"))
                         .ToListAsync();
+                    preservedRelationshipChildLogs = preservedRelationshipChildLogs
+                        .Where(log => HasExactIdAfter(log.NewValues, $"Parent relationship preserved to deleted parent: {id}"))
+                        .ToList();
 
                     _logger.LogInformation("Found {Count} logs for previously restored children with preserved parent relationship to {ParentId}", 
                         preservedRelationshipChildLogs.Count, id);
@@ -424,6 +436,19 @@ namespace Flex.Services
                 var resultVM = new RestoreItemResult { ErrorMessage = $"Error restoring item: {ex.Message}" };
                 return resultVM;
             }
+        }
+
+        private static bool HasExactIdAfter(string? text, string prefix)
+        {
+            if (text == null) return false;
+            int pos = text.IndexOf(prefix, StringComparison.Ordinal);
+            while (pos >= 0)
+            {
+                int end = pos + prefix.Length;
+                if (end == text.Length || !char.IsDigit(text[end])) return true;
+                pos = text.IndexOf(prefix, end, StringComparison.Ordinal);
+            }
+            return false;
         }
     }
 }
