@@ -50,6 +50,7 @@ namespace Flex.Services
                 string parentIdSource = string.Empty;
                 int? newParentId = null;
                 string newParentName = string.Empty;
+                bool currentParentActive = false;
                 
                 // If we have a current parent and it's deleted, we should preserve that relationship
                 if (item.ParentItemId.HasValue)
@@ -59,9 +60,10 @@ namespace Flex.Services
                         .FirstOrDefaultAsync(i => i.Id == item.ParentItemId && 
                                                 i.OrganizationId == actor.OrganizationId);
                         
-                    // Only a deleted parent is kept here. If the parent is active or not found,
-                    // the flag stays false and the log search below decides. If that search finds
-                    // nothing, ParentItemId is cleared.
+                    // A deleted parent is kept here, and an active one stays attached without the
+                    // log search below. If the parent is not found, the log search decides. If that
+                    // search finds nothing, ParentItemId is cleared.
+                    currentParentActive = currentParent != null && !currentParent.IsDeleted;
                     if (currentParent != null && currentParent.IsDeleted)
                     {
                         // Parent is deleted - could be a valid relationship
@@ -77,7 +79,7 @@ namespace Flex.Services
                 // Check if this item was previously a child and the child was preserved during delete
                 // To do this, we need to find the most recent change log entry where this item 
                 // was previously a child of another item that has been preserved
-                if (!preservedParentRelationship)
+                if (!preservedParentRelationship && !currentParentActive)
                 {
                     // All matching entries, newest first. The first entry that yields a parent
                     // which still exists, is deleted and belongs to this organization wins. Older
@@ -217,7 +219,7 @@ namespace Flex.Services
                     // Keep the parent relationship (already checked)
                     // No need to modify - just don't clear the parent reference
                 }
-                else
+                else if (!currentParentActive)
                 {
                     // Apply restore only if we didn't find a valid parent
                     item.ParentItemId = null;
@@ -234,10 +236,12 @@ namespace Flex.Services
                     var orphanedChildLogs = await _context.ItemChangeLogs
                         .Where(log => log.ChangeType == ChangeType.Updated &&
                                     log.OldValues != null && 
-                                    (log.OldValues.Contains($"OrphanedByParentDelete:{id}") ||
-                                     log.OldValues.Contains($"ParentOrphanedByRestore:{id}") ||
-                                     log.OldValues.Contains($"PreviouslyChildOf:{id}") ||
-                                     log.OldValues.Contains($"DeletedWithParent:{id}")) &&
+                                    (log.OldValues.EndsWith($"OrphanedByParentDelete:{id}") ||
+                                     log.OldValues.Contains($"OrphanedByParentDelete:{id}|") ||
+                                     log.OldValues.Contains($"ParentOrphanedByRestore:{id}|") ||
+                                     log.OldValues.Contains($"PreviouslyChildOf:{id}|") ||
+                                     log.OldValues.Contains($"DeletedWithParent:{id}|") ||
+                                     log.OldValues.EndsWith($"DeletedWithParent:{id}")) &&
                                     log.NewParentId == null)
                         .ToListAsync();
 
@@ -247,7 +251,7 @@ namespace Flex.Services
                     var parentPreservedChildLogs = await _context.ItemChangeLogs
                         .Where(log => log.ChangeType == ChangeType.Updated &&
                                     log.NewValues != null &&
-                                    log.NewValues.Contains($"Parent relationship preserved to deleted parent: {id}"))
+                                    log.NewValues.EndsWith($"Parent relationship preserved to deleted parent: {id}"))
                         .ToListAsync();
                         
                     _logger.LogInformation($"Found {parentPreservedChildLogs.Count} logs for previously restored children with preserved parent relationship to {id}");
