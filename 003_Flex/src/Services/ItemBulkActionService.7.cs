@@ -490,7 +490,7 @@ public class ItemBulkActionService : IItemBulkActionService
             var fullOriginalChild = await childQuery
                 .Include(i => i.Components)
                 .Include(i => i.Categories)
-                .FirstOrDefaultAsync(i => i.Id == originalChild.Id);
+                .FirstOrDefaultAsync(i => i.Id == originalChild.Id && !i.IsDeleted);
 
             // A component that can no longer be loaded is skipped together with its whole subtree.
             if (fullOriginalChild == null) continue;
