@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Flex.Models;
 using Flex.ViewModels.Items;
 
@@ -269,9 +270,10 @@ namespace Flex.Services
         public async Task<SavePropertiesResult> SavePropertiesAsync(
             SavePropertiesRequest request, ApplicationUser actor, CancellationToken ct = default)
         {
+            IDbContextTransaction? transaction = null;
             try
             {
-                using var transaction = await _context.Database.BeginTransactionAsync(ct);
+                transaction = await _context.Database.BeginTransactionAsync(ct);
 
                 var item = await _context.Items.Include(i => i.Properties)
                     .FirstOrDefaultAsync(i => i.Id == request.ItemId
@@ -342,6 +344,8 @@ namespace Flex.Services
                         // concurrency failure returns at the line above, so three attempts are
                         // made in total.
                         await Task.Delay(100 * retryCount);
+                        transaction.Dispose();
+                        transaction = await _context.Database.BeginTransactionAsync(ct);
                         // The item is detached and reloaded so the next attempt starts from the
                         // current database state instead of the stale tracked values.
                         if (item != null) _context.Entry(item).State = EntityState.Detached;
@@ -356,6 +360,10 @@ namespace Flex.Services
             {
                 // Any other exception is reported as a failed result instead of being thrown.
                 return SavePropertiesResult.Fail(ex.Message);
+            }
+            finally
+            {
+                transaction?.Dispose();
             }
         }
     }
