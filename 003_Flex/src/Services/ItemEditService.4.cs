@@ -16,7 +16,6 @@ namespace Flex.Services
                 // One transaction spans the value save, the dependent recalculation and the
                 // commit, so dependent values commit together with the value that triggered them.
                 // The change log is written only after the commit.
-                using var transaction = await _context.Database.BeginTransactionAsync(ct);
 
                 // Get item with properties
                 Item? item = await _context.Items
@@ -42,6 +41,7 @@ namespace Flex.Services
                 // and 200 ms after the second. A third conflict returns a failure.
                 while (retryCount < 3)
                 {
+                    using var transaction = await _context.Database.BeginTransactionAsync(ct);
                     try
                     {
                         // Get or create property
@@ -177,8 +177,8 @@ namespace Flex.Services
                     {
                         try
                         {
-                            // The calculation with the lowest Priority value is the one evaluated.
-                            var calculation = property.Calculations.OrderBy(c => c.Priority).First();
+                            // The enabled calculation with the lowest Priority value is the one evaluated.
+                            var calculation = property.Calculations.Where(c => c.IsEnabled).OrderBy(c => c.Priority).First();
                             var calculatedValue = await _calculationService.EvaluateCalculationAsync(calculation, null, null);
                             calculatedValues[property.PropertyName] = calculatedValue.ToString();
                         }
