@@ -930,6 +930,14 @@ namespace Flex.Services
         {
             var property = await _context.ItemProperties
                 .Include(p => p.Item)
+                .ThenInclude(item => item!.Template)
+                .ThenInclude(template => template!.Properties)
+                .Include(p => p.Item)
+                .ThenInclude(item => item!.ParentItem)
+                .ThenInclude(parent => parent!.Template)
+                .ThenInclude(template => template!.Properties)
+                .Include(p => p.Item)
+                .ThenInclude(item => item!.Categories)
                 .Include(p => p.Calculations)
                 .FirstOrDefaultAsync(p => p.Id == propertyId, ct);
 
@@ -951,9 +959,8 @@ namespace Flex.Services
                 return DeletePropertyResult.ConflictWith("Cost and Unit Price are required properties and cannot be deleted.");
             }
 
-            // Only Item is loaded with the property, so Template, ParentItem and Categories are
-            // seen here only if they are already tracked in this context. Otherwise they read as
-            // null and these checks pass.
+            // The item's template, its parent's template and its categories are loaded with the
+            // property, so these checks see them.
             var itemTemplate = property.Item?.Template;
             var parentTemplate = property.Item?.ParentItem?.Template;
 
@@ -1158,13 +1165,13 @@ namespace Flex.Services
                         }
 
                         await _context.SaveChangesAsync(ct);
-                        await transaction.CommitAsync(ct);
+                        await _context.Database.CommitTransactionAsync(ct);
 
                         return SavePropertiesResult.Ok();
                     }
                     catch (DbUpdateConcurrencyException)
                     {
-                        await transaction.RollbackAsync(ct);
+                        await _context.Database.RollbackTransactionAsync(ct);
                         retryCount++;
 
                         if (retryCount >= 3)
@@ -1173,6 +1180,7 @@ namespace Flex.Services
                         }
 
                         await Task.Delay(100 * retryCount);
+                        await _context.Database.BeginTransactionAsync(ct);
 
                         if (item != null)
                         {
@@ -1248,7 +1256,7 @@ namespace Flex.Services
                         }
 
                         await _context.SaveChangesAsync(ct);
-                        await transaction.CommitAsync(ct);
+                        await _context.Database.CommitTransactionAsync(ct);
 
                         // The change log is written after the commit, so a failure here is caught
                         // by the outer handler and reported as a failure even though the value was
@@ -1264,7 +1272,7 @@ namespace Flex.Services
                     }
                     catch (DbUpdateConcurrencyException)
                     {
-                        await transaction.RollbackAsync(ct);
+                        await _context.Database.RollbackTransactionAsync(ct);
                         retryCount++;
 
                         if (retryCount >= 3)
@@ -1273,6 +1281,7 @@ namespace Flex.Services
                         }
 
                         await Task.Delay(100 * retryCount);
+                        await _context.Database.BeginTransactionAsync(ct);
 
                         if (item != null)
                         {
