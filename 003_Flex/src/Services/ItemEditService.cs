@@ -282,7 +282,7 @@ namespace Flex.Services
                 : null;
 
             var categoriesToAdd = await _context.ItemCategories
-                .Where(c => fullCategoryIds.Contains(c.Id))
+                .Where(c => fullCategoryIds.Contains(c.Id) && c.OrganizationId == itemTemplate.OrganizationId)
                 .ToListAsync(ct);
 
             var tbDerivedCategoryIds = new HashSet<int>();
