@@ -207,7 +207,7 @@ public class ItemMaterializationService : IItemMaterializationService
                         var orderIndex = 0;
                         var replacedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-                        foreach (var entry in createdProperties)
+                        foreach (var entry in createdProperties.OrderByDescending(e => e.Key.Length))
                         {
                             var propertyName = entry.Key;
                             var createdProperty = entry.Value;
@@ -217,14 +217,26 @@ public class ItemMaterializationService : IItemMaterializationService
                                 && !replacedNames.Contains(propertyName))
                             {
                                 var referenceId = Guid.NewGuid();
-                                expression = Regex.Replace(expression, "(?<!\\$)" + Regex.Escape(propertyName), $"{{{referenceId}}}", RegexOptions.IgnoreCase);
-                                newReferences.Add(new CalculationPropertyReference
+                                var replaced = false;
+                                expression = Regex.Replace(expression, "\\{[0-9a-fA-F-]{36}\\}|(?<!\\$)" + Regex.Escape(propertyName), m =>
                                 {
-                                    Id = referenceId,
-                                    ReferencedPropertyId = createdProperty.Id,
-                                    Direction = PropertyReferenceDirection.Self,
-                                    OrderIndex = orderIndex++,
-                                });
+                                    if (m.Value.StartsWith("{") && Guid.TryParse(m.Value.Trim('{', '}'), out _))
+                                    {
+                                        return m.Value;
+                                    }
+                                    replaced = true;
+                                    return $"{{{referenceId}}}";
+                                }, RegexOptions.IgnoreCase);
+                                if (replaced)
+                                {
+                                    newReferences.Add(new CalculationPropertyReference
+                                    {
+                                        Id = referenceId,
+                                        ReferencedPropertyId = createdProperty.Id,
+                                        Direction = PropertyReferenceDirection.Self,
+                                        OrderIndex = orderIndex++,
+                                    });
+                                }
                                 replacedNames.Add(propertyName);
                             }
                         }
@@ -827,6 +839,15 @@ public class ItemMaterializationService : IItemMaterializationService
                     {
                         Success = false,
                         Errors = new List<string> { "No matching item templates found" },
+                    });
+                }
+
+                if (templates.Any(t => t.IsMiscItem || t.IsParentTemplate))
+                {
+                    return BulkCreateInventoryResult.BadRequest(new BulkCreateInventoryResponse
+                    {
+                        Success = false,
+                        Errors = new List<string> { "Misc items and parent items can't have inventory — add inventory to one of its items instead." },
                     });
                 }
 
