@@ -214,7 +214,7 @@ namespace Flex.Services
             }
 
             // Step 3: Update the parent Job or SalesOrder PaymentStatus
-            if (invoices.Any(i => totalRefund == 0))
+            if (invoices.Any())
             {
                 if (entityType == "Job")
                 {
@@ -271,7 +271,7 @@ namespace Flex.Services
             }
 
             // Step 4: Recalculate any consolidated invoice that includes the affected invoices.
-            var affectedInvoiceIds = invoices.Where(i => i.IsConsolidatedInvoice).Select(i => i.Id).ToList();
+            var affectedInvoiceIds = invoices.Where(i => !i.IsConsolidatedInvoice).Select(i => i.Id).ToList();
             if (affectedInvoiceIds.Any())
             {
                 var allConsolidatedInvoices = await _context.Invoices
