@@ -562,7 +562,7 @@ namespace Flex.Services
                 var propertiesToDelete = itemTemplate.Properties.Where(p => deletedIds.Contains(p.Id)).ToList();
                 foreach (var propToDelete in propertiesToDelete)
                 {
-                    foreach (var calculation in propToDelete.Calculations.ToList()) // Use ToList() to avoid modifying collection while iterating
+                    foreach (var calculation in await _context.Entry(propToDelete).Collection(p => p.Calculations).Query().ToListAsync()) // Load from the database, since the in-memory collection was reset above
                     {
                         _context.PropertyCalculations.Remove(calculation);
                     }
@@ -887,6 +887,8 @@ namespace Flex.Services
                 {
                     try
                     {
+                        await transaction.CreateSavepointAsync("BulkDeleteTemplate");
+
                         // Check for active items
                         var activeItemsCount = await _context.Items
                             .Where(i => !i.IsDeleted && i.TemplateId == template.Id && i.OrganizationId == user.OrganizationId)
@@ -1048,6 +1050,11 @@ namespace Flex.Services
                     {
                         _logger.LogError(ex, "Error deleting template {Name} (ID: {Id})", template.Name, template.Id);
                         failedTemplates.Add($"{template.Name} (Error: {ex.Message})");
+                        await transaction.RollbackToSavepointAsync("BulkDeleteTemplate");
+                        foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State != EntityState.Unchanged).ToList())
+                        {
+                            entry.State = EntityState.Detached;
+                        }
                     }
                 }
 
