@@ -647,13 +647,14 @@ namespace Flex.Services
             var beforeSnapshot = await _templatePropertySyncService.CreateTemplateSnapshotAsync(viewModel.Id);
             var existingTemplate = await _context.ItemTemplates
                 .Include(it => it.Properties)
+                    .ThenInclude(p => p.Calculations)
                 .FirstOrDefaultAsync(it => it.Id == viewModel.Id && it.OrganizationId == user.OrganizationId);
 
             if (existingTemplate != null)
             {
                 foreach (var prop in existingTemplate.Properties)
                 {
-                    prop.Calculations = new List<PropertyCalculation>();
+                    prop.Calculations ??= new List<PropertyCalculation>();
                 }
             }
             if (existingTemplate == null)
