@@ -275,7 +275,7 @@ public class ItemToTBAssignmentService : IItemToTBAssignmentService
             }
 
             // Resolve duplicates: if a category with same name exists on item, replace with TB version
-            var itemCategoryNamesLower = itemTemplate.Categories.ToDictionary(c => c.Name.ToLower(), c => c.Id);
+            var itemCategoryNamesLower = itemTemplate.Categories.GroupBy(c => c.Name.ToLower()).ToDictionary(g => g.Key, g => g.First().Id);
             var duplicatesToRemove = new List<int>();
             foreach (var catId in categoryIdsToAdd)
             {
@@ -373,7 +373,7 @@ public class ItemToTBAssignmentService : IItemToTBAssignmentService
                 // Sync property values (skip overwritten)
                 foreach (var valueChange in propertyValueChanges)
                 {
-                    var prop = item.Properties.FirstOrDefault(p => p.PropertyName == valueChange.Key);
+                    var prop = item.Properties.FirstOrDefault(p => string.Equals(p.PropertyName, valueChange.Key, StringComparison.OrdinalIgnoreCase));
                     // Values the item has overwritten are left alone; pricing values that are
                     // synced become overwritten, so later template syncs skip them.
                     if (prop != null && !prop.IsOverwritten)
