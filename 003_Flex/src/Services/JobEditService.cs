@@ -54,6 +54,9 @@ public sealed class JobEditService(ApplicationDbContext context, IJobPricingServ
         if (request.Notes is not null) job.Notes = request.Notes;
         // Null means "not provided", so this cannot clear the scheduled date.
         if (request.ScheduledDate.HasValue) job.ScheduledDate = request.ScheduledDate;
+        // A new customer without a new address drops the previous customer's address.
+        if (request.CustomerId.HasValue && request.CustomerId.Value != job.CustomerId && !request.CustomerAddressId.HasValue)
+            job.CustomerAddressId = null;
         if (request.CustomerId.HasValue) job.CustomerId = request.CustomerId.Value;
         if (request.CustomerAddressId.HasValue) job.CustomerAddressId = request.CustomerAddressId.Value;
 
