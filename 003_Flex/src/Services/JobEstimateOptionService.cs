@@ -570,6 +570,15 @@ public class JobEstimateOptionService : IJobEstimateOptionService
             return false;
         }
 
+        // A material line with no ItemTemplateId cannot become a job line, so an option holding
+        // one is rejected before anything on the job changes.
+        if (option.Materials.Any(m => !m.ItemTemplateId.HasValue))
+        {
+            _logger.LogWarning("Option {OptionId} for job {JobId} has material lines without a template and cannot be selected",
+                optionId, jobId);
+            return false;
+        }
+
         // Lines that carry modifier selections are soft-deleted together with their
         // selections; simple, unconfigured material lines are removed outright and
         // replaced by the selected option.
