@@ -54,8 +54,8 @@ namespace Flex.Services
                     if (ti.ItemTemplateId.HasValue && subUnitLineInfos.ContainsKey(ti.ItemTemplateId.Value))
                         await _subUnits.ReturnUnitsAsync(ti, take);
                     ti.Quantity -= take;
-                    // When QuantityDelivered is null, subtracting take from take gives 0.
-                    ti.QuantityDelivered = Math.Max(0, (ti.QuantityDelivered ?? take) - take);
+                    // When QuantityDelivered is null, the pre-restore Quantity stands in for it.
+                    ti.QuantityDelivered = Math.Max(0, (ti.QuantityDelivered ?? ti.Quantity + take) - take);
                     // A line that reaches zero is marked Returned, so later calls skip it and it
                     // counts towards cancelling its transfer.
                     if (ti.Quantity <= 0) { ti.Quantity = 0; ti.QuantityDelivered = 0; ti.Status = TransferItemStatus.Returned; }
