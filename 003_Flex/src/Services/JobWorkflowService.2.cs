@@ -751,7 +751,14 @@ namespace Flex.Services
                 .FirstOrDefaultAsync(s => s.OrganizationId == actor.OrganizationId);
 
             // Check if customer is tax exempt - if so, set tax rate to 0
-            var customer = await _context.Customers.FindAsync(request.CustomerId);
+            var customer = await _context.Customers
+                .FirstOrDefaultAsync(c => c.Id == request.CustomerId && c.OrganizationId == actor.OrganizationId);
+            if (customer == null)
+                return JobWorkflowResult.NotFoundResult();
+            if (request.CustomerAddressId.HasValue &&
+                !await _context.CustomerAddresses.AnyAsync(a =>
+                    a.Id == request.CustomerAddressId.Value && a.CustomerId == request.CustomerId))
+                return JobWorkflowResult.NotFoundResult();
             bool isTaxExempt = customer?.IsTaxExempt == true;
 
             // Create the job
@@ -814,7 +821,7 @@ namespace Flex.Services
             if (request.CustomerAddressId.HasValue)
             {
                 var custAddress = await _context.CustomerAddresses
-                    .FirstOrDefaultAsync(a => a.Id == request.CustomerAddressId.Value);
+                    .FirstOrDefaultAsync(a => a.Id == request.CustomerAddressId.Value && a.CustomerId == request.CustomerId);
                 if (custAddress != null)
                     jobSiteLocation.Address = $"{custAddress.Address}, {custAddress.City}, {custAddress.State} {custAddress.PostalCode}";
             }
