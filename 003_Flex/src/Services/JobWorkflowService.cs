@@ -884,7 +884,9 @@ public class JobWorkflowService : IJobWorkflowService
         if (request.JobStatusDefinitionId.HasValue)
         {
             var statusDef = await _jobStatusService.GetStatusDefinitionAsync(request.JobStatusDefinitionId.Value);
-            if (statusDef != null && statusDef.IsSystemStatus && statusDef.SystemStatusType.HasValue)
+            if (statusDef == null || statusDef.OrganizationId != actor.OrganizationId)
+                return JobWorkflowResult.Invalid(0, "Invalid status selected.", "jobStatusDefinitionId");
+            if (statusDef.IsSystemStatus && statusDef.SystemStatusType.HasValue)
                 status = statusDef.SystemStatusType.Value;
         }
 
