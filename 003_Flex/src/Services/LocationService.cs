@@ -116,7 +116,8 @@ public class LocationService : ILocationService
             var parentLocation = await _context.Locations
                 .Include(l => l.LocationType)
                 .FirstOrDefaultAsync(l => l.Id == req.ParentLocationId.Value &&
-                                        l.OrganizationId == actor.OrganizationId, ct);
+                                        ((actorIsSystemAdmin && _context.Locations.Any(t => t.Id == id && t.OrganizationId == l.OrganizationId)) ||
+                                         (!actorIsSystemAdmin && l.OrganizationId == actor.OrganizationId)), ct);
 
             if (parentLocation == null)
             {
