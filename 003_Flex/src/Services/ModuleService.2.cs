@@ -69,11 +69,12 @@ public class ModuleService : IModuleService
         }
 
         // Read the activation rows through the normal organization query filter.
-        var fromDb = await _context.OrganizationModules
+        var fromDb = (await _context.OrganizationModules
             .AsNoTracking()
-            .Where(m => m.OrganizationId == organizationId && m.Status == ModuleActivationStatus.Active)
-            .Select(m => m.ModuleKey)
-            .ToListAsync(ct);
+            .Where(m => m.OrganizationId == organizationId)
+            .ToListAsync(ct))
+            .Where(m => m.IsActive)
+            .Select(m => m.ModuleKey);
 
         // The set ignores case, so "Crm" and "crm" match. That includes Contains calls made
         // through the returned IReadOnlySet.
