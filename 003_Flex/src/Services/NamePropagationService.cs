@@ -165,6 +165,13 @@ public class NamePropagationService : INamePropagationService
                 "ItemTemplate {Id} name marked as overwritten: '{NewName}'",
                 itemTemplateId, newName);
         }
+        else
+        {
+            itemTemplate.Name = newName;
+            itemTemplate.IsNameOverwritten = false;
+            itemTemplate.UpdatedAt = DateTime.UtcNow;
+            await _context.SaveChangesAsync();
+        }
     }
 
     public async Task MarkItemNameOverwrittenAsync(int itemId, string newName)
@@ -184,6 +191,13 @@ public class NamePropagationService : INamePropagationService
             _logger.LogInformation(
                 "Item {Id} name marked as overwritten: '{NewName}'",
                 itemId, newName);
+        }
+        else
+        {
+            item.Name = newName;
+            item.IsNameOverwritten = false;
+            item.UpdatedAt = DateTime.UtcNow;
+            await _context.SaveChangesAsync();
         }
     }
 
