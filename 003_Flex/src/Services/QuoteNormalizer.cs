@@ -52,15 +52,12 @@ namespace Flex.Services
                 }
             }
             
-            // Remove doubled quotes (safe operation for any expression)
+            // Remove doubled quotes that wrap a value; empty string literals ("") are kept
             if (expression.Contains("\"\""))
             {
                 logger.LogDebug($"Found doubled quotes, normalizing");
-                // Keep replacing until no more doubled quotes
-                while (expression.Contains("\"\""))
-                {
-                    expression = expression.Replace("\"\"", "\"");
-                }
+                // Collapse each run of quotes that touches a word character into a single quote
+                expression = Regex.Replace(expression, @"(?<=\w)""{2,}|""{2,}(?=\w)", "\"");
                 logger.LogDebug($"After normalizing quotes: '{expression}'");
             }
             
