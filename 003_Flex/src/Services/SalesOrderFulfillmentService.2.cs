@@ -116,6 +116,7 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
                 // The location is set even for consumed units, so the deleted record keeps where
                 // it was consumed.
                 item.LocationId = transferItem.DestinationLocationId.Value;
+                item.IsInTransit = false;
                 item.ActiveTransferId = null;
                 item.ActiveTransferSyncId = null;
                 item.IsPendingSync = true;
