@@ -74,10 +74,13 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
                 // collected.
                 var isPartialBundle = partialBundleIds.Contains(i.BundleId);
 
+                var isCompleteBundle = i.BundleId != null && !isPartialBundle;
+
                 if (inPrimaryLocation && isPartialBundle) return 0;   // Partial bundles first
-                if (inPrimaryLocation && !isPartialBundle) return 1;  // Then non-bundled
-                if (!inPrimaryLocation && isPartialBundle) return 2;  // Child partial bundles
-                return 3;                                              // Child non-bundled / bundled
+                if (inPrimaryLocation && !isCompleteBundle) return 1; // Then non-bundled
+                if (inPrimaryLocation) return 2;                       // Then bundled
+                if (!inPrimaryLocation && isPartialBundle) return 3;  // Child partial bundles
+                return 4;                                              // Child non-bundled / bundled
             })
             .ThenBy(i =>
             {
