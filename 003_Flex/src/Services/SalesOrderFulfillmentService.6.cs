@@ -26,9 +26,9 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
                 tl => tl.Id,
                 (ti, tl) => new { ti, tl })
             .Where(x => x.ti.SalesOrderItemId == salesOrderItemId
-                        && x.tl.Status != (int)TransferStatus.Releasing
-                        && x.tl.Status != (int)TransferStatus.Released
-                        && x.tl.Status != (int)TransferStatus.Cancelled)
+                        && x.tl.Status != TransferStatus.Releasing
+                        && x.tl.Status != TransferStatus.Released
+                        && x.tl.Status != TransferStatus.Cancelled)
             .Select(x => x.ti)
             .Include(ti => ti.Item)
             .ThenInclude(i => i!.Location)
