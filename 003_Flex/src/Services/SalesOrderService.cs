@@ -536,7 +536,7 @@ public sealed class SalesOrderService : ISalesOrderService
         await _context.SaveChangesAsync(ct);
 
         await _context.Entry(salesOrder).Collection(so => so.Items).LoadAsync(ct);
-        salesOrder.SubTotal = salesOrder.Items.Sum(i => i.LineTotal);
+        salesOrder.SubTotal = salesOrder.Items.Where(i => !i.IsDeleted).Sum(i => i.LineTotal);
         // TaxRate is a percentage: a SubTotal of 200 at 8.25 gives a TaxAmount of 16.50.
         // TotalAmount adds ShippingCost untaxed, giving 216.50 when there is no shipping.
         salesOrder.TaxAmount = salesOrder.SubTotal * (salesOrder.TaxRate / 100);
@@ -931,11 +931,12 @@ public sealed class SalesOrderService : ISalesOrderService
             soItem.LineTotal = soItem.QuantityOrdered * soItem.UnitPrice
                                * (1 - soItem.DiscountPercent / 100)
                                - soItem.DiscountAmount;
+            soItem.IsPendingSync = true;
 
             // The edited line is already tracked, so this query returns that same instance, and
             // the sum uses its new LineTotal rather than the stored one.
             var allItems = await _context.SalesOrderItems
-                .Where(i => i.SalesOrderId == salesOrder.Id)
+                .Where(i => i.SalesOrderId == salesOrder.Id && !i.IsDeleted)
                 .ToListAsync(ct);
             salesOrder.SubTotal = allItems.Sum(i => i.LineTotal);
             salesOrder.TaxAmount = salesOrder.SubTotal * (salesOrder.TaxRate / 100);
@@ -947,6 +948,7 @@ public sealed class SalesOrderService : ISalesOrderService
 
             salesOrder.UpdatedById = actor.Id;
             salesOrder.UpdatedDate = DateTime.UtcNow;
+            salesOrder.IsPendingSync = true;
 
             if (request.UnitPrice != null)
                 AddUpdateEntry(salesOrder.Id, SalesOrderUpdateType.GeneralNote,
@@ -965,6 +967,7 @@ public sealed class SalesOrderService : ISalesOrderService
                 invoice.TaxRate = salesOrder.TaxRate;
                 invoice.ModifiedBy = actor.Email;
                 invoice.ModifiedDate = DateTime.UtcNow;
+                invoice.IsPendingSync = true;
             }
 
             await _context.SaveChangesAsync(ct);
@@ -1023,7 +1026,7 @@ public sealed class SalesOrderService : ISalesOrderService
 
             // Re-compute totals over the remaining lines.
             var items = await _context.SalesOrderItems
-                .Where(i => i.SalesOrderId == salesOrder.Id && i.Id != soItem.Id)
+                .Where(i => i.SalesOrderId == salesOrder.Id && i.Id != soItem.Id && !i.IsDeleted)
                 .ToListAsync(ct);
             salesOrder.SubTotal = items.Sum(i => i.LineTotal);
             salesOrder.TaxAmount = salesOrder.SubTotal * (salesOrder.TaxRate / 100);
