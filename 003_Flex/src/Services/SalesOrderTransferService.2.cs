@@ -43,8 +43,12 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
         }).ToList();
 
         // Item ids on this order's transfers that are neither received nor cancelled; an order
-        // line is flagged in progress when its own id appears in this set.
+        // line is flagged in progress when one of its reserved units appears in this set.
         var inProgressIds = await GetItemIdsInProgressForSalesOrderAsync(salesOrderId, cancellationToken);
+        var lineItemIds = await context.SalesOrderReservations
+            .Where(r => r.SalesOrderItem.SalesOrderId == salesOrderId)
+            .Select(r => new { r.SalesOrderItemId, r.ItemId })
+            .ToListAsync(cancellationToken);
 
         var items = salesOrder.Items.Select(i => new SalesOrderItemStockDto
         {
@@ -52,7 +56,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
             ItemTemplateName = i.ItemTemplate.Title,
             Quantity = i.Quantity,
             StockReserved = i.StockReserved,
-            IsInProgress = inProgressIds.Contains(i.Id),
+            IsInProgress = lineItemIds.Any(r => r.SalesOrderItemId == i.Id && inProgressIds.Contains(r.ItemId)),
             Status = i.Status.ToString()
         }).ToList();
 
@@ -239,10 +243,13 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
         var sourceLocationIds = (await context.Locations.Include(l => l.Children).ThenInclude(l => l.Children)
             .Where(l => l.Id == salesOrder.CustomerId).ToListAsync()).SelectMany(l => l.GetAllDescendantLocations()).Select(l => l.Id).ToList();
 
-        return await CreateSalesOrderTransferInternalAsync(salesOrderId, sourceLocationIds, destinationLocationId, userId, transferNumber, notes, cancellationToken);
+        return await CreateSalesOrderTransferInternalAsync(salesOrderId, sourceLocationIds, destinationLocationId, userId, transferNumber, notes, salesOrderItemIds, cancellationToken);
     }
 
     private async Task<int?> CreateSalesOrderTransferInternalAsync(int salesOrderId, List<int> sourceLocationIds, int destinationLocationId, int userId, int? transferNumber, string? notes, CancellationToken cancellationToken)
+        => await CreateSalesOrderTransferInternalAsync(salesOrderId, sourceLocationIds, destinationLocationId, userId, transferNumber, notes, null, cancellationToken);
+
+    private async Task<int?> CreateSalesOrderTransferInternalAsync(int salesOrderId, List<int> sourceLocationIds, int destinationLocationId, int userId, int? transferNumber, string? notes, List<int>? salesOrderItemIds, CancellationToken cancellationToken)
     {
         var salesOrder = await context.SalesOrders
             .Include(so => so.Items).ThenInclude(i => i.ItemTemplate)
@@ -252,7 +259,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
 
         // Taken before reservation runs, so these are the lines short of stock at the start of
         // this call.
-        var pendingItems = salesOrder.Items.Where(i => i.StockReserved < i.QuantityOrdered).ToList();
+        var pendingItems = salesOrder.Items.Where(i => i.StockReserved < i.QuantityOrdered && (salesOrderItemIds == null || salesOrderItemIds.Contains(i.Id))).ToList();
 
         // 1. Reserve available stock
         await ReserveAvailableStockAsync(salesOrder, sourceLocationIds, cancellationToken);
@@ -571,12 +578,14 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
     {
         // Groups this order's open reservations by unit location and template groups, largest
         // groups first.
-        var itemsByLocationAndGroup = await context.SalesOrderReservations
-            .Include(r => r.Item).ThenInclude(i => i.ItemTemplate)
+        var reservations = await context.SalesOrderReservations
+            .Include(r => r.Item).ThenInclude(i => i.ItemTemplate).ThenInclude(it => it.TemplateGroups).ThenInclude(tg => tg.GroupTemplate)
             .Where(r => r.SalesOrderItem.SalesOrderId == request.SalesOrderId && r.SalesOrderItem.Status != SalesOrderItemStatus.Completed)
+            .ToListAsync(cancellationToken);
+        var itemsByLocationAndGroup = reservations
             .GroupBy(r => new { r.Item.LocationId, r.Item.ItemTemplate.TemplateGroups })
             .Select(g => new { g.Key.LocationId, g.Key.TemplateGroups, ItemIds = g.Select(r => r.ItemId).ToList(), OldestCreatedAt = g.Min(r => r.Item.CreatedAt) })
-            .OrderByDescending(g => g.ItemIds.Count).ToListAsync(cancellationToken);
+            .OrderByDescending(g => g.ItemIds.Count).ToList();
 
         var results = new List<StockTransferSummaryDto>();
         foreach (var group in itemsByLocationAndGroup)
