@@ -110,7 +110,7 @@ namespace Flex.Services
 
                 // Returns as soon as the specific item is found, even if preferred items were
                 // already added earlier in the list.
-                if (result.Any())
+                if (specificItem != null)
                 {
                     Console.WriteLine($"  Returning specific item result");
                     return result; // We found the specific item, no need for template search
@@ -139,6 +139,7 @@ namespace Flex.Services
             if (orderItem.ItemTemplateId != null)
             {
                 Console.WriteLine($"  Looking for items with template ID: {orderItem.ItemTemplateId.Value}");
+                excludedItemIds = new HashSet<int>(excludedItemIds.Concat(result.Select(r => r.ItemId)));
 
                 // A line without preferred source locations searches the order's source locations
                 // (its chosen sources or the warehouses); with invalid preferred ones the list stays
