@@ -114,7 +114,7 @@ public class CustomerImportTests(FlexApp app)
         var preview = await client.PostAsJsonAsync("/api/admin/orgs/1/customers/import/preview", new { csv });
         var previewed = JsonDocument.Parse(await preview.Content.ReadAsStringAsync()).RootElement;
         Assert.Equal(2, previewed.GetProperty("newRows").GetInt32());
-        Task<HttpResponseMessage> Commit(string key, string body) => client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "/api/admin/orgs/1/customers/import/commit")
+        Task<HttpResponseMessage> Commit(string key, string body, int org = 1) => client.SendAsync(new HttpRequestMessage(HttpMethod.Post, $"/api/admin/orgs/{org}/customers/import/commit")
         {
             Content = JsonContent.Create(new { csv = body, contentSha256 = body == csv ? previewed.GetProperty("contentSha256").GetString() : null }),
             Headers = { { "Idempotency-Key", key } }
@@ -125,6 +125,15 @@ public class CustomerImportTests(FlexApp app)
         Assert.Contains("\"created\":2", first);
         Assert.Equal(first, replay);
         Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Commit("import-1", csv + "Other,o@p.test\r\n")).StatusCode);
+        // The same key and file for another organization is not answered with the first one's result.
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<Flex.Data.ApplicationDbContext>();
+            var other = new Flex.Models.Organization { Name = "Import other " + Guid.NewGuid().ToString("N")[..6] };
+            db.Add(other);
+            await db.SaveChangesAsync();
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Commit("import-1", csv, other.Id)).StatusCode);
+        }
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/admin/orgs/1/customers/import/commit", new { csv })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsJsonAsync("/api/admin/orgs/987654/customers/import/preview", new { csv })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().PostAsJsonAsync("/api/admin/orgs/1/customers/import/preview", new { csv })).StatusCode);
