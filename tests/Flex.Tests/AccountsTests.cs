@@ -208,6 +208,7 @@ public class AccountsTests(FlexApp app)
         // An organization of its own, so the other tests' data never completes its setup checklist.
         var number = "N-" + Guid.NewGuid().ToString("N")[..6];
         var email = $"dash.{number}@flex.test";
+        Notification lowStock;
         using (var scope = app.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -223,6 +224,8 @@ public class AccountsTests(FlexApp app)
             var admin = new ApplicationUser { UserName = email, Email = email, FirstName = "Dash", LastName = "Admin", OrganizationId = org.Id, IsActive = true };
             Assert.True((await users.CreateAsync(admin, Password)).Succeeded);
             await users.AddToRoleAsync(admin, FlexRoles.OrganizationAdmin);
+            db.Notifications.Add(lowStock = new Notification { OrganizationId = org.Id, Title = "Low stock", Type = NotificationType.LowStock, CreatedDate = DateTime.UtcNow });
+            await db.SaveChangesAsync();
         }
         var client = await app.SignInAsync(email, Password);
 
@@ -241,6 +244,10 @@ public class AccountsTests(FlexApp app)
         Assert.True((await answer.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
 
         Assert.DoesNotContain($"data-notification-id=\"{id}\"", await client.GetStringAsync("/"));
+        // A low-stock notice, shown to those who may view inventory, is dismissed as well.
+        var dismissLowStock = new HttpRequestMessage(HttpMethod.Post, "/Home/DismissNotification") { Content = JsonContent.Create(new { notificationId = lowStock.Id }) };
+        dismissLowStock.Headers.Add("RequestVerificationToken", token);
+        Assert.True((await (await client.SendAsync(dismissLowStock)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
     }
 
     // ---- changelog, about, help, errors, feedback ----
