@@ -114,6 +114,13 @@ public class AccountsTests(FlexApp app)
             ["FirstName"] = "Renamed", ["LastName"] = "Member", ["Email"] = user.Email!, ["CurrentPassword"] = "Not#thePassword1", ["NewPassword"] = "Changed#2026test",
         });
         Assert.Contains("Incorrect password.", await wrong.Content.ReadAsStringAsync());
+        // A new email sent with a wrong current password is not saved either.
+        var moved = await FlexApp.PostFormAsync(client, "/Account/Settings", "/Account/Settings", new()
+        {
+            ["FirstName"] = "Renamed", ["LastName"] = "Member", ["Email"] = "moved." + user.Email, ["CurrentPassword"] = "Not#thePassword1", ["NewPassword"] = "Changed#2026test",
+        });
+        Assert.Contains("Incorrect password.", await moved.Content.ReadAsStringAsync());
+        Assert.NotNull(await FindAsync(user.Email!));
 
         var changed = await FlexApp.PostFormAsync(client, "/Account/Settings", "/Account/Settings", new()
         {
