@@ -132,6 +132,27 @@ public class ImportTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_row_that_cannot_be_saved_fails_alone_and_the_other_rows_are_imported()
+    {
+        var client = await app.SignInAsync();
+        var (org, vendor) = await VendorAsync(client, "Row Vendor " + Tag);
+        var templateId = await QueryAsync(async db =>
+        {
+            var template = new ImportTemplate { Name = "Rows " + Tag, OrganizationId = org, VendorId = vendor, ColumnMappingJson = """{"Item":{"propertyName":"Name","dataType":"Text"}}""" };
+            db.Add(template);
+            await db.SaveChangesAsync();
+            return template.Id;
+        });
+        // The middle name is longer than the 100 characters the item name column holds.
+        var id = JobId(await UploadAsync(client, "rows.csv", $"Item\r\nFirst {Tag}\r\n{new string('x', 120)}\r\nLast {Tag}\r\n", vendor, templateId));
+
+        Assert.Equal("/Import", await StepAsync(client, "ProcessImport", id, new() { ["duplicateResolutionJson"] = "" }));
+
+        Assert.Contains("Import completed: 2 items created, 0 items updated, 1 failed.", await client.GetStringAsync("/Import"));
+        Assert.Equal(ImportStatus.PartiallyCompleted, await QueryAsync(db => db.ImportJobs.Where(j => j.Id == id).Select(j => j.Status).SingleAsync()));
+    }
+
+    [Fact]
     public async Task The_wizard_refuses_a_non_csv_a_ragged_file_a_mapping_without_name_and_another_organizations_job()
     {
         var client = await app.SignInAsync();
