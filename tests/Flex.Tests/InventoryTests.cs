@@ -175,6 +175,11 @@ public class InventoryTests(FlexApp app)
 
         Assert.Equal($"/ItemTemplates/CreateItem/{s.Template}", (await client.GetAsync($"/Inventory/CreateFromTemplate/{s.Template}")).Headers.Location?.OriginalString);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Inventory/CreateFromTemplate/999999")).StatusCode);
+
+        // An item is not moved under its own child.
+        await Send(client, "/Inventory", "/Inventory/ChangeItemParent", new { ItemId = s.Items[1], NewParentItemId = item }, "PUT");
+        Assert.False((await SendJson(client, "/Inventory", "/Inventory/UpdateItemParentWithImpact", new { ItemId = item, NewParentId = s.Items[1], ForceUpdate = true })).GetProperty("success").GetBoolean());
+        Assert.Null((await ItemAsync(item)).ParentItemId);
     }
 
     // ── delete, restore, permanent delete (job 84) ──────────────────────
