@@ -292,6 +292,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
 
         var single = await Post(client, page, "/Invoices/CombineInvoices", new() { ["CustomerId"] = work.CustomerId.ToString(), ["SelectedInvoiceIds"] = first.ToString() });
         Assert.Contains("Please select at least 2 invoices", await single.Content.ReadAsStringAsync());
+        Assert.Contains("INV-SA-" + work.Tag, await single.Content.ReadAsStringAsync());
         var combined = await client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(new[]
         {
             KeyValuePair.Create("CustomerId", work.CustomerId.ToString()), KeyValuePair.Create("SelectedInvoiceIds", first.ToString()),
