@@ -84,6 +84,8 @@ public class CategoriesTests(FlexApp app)
         var edited = await QueryAsync(db => db.ItemCategories.AsNoTracking().FirstAsync(c => c.Id == saws));
         Assert.Equal(("Hand saws " + s.Tag, "Cutting"), (edited.Name, edited.Description));
         Assert.NotEqual(Guid.Empty, edited.SyncId);
+        Assert.True(edited.SyncVersion > 1);
+        Assert.Equal(await QueryAsync(db => db.ItemCategories.Where(c => c.Id == tools).Select(c => (Guid?)c.SyncId).FirstAsync()), edited.ParentCategorySyncId);
 
         // A category cannot move under its own descendant, on the form or through the script's endpoints.
         var loop = new Dictionary<string, string> { ["Id"] = tools.ToString(), ["Name"] = "Tools " + s.Tag, ["ParentCategoryId"] = saws.ToString(), ["RowVersion"] = "" };
@@ -128,6 +130,12 @@ public class CategoriesTests(FlexApp app)
 
         Assert.True(Ok(await SendJson(client, "/ItemCategories", "/ItemCategories/UpdateGlobalCategories", new { changes = new[] { new { categoryId = saws, templateBuilderId = builder, add = false } } })));
         Assert.Equal(new[] { tools }, await QueryAsync(db => db.Set<TemplateBuilderGlobalCategory>().Where(g => g.TemplateBuilderId == builder).Select(g => g.CategoryId).ToListAsync()));
+
+        // Two siblings added in one request link their shared parent once.
+        var fasteners = await CreateAsync(client, "Fasteners " + s.Tag);
+        var (nuts, bolts) = (await CreateAsync(client, "Nuts " + s.Tag, fasteners), await CreateAsync(client, "Bolts " + s.Tag, fasteners));
+        Assert.True(Ok(await SendJson(client, "/ItemCategories", "/ItemCategories/UpdateGlobalCategories", new { changes = new[] { new { categoryId = nuts, templateBuilderId = builder, add = true }, new { categoryId = bolts, templateBuilderId = builder, add = true } } })));
+        Assert.Equal(1, await QueryAsync(db => db.Set<TemplateBuilderGlobalCategory>().CountAsync(g => g.TemplateBuilderId == builder && g.CategoryId == fasteners)));
     }
 
     // ── 106: category properties and data-type repair ──
