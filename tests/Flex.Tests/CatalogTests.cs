@@ -150,6 +150,11 @@ public class CatalogTests(FlexApp app)
 
         Assert.Equal(3, await QueryAsync(db => db.Items.CountAsync(i => i.TemplateId == c.Table && i.LocationId == c.Location)));
         Assert.Contains("3 InStock", await client.GetStringAsync($"/Items?search=table+{c.Tag}"));
+
+        // A misc item never holds stock, in bulk as one at a time.
+        await QueryAsync(db => db.ItemTemplates.Where(t => t.Id == c.Chair).ExecuteUpdateAsync(s => s.SetProperty(t => t.IsMiscItem, true)));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/Items", "/Items/BulkCreateInventory", new { itemTemplateIds = new[] { c.Chair }, quantity = 1, locationId = c.Location })).StatusCode);
+        Assert.Equal(1, await QueryAsync(db => db.Items.CountAsync(i => i.TemplateId == c.Chair)));
     }
 
     [Fact]
