@@ -288,6 +288,16 @@ public class CatalogTests(FlexApp app)
         Assert.Equal(HttpStatusCode.Redirect, (await Post(client, $"/ItemTemplates/CreateItem/{c.Chair}", "/ItemTemplates/CreateItem", form)).StatusCode);
         Assert.Equal(2, await QueryAsync(db => db.Items.CountAsync(i => i.TemplateId == c.Chair && i.LocationId == c.Location)));
 
+        // A calculated property naming two properties, one name inside the other: each becomes its own reference.
+        var calculated = new Dictionary<string, string>(form)
+        {
+            ["Quantity"] = "1", ["Properties[1].PropertyName"] = "Rate", ["Properties[1].PropertyValue"] = "2", ["Properties[2].PropertyName"] = "Rate Extra",
+            ["Properties[2].PropertyValue"] = "3", ["Properties[3].PropertyName"] = "Total", ["Properties[3].IsCalculated"] = "true", ["Properties[3].CalculationExpression"] = "Rate Extra * Rate",
+        };
+        Assert.Equal(HttpStatusCode.Redirect, (await Post(client, $"/ItemTemplates/CreateItem/{c.Chair}", "/ItemTemplates/CreateItem", calculated)).StatusCode);
+        Assert.Matches(@"^\{[0-9a-f-]{36}\} \* \{[0-9a-f-]{36}\}$", await QueryAsync(db => db.PropertyCalculations
+            .Where(pc => pc.Property!.PropertyName == "Total" && pc.Property.Item!.TemplateId == c.Chair).Select(pc => pc.Expression).FirstAsync()));
+
         form["Quantity"] = "0";
         Assert.Contains("Quantity must be between 1 and 100", await (await Post(client, $"/ItemTemplates/CreateItem/{c.Chair}", "/ItemTemplates/CreateItem", form)).Content.ReadAsStringAsync());
     }
