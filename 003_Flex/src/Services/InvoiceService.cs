@@ -676,6 +676,12 @@ public class InvoiceService : IInvoiceService
 				creditCustomer.ModifiedDate = DateTime.UtcNow;
 				creditCustomer.ModifiedBy = user.Email;
 				creditCustomer.IsPendingSync = true;
+
+				if (creditApplied > 0 && invoice.BalanceDue <= 0.005m)
+				{
+					invoice.Status = InvoiceStatus.Paid;
+					invoice.PaidDate = DateTime.UtcNow;
+				}
 			}
 
 			_context.Invoices.Add(invoice);
