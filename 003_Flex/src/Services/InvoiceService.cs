@@ -1199,6 +1199,7 @@ public class InvoiceService : IInvoiceService
 					.ThenInclude(j => j != null ? j.Customer : null)
 				.Include(i => i.Customer)
 				.Include(i => i.SalesOrder)
+					.ThenInclude(so => so != null ? so.Customer : null)
 				.Include(i => i.ConsolidatedIntoInvoice)
 				.FirstOrDefaultAsync(i => i.Id == invoiceId && i.OrganizationId == orgId);
 			}
@@ -1520,7 +1521,7 @@ public class InvoiceService : IInvoiceService
 				{
 					var customer = invoice.IsStandalone
 						? invoice.Customer
-						: invoice.Job?.Customer;
+						: invoice.Job?.Customer ?? invoice.SalesOrder?.Customer;
 
 					// On this path the credit is applied only when the customer's balance covers
 					// the whole requested amount. A smaller balance skips the credit entirely,
