@@ -991,7 +991,7 @@ public class InvoiceService : IInvoiceService
                     isConsolidatedFullyPaid = true;
                 }
             }
-            else if (invoice.AmountPaid > 0)
+            else if (invoice.AmountPaid > 0 || invoice.StoreCreditApplied > 0)
             {
                 invoice.Status = InvoiceStatus.PartiallyPaid;
             }
