@@ -484,6 +484,14 @@ public class JobEstimateOptionService : IJobEstimateOptionService
             return false;
         }
 
+        // A material line with no ItemTemplateId cannot become a job line, so an option holding
+        // one is rejected before anything on the job changes.
+        if (option.Materials.Any(m => !m.ItemTemplateId.HasValue))
+        {
+            _logger.LogWarning("Option {OptionId} for job {JobId} has material lines without a template and cannot be selected", optionId, jobId);
+            return false;
+        }
+
         // Find the existing job items that have modifier selections within the job's organization
         var mainLineIds = job.Items.Where(i => i.Id > 0).Select(i => i.Id).ToList();
         // With no saved items the lookup query is skipped and every item falls into the
@@ -547,9 +555,8 @@ public class JobEstimateOptionService : IJobEstimateOptionService
                     && material.UnitPrice != templatePrice;
             }
 
-            // A material without an ItemTemplateId is still built but never added, so it drops out
-            // of the job scope. Its cost and price still count in the option totals copied below,
-            // so the job totals can include lines the job no longer lists.
+            // Options with a material lacking an ItemTemplateId were rejected above, so the 0
+            // fallback is never saved.
             var jobItem = new JobItem
             {
                 JobId = jobId,
