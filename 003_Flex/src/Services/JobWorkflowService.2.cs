@@ -743,7 +743,9 @@ namespace Flex.Services
             if (request.JobStatusDefinitionId.HasValue)
             {
                 var statusDef = await _jobStatusService.GetStatusDefinitionAsync(request.JobStatusDefinitionId.Value);
-                if (statusDef?.IsSystemStatus == true && statusDef.SystemStatusType.HasValue)
+                if (statusDef == null || statusDef.OrganizationId != actor.OrganizationId)
+                    return JobWorkflowResult.Fail(0, "Invalid status selected.");
+                if (statusDef.IsSystemStatus && statusDef.SystemStatusType.HasValue)
                     statusValue = statusDef.SystemStatusType.Value;
             }
 
