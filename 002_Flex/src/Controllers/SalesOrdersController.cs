@@ -374,6 +374,7 @@ public partial class SalesOrdersController : Controller
                         // Clearing ActiveTransferId releases the item from this transfer;
                         // IsPendingSync marks it for the sync process along with the transfer and
                         // transfer item.
+                        item.IsInTransit = false;
                         item.ActiveTransferId = null;
                         item.IsPendingSync = true;
 
