@@ -145,6 +145,10 @@ public class SalesOrdersTests(FlexApp app)
         Assert.Equal("Cancelled", await QueryAsync(db => db.SalesOrders.Where(o => o.Id == id).Select(o => o.Status).FirstAsync()));
         Assert.Equal(HttpStatusCode.Redirect, again.StatusCode); // a closed order skips the confirmation page
         Assert.Contains("Order cancelled", await client.GetStringAsync($"/SalesOrders/Details/{id}"));
+
+        // Posting the cancel form of an order already cancelled changes nothing.
+        await FlexApp.PostFormAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/Cancel", new() { ["id"] = id.ToString(), ["reason"] = "Twice" });
+        Assert.Equal(1, await QueryAsync(db => db.SalesOrderUpdates.CountAsync(u => u.SalesOrderId == id && u.NewStatus == "Cancelled")));
     }
 
     [Fact]
@@ -251,6 +255,14 @@ public class SalesOrdersTests(FlexApp app)
         Assert.Equal("INV-" + await QueryAsync(db => db.SalesOrders.Where(o => o.Id == id).Select(o => o.OrderNumber).FirstAsync()), invoice.InvoiceNumber);
         Assert.Equal(2, invoice.LineItems.Count);
         Assert.Equal("Invoiced", await QueryAsync(db => db.SalesOrders.Where(o => o.Id == id).Select(o => o.PaymentStatus).FirstAsync()));
+
+        // A voided invoice leaves the order to be invoiced again in full.
+        await FlexApp.PostFormAsync(client, $"/Invoices/Details/{invoice.Id}", "/Invoices/FinalizeInvoiceModal", new() { ["invoiceId"] = invoice.Id.ToString() });
+        await FlexApp.PostFormAsync(client, $"/Invoices/Details/{invoice.Id}", "/Invoices/VoidInvoiceModal", new() { ["invoiceId"] = invoice.Id.ToString(), ["reason"] = "Wrong" });
+        Assert.Equal(InvoiceStatus.Cancelled, await QueryAsync(db => db.Invoices.Where(i => i.Id == invoice.Id).Select(i => i.Status).FirstAsync()));
+        var again = await client.GetAsync($"/SalesOrders/GenerateInvoice/{id}");
+        Assert.Equal(HttpStatusCode.OK, again.StatusCode);
+        Assert.Contains("name=\"Subtotal\" value=\"15", await again.Content.ReadAsStringAsync());
     }
 
     [Fact]
