@@ -153,6 +153,13 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         var empty = await Post(client, "/Invoices/Create", "/Invoices/Create", fields);
         Assert.Equal(HttpStatusCode.OK, empty.StatusCode);
         Assert.Contains("At least one line item is required.", await empty.Content.ReadAsStringAsync());
+
+        // Store credit that covers the whole total pays the invoice.
+        fields["InvoiceNumber"] += "-3";
+        fields["LineItems[0].Description"] = "Callout"; fields["LineItems[0].Quantity"] = "1"; fields["LineItems[0].UnitPrice"] = "15";
+        fields["ApplyStoreCredit"] = "true"; fields["StoreCreditToApply"] = "15";
+        var credited = await InvoiceAsync(IdFrom(await Post(client, "/Invoices/Create", "/Invoices/Create", fields)));
+        Assert.Equal((15m, InvoiceStatus.Paid), (credited.StoreCreditApplied, credited.Status));
     }
 
     [Fact]
@@ -410,6 +417,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         var range = $"startDate={DateTime.Today.AddMonths(-1):yyyy-MM-dd}&endDate={DateTime.Today.AddDays(1):yyyy-MM-dd}";
 
         Assert.Contains("Customer " + work.Tag, await client.GetStringAsync($"/Reports?{range}"));
+        Assert.Contains("<li>Jobs ", await client.GetStringAsync("/Reports")); // the default range ends today and counts today's jobs
         var customers = await Json(await client.GetAsync($"/Reports/GetProfitByCustomer?{range}&top=100"));
         Assert.Contains(customers.EnumerateArray(), c => c.GetProperty("customerName").GetString() == "Customer " + work.Tag);
         foreach (var report in new[] { "DownloadFinancialSummary", "DownloadJobBreakdown", "DownloadCustomerProfitability", "DownloadExpenseAnalysis", "DownloadSalesOrdersBreakdown" })
