@@ -263,14 +263,18 @@ public class SyncServerTests(SyncRig rig)
         {
             syncId = Guid.NewGuid(), syncVersion = 1, lastModifiedUtc = now, isDeleted = false,
             data = new { name, customerType = 0, priceTier = 0, paymentTerms = 0, isActive = true, customerStatus = 0, createdDate = now }
-        });
-        (await other.PostAsJsonAsync(rig.Url + "/api/sync/push", new { organizationSyncId = rig.Acme.SyncId, entities = new { customers = remote } })).EnsureSuccessStatusCode();
+        }).ToArray();
+        // An invoice of one of them with a full job discount (factor 0).
+        var freeInvoice = new { syncId = Guid.NewGuid(), syncVersion = 1, lastModifiedUtc = now, isDeleted = false,
+            data = new { invoiceNumber = "INV-FREE", customerSyncId = remote.First().syncId, status = 0, jobDiscountPercent = 100m, jobDiscountFactor = 0m, invoiceDate = now, dueDate = now } };
+        (await other.PostAsJsonAsync(rig.Url + "/api/sync/push", new { organizationSyncId = rig.Acme.SyncId, entities = new { customers = remote, invoices = new[] { freeInvoice } } })).EnsureSuccessStatusCode();
 
         var pulled = await SyncNowAsync(client);
         Assert.True(pulled.GetProperty("success").GetBoolean(), pulled.ToString());
         var local = Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Select(c => c.Name).ToList());
         Assert.Contains("Pulled Three", local);
         Assert.Contains("Pulled Four", local);
+        Assert.Equal(0m, Db(rig.Desktop, db => db.Invoices.IgnoreQueryFilters().Single(i => i.InvoiceNumber == "INV-FREE").JobDiscountFactor));
 
         var status = await client.GetFromJsonAsync<JsonElement>("/Account/SyncStatus");
         Assert.True(status.GetProperty("isRegistered").GetBoolean());
