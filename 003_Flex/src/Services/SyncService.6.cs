@@ -459,6 +459,8 @@ namespace Flex.Services
 
                     await PrewarmExistingEntitiesAsync(entityType, entityList, cancellationToken);
 
+                    var appliedFirstPass = new HashSet<SyncEntityData>(ReferenceEqualityComparer.Instance);
+                    var failedFirstPass = new HashSet<SyncEntityData>(ReferenceEqualityComparer.Instance);
                     foreach (var entityData in entityList)
                     {
                         try
@@ -474,6 +476,7 @@ namespace Flex.Services
                             if (await ApplySingleEntityAsync(entityType, entityData, cancellationToken))
                             {
                                 applied++;
+                                appliedFirstPass.Add(entityData);
                             }
                         }
                         catch (Exception ex)
@@ -482,6 +485,7 @@ namespace Flex.Services
                             // A row that fails to apply is counted as a conflict, and the rest of
                             // the type goes on.
                             conflicts++;
+                            failedFirstPass.Add(entityData);
                         }
                     }
 
@@ -540,9 +544,10 @@ namespace Flex.Services
                                     entry.State = EntityState.Detached;
                                 }
 
-                                // Retry successes are not counted again. Only a failure here
-                                // adjusts applied.
-                                applied--;
+                                // Retry successes are not counted again. Only a failure of a row
+                                // counted in the first pass adjusts applied.
+                                if (appliedFirstPass.Contains(entityData))
+                                    applied--;
                                 if (deferredSink != null)
                                 {
                                     // A deferred entity is neither a conflict nor applied. The
@@ -551,7 +556,8 @@ namespace Flex.Services
                                     continue;
                                 }
 
-                                conflicts++;
+                                if (!failedFirstPass.Contains(entityData))
+                                    conflicts++;
                                 _logger.LogWarning(retryEx, "Dropped one {EntityType} entity during pull (no deferred sink): {Message}",
                                     entityType, retryEx.GetBaseException().Message);
                             }
@@ -610,7 +616,7 @@ namespace Flex.Services
                 {
                     // Re-enables FK enforcement before the connection is closed.
                     pragmaCmd.CommandText = "PRAGMA foreign_keys = ON";
-                    await pragmaCmd.ExecuteNonQueryAsync(cancellationToken);
+                    await pragmaCmd.ExecuteNonQueryAsync(CancellationToken.None);
                 }
 
                 await conn.CloseAsync();
