@@ -36,7 +36,9 @@ namespace Flex.Services
             int propertyId, ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default)
         {
             var property = await _context.ItemProperties
-                .Include(p => p.Item)
+                .Include(p => p.Item).ThenInclude(i => i!.Template).ThenInclude(t => t!.Properties)
+                .Include(p => p.Item).ThenInclude(i => i!.ParentItem).ThenInclude(pi => pi!.Template).ThenInclude(t => t!.Properties)
+                .Include(p => p.Item).ThenInclude(i => i!.Categories)
                 .Include(p => p.Calculations)
                 .FirstOrDefaultAsync(p => p.Id == propertyId, ct);
             if (property == null) return DeletePropertyResult.Missing("Property not found.");
