@@ -1496,10 +1496,9 @@ namespace Flex.Services
                     {
                         try
                         {
-                            // The lowest-Priority calculation is used, and disabled ones are
-                            // included in that choice. A property is evaluated only if at least
-                            // one of its calculations is enabled.
-                            var calc = property.Calculations.OrderBy(c => c.Priority).First();
+                            // The enabled calculation with the lowest Priority is used. A property
+                            // is evaluated only if at least one of its calculations is enabled.
+                            var calc = property.Calculations.Where(c => c.IsEnabled).OrderBy(c => c.Priority).First();
                             var result = await _calculationService.EvaluateCalculationAsync(calc);
                             calculatedValues[property.PropertyName] = result.ToString();
                         }
