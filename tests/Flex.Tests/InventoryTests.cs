@@ -148,6 +148,11 @@ public class InventoryTests(FlexApp app)
         Assert.Equal(item, (await ItemAsync(other)).ParentItemId);
         Assert.Contains($"Tools {s.Tag}", await client.GetStringAsync($"/Inventory/GetRefreshedEditView/{item}"));
         Assert.Contains("property-row", await client.GetStringAsync($"/Inventory/GetNewPropertyRow?itemId={item}&index=1"));
+
+        // A property the item has from its catalog item is not deleted on the item.
+        var color = (await ItemAsync(item)).Properties.Single(p => p.PropertyName == "Color").Id;
+        Assert.NotEqual(HttpStatusCode.OK, (await Send(client, page, $"/Inventory/DeleteProperty?propertyId={color}", null, "DELETE")).StatusCode);
+        Assert.True(await QueryAsync(db => db.ItemProperties.AnyAsync(p => p.Id == color)));
     }
 
     // ── create, copy and quick move (job 83) ────────────────────────────
@@ -213,6 +218,23 @@ public class InventoryTests(FlexApp app)
         await Post(client, "/Inventory/DeletedItems", "/Inventory/BulkPermanentDelete", new() { ["selectedItems"] = "" });
         Assert.Contains("No items were selected", await client.GetStringAsync("/Inventory/DeletedItems"));
         Assert.Equal(HttpStatusCode.NotFound, (await Post(client, "/Inventory", "/Inventory/Delete/999999", new())).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_restored_item_keeps_its_live_parent_and_gets_back_the_children_its_delete_let_go()
+    {
+        var client = await app.SignInAsync();
+        var s = await SeedAsync(client);
+        var (top, middle, low) = (s.Items[0], s.Items[1], s.Items[2]);
+        await Send(client, "/Inventory", "/Inventory/ChangeItemParent", new { ItemId = middle, NewParentItemId = top }, "PUT");
+        await Send(client, "/Inventory", "/Inventory/ChangeItemParent", new { ItemId = low, NewParentItemId = middle }, "PUT");
+
+        await Post(client, $"/Inventory/Delete/{middle}", $"/Inventory/Delete/{middle}", new() { ["deleteChildren"] = "false" });
+        Assert.Null((await ItemAsync(low)).ParentItemId);
+        await Post(client, "/Inventory/DeletedItems", "/Inventory/Restore", new() { ["id"] = middle.ToString() });
+
+        Assert.Equal(top, (await ItemAsync(middle)).ParentItemId);
+        Assert.Equal(middle, (await ItemAsync(low)).ParentItemId);
     }
 
     [Fact]
