@@ -244,6 +244,11 @@ public class CategoriesTests(FlexApp app)
         Assert.Equal(1, await client.GetFromJsonAsync<int>($"/api/GlobalVariables/{variable}/usage"));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"/api/GlobalVariables/{variable}")).StatusCode);
 
+        // A second global whose name begins with the first one's name: each is replaced whole (22 + 10).
+        Assert.Equal(HttpStatusCode.Created, (await client.PostAsJsonAsync("/api/GlobalVariables", new { name = name + "Max", value = 10m })).StatusCode);
+        Assert.True(Ok(await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{length} * {width} * ${name} + {weight} + ${name}Max" })));
+        Assert.Equal(32m, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Id == s.Area).Select(p => p.PropertyValue).FirstAsync())));
+
         // Mistakes the save checks for: unbalanced parentheses, a reference of another calculation, an unknown id.
         Assert.Contains("parenthesis", (await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"({length} * 2" })).GetProperty("error").GetString());
         Assert.False(Ok(await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{{{Guid.NewGuid()}}} * 2" })));
