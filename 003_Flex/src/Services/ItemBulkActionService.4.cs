@@ -33,9 +33,12 @@ namespace Flex.Services
             List<int> orphanedChildren = await _context.ItemChangeLogs
                 .Where(log => log.ChangeType == (int)ChangeType.ParentChanged && 
                               log.OldValues != null &&
-                              (log.OldValues.StartsWith($"OrphanedByParentDelete:{parentId}") || 
-                               log.OldValues.Contains($"DeletedWithParent:{parentId}") ||
-                               log.OldValues.Contains($"PreviouslyChildOf:{parentId}")) &&
+                              (log.OldValues == $"OrphanedByParentDelete:{parentId}" ||
+                               log.OldValues.StartsWith($"OrphanedByParentDelete:{parentId}|") ||
+                               log.OldValues.Contains($"DeletedWithParent:{parentId}|") ||
+                               log.OldValues.EndsWith($"DeletedWithParent:{parentId}") ||
+                               log.OldValues.Contains($"PreviouslyChildOf:{parentId}|") ||
+                               log.OldValues.EndsWith($"PreviouslyChildOf:{parentId}")) &&
                               log.NewParentId == null)
                 .Select(log => log.ItemId)
                 .Distinct()
@@ -84,9 +87,12 @@ namespace Flex.Services
                 List<int> relatedIdsFromLogs = await _context.ItemChangeLogs
                     .Where(log => log.ChangeType == (int)ChangeType.ParentChanged && 
                                  log.OldValues != null &&
-                                 (log.OldValues.StartsWith($"OrphanedByParentDelete:{currentId}") || 
-                                  log.OldValues.Contains($"DeletedWithParent:{currentId}") ||
-                                  log.OldValues.Contains($"PreviouslyChildOf:{currentId}")) &&
+                                 (log.OldValues == $"OrphanedByParentDelete:{currentId}" ||
+                                  log.OldValues.StartsWith($"OrphanedByParentDelete:{currentId}|") ||
+                                  log.OldValues.Contains($"DeletedWithParent:{currentId}|") ||
+                                  log.OldValues.EndsWith($"DeletedWithParent:{currentId}") ||
+                                  log.OldValues.Contains($"PreviouslyChildOf:{currentId}|") ||
+                                  log.OldValues.EndsWith($"PreviouslyChildOf:{currentId}")) &&
                                  log.NewParentId == null)
                     .Select(log => log.ItemId)
                     .Distinct()
@@ -218,9 +224,9 @@ namespace Flex.Services
                     .FirstOrDefaultAsync();
                 
                 // Indirect descendants take their parent from the OldParentId column, not from the
-                // OldValues text. With no log entry or no OldParentId, the current parent link is
-                // left alone.
-                if (latestLog != null && latestLog.OldParentId.HasValue)
+                // OldValues text. With no log entry, no OldParentId or a parent still attached, the
+                // current parent link is left alone.
+                if (latestLog != null && latestLog.OldParentId.HasValue && descendant.ParentItemId == null)
                 {
                     // Get the actual original parentId from the log entry
                     int originalParentId = latestLog.OldParentId.Value;
