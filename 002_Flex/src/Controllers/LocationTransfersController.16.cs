@@ -73,9 +73,10 @@ public partial class LocationTransfersController : Controller
         {
             customDestinations = vm.Items
                 .Where(vi => vi.ItemId > 0)
+                .GroupBy(vi => vi.ItemId)
                 .ToDictionary(
-                    vi => vi.ItemId,
-                    vi => (vi.DestinationLocationId, vi.DestinationWaypointId)
+                    g => g.Key,
+                    g => (g.First().DestinationLocationId, g.First().DestinationWaypointId)
                 );
         }
         else
