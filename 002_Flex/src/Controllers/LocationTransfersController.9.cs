@@ -32,9 +32,7 @@ namespace Flex.Controllers
             _logger.LogInformation($"=== MARK STOP ARRIVED V2 === TransferId: {transferId}, WaypointId: {waypointId}");
             var user = await _userManager.GetUserAsync(User);
             // The lookup is scoped to the caller's organization, so a transfer id from another
-            // organization gets NotFound instead of being updated. TransportVehicle is not in the
-            // Include list, so the vehicle updates below only run if that navigation is already
-            // loaded in the context.
+            // organization gets NotFound instead of being updated.
             var transfer = await _context.LocationTransferLogs
                 .Include(t => t.Waypoints)
                     .ThenInclude(w => w.Location)
@@ -42,6 +40,7 @@ namespace Flex.Controllers
                     .ThenInclude(ti => ti.Item)
                         .ThenInclude(i => i.Bundle)
                 .Include(t => t.DestinationLocation)
+                .Include(t => t.TransportVehicle)
                 .FirstOrDefaultAsync(t => t.Id == transferId && t.OrganizationId == user!.OrganizationId);
 
             if (transfer == null)
