@@ -201,6 +201,7 @@ public sealed partial class StockTransferService : IStockTransferService
 			.ThenInclude(w => w.Location)
 			.Include(t => t.TransferItems)
 			.ThenInclude(ti => ti.Item)
+			.Include(t => t.TransportVehicle)
 			.FirstOrDefaultAsync(t => t.Id == transferId && t.OrganizationId == organizationId);
 
 		if (transfer == null)

@@ -29,6 +29,7 @@ public sealed partial class StockTransferService : IStockTransferService
             .Include(t => t.Waypoints).ThenInclude(w => w.Location)
             .Include(t => t.TransferItems).ThenInclude(ti => ti.Item).ThenInclude(i => i.Bundle)
             .Include(t => t.DestinationLocation)
+            .Include(t => t.TransportVehicle)
             .FirstOrDefaultAsync(t => t.Id == transferId && t.OrganizationId == organizationId);
 
         if (transfer == null)
@@ -366,7 +367,7 @@ public sealed partial class StockTransferService : IStockTransferService
                             jobItem.UsedDate = null;
                             _context.Entry(jobItem).State = EntityState.Modified;
 
-                            decimal returnedCost = jobItem.UnitPrice * jobItem.Quantity;
+                            decimal returnedCost = jobItem.UnitCost * jobItem.DeliveredQuantity;
                             // The cost is only reduced while the job still has positive material
                             // cost. Returns never add to totalMaterialCost.
                             if (returnedCost > 0 && relatedJob.ActualMaterialCost > 0)
