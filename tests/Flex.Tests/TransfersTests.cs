@@ -372,6 +372,24 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_kit_opened_on_the_transfer_form_preselects_one_unit_a_row()
+    {
+        var s = await SeedAsync(drills: 3, ladders: 0);
+        var kit = await QueryAsync(async db =>
+        {
+            var k = new Kit { Name = "Kit " + s.Tag, OrganizationId = s.Org };
+            k.Items!.Add(new KitItem { Name = $"Drill {s.Tag}", Quantity = 2, ItemTemplateId = s.Drill });
+            db.Add(k);
+            await db.SaveChangesAsync();
+            return k.Id;
+        });
+        var page = await (await app.SignInAsync()).GetStringAsync($"/LocationTransfers/MultiItemTransfer?sourceLocationId={s.From}&kitId={kit}");
+        var rows = Regex.Matches(page, "name=\"SelectedItemIds\" value=\"(\\d+)\" checked").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(2, rows.Count); // two units for a kit line of 2, each of quantity 1
+        Assert.All(rows, id => Assert.Contains($"name=\"RawQuantities[{id}]\" value=\"1\"", page));
+    }
+
+    [Fact]
     public async Task The_location_api_lists_and_reads_locations()
     {
         var s = await SeedAsync(drills: 0, ladders: 0);
