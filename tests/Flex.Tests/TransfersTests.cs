@@ -390,6 +390,35 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task Template_units_added_to_an_order_transfer_are_ordered_on_a_new_line()
+    {
+        var s = await SeedAsync(drills: 2, ladders: 0);
+        var (order, transfer) = await QueryAsync(async db =>
+        {
+            var customer = new Customer { Name = "Customer " + s.Tag, OrganizationId = s.Org };
+            db.Add(customer);
+            await db.SaveChangesAsync();
+            var so = new SalesOrder { OrderNumber = "SO-" + s.Tag, CustomerId = customer.Id, OrganizationId = s.Org, OrderDate = DateTime.UtcNow };
+            so.SourceLocations.Add(new SalesOrderSourceLocation { LocationId = s.From, Priority = 1 });
+            db.Add(so);
+            await db.SaveChangesAsync();
+            var t = new LocationTransferLog
+            {
+                SourceLocationId = s.From, DestinationLocationId = s.To, OrganizationId = s.Org, Status = TransferStatus.Pending, TransferDate = DateTime.UtcNow,
+                SalesOrderId = so.Id, IsSalesOrderTransfer = true, InitiatedById = (await db.Users.FirstAsync(u => u.Email == FlexApp.AdminEmail)).Id,
+            };
+            db.Add(t);
+            await db.SaveChangesAsync();
+            return (so.Id, t.Id);
+        });
+        var client = await app.SignInAsync();
+        var added = await Json(await client.PostAsJsonAsync("/LocationTransfers/AddTemplateItemsToTransfer",
+            new { TransferId = transfer, SalesOrderId = order, TemplateItems = new[] { new { TemplateId = s.Drill, Quantity = 2 } } }));
+        Assert.Equal(2, added.GetProperty("itemsAdded").GetInt32());
+        Assert.Equal(2m, await QueryAsync(db => db.SalesOrderItems.Where(i => i.SalesOrderId == order && i.ItemTemplateId == s.Drill).Select(i => i.QuantityOrdered).SingleAsync()));
+    }
+
+    [Fact]
     public async Task The_location_api_lists_and_reads_locations()
     {
         var s = await SeedAsync(drills: 0, ladders: 0);
