@@ -84,6 +84,8 @@ public class CategoriesTests(FlexApp app)
         var edited = await QueryAsync(db => db.ItemCategories.AsNoTracking().FirstAsync(c => c.Id == saws));
         Assert.Equal(("Hand saws " + s.Tag, "Cutting"), (edited.Name, edited.Description));
         Assert.NotEqual(Guid.Empty, edited.SyncId);
+        Assert.True(edited.SyncVersion > 1);
+        Assert.Equal(await QueryAsync(db => db.ItemCategories.Where(c => c.Id == tools).Select(c => (Guid?)c.SyncId).FirstAsync()), edited.ParentCategorySyncId);
 
         // A category cannot move under its own descendant, on the form or through the script's endpoints.
         var loop = new Dictionary<string, string> { ["Id"] = tools.ToString(), ["Name"] = "Tools " + s.Tag, ["ParentCategoryId"] = saws.ToString(), ["RowVersion"] = "" };
@@ -128,6 +130,12 @@ public class CategoriesTests(FlexApp app)
 
         Assert.True(Ok(await SendJson(client, "/ItemCategories", "/ItemCategories/UpdateGlobalCategories", new { changes = new[] { new { categoryId = saws, templateBuilderId = builder, add = false } } })));
         Assert.Equal(new[] { tools }, await QueryAsync(db => db.Set<TemplateBuilderGlobalCategory>().Where(g => g.TemplateBuilderId == builder).Select(g => g.CategoryId).ToListAsync()));
+
+        // Two siblings added in one request link their shared parent once.
+        var fasteners = await CreateAsync(client, "Fasteners " + s.Tag);
+        var (nuts, bolts) = (await CreateAsync(client, "Nuts " + s.Tag, fasteners), await CreateAsync(client, "Bolts " + s.Tag, fasteners));
+        Assert.True(Ok(await SendJson(client, "/ItemCategories", "/ItemCategories/UpdateGlobalCategories", new { changes = new[] { new { categoryId = nuts, templateBuilderId = builder, add = true }, new { categoryId = bolts, templateBuilderId = builder, add = true } } })));
+        Assert.Equal(1, await QueryAsync(db => db.Set<TemplateBuilderGlobalCategory>().CountAsync(g => g.TemplateBuilderId == builder && g.CategoryId == fasteners)));
     }
 
     // ── 106: category properties and data-type repair ──
@@ -235,6 +243,11 @@ public class CategoriesTests(FlexApp app)
         var variable = (await client.GetFromJsonAsync<JsonElement>("/api/GlobalVariables")).EnumerateArray().First(v => v.GetProperty("name").GetString() == name).GetProperty("id").GetInt32();
         Assert.Equal(1, await client.GetFromJsonAsync<int>($"/api/GlobalVariables/{variable}/usage"));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync($"/api/GlobalVariables/{variable}")).StatusCode);
+
+        // A second global whose name begins with the first one's name: each is replaced whole (22 + 10).
+        Assert.Equal(HttpStatusCode.Created, (await client.PostAsJsonAsync("/api/GlobalVariables", new { name = name + "Max", value = 10m })).StatusCode);
+        Assert.True(Ok(await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{length} * {width} * ${name} + {weight} + ${name}Max" })));
+        Assert.Equal(32m, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Id == s.Area).Select(p => p.PropertyValue).FirstAsync())));
 
         // Mistakes the save checks for: unbalanced parentheses, a reference of another calculation, an unknown id.
         Assert.Contains("parenthesis", (await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"({length} * 2" })).GetProperty("error").GetString());

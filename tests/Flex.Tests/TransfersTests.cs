@@ -372,6 +372,53 @@ public class TransfersTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_kit_opened_on_the_transfer_form_preselects_one_unit_a_row()
+    {
+        var s = await SeedAsync(drills: 3, ladders: 0);
+        var kit = await QueryAsync(async db =>
+        {
+            var k = new Kit { Name = "Kit " + s.Tag, OrganizationId = s.Org };
+            k.Items!.Add(new KitItem { Name = $"Drill {s.Tag}", Quantity = 2, ItemTemplateId = s.Drill });
+            db.Add(k);
+            await db.SaveChangesAsync();
+            return k.Id;
+        });
+        var page = await (await app.SignInAsync()).GetStringAsync($"/LocationTransfers/MultiItemTransfer?sourceLocationId={s.From}&kitId={kit}");
+        var rows = Regex.Matches(page, "name=\"SelectedItemIds\" value=\"(\\d+)\" checked").Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(2, rows.Count); // two units for a kit line of 2, each of quantity 1
+        Assert.All(rows, id => Assert.Contains($"name=\"RawQuantities[{id}]\" value=\"1\"", page));
+    }
+
+    [Fact]
+    public async Task Template_units_added_to_an_order_transfer_are_ordered_on_a_new_line()
+    {
+        var s = await SeedAsync(drills: 2, ladders: 0);
+        var (order, transfer) = await QueryAsync(async db =>
+        {
+            var customer = new Customer { Name = "Customer " + s.Tag, OrganizationId = s.Org };
+            db.Add(customer);
+            await db.SaveChangesAsync();
+            var so = new SalesOrder { OrderNumber = "SO-" + s.Tag, CustomerId = customer.Id, OrganizationId = s.Org, OrderDate = DateTime.UtcNow };
+            so.SourceLocations.Add(new SalesOrderSourceLocation { LocationId = s.From, Priority = 1 });
+            db.Add(so);
+            await db.SaveChangesAsync();
+            var t = new LocationTransferLog
+            {
+                SourceLocationId = s.From, DestinationLocationId = s.To, OrganizationId = s.Org, Status = TransferStatus.Pending, TransferDate = DateTime.UtcNow,
+                SalesOrderId = so.Id, IsSalesOrderTransfer = true, InitiatedById = (await db.Users.FirstAsync(u => u.Email == FlexApp.AdminEmail)).Id,
+            };
+            db.Add(t);
+            await db.SaveChangesAsync();
+            return (so.Id, t.Id);
+        });
+        var client = await app.SignInAsync();
+        var added = await Json(await client.PostAsJsonAsync("/LocationTransfers/AddTemplateItemsToTransfer",
+            new { TransferId = transfer, SalesOrderId = order, TemplateItems = new[] { new { TemplateId = s.Drill, Quantity = 2 } } }));
+        Assert.Equal(2, added.GetProperty("itemsAdded").GetInt32());
+        Assert.Equal(2m, await QueryAsync(db => db.SalesOrderItems.Where(i => i.SalesOrderId == order && i.ItemTemplateId == s.Drill).Select(i => i.QuantityOrdered).SingleAsync()));
+    }
+
+    [Fact]
     public async Task The_location_api_lists_and_reads_locations()
     {
         var s = await SeedAsync(drills: 0, ladders: 0);

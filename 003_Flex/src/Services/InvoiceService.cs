@@ -676,6 +676,12 @@ public class InvoiceService : IInvoiceService
 				creditCustomer.ModifiedDate = DateTime.UtcNow;
 				creditCustomer.ModifiedBy = user.Email;
 				creditCustomer.IsPendingSync = true;
+
+				if (creditApplied > 0 && invoice.BalanceDue <= 0.005m)
+				{
+					invoice.Status = InvoiceStatus.Paid;
+					invoice.PaidDate = DateTime.UtcNow;
+				}
 			}
 
 			_context.Invoices.Add(invoice);
@@ -1193,6 +1199,7 @@ public class InvoiceService : IInvoiceService
 					.ThenInclude(j => j != null ? j.Customer : null)
 				.Include(i => i.Customer)
 				.Include(i => i.SalesOrder)
+					.ThenInclude(so => so != null ? so.Customer : null)
 				.Include(i => i.ConsolidatedIntoInvoice)
 				.FirstOrDefaultAsync(i => i.Id == invoiceId && i.OrganizationId == orgId);
 			}
@@ -1514,7 +1521,7 @@ public class InvoiceService : IInvoiceService
 				{
 					var customer = invoice.IsStandalone
 						? invoice.Customer
-						: invoice.Job?.Customer;
+						: invoice.Job?.Customer ?? invoice.SalesOrder?.Customer;
 
 					// On this path the credit is applied only when the customer's balance covers
 					// the whole requested amount. A smaller balance skips the credit entirely,
@@ -1562,7 +1569,7 @@ public class InvoiceService : IInvoiceService
 					// sources in the cascade.
 					isConsolidatedFullyPaid = invoice.IsConsolidatedInvoice;
 				}
-				else if (invoice.AmountPaid > 0)
+				else if (invoice.AmountPaid > 0 || invoice.StoreCreditApplied > 0)
 				{
 					invoice.Status = InvoiceStatus.PartiallyPaid;
 				}
