@@ -23,7 +23,8 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
             // another location for the same customer address.
             var existingLocation = await _context.Locations
                 .FirstOrDefaultAsync(l => l.Name == string.Format("Customer: {0} - {1}", salesOrder.Customer.Name, salesOrder.DeliveryAddress.Name) &&
-                                          l.OrganizationId == salesOrder.OrganizationId);
+                                          l.OrganizationId == salesOrder.OrganizationId &&
+                                          (int)l.Status == (int)LocationStatus.Active);
 
             if (existingLocation != null)
             {
