@@ -117,14 +117,13 @@ namespace Flex.Services
                                     item.IsInTransit = false;
                                     item.IsPendingSync = true;
                                     _context.Items.Update(item);
-                                }
 
-                                // Bundles are collected from every loaded item, including ones
-                                // this transfer no longer holds, and are released without checking
-                                // which transfer holds them.
-                                if (item.BundleId.HasValue)
-                                {
-                                    bundleIds.Add(item.BundleId.Value);
+                                    // Bundles are collected only from items this transfer still
+                                    // holds, so a bundle now held by another transfer keeps its lock.
+                                    if (item.BundleId.HasValue)
+                                    {
+                                        bundleIds.Add(item.BundleId.Value);
+                                    }
                                 }
                             }
 
@@ -136,6 +135,7 @@ namespace Flex.Services
 
                                 foreach (var bundle in bundlesToUnlock)
                                 {
+                                    if (bundle.ActiveTransferId.HasValue && bundle.ActiveTransferId != st.Transfer.Id) continue;
                                     bundle.IsInTransit = false;
                                     bundle.ActiveTransferId = null;
                                     bundle.IsPendingSync = true;
