@@ -174,20 +174,24 @@ namespace Flex.Services
 
                 _context.Payments.Add(payment);
                 // By this point the provider has already taken the money. A save failure is caught
-                // here so the caller gets a specific error instead of the generic one, but the
-                // charge stays in place on the provider's side.
+                // here and reported as a completed charge with the provider's payment id, so the
+                // caller does not charge again; the missing local record is logged for reconciliation.
+                // The unsaved row is let go and no Payment is returned, so the caller's own save does
+                // not try the row again and no payment id is taken for it.
                 try
                 {
                     await _context.SaveChangesAsync();
                 }
                 catch (Exception dbEx)
                 {
-                    _logger.LogError(dbEx, "Failed to save payment to database. Customer ID: {CustomerId}, Organization ID: {OrganizationId}",
-                        request.CustomerId, request.OrganizationId);
+                    _logger.LogCritical(dbEx, "Failed to save payment to database after charge. Square Payment ID: {SquarePaymentId}, Amount: {Amount} {Currency}, Customer ID: {CustomerId}, Organization ID: {OrganizationId}",
+                        squareResponse.Payment.Id, request.Amount, request.Currency, request.CustomerId, request.OrganizationId);
+                    _context.Entry(payment).State = EntityState.Detached;
                     return new PaymentResult
                     {
-                        Success = false,
-                        ErrorMessage = $"Payment processing error: {dbEx.InnerException?.Message ?? dbEx.Message}"
+                        Success = true,
+                        SquarePaymentId = squareResponse.Payment.Id,
+                        ErrorMessage = $"Payment was charged but could not be recorded: {dbEx.InnerException?.Message ?? dbEx.Message}"
                     };
                 }
 
@@ -496,15 +500,21 @@ namespace Flex.Services
         }
 
         /// <summary>
-        /// Only completed, non-refund rows are counted. A payment marked Refunded or
-        /// PartiallyRefunded drops out of the total completely, even when only part of it was
-        /// refunded. When nothing matches, the sum is 0.
+        /// Completed and partially refunded non-refund rows are counted, less the refunds made
+        /// against the partially refunded ones. A payment marked Refunded drops out of the total.
+        /// When nothing matches, the sum is 0.
         /// </summary>
         public async Task<decimal> GetTotalPaidForInvoiceAsync(int invoiceId)
         {
-            return await _context.Payments
-                .Where(p => p.InvoiceId == invoiceId && !p.IsRefund && p.Status == TransactionStatus.Completed)
+            var paid = await _context.Payments
+                .Where(p => p.InvoiceId == invoiceId && !p.IsRefund &&
+                    (p.Status == TransactionStatus.Completed || p.Status == TransactionStatus.PartiallyRefunded))
                 .SumAsync(p => p.Amount);
+            var refunded = await _context.Payments
+                .Where(r => r.IsRefund && _context.Payments.Any(p => p.Id == r.RefundedPaymentId &&
+                    p.InvoiceId == invoiceId && !p.IsRefund && p.Status == TransactionStatus.PartiallyRefunded))
+                .SumAsync(r => r.Amount);
+            return paid - refunded;
         }
 
         public async Task<decimal> GetTotalPaidForJobAsync(int jobId)
