@@ -265,7 +265,9 @@ namespace Flex.Services
             foreach (var alert in uniqueItems)
             {
                 var threshold = await _context.ItemStockThresholds
+                    .OrderBy(t => t.Id)
                     .FirstOrDefaultAsync(t => t.ItemTemplateId == alert.ItemTemplateId && 
+                                            t.LocationId == alert.LocationId &&
                                             t.OrganizationId == organizationId && 
                                             t.IsActive);
                 
