@@ -162,6 +162,7 @@ public sealed class StockTransferService : IStockTransferService
             ? await _bulkCounter.LoadCounterForLotAsync(source.Id, LotExpiryCountStage.Before, ct)
             : null;
 
+        int? committedTransferId = null;
         var tx = await _context.Database.BeginTransactionAsync(ct);
         try
         {
@@ -266,6 +267,7 @@ public sealed class StockTransferService : IStockTransferService
             // is no longer covered by the transaction.
             await _context.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
+            committedTransferId = transfer.Id;
 
             await _movements.RecordTransferAsync(
                 transfer, storeId, toBack, fromBack,
@@ -334,6 +336,11 @@ public sealed class StockTransferService : IStockTransferService
         }
         catch (Exception ex)
         {
+            if (committedTransferId != null)
+            {
+                Log.Error(ex, "Stock transfer #{TransferId} was saved but follow-up steps failed", committedTransferId);
+                return StockTransferActionResult.SavedOk(committedTransferId.Value);
+            }
             await tx.RollbackAsync(ct);
             Log.Error(ex, "Error recording stock transfer");
             // The exception message is passed through to the caller's failure text.
