@@ -50,7 +50,7 @@ namespace Flex.Services
 
                     if (nextWaypoint != null)
                     {
-                        transfer.Status = TransferStatus.InTransit;
+                        transfer.Status = TransferStatus.InTransitToWaypoint;
                         transfer.CurrentWaypointId = nextWaypoint.Id;
                     }
                     else
