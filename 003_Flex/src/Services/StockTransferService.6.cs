@@ -159,6 +159,7 @@ namespace Flex.Services
         // ── Build TransferWaypoint rows for ProcessOnCreation transfers ──────
         // These represent the pre-planned journey stops the user configured in
         // the UI.  They are only applied when ProcessOnCreation == true.
+        int? firstWaypointId = null;
         if (vm.ProcessOnCreation && vm.SelectedWaypointLocations.Any(w => w.LocationId > 0))
         {
           var waypointRows = vm.SelectedWaypointLocations
@@ -177,6 +178,7 @@ namespace Flex.Services
 
           await _context.Set<TransferWaypoint>().AddRangeAsync(waypointRows);
           await _context.SaveChangesAsync();
+          firstWaypointId = waypointRows.FirstOrDefault()?.Id;
         }
 
         foreach (var item in vm.Items.Where(i => i.ItemId > 0))
@@ -188,8 +190,8 @@ namespace Flex.Services
             AssetReference = item.AssetReference?.Trim(),
             Quantity = item.Quantity,
             // If multi-waypoint, the item's stop is the first waypoint stop.
-            DestinationWaypointId = vm.SelectedWaypointLocations.Count > 0
-                ? vm.SelectedWaypointLocations.OrderBy(w => w.WaypointOrder).FirstOrDefault()?.WaypointOrder
+            DestinationWaypointId = firstWaypointId.HasValue
+                ? firstWaypointId
                 : item.DestinationWaypointId,
             Status = ProcessingStatusValues.Pending,
             JobItemId = item.JobItemId,
@@ -211,18 +213,13 @@ namespace Flex.Services
 
           var createJobId = int.Parse(vm.CreateJobId.Trim());
           var jobItemGroup = jobGroups.FirstOrDefault(g => g.Key == createJobId);
-          if (jobItemGroup == null)
-            return (false, false);
+          var job = jobItemGroup == null ? null : await _context.Jobs.FindAsync(jobItemGroup.Key);
 
-          var job = await _context.Jobs.FindAsync(jobItemGroup.Key);
-          if (job == null)
-            return (false, false);
-
-          var existingTransferJob = await _context.TransferJobs
+          var existingTransferJob = job == null ? null : await _context.TransferJobs
               .Where(tj => tj.LocationTransferLogId == transfer.Id && tj.JobId == job.Id)
               .FirstOrDefaultAsync();
 
-          if (existingTransferJob == null && vm.CreateCollectJob)
+          if (jobItemGroup != null && job != null && existingTransferJob == null && vm.CreateCollectJob)
           {
             int? collectJobTypeId = job.JobTypeId;
 
@@ -352,7 +349,7 @@ namespace Flex.Services
         if (!string.IsNullOrWhiteSpace(linkedTemplateIdList))
         {
           var linkedTemplateIds = await _context.LocationTransferItems
-              .Where(ti => ti.LocationTransferLogId == transfer.Id && ti.Item.ItemTemplateId != null)
+              .Where(ti => ti.LocationTransferLogId == transfer.Id && ti.ItemTemplateId != null)
               .Select(ti => ti.ItemTemplateId!.Value)
               .Distinct()
               .ToListAsync();
@@ -420,7 +417,7 @@ namespace Flex.Services
           await CompleteTransferAsync(transfer, user);
         else
         {
-          transfer.Status = requiresApproval ? StockTransferStatus.Approved : StockTransferStatus.Completed;
+          transfer.Status = requiresApproval ? StockTransferStatus.Raised : StockTransferStatus.Completed;
           await _context.SaveChangesAsync();
           return (requiresApproval, true);
         }
