@@ -70,7 +70,8 @@ namespace Flex.Services
                     .ToList();
                 var quantities = vm.Items
                     .Where(i => i.ItemId > 0)
-                    .ToDictionary(i => i.ItemId, i => i.Quantity);
+                    .GroupBy(i => i.ItemId)
+                    .ToDictionary(g => g.Key, g => g.Sum(i => i.Quantity));
 
                 if ((vm.IncludeParent || vm.IncludeChildren) && itemIds.Any())
                 {
