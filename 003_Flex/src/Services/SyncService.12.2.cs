@@ -165,6 +165,15 @@ public partial class SyncService : ISyncService
         await AddEntities(package, "SyncDeletionLog", _db.SyncDeletionLogs.Where(e => e.OrganizationId == organizationId), e => SerializeEntity(e), organizationId, batch);
         }
 
+        // Types are kept in the order they were added, so parents fill the limit before children.
+        var remaining = maxEntities;
+        foreach (var list in package.Values)
+        {
+            if (maxEntities <= 0 || list == null) continue;
+            if (list.Count > remaining) list.RemoveRange(remaining, list.Count - remaining);
+            remaining -= list.Count;
+        }
+
         // The null-conditional and the ?? 0 let a null list count as zero instead of throwing. For
         // example, lists of 3, 0 and 5 entries sum to 8.
         var totalEntities = package.Values.Sum(v => v?.Count ?? 0);
