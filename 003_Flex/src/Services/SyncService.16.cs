@@ -263,12 +263,12 @@ public partial class SyncService : ISyncService
                     pushResponse.Accepted, pushResponse.SuccessfulSyncIds?.Count ?? 0, pushResponse.SuccessfulSyncIds == null);
 
                 // When the server lists accepted SyncIds, only those rows are marked synced.
-                // Otherwise the whole batch is marked synced.
+                // A server that sends no list marks the whole batch synced; an empty list marks none.
                 if (pushResponse.SuccessfulSyncIds?.Any() == true)
                 {
                     await MarkEntitiesAsSyncedByIdsAsync(pushResponse.SuccessfulSyncIds, pendingEntities, cancellationToken);
                 }
-                else
+                else if (pushResponse.SuccessfulSyncIds == null)
                 {
                     await MarkEntitiesAsSyncedAsync(pendingEntities, cancellationToken);
                 }
