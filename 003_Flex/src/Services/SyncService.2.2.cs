@@ -426,6 +426,7 @@ public partial class SyncService : ISyncService
 
             // Batch is reset so the pull phase shows its own batch numbers.
             if (_syncProgress.TryGetValue(organizationId, out var pullProg)) { pullProg.Phase = "pull"; pullProg.Batch = 0; }
+            var pullStartedUtc = DateTime.UtcNow;
             var pullResult = await PullChangesAsync(organizationId, userId, yieldOrgLockBetweenBatches: true, cancellationToken);
             result.EntitiesPulled = pullResult.EntitiesPulled;
             result.EntitiesSkipped += pullResult.EntitiesSkipped;
@@ -438,9 +439,9 @@ public partial class SyncService : ISyncService
 
             if (result.Success)
             {
-                // The watermark is advanced only after a successful pull. It uses the time at
-                // completion, not the time the pull started.
-                _syncTracker.SetLastSyncTime(organizationId, DateTime.UtcNow);
+                // The watermark is advanced only after a successful pull. It uses the time the
+                // pull started, not the time at completion.
+                _syncTracker.SetLastSyncTime(organizationId, pullStartedUtc);
                 SyncEndpoint.RecordSuccessfulSync();
             }
             else
