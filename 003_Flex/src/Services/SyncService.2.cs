@@ -496,6 +496,7 @@ namespace Flex.Services
                     progressEntry.Batch = 0;
                 }
 
+                var pullStartedUtc = DateTime.UtcNow;
                 var pullResult = await PullChangesAsync(organizationId, userId, yieldOrgLockBetweenBatches: true, cancellationToken: cancellationToken);
                 result.EntitiesPulled = pullResult.EntitiesPulled;
                 result.EntitiesSkipped += pullResult.EntitiesSkipped;
@@ -510,7 +511,7 @@ namespace Flex.Services
                 {
                     // The watermark moves only on success, so a failed pull repeats from the old
                     // watermark next time.
-                    _syncTracker.SetLastSyncTime(organizationId, DateTime.UtcNow);
+                    _syncTracker.SetLastSyncTime(organizationId, pullStartedUtc);
                     SyncEndpoint.RecordSuccessfulSync();
                 }
                 else
