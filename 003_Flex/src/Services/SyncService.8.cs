@@ -200,8 +200,8 @@ public partial class SyncService : ISyncService
             {
                 // Matching here is exact and ordinal on both table name and sync-id text, unlike
                 // the case-insensitive table keys in wanted. Guid.ToString() gives lowercase
-                // hyphenated text, so a stored TargetSyncId in any other form never matches and is
-                // not purged.
+                // hyphenated text, so a stored TargetSyncId is parsed and put in that same form
+                // before matching.
                 var notFoundEntries = new HashSet<(string Table, string SyncId)>(
                     fetchResponse.NotFound.SelectMany(kv => kv.Value.Select(g => (kv.Key, g.ToString()))));
 
@@ -217,7 +217,8 @@ public partial class SyncService : ISyncService
                     if (p.Id == 0) continue;
                     // Array-FK entries are kept even when some of their ids are in NotFound.
                     if (_arrayFkByFkCol.ContainsKey((p.TableName, p.FkColumn))) continue;
-                    if (notFoundEntries.Contains((p.TargetTable, p.TargetSyncId)))
+                    if (Guid.TryParse(p.TargetSyncId, out var nfId)
+                        && notFoundEntries.Contains((p.TargetTable, nfId.ToString())))
                     {
                         _context.PendingFkResolutions.Remove(p);
                         removed++;
