@@ -301,7 +301,7 @@ namespace Flex.Services
                     {
                         await MarkEntitiesAsSyncedByIdsAsync(pushResponse.SuccessfulSyncIds, pendingEntities, cancellationToken);
                     }
-                    else
+                    else if (pushResponse.SuccessfulSyncIds == null)
                     {
                         await MarkEntitiesAsSyncedAsync(pendingEntities, cancellationToken);
                     }
