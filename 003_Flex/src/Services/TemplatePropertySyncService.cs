@@ -23,6 +23,8 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
         var template = await _context.ItemTemplates
             .Include(t => t.Properties)
                 .ThenInclude(p => p.Calculations)
+                    .ThenInclude(c => c.PropertyReferences)
+                        .ThenInclude(r => r.ReferencedTemplateProperty)
             .FirstOrDefaultAsync(t => t.Id == templateId);
 
         if (template == null)
@@ -41,7 +43,10 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
                 DataType = p.DataType,
                 Options = p.Options,
                 HasCalculation = p.Calculations?.Any() ?? false,
-                CalculationExpression = p.Calculations?.FirstOrDefault()?.Expression
+                // Kept with each reference id replaced by the referenced property's name, the form
+                // an item's copy of the calculation is compared in.
+                CalculationExpression = WithReferenceNames(p.Calculations?.FirstOrDefault(),
+                    r => r.ReferencedTemplateProperty?.PropertyName)
             }).ToList()
         };
     }
@@ -91,11 +96,11 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
             // Handle deleted template properties
             itemModified |= await HandlePropertyDeletionsAsync(item, template, previousTemplateState);
 
-            // Handle updated properties
-            itemModified |= await HandlePropertyUpdatesAsync(item, template, previousTemplateState);
-
             // Handle new template properties (add to items that don't have them)
             itemModified |= await HandleNewPropertiesAsync(item, template);
+
+            // Handle updated properties
+            itemModified |= await HandlePropertyUpdatesAsync(item, template, previousTemplateState);
 
             if (itemModified)
             {
@@ -277,6 +282,21 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
         return itemValue.Equals(previousValue, StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// The calculation's expression with each reference's braced id replaced by the name of the
+    /// property it references. Items carry their own reference ids, so a template expression and an
+    /// item's copy of it are equal only in this form.
+    /// </summary>
+    private static string? WithReferenceNames(PropertyCalculation? calc, Func<CalculationPropertyReference, string?> nameOf)
+    {
+        var expression = calc?.Expression;
+        foreach (var reference in calc?.PropertyReferences ?? [])
+        {
+            expression = expression?.Replace($"{{{reference.Id}}}", $"{{{nameOf(reference)?.ToLower()}}}");
+        }
+        return expression;
+    }
+
     private async Task<bool> HandleCalculationUpdateAsync(
         ItemProperty itemProperty,
         ItemTemplateProperty templateProperty,
@@ -302,13 +322,17 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
             return true;
         }
 
+        // Here the item has a calculation; it is compared with the snapshot by referenced property names.
+        var itemExpression = WithReferenceNames(itemCalc,
+            r => item.Properties.FirstOrDefault(p => p.Id == r.ReferencedPropertyId)?.PropertyName);
+
         // The item calculation is removed only if its expression still equals the earlier template
-        // expression, so calculations the user edited are kept.
+        // expression, references compared by property name, so calculations the user edited are kept.
         if (templateCalc == null && itemCalc != null)
         {
             // Remove calculation only if it matches the previous template state
             if (previousState?.HasCalculation == true &&
-                previousState.CalculationExpression == itemCalc.Expression)
+                previousState.CalculationExpression == itemExpression)
             {
                 // Remove calculation references first
                 if (itemCalc.PropertyReferences != null)
@@ -323,7 +347,7 @@ public class TemplatePropertySyncService : ITemplatePropertySyncService
 
         // Update existing calculation
         if (previousState?.HasCalculation == true &&
-            previousState.CalculationExpression == itemCalc!.Expression)
+            previousState.CalculationExpression == itemExpression)
         {
             itemCalc.Expression = templateCalc!.Expression;
             itemCalc.Name = templateCalc.Name;
