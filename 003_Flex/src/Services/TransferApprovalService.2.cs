@@ -134,8 +134,10 @@ namespace Flex.Services
             if (approval == null)
                 return false;
 
-            // The approval's current status is not checked, so an approval that is already decided
-            // can be approved again and overwritten.
+            // Only a pending approval can be approved, so a decision already made is not overwritten.
+            if (approval.Status != ApprovalStatus.Pending)
+                return false;
+
             approval.Status = ApprovalStatus.Approved;
             approval.ApproverId = approverId;
             approval.ApprovalDate = DateTime.UtcNow;
@@ -198,9 +200,11 @@ namespace Flex.Services
             if (approval == null)
                 return false;
 
-            // As with approval, any current status is replaced without checking it. Refusing does
-            // not clear IsInTransit on items, so items already marked by an earlier approval stay
-            // marked.
+            // As with approval, only a pending approval can be refused, so no item has yet been
+            // marked in transit by an approval of it.
+            if (approval.Status != ApprovalStatus.Pending)
+                return false;
+
             approval.Status = ApprovalStatus.Rejected;
             approval.ApproverId = approverId;
             approval.ApprovalDate = DateTime.UtcNow;
