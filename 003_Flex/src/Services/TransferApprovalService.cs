@@ -269,6 +269,9 @@ public class TransferApprovalService : ITransferApprovalService
         if (approval == null)
             return false;
 
+        if (approval.Status != ApprovalStatus.Pending)
+            return false;
+
         approval.Status = ApprovalStatus.Rejected;
         approval.ApproverId = approverId;
         approval.ApprovalDate = DateTime.UtcNow;
