@@ -306,7 +306,7 @@ namespace Flex.Services
             }
 
             // Analyze all properties and their values
-            var propertyAnalysis = await AnalyzeItemPropertiesAsync(itemTemplateIds);
+            var propertyAnalysis = await AnalyzeItemPropertiesAsync(itemTemplates.Select(t => t.Id).ToList());
 
             // Create the base Template Builder
             var templateBuilder = await _templateBuilderService.CreateTemplateBuilderAsync(name, description, organizationId);
