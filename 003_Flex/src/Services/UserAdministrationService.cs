@@ -231,6 +231,7 @@ public sealed class UserAdministrationService : IUserAdministrationService
             OrganizationId = actor.OrganizationId,
             IsActive = true,
         };
+        if (serverSyncId is { } serverId) user.SyncId = serverId;
 
         // The server already holds the account, so a local failure is not rolled back. It is
         // reported as success with RemoteOnly set and no user.
