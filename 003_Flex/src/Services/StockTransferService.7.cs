@@ -66,7 +66,8 @@ namespace Flex.Services
             var customDestinations = ((IEnumerable<StockTransferCreateLine>)vm.Items).Any()
                 ? ((IEnumerable<StockTransferCreateLine>)vm.Items)
                     .Where(vi => vi.ItemId > 0)
-                    .ToDictionary(vi => vi.ItemId, vi => (vi.DestinationLocationId, vi.DestinationWaypointId))
+                    .GroupBy(vi => vi.ItemId)
+                    .ToDictionary(g => g.Key, g => (g.First().DestinationLocationId, g.First().DestinationWaypointId))
                 : new Dictionary<int, (int DestinationLocationId, int? DestinationWaypointId)>();
 
             // Group items by ItemTemplateId + LocationId + DestinationLocationId + DestinationWaypointId
