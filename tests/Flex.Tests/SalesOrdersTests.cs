@@ -157,6 +157,13 @@ public class SalesOrdersTests(FlexApp app)
         var stock = await SeedAsync();
         var client = await app.SignInAsync();
         var id = await CreateOrderAsync(client, stock, (stock.Widget, 2), (stock.Gadget, 1));
+        // A deactivated delivery location of the same customer and address is not delivered to again.
+        await QueryAsync(async db =>
+        {
+            var warehouse = await db.Locations.FirstAsync(l => l.Id == stock.Warehouse);
+            db.Add(new Location { Name = $"Customer: Buyer {stock.Tag} - Dock {stock.Tag}", LocationTypeId = warehouse.LocationTypeId, OrganizationId = warehouse.OrganizationId, Status = LocationStatus.Inactive });
+            return await db.SaveChangesAsync();
+        });
 
         var picking = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/UpdateStatus", new { Id = id, NewStatus = "Picking" });
         var replan = await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/UpdateStatus", new { Id = id, NewStatus = "Picking" });
@@ -172,6 +179,7 @@ public class SalesOrdersTests(FlexApp app)
         var delivered = await FormJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/CompleteTransferFromSalesOrder", new() { ["transferId"] = transferId.ToString() });
 
         Assert.Equal("Picking", picking.GetProperty("status").GetString());
+        Assert.Equal(LocationStatus.Active, await QueryAsync(db => db.LocationTransferLogs.Where(t => t.Id == transferId).Select(t => t.DestinationLocation.Status).FirstAsync()));
         Assert.Equal(2, await QueryAsync(db => db.LocationTransferItems.CountAsync(ti => ti.LocationTransferLogId == transferId)));
         Assert.False(replan.GetProperty("success").GetBoolean()); // the second plan finds nothing left to reserve
         Assert.Equal(3, await QueryAsync(db => db.LocationTransferItems.Where(ti => ti.Transfer.SalesOrderId == id).SumAsync(ti => ti.Quantity)));
