@@ -462,13 +462,14 @@ namespace Flex.Services
                     int removed = 0;
                     foreach (var entry in waiting)
                     {
-                        // Only persisted scalar entries whose exact (table, SyncId) pair was
+                        // Only persisted scalar entries whose (table, parsed SyncId) pair was
                         // reported missing are removed. Array entries stay queued because one
                         // missing member does not tell us about the others. The table match here
                         // is case-sensitive, unlike the request dictionary.
                         if (entry.Id != 0
                             && !_arrayFkByFkCol.ContainsKey((entry.TableName, entry.FkColumn))
-                            && notFound.Contains((entry.TargetTable, entry.TargetSyncId)))
+                            && Guid.TryParse(entry.TargetSyncId, out var nfId)
+                            && notFound.Contains((entry.TargetTable, nfId.ToString())))
                         {
                             _context.PendingFkResolutions.Remove(entry);
                             removed++;
