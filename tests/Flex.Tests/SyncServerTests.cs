@@ -276,6 +276,18 @@ public class SyncServerTests(SyncRig rig)
         Assert.Contains("Pulled Four", local);
         Assert.Equal(0m, Db(rig.Desktop, db => db.Invoices.IgnoreQueryFilters().Single(i => i.InvoiceNumber == "INV-FREE").JobDiscountFactor));
 
+        // Another device's customer stored just after the server answered this device's pull is taken by the next sync.
+        var token = rig.Desktop.Services.GetRequiredService<IDeviceRegistrationService>().GetRegistrationInfo()!.ApiToken;
+        lock (rig.Store.Gate)
+        {
+            var pullAnswered = rig.Store.Devices.Single(d => d.Token == token).LastSyncAt!.Value;
+            rig.Store.Rows.Add(new StandIn.Row { Org = rig.Acme.SyncId, SyncId = Guid.NewGuid(), Type = "customers", SyncVersion = 1, LastModifiedUtc = pullAnswered,
+                Data = JsonSerializer.SerializeToElement(new { name = "Pulled Five", customerType = 0, priceTier = 0, paymentTerms = 0, isActive = true, customerStatus = 0, createdDate = now }),
+                StoredUtc = pullAnswered.AddTicks(1), Seq = ++rig.Store.Seq });
+        }
+        Assert.True((await SyncNowAsync(client)).GetProperty("success").GetBoolean());
+        Assert.Contains("Pulled Five", Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Select(c => c.Name).ToList()));
+
         var status = await client.GetFromJsonAsync<JsonElement>("/Account/SyncStatus");
         Assert.True(status.GetProperty("isRegistered").GetBoolean());
         Assert.Equal(0, status.GetProperty("pendingPushCount").GetInt32());
