@@ -370,6 +370,14 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         Assert.Equal(InvoiceStatus.Paid, (await InvoiceAsync(id)).Status);
         Assert.Contains("Payment Successful", await client.GetStringAsync(approved.GetProperty("redirect").GetString()));
         Assert.Contains("Payment for Invoice", await client.GetStringAsync($"/Payments/ViewPaymentHistory?id={id}&type=invoice"));
+
+        // A charge the provider took whose payment row cannot be saved (the customer's 229-character email outgrows its column) still pays the invoice.
+        var longEmail = await SeedJobAsync(email: new string('a', 60) + "@" + string.Join('.', Enumerable.Repeat(new string('b', 40), 4)) + ".test");
+        var other = await InvoiceJobAsync(client, longEmail);
+        using (var http = new HttpClient()) (await http.PostAsync($"{square.Url}/_standin/sources/{source}-2/approve", null)).EnsureSuccessStatusCode();
+        var charged = await Json(await Post(client, $"/Payments/PayInvoice/{other}", "/Payments/ProcessInvoicePayment", new() { ["invoiceId"] = other.ToString(), ["sourceId"] = source + "-2", ["amount"] = "308" }));
+        Assert.True(charged.GetProperty("success").GetBoolean());
+        Assert.Equal(InvoiceStatus.Paid, (await InvoiceAsync(other)).Status);
     }
 
     [Fact]
