@@ -236,6 +236,20 @@ public class CatalogTests(FlexApp app)
         Assert.Equal("120", await QueryAsync(db => PropertyAsync(db, desk, "Width")));
         Assert.Contains("The Name field is required.", await (await Post(client, "/ItemTemplates/Create", "/ItemTemplates/Create", new() { ["Name"] = "" })).Content.ReadAsStringAsync());
 
+        // An item of the template, then a new template property Depth and a calculation on Width that refers to it:
+        // the next edit brings both to the item, the calculation referring to the item's own Depth.
+        await QueryAsync(async db =>
+        {
+            var template = await db.ItemTemplates.Include(t => t.Properties).FirstAsync(t => t.Id == desk);
+            db.Items.Add(new Item { Name = "Desk " + tag, Description = "", OrganizationId = template.OrganizationId, TemplateId = desk,
+                Properties = [new ItemProperty { PropertyName = "Width", PropertyValue = "120", DataType = PropertyDataType.Number }] });
+            var depth = new ItemTemplateProperty { PropertyName = "Depth", PropertyValue = "60", DataType = PropertyDataType.Number };
+            var toDepth = new CalculationPropertyReference { ReferencedTemplateProperty = depth };
+            template.Properties.Add(depth);
+            db.PropertyCalculations.Add(new PropertyCalculation { TemplateProperty = template.Properties.First(), Name = "Double depth", Expression = $"{{{toDepth.Id}}} * 2", IsEnabled = true, PropertyReferences = [toDepth] });
+            return await db.SaveChangesAsync();
+        });
+
         var editPage = await client.GetStringAsync($"/ItemTemplates/Edit/{desk}");
         Assert.Contains("Desk " + tag, editPage);
         // The first of the page's blank rows takes the new property; the other blank rows are posted as rendered.
@@ -246,6 +260,10 @@ public class CatalogTests(FlexApp app)
         });
         Assert.Equal(HttpStatusCode.Redirect, edited.StatusCode);
         Assert.Equal("110", await QueryAsync(db => PropertyAsync(db, desk, "Height")));
+        var copied = await QueryAsync(db => db.PropertyCalculations.Include(c => c.PropertyReferences).ThenInclude(r => r.ReferencedProperty)
+            .FirstAsync(c => c.Property!.PropertyName == "Width" && c.Property.Item!.TemplateId == desk));
+        var toItemDepth = Assert.Single(copied.PropertyReferences);
+        Assert.Equal(("Depth", $"{{{toItemDepth.Id}}} * 2"), (toItemDepth.ReferencedProperty?.PropertyName, copied.Expression));
 
         var draft = await SendJson(client, "/ItemTemplates", "/ItemTemplates/CreateOrGetDraft", new { });
         var draftId = draft.GetProperty("templateId").GetInt32();
