@@ -200,6 +200,8 @@ namespace Flex.Controllers
                 return RedirectToAction(nameof(UserList));
             }
 
+            // The sync id the server holds for the account, so the local copy syncs as the same user.
+            Guid? serverSyncId = null;
             try
             {
                 var httpClient = _httpClientFactory.CreateClient("SyncApi");
@@ -248,6 +250,14 @@ namespace Flex.Controllers
                     TempData["ErrorMessage"] = errorMessage;
                     return RedirectToAction(nameof(UserList));
                 }
+
+                try
+                {
+                    var created = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(responseContent);
+                    if (created.TryGetProperty("userSyncId", out var syncIdProp) && syncIdProp.TryGetGuid(out var syncId))
+                        serverSyncId = syncId;
+                }
+                catch { }
             }
             catch (Exception ex)
             {
@@ -266,6 +276,7 @@ namespace Flex.Controllers
                 OrganizationId = model.OrganizationId,
                 IsActive = true
             };
+            if (serverSyncId is { } serverId) user.SyncId = serverId;
 
             // The local copy is created only after the remote server accepted the user; if this
             // step fails, the user exists remotely and is expected to arrive through the next
