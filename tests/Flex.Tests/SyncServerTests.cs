@@ -577,6 +577,10 @@ public class SyncServerTests(SyncRig rig)
         var user = rig.Read(s => s.UserByEmail("new.hire@acme.test")!);
         Assert.Equal(("Manager", rig.Acme.SyncId), (user.Role, user.OrgSyncId!.Value));
         Assert.True(Db(rig.Desktop, db => db.Users.Any(u => u.Email == "new.hire@acme.test")));
+        Assert.Equal(user.SyncId, Db(rig.Desktop, db => db.Users.Single(u => u.Email == "new.hire@acme.test").SyncId));
+        var mcp = await McpClientAsync(rig.Desktop, SyncRig.Owner, FlexRoles.DefaultPermissions["OrganizationAdmin"]);
+        await CallToolAsync(mcp, "create_user", new { email = "tool.hire@acme.test", firstName = "Tool", lastName = "Hire", password = "Hire#2026test" });
+        Assert.Equal(rig.Read(s => s.UserByEmail("tool.hire@acme.test")!.SyncId), Db(rig.Desktop, db => db.Users.Single(u => u.Email == "tool.hire@acme.test").SyncId));
 
         await PostAsync(client, "/", "/Account/Register", new(fields));
         Assert.Equal(1, rig.Read(s => s.Users.Count(u => u.Email == "new.hire@acme.test")));
