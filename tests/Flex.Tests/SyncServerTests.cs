@@ -276,6 +276,18 @@ public class SyncServerTests(SyncRig rig)
         Assert.Contains("Pulled Four", local);
         Assert.Equal(0m, Db(rig.Desktop, db => db.Invoices.IgnoreQueryFilters().Single(i => i.InvoiceNumber == "INV-FREE").JobDiscountFactor));
 
+        // Another device's customer stored just after the server answered this device's pull is taken by the next sync.
+        var token = rig.Desktop.Services.GetRequiredService<IDeviceRegistrationService>().GetRegistrationInfo()!.ApiToken;
+        lock (rig.Store.Gate)
+        {
+            var pullAnswered = rig.Store.Devices.Single(d => d.Token == token).LastSyncAt!.Value;
+            rig.Store.Rows.Add(new StandIn.Row { Org = rig.Acme.SyncId, SyncId = Guid.NewGuid(), Type = "customers", SyncVersion = 1, LastModifiedUtc = pullAnswered,
+                Data = JsonSerializer.SerializeToElement(new { name = "Pulled Five", customerType = 0, priceTier = 0, paymentTerms = 0, isActive = true, customerStatus = 0, createdDate = now }),
+                StoredUtc = pullAnswered.AddTicks(1), Seq = ++rig.Store.Seq });
+        }
+        Assert.True((await SyncNowAsync(client)).GetProperty("success").GetBoolean());
+        Assert.Contains("Pulled Five", Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Select(c => c.Name).ToList()));
+
         var status = await client.GetFromJsonAsync<JsonElement>("/Account/SyncStatus");
         Assert.True(status.GetProperty("isRegistered").GetBoolean());
         Assert.Equal(0, status.GetProperty("pendingPushCount").GetInt32());
@@ -565,6 +577,10 @@ public class SyncServerTests(SyncRig rig)
         var user = rig.Read(s => s.UserByEmail("new.hire@acme.test")!);
         Assert.Equal(("Manager", rig.Acme.SyncId), (user.Role, user.OrgSyncId!.Value));
         Assert.True(Db(rig.Desktop, db => db.Users.Any(u => u.Email == "new.hire@acme.test")));
+        Assert.Equal(user.SyncId, Db(rig.Desktop, db => db.Users.Single(u => u.Email == "new.hire@acme.test").SyncId));
+        var mcp = await McpClientAsync(rig.Desktop, SyncRig.Owner, FlexRoles.DefaultPermissions["OrganizationAdmin"]);
+        await CallToolAsync(mcp, "create_user", new { email = "tool.hire@acme.test", firstName = "Tool", lastName = "Hire", password = "Hire#2026test" });
+        Assert.Equal(rig.Read(s => s.UserByEmail("tool.hire@acme.test")!.SyncId), Db(rig.Desktop, db => db.Users.Single(u => u.Email == "tool.hire@acme.test").SyncId));
 
         await PostAsync(client, "/", "/Account/Register", new(fields));
         Assert.Equal(1, rig.Read(s => s.Users.Count(u => u.Email == "new.hire@acme.test")));
