@@ -103,7 +103,7 @@ public sealed class SyncRig : IAsyncLifetime
         var root = Directory.CreateTempSubdirectory("flex-install-").FullName;
         var source = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(source, "Flex.sln"))) source = Path.GetDirectoryName(source)!;
-        File.Copy(Path.Combine(source, "002_Flex", "src", "appsettings.json"), Path.Combine(root, "appsettings.json"));
+        File.Copy(Path.Combine(source, "src", "Flex", "appsettings.json"), Path.Combine(root, "appsettings.json"));
         var values = new Dictionary<string, string?> { ["Sync:Enabled"] = "true", ["Sync:ApiBaseUrl"] = Url, ["Hosting:WebHosted"] = "false" };
         foreach (var (key, value) in settings) values[key] = value;
         // Settings, not app configuration: the start reads these before the host is built.
@@ -539,7 +539,7 @@ public class SyncServerTests(SyncRig rig)
         await using (var connection = new Npgsql.NpgsqlConnection(sandboxDb.ConnectionString))
         {
             await connection.OpenAsync();
-            await using var install = new Npgsql.NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(source.FullName, "002_Flex", "src", "Sandbox", "sandbox_sync.sql")), connection);
+            await using var install = new Npgsql.NpgsqlCommand(await File.ReadAllTextAsync(Path.Combine(source.FullName, "src", "Flex", "Sandbox", "sandbox_sync.sql")), connection);
             await install.ExecuteNonQueryAsync();
         }
         var client = await SysAdminAsync(sandbox);
