@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Accounts, users, roles, dashboard, help, errors, feedback and logs (issue 3), in local mode.</summary>
+/// <summary>Accounts, users, roles, dashboard, help, errors, feedback and logs, in local mode.</summary>
 [Collection(nameof(AppCollection))]
 public class AccountsTests(FlexApp app)
 {

@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>The in-app assistant (issue 16): the pages, the app API and the tool-use loop.</summary>
+/// <summary>The in-app assistant: the pages, the app API and the tool-use loop.</summary>
 [Collection(nameof(AppCollection))]
 public class AssistantTests(FlexApp app)
 {

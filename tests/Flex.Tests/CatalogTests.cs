@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>The catalog (issue 12): items, item templates, similar items, pricing, add-ons, template builders; REST items and the MCP item tools.</summary>
+/// <summary>The catalog: items, item templates, similar items, pricing, add-ons, template builders; REST items and the MCP item tools.</summary>
 [Collection(nameof(AppCollection))]
 public class CatalogTests(FlexApp app)
 {

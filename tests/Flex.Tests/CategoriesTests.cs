@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Issue 13: item categories and their properties, calculations and global variables, kits and bundle
+/// <summary>Item categories and their properties, calculations and global variables, kits and bundle
 /// templates (gated), REST categories and the MCP category tools.</summary>
 [Collection(nameof(AppCollection))]
 public class CategoriesTests(FlexApp app)

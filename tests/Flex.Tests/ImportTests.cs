@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Item import (issue 14): the CSV wizard, saved import templates, property presets and header synonyms.</summary>
+/// <summary>Item import: the CSV wizard, saved import templates, property presets and header synonyms.</summary>
 [Collection(nameof(AppCollection))]
 public class ImportTests(FlexApp app)
 {

@@ -10,7 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Inventory (issue 11): browse, details and history, edit, copy and move, delete and restore, bundles, repair tools, barcodes; the MCP stock and lifecycle tools.</summary>
+/// <summary>Inventory: browse, details and history, edit, copy and move, delete and restore, bundles, repair tools, barcodes; the MCP stock and lifecycle tools.</summary>
 [Collection(nameof(AppCollection))]
 public class InventoryTests(FlexApp app)
 {

@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Invoices, payments and financial reports (issue 7).</summary>
+/// <summary>Invoices, payments and financial reports.</summary>
 [Collection(nameof(AppCollection))]
 public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<SquareStandIn>
 {
@@ -336,7 +336,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         var saved = await Post(client, "/Settings/PaymentSettings", "/Settings/PaymentSettings", new()
         {
             ["PaymentProcessingEnabled"] = "true", ["PaymentProcessor"] = "1", ["SquareEnvironment"] = "0",
-            ["SquareAccessToken"] = "token-issue7", ["SquareApplicationId"] = "sandbox-app", ["SquareLocationId"] = "MAIN", ["AllowPartialPayments"] = "true"
+            ["SquareAccessToken"] = "sandbox-token", ["SquareApplicationId"] = "sandbox-app", ["SquareLocationId"] = "MAIN", ["AllowPartialPayments"] = "true"
         });
         Assert.Equal(HttpStatusCode.Redirect, saved.StatusCode);
         return client;

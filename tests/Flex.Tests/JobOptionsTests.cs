@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>The job page's estimate options and ticket merge (issue 29), posted as js/Jobs/Details/mergeAndOptions.js posts them.</summary>
+/// <summary>The job page's estimate options and ticket merge, posted as js/Jobs/Details/mergeAndOptions.js posts them.</summary>
 [Collection(nameof(AppCollection))]
 public class JobOptionsTests(FlexApp app)
 {

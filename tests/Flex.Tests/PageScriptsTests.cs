@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Page scripts (issue 21): the files the pages load, the states lookup, the waypoint item distribution; forms of JSON actions (issue 30).</summary>
+/// <summary>Page scripts: the files the pages load, the states lookup, the waypoint item distribution; forms of JSON actions.</summary>
 [Collection(nameof(AppCollection))]
 public class PageScriptsTests(FlexApp app)
 {

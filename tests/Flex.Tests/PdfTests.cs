@@ -9,7 +9,7 @@ using PdfSharp.Pdf.IO;
 
 namespace Flex.Tests;
 
-/// <summary>PDF output (issue 15): the PDFs not tested with their own area — the item template's barcode label.</summary>
+/// <summary>PDF output: the PDFs not tested with their own area — the item template's barcode label.</summary>
 [Collection(nameof(AppCollection))]
 public class PdfTests(FlexApp app)
 {

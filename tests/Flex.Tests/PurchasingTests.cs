@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Purchasing and replenishment (issue 9): purchase orders, shipments, receiving, vendors, reorder.</summary>
+/// <summary>Purchasing and replenishment: purchase orders, shipments, receiving, vendors, reorder.</summary>
 [Collection(nameof(AppCollection))]
 public class PurchasingTests(FlexApp app)
 {

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Sales orders (issue 8): screens, pick and ship, returns, invoice from an order, REST and MCP.</summary>
+/// <summary>Sales orders: screens, pick and ship, returns, invoice from an order, REST and MCP.</summary>
 [Collection(nameof(AppCollection))]
 public class SalesOrdersTests(FlexApp app)
 {

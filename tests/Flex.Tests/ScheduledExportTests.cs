@@ -22,7 +22,7 @@ public sealed class TargetFactAttribute : FactAttribute
     }
 }
 
-/// <summary>Scheduled data export (issue 14): the schedule screen, the background run to each destination, the download link.</summary>
+/// <summary>Scheduled data export: the schedule screen, the background run to each destination, the download link.</summary>
 [Collection(nameof(AppCollection))]
 public class ScheduledExportTests(FlexApp app)
 {

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Flex.Tests;
 
-/// <summary>Locations and transfers (issue 10): locations, transfers, multi-stop delivery, approvals, templates, REST, MCP.</summary>
+/// <summary>Locations and transfers: locations, transfers, multi-stop delivery, approvals, templates, REST, MCP.</summary>
 [Collection(nameof(AppCollection))]
 public class TransfersTests(FlexApp app)
 {
