@@ -15,7 +15,7 @@ namespace Flex.Controllers
 {
     public partial class BundleTemplatesController : Controller
     {
-        [HttpPost] // the POST of the Instantiate form; the GET (id) is in BundleTemplatesController.2.cs
+        [HttpPost] // the POST of the Instantiate form; the GET (id) is in BundleTemplatesController.DeleteAndInstantiateForm.cs
         public async Task<IActionResult> Instantiate(InstantiateBundleViewModel viewModel)
         {
             _logger.LogInformation("Starting Instantiate POST method with template ID {TemplateId}", viewModel.TemplateId);
