@@ -222,8 +222,7 @@ namespace Flex.Controllers
         [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> ConvertToMiscItem(int id)
         {
-            var result = await ConvertTemplateAsync(id, toMisc: true);
-            return result;
+            return await ConvertTemplateAsync(id, toMisc: true);
         }
 
         [HttpPost]
@@ -231,8 +230,7 @@ namespace Flex.Controllers
         [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> ConvertToParentTemplate(int id)
         {
-            var result = await ConvertTemplateAsync(id, toMisc: false);
-            return result;
+            return await ConvertTemplateAsync(id, toMisc: false);
         }
 
         [HttpPost]
