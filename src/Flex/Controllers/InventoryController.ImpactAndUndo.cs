@@ -368,7 +368,7 @@ namespace Flex.Controllers
         /// This method changes tracked entities but never calls SaveChanges, so the caller has to
         /// save.
         /// </summary>
-        private void HandlePropertyConflictsAsync(Item item, string resolutionStrategy)
+        private void HandlePropertyConflicts(Item item, string resolutionStrategy)
         {
             if (item.Properties == null) return;
 

@@ -91,7 +91,7 @@ namespace Flex.Controllers
                 // Handle conflict resolution if specified
                 if (request.ForceUpdate && !string.IsNullOrEmpty(request.ConflictResolution))
                 {
-                    HandlePropertyConflictsAsync(item, request.ConflictResolution);
+                    HandlePropertyConflicts(item, request.ConflictResolution);
                 }
 
                 // Update Categories (single category)
