@@ -50,7 +50,7 @@ namespace Flex.Controllers
             // "-1" stands for no parent and is preselected only when the item has none.
             var parentItemsList = new List<SelectListItem> { new SelectListItem { Value = "-1", Text = "None", Selected = item.ParentItemId == null } };
             parentItemsList.AddRange(parentItems.Select(i => new SelectListItem { Value = i.Id.ToString(), Text = i.Name }));
-            var categoryDropdselectItem = new List<ItemCategory>
+            var noneCategoryItems = new List<ItemCategory>
             {
                 new ItemCategory { Id = -1, Name = "None" }
             };
@@ -62,12 +62,12 @@ namespace Flex.Controllers
             // The selected value is the first category's Id; with no categories nothing is
             // selected, because "None" has Id -1, not null.
             var categorySelectList = new SelectList(
-                categoryDropdselectItem.Concat(categories),
+                noneCategoryItems.Concat(categories),
                 "Id",
                 "Name",
                 item.Categories?.FirstOrDefault()?.Id);
 
-            categoryDropdselectItem = null;
+            noneCategoryItems = null;
             var location = item.LocationId.HasValue
                 ? await _context.Locations.FindAsync(item.LocationId.Value)
                 : null;
