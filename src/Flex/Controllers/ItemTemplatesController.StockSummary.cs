@@ -323,8 +323,8 @@ public partial class ItemTemplatesController : Controller
 			Code2       = r["item_code2"].AsString(),
 		}).ToList();
 
-		Dictionary<int,int> splirMapIssued = [];
-		Dictionary<int,int> splirMapReceived = [];
+		Dictionary<int,int> splitMapIssued = [];
+		Dictionary<int,int> splitMapReceived = [];
 		try
 		{
 			var splits = await _syncService.ExecuteQueryAsync("usp_LooseItemIssueSplitSO",0, [0, orgId]);
@@ -338,12 +338,12 @@ public partial class ItemTemplatesController : Controller
 
 			// Issued totals are summed per source lot and received totals per custom lot. Null
 			// lots group under key 0.
-			splirMapIssued = splitMaps
+			splitMapIssued = splitMaps
 				.Where(m => m.SourceLotId != null)
 				.GroupBy(m => m.SourceLotId ?? 0)
 				.Select(g => new { g.Key, TotalIssued  = g.Sum(m => m.AllocatedQty) })
 				.ToDictionary(x => x.Key, x => x.TotalIssued);
-			splirMapReceived = splitMaps
+			splitMapReceived = splitMaps
 				.Where(m => m.CustomLotId != null)
 				.GroupBy(m => m.CustomLotId ?? 0)
 				.Select(g => new { g.Key, TotalReceived  = g.Sum(m => m.AllocatedQty) })
@@ -377,8 +377,8 @@ public partial class ItemTemplatesController : Controller
 			TemplateId  = r.TemplateId,
 			Code1       = r.Code1,
 			Code2       = r.Code2,
-			SplittingSource = splirMapIssued.GetValueOrDefault(r.LotId),
-			SplittingCustom = splirMapReceived.GetValueOrDefault(r.LotId),
+			SplittingSource = splitMapIssued.GetValueOrDefault(r.LotId),
+			SplittingCustom = splitMapReceived.GetValueOrDefault(r.LotId),
 		}).ToList();
 	}
 
