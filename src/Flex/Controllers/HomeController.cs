@@ -138,19 +138,19 @@ namespace Flex.Controllers
                                  j.Items.Any(i => i.Status != JobItemStatus.Cancelled &&
                                      !_context.InvoiceLineItems.Any(li =>
                                          // Match by local id OR by sync id
-                                         (li.JobItemId == (int?)i.Id ||
-                                          (i.SyncId != Guid.Empty && li.JobItemSyncId == (Guid?)i.SyncId)) &&
+                                         (li.JobItemId == i.Id ||
+                                          (i.SyncId != Guid.Empty && li.JobItemSyncId == i.SyncId)) &&
                                          li.Invoice!.Status != InvoiceStatus.Draft &&
                                          li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                                  // ── OR labor / custom charges not yet on a finalized invoice ────
                                  ((j.LaborItems.Any(l =>
                                        !_context.InvoiceLineItems.Any(li =>
-                                           li.LaborItemSyncId == (Guid?)l.SyncId &&
+                                           li.LaborItemSyncId == l.SyncId &&
                                            li.Invoice!.Status != InvoiceStatus.Draft &&
                                            li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                                    j.CustomCharges.Any(c =>
                                        !_context.InvoiceLineItems.Any(li =>
-                                           li.CustomChargeSyncId == (Guid?)c.SyncId &&
+                                           li.CustomChargeSyncId == c.SyncId &&
                                            li.Invoice!.Status != InvoiceStatus.Draft &&
                                            li.Invoice!.Status != InvoiceStatus.Cancelled))) &&
                                   // ...unless the job's invoices hold labor/charge lines without a sync id
@@ -188,18 +188,18 @@ namespace Flex.Controllers
                             // by sync id, unless the job's invoices hold labor/charge lines without one.
                             j.Items.Any(i => i.Status != JobItemStatus.Cancelled &&
                                 !_context.InvoiceLineItems.Any(li =>
-                                    (li.JobItemId == (int?)i.Id ||
-                                     (i.SyncId != Guid.Empty && li.JobItemSyncId == (Guid?)i.SyncId)) &&
+                                    (li.JobItemId == i.Id ||
+                                     (i.SyncId != Guid.Empty && li.JobItemSyncId == i.SyncId)) &&
                                     li.Invoice!.Status != InvoiceStatus.Draft &&
                                     li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                             ((j.LaborItems.Any(l =>
                                   !_context.InvoiceLineItems.Any(li =>
-                                      li.LaborItemSyncId == (Guid?)l.SyncId &&
+                                      li.LaborItemSyncId == l.SyncId &&
                                       li.Invoice!.Status != InvoiceStatus.Draft &&
                                       li.Invoice!.Status != InvoiceStatus.Cancelled)) ||
                               j.CustomCharges.Any(c =>
                                   !_context.InvoiceLineItems.Any(li =>
-                                      li.CustomChargeSyncId == (Guid?)c.SyncId &&
+                                      li.CustomChargeSyncId == c.SyncId &&
                                       li.Invoice!.Status != InvoiceStatus.Draft &&
                                       li.Invoice!.Status != InvoiceStatus.Cancelled))) &&
                              !_context.InvoiceLineItems.Any(li =>
