@@ -152,7 +152,7 @@ namespace Flex.Controllers
 
                 var activeSOItems = await _context.SalesOrderItems
                     .Include(soi => soi.SalesOrder)
-                    .Where(soi => soi.SalesOrder.OrganizationId == orgId && !soi.IsDeleted && soi.ItemTemplateId == (int?)itemTemplateId.Value
+                    .Where(soi => soi.SalesOrder.OrganizationId == orgId && !soi.IsDeleted && soi.ItemTemplateId == itemTemplateId.Value
                         && soi.SalesOrder.Status != "Cancelled" && soi.SalesOrder.Status != "Complete")
                     .Select(soi => new { soi.Id, soi.SalesOrderId, QuantityOrdered = (int)soi.QuantityOrdered, QuantityPicked = (int)soi.QuantityPicked, soi.PreferredSourceLocationIds, soi.PreferredItemIds, OrderNumber = soi.SalesOrder.OrderNumber })
                     .ToListAsync();
