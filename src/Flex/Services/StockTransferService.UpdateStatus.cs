@@ -430,13 +430,13 @@ namespace Flex.Services
                                 else
                                 {
                                     // Partial bundle transfer - break the relationship for job and sales order transfers
-                                    var docketOrJob = transfer.JobId.HasValue || transfer.IsJobTransfer;
-                                    var saleOrder = transfer.SalesOrderId.HasValue || transfer.IsSalesOrderTransfer;
+                                    var isJobTransfer = transfer.JobId.HasValue || transfer.IsJobTransfer;
+                                    var isSalesOrderTransfer = transfer.SalesOrderId.HasValue || transfer.IsSalesOrderTransfer;
 
                                     // A partial bundle is broken only for job or sales order
                                     // transfers. Otherwise it stays whole, and below its location
                                     // follows the moved item even though some members stay behind.
-                                    if (docketOrJob || saleOrder)
+                                    if (isJobTransfer || isSalesOrderTransfer)
                                     {
                                         foreach (var bundleItem in bundle.Items)
                                         {
@@ -567,7 +567,7 @@ namespace Flex.Services
 
                         // Credit delivered lines to their linked job item first, then pool
                         // the remainder by item template.
-                        var envelosByJobItem = new Dictionary<int, int>();
+                        var pooledByTemplate = new Dictionary<int, int>();
                         var deliveredTransferLines = transfer.TransferItems.Where(ti => ti.Status == TransferItemStatus.Delivered);
                         foreach (var ti in deliveredTransferLines)
                         {
@@ -617,7 +617,7 @@ namespace Flex.Services
                             if (templateId > 0)
                             {
                                 // Keys here are item template ids, not job item ids.
-                                envelosByJobItem[templateId] = envelosByJobItem.GetValueOrDefault(templateId) + delta;
+                                pooledByTemplate[templateId] = pooledByTemplate.GetValueOrDefault(templateId) + delta;
                             }
                         }
 
@@ -632,15 +632,15 @@ namespace Flex.Services
                                 continue;
                             }
 
-                            if (envelosByJobItem.TryGetValue(jobItem.ItemTemplateId, out var envelos) && envelos > 0)
+                            if (pooledByTemplate.TryGetValue(jobItem.ItemTemplateId, out var pooled) && pooled > 0)
                             {
                                 var remaining = Math.Max(0, jobItem.Quantity - jobItem.DeliveredQuantity);
-                                var toCount = Math.Min(envelos, remaining);
+                                var toCount = Math.Min(pooled, remaining);
                                 if (toCount > 0)
                                 {
                                     var oldDelivered = jobItem.DeliveredQuantity;
                                     jobItem.DeliveredQuantity += toCount;
-                                    envelosByJobItem[jobItem.ItemTemplateId] = envelos - toCount;
+                                    pooledByTemplate[jobItem.ItemTemplateId] = pooled - toCount;
 
                                     if (jobItem.DeliveredQuantity >= jobItem.Quantity)
                                     {
