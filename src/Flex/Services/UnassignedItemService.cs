@@ -179,11 +179,11 @@ namespace Flex.Services
                     var tbCategoryIds = new HashSet<int>();
 
                     // Add category linked to the Template Builder if set
-                    var cotCategory = await _context.ItemCategories
+                    var templateBuilderCategory = await _context.ItemCategories
                         .FirstOrDefaultAsync(c => c.TemplateBuilderId == templateBuilderId);
-                    if (cotCategory != null)
+                    if (templateBuilderCategory != null)
                     {
-                        tbCategoryIds.Add(cotCategory.Id);
+                        tbCategoryIds.Add(templateBuilderCategory.Id);
                     }
 
                     // Add direct GlobalCategories (applied to all items)
