@@ -359,8 +359,8 @@ public sealed class UserAdministrationService : IUserAdministrationService
         // The key must hold every permission the target account holds.
         var effective = await _roles.PermissionsForRolesAsync(targetRoles, actor.OrganizationId, ct);
         // The key must cover everything the account already holds, not just what this change adds.
-        var kcap = await BeyondLimitAsync(actor, effective, keyPermissions, ct);
-        if (kcap != null) return Forbidden("This API key cannot change the email of an account holding permissions the key does not hold. " + kcap.Message);
+        var refusal = await BeyondLimitAsync(actor, effective, keyPermissions, ct);
+        if (refusal != null) return Forbidden("This API key cannot change the email of an account holding permissions the key does not hold. " + refusal.Message);
 
         var result = await ChangeEmailAsync(actor, target.Email!, newEmail, ct);
         // A taken address is reported on this path as a validation error on newEmail rather than
