@@ -16,7 +16,7 @@ namespace Flex.Services;
 /// <c>DbSet</c>'s own filtered view would hide.
 ///
 ///   • <see cref="FindBySyncIdAsync"/>  — the owner of a cloud identity, if any.
-///   • <see cref="ParkAsync"/>          — deletes a stale row so its identity
+///   • <see cref="DeleteStaleRowAsync"/> — deletes a stale row so its identity
 ///                                        can be claimed.
 ///   • <see cref="IsAnotherAccountsStaleRowAsync"/> — whether a row found by
 ///                                        its email was left behind for a
@@ -122,7 +122,7 @@ public static class UserAddressOwnership
     /// <summary>
     /// Delete a stale row so a new account can take its identity.
     /// </summary>
-    public static Task ParkAsync(ApplicationDbContext db, ApplicationUser row, CancellationToken ct = default)
+    public static Task DeleteStaleRowAsync(ApplicationDbContext db, ApplicationUser row, CancellationToken ct = default)
         => db.Database.ExecuteSqlInterpolatedAsync(
             $"DELETE FROM users WHERE id = {row.Id}", ct);
 }
