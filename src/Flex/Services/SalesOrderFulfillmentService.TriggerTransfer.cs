@@ -20,9 +20,9 @@ public sealed partial class SalesOrderFulfillmentService : ISalesOrderFulfillmen
             .Include(t => t.TransferItems)
             .FirstOrDefaultAsync(t =>
                 t.SalesOrderId == salesOrderItem.SalesOrderId
-                && (int)t.Status != (int)TransferStatus.Completed
-                && (int)t.Status != (int)TransferStatus.Cancelled
-                && (int)t.Status != (int)TransferStatus.Rejected, ct);
+                && t.Status != TransferStatus.Completed
+                && t.Status != TransferStatus.Cancelled
+                && t.Status != TransferStatus.Rejected, ct);
 
         if (activeTransfer == null)
         {

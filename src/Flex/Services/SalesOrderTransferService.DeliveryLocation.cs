@@ -24,7 +24,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
             var existingLocation = await _context.Locations
                 .FirstOrDefaultAsync(l => l.Name == string.Format("Customer: {0} - {1}", salesOrder.Customer.Name, salesOrder.DeliveryAddress.Name) &&
                                           l.OrganizationId == salesOrder.OrganizationId &&
-                                          (int)l.Status == (int)LocationStatus.Active);
+                                          l.Status == LocationStatus.Active);
 
             if (existingLocation != null)
             {
@@ -79,7 +79,7 @@ public partial class SalesOrderTransferService : ISalesOrderTransferService
             var shippingLoc = await _context.Locations
                 .FirstOrDefaultAsync(l => (l.Name.Contains("Shipping") || l.Name.Contains("Customer Pickup")) 
                     && l.OrganizationId == salesOrder.OrganizationId 
-                    && (int)l.Status == (int)LocationStatus.Active);
+                    && l.Status == LocationStatus.Active);
 
             // Name matching is by substring, so any active location whose name contains "Shipping"
             // or "Customer Pickup" qualifies, including the "Shipping Dock" created below.
