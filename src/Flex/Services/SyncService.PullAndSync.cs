@@ -98,8 +98,7 @@ namespace Flex.Services
                 while (true)
                 {
                     // Incremented before logging, so the first batch is reported as 1.
-                    int i = batchNumber;
-                    batchNumber = i + 1;
+                    batchNumber++;
                     _logger.LogInformation("Pull batch {BatchNumber} for org {OrgId}...", batchNumber, organizationId);
                     if (_syncProgress.TryGetValue(organizationId, out var pullBatchProgress))
                         pullBatchProgress.Batch = batchNumber;
@@ -168,8 +167,7 @@ namespace Flex.Services
                 // repeating it would give the same result.
                 while (deferred.Count > 0 && deferRound < 3)
                 {
-                    int j = deferRound;
-                    deferRound = j + 1;
+                    deferRound++;
                     var batch = deferred
                         .GroupBy(d => d.EntityType)
                         .ToDictionary(g => g.Key, g => g.Select(d => d.Data).ToList());
