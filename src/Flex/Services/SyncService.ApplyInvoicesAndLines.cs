@@ -10,7 +10,7 @@ namespace Flex.Services
     /// </summary>
     public partial class SyncService : ISyncService
     {
-        #region Entity-Specific Apply Methods (Phase 3 Webhook Instrumentation)
+        #region Entity-Specific Apply Methods
 
         /// <summary>
         /// Applies a pushed Invoice.

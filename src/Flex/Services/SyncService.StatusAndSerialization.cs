@@ -162,7 +162,7 @@ public partial class SyncService : ISyncService
 
     /// <summary>
     /// Acquires the sync lock for a specific organization, allowing parallel syncing across organizations.
-    /// WO#74: Lock is instance-specific (organization) not global.
+    /// Lock is instance-specific (organization) not global.
     /// </summary>
     public async Task<IDisposable> AcquireOrgSyncLockAsync(int organizationId, TimeSpan timeout, CancellationToken cancellationToken = default)
     {

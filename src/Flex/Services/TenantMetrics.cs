@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace Flex.Services;
 
-// Per-customer facts powering Control's Tenants index + detail (Stage 2b). A pure read-side row —
+// Per-customer facts powering Control's Tenants index + detail. A pure read-side row —
 // materialized from EF projections in the Core.Admin service, never persisted — shaped for the operator
 // UI. Counts are bounded to the detail window ("recent") unless an AllTime total is labeled as such;
-// revenue / MRR / cost remain deferred to the 4b reporting spec — these are activity PROXIES, and the
+// revenue / MRR / cost remain deferred — these are activity PROXIES, and the
 // UI must say so.
 public sealed record TenantMetricsRow
 {
@@ -29,7 +29,7 @@ public sealed record TenantMetricsRow
     public int ActiveModules { get; init; }
     public decimal ModuleMonthlyRevenueUsd { get; init; }
 
-    // Activity proxies (Stage 2b — products are ServiceApproval-gated global rows; the rest bounded to
+    // Activity proxies (products are ServiceApproval-gated global rows; the rest bounded to
     // the window passed in; CustomersTotal is deliberately all-time).
     public int ProductsMovedWindow { get; init; }
     public int JobsWindow { get; init; }
