@@ -420,8 +420,8 @@ public partial class SyncService : ISyncService
                 }
 
                 // Only storage confirmed by the server may drop the local copy.
-                var response2 = System.Text.Json.JsonSerializer.Deserialize<LedgerEntriesResponse>(content, _jsonOptions);
-                var stored = response2?.Stored ?? new HashSet<Guid>();
+                var ledgerResponse = System.Text.Json.JsonSerializer.Deserialize<LedgerEntriesResponse>(content, _jsonOptions);
+                var stored = ledgerResponse?.Stored ?? new HashSet<Guid>();
                 // Only ids from this page are matched; ids the server lists that are not in the
                 // page are ignored.
                 var ids = entries.Where(e => stored.Contains(e.SyncId)).Select(e => e.Id).ToList();
