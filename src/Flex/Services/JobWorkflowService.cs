@@ -96,7 +96,7 @@ public class JobWorkflowService : IJobWorkflowService
                         || Scheduling.ScheduleWindow.EndOf(j.ScheduledDate!.Value, j.ScheduledDurationMinutes) > start)
             .ToList();
 
-        // Group context (defaults, colors) for the personal-schedule dots (DATAMODEL §13).
+        // Group context (defaults, colors) for the personal-schedule dots.
         var (groups, primaryGroupByUser) = await LoadScheduleGroupContextAsync(organizationId);
         var groupById = groups.ToDictionary(g => g.Id);
 
@@ -150,8 +150,8 @@ public class JobWorkflowService : IJobWorkflowService
                     DurationText = FormatDuration(duration),
                     Assignees = assignees,
                     AssigneeNames = string.Join(", ", assignees.Select(a => a.Name)),
-                    // Distinct schedule GROUPS the job is assigned to (for the group dots —
-                    // DATAMODEL §13); first group's color tints the event.
+                    // Distinct schedule GROUPS the job is assigned to (for the group dots);
+                    // first group's color tints the event.
                     GroupIds = assignees
                         .Where(a => a.GroupId.HasValue)
                         .Select(a => a.GroupId!.Value)
@@ -162,7 +162,7 @@ public class JobWorkflowService : IJobWorkflowService
             };
         }).ToList();
 
-        // Reminder tasks are first-class calendar items (DATAMODEL §14): same shape, like an
+        // Reminder tasks are first-class calendar items: same shape, like an
         // appointment but for a task.
         if (taskDetailsUrl != null)
         {
@@ -179,7 +179,7 @@ public class JobWorkflowService : IJobWorkflowService
                 var rd = task.DurationMinutes > 0 ? task.DurationMinutes : 60;
                 var color = !string.IsNullOrWhiteSpace(task.ColorHex) ? task.ColorHex! : DefaultReminderColor;
                 // Explicit task details URL; reschedule/delete happen in the drill-in UI
-                // (ReminderDetailsCard, DATAMODEL §14.3.1).
+                // (ReminderDetailsCard).
                 events.Add(new CalendarEventDto
                 {
                     Id = task.Id,
@@ -216,7 +216,7 @@ public class JobWorkflowService : IJobWorkflowService
     #region Assign / schedule / reschedule
 
     // A user assigned to a job, optionally attributed to a schedule GROUP (not a team member)
-    // that session was scheduled under (DATAMODEL §13). GroupId null (or not one of this org's
+    // that session was scheduled under. GroupId null (or not one of this org's
     // groups) attributes to the user's primary group in the calendar.
     private sealed record AssigneeRequest(string UserId, int? GroupId);
 
@@ -288,7 +288,7 @@ public class JobWorkflowService : IJobWorkflowService
         else if (job.ScheduledDurationMinutes == null)
             job.ScheduledDurationMinutes = await GetOrgDefaultWindowMinutesAsync(job.OrganizationId);
 
-        // Assignment (if provided) — each session picks its own crew (DATAMODEL §11).
+        // Assignment (if provided) — each session picks its own crew.
         // Done BEFORE the status flip so the prerequisite check — which treats assignments as
         // scheduling data — sees the crew the user picked here.
         var (assignedNames, _, _) = await SyncJobAssignmentsAsync(job, ParseAssigneeTokens(assigneeTokens), actor);
@@ -316,7 +316,7 @@ public class JobWorkflowService : IJobWorkflowService
         job.ScheduledDate = scheduledDate;
         job.Status = JobStatus.Scheduled;
         job.ModifiedBy = actor.Email;
-        // PROPOSAL WorkOrders.md §3.4 — scheduling changes the work order output (the visit
+        // Scheduling changes the work order output (the visit
         // date on the PDF), so it counts toward the regeneration budget.
         job.IsPendingSync = true;
 
@@ -328,7 +328,7 @@ public class JobWorkflowService : IJobWorkflowService
         // change.
         AddJobUpdateEntry(job.Id, JobUpdateType.StatusChange, note, actor.Email, actorName, oldStatus, JobStatus.Scheduled);
 
-        // Apply the progress state tied to scheduling (PROPOSAL WorkOrders.md §5.5-6).
+        // Apply the progress state tied to scheduling.
         await JobProgressAutoApply.ApplyAsync(_context, job, "JobScheduled", actor.Email, actorName);
 
         try
@@ -382,7 +382,7 @@ public class JobWorkflowService : IJobWorkflowService
         if (durationMinutes.HasValue)
             job.ScheduledDurationMinutes = ClampDuration(durationMinutes.Value);
         job.ModifiedBy = actor.Email;
-        // PROPOSAL WorkOrders.md §3.4 — reschedule shows on the work order PDF too (new
+        // Reschedule shows on the work order PDF too (new
         // visit date), so it budgets a regeneration as well.
         job.IsPendingSync = true;
 
@@ -459,7 +459,7 @@ public class JobWorkflowService : IJobWorkflowService
     /// </summary>
     public async Task<bool> RequiresCompletionNotesAsync(int organizationId)
     {
-        // PROPOSAL WorkOrders.md §7.2 — a dedicated, queryable org-settings column.
+        // A dedicated, queryable org-settings column.
         return await _context.OrganizationSettings.AsNoTracking()
             .AnyAsync(s => s.OrganizationId == organizationId && s.RequireCompletionNotes);
     }
@@ -494,7 +494,7 @@ public class JobWorkflowService : IJobWorkflowService
         var oldStatusName = job.JobStatusDefinition?.Name ?? job.Status.ToString();
         var oldStatus = job.Status;
 
-        // PROPOSAL WorkOrders.md §7.4 — the completion-notes gate binds every manual status
+        // The completion-notes gate binds every manual status
         // change. systemInitiated exempts the automatic status sync (not a person's action).
         if (!systemInitiated)
         {
@@ -504,13 +504,13 @@ public class JobWorkflowService : IJobWorkflowService
             if (notesError != null) return JobWorkflowResult.Invalid(job.Id, notesError, "note");
         }
 
-        // An automatically applied transition (PROPOSAL WorkOrders.md §4.3) passes a fixed reason
+        // An automatically applied transition passes a fixed reason
         // (e.g. "job scheduled") so the update row records what actually caused it, not a bare note.
         note = ComposeAuditedNote(note, auditSuffix);
 
         // The stored definition is the requested one while the enum status is derived from it.
         job.Status = StatusFor(targetStatus);
-        // PROPOSAL WorkOrders.md §3.4 — a status change alters the work order output (new
+        // A status change alters the work order output (new
         // status line on the PDF), so it counts toward the regeneration budget.
         job.IsPendingSync = true;
         // A job moved to In Progress has started, as an automatic start stamps it (JobLifecycleService).
@@ -702,10 +702,10 @@ public class JobWorkflowService : IJobWorkflowService
             // Cancelled jobs carry only the enum status, with no definition.
             job.JobStatusDefinitionId = null;
             job.ModifiedBy = actor.Email;
-            // PROPOSAL WorkOrders.md §3.4 — cancellation changes the work order output.
+            // Cancellation changes the work order output.
             job.IsPendingSync = true;
 
-            // Apply the Cancelled progress state (PROPOSAL WorkOrders.md §5.5-6).
+            // Apply the Cancelled progress state.
             await JobProgressAutoApply.ApplyAsync(_context, job, "JobCancelled", actor.Email, userName);
 
             await _context.SaveChangesAsync();
@@ -891,7 +891,7 @@ public class JobWorkflowService : IJobWorkflowService
         }
 
         // Creating a job straight into a completed status needs completion notes — same gate
-        // as SetStatusAsync (PROPOSAL WorkOrders.md §7.4).
+        // as SetStatusAsync.
         var notesError = await CheckCompletionNotesAsync(actor.OrganizationId, JobStatus.Draft, status, request.Notes);
         // The job id is 0 because nothing has been saved yet.
         if (notesError != null) return JobWorkflowResult.Invalid(0, notesError, "notes");
@@ -935,7 +935,7 @@ public class JobWorkflowService : IJobWorkflowService
             MaterialPrice = request.TotalMaterialPrice,
             LaborPrice = request.TotalLaborPrice,
             CustomChargesTotal = request.TotalCustomCharges,
-            // Tax is persisted with the job's other determinants (DATAMODEL §3): rate source +
+            // Tax is persisted with the job's other determinants: rate source +
             // per-source-type scope, snapshotted from the org defaults at creation.
             TaxRate = isTaxExempt ? 0m : (orgSettings?.DefaultTaxRate ?? 0m),
             TaxMaterials = orgSettings?.TaxMaterials ?? true,
@@ -994,7 +994,7 @@ public class JobWorkflowService : IJobWorkflowService
         job.JobSiteLocationId = jobSiteLocation.Id;
         await _context.SaveChangesAsync();
 
-        // Estimate Checklist (DATAMODEL §7.4): snapshot the chosen template into the job's
+        // Estimate Checklist: snapshot the chosen template into the job's
         // estimate. A missing template is skipped; the checklist stays editable from the
         // estimate page either way.
         if (request.EstimateChecklistTemplateId.HasValue)
@@ -1151,7 +1151,7 @@ public class JobWorkflowService : IJobWorkflowService
 
     /// <summary>
     /// Next sequential job number for an organization, as "JOB-" followed by the sequence
-    /// zero-padded to five digits (PROPOSAL JobNumAuto.md §4.5). Numbers of any other format
+    /// zero-padded to five digits. Numbers of any other format
     /// (manually typed ones) are ignored for the sequence's purposes.
     /// </summary>
     public async Task<string> GenerateNextJobNumberAsync(int organizationId)
@@ -1178,7 +1178,7 @@ public class JobWorkflowService : IJobWorkflowService
 
     /// <summary>
     /// Returns the requested number if it's non-blank and unused in this org, otherwise a fresh
-    /// sequence number (PROPOSAL JobNumAuto.md §4.5 — manual entry is retained as an override path).
+    /// sequence number (manual entry is retained as an override path).
     /// </summary>
     public async Task<string> EnsureUniqueJobNumberAsync(string? requested, int organizationId)
     {
@@ -1199,7 +1199,7 @@ public class JobWorkflowService : IJobWorkflowService
 
     /// <summary>
     /// Clamps an arrival window duration to the platform's sanity bounds (15 minutes..31 days) —
-    /// DATAMODEL §11 dropped the old 30/60/90/120 dropdown for a free-form input; this keeps the
+    /// the old 30/60/90/120 dropdown was dropped for a free-form input; this keeps the
     /// grid readable and guards against a typo producing an absurd event.
     /// </summary>
     public static int ClampDuration(int minutes) => Math.Clamp(minutes, 15, 44640);
@@ -1209,7 +1209,7 @@ public class JobWorkflowService : IJobWorkflowService
 
     /// <summary>
     /// The organization-wide default a brand-new job's arrival window starts at
-    /// (DATAMODEL §12 — stored in OrganizationSettings).
+    /// (stored in OrganizationSettings).
     /// </summary>
     private async Task<int?> GetOrgDefaultWindowMinutesAsync(int organizationId)
     {
@@ -1338,7 +1338,7 @@ public class JobWorkflowService : IJobWorkflowService
 
     /// <summary>
     /// Org schedule groups (display order, then name) with their members, plus each user's PRIMARY
-    /// group — the group with the lowest display order among the groups they sit in (DATAMODEL §13).
+    /// group — the group with the lowest display order among the groups they sit in.
     /// </summary>
     public async Task<(List<ScheduleGroup> Groups, Dictionary<string, int> PrimaryGroupByUser)> LoadScheduleGroupContextAsync(int organizationId)
     {
