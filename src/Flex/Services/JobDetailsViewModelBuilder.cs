@@ -27,7 +27,7 @@ public class JobDetailsViewModelBuilder
             ? (precomputedDelta.Subtotal > 0.05m || precomputedDelta.TierCredits.Count > 0) && (job.Invoices?.Any(i => i.Status != InvoiceStatus.Draft && i.Status != InvoiceStatus.Cancelled) ?? false)
             : false;
 
-        var vm = new JobDetailsViewModel
+        return new JobDetailsViewModel
         {
             Header = BuildHeader(job, user, orgSettings, billedLines, precomputedDelta),
             JobInfo = BuildJobInfo(job),
@@ -42,8 +42,6 @@ public class JobDetailsViewModelBuilder
             PreInspection = BuildPreInspection(job, user),
             EstimateOptions = BuildEstimateOptions(job, user)
         };
-
-        return vm;
     }
 
     public JobHeaderViewModel BuildHeader(Job job, ClaimsPrincipal user, OrganizationSettings? orgSettings = null, BilledLineSets? billedLines = null, UnbilledDelta? precomputedDelta = null)
@@ -92,7 +90,7 @@ public class JobDetailsViewModelBuilder
         var totalLaborItems = job.LaborItems?.Count ?? 0;
         var completedLaborItems = job.LaborItems?.Count(l => l.Status == LaborItemStatus.Completed) ?? 0;
 
-        var header = new JobHeaderViewModel
+        return new JobHeaderViewModel
         {
             CounterSalesMode = orgSettings?.CounterSalesMode ?? true,
             JobId = job.Id,
@@ -160,8 +158,6 @@ public class JobDetailsViewModelBuilder
             CustomerName = job.Customer?.Name,
             PendingTransferActions = BuildTransferActions(job)
         };
-
-        return header;
     }
 
     /// <summary>
