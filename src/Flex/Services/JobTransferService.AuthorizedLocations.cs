@@ -14,7 +14,7 @@ public partial class JobTransferService : IJobTransferService
     {
         var itemIds = new HashSet<int>();
 
-        // Items whose active transfer still exists and is not in status 6, 7 or 8 count as
+        // Items whose active transfer still exists and is not Completed, Cancelled or Failed count as
         // claimed.
         var itemsAtAuthorizedLocations = await _context.Items
             .Where(i => i.OrganizationId == job.OrganizationId &&
@@ -22,9 +22,9 @@ public partial class JobTransferService : IJobTransferService
                        !i.IsDeleted &&
                        _context.LocationTransferLogs.Any(t =>
                            t.Id == i.ActiveTransferId &&
-                           (int)t.Status != 7 &&
-                           (int)t.Status != 8 &&
-                           (int)t.Status != 6))
+                           t.Status != TransferStatus.Cancelled &&
+                           t.Status != TransferStatus.Failed &&
+                           t.Status != TransferStatus.Completed))
             .Select(i => i.Id)
             .ToListAsync();
 
@@ -39,7 +39,7 @@ public partial class JobTransferService : IJobTransferService
                 l.OrganizationId == job.OrganizationId &&
                 l.LocationType != null &&
                 l.LocationType.IsJobSite &&
-                (int)l.Status == 0)
+                l.Status == LocationStatus.Active)
             .Select(l => l.Id)
             .ToListAsync();
 
@@ -69,11 +69,11 @@ public partial class JobTransferService : IJobTransferService
                 .Where(ji =>
                     ji.Job.OrganizationId == job.OrganizationId &&
                     ji.JobId != job.Id &&
-                    (int)ji.Status != 4 &&
+                    ji.Status != JobItemStatus.Cancelled &&
                     !ji.IsDeleted &&
                     ji.PreferredItemIds != null &&
-                    (int)ji.Job.Status != 4 &&
-                    (int)ji.Job.Status != 7)
+                    ji.Job.Status != JobStatus.Completed &&
+                    ji.Job.Status != JobStatus.Cancelled)
                 .Select(ji => ji.PreferredItemIds)
                 .ToListAsync();
 
