@@ -1060,10 +1060,10 @@ public class KitTransferService : IKitTransferService
         else
         {
             // Levenshtein distance for fuzzy name matching
-            var nameSimilarity = LevenshteinDistance(kitItem.Name, item.Name);
+            var nameDistance = LevenshteinDistance(kitItem.Name, item.Name);
             var longerNameLength = Math.Max(kitItem.Name.Length, item.Name.Length);
             var similarity = longerNameLength > 0 
-                ? 1.0m - ((decimal)nameSimilarity / longerNameLength)
+                ? 1.0m - ((decimal)nameDistance / longerNameLength)
                 : 0;
                 
             // Fuzzy match if more than 80% similar
@@ -1084,10 +1084,10 @@ public class KitTransferService : IKitTransferService
             }
             else
             {
-                var descSimilarity = LevenshteinDistance(kitItem.Description, item.Description);
+                var descDistance = LevenshteinDistance(kitItem.Description, item.Description);
                 var longerDescLength = Math.Max(kitItem.Description.Length, item.Description.Length);
                 var similarity = longerDescLength > 0 
-                    ? 1.0m - ((decimal)descSimilarity / longerDescLength)
+                    ? 1.0m - ((decimal)descDistance / longerDescLength)
                     : 0;
                     
                 if (similarity > 0.7m)
