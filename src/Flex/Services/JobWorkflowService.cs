@@ -1202,7 +1202,7 @@ public class JobWorkflowService : IJobWorkflowService
     /// the old 30/60/90/120 dropdown was dropped for a free-form input; this keeps the
     /// grid readable and guards against a typo producing an absurd event.
     /// </summary>
-    public static int ClampDuration(int minutes) => Math.Clamp(minutes, 15, 44640);
+    public static int ClampDuration(int minutes) => Math.Clamp(minutes, Scheduling.ScheduleWindow.MinMinutes, Scheduling.ScheduleWindow.MaxMinutes);
 
     /// <summary>Duration in minutes → a short "2h", "45m", "1d", "2d 2h" label.</summary>
     public static string FormatDuration(int minutes) => Scheduling.ScheduleWindow.FormatDuration(minutes);
