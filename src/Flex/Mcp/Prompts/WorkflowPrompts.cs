@@ -21,7 +21,7 @@ namespace Flex.Mcp.Prompts;
 /// before writing.
 /// </summary>
 [McpServerPromptType]
-public static class MidaTecmpts
+public static class WorkflowPrompts
 {
     // Most free text a prompt accepts (counts, par levels, price lists, customer details), so a
     // follow-up prompt cannot embed an arbitrarily large block in the call.
