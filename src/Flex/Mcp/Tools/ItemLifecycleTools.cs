@@ -58,8 +58,7 @@ public sealed class ItemLifecycleTools
 
         // The id echoes the caller's input rather than a value from the result; ChildCount is
         // reported as the number of cascaded children.
-        McpItemDeactivated deactivated = new(itemId, result.ChildCount, result.Message);
-        return deactivated;
+        return new McpItemDeactivated(itemId, result.ChildCount, result.Message);
     }
 }
 
