@@ -46,8 +46,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for <c>create_invoice_from_job</c> (slice 03,
-    /// <c>modules/core/job-invoice-automation</c>). IncludeOpenExtras and CopyAssignees are fixed
+    /// Operator-supplied parameters for <c>create_invoice_from_job</c>
+    /// (<c>modules/core/job-invoice-automation</c>). IncludeOpenExtras and CopyAssignees are fixed
     /// properties of this action (status-entered invoice creation is a system automation, not a
     /// user-driven Create invoice click), so the only operator-tunable knob is whether the new
     /// invoice should be sent in one step.
@@ -78,7 +78,7 @@ namespace Flex.ViewModels.Automations
 
     /// <summary>
     /// Operator-supplied parameters for the <c>assign_job</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>, Phase 4). Captures the assignee selection the
+    /// (<c>modules/core/job-assignment-pickers</c>). Captures the assignee selection the
     /// function used to have hardcoded as its single ASSIGNEE (the dispatcher) — unlike
     /// <c>draft_purchase_order</c>'s quantity knob, this one is load-bearing: an empty list still
     /// assigns the selected user, but a list that names users drives the whole selection.
@@ -95,9 +95,9 @@ namespace Flex.ViewModels.Automations
 
     /// <summary>
     /// Operator-supplied parameters for the <c>set_job_status</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>, Phase 4 follow-up): the job's workflow
-    /// status to transition to, as an operator option id (a <c>FindingListData</c> option id,
-    /// ADR-016). The Phase 5 replacement for the single <c>set_status_value</c> action, which
+    /// (<c>modules/core/job-assignment-pickers</c>): the job's workflow
+    /// status to transition to, as an operator option id (a <c>FindingListData</c> option id).
+    /// The replacement for the single <c>set_status_value</c> action, which
     /// was hardcoded to the tenant's statically tagged "Ready for Invoice" option.
     /// </summary>
     public sealed class SetJobStatusParams
@@ -112,7 +112,7 @@ namespace Flex.ViewModels.Automations
 
     /// <summary>
     /// Operator-supplied parameters for the <c>add_labor_charge_to_job</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>, Phase 4 follow-up): the labor rate to attach
+    /// (<c>modules/core/job-assignment-pickers</c>): the labor rate to attach
     /// to a job as a chargeable line item. Stores exactly one id — the single "labour" rate the
     /// operator picks once in the action-edit modal.
     /// </summary>

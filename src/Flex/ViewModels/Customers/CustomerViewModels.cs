@@ -70,8 +70,8 @@ namespace Flex.ViewModels.Customers
         public bool IsActive { get; set; } = true;
 
         /// <summary>
-        /// Optional dispatcher-facing call-ahead warning (gate slice gt.1.custwarnings.status,
-        /// ADR-036 D4). Trimmed and capped at 1000 characters by the service; null or blank
+        /// Optional dispatcher-facing call-ahead warning.
+        /// Trimmed and capped at 1000 characters by the service; null or blank
         /// remains a valid customer edit and is treated as "clear warning" by the structural
         /// compare. Editable by every customer-edit caller (the customers backend exposes the
         /// dedicated <c>[CustomerWarningRole]</c> read/edit privilege for downstream consumers,
@@ -89,7 +89,7 @@ namespace Flex.ViewModels.Customers
 
         /// <summary>
         /// Per-user RowVersion snapshot the caller's edit was based on, used by the structural
-        /// no-op short-circuit (gate slice gt.1.e.changeguard) to classify "nothing changed"
+        /// no-op short-circuit to classify "nothing changed"
         /// as success rather than a concurrency conflict when a stale tab triggers an unrelated
         /// RowVersion advance. Null on legacy callers; the service no-op short-circuit runs only
         /// when both this and <see cref="Customer.RowVersion"/> are non-null.
@@ -102,7 +102,7 @@ namespace Flex.ViewModels.Customers
         public byte[]? RowVersion { get; set; }
 
         /// <summary>
-        /// Inline multi-address replacement for the customer being edited (gate slice gt.2.ce.1).
+        /// Inline multi-address replacement for the customer being edited.
         /// Null = "application did not request an address replacement; leave the existing
         /// <see cref="CustomerAddress"/> rows alone." The service tightens this contract so a
         /// safe rules-of-one-primary check replaces the existing list when non-null. Each
@@ -114,8 +114,8 @@ namespace Flex.ViewModels.Customers
         public List<CustomerAddressInput>? Addresses { get; set; }
 
         /// <summary>
-        /// Customer-scoped lead-source tags for the customer being edited (issue 3, gate slice
-        /// gt.2.i3.leadsource). Null = "application did not request a tag change; leave the
+        /// Customer-scoped lead-source tags for the customer being edited.
+        /// Null = "application did not request a tag change; leave the
         /// existing CustomerLeadSource join rows alone." When the list is non-null the service
         /// applies it through the StandardChildUpdateTemplate so cross-tenant tag ids,
         /// inactive tags, and JunkedAtUtc tags are rejected before the parent page unloads.
@@ -128,8 +128,8 @@ namespace Flex.ViewModels.Customers
         public List<string>? TagNames { get; set; }
 
         /// <summary>
-        /// Lead-source selection for the customer being edited (gate slice
-        /// phone-responder.lead-source.dedupe). Replaces the old free-text
+        /// Lead-source selection for the customer being edited.
+        /// Replaces the old free-text
         /// <c>Customer.LeadSource</c> column with a normalized lookup. Three forms:
         /// <list type="bullet">
         ///   <item><description>Null: leave the existing <c>LeadSourceId</c> alone (legacy / no-pick callers).</description></item>
@@ -173,8 +173,8 @@ namespace Flex.ViewModels.Customers
     }
 
     /// <summary>
-    /// Input row for the full-page add/edit customer flow's multi-address section (gate slice
-    /// gt.2.ce.1). The application flow populates these from the inline editor below; the
+    /// Input row for the full-page add/edit customer flow's multi-address section.
+    /// The application flow populates these from the inline editor below; the
     /// service-side multi-add / multi-edit code path builds the corresponding
     /// <see cref="Flex.Models.CustomerAddress"/> rows inside the same tenant transaction
     /// that persists the customer. <see cref="Id"/> is non-null only on edits; null on creates.

@@ -89,8 +89,8 @@ namespace Flex.ViewModels.Invoices
 
     /// <summary>
     /// Result of <c>IInvoiceService.ExportForQuickBooksAsync</c>. Carries the rendered CSV, the
-    /// suggested filename (slice 04 picks the download), and counters + warnings the UI surfaces in
-    /// its success/empty/error notice. IsEmpty mirrors the panel copy in the slice 02 spec:
+    /// suggested filename, and counters + warnings the UI surfaces in
+    /// its success/empty/error notice. IsEmpty mirrors the panel copy:
     /// "No invoices matched — try widening the date range".
     /// </summary>
     public class QuickBooksExportResult

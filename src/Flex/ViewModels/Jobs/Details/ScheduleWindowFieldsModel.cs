@@ -55,7 +55,7 @@ public sealed record ScheduleWindowFieldsModel(
     /// name inference only infers <c>asp-for</c> names (and the <c>id</c> it derives from
     /// them) from <see cref="Microsoft.AspNetCore.Mvc.ModelBinding.ModelExpression"/> text
     /// that is a member access on the page model, so the panel cannot fall back to them —
-    /// the pass-1 reviewer caught <c>asp-for="@Model.Schedule.Start"</c> silently binding
+    /// <c>asp-for="@Model.Schedule.Start"</c> silently binds
     /// nothing.
     /// </summary>
     public string DayName { get; init; } = "scheduleDay";
