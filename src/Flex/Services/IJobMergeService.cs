@@ -2,7 +2,7 @@ using Flex.Models;
 
 namespace Flex.Services;
 
-/// <summary>Merges one job into another. Core now to back the service API (0.4 Phase E).</summary>
+/// <summary>Merges one job into another. Core now to back the service API.</summary>
 public interface IJobMergeService
 {
     Task<List<MergeCandidate>> GetMergeCandidatesAsync(int targetJobId, int organizationId);

@@ -9,7 +9,7 @@ namespace Flex.Services;
 /// describes. Flex.Admin's `JobPhoto` row + `Media` blob pair becomes one `JobPhoto`
 /// table carrying the `MediaHeader` columns and the bytes inline.
 ///
-/// Same service-ownership model as `IJobStatusService` (0.7 decision #6): the service
+/// Same service-ownership model as `IJobStatusService`: the service
 /// owns resolution, validation and the write; the caller receives a `JobPhotoResult`
 /// and fills in whatever HTTP status code suits that caller.
 ///

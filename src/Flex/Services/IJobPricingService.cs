@@ -3,7 +3,7 @@ using Flex.Models;
 namespace Flex.Services;
 
 /// <summary>
-/// The missing half of 4.1 item #8 — applying the pricing engine to existing job lines.
+/// Applying the pricing engine to existing job lines.
 ///
 /// The engine, its resolver and `JobPricingCalculator` are mature and pure; what this adds
 /// is the consumer. `Job.SubTotal/TaxAmount/Total/Balance` and each line's
@@ -29,7 +29,7 @@ public interface IJobPricingService
     /// explicit override always wins — what makes the stale `PriceOverride` field
     /// harmless once a line is Enforced.
     ///
-    /// Shipping is not a line — it is `Job.ShippingCharge` (0.3 item #6), and this
+    /// Shipping is not a line — it is `Job.ShippingCharge`, and this
     /// does not touch it.
     ///
     /// Non-destructive on a line it cannot price: a resolve failure is reported in
@@ -51,8 +51,8 @@ public interface IJobPricingService
 
     /// <summary>
     /// Why each item line is priced the way it is — the colour source for the Admin's
-    /// ⚠ marker, and like <see cref="GetResolvedPricesAsync"/>, read-only (0.1 Seam 1,
-    /// decision 1: there is no stored status to serve, and nothing to serve one from).
+    /// ⚠ marker, and like <see cref="GetResolvedPricesAsync"/>, read-only
+    /// (there is no stored status to serve, and nothing to serve one from).
     /// Keyed by JobItem Id.
     /// </summary>
     Task<Dictionary<int, LinePricingStatus>> GetPricingStatusAsync(int jobId, CancellationToken cancellationToken = default);

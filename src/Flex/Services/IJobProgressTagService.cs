@@ -3,7 +3,7 @@ using Flex.ViewModels.Jobs;
 
 namespace Flex.Services;
 
-/// <summary>The progress-tag list and the tag on jobs — used by the API and Admin (per-call org per 0.3 item #13).</summary>
+/// <summary>The progress-tag list and the tag on jobs — used by the API and Admin.</summary>
 public interface IJobProgressTagService
 {
     /// <summary>

@@ -4,12 +4,12 @@ using JobStatusModel = Flex.Models.JobStatus;
 namespace Flex.Services;
 
 /// <summary>
-/// The job-status API (0.5 Phase B) calls this. Admin's pages still read
+/// The job-status API calls this. Admin's pages still read
 /// `JobStatusListViewModel` straight off the EF context; that is a Blazor-era page we
 /// consume as-is, and folding it in would be the page rewrite we are not doing mid-port.
-/// These methods and those queries want to converge eventually — noted in the plan, not fixed here.
+/// These methods and those queries want to converge eventually — not fixed here.
 ///
-/// **Service-owned result (0.7 decision #6).** Several of these methods answered "key not
+/// **Service-owned result.** Several of these methods answered "key not
 /// found" by reaching for an `IResult`. Migration 005 seeds one shared system status per
 /// `JobStatus` enum value, so the key (`organizationId`, `systemStatus`) is no longer a
 /// unique index and a single `SingleOrDefaultAsync` threw

@@ -37,7 +37,6 @@ namespace Flex.Services
         /// pickup); false = they count as still-awaited, and only the post-handoff WriteOnReservation share of consumed units counts
         /// as in-transit (use this when a counter sale will NOT replenish — e.g. RecordApprovedPaperPurchaseAsync, where the item was
         /// just consumed at the counter — so the decrement reflects true supply and Vendor picks it up immediately).
-        /// Writer-supply fix #14.
         /// </summary>
         Task<Dictionary<int, int>> GetUnfulfilledByJobItemAsync(int jobId, bool countReservationsAsInTransit = true);
 
@@ -55,7 +54,7 @@ namespace Flex.Services
         /// job is Completed, creating a fulfilled on-create transfer that rolls up into the
         /// location ledger's consumed line. Scoped one item at a time so the LocationTransferLog
         /// "one in-progress transfer per job" gate is never hit. Unlimited-inventory items notify
-        /// their accounting group instead (release-blocker #3, 2026-06-07). Returns the quantity
+        /// their accounting group instead. Returns the quantity
         /// consumed and, on failure, an error message. (Handles over-consumption + notification.)
         /// </summary>
         Task<(int Quantity, string ErrorMessage)> ConsumeForCounterSaleAsync(

@@ -5,19 +5,19 @@ namespace Flex.Services;
 /// <summary>
 /// The inventory lifecycle around a job — opening and cancelling its location
 /// transfers, and direct sale. These sit on the same aggregate as
-/// <c>IJobWorkflowService</c> (0.7 decision 13).
+/// <c>IJobWorkflowService</c>.
 /// </summary>
 /// <remarks>
-/// Never returns an HTTP status — 0.7 decision #6. Jobs.cs never did (0.5 Phase B);
+/// Never returns an HTTP status. Jobs.cs never did;
 /// LocationsController.cs still returned one
-/// until 0.6 Phase D.3, and a MAUI client surfaced that as a raw exception.
+/// for a time, and a MAUI client surfaced that as a raw exception.
 /// </remarks>
 public interface IJobTransferService
 {
     /// <summary>
-    /// Start the move that lets the job's field van consume its parts (0.5 Phase B). Was
+    /// Start the move that lets the job's field van consume its parts. Was
     /// `LocationsController.CreateTransferForJob`. Extending a pending transfer is
-    /// <see cref="AutoExpandPendingTransferAsync"/>, which 0.6 Phase D.3 pulled out of
+    /// <see cref="AutoExpandPendingTransferAsync"/>, which was pulled out of
     /// CreateTransferForJobAsync
     /// because the two answer the same question ("does this job already have an open
     /// movement?") and must not be able to give different ones.
@@ -36,7 +36,7 @@ public interface IJobTransferService
         CreateDirectSaleAsync(int jobId, string userId, string? userName = null);
 
     /// <summary>
-    /// Cancel a live transfer (0.3 item #1). A job's own transfer is cancelled from the Order
+    /// Cancel a live transfer. A job's own transfer is cancelled from the Order
     /// Management window.
     /// </summary>
     Task<(bool Success, string Message)> CancelJobTransferAsync(int transferId, string cancelledById);
@@ -50,7 +50,7 @@ public interface IJobTransferService
     /// How many units the job still needs in stock — ordered minus
     /// delivered minus already covered by a live transfer — counting units that are
     /// reserved or physically in transit as already covered. This is the read the
-    /// availability badge paints its health from, now via the service (0.7 decision #6).
+    /// availability badge paints its health from, now via the service.
     /// </summary>
     Task<int> CountUnfulfilledQuantityAsync(int jobId);
 
@@ -84,7 +84,7 @@ public interface IJobTransferService
     Task<Dictionary<int, int>> GetOpenTransferQuantityByJobItemAsync(int jobId);
 
     /// <summary>
-    /// Open a counter-sale consumption for a newly priced line (0.3 item #2) and report
+    /// Open a counter-sale consumption for a newly priced line and report
     /// stock. The one place a counter-sale barcode creates an item line also checks
     /// whether it covers a consumption the line notice said we could not; `UpdateItemAsync`
     /// only ever credits a consumption that already exists, so it could not.

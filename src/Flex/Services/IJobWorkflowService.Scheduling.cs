@@ -36,7 +36,7 @@ namespace Flex.Services
         Task<JobWorkflowResult> CancelAsync(int jobId, ApplicationUser actor, string reason, bool issueStoreCredit, bool canIssueStoreCredit);
         Task<JobWorkflowResult> FinalizeEstimateAsync(int jobId, ApplicationUser actor);
 
-        // Phase B.2 — new-job creation used by the Create page + Create-from-Location.
+        // New-job creation used by the Create page + Create-from-Location.
         Task<JobWorkflowResult> CreateAsync(CreateJobRequest request, ApplicationUser actor);
         /// <summary>
         /// Next job number in the organization's sequence; the numbering is per organization.
@@ -66,8 +66,8 @@ namespace Flex.Services
         /// </summary>
         Task<bool> IsAddTimeOverrideAsync(int itemTemplateId, decimal postedUnitPrice);
         // Base price of the add-time adjustment item — the counter's add-time line total uses this (qty 1) instead
-        // of the client's unit×quantity, so a quantity other than 1 can't inflate an older customer's total (#90
-        // defense-in-depth). Null when the item is missing/inactive.
+        // of the client's unit×quantity, so a quantity other than 1 can't inflate an older customer's total
+        // (defense-in-depth). Null when the item is missing/inactive.
         Task<decimal?> GetTemplateBasePriceAsync(int itemTemplateId);
     }
 }

@@ -8,16 +8,16 @@ namespace Flex.Services;
 /// audit trail. Completion notes, the stamps, the cancellation credit.
 ///
 /// Put in Flex.Core so the JSON API and the Blazor app resolve
-/// ONE implementation (0.4 Phase A): the logic was extracted out of the two workflow
+/// ONE implementation: the logic was extracted out of the two workflow
 /// handlers verbatim, which is what was keeping the API 0.6% behind Blazor. Clock-in,
 /// sync and start-job are not workflow in this sense and stay where they argued.
 ///
-/// **Extracted verbatim from the two workflow handlers** (0.4 Phase A) and the snapshot
+/// **Extracted verbatim from the two workflow handlers** and the snapshot
 /// delta re-read. The only change is where each body lives, so the API and the
 /// Blazor app resolve one implementation rather than being 0.6% apart.
 /// </summary>
 /// <remarks>
-/// Lives in Flex.Core and never returns an HTTP status — 0.7 decision #6. It shipped into
+/// Lives in Flex.Core and never returns an HTTP status. It shipped into
 /// Flex.API; the MAUI client deserializes the wire records, not this
 /// interface, so that move was free.
 /// </remarks>
@@ -26,41 +26,41 @@ public interface IJobWorkflowService
     // -- Calendar -----------------------------------------------------------
 
     /// <summary>
-    /// The organization's jobs as calendar events for the range (0.5 Phase A).
+    /// The organization's jobs as calendar events for the range.
     /// Was CalendarEntries in Flex.API/ApiEndpoints.cs — the same
     /// logic the Blazor page's CalendarEntries runs now that both read this: exclude
     /// hidden statuses, predict a window from schedule-group settings when the job has
     /// no real one, and treat an open-ended event as running to the end of that day.
-    /// 0.7 decision #14: no HTTP status for this family.
+    /// No HTTP status for this family.
     /// </summary>
     Task<List<CalendarEventDto>> GetCalendarEventsAsync(int organizationId, DateTime start, DateTime end, Func<int, string> detailsUrl, Func<int, string>? taskDetailsUrl = null);
 
     /// <summary>
-    /// Assign a job — (0.5 Phase A). Extracted out of the
+    /// Assign a job. Extracted out of the
     /// JSON API (Flex.API/ApiEndpoints.cs) so the API and the Blazor
     /// page share one implementation, which Blazor Server proves by calling it across the
-    /// isolation boundary. Never returns an HTTP status — 0.7 decision #6.
+    /// isolation boundary. Never returns an HTTP status.
     /// </summary>
     Task<JobWorkflowResult> AssignAsync(int jobId, ApplicationUser actor, IEnumerable<string> assigneeTokens);
 
     /// <summary>
-    /// Schedule a job (0.5 Phase A). Extracted out of the JSON API so the API
+    /// Schedule a job. Extracted out of the JSON API so the API
     /// and the Blazor page share one implementation (like <see cref="AssignAsync"/>).
-    /// Never returns an HTTP status — 0.7 decision #6.
+    /// Never returns an HTTP status.
     /// </summary>
     Task<JobWorkflowResult> ScheduleAsync(int jobId, ApplicationUser actor, DateTime scheduledDate, int? durationMinutes, IEnumerable<string> assigneeTokens);
 
     /// <summary>
-    /// Reschedule a job (0.5 Phase A). Extracted out of the JSON API so the API and
+    /// Reschedule a job. Extracted out of the JSON API so the API and
     /// the Blazor page share one
-    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status — 0.7 decision #6.
+    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status.
     /// </summary>
     Task<JobWorkflowResult> RescheduleAsync(int jobId, ApplicationUser actor, DateTime scheduledDate, string? reason, int? durationMinutes);
 
     /// <summary>
-    /// Set the job's status (0.5 Phase A). Extracted out of the JSON API so the
+    /// Set the job's status. Extracted out of the JSON API so the
     /// API and the Blazor page share one
-    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status — 0.7 decision #6.
+    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status.
     /// </summary>
     Task<JobWorkflowResult> SetStatusAsync(int jobId, ApplicationUser actor, int statusDefinitionId, string? note = null, string? auditSuffix = null, bool systemInitiated = false);
 
@@ -76,24 +76,24 @@ public interface IJobWorkflowService
     Task<bool> RequiresCompletionNotesAsync(int organizationId);
 
     /// <summary>
-    /// Cancel a job — (0.5 Phase A). Extracted out of the JSON API so the
+    /// Cancel a job. Extracted out of the JSON API so the
     /// API and the Blazor page share one
-    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status — 0.7 decision #6.
+    /// implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status.
     /// </summary>
     /// <param name="issueStoreCredit">Admin's Cancel modal checkbox.</param>
     Task<JobWorkflowResult> CancelAsync(int jobId, ApplicationUser actor, string reason, bool issueStoreCredit, bool canIssueStoreCredit);
 
     /// <summary>
-    /// Finalize a fixed estimate (0.5 Phase A). Extracted out of the JSON API so
+    /// Finalize a fixed estimate. Extracted out of the JSON API so
     /// the API and the Blazor page share
-    /// one implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status — 0.7 decision #6.
+    /// one implementation (like <see cref="AssignAsync"/>). Never returns an HTTP status.
     /// </summary>
     Task<JobWorkflowResult> FinalizeEstimateAsync(int jobId, ApplicationUser actor);
 
 
     /// <summary>
-    /// Create a job from the mobile client's payload — the API's POST /api/jobs (0.6
-    /// Phase D.3). Resolves (never creates) the Customer and staff by email, enforces the
+    /// Create a job from the mobile client's payload — the API's POST /api/jobs.
+    /// Resolves (never creates) the Customer and staff by email, enforces the
     /// trade tiers, generates/uniquifies the job number, renders the default description
     /// and pushes the job's items onto the schedule.
     ///
@@ -102,7 +102,7 @@ public interface IJobWorkflowService
     /// refactor.
     /// </summary>
     /// <remarks>
-    /// Never returns an HTTP status — 0.7 decision #6 — because this service is shared with
+    /// Never returns an HTTP status — because this service is shared with
     /// Admin, and a web page acting on an HTTP-flavoured result would eventually ship one.
     /// `detailsUrl` was an ASP.NET route (`/jobs/{id}`), so the client bounced straight off
     /// it. The API's own Id-based URL travels as `PushResult.DetailsUrl`, which this
@@ -119,14 +119,13 @@ public interface IJobWorkflowService
 
     /// <summary>
     /// The number the caller asked for, or — if it is taken — that number with a
-    /// numeric suffix. The service owns the method; the JSON API duplicated it privately
-    /// (0.6 Phase D.3).
+    /// numeric suffix. The service owns the method; the JSON API duplicated it privately.
     /// </summary>
     Task<string> EnsureUniqueJobNumberAsync(string requested, int organizationId);
 
     /// <summary>
     /// Schedule groups plus the *detached* per-group job counts the job creation window
-    /// needs, in one call (N57 Phase 4). The API asked for the two separately:
+    /// needs, in one call. The API asked for the two separately:
     /// `ScheduleGroups` was their scope's own `scheduleGroupService.GetAllActiveAsync`,
     /// and the group picker binds `SelectedGroupId` from `ScheduleGroups.FirstOrDefault(...)?.Id`
     /// — which is `0` for exactly the orgs that have no groups, and would bind a
@@ -138,9 +137,9 @@ public interface IJobWorkflowService
     /// Inserts a <c>JobUpdateType.StatusUpdate</c> row describing a status change or a
     /// schedule change. Moved here from Blazor Server's JobDetails.razor: that copy
     /// resolved its own `ApplicationDbContext` out of the request scope, so the API's
-    /// status and reschedule endpoints never got one (N57 Phase 4, decision 2 in the plan).
+    /// status and reschedule endpoints never got one.
     /// Lives in Core because that is where `JobUpdate` lives. The older, Blazor-only
-    /// `Jobs.razor.cs:1066` got the same treatment in 0.6 Phase D.3 (the
+    /// `Jobs.razor.cs:1066` got the same treatment (the
     /// per-call scope move). This is the last of
     /// the three: `JobFile.razor.cs:1136` is a Blazor-to-Blazor delegation with no scoping.
     /// </summary>
@@ -152,15 +151,15 @@ public interface IJobWorkflowService
     /// entry's Id — saving it here in the same call, which Admin did, spent an Id
     /// that the caller's re-fetch then threw away, and left every such file under
     /// an Id that restarting the app could hand to the next entry. Carried into the
-    /// service in 0.6 Phase D.3.
+    /// service.
     /// </summary>
     JobUpdate AddJobUpdateAttachmentEntry(int jobId, JobUpdateType type, string description, string userEmail, string userName, Guid syncId, string attachmentUrl, string attachmentName);
 
-    /// <summary>Counter Sales mode (migration 024 / N42). The create flow reads it for `&amp;counter=1` (N51 Phase 3).</summary>
+    /// <summary>Counter Sales mode (migration 024). The create flow reads it for `&amp;counter=1`.</summary>
     Task<bool> IsCounterSalesModeAsync(int organizationId);
 
     /// <summary>
-    /// Pricing at the point of entry (0.3 item #3). Whether the posted unit price
+    /// Pricing at the point of entry. Whether the posted unit price
     /// overrides the template's price when the line is added.
     /// </summary>
     Task<bool> IsAddTimeOverrideAsync(int itemTemplateId, decimal postedUnitPrice);
