@@ -20,7 +20,7 @@ namespace Flex.Services
             BulkDeactivateRequest request, ApplicationUser actor, CancellationToken ct = default);
 
         /// <summary>
-        /// (slice 4b-iii-C A, deferred DU2 item (b)) Single-template deactivate
+        /// Single-template deactivate
         /// peer: now delegates to the SAME engine
         /// as bulk (DeactivateTemplateAsync) — guards before cascade, honest
         /// DescendantsUnchanged. Behavior change vs 4b-i: the legacy unguarded
@@ -30,7 +30,7 @@ namespace Flex.Services
         Task<DeactivateTemplateResult> DeactivateAsync(
             int id, bool cascadeChildren, ApplicationUser actor, CancellationToken ct = default);
 
-        // ========== COPY ITEM (slice 4b-ii-C A) ==========
+        // ========== COPY ITEM ==========
 
         Task<CopyItemResult> CopyAsync(CopyItemRequest request, ApplicationUser actor, CancellationToken ct = default);
 

@@ -5,7 +5,7 @@ namespace Flex.Services
 {
     /// <summary>
     /// Catalog-level (template) mutations: create and simple edit. Extraction of
-    /// ItemController.CreateItem/EditItem (slice 4b-i batch 3). Result
+    /// ItemController.CreateItem/EditItem. Result
     /// envelopes (not controller Unauthorized/Conflict responses); the thin peers
     /// execute the same four steps the legacy bodies ran — verify membership,
     /// create/mutate, save, attach.

@@ -45,11 +45,11 @@ namespace Flex.Services
         Task<SaveItemLevelCategoriesResult> SaveItemLevelCategoriesAsync(SaveItemLevelCategoriesRequest request, ApplicationUser actor, CancellationToken ct = default);
 
         /// <summary>
-        /// Phase 4 (slice 4b-iii-A B2, REENGINEERED V2/V3): the template-levels
+        /// The template-levels
         /// builder's real primitive. Given an ItemTemplate, update its Name. Item
         /// name and templates.Name stay mirrored ONLY for root template-flat
-        /// items (one item per named template; the pre-4b-iii blind item write is
-        /// gone — it renamed the arbitrary First() item, V3 defect 3b, and
+        /// items (one item per named template; the old blind item write is
+        /// gone — it renamed the arbitrary First() item and
         /// dirtied a child's inherited read-mirror bool).
         /// </summary>
         Task<UpdateTemplateNameResult> UpdateTemplateNameAsync(UpdateItemNameRequest request, ApplicationUser actor, CancellationToken ct = default);
@@ -97,7 +97,7 @@ namespace Flex.Services
         /// <summary>Saves a single property.</summary>
         Task<SavePropertyResult> SavePropertyAsync(Flex.ViewModels.SavePropertyRequest request, ApplicationUser actor, CancellationToken ct = default);
 
-        // ---------- Row-targeted PropertyValue slice (4b-iii-E1-b; extraction of ItemController.ChangePropertyValue 1226-1369) ----------
+        // ---------- Row-targeted PropertyValue slice (extraction of ItemController.ChangePropertyValue 1226-1369) ----------
 
         /// <summary>
         /// Changes the value of a specific PropertyValue by id. Envelope return.
@@ -105,7 +105,7 @@ namespace Flex.Services
         /// </summary>
         Task<ChangePropertyValueResult> ChangePropertyValueAsync(ChangePropertyValueRequest request, ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default);
 
-        // ---------- Template-calculations slice (4b-ii-B; extraction of ItemController.UpdateCalculationsTemplateLevel 4181-4260) ----------
+        // ---------- Template-calculations slice (extraction of ItemController.UpdateCalculationsTemplateLevel 4181-4260) ----------
 
         /// <summary>
         /// Replaces each item's ItemConversionValue rows with the batch. Response-only

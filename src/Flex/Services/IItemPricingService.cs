@@ -11,8 +11,8 @@ namespace Flex.Services
     {
         /// <summary>
         /// Bulk update charge-template ParameterValue rows by IDs or criteria.
-        /// Relocation of ItemController.BulkUpdateChargeTemplateParameters (slice
-        /// 4b-ii-E2 P2-B, EXTRACT-DON'T-REBUILD). Deliberate changes vs the
+        /// Relocation of ItemController.BulkUpdateChargeTemplateParameters
+        /// (EXTRACT-DON'T-REBUILD). Deliberate changes vs the
         /// legacy action:
         /// (1) Org filter ADDED — JA5'd by the cross-tenant POC probe; criteria
         /// updates are now org-fenced via ChargeTemplateName.OrganizationId.

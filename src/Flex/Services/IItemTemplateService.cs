@@ -89,7 +89,7 @@ namespace Flex.Services
 
         /// <summary>
         /// atomic batch update/delete of PropertyOptions for a
-        /// TemplateName-level property (slice 4b-ii-B V2 extraction of
+        /// TemplateName-level property (extraction of
         /// ItemController.UpdateTemplatePropertyOptions, lines 2614-2960).
         ///
         /// Closes V2 defect 3 (the Edit-modal "duplicate" bug): the legacy version
@@ -123,8 +123,8 @@ namespace Flex.Services
             ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default);
 
         /// <summary>
-        /// Assigns an existing actions-menu item to the current Template Builder container
-        /// (slice 4b-i batch 2): a Templates descendant while one is open, else the user's
+        /// Assigns an existing actions-menu item to the current Template Builder container:
+        /// a Templates descendant while one is open, else the user's
         /// TemplateId-null global draft, else the newly created global container. Mirrors
         /// only the NAME when the item does not yet carry a TemplateId.
         /// </summary>
@@ -146,8 +146,8 @@ namespace Flex.Services
             ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default);
 
         /// <summary>
-        /// Changes the data type of a TEMPLATE-level PropertyDefinition (slice 4b-ii-B A,
-        /// extraction of ItemController.ChangePropertyDataType lines 2443-2596; sibling of
+        /// Changes the data type of a TEMPLATE-level PropertyDefinition
+        /// (extraction of ItemController.ChangePropertyDataType lines 2443-2596; sibling of
         /// ItemEditService.ChangePropertyDataTypeAsync). On a Text↔Date switch every ItemValue
         /// for that definition is DELETED (legacy behavior, documented loud). Controller throws
         /// 401 / calls this service.
@@ -156,7 +156,7 @@ namespace Flex.Services
             ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default);
 
         /// <summary>
-        /// Definition editor peer (slice 4b-ii-B B, extraction of
+        /// Definition editor peer (extraction of
         /// ItemController.UpdatePropertyDefinition lines 2242-2439). Can repoint
         /// DefaultValue, which flows to NEW items only (no backfill).
         /// </summary>

@@ -4,7 +4,7 @@ namespace Flex.Services
 {
     /// <summary>
     /// Assigns an existing actions-menu item to the user's active Template Builder
-    /// container (slice 4b-i batch 2, set B opener flows). Single source of truth
+    /// container (set B opener flows). Single source of truth
     /// reached by BOTH POST /items/AssignToTemplateBuilder (the actions-menu peer)
     /// and POST /ItemList/AssignToTemplateItem (the Create-New-Inventory-Item
     /// opener). Extraction of ItemController.DoAssignToTemplateBuilder (which
