@@ -4,7 +4,7 @@ using Flex.ViewModels;
 namespace Flex.Services;
 
 /// <summary>
-/// Order-independent stock-transfer write service (weak #4): create, pick
+/// Order-independent stock-transfer write service: create, pick
 /// (all-or-one-line), scan, quantity/line edits, waypoint & stop lifecycle,
 /// delivery, redirect.  All methods are org-scoped (marketplace isolation) and
 /// use OUTCOME results - no ActionResults, no UI state.
@@ -12,74 +12,74 @@ namespace Flex.Services;
 public interface IStockTransferService
 {
     // ------------------------------------------------------------------
-    // STC-T04: create the header (+ optional line) and pipeline child.
+    // Create the header (+ optional line) and pipeline child.
     // PrepareStockTransfer itself is leaf data-prep.
     // ------------------------------------------------------------------
     Task<StockTransferCreateResult> CreateAsync(StockTransferCreateRequest request, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T05: clone + wipe the pipeline against the live inventory.
+    // Clone + wipe the pipeline against the live inventory.
     // ------------------------------------------------------------------
     Task<StockTransferPickResult> PickAllAsync(int transferId, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T06: Pick a line via barcode scan (CommitLinePickAsync).
+    // Pick a line via barcode scan (CommitLinePickAsync).
     // ------------------------------------------------------------------
     Task<StockTransferLinePickResult> PickLineAsync(int transferId, int? transferItemId, int itemId, int locationId, int? units, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T05 continuation: Picking -> InTransit with per-line outcomes.
+    // Picking -> InTransit with per-line outcomes.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> MarkInTransitAsync(int transferId, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T06: arbitrary lifecycle edit (transfer.js updateTransferStatus).
+    // Arbitrary lifecycle edit (transfer.js updateTransferStatus).
     // Uses the pure factory rail validation + clone/wipe wiring.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> UpdateStatusAsync(int transferId, int organizationId, TransferStatus newStatus, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T07: mark a single line failed/canceled/goodPick.
+    // Mark a single line failed/canceled/goodPick.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> MarkLineFailedAsync(int transferItemId, int organizationId, string failureReason, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T06: scan a barcode to locate a pipeline line (order-independent).
+    // Scan a barcode to locate a pipeline line (order-independent).
     // ------------------------------------------------------------------
     Task<StockTransferScanResult> ScanBarcodeAsync(int transferId, string barcodeValue, int? currentLocationId, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T06: un-pick a line (ONE manager per bead — see method docs).
+    // Un-pick a line (ONE manager per bead — see method docs).
     // ------------------------------------------------------------------
     Task<StockTransferLinePickResult> UnpickLineAsync(int transferId, int? transferItemId, int itemId, int locationId, int? units, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T07: edit a single line's quantity in the active pipeline.
+    // Edit a single line's quantity in the active pipeline.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> UpdateLineQuantityByItemAsync(int transferId, int itemId, int newQuantity, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T07: grouped line edit across all pipeline lines for one item.
+    // Grouped line edit across all pipeline lines for one item.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> UpdateGroupedQuantityAsync(int transferId, IReadOnlyCollection<int> itemIds, int newTotalQuantity, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T07: reduce a line's quantity by some amount (PATCH /reduce).
+    // Reduce a line's quantity by some amount (PATCH /reduce).
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> ReduceLineQuantityAsync(int transferId, int transferItemId, int quantity, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T07: PATCH /waypoints/{waypointId}/status — arbitrary stop status edit.
+    // PATCH /waypoints/{waypointId}/status — arbitrary stop status edit.
     // (This is the lifecycle-parity name; ArriveAtStopAsync is the rail action.)
     // ------------------------------------------------------------------
     Task<StockTransferWaypointResult> UpdateWaypointStatusAsync(int transferId, int waypointId, WaypointStatus status, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T07: PATCH /waypoints/{waypointId}/skip — emptiness-gated skip.
+    // PATCH /waypoints/{waypointId}/skip — emptiness-gated skip.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> SkipEmptyWaypointAsync(int transferId, int waypointId, int organizationId);
     /// <summary>
-    /// STC-T16 (#3): skip-WITH-REASON for when items remain AT the stop.  Re-homes each remaining,
+    /// Skip-WITH-REASON for when items remain AT the stop.  Re-homes each remaining,
     /// unpicked line (pipeline source → the stop's location; the skipped stop's schedule row
     /// deleted, its time kept), logs the reason as the itemized text on the stop's info note,
     /// skips CANCEL-kind mailbox intents, marks the stop Skipped.  The empty path is untouched.
@@ -87,32 +87,32 @@ public interface IStockTransferService
     Task<StockTransferActionResult> SkipWaypointAsync(int transferId, int waypointId, StockTransferSkipRequest request, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T07 (MIXED): StartTransferAtWaypoint = ArriveAtStopAsync.
+    // StartTransferAtWaypoint = ArriveAtStopAsync.
     // ------------------------------------------------------------------
     Task<StockTransferStopResult> ArriveAtStopAsync(int transferId, int? waypointId, int organizationId, ApplicationUser actor);
 
     // ------------------------------------------------------------------
-    // STC-T07: DepartFromWaypoint.
+    // DepartFromWaypoint.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> DepartFromStopAsync(int transferId, int? waypointId, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T08 orchestration build: per-line whole-line inventory destination.
+    // Per-line whole-line inventory destination.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> DeliverItemAsync(int transferId, int itemId, string? recipientName, string? deliveryNotes, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T08: deliver every non-delivered line at the current stop.
+    // Deliver every non-delivered line at the current stop.
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> DeliverAllItemsAtStopAsync(int transferId, int? waypointId, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T08 orchestration build: per-stop delivery note log (GPS).
+    // Per-stop delivery note log (GPS).
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> AddDeliveryNoteAsync(int transferId, string note, int? waypointId, int organizationId);
 
     // ------------------------------------------------------------------
-    // STC-T13: redirect a picked line (mid-route only — see method docs).
+    // Redirect a picked line (mid-route only — see method docs).
     // ------------------------------------------------------------------
     Task<StockTransferActionResult> RedirectLineAsync(int transferId, int? transferItemId, int itemId, string destinationType, int destinationId, string reason, int organizationId);
 }
