@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Flex.Services;
 
 /// <summary>
-/// Org-scoped resolution + validation for the item-vendor link (task #242). The item drawer keys its My
+/// Org-scoped resolution + validation for the item-vendor link. The item drawer keys its My
 /// Vendors rows by vendor *id* (the id-first pick list) but persists the durable quad identifier —
 /// VendorLink.SyncId, the same identifier the Supply intelligence substrate already uses. Every resolution
 /// is scoped to the caller's organization, so the link panel is quad-only and the source of truth stays
