@@ -6,7 +6,7 @@ using Flex.ViewModels.Items;
 namespace Flex.Services
 {
     /// <summary>
-    /// Read-side inventory queries — the Phase E extraction of the cross-domain stock reads
+    /// Read-side inventory queries — the cross-domain stock reads
     /// that <see cref="InventoryStockService"/> already shared (on-hand totals, oversold,
     /// per-location stock rows, location capacity rows). Consumers: the Locations domain
     /// (capacity), the jobs/sales-order details views (committed blocks), the transactions

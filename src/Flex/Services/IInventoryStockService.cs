@@ -1,7 +1,7 @@
 namespace Flex.Services;
 
 /// <summary>
-/// Read-side inventory queries backed by <c>InventoryQuantities</c> directly. Phase A
+/// Read-side inventory queries backed by <c>InventoryQuantities</c> directly. Earlier work
 /// removed the denormalized <c>ItemTemplate.Quantity</c> / <c>BaseItemQuantity</c>
 /// columns and their <c>UpdateInventoryCountsAsync</c> /
 /// <c>UpdateInventoryCountsBatchAsync</c> writers. Stock has ONE writer — the ledger —

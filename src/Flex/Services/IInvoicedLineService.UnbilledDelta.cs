@@ -109,7 +109,7 @@ namespace Flex.Services
         /// the pricing service and is stamped write-through into the line's priceResolutionLog
         /// entry. EffectiveBasis is a DISPLAY tag only — amounts always price by the
         /// quantity billed NOW, so snapshot price AND tiered formula compose. Companions:
-        /// Phase 3 priority order in
+        /// the priority order in
         /// research/pricing-quotes_research.md and the PRICE_SNAPSHOTS block at
         /// COUNT_EDIT_CASCADE_SPEC.md (the brick's quote/bundle ladder chain remains
         /// future work).
@@ -117,7 +117,7 @@ namespace Flex.Services
         /// PRICE SEAM: stamping repoints the UnbilledDelta record fields only; job
         /// lines stay untouched, so hash callers — which share the job lines with
         /// TotalDelta — must pass an `override` map or their hash diverges from
-        /// TotalDelta (research/pricing-quotes_research.md Resolved Decisions #5).
+        /// TotalDelta.
         /// </summary>
         public System.Threading.Tasks.Task<UnbilledDelta> ComputeUnbilledDeltaAsync(
             Job job,

@@ -5,9 +5,9 @@ namespace Flex.Services;
 
 /// <summary>
 /// The lead workflow — triage, manual capture, conversion, and the reply and
-/// feedback halves of the bot loop (0.4 Phase 4).
+/// feedback halves of the bot loop.
 ///
-/// Core, and returns <c>LeadWriteResult</c> rather than an HTTP status (0.7 decision #6).
+/// Core, and returns <c>LeadWriteResult</c> rather than an HTTP status.
 /// </summary>
 public interface ILeadService
 {

@@ -3,10 +3,10 @@ using Flex.ViewModels.Reports;
 namespace Flex.Services;
 
 /// <summary>
-/// The lead-source half of the Marketing report (0.6 Phase D) — one source's detail report
+/// The lead-source half of the Marketing report — one source's detail report
 /// and its per-source CSV.
 ///
-/// Core and returns the shared view models rather than an HTTP status (0.7 decision #6):
+/// Core and returns the shared view models rather than an HTTP status:
 /// the report and the CSV are reads Admin and the API both need, and the CSV is the same
 /// `LeadCsvExporter.Stream` write both clients already get for the lead list.
 /// </summary>

@@ -4,14 +4,13 @@ using Flex.ViewModels.Customers;
 namespace Flex.Services;
 
 /// <summary>
-/// The organization's customer lead-source list (50 Phase 4) — one shared contract, used
-/// by Blazor now and by the API when that work needs one (decision 9 —
-/// 0.3 item #13). The contract carries the per-call org id;
+/// The organization's customer lead-source list — one shared contract, used
+/// by Blazor now and by the API when that work needs one. The contract carries the per-call org id;
 /// it does NOT carry a scoped DbContext.
 ///
 /// Deliberately returns <see cref="LeadSourceOption"/> rather than `Location`:
 /// nobody above this seam should have to know the source lives in the shared
-/// location table (decision 1).
+/// location table.
 /// </summary>
 public interface ILeadSourceService
 {
@@ -43,7 +42,7 @@ public interface ILeadSourceService
 
     /// <summary>
     /// Resolve + audit-then-apply a requested lead source onto a customer — the
-    /// single choke point for this write (50 Phase 4 decisions 5 and 6). The caller
+    /// single choke point for this write. The caller
     /// still calls SaveChangesAsync; the `CustomerAudit` row commits in that same
     /// transaction or not at all. Returns the outcome without touching the customer
     /// when the request is a no-op.

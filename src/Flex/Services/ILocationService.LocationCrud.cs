@@ -7,7 +7,7 @@ namespace Flex.Services
     /// All create/update/delete behavior for <see cref="Location"/>. Every method is
     /// org-scoped: the controller resolves the actor and their organization, and the service
     /// pins it. Retrofitted off raw <c>_context</c> use in <c>LocationsController</c>; the Edit
-    /// re-version + hierarchy/parent-type guards live here but with corrected fallbacks (#7).
+    /// re-version + hierarchy/parent-type guards live here but with corrected fallbacks.
     /// </summary>
     public interface ILocationService
     {
@@ -31,7 +31,7 @@ namespace Flex.Services
         /// <summary>
         /// The inline Locations-page New-Type fallback (<c>CreateQuickJson</c>): org from
         /// <see cref="ITenantContext"/> (NOT the actor — admin Design 10 / Guard 2 preserved exactly),
-        /// reuses the sort-order/parent-location lookup but fixes #7 (a name that matches nothing now
+        /// reuses the sort-order/parent-location lookup but fixes the order (a name that matches nothing now
         /// gets a fresh MAX+1, not the first location's order). Returns the new type id.
         /// </summary>
         Task<LocationWriteResult> CreateQuickAsync(CreateLocationQuickRequest request, ApplicationUser actor, CancellationToken ct = default);

@@ -4,19 +4,19 @@ using Flex.ViewModels;
 namespace Flex.Services;
 
 /// <summary>
-/// Location CRUD and the synthetic-location workflow, for the JSON API (0.6 Phase D.2).
+/// Location CRUD and the synthetic-location workflow, for the JSON API.
 /// Generalizes what `Jobs.cs` already does for `CreateLocationQuickAsync` — every public method there has an
 /// interface slot a second
 /// implementation can drop into.
 /// What the API needs is the Admin Locations controller's CRUD (`Flex/Controllers/LocationsController.cs`),
 /// which lives in Admin's assembly and cannot be referenced by the API.
 ///
-/// The original `RequiresAudit` (0.6 Phase D.2). A sibling override flag complementing N.1's `IsUnlocked` pattern.
+/// The original `RequiresAudit`. A sibling override flag complementing N.1's `IsUnlocked` pattern.
 ///
 /// Permission is the synchronizers' `RequireLocations` — these are organization-data
 /// mutations, not the API's `ServiceUpdate`.
 ///
-/// Results, never a `Microsoft.AspNetCore.Http.IResult` (0.7 decision #6).
+/// Results, never a `Microsoft.AspNetCore.Http.IResult`.
 /// </summary>
 public interface ILocationService
 {
@@ -37,9 +37,9 @@ public interface ILocationService
     Task<LocationDeleteResult> DeleteAsync(int id, ApplicationUser actor, CancellationToken ct = default);
 
     /// <summary>
-    /// Ad-hoc create from the job Inventory page's "+ New location" affordance (0.3 item 7).
+    /// Ad-hoc create from the job Inventory page's "+ New location" affordance.
     /// Shares `InventoryStructureService.BuildAsync` with the Locations page's own create
-    /// (0.6 Phase D.2) — security, owner, an initial staff member, and
+    /// — security, owner, an initial staff member, and
     /// its roots, all in one transaction.
     /// </summary>
     /// <remarks>

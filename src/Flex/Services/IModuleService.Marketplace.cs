@@ -22,7 +22,7 @@ namespace Flex.Services
         /// <summary>
         /// Every KNOWN module row + marketplace facts + the caller's permission flags, no activity side effects.
         /// A known row the organization has never configured (legacy / seed miss) is synthesized from
-        /// <see cref="ModuleRegistry.Known"/> so every module always appears in the marketplace (#94); a stale key
+        /// <see cref="ModuleRegistry.Known"/> so every module always appears in the marketplace; a stale key
         /// with no current definition is suppressed.
         /// </summary>
         Task<IReadOnlyList<ModuleStatusView>> GetMarketplaceAsync(int organizationId, CancellationToken ct = default);
@@ -32,7 +32,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Deactivate: checks the one-row dependency map lives in <see cref="ModuleDependencies"/>
-        /// (MODULES.md §Deactivation guards). Soft — disables controls, hides nav, pauses jobs/counter; never deletes the module's records (REC-3).
+        /// (MODULES.md §Deactivation guards). Soft — disables controls, hides nav, pauses jobs/counter; never deletes the module's records.
         /// </summary>
         Task<(bool Success, string? Error)> DeactivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
 

@@ -3,10 +3,10 @@ using Flex.Models;
 namespace Flex.Services;
 
 /// <summary>
-/// Per-organization feature modules — 1.0 marketplace phase 1 (plan 2026-05-16).
-/// Cache mechanics live in <see cref="IModuleCache"/> / `MemoryModuleCache` (.15 Phase 4).
+/// Per-organization feature modules.
+/// Cache mechanics live in <see cref="IModuleCache"/> / `MemoryModuleCache`.
 ///
-/// Phase 1 gates AUDIT, PAYMENTS and CHECKLISTS. Fresh organizations (with no Modules rows)
+/// It gates AUDIT, PAYMENTS and CHECKLISTS. Fresh organizations (with no Modules rows)
 /// behave exactly as before via the compatibility default in
 /// <see cref="ModuleKeys.IsImplicitlyInstalled"/>; matrix-management modules are not
 /// toggleable any more.
@@ -16,7 +16,7 @@ public interface IModuleService
     /// <summary>Is this feature module running for the organization?</summary>
     Task<bool> IsActiveAsync(int organizationId, string moduleKey, CancellationToken ct = default);
 
-    /// <summary>The organization's active module keys, in catalog order. Cached — see .15 Phase 4.</summary>
+    /// <summary>The organization's active module keys, in catalog order. Cached.</summary>
     Task<IReadOnlySet<string>> GetActiveModuleKeysAsync(int organizationId, CancellationToken ct = default);
 
     /// <summary>The full marketplace for the organization — installed, core and coming-soon rows.</summary>

@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 namespace Flex.Services;
 
 /// <summary>
-/// Server-to-server client for the Flex API's admin endpoints (0.7 decision #4).
+/// Server-to-server client for the Flex API's admin endpoints.
 ///
 /// Invisible to every client — MAUI and any future client keep the same five routes,
 /// the same API key handshake, the same JWT, and the same error envelope. The
@@ -13,7 +13,7 @@ namespace Flex.Services;
 ///
 /// Two deliberate limits:
 /// - `connectionId` is **not** in scope, because direct DB connections are a separate
-///   seam (0.7 decision #5 determination A) and already bypass the API today.
+///   seam and already bypass the API today.
 /// - `rotate-all-keys` asks for the **body** of the response (the keys issued) in the next
 ///   two calls — `SendAsync` returns it when the body is JSON, for exactly this.
 /// </summary>

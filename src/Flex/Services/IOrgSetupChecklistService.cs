@@ -5,16 +5,16 @@ namespace Flex.Services;
 
 /// <summary>
 /// The admin-wide organization setup checklist — evaluation and the Mark Complete guarded
-/// write (0.7 Phase C).
+/// write.
 ///
-/// Core, and **`user` rather than `userId`** (0.7 decision #12): the Home header reads
+/// Core, and **`user` rather than `userId`**: the Home header reads
 /// `user.OrganizationId`, and the API's caller is the same `ApplicationUser` resolved by
 /// email rather than a switch arm, so the service takes the already-resolved row.
 /// </summary>
 /// <remarks>
-/// Never returns an HTTP status — 0.7 decision #6. Lives here so the API and the Blazor Home
+/// Never returns an HTTP status. Lives here so the API and the Blazor Home
 /// page read the exact same
-/// bits; the org settings entity is matched by id + org, never by trusting a body (0.7 decision #9).
+/// bits; the org settings entity is matched by id + org, never by trusting a body.
 /// </remarks>
 public interface IOrgSetupChecklistService
 {

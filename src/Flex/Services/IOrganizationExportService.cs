@@ -3,13 +3,13 @@ using Flex.Models;
 namespace Flex.Services;
 
 /// <summary>
-/// The per-organization data export service (0.6 Phase D.1).
+/// The per-organization data export service.
 ///
 /// Extracted verbatim from `AdminBackupController` (Flex.API), where it was a method on the
 /// /admin/backup/org/{orgId} route handler. The service owns the count queries and the
 /// archive write.
 ///
-/// Returns no HTTP status (0.7 decision #6) — the caller owns the auth gates (localhost / admin /
+/// Returns no HTTP status — the caller owns the auth gates (localhost / admin /
 /// org membership) and maps the typed result to a status the client expects.
 /// </summary>
 public interface IOrganizationExportService

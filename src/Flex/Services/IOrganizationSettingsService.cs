@@ -4,7 +4,7 @@ using Flex.ViewModels.Settings;
 namespace Flex.Services;
 
 /// <summary>
-/// Organization-settings read and write — 1.0 marketplace phase 1. A missing
+/// Organization-settings read and write. A missing
 /// `OrganizationSettings` row is lazily created by the ensure/update paths; these calls
 /// never fail because a row is absent.
 /// </summary>

@@ -7,16 +7,16 @@ namespace Flex.Services
     /// Job-contextual outbound sender. Unlike the settlement receipt path, these resolve context FROM a job and need the
     /// per-recipient phone pick, so they do NOT route through ISmsService/CustomerMessageDispatchService.
     ///
-    /// QueueOnMyWayAsync is the single dispatch engine for the canonical "On My Way / ETA" SMS (MODULES.md §9 / fixes.md
-    /// #6): given a job the caller is PERMITTED to act on, an ETA, and the actor, it queues a customer-facing
+    /// QueueOnMyWayAsync is the single dispatch engine for the canonical "On My Way / ETA" SMS (MODULES.md §9):
+    /// given a job the caller is PERMITTED to act on, an ETA, and the actor, it queues a customer-facing
     /// IsModuleOwnedSend OutboundTextMessage (+ an internal-CC job-update note) — correctly gated on the checked
     /// recipient rows, NOT the unconditional cohort the Pending worker renders unchecked. It enforces the ordered outcome
-    /// contract (plan spec v3 condition 2): job → valid customer phone → ACTIONABLE recipient (UnchecksAll) → then queue.
+    /// contract: job → valid customer phone → ACTIONABLE recipient (UnchecksAll) → then queue.
     /// No half-re-home: QueueOnMyWayAsync is THE single entry — the awake-branch JobsController.SendOnMyWay is
     /// permission-checked and delegates here (its `new ApplicationDbContext()` torpedo is gone), and the distractor path
     /// (JobCommunicationController.SendOnMyWay) uses PreviewOnMyWayAsync to render the SAME message it persists. No POST
     /// reads a client-supplied rendered message; the JobsController cross-tenant scope
-    /// filters are fail-closed separately (fixes.md #2.5).
+    /// filters are fail-closed separately.
     /// </summary>
     public interface IOutboundTextService
     {

@@ -7,7 +7,7 @@ namespace Flex.Services;
 /// Service for sending SMS text messages to customers
 /// </summary>
 /// <remarks>
-/// `QueueOnMyWayAsync` returns a <see cref="OutboundTextResult"/> 0.7 decision #6.
+/// `QueueOnMyWayAsync` returns a <see cref="OutboundTextResult"/>.
 /// The two calls below it never returned an HTTP status — they answer in domain
 /// terms and their callers already branch on the value.
 ///
@@ -47,14 +47,14 @@ public interface IOutboundTextService
     /// shows what went out instead of staying silent once the sheet closes.
     /// </summary>
     /// <remarks>
-    /// This is the *whole* Phase 3 history display (0.6 Phase D.4). Both admin list methods
+    /// This is the *whole* history display. Both admin list methods
     /// that once carried this name are gone: `ConversationHistoryService` (carrying the three
     /// failed review items and unmatched-inbound rows, with `JobsController` as its one
     /// caller) and `RecentMessagesViewModel.TotalCount` (zero callers). The phase title
-    /// promises a delivery-status display bar, which is the display-only form of Phase 4 and
+    /// promises a delivery-status display bar, which is display-only and
     /// out of scope here, so nothing lands that seam would need.
     ///
-    /// Add at use. There is nothing else that can carry the name now, although 0.6 Phase D.4 decided that
+    /// Add at use. There is nothing else that can carry the name now, although it was decided that
     /// per-job lookups should return an empty list rather than take one past all callers.
     /// </remarks>
     Task<IReadOnlyList<OutboundTextMessage>> ListForJobAsync(

@@ -68,8 +68,8 @@ public interface IPaymentService
     Task<SquareLocationInfo?> GetLocationDetailsAsync(int organizationId);
 
     /// <summary>
-    /// Create a payment link for a job. Also the subject of 0.6 52a Phase 4
-    /// (the Offline Square area), which rebuilds it as a client of this accessor.
+    /// Create a payment link for a job. The Offline Square area
+    /// rebuilds it as a client of this accessor.
     /// </summary>
     Task<PaymentLinkResult> CreatePaymentLinkAsync(CreatePaymentLinkRequest request);
 }

@@ -4,12 +4,12 @@ using Flex.Models;
 namespace Flex.Services;
 
 /// <summary>
-/// Service-account keys for the platform admin API (0.6 54a Phase 1, plan 2026-12-05 premise 1).
+/// Service-account keys for the platform admin API.
 ///
 /// Lives in Core, per 0.4's lesson that service-shared code goes here.
 /// </summary>
 /// <remarks>
-/// Service-owned result, never an `IResult` (0.7 decision #6) — this service is shared
+/// Service-owned result, never an `IResult` — this service is shared
 /// with Admin. The seven resolver methods it absorbed were never consumed cross-service at
 /// all, which is why they were already in the wrong place.
 ///

@@ -33,16 +33,16 @@ public interface ISalesOrderFulfillmentService
     /// </summary>
     Task<SalesOrderFulfillmentResult> CancelAsync(int salesOrderId, string reason, int organizationId, ApplicationUser actor, string? auditSuffix = null, CancellationToken ct = default);
 
-    /// <summary>Set how many units of one line have been picked so far (fleet #8 picking progress). Quantity handled in the transfer's base unit.</summary>
+    /// <summary>Set how many units of one line have been picked so far. Quantity handled in the transfer's base unit.</summary>
     Task<SalesOrderLinePickResult> SetLinePickedQuantityAsync(int? salesOrderId, int salesOrderItemId, decimal quantityPicked, int organizationId, ApplicationUser actor, CancellationToken ct = default);
 
-    /// <summary>Scan a barcode/UPC at pick time to match one still-unpicked line (fleet #8) — supplier-code then primary-UPC match, falling back to a sold case-of-1 when the scan may be the full-case UPC (#8 axis 5).</summary>
+    /// <summary>Scan a barcode/UPC at pick time to match one still-unpicked line — supplier-code then primary-UPC match, falling back to a sold case-of-1 when the scan may be the full-case UPC.</summary>
     Task<SalesOrderLinePickResult> ScanBarcodeAsync(int salesOrderId, string barcode, int organizationId, ApplicationUser actor, CancellationToken ct = default);
 
-    /// <summary>Pull one more unit for a line (fleet #22 axis 6, #8 beads 9/10): a sold case-of-1 whose single unit scans as its CASE (package pickType="Case", unit sub-scan) splits that case unit into one unit of single quantity (→1, parent→N−1, the second reservation move against the original line.Quantity — bead 5-A); otherwise increments toward line.Quantity, grabs the next still-unpicked partially-picked line for the same item when the one the operator scanned is already full (bead 9), and only surfaces DockScanResult.AtCapacityScope when the item has nothing left to pull (pickType="AtCapacity","order").</summary>
+    /// <summary>Pull one more unit for a line: a sold case-of-1 whose single unit scans as its CASE (package pickType="Case", unit sub-scan) splits that case unit into one unit of single quantity (→1, parent→N−1, the second reservation move against the original line.Quantity — bead 5-A); otherwise increments toward line.Quantity, grabs the next still-unpicked partially-picked line for the same item when the one the operator scanned is already full (bead 9), and only surfaces DockScanResult.AtCapacityScope when the item has nothing left to pull (pickType="AtCapacity","order").</summary>
     Task<SalesOrderLinePickResult> PickLineUnitAsync(int salesOrderId, int salesOrderItemId, int organizationId, ApplicationUser actor, CancellationToken ct = default);
 
-    /// <summary>Zero-scan bulk complete (fleet #22 axis 5, BAT 10.0 order.js "Pick All"): pull the remaining quantity of every line, splitting case units the same way a single pull does. Creates the fulfillment transfer loudly first only if the order has none yet (Draft/Confirmed) via the existing assign flow — no silent second path.</summary>
+    /// <summary>Zero-scan bulk complete ("Pick All"): pull the remaining quantity of every line, splitting case units the same way a single pull does. Creates the fulfillment transfer loudly first only if the order has none yet (Draft/Confirmed) via the existing assign flow — no silent second path.</summary>
     Task<SalesOrderLinePickResult> PickAllLinesAsync(int salesOrderId, int organizationId, ApplicationUser actor, CancellationToken ct = default);
     Task<SalesOrderFulfillmentResult> CreateTransferAsync(int salesOrderId, int organizationId, ApplicationUser actor, string? auditSuffix = null, CancellationToken ct = default);
     Task<SalesOrderReturnResult> ReturnItemsAsync(int salesOrderId, ReturnItemsRequest request, int organizationId, ApplicationUser actor, string? auditSuffix = null, CancellationToken ct = default);

@@ -6,7 +6,7 @@ namespace Flex.Services;
 /// <summary>
 /// Write service for the schedule groups page (Models/ViewModels only; the
 /// receiving controller maps results to ActionResults). Subgroups, membership
-/// and reordering per contract #25/#27; actor per #33.
+/// and reordering.
 /// </summary>
 public interface IScheduleGroupService
 {

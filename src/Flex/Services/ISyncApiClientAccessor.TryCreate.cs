@@ -3,7 +3,7 @@ namespace Flex.Services
     /// <summary>
     /// Constructs a synced-instance API client for the org then holding offline sync work.
     /// Transport comes from <see cref="Flex.ExternalServices.PaymentSettingsHelper.GetSyncApiTransport"/>
-    /// (Development = single-instance, NEW-WIRE-8); <see cref="TryCreate"/> returns null there.
+    /// (Development = single-instance); <see cref="TryCreate"/> returns null there.
     /// </summary>
     public interface ISyncApiClientAccessor
     {

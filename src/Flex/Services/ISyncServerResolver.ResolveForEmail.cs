@@ -1,6 +1,6 @@
 namespace Flex.Services
 {
-    /// <summary>Phase 3: resolution of which synced instance hosts an email's organization.</summary>
+    /// <summary>Resolution of which synced instance hosts an email's organization.</summary>
     public interface ISyncServerResolver
     {
         /// <summary>The host's SyncApiUrl when the email resolves to an organization on the OTHER
