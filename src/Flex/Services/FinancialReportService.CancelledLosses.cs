@@ -14,7 +14,7 @@ public partial class FinancialReportService : IFinancialReportService
         var adjustedEndDate = endDate.Date.AddDays(1);
 
         var cancelledJobsLoss = await _context.Jobs
-            .Where(j => j.OrganizationId == organizationId && (int)j.Status == 7 && j.ModifiedDate >= startDate && j.ModifiedDate < adjustedEndDate)
+            .Where(j => j.OrganizationId == organizationId && j.Status == JobStatus.Cancelled && j.ModifiedDate >= startDate && j.ModifiedDate < adjustedEndDate)
             .Select(j => j.MaterialPrice + j.LaborPrice)
             .ToListAsync();
         data.CancelledJobsLoss = cancelledJobsLoss.Sum();
@@ -29,7 +29,7 @@ public partial class FinancialReportService : IFinancialReportService
         // ownership is matched through the job, the sales order or the standalone invoice's own
         // organization.
         var cancelledInvoicesLoss = await _context.Invoices
-            .Where(i => (int)i.Status == 6
+            .Where(i => i.Status == InvoiceStatus.Cancelled
                 && i.ConsolidatedIntoInvoiceId == null
                 && i.InvoiceDate >= startDate && i.InvoiceDate < adjustedEndDate
                 && ((i.Job != null && i.Job.OrganizationId == organizationId)

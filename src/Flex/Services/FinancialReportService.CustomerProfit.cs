@@ -150,7 +150,7 @@ public partial class FinancialReportService : IFinancialReportService
                 i.CustomerId.HasValue && i.CustomerId > 0 &&
                 i.JobId == null &&
                 i.SalesOrderId == null &&
-                (int)i.Status != 6 && // Exclude Draft (6)
+                i.Status != InvoiceStatus.Cancelled && // Exclude Cancelled (6)
                 i.InvoiceDate >= startDate && i.InvoiceDate < endDateInclusive);
 
         var standaloneInvoices = await standalonePeriodQuery.ToListAsync();
