@@ -76,7 +76,7 @@ public partial class ItemReturnService : IItemReturnService
                         .Where(li =>
                             li.Invoice != null
                             && li.Invoice.JobId == job.Id
-                            && li.Invoice.Status != 0
+                            && li.Invoice.Status != InvoiceStatus.Draft
                             && li.Invoice.Status != InvoiceStatus.Cancelled)
                         .Select(li => new
                         {
