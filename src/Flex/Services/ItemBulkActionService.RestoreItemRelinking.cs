@@ -433,8 +433,7 @@ namespace Flex.Services
                 // receives the exception message instead of an exception.
                 await transaction.RollbackAsync(ct);
                 _logger.LogError(ex, "Error restoring item {ItemId}", id);
-                var resultVM = new RestoreItemResult { ErrorMessage = $"Error restoring item: {ex.Message}" };
-                return resultVM;
+                return new RestoreItemResult { ErrorMessage = $"Error restoring item: {ex.Message}" };
             }
         }
 
