@@ -76,7 +76,7 @@ namespace Flex.Services
 
         Task<TemplatePropertyWriteResult> DeleteItemLevelPropertyAsync(DeleteItemLevelPropertyRequest request, ApplicationUser actor, CancellationToken ct = default);
 
-        /// <summary>Add-or-rename a level-3 property: null PropertyId CREATES (name required, NEW-only dedup); non-null renames by id. V2/V3 requirements.</summary>
+        /// <summary>Add-or-rename a level-3 property: null PropertyId CREATES (name required, NEW-only dedup); non-null renames by id.</summary>
         Task<TemplatePropertyWriteResult> SetTemplatePropertyValueAsync(SetTemplatePropertyValueRequest request, ApplicationUser actor, CancellationToken ct = default);
 
         /// <summary>Template-level edit of one property's options: AddOption / DeleteOption / DeleteManyOptions / RenameOption with catalog/system-template protection.</summary>

@@ -46,7 +46,7 @@ namespace Flex.Services
         /// subtree, renaming the single-letter locations tokens to match:
         /// • Inv → Misc: `[I/` → `[M/` (SourceLocation/DestinationLocation properties only)
         /// • Misc → Inv: `[M/` → `[I/`
-        /// Slice 4b-iv: the parent's post-toggle type is CONFERRED top-down
+        /// The parent's post-toggle type is CONFERRED top-down
         /// to every descendant template + item (was: toggled each with its own
         /// subtree, yielding parent/child mismatches); Updated counts converted
         /// rows only. Must not be in a job, invoice, or purchase order.
@@ -92,7 +92,7 @@ namespace Flex.Services
         /// TemplateName-level property (extraction of
         /// ItemController.UpdateTemplatePropertyOptions, lines 2614-2960).
         ///
-        /// Closes V2 defect 3 (the Edit-modal "duplicate" bug): the legacy version
+        /// Closes the Edit-modal "duplicate" bug: the legacy version
         /// re-created options with Guid.NewGuid()-shifted ids and SaveChangesAsync
         /// INSIDE the delete pass, so the Add/Delete/Delete-many/Rename modes each
         /// rewrote the option tree from scratch. This implementation goes through
