@@ -68,7 +68,7 @@ namespace Flex.Services
         /// Unbilled delta = current job lines MINUS the combined invoiced sets.
         /// Read-only; never writes job, task, variation, inventory or payment tables.
         /// Does not stamp prices — callers that need resolution supply it. MUST NOT
-        /// carry the expected tier credits (research/generalized_inv_step3-step4.md item 10).
+        /// carry the expected tier credits.
         ///
         /// PRICES: explicitly-null return exactly as ComputeUnbilledDeltaAsync — see that
         /// method for the assumes-explicit-null contract and the PRICE SEAM note at
@@ -84,8 +84,8 @@ namespace Flex.Services
 
         /// <summary>
         /// ComputeUnbilledDelta with PRICING RESOLUTION folded into everysibility method:
-        /// when job lines carry a null PurchasePrice (step 3's "CURRENT prices", UI
-        /// decision 3), resolve against the catalog and stamp PurchasePriceSnapshot(At)
+        /// when job lines carry a null PurchasePrice ("CURRENT prices"),
+        /// resolve against the catalog and stamp PurchasePriceSnapshot(At)
         /// in memory — never saved (read-only, brick rule) — so the delta's amounts
         /// carry the CURRENT each line's hash is computed with, AND the invoice's
         /// STORED "as of" price when that invoice line carries one. A stored as-of
@@ -93,7 +93,7 @@ namespace Flex.Services
         /// PriceChangedSinceQuote — read-side tagging only, the stored value is never
         /// overwritten.
         ///
-        /// resolvedPrices CONTRACT: a caller that has already resolved pricing (the Phase-3
+        /// resolvedPrices CONTRACT: a caller that has already resolved pricing (the
         /// quote TotalDelta job hash pass) supplies the line id → price map to snapshot
         /// without recomputing. Prices may be explicitly NULL ("no price found" must
         /// survive an in-memory stamp unchanged); missing ids are skipped. The

@@ -8,7 +8,7 @@ namespace Flex.Services
     /// Job-level pricing orchestrator. Read-mostly in preview mode; writes JobItem
     /// price fields + recomputes Job.ResultingPrice/ItemsRevenue/Subtotal/SalesTax/Total
     /// when the customer is on a net-term account (with audit trail). No writes for cash
-    /// sales — see A3 Q2-safeguard in pricing-quotes_research.md.
+    /// sales.
     /// </summary>
     public interface IJobPricingService
     {

@@ -4,7 +4,7 @@ namespace Flex.Services;
 /// Records which organizations still need a post-sync inventory catchup sweep — the
 /// inefficiency half of the migrate-duplicate restart. Adoption
 /// stamps a version marker here; the next server tick drains it and merges duplicate child
-/// links after the session's tenant context (§0.3) has cleared.
+/// links after the session's tenant context has cleared.
 /// </summary>
 public interface ISyncCatchupTracker
 {
