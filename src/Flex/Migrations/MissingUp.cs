@@ -1,7 +1,7 @@
 // The first commit holds these migrations without their Up step (only Down, or only the
 // [Migration]/[DbContext] attributes). Migration.Up is abstract, so each gets an empty Up here to
 // let the migration set compile. The migrations are never run: the schema is created from the
-// model (see ApplicationDbContext.2.2.cs).
+// model (see ApplicationDbContext.ModelCreating.cs).
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
