@@ -176,7 +176,7 @@ public sealed class AssistantChatService
         }
 
         var orgSyncId = await OrgSyncIdAsync(user, ct);
-        var balance = await _balance!.GetBalanceAsync(orgSyncId, ((IdentityUser<string>)user).Email ?? string.Empty, ct);
+        var balance = await _balance!.GetBalanceAsync(orgSyncId, user.Email ?? string.Empty, ct);
         var refusal = BalanceRefusal(balance);
         if (refusal != null)
         {
@@ -219,7 +219,7 @@ public sealed class AssistantChatService
 
         // Balance first: a known-out-of-money question is refused before any money is spent
         // and before a conversation exists, so a refused turn creates nothing to clean up.
-        var orgEmail = ((IdentityUser<string>)user).Email ?? string.Empty;
+        var orgEmail = user.Email ?? string.Empty;
         var balance = await _balance!.GetBalanceAsync(orgSyncId, orgEmail, ct);
         var refusal = BalanceRefusal(balance);
         if (refusal != null)
