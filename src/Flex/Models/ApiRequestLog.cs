@@ -31,10 +31,10 @@ public class ApiRequestLog
     [StringLength(2048)]
     public string Path { get; set; } = string.Empty;
 
-    [StringLength(128)]
+    [StringLength(MaxMcpNameLength)]
     public string? McpMethod { get; set; }
 
-    [StringLength(128)]
+    [StringLength(MaxMcpNameLength)]
     public string? McpTool { get; set; }
 
     [StringLength(32)]
