@@ -35,7 +35,7 @@ public class OrganizationAdminRemovalRequest
     [StringLength(64)]
     public string? NewRole { get; set; }
 
-    [StringLength(500)]
+    [StringLength(AdminRemovalRules.MaxReasonLength)]
     public string? Reason { get; set; }
 
     /// <summary>The requesting admin.</summary>
