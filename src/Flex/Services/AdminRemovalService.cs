@@ -207,7 +207,7 @@ public sealed class AdminRemovalService : IAdminRemovalService
         // A whitespace-only reason becomes null. The length limit applies after trimming: 500
         // characters pass, 501 are rejected.
         reason = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
-        if (reason?.Length > 500)
+        if (reason?.Length > AdminRemovalRules.MaxReasonLength)
         {
             return Invalid("reason", AdminRemovalRules.ReasonTooLongMessage);
         }
@@ -217,12 +217,12 @@ public sealed class AdminRemovalService : IAdminRemovalService
         var actorRank = FlexRoles.StandardRank(await _users.GetRolesAsync(actor));
         // Only a standard rank of exactly 3 continues. A higher rank gets the System Admin message
         // and a lower one gets the Organization Admin message, both as Forbidden.
-        if (actorRank > 3)
+        if (actorRank > AdminRemovalRules.OrganizationAdminRank)
         {
             return Fail(AdminRemovalOutcome.Forbidden, "System Admins change roles directly; removal requests are for Organization Admins.");
         }
 
-        if (actorRank < 3)
+        if (actorRank < AdminRemovalRules.OrganizationAdminRank)
         {
             return Fail(AdminRemovalOutcome.Forbidden, "Only an active Organization Admin of the organization can request an admin's removal.");
         }
@@ -237,7 +237,7 @@ public sealed class AdminRemovalService : IAdminRemovalService
 
         // A user this device has never seen is left for the server to check; one it knows not to
         // be an Organization Admin gets a 400 straight away.
-        if (target is not null && FlexRoles.StandardRank(await _users.GetRolesAsync(target)) != 3)
+        if (target is not null && FlexRoles.StandardRank(await _users.GetRolesAsync(target)) != AdminRemovalRules.OrganizationAdminRank)
         {
             return Invalid("targetEmail", "Only Organization Admins need a removal request; change this account directly.");
         }
@@ -457,7 +457,7 @@ public sealed class AdminRemovalService : IAdminRemovalService
                 await NotifyAsync(request, toTarget: true, "Admin access removed",
                     $"The notice period for the request to {Phrase(request)} ended without a contest; it has been done.");
                 await NotifyAsync(request, toTarget: false, "Admin removal applied",
-                    $"Your request to {Phrase(request)} was applied after the {14}-day notice period.");
+                    $"Your request to {Phrase(request)} was applied after the {AdminRemovalRules.NoticeDays}-day notice period.");
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
