@@ -78,8 +78,8 @@ public sealed class GetItemStockTool : IAssistantTool
         };
         if (oversold > 0) result["oversold"] = oversold;
         // At most 25 locations are listed; moreLocations holds how many were left out.
-        result["locations"] = rows.Take(25).Select(r => LocationRow(r, showValues)).ToList();
-        if (rows.Count > 25) result["moreLocations"] = rows.Count - 25;
+        result["locations"] = rows.Take(StockToolRules.MaxRows).Select(r => LocationRow(r, showValues)).ToList();
+        if (rows.Count > StockToolRules.MaxRows) result["moreLocations"] = rows.Count - StockToolRules.MaxRows;
         if (rows.Count == 0) result["note"] = "No units on hand at any stock location.";
 
         // Rows with no recorded value add 0 to the total and their units are counted separately,

@@ -25,7 +25,7 @@ public sealed class ListStockAtLocationTool : IAssistantTool
     public string Description =>
         "List the items on hand at one stock location (a warehouse, shelf or truck), by default including " +
         "everything in its sub-locations, optionally filtered by item name keywords. Returns up to " +
-        $"{25} items (highest stock value first, or most units first when values are hidden) with quantity and unit cost, plus totals over all " +
+        $"{StockToolRules.MaxRows} items (highest stock value first, or most units first when values are hidden) with quantity and unit cost, plus totals over all " +
         "items there; when more exist, a note says how many are not listed. Stock value is included only when the user may view " +
         "inventory value; when valuesHidden is true, do not calculate or estimate value. Use find_locations first to get the location id.";
 
@@ -88,7 +88,7 @@ public sealed class ListStockAtLocationTool : IAssistantTool
 
         // The take of 25 must match the count in Description. includeValue follows the same check
         // that later decides whether the value fields are sent.
-        var page = await _stock.GetStockAtLocationsAsync(orgId, locationIds, terms, take: 25, includeValue: showValues, ct);
+        var page = await _stock.GetStockAtLocationsAsync(orgId, locationIds, terms, take: StockToolRules.MaxRows, includeValue: showValues, ct);
         if (page.TotalItems == 0)
         {
             // The "or its sub-locations" wording is added only when more than the root id was
