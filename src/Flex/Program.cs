@@ -1,4 +1,4 @@
-// The start of the program: wires the web app (002), the core (003) and the MCP tools (001) into one
+// The start of the program: wires the web app, the core and the MCP tools into one
 // ASP.NET Core host on PostgreSQL, then runs the first-start setup (FirstStart.cs) before serving.
 using System.Reflection;
 using Flex;

@@ -228,7 +228,7 @@ namespace Flex.Controllers
                 // Set only on delivery. A cancel or failure leaves CompletedById unchanged.
                 transfer.CompletedById = user.Id;
 
-                // CRITICAL: Handle failed items FIRST before processing successful deliveries (Issue 6)
+                // CRITICAL: Handle failed items FIRST before processing successful deliveries
                 // This ensures failed items stay at their current location and don't get quantities delivered
                 var failedItems = transfer.TransferItems.Where(ti => ti.Status == TransferItemStatus.Failed).ToList();
 
@@ -246,7 +246,7 @@ namespace Flex.Controllers
                         // Unlike the cancel path, ActiveTransferSyncId is left as is here.
                         failedItem.Item.ActiveTransferId = null;
 
-                        // Mark as returned to source (electronic clearing - Issue 14)
+                        // Mark as returned to source (electronic clearing)
                         failedItem.Status = TransferItemStatus.Returned;
 
                         // Log the failure reason in the item's description for traceability

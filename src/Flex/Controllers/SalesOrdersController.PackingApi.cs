@@ -603,7 +603,7 @@ namespace Flex.Controllers
 
         /// <summary>
         /// Save hold after status update - applies unique integer tags to items preserving Reserved/Shipped/LastReservedSource.
-        /// Routes through the hub-and-spoke service layer (Sprint 5.3).
+        /// Routes through the hub-and-spoke service layer.
         /// </summary>
         private async Task SavePickingHold(int organizationId, SalesOrder salesOrder, int itemTemplateId, SalesOrderItem salesOrderItem, decimal QuantityToHold)
         {
@@ -652,7 +652,7 @@ namespace Flex.Controllers
 
         /// <summary>
         /// Release hold from items on an order item - removes unique integer tags while preserving Reserved/Shipped/LastReservedSource.
-        /// Routes through hub-and-spoke (Sprint 5.3).
+        /// Routes through hub-and-spoke.
         /// </summary>
         private async Task UnallocateItemsByOrderItem(int salesOrderItemId, bool? allItemSkus, decimal? qtyNeeded = null)
         {
