@@ -75,7 +75,7 @@ public partial class LocationTransfersController : Controller
                 .Where(i => allLocationIds.Contains(i.LocationId ?? 0) &&
                            !i.IsDeleted &&
                            i.ActiveTransferId == null &&
-                           !itemsInTransfer.Contains((int?)i.Id) &&
+                           !itemsInTransfer.Contains(i.Id) &&
                            i.TemplateId != null)
                 .ToListAsync();
 

@@ -191,14 +191,14 @@ public partial class LocationTransfersController : Controller
             _logger.LogInformation($"    Item IDs: {string.Join(",", groupIds)}");
 
             // Determine destination
-            int? destinationLocationId = group.Key.DestinationLocationId > 0 && group.Key.DestinationLocationId != transfer.DestinationLocationId ? group.Key.DestinationLocationId : (int?)null;
-            int? destinationWaypointId = group.Key.DestinationWaypointId > 0 ? group.Key.DestinationWaypointId : (int?)null;
+            int? destinationLocationId = group.Key.DestinationLocationId > 0 && group.Key.DestinationLocationId != transfer.DestinationLocationId ? group.Key.DestinationLocationId : null;
+            int? destinationWaypointId = group.Key.DestinationWaypointId > 0 ? group.Key.DestinationWaypointId : null;
 
             transfer.TransferItems.Add(new LocationTransferItem
             {
                 ItemId = groupIds.First(),
                 ItemTemplateId = group.Key.TemplateId,
-                ItemTemplateSyncId = groupTemplateSyncIdMap.TryGetValue(group.Key.TemplateId!.Value, out var groupSyncId) ? groupSyncId : (Guid?)null,
+                ItemTemplateSyncId = groupTemplateSyncIdMap.TryGetValue(group.Key.TemplateId!.Value, out var groupSyncId) ? groupSyncId : null,
                 Quantity = groupIds.Count,
                 GroupedItemIds = string.Join(",", groupIds),
                 DestinationLocationId = destinationLocationId,
@@ -212,8 +212,8 @@ public partial class LocationTransfersController : Controller
             _logger.LogInformation($"  Adding ungrouped item: Id={item.Id} (no template)");
 
             // Determine destination
-            int? destinationLocationId = item.DestinationLocationId > 0 && item.DestinationLocationId != transfer.DestinationLocationId ? item.DestinationLocationId : (int?)null;
-            int? destinationWaypointId = item.DestinationWaypointId > 0 ? item.DestinationWaypointId : (int?)null;
+            int? destinationLocationId = item.DestinationLocationId > 0 && item.DestinationLocationId != transfer.DestinationLocationId ? item.DestinationLocationId : null;
+            int? destinationWaypointId = item.DestinationWaypointId > 0 ? item.DestinationWaypointId : null;
 
             transfer.TransferItems.Add(new LocationTransferItem
             {

@@ -211,14 +211,14 @@ namespace Flex.Controllers
                         items = string.Join(", ", t.TransferItems.Select(ti => ti.Item?.Name ?? "Unknown Item")),
                         itemIds = t.TransferItems.Select(ti => new { ItemId = ti.Item?.Id, ItemName = ti.Item?.Name ?? "Unknown Item" }).ToList(),
                         source = t.SourceLocation != null ? t.SourceLocation.Name : "(Deleted Location)",
-                        sourceLocationId = t.SourceLocation != null ? (int?)t.SourceLocationId : null,
+                        sourceLocationId = t.SourceLocation != null ? t.SourceLocationId : null,
                         destination = t.DestinationLocation != null
                             ? t.DestinationLocation.Name.StartsWith("Customer:")
                                 ? t.DestinationLocation.Name.Substring(t.DestinationLocation.Name.LastIndexOf(" - ") + 3)
                                 : t.DestinationLocation.Name
                             : "(Deleted Location)",
                         destinationLocationId = t.DestinationLocation != null && !t.DestinationLocation.Name.StartsWith("Customer:")
-                            ? (int?)t.DestinationLocationId
+                            ? t.DestinationLocationId
                             : null,
                         status = t.Status.ToString(),
                         initiatedByName = t.InitiatedBy.UserName,

@@ -390,7 +390,7 @@ public class ReorderController : Controller
     private async Task<bool> ThresholdReferencesBelongToOrganizationAsync(ItemStockThreshold threshold, int organizationId)
     {
         var itemTemplateId = (int?)threshold.ItemTemplateId;
-        var locationId = (int?)threshold.LocationId;
+        var locationId = threshold.LocationId;
 
         if (itemTemplateId != null && !await _context.ItemTemplates
             .AnyAsync(t => t.Id == itemTemplateId && t.OrganizationId == organizationId))
