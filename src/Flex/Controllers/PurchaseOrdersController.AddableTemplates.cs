@@ -123,15 +123,15 @@ public partial class PurchaseOrdersController : Controller
             // Note: Each item is a row representing physical inventory at a specific location
 
             // 2. Count the items held in bundles at the locations
-            var achievableTemplates = await _context.Bundles
+            var bundlesAtLocations = await _context.Bundles
                 .Include(b => b.Items)
                 .Where(b => !b.IsDeleted && descendantLocationIds.Contains(b.LocationId))
                 .ToListAsync();
 
             // One increment per non-deleted bundled item not already counted as a loose item. For example, two bundles each holding
             // three items of template 7 give 6.
-            var achievableCounts = new Dictionary<int, int>();
-            foreach (var bundle in achievableTemplates)
+            var bundledCounts = new Dictionary<int, int>();
+            foreach (var bundle in bundlesAtLocations)
             {
                 // Only the item's own fields are checked here; an item whose own location is among
                 // these locations was already counted above. The bundle's deleted flag and
@@ -141,22 +141,22 @@ public partial class PurchaseOrdersController : Controller
                 {
                     if (itemTemplateIds.Contains(item.TemplateId!.Value))
                     {
-                        if (!achievableCounts.ContainsKey(item.TemplateId!.Value))
+                        if (!bundledCounts.ContainsKey(item.TemplateId!.Value))
                         {
-                            achievableCounts[item.TemplateId!.Value] = 0;
+                            bundledCounts[item.TemplateId!.Value] = 0;
                         }
-                        achievableCounts[item.TemplateId!.Value]++;
+                        bundledCounts[item.TemplateId!.Value]++;
                     }
                 }
             }
 
             foreach (var templateId in itemTemplateIds)
             {
-                var count1 = quantityItems.TryGetValue(templateId, out var c1) ? c1 : 0;
-                var count2 = achievableCounts.TryGetValue(templateId, out var c2) ? c2 : 0;
+                var looseCount = quantityItems.TryGetValue(templateId, out var c1) ? c1 : 0;
+                var bundledCount = bundledCounts.TryGetValue(templateId, out var c2) ? c2 : 0;
                 // Loose items and bundled items add together. For example, 4 at the locations plus
                 // 6 in bundles gives 10. A template missing from both sources gets 0.
-                inventoryCounts[templateId] = count1 + count2;
+                inventoryCounts[templateId] = looseCount + bundledCount;
             }
         }
 
