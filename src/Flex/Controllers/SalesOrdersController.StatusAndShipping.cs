@@ -382,14 +382,14 @@ namespace Flex.Controllers
             }
 
             // Clear ShippedWithoutTracking if it was set
-            var so = await _context.SalesOrderTransfers
+            var salesOrderTransfer = await _context.SalesOrderTransfers
                 .FirstOrDefaultAsync(st => st.SalesOrderId == request.SalesOrderId
                     && st.TransferId == request.TransferId);
             // Adding a shipment replaces an earlier no-tracking mark on the same order and
             // transfer pair.
-            if (so != null && so.ShippedWithoutTracking)
+            if (salesOrderTransfer != null && salesOrderTransfer.ShippedWithoutTracking)
             {
-                so.ShippedWithoutTracking = false;
+                salesOrderTransfer.ShippedWithoutTracking = false;
             }
 
             // Create or update shipment for this transfer
