@@ -111,7 +111,7 @@ public sealed class ReorderController : ApiV1ControllerBase
 
         // An omitted MinimumStock becomes 0 and an omitted IsActive becomes true. ReorderQuantity
         // is passed on as sent, including null.
-        var service = await _reorderPoints.SetAsync(id, new SetReorderPointRequest
+        var result = await _reorderPoints.SetAsync(id, new SetReorderPointRequest
         {
             LocationId = request.LocationId,
             MinimumStock = request.MinimumStock ?? 0,
@@ -119,13 +119,13 @@ public sealed class ReorderController : ApiV1ControllerBase
             IsActive = request.IsActive ?? true,
         }, actor!, ct);
 
-        switch (service.Outcome)
+        switch (result.Outcome)
         {
             case ReorderPointWriteOutcome.Success:
-                var dto = ToDto(service.ReorderPoint!);
+                var dto = ToDto(result.ReorderPoint!);
                 // The service reports whether this was an insert. The Location header names the
                 // item's reorder-point list, not the single point.
-                return service.Created
+                return result.Created
                     ? Created($"/api/v1/items/{id}/reorder-points", dto)
                     : Ok(dto);
 
@@ -134,12 +134,12 @@ public sealed class ReorderController : ApiV1ControllerBase
 
             case ReorderPointWriteOutcome.LocationNotFound:
                 // A bad location gives 422 on the locationId field, not 400.
-                return FieldValidationProblem("locationId", service.Message!, StatusCodes.Status422UnprocessableEntity);
+                return FieldValidationProblem("locationId", result.Message!, StatusCodes.Status422UnprocessableEntity);
 
             // Every other outcome becomes a 400. A null Field becomes an empty key, which is an
             // error on the whole request rather than on one field.
             default:
-                return FieldValidationProblem(service.Field ?? string.Empty, service.Message!,
+                return FieldValidationProblem(result.Field ?? string.Empty, result.Message!,
                     StatusCodes.Status400BadRequest);
         }
     }
