@@ -172,7 +172,7 @@ public class UpdateApiController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to proxy installer download");
-            return StatusCode(500, new { error = "Download failed" });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { error = "Download failed" });
         }
     }
 }

@@ -107,7 +107,7 @@ public sealed class InvoicesController : ApiV1ControllerBase
 	[ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest)]
 	[ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
 	[ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status409Conflict)]
-	[ProducesResponseType(typeof(ValidationProblemDetails), 422)]
+	[ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status422UnprocessableEntity)]
 	[ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
 	public async Task<ActionResult<InvoiceSummary>> CreateFromJob([FromBody] CreateInvoiceFromJobRequest body, CancellationToken ct)
 	{
@@ -139,7 +139,7 @@ public sealed class InvoicesController : ApiV1ControllerBase
 		DateTime dueDate = (body.DueDate ?? defaults.DueDate).Date;
 		if (dueDate < invoiceDate)
 		{
-			return FieldValidationProblem("dueDate", "The due date cannot precede the invoice date.", 422);
+			return FieldValidationProblem("dueDate", "The due date cannot precede the invoice date.", StatusCodes.Status422UnprocessableEntity);
 		}
 		// A tax-exempt customer always gets a zero rate, overriding both the default and any rate
 		// the caller sends.

@@ -87,7 +87,7 @@ public sealed class ItemUnitsController : ApiV1ControllerBase
     [ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status409Conflict)]
-    [ProducesResponseType(typeof(ValidationProblemDetails), 422)]
+    [ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status422UnprocessableEntity)]
     public async Task<ActionResult<ItemUnitDto>> SetProperty(
         int id,
         int unitId,
@@ -130,7 +130,7 @@ public sealed class ItemUnitsController : ApiV1ControllerBase
             // A rejected value is a 422 tied to the field the service names, or to "value" when it
             // names none.
             case TemplatePropertyWriteStatus.Invalid:
-                return FieldValidationProblem(outcome.Field ?? "value", outcome.Message ?? "The value is not valid.", 422);
+                return FieldValidationProblem(outcome.Field ?? "value", outcome.Message ?? "The value is not valid.", StatusCodes.Status422UnprocessableEntity);
 
             // A disallowed value and a locked property both map to 409, because the request is
             // well formed but the unit's state refuses it.

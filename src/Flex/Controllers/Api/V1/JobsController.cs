@@ -168,7 +168,7 @@ public sealed class JobsController : ApiV1ControllerBase
         if (!customerExists)
         {
             return FieldValidationProblem("customerId",
-                "No customer with this id exists in your organization.", 422);
+                "No customer with this id exists in your organization.", StatusCodes.Status422UnprocessableEntity);
         }
 
         // 3. When a site address is supplied it must belong to that customer.
@@ -182,7 +182,7 @@ public sealed class JobsController : ApiV1ControllerBase
             if (!addressExists)
             {
                 return FieldValidationProblem("customerAddressId",
-                    "No site address with this id exists for the customer.", 422);
+                    "No site address with this id exists for the customer.", StatusCodes.Status422UnprocessableEntity);
             }
         }
 
@@ -427,7 +427,7 @@ public sealed class JobsController : ApiV1ControllerBase
                 .Where(u => u.OrganizationId == organizationId && u.IsActive && requested.Contains(u.Id))
                 .Select(u => u.Id).ToListAsync(ct);
             var invalid = requested.Except(valid, StringComparer.Ordinal).ToList();
-            if (invalid.Count > 0) return FieldValidationProblem("userIds", $"Not active members of this organization: {string.Join(", ", invalid)}.", 422);
+            if (invalid.Count > 0) return FieldValidationProblem("userIds", $"Not active members of this organization: {string.Join(", ", invalid)}.", StatusCodes.Status422UnprocessableEntity);
         }
         // An existing assignee keeps its schedule group ("userId|groupId").
         var currentGroupByUser = row.Assignees.GroupBy(a => a.UserId, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First().ScheduleGroupId, StringComparer.Ordinal);
@@ -533,7 +533,7 @@ public sealed class JobsController : ApiV1ControllerBase
             return byId is not null
                 ? (byId, null)
                 : (null, FieldValidationProblem("statusId",
-                    "No status with this id exists in your organization.", 422));
+                    "No status with this id exists in your organization.", StatusCodes.Status422UnprocessableEntity));
         }
 
         var key = statusKey!.Trim();
@@ -560,7 +560,7 @@ public sealed class JobsController : ApiV1ControllerBase
 
         return (null, FieldValidationProblem("statusKey",
             $"Unknown status. Expected a status name ({string.Join(", ", statuses.Select(s => s.Name))}) " +
-            $"or a system key ({string.Join(", ", Enum.GetNames<JobStatus>())}).", 422));
+            $"or a system key ({string.Join(", ", Enum.GetNames<JobStatus>())}).", StatusCodes.Status422UnprocessableEntity));
     }
 
     /// <summary>Checks that the estimate checklist, item templates, labour rates and task
@@ -577,7 +577,7 @@ public sealed class JobsController : ApiV1ControllerBase
             if (!checklistExists)
             {
                 return FieldValidationProblem("estimateChecklistTemplateId",
-                    "No estimate checklist template with this id exists in your organization.", 422);
+                    "No estimate checklist template with this id exists in your organization.", StatusCodes.Status422UnprocessableEntity);
             }
         }
 
@@ -593,7 +593,7 @@ public sealed class JobsController : ApiV1ControllerBase
             if (unknown.Count > 0)
             {
                 return FieldValidationProblem("items",
-                    $"Unknown item template ids for this organization: {string.Join(", ", unknown)}.", 422);
+                    $"Unknown item template ids for this organization: {string.Join(", ", unknown)}.", StatusCodes.Status422UnprocessableEntity);
             }
         }
 
@@ -609,7 +609,7 @@ public sealed class JobsController : ApiV1ControllerBase
             if (unknown.Count > 0)
             {
                 return FieldValidationProblem("laborItems",
-                    $"Unknown labor rate ids for this organization: {string.Join(", ", unknown)}.", 422);
+                    $"Unknown labor rate ids for this organization: {string.Join(", ", unknown)}.", StatusCodes.Status422UnprocessableEntity);
             }
         }
 
@@ -625,7 +625,7 @@ public sealed class JobsController : ApiV1ControllerBase
             if (unknown.Count > 0)
             {
                 return FieldValidationProblem("laborItems",
-                    $"Unknown task template ids for this organization: {string.Join(", ", unknown)}.", 422);
+                    $"Unknown task template ids for this organization: {string.Join(", ", unknown)}.", StatusCodes.Status422UnprocessableEntity);
             }
         }
 
