@@ -153,7 +153,7 @@ public sealed class CustomerImportAdminController : ControllerBase
                 "An 'Idempotency-Key' header is required on commit.");
 
         string idempotencyKey = idempotencyHeader.ToString().Trim();
-        if (idempotencyKey.Length > 128)
+        if (idempotencyKey.Length > IdempotencyFilter.MaxKeyLength)
             return ProblemJson(StatusCodes.Status400BadRequest,
                 "The Idempotency-Key must be at most 128 characters.");
 

@@ -63,7 +63,7 @@ public sealed class ActivityController : ApiV1ControllerBase
             StatusClass = statusClass,
             Search = search,
             AfterId = afterId,
-            Limit = limit is > 0 ? limit.Value : 50,   // 0 (or unset) → default page
+            Limit = limit is > 0 ? limit.Value : ApiActivityService.DefaultLimit,   // 0 (or unset) → default page
             NewestFirst = false
         }, ct);
 

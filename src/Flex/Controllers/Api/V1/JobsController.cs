@@ -684,7 +684,7 @@ public sealed class JobsController : ApiV1ControllerBase
         dto.UpdatedAt = job.ModifiedDate ?? job.CreatedDate;
         dto.ScheduledDate = job.ScheduledDate;
         // A duration only when the job is scheduled (default 120 minutes).
-        dto.ScheduledDurationMinutes = job.ScheduledDate.HasValue ? (job.ScheduledDurationMinutes ?? 120) : null;
+        dto.ScheduledDurationMinutes = job.ScheduledDate.HasValue ? (job.ScheduledDurationMinutes ?? Job.DefaultScheduledDurationMinutes) : null;
         dto.StartDate = job.StartDate;
         dto.CompletedDate = job.CompletedDate;
         dto.TotalPrice = job.TotalPrice;
