@@ -355,7 +355,7 @@ public sealed class ItemPropertiesController(ApplicationDbContext db, IItemEditS
             {
                 // A null value is sent as an empty string. Options are parsed only for data types
                 // that carry them, so stored options on other types come back empty.
-                var dto = new ItemPropertyDto
+                return new ItemPropertyDto
                 {
                     Id = p.Id,
                     Name = p.PropertyName!,
@@ -368,7 +368,6 @@ public sealed class ItemPropertiesController(ApplicationDbContext db, IItemEditS
                     IsCustomized = p.IsOverwritten,
                     IsPricing = TemplatePropertyRules.IsPricing(p.PropertyName)
                 };
-                return dto;
             })
             .ToList();
 

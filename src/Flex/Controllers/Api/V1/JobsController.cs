@@ -232,7 +232,7 @@ public sealed class JobsController : ApiV1ControllerBase
             Notes = request.Notes,
             EstimateChecklistTemplateId = request.EstimateChecklistTemplateId,
             ScheduledDate = request.ScheduledDate.HasValue
-                ? ToLocalWallClock(request.ScheduledDate.Value) : (DateTime?)null,
+                ? ToLocalWallClock(request.ScheduledDate.Value) : null,
             TotalMaterialCost = request.Items.Sum(i => (decimal)i.Quantity * i.UnitCost),
             TotalMaterialPrice = request.Items.Sum(i => (decimal)i.Quantity * i.UnitPrice * (1m - i.DiscountPercent / 100m)),
             TotalLaborCost = request.LaborItems.Sum(l => l.EstimatedHours * l.EmployeeCost * l.OverheadFactor),

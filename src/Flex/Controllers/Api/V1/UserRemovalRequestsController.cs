@@ -82,7 +82,7 @@ namespace Flex.Controllers.Api.V1
 
             // The lookup is scoped to the caller's organization, so a user of another organization
             // reads as not found.
-            ApplicationUser? target = await _users.FindInOrganizationAsync(OrganizationId!, id, ct);
+            ApplicationUser? target = await _users.FindInOrganizationAsync(OrganizationId, id, ct);
             // A user with no email counts as missing, because the service identifies the target by
             // email.
             if (target is null || string.IsNullOrEmpty(target.Email))
