@@ -4,7 +4,7 @@ using Flex.Models;
 namespace Flex.ViewModels.Items;
 
 /// <summary>
-/// LD010: outcome of CreateItemsFromTemplateAsync.
+/// Outcome of CreateItemsFromTemplateAsync.
 /// </summary>
 public sealed class CreateItemsFromTemplateResult
 {
@@ -23,7 +23,7 @@ public sealed class CreateItemsFromTemplateResult
     public bool SingleItem { get; set; }
 }
 
-// LD011: bulk pricing dialog contracts.
+// Bulk pricing dialog contracts.
 public class BulkUpdatePricingRequest
 {
     public List<int> ItemTemplateIds { get; set; } = new();
@@ -50,7 +50,7 @@ public class BulkUpdatePricingResponse
     public int SkippedOverwrittenCount { get; set; }
 }
 
-// ST008: EditProperties dispatch payloads (the Razor handler signatures are fixed).
+// EditProperties dispatch payloads (the Razor handler signatures are fixed).
 public class SavePropertiesRequest
 {
     public int ItemId { get; set; }
@@ -63,7 +63,7 @@ public class SavePropertiesRequest
     public int? TemplateItemIndex { get; set; }
 }
 
-// LD014: view-and-edit property VM contracts (C0.3; doubles as the HTTP 409 envelope body).
+// View-and-edit property VM contracts (doubles as the HTTP 409 envelope body).
 /// <summary>Outcome of <c>ItemOperations.ChangePropertyDataTypeAsync</c>.</summary>
 public sealed class ChangePropertyDataTypeResult
 {
@@ -133,7 +133,7 @@ public sealed class DeletePropertyResult
     public static DeletePropertyResult Failed(string error) => new() { Status = PropertyEditStatus.ServerError, Error = error };
 }
 
-/// <summary>LD014 #23 (C5.5.7.21 Q-B3). Outcome of <c>ItemOperations.SavePropertiesAsync</c> over the whole
+/// <summary>Outcome of <c>ItemOperations.SavePropertiesAsync</c> over the whole
 /// non-inherited set — NEVER throws for a business outcome (dispatch success/failure stays the envelope's job).</summary>
 public sealed class SavePropertiesResult
 {
@@ -147,7 +147,7 @@ public sealed class SavePropertiesResult
     public static SavePropertiesResult Fail(string error) => new() { Success = false, Error = error };
 }
 
-/// <summary>LD014 #24 (C5.5.7.22, Ruling R — option c). Outcome of <c>ItemOperations.SavePropertyAsync</c>:
+/// <summary>Outcome of <c>ItemOperations.SavePropertyAsync</c>:
 /// the created/updated <see cref="Flex.Models.ItemPropertyItem"/> Id plus the formatted value; no dispatch envelope inside.</summary>
 public sealed class SavePropertyResult
 {
@@ -163,7 +163,7 @@ public sealed class SavePropertyResult
     public static SavePropertyResult Fail(string error) => new() { Success = false, Error = error };
 }
 
-/// <summary>LD014 #25 (C5.5.7.23). Outcome of <c>ItemOperations.DeleteItemLevelPropertyAsync</c>.</summary>
+/// <summary>Outcome of <c>ItemOperations.DeleteItemLevelPropertyAsync</c>.</summary>
 public sealed class DeleteItemLevelPropertyResult
 {
     public bool Success { get; init; }
@@ -177,7 +177,7 @@ public sealed class DeleteItemLevelPropertyResult
     public static DeleteItemLevelPropertyResult Fail(string message) => new() { Success = false, Message = message };
 }
 
-// ST004/ST005: item create/template create + template edit contracts (CreateItemDialog.razor.cs,
+// Item create/template create + template edit contracts (CreateItemDialog.razor.cs,
 // CreateItemTemplate.razor, EditItemTemplate.razor + JobDetails.razor.cs drop handler).
 /// <summary>The item create request posted by CreateItemDialog.razor.cs (and the JobDetails drop handler).</summary>
 public class CreateItemRequest
@@ -241,7 +241,7 @@ public sealed class EditItemTemplateRequest
     public string? VendorPartNumber { get; set; }
     public List<ItemTemplatePropertyInput> Properties { get; set; } = new();
 }
-/// <summary>LD012: outcome of CreateItemTemplateAsync.</summary>
+/// <summary>Outcome of CreateItemTemplateAsync.</summary>
 public sealed class CreateItemTemplateResult
 {
     public int TemplateId { get; set; }
@@ -262,7 +262,7 @@ public sealed class TemplateForEditResult
     public Flex.ViewModels.ItemTemplateViewModel? ViewModel { get; init; }
 }
 
-/// <summary>LD013: outcome of EditItemTemplateAsync.</summary>
+/// <summary>Outcome of EditItemTemplateAsync.</summary>
 public sealed class EditItemTemplateResult
 {
     /// <summary>
@@ -279,10 +279,10 @@ public sealed class EditItemTemplateResult
     public static EditItemTemplateResult Ok(string message) => new() { SuccessMessage = message };
 }
 
-// ST005: template create/clone/convert/delete contracts (CreateItemInstance.razor.cs,
+// Template create/clone/convert/delete contracts (CreateItemInstance.razor.cs,
 // ItemTemplates.razor.cs, ItemTemplatesEnhanced.razor.cs).
 /// <summary>
-/// LD011 outcome of CreateItemAsync (controls the page's buildAnother navigation).
+/// Outcome of CreateItemAsync (controls the page's buildAnother navigation).
 /// </summary>
 public sealed class CreateItemResult
 {
@@ -300,7 +300,7 @@ public sealed class CreateItemResult
 }
 
 /// <summary>
-/// LD012: outcome of CloneTemplateAsync.
+/// Outcome of CloneTemplateAsync.
 /// </summary>
 public sealed class CloneTemplateResult
 {
@@ -318,7 +318,7 @@ public sealed class CloneTemplateResult
 }
 
 /// <summary>
-/// LD012: outcome of ConvertToInventoryAsync.
+/// Outcome of ConvertToInventoryAsync.
 /// </summary>
 public sealed class ConvertTemplateResult
 {
@@ -330,7 +330,7 @@ public sealed class ConvertTemplateResult
 }
 
 /// <summary>
-/// LD012: outcome of DeleteTemplateAsync — success; not-found; error; or in-use (HTTP 409 cascade-dialog body; the client re-posts with confirmCascade=true, so the domain's "soft delete is never silent" rule holds end to end).
+/// Outcome of DeleteTemplateAsync — success; not-found; error; or in-use (HTTP 409 cascade-dialog body; the client re-posts with confirmCascade=true, so the domain's "soft delete is never silent" rule holds end to end).
 /// </summary>
 public sealed class DeleteItemTemplateResult
 {
@@ -344,7 +344,7 @@ public sealed class DeleteItemTemplateResult
 }
 
 /// <summary>
-/// LD012: outcome of BulkDeleteTemplatesAsync.
+/// Outcome of BulkDeleteTemplatesAsync.
 /// </summary>
 public sealed class BulkDeleteItemTemplatesResult
 {
@@ -356,7 +356,7 @@ public sealed class BulkDeleteItemTemplatesResult
     public static BulkDeleteItemTemplatesResult Deleted(string message) => new() { Outcome = BulkDeleteTemplatesOutcome.Success, Message = message };
 }
 
-// ST006: claim-if-zero draft + 8b inline property-options contracts (ItemTemplateBuilderState/EditItemTemplate/JobDetails.razor drop handler).
+// Claim-if-zero draft + inline property-options contracts (ItemTemplateBuilderState/EditItemTemplate/JobDetails.razor drop handler).
 /// <summary>Create-or-get request for the claim-if-zero draft (ItemTemplateBuilderState).</summary>
 public class CreateDraftTemplateRequest
 {
@@ -382,7 +382,7 @@ public sealed class CreateOrGetDraftResult
     public int? UnitPricePropertyId { get; init; }
 }
 
-/// <summary>LD012: inline property-options update request (8b page-default branch).</summary>
+/// <summary>Inline property-options update request (page-default branch).</summary>
 public class UpdateTemplatePropertyOptionsRequest
 {
     public int PropertyId { get; set; }
@@ -403,7 +403,7 @@ public sealed class UpdateTemplatePropertyOptionsResult
     public static UpdateTemplatePropertyOptionsResult Forbidden() => new() { Status = PropertyEditStatus.Forbidden };
 }
 
-/// <summary>LD012: outcome of DeleteTemplatePropertyAsync.</summary>
+/// <summary>Outcome of DeleteTemplatePropertyAsync.</summary>
 public sealed class DeleteTemplatePropertyResult
 {
     public PropertyEditStatus Status { get; init; }
