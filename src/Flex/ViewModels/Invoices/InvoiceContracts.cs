@@ -4,7 +4,7 @@ using Flex.Models;
 
 namespace Flex.ViewModels.Invoices;
 
-/// <summary>[LD043 ST015] The Invoices.razor.cs draft-edit dialog request — the edit-mode SaveInvoice allowlist (InvoiceNumber/Dates/TaxRate/Terms/Notes/PaymentInstructions) plus the Totals block = the balance-total edit-mode edit (D020: "via the Edit button — the one allowlisted numeric exception").</summary>
+/// <summary>The Invoices.razor.cs draft-edit dialog request — the edit-mode SaveInvoice allowlist (InvoiceNumber/Dates/TaxRate/Terms/Notes/PaymentInstructions) plus the Totals block = the balance-total edit-mode edit ("via the Edit button — the one allowlisted numeric exception").</summary>
 public class UpdateInvoiceDraftRequest
 {
     /// <summary>
@@ -34,9 +34,9 @@ public class InvoiceDraftTotalsEdit
     public decimal Subtotal { get; set; }
     public decimal? TaxableSubtotal { get; set; }
     public decimal? TaxAmountOverride { get; set; }
-    public byte[]? ExpectedRowVersion { get; set; }   // If-Match RowVersion bytes (the SPA's post-LD014-#5 client concurrency)
+    public byte[]? ExpectedRowVersion { get; set; }   // If-Match RowVersion bytes (the SPA's client concurrency)
 }
-/// <summary>LD015 #21 (C5.5.7.19): the generate-invoice dialog's POST body — the 19-param ApplyInvoiceChangesAsync REBUILT as a request VM. The server pipeline (ApplyInvoiceChangesAsync) is UNCHANGED — the staged→tracked TotalAmount carry (Bug #3) still lives there.</summary>
+/// <summary>The generate-invoice dialog's POST body — the 19-param ApplyInvoiceChangesAsync REBUILT as a request VM. The server pipeline (ApplyInvoiceChangesAsync) is UNCHANGED — the staged→tracked TotalAmount carry still lives there.</summary>
 public class GenerateInvoiceRequest
 {
     public int? CustomerId { get; set; }
@@ -62,7 +62,7 @@ public class GenerateInvoiceRequest
     public string? ActorDisplayName { get; set; }   // shop-inline ops thread "<Name> generated invoice ..."
 }
 
-/// <summary>The generate-invoice dialog's INITIAL field set (vendor-supplement / store-credit aware) — LD014 #7 migration of the dialog's Razor-constructor ApplyInvoice* state seeding.</summary>
+/// <summary>The generate-invoice dialog's INITIAL field set (vendor-supplement / store-credit aware) — migration of the dialog's Razor-constructor ApplyInvoice* state seeding.</summary>
 public class GenerateInvoiceDefaults
 {
     public int JobId { get; set; }
@@ -84,8 +84,8 @@ public class GenerateInvoiceDefaults
     public bool NothingLeftToBill { get; set; }   // unbillable supplemental: the section hides + a notice shows; the balance-total edit-mode edit stays the one lever
 }
 
-// LD015 #22 (C5.5.7.20): the standalone-invoice wizard's seed + create contracts.
-/// <summary>The standalone-invoice wizard's INITIAL field values (Q18: no separate wizard endpoint — the page derives from GET /api/invoices/standalone-draft — the due date in the business zone the page captured).</summary>
+// The standalone-invoice wizard's seed + create contracts.
+/// <summary>The standalone-invoice wizard's INITIAL field values (no separate wizard endpoint — the page derives from GET /api/invoices/standalone-draft — the due date in the business zone the page captured).</summary>
 public class StandaloneInvoiceDefaults
 {
     public string InvoiceNumber { get; set; } = string.Empty;
@@ -130,8 +130,8 @@ public class StandaloneInvoiceLineRequest
     public decimal UnitPrice { get; set; }
     public InvoiceLineItemType ItemType { get; set; }
 }
-// LD017/LD019 ST010: record-payment HTTP contracts (envelope-wrapped RecordPaymentResult; the two-step PaymentRequest).
-/// <summary>LD017 #22 (C5.5.7.20): the record-payment two-step's payment-detail payload — the per-field fields STAY per Q2/2.4.</summary>
+// Record-payment HTTP contracts (envelope-wrapped RecordPaymentResult; the two-step PaymentRequest).
+/// <summary>The record-payment two-step's payment-detail payload — the per-field fields STAY.</summary>
 public class PaymentRequest
 {
     public decimal PaymentAmount { get; set; }
@@ -147,14 +147,14 @@ public class PaymentRequest
     /// Nullable, so a missing fee stays distinct from a fee of zero.
     /// </summary>
     public decimal? ProcessorFee { get; set; }
-    /// <summary>LD017 Q5 ruling 2 / Q6 ruling 4: set when the client could not validate the payload client-side, so it asks the SERVER to (at the current defaults — balance-of-total checks, a non-zero amount) and, in the same round trip, record nothing when they fail. False = a clean payment: the server validates and records in one trip (the Ruling-2 collapse).</summary>
+    /// <summary>Set when the client could not validate the payload client-side, so it asks the SERVER to (at the current defaults — balance-of-total checks, a non-zero amount) and, in the same round trip, record nothing when they fail. False = a clean payment: the server validates and records in one trip.</summary>
     public bool CallerValidationFailed { get; set; }
     /// <summary>
     /// Defaults to Modal, so a request that omits EntryPoint reads as coming from the modal.
     /// </summary>
     public PaymentEntryPoint EntryPoint { get; set; } = PaymentEntryPoint.Modal;
 }
-// LD016 #24: create-from-job + finalize/reopen/supplemental-createdraft/deletedraft contracts (CreateInvoiceDialog and ViewInvoiceDialog).
+// Create-from-job + finalize/reopen/supplemental-createdraft/deletedraft contracts (CreateInvoiceDialog and ViewInvoiceDialog).
 /// <summary>Outcome of CreateFromJobAsync (the DuplicateTaxOnSupplemental refusal is typed data now).</summary>
 public class CreateFromJobResult
 {
@@ -167,7 +167,7 @@ public class CreateFromJobResult
     public Exception? Error { get; set; }
 }
 
-/// <summary>Outcome of CreateStandaloneInvoiceWithFallbackAsync (InvalidOperationException's number-collision branch retries with fallbackSeed+1 server-side — the retry loop is retired, LD016 C5.5.7.25).</summary>
+/// <summary>Outcome of CreateStandaloneInvoiceWithFallbackAsync (InvalidOperationException's number-collision branch retries with fallbackSeed+1 server-side — the retry loop is retired).</summary>
 public class CreateStandaloneResult
 {
     public CreateStandaloneOutcome Outcome { get; set; }
@@ -175,7 +175,7 @@ public class CreateStandaloneResult
     public Exception? Error { get; set; }
 }
 
-/// <summary>[LD016] Outcome of the lifecycle single-regime writes (CreateDraftForJobAsync / FinalizeDraftAsync / SaveInvoiceAsync / ReopenInvoiceAsync): Conflict (the WithKeyedLockAsync race loser, HTTP 409 — the page re-fetches) is DISTINCT from business failure (a clean refusal: terms/lock/empty/validation) which the page shows with details intact.</summary>
+/// <summary>Outcome of the lifecycle single-regime writes (CreateDraftForJobAsync / FinalizeDraftAsync / SaveInvoiceAsync / ReopenInvoiceAsync): Conflict (the WithKeyedLockAsync race loser, HTTP 409 — the page re-fetches) is DISTINCT from business failure (a clean refusal: terms/lock/empty/validation) which the page shows with details intact.</summary>
 public class InvoiceOperationResult
 {
     public bool Success { get; set; }
@@ -195,8 +195,8 @@ public class InvoiceOperationResult
     public static InvoiceOperationResult Ok(string message, Invoice invoice) => new() { Success = true, Message = message, Invoice = invoice };
     public static InvoiceOperationResult ConflictResult(string message) => new() { Success = false, Conflict = true, Message = message };
 }
-// LD017 #22 (C5.5.7.20): record-payment HTTP contract (envelope-wrapped; the client reads the typed domain result).
-/// <summary>LD017: outcome of RecordPaymentAsync.</summary>
+// Record-payment HTTP contract (envelope-wrapped; the client reads the typed domain result).
+/// <summary>Outcome of RecordPaymentAsync.</summary>
 public class RecordPaymentResult
 {
     public RecordPaymentOutcome Outcome { get; set; }
@@ -205,6 +205,6 @@ public class RecordPaymentResult
     public Exception? Error { get; set; }
     public bool AlreadyRecorded { get; set; }  // RecordPaymentAsync's keyed-lock double-post guard (Amount+PaymentDate+PaymentMethod match an existing payment) — success path, no snapshot/queue
     public InvoicePayment? Payment { get; set; }  // the recorded slice (AlreadyRecorded/ProcessorSuccess branches too).
-    // LD017 ST010: field-keyed validation errors — the endpoint's VALIDATION-envelope 400 data key.
+    // Field-keyed validation errors — the endpoint's VALIDATION-envelope 400 data key.
     public List<KeyValuePair<string, string>> ValidationErrors { get; } = new();
 }
