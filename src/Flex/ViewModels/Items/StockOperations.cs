@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Flex.ViewModels.Items;
 
 /// <summary>
-/// A row derived by the alert engine — recomputed on demand, never stored (reorder-points.html: "the alert list will be computed on the fly").
+/// A row derived by the alert engine — recomputed on demand, never stored ("the alert list will be computed on the fly").
 /// </summary>
 public sealed class LowStockLine
 {
@@ -24,15 +24,15 @@ public sealed class LowStockLine
     /// Unlike the nullable ReorderQuantity, a suggested quantity is present on every line.
     /// </summary>
     public int SuggestedOrderQuantity { get; init; }
-    public decimal? Cost { get; init; }   // LD045: the cost property default (null when unset/unparseable)
-    // LD046 enrichment: the item's preferred vendor (ItemVendorRelationships.IsPreferred)
+    public decimal? Cost { get; init; }   // the cost property default (null when unset/unparseable)
+    // Enrichment: the item's preferred vendor (ItemVendorRelationships.IsPreferred)
     public int? VendorId { get; init; }
     public string? VendorName { get; init; }
     public bool IsPreferredVendor { get; init; }
     public string? VendorPartNumber { get; init; }
 }
-// LD007: reorder point HTTP contracts (View read payload + SetReorderPoint request/result).
-/// <summary>LD007: read-side payload of a reorder point (the View's IReorderPointDetailView).</summary>
+// Reorder point HTTP contracts (View read payload + SetReorderPoint request/result).
+/// <summary>Read-side payload of a reorder point (the View's IReorderPointDetailView).</summary>
 public sealed class ReorderPointView
 {
     public int Id { get; init; }
@@ -46,7 +46,7 @@ public sealed class ReorderPointView
     public DateTime UpdatedAt { get; init; }
 }
 
-/// <summary>LD007: SetReorderPoint write payload (create-or-replace; LocationId null = item-level). The template id comes from the route.</summary>
+/// <summary>SetReorderPoint write payload (create-or-replace; LocationId null = item-level). The template id comes from the route.</summary>
 public sealed class SetReorderPointRequest
 {
     public int? LocationId { get; set; }
@@ -58,7 +58,7 @@ public sealed class SetReorderPointRequest
     public bool IsActive { get; set; } = true;
 }
 
-/// <summary>LD007: tri-state outcome mapped 1:1 by the class-declared Reorder endpoints (CreateOrUpdate 201/200, Get 200/404, Delete 204/404, validation 400).</summary>
+/// <summary>Tri-state outcome mapped 1:1 by the class-declared Reorder endpoints (CreateOrUpdate 201/200, Get 200/404, Delete 204/404, validation 400).</summary>
 public sealed class ReorderPointWriteResult
 {
     public ReorderPointWriteOutcome Outcome { get; init; }
@@ -72,8 +72,8 @@ public sealed class ReorderPointWriteResult
     /// </summary>
     public bool IsSuccess => Outcome == ReorderPointWriteOutcome.Success;
 }
-// LD008: stock-change / batch HTTP contracts (envelope-wrapped; tri-state domain result).
-/// <summary>LD008: tri-state outcome mapped 1:1 by the class-declared Stock* endpoints (success / validation 400 / not-found 404 / insufficient 409).</summary>
+// Stock-change / batch HTTP contracts (envelope-wrapped; tri-state domain result).
+/// <summary>Tri-state outcome mapped 1:1 by the class-declared Stock* endpoints (success / validation 400 / not-found 404 / insufficient 409).</summary>
 public sealed class StockChangeResult
 {
     public StockChangeOutcome Outcome { get; init; }
@@ -93,7 +93,7 @@ public sealed class StockChangeResult
         new() { Outcome = outcome, Message = message, TemplateId = templateId, Available = available };
 }
 
-/// <summary>One op of a StockBatch body (LD008) — action + template + location(s) + delta/quantity/reason, the same fields of the matching single op.</summary>
+/// <summary>One op of a StockBatch body — action + template + location(s) + delta/quantity/reason, the same fields of the matching single op.</summary>
 public sealed class StockBatchOperation
 {
     public StockBatchAction Action { get; init; }
@@ -105,7 +105,7 @@ public sealed class StockBatchOperation
     public string? Reason { get; init; }
 }
 
-/// <summary>LD008: all-or-nothing StockBatch result — every op applied, or none applied (first failure carried with its index). Mapped 1:1 by the class-declared StockBatch endpoint (200 / 409 ErrorReason.INSUFFICIENT_STOCK / 404 / 400).</summary>
+/// <summary>All-or-nothing StockBatch result — every op applied, or none applied (first failure carried with its index). Mapped 1:1 by the class-declared StockBatch endpoint (200 / 409 ErrorReason.INSUFFICIENT_STOCK / 404 / 400).</summary>
 public sealed class StockBatchResult
 {
     /// <summary>
@@ -124,7 +124,7 @@ public sealed class StockBatchResult
         new() { Outcome = outcome, Message = message, FailedIndex = index };
 }
 
-/// <summary>LD052: save a template's sub-unit config — save-and-REBUILD: materialize/refresh the managed " Sub Unit" child, recompute the parent signal, rewrite the non-primary bundles.</summary>
+/// <summary>Save a template's sub-unit config — save-and-REBUILD: materialize/refresh the managed " Sub Unit" child, recompute the parent signal, rewrite the non-primary bundles.</summary>
 public class SaveSubUnitRequest
 {
     public int TemplateId { get; set; }   // route / caller anchor
@@ -134,13 +134,13 @@ public class SaveSubUnitRequest
     public decimal UnitPrice { get; set; }
 }
 
-/// <summary>LD052: disable every sub-unit bundle on the template (RevertToStandardAsync) — the child stays, clearly disabled.</summary>
+/// <summary>Disable every sub-unit bundle on the template (RevertToStandardAsync) — the child stays, clearly disabled.</summary>
 public class DisableSubUnitRequest
 {
     public int TemplateId { get; set; }
 }
 
-/// <summary>LD052: result for Save / Disable. ChildTemplateId is set when Save materialized or refreshed the child; Disable leaves it null.</summary>
+/// <summary>Result for Save / Disable. ChildTemplateId is set when Save materialized or refreshed the child; Disable leaves it null.</summary>
 public class SubUnitConfigResult
 {
     public bool Success { get; set; }
