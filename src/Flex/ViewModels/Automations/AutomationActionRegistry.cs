@@ -1,8 +1,8 @@
 namespace Flex.ViewModels.Automations
 {
     /// <summary>
-    /// Operator-supplied parameters for <c>send_notification_email</c> (slice
-    /// notifications-email.3). Controls the recipient list and whether the delivered notification
+    /// Operator-supplied parameters for <c>send_notification_email</c>.
+    /// Controls the recipient list and whether the delivered notification
     /// payload is included in the email body. Serialized to the action's <c>ExecutionRecord</c>
     /// without modification (capped at 4000 chars on the way in).
     ///
@@ -46,8 +46,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for <c>create_invoice_from_job</c>
-    /// (<c>modules/core/job-invoice-automation</c>). IncludeOpenExtras and CopyAssignees are fixed
+    /// Operator-supplied parameters for <c>create_invoice_from_job</c>.
+    /// IncludeOpenExtras and CopyAssignees are fixed
     /// properties of this action (status-entered invoice creation is a system automation, not a
     /// user-driven Create invoice click), so the only operator-tunable knob is whether the new
     /// invoice should be sent in one step.
@@ -61,8 +61,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for the <c>draft_purchase_order</c> automation action (slice
-    /// purchase-orders.10.c). Today the only tunable knob is the quantity the new draft PO should
+    /// Operator-supplied parameters for the <c>draft_purchase_order</c> automation action.
+    /// Today the only tunable knob is the quantity the new draft PO should
     /// order on the replenishment line, so a single nullable int covers the contract.
     /// </summary>
     public sealed class DraftPurchaseOrderParams
@@ -77,8 +77,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for the <c>assign_job</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>). Captures the assignee selection the
+    /// Operator-supplied parameters for the <c>assign_job</c> automation action.
+    /// Captures the assignee selection the
     /// function used to have hardcoded as its single ASSIGNEE (the dispatcher) — unlike
     /// <c>draft_purchase_order</c>'s quantity knob, this one is load-bearing: an empty list still
     /// assigns the selected user, but a list that names users drives the whole selection.
@@ -94,8 +94,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for the <c>set_job_status</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>): the job's workflow
+    /// Operator-supplied parameters for the <c>set_job_status</c> automation action:
+    /// the job's workflow
     /// status to transition to, as an operator option id (a <c>FindingListData</c> option id).
     /// The replacement for the single <c>set_status_value</c> action, which
     /// was hardcoded to the tenant's statically tagged "Ready for Invoice" option.
@@ -111,8 +111,8 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for the <c>add_labor_charge_to_job</c> automation action
-    /// (<c>modules/core/job-assignment-pickers</c>): the labor rate to attach
+    /// Operator-supplied parameters for the <c>add_labor_charge_to_job</c> automation action:
+    /// the labor rate to attach
     /// to a job as a chargeable line item. Stores exactly one id — the single "labour" rate the
     /// operator picks once in the action-edit modal.
     /// </summary>
@@ -146,8 +146,7 @@ namespace Flex.ViewModels.Automations
     }
 
     /// <summary>
-    /// Operator-supplied parameters for the <c>queue_on_my_way</c> automation action. Slice
-    /// service-comm levers.4-admin-ui.
+    /// Operator-supplied parameters for the <c>queue_on_my_way</c> automation action.
     ///
     /// <para>
     /// <b><see cref="EtaMinutes"/>:</b> minutes from queue time to PostAt. Server-clamped to
