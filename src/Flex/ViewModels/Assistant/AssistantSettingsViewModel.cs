@@ -3,7 +3,7 @@ using Flex.Services.Assistant;
 namespace Flex.ViewModels.Assistant;
 
 /// <summary>
-/// Story #524: the assistant billing word on the settings screen, shown only to a principal
+/// The assistant billing word on the settings screen, shown only to a principal
 /// with team-owner permission. Carries either the assistant's current balance or the state
 /// explaining why there is none.
 /// </summary>

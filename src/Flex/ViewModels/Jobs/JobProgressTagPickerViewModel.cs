@@ -1,7 +1,7 @@
 namespace Flex.ViewModels.Jobs;
 
 /// <summary>
-/// Story #506: what the row-level progress quick-edit tag picker dialog renders.
+/// What the row-level progress quick-edit tag picker dialog renders.
 /// <see cref="CurrentTagId"/> is null when the row has no tag yet — the create path,
 /// which sends the selection through <c>POST .../progress-events</c>; set, the
 /// ambient-tag change path through <c>POST .../progress-events/{id}/tag</c>.

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc.ModelBinding;
 namespace Flex.ViewModels.Jobs;
 
 /// <summary>
-/// Story #432 — "Edit Job structure > Job types screen add description when adding new
+/// "Edit Job structure > Job types screen add description when adding new
 /// type", and "editing of a type could increase > maximum length".
 ///
 /// Binds the add/edit job-type dialog. Always carries the description: the "add" dialog used to
@@ -34,7 +34,7 @@ public sealed class JobTypeFormViewModel
     public int JobCount { get; set; }
 
     /// <summary>
-    /// Story #519: set only by the edit dialog, when record matching flagged the submitted
+    /// Set only by the edit dialog, when record matching flagged the submitted
     /// name as a likely retirement of an inactive type. Not bound from the form — see
     /// <see cref="BindNeverAttribute"/>. Resending it with
     /// <c>ConfirmReactivateInactiveMatch</c> confirms the reactivation; leaving it unsent
