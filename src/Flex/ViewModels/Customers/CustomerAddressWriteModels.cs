@@ -3,7 +3,7 @@ using Flex.Models;
 namespace Flex.ViewModels.Customers
 {
     /// <summary>
-    /// Backend-supplied input for the C2.2 saved-address add / edit endpoint
+    /// Backend-supplied input for the saved-address add / edit endpoint
     /// (<c>POST</c> / <c>PUT /api/customers/{id}/addresses[/{addressId}]</c>). The wire DTO
     /// (<c>CustomerAddressWriteRequest</c> in <c>Flex.Core.Api/Dtos/CustomerRequests.cs</c>)
     /// mirrors these fields and bridges them into the <see cref="ICustomerService.AddSavedAddressAsync"/>

@@ -41,7 +41,7 @@ namespace Flex.ViewModels.Customers
         public bool? IsTaxExempt { get; set; }
 
         /// <summary>
-        /// Membership flag (slice customers.06). Null on existing callers (every code path that
+        /// Membership flag. Null on existing callers (every code path that
         /// did not opt in) means "preserve the current value"; pass false to clear, true to set.
         /// Setting this to true does not populate <see cref="MembershipExpiresOn"/> — that value is
         /// seeded by the service from the tenant's default annual lifecycle setting

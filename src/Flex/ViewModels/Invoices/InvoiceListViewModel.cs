@@ -4,8 +4,8 @@ namespace Flex.ViewModels.Invoices
 {
     /// <summary>
     /// Result of <c>IInvoiceService.DeleteDraftAsync</c>, the service-side backing for the
-    /// "Delete draft" action on the Invoice Details page (slice
-    /// <c>modules/invoice-auto-number/01-auto-number</c>). Mirrors <see cref="DeleteSalesOrderResult"/>
+    /// "Delete draft" action on the Invoice Details page.
+    /// Mirrors <see cref="DeleteSalesOrderResult"/>
     /// in shape: a <see cref="Outcome"/> for branching, the <see cref="InvoiceId"/> for navigation
     /// after success, a user-safe <see cref="Message"/> for the page/toast, and the
     /// <see cref="InvoiceNumber"/> (when one had been allocated) for the confirm copy + success toast.
