@@ -108,7 +108,7 @@ namespace Flex.ViewModels.Customers
         /// safe rules-of-one-primary check replaces the existing list when non-null. Each
         /// entry carries the trimmed flags and fields after the full-page validator has
         /// already run (so duplicate primaries, etc., have been rejected before this field is
-        /// set). Service-side B5 replace overlay still applies: the submitted list replaces
+        /// set). Service-side replace overlay still applies: the submitted list replaces
         /// the full collection atomically.
         /// </summary>
         public List<CustomerAddressInput>? Addresses { get; set; }
