@@ -9,24 +9,23 @@ namespace Flex.Services
 {
     /// <summary>
     /// Answers "what is already on an invoice, and what is left to bill?" for the
-    /// GENERALIZED_INVOICES feature (step 1A — read-side, no behavior change).
+    /// invoice feature (read-side, no behavior change).
     ///
-    /// Where this stands relative to the step list:
-    ///   - Step 1 (done): Invoice is a real normal-job model — JobId nullable, NotePad,
+    ///   - Invoice is a real normal-job model — JobId nullable, NotePad,
     ///     CustomerName, DeletedByUserName — with an admin UI, a real detail page and a
     ///     sales-order-safe creation guard.
-    ///   - Step 2 (done): standalone invoices — create with the job optional.
-    ///   - Step 3 (done): Generate Invoice — wholesale materialization (property 7),
-    ///     the fulfillment dependency (property 3), finalization (property 4) and the
+    ///   - Standalone invoices — create with the job optional.
+    ///   - Generate Invoice — wholesale materialization,
+    ///     the fulfillment dependency, finalization and the
     ///     Counter Sales auto-publish.
-    ///   - THIS SERVICE is step 1A: the shared brick the later steps build on.
+    ///   - THIS SERVICE is the shared brick the others build on.
     ///
-    /// Step 1A is the missing step-1 brick that everything else leans on: a definitive
+    /// This is the brick that everything else leans on: a definitive
     /// answer to "what is already on an invoice, and what is left to bill?"
     ///
     /// THE STAMP, and where it stops: InvoiceItem carries JobItemId/PropertyItemId/
-    /// LaborItemId/FormulaId/ChargeId, stamped at creation, with a unique index on each
-    /// (step-1 groundwork). The tier-credit variation reuses VariationId so the join
+    /// LaborItemId/FormulaId/ChargeId, stamped at creation, with a unique index on each.
+    /// The tier-credit variation reuses VariationId so the join
     /// carries no dead columns. Tier credits are NEGATIVE line items
     /// description "Tier price adjustment", amount = -unitPrice * qty) that have NO
     /// stamp
@@ -34,18 +33,18 @@ namespace Flex.Services
     /// group, whose single description exists only for these lines.
     ///
     /// BILLED PRESENCE VERSUS BILLED QUANTITY: the stamps answer "which job line does
-    /// this invoice line bill?" and so recognize PRESENCE — step 1, transient, a line is
-    /// readable once any NON-voided line stamps it, immutable, a total invoice. Step 3
+    /// this invoice line bill?" and so recognize PRESENCE — transient, a line is
+    /// readable once any NON-voided line stamps it, immutable, a total invoice. Generate Invoice
     /// asks the finer question of how MANY units are billed. That count is persisted:
     /// the estimating-unit column Quantity2 where the line has one (material, labor,
     /// charge), Variation.Quantity otherwise (a size is 1:1 with being invoiced).
-    /// ComputeUnbilledDelta fills it in on every line a pre-Step-3 invoice left
+    /// ComputeUnbilledDelta fills it in on every line an older invoice left
     /// unstamped or at 1 — reading the credited quantity from its paired negative tier
     /// credit, which per its own description is "X qty at higher tier", so that count
     /// survived the very wholesale materialization later lines discarded. Stamps still
     /// decide which invoice owns a line; they just stop being mistaken for a quantity.
     ///
-    /// A NULL id means "not specifically stamped": the invoice was created before step 1,
+    /// A NULL id means "not specifically stamped": the invoice was created before stamping,
     /// or it bills a line with no stampable identity (derived material and derived labor
     /// under the JOB_CLOSE tier trigger — those rows leave FormulaId and LaborItemId
     /// NULL). One line with no stamp makes the WHOLE GROUP transient (readable, never
@@ -53,7 +52,7 @@ namespace Flex.Services
     /// countable) — over-billing is the worst outcome here.
     ///
     /// READ-SIDE TERRITORY: voided is treated as demonstrably gone, so until void
-    /// inversion lands (step 1 deliverable, not yet written) a sold-then-voided line
+    /// inversion lands a sold-then-voided line
     /// reads as billed. Ordinary payment states — including bounced, see the
     /// paymentStates comment below — do not count.
     /// </summary>
@@ -72,13 +71,13 @@ namespace Flex.Services
         ///
         /// PRICES: explicitly-null return exactly as ComputeUnbilledDeltaAsync — see that
         /// method for the assumes-explicit-null contract and the PRICE SEAM note at
-        /// IItemPricingService. This shape cannot resolve, so its callers — Step 4 invoice
-        /// creation and simulation, and delta reporting — must be null-clean, which Step 4
+        /// IItemPricingService. This shape cannot resolve, so its callers — invoice
+        /// creation and simulation, and delta reporting — must be null-clean, which invoice creation
         /// is (it pre-resolves and stamps before BuildChargeMapFromDelta and
         /// ComputeUnbilledDelta). DERIVED MATERIAL: always reported UNSTAMPED (the
         /// pre-IsDerived check below), so callers that treat a stamped line as
-        /// authoritative — step 4 — must exclude and reconcile derived material; compare
-        /// Step 3, which excludes it from this delta and recomputes it via reconcile.
+        /// authoritative must exclude and reconcile derived material; compare
+        /// Generate Invoice, which excludes it from this delta and recomputes it via reconcile.
         /// </summary>
         public UnbilledDelta ComputeUnbilledDelta(Job job, BilledLineSets billed);
 
@@ -108,11 +107,9 @@ namespace Flex.Services
         /// reconciliation — resolves through
         /// the pricing service and is stamped write-through into the line's priceResolutionLog
         /// entry. EffectiveBasis is a DISPLAY tag only — amounts always price by the
-        /// quantity billed NOW, so snapshot price AND tiered formula compose. Companions:
-        /// the priority order in
-        /// research/pricing-quotes_research.md and the PRICE_SNAPSHOTS block at
-        /// COUNT_EDIT_CASCADE_SPEC.md (the brick's quote/bundle ladder chain remains
-        /// future work).
+        /// quantity billed NOW, so snapshot price AND tiered formula compose.
+        /// (The brick's quote/bundle ladder chain remains
+        /// future work.)
         ///
         /// PRICE SEAM: stamping repoints the UnbilledDelta record fields only; job
         /// lines stay untouched, so hash callers — which share the job lines with

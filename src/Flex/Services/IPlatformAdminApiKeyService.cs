@@ -6,16 +6,14 @@ namespace Flex.Services;
 /// <summary>
 /// Service-account keys for the platform admin API.
 ///
-/// Lives in Core, per 0.4's lesson that service-shared code goes here.
+/// Lives in Core, as service-shared code goes here.
 /// </summary>
 /// <remarks>
 /// Service-owned result, never an `IResult` — this service is shared
 /// with Admin. The seven resolver methods it absorbed were never consumed cross-service at
 /// all, which is why they were already in the wrong place.
 ///
-/// It ended up in Flex.Api, where this interface points. (0.7 decision #12
-/// names the wrong home, and the second sentence is a bug as found rather than aspirational —
-/// `ApiKey.cs:57` already points at Flex.API, so the comment below it registered.)
+/// It ended up in Flex.Api, where this interface points.
 /// </remarks>
 public interface IPlatformAdminApiKeyService
 {

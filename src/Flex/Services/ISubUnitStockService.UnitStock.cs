@@ -4,12 +4,12 @@ using System.Threading.Tasks;
 namespace Flex.Services
 {
     /// <summary>
-    /// Central sub-unit (B2) engine: the single source of truth for reading child
+    /// Central sub-unit engine: the single source of truth for reading child
     /// (Units) on-hand, drawing physical child stock for counter sales, and returning
-    /// consumed child stock (Q06/Q15). Every call sits INSIDE the caller's open SERIALIZABLE
+    /// consumed child stock. Every call sits INSIDE the caller's open SERIALIZABLE
     /// transaction on CurrentTransactionForUpdateAsync — the service never opens its own
     /// transaction, SaveChangesAsync only (expand-store-check-insert atomicity, write-gap
-    /// normalization D3, ledger amendment A06).
+    /// normalization, ledger amendment).
     /// </summary>
     public interface ISubUnitStockService
     {
@@ -37,9 +37,9 @@ namespace Flex.Services
         Task<Dictionary<int, decimal>> GetParentOnHandAsync(IEnumerable<int> parentTemplateIds, IEnumerable<int>? locationIds = null);
 
         /// <summary>Atomically reserve <paramref name="units"/> whole consumption units: ceil(units × pack) stock rows,
-        /// preferred-location order then the selling user's Location. FIELD-L5/Q07: resetting a decremented child to 0n consumes
-        /// the reset amount, flags every row ResetByUser, and stamps ConsumptionNote WITH the consuming user's untruncated name so FIELD-L12
-        /// can tell the user THEIR value exists (one-cycle banner, never durable). Q25/Q27: a targeted amendment precisely reverses
+        /// preferred-location order then the selling user's Location. Resetting a decremented child to 0n consumes
+        /// the reset amount, flags every row ResetByUser, and stamps ConsumptionNote WITH the consuming user's untruncated name so the UI
+        /// can tell the user THEIR value exists (one-cycle banner, never durable). A targeted amendment precisely reverses
         /// ALL ledger rows carrying THIS transfer's AmendmentNote (the effective queueable drop = posted − reset − un-re-grown), and re-sale
         /// stock exposure creates a reconciliation alert (states re-arrived-after-reset / re-regrown). Returns Success=false with a
         /// user-facing error message when the child family cannot be reserved atomically (counter surfaces the existing quantity dialog).</summary>
@@ -52,11 +52,11 @@ namespace Flex.Services
 
         /// <summary>Fulfilment hook: settle the parent's TrackedByChild/structural declarations into physical
         /// Drawn/Returned at the destination(s), including lines whose draw was deferred while vendor-stocked,
-        /// and apply the Resolution-4 one-level demand cascade for any line whose draw still cannot be served
-        /// from sibling stock. Called inside the caller's open transaction (Q21/Q29).</summary>
+        /// and apply the one-level demand cascade for any line whose draw still cannot be served
+        /// from sibling stock. Called inside the caller's open transaction.</summary>
         Task<int> FulfillSubUnitLinesAsync(LocationTransferLog transfer, string? consumptionNote);
 
-        /// <summary>Canonical child name "{ParentName} ({UnitName})" for child auto-create / re-point (plural UnitName as-is, Q10).</summary>
+        /// <summary>Canonical child name "{ParentName} ({UnitName})" for child auto-create / re-point (plural UnitName as-is).</summary>
         string DefaultChildName(string parentName, string unitName);
     }
 }
