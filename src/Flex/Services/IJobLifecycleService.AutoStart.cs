@@ -9,8 +9,7 @@ namespace Flex.Services
     ///
     /// Rules:
     /// - Job.Type != Normal → no-op (Completed is terminal for regular Jobs;
-    ///   VOIDED and SALE_COMPLETED are terminal too — see
-    ///   research/invoice_void_research.md; Contracts use the separate
+    ///   VOIDED and SALE_COMPLETED are terminal too; Contracts use the separate
     ///   contract lifecycle)
     /// - Job.Status == Active || Job.Status == OnHold → no-op
     /// - Otherwise: set Status = InProgress, AssignedDate = UtcNow,

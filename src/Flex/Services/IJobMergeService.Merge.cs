@@ -19,7 +19,7 @@ namespace Flex.Services
         /// Move source job's estimates / materials / labor / charges / attachments /
         /// updates / attributes / measurements / pack / tasks / active hardware locks into
         /// the target, dedupe where data overlaps, then soft-delete the source.
-        /// PROPOSALS (UNIVERSAL_JOB_EDITOR_SOURCE_OF_TRUTH.md §8–§9): proposal
+        /// PROPOSALS: proposal
         /// material/charge lines survive a merge by default; DiscardLines=true resolves
         /// them to a redundancy guard check instead (fail-fast — the caller's consent).
         /// </summary>

@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 namespace Flex.Services
 {
     /// <summary>
-    /// Per-organization module state (Addendum §9). Every module gating read — the nav, the
-    /// dashboard, a CanX bundle — flows through this. Resolution order (<c>docs/architecture/MODULES.md</c> §Resolution order):
+    /// Per-organization module state. Every module gating read — the nav, the
+    /// dashboard, a CanX bundle — flows through this. Resolution order:
     /// OrganizationModule row state, then IndustryDefaults seed for 'needs_choice' rows, then
     /// 'retired' if the industry default is false, else optional. The per-org row always wins over
     /// any default; rows are seeded at org creation and on every industry change.
@@ -31,14 +31,14 @@ namespace Flex.Services
         Task<(bool Success, string? Error)> ActivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
 
         /// <summary>
-        /// Deactivate: checks the one-row dependency map lives in <see cref="ModuleDependencies"/>
-        /// (MODULES.md §Deactivation guards). Soft — disables controls, hides nav, pauses jobs/counter; never deletes the module's records.
+        /// Deactivate: checks the one-row dependency map lives in <see cref="ModuleDependencies"/>.
+        /// Soft — disables controls, hides nav, pauses jobs/counter; never deletes the module's records.
         /// </summary>
         Task<(bool Success, string? Error)> DeactivateAsync(int organizationId, string moduleKey, string userName, CancellationToken ct = default);
 
         /// <summary>
         /// Apply (or re-apply) an industry's defaults: raw-SQL UPDATE on needs_choice rows only.
-        /// Activated and chosen rows are never touched (MODULES.md API surface).
+        /// Activated and chosen rows are never touched.
         /// </summary>
         Task ApplyIndustryDefaultsAsync(int organizationId, string industryKey, string userName, CancellationToken ct = default);
     }

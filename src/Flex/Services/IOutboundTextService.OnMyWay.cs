@@ -7,7 +7,7 @@ namespace Flex.Services
     /// Job-contextual outbound sender. Unlike the settlement receipt path, these resolve context FROM a job and need the
     /// per-recipient phone pick, so they do NOT route through ISmsService/CustomerMessageDispatchService.
     ///
-    /// QueueOnMyWayAsync is the single dispatch engine for the canonical "On My Way / ETA" SMS (MODULES.md §9):
+    /// QueueOnMyWayAsync is the single dispatch engine for the canonical "On My Way / ETA" SMS:
     /// given a job the caller is PERMITTED to act on, an ETA, and the actor, it queues a customer-facing
     /// IsModuleOwnedSend OutboundTextMessage (+ an internal-CC job-update note) — correctly gated on the checked
     /// recipient rows, NOT the unconditional cohort the Pending worker renders unchecked. It enforces the ordered outcome
