@@ -11,14 +11,14 @@ namespace Flex.Services
     public interface IInvoiceService
     {
         /// <summary>
-        /// Build the default values for the Generate Invoice modal (GENERALIZED_INVOICES
-        /// Step 3). Counts every billable line — open (transient) AND already invoiced
+        /// Build the default values for the Generate Invoice modal.
+        /// Counts every billable line — open (transient) AND already invoiced
         /// (OPEN/SENT/PARTIALLY_PAID) — and subtracts only invoices it can determine are
         /// VOIDED or PAID. An invoice whose status cannot be confirmed is counted, never
         /// excluded, because over-invoicing is the costly error here.
         /// ListPrice is the pre-tier-credit unit price; issuing also lays down the
         /// tier-credit negative line(s), so the confirmed total matches the job total.
-        /// Step 4 invoices exactly the chosen quantities of exactly the chosen lines —
+        /// Issuing invoices exactly the chosen quantities of exactly the chosen lines —
         /// no implicit variation credit and no exclusion-driven tier-credit recompute.
         /// InvoiceDate defaults to today (UTC); pass a different date to backdate.
         /// </summary>
@@ -33,7 +33,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Creates a Draft invoice with no originating job by copying the selected
-        /// lines from the given template (GENERALIZED_INVOICES Step 4). Assigns a
+        /// lines from the given template. Assigns a
         /// NormalInvoice number and stamps the invoice's own line ids onto the copies;
         /// the template is never mutated. An empty or all-zero line list is rejected.
         /// </summary>
@@ -55,10 +55,10 @@ namespace Flex.Services
         /// </summary>
         Task<Invoice> MarkSentAsync(int invoiceId, int orgId, string actorUserId);
 
-        // ----- Shared brick: invoiced-line accounting (Step 1A) -----
+        // ----- Shared brick: invoiced-line accounting -----
 
         /// <summary>
-        /// Step 3 Generate Invoice: the unbilled delta = current job lines MINUS the
+        /// Generate Invoice: the unbilled delta = current job lines MINUS the
         /// billed line sets, with expected tier credits NETTED IN so the count of every
         /// material/charge/variation line is right BEFORE invoicing too — not only after.
         /// Without it, Generate Invoice showed a multi-tier material's gross quantity
@@ -87,13 +87,13 @@ namespace Flex.Services
         /// True when the organization has Counter Sales mode on. Under it a job
         /// invoice materializes the work it talks about: sold-but-unfulfilled items
         /// are auto-fulfilled first and the job is published to InProgress so the
-        /// inventory lands (Step 5's same-transaction consume). With the flag off,
+        /// inventory lands (same-transaction consume). With the flag off,
         /// invoicing is unchanged.
         /// </summary>
         Task<bool> IsCounterSalesModeAsync(int organizationId);
 
         /// <summary>
-        /// Step-3 Generate Invoice property 3 (fulfillment dependency): advance every
+        /// Generate Invoice (fulfillment dependency): advance every
         /// sellable, not-yet-fulfilled material line on the job to FULFILLED, booking
         /// inventory to the job site via the existing TransferKind.Fulfillment transfer
         /// (no second deduction mechanism, no per-unit movement, no duplicate booking).
@@ -124,7 +124,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Attaches M/L/C to the Items string and sets Status = Completed.
-        /// Added for the GENERALIZED_INVOICES rework: previously the shelf-continuation
+        /// Added for the invoice rework: previously the shelf-continuation
         /// ReferenceNumber got the job's M/L/C in the constructor; with one normal
         /// invoice per job that's gone, so finalization owns the invoice's reference
         /// enrichment and the transition to Completed.
