@@ -22,8 +22,8 @@ public interface IInventoryStockService
 
     /// <summary>
     /// Oversold quantity per template: the overcommitted amount of Inventory-type
-    /// TemplateUses where <c>TransactionType.Quantity</c> went negative (see
-    /// <c>OVERSOLD_SIGN_RULE</c>). OrderNumber lives on the live job/order rows only,
+    /// TemplateUses where <c>TransactionType.Quantity</c> went negative.
+    /// OrderNumber lives on the live job/order rows only,
     /// so those tables are consulted for membership.
     /// </summary>
     Task<Dictionary<int, int>> GetOversoldByTemplateAsync(int organizationId, IEnumerable<int> templateIds);

@@ -11,7 +11,7 @@ namespace Flex.Services
     /// create/mutate, save, attach.
     /// DEVIATION: the QuickbooksClassName Exists+Any query that shared a round
     /// trip in the legacy body now runs only for actors who supply the field.
-    /// Zero behavioral change (save-time errors unchanged); documented per spec.
+    /// Zero behavioral change (save-time errors unchanged).
     /// </summary>
     public interface IItemCatalogService
     {

@@ -11,10 +11,10 @@ namespace Flex.Services
     {
         /// <summary>
         /// Bulk update charge-template ParameterValue rows by IDs or criteria.
-        /// Relocation of ItemController.BulkUpdateChargeTemplateParameters
-        /// (EXTRACT-DON'T-REBUILD). Deliberate changes vs the
+        /// Relocation of ItemController.BulkUpdateChargeTemplateParameters.
+        /// Deliberate changes vs the
         /// legacy action:
-        /// (1) Org filter ADDED — JA5'd by the cross-tenant POC probe; criteria
+        /// (1) Org filter ADDED; criteria
         /// updates are now org-fenced via ChargeTemplateName.OrganizationId.
         /// Criteria-mode callers that intentionally operated across orgs (only
         /// sysadmin tooling, currently none) need to migrate.

@@ -14,7 +14,7 @@ namespace Flex.Services
         Task<JobWorkflowResult> SaveAsync(int jobId, ApplicationUser actor, ChecklistSaveRequest request);
 
         /// <summary>
-        /// Walkthrough save path (PENCIL_EXPERIENCE "walkthrough stays open").
+        /// Walkthrough save path ("walkthrough stays open").
         /// <paramref name="finishToEdit"/> = true: non-destructive edit-boundary
         /// convert + save the same way <see cref="SaveAsync"/> does, but the job
         /// stays a pencil Proposal and the session survives (the user returns to

@@ -12,8 +12,8 @@ namespace Flex.Services
     {
         /// <summary>
         /// Issues revalidation + checklist save + PURE completion-clear,
-        /// in the EXACT original order. The plan's signature listed only
-        /// (jobId, actor, request); the wrappers' SuccessMessage strings
+        /// in the EXACT original order. The
+        /// wrappers' SuccessMessage strings
         /// differ ("Issues and checklist saved." vs "Checklist saved."),
         /// so the service owns the message via this absorbed deviation
         /// flag rather than the wrappers reconstructing on a success

@@ -11,7 +11,7 @@ namespace Flex.Services
         /// <summary>
         /// Builds the full hierarchy path for a location by traversing ParentLocationId.
         /// Returns a formatted string like "Warehouse A / Level 1 / Aisle XIV-M".
-        /// Stops at root locations (D-09) or when reaching excludeRoot if specified.
+        /// Stops at root locations or when reaching excludeRoot if specified.
         /// </summary>
         /// <param name="location">The location to build the path for.</param>
         /// <param name="excludeRoot">If specified, stop traversal before reaching this location (useful for scheduling paths where warehouse root should be excluded).</param>

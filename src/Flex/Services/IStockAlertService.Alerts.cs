@@ -58,7 +58,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Generates a reorder email body for a specific vendor's low-stock items, summing
-        /// ordered quantity over open Vendor StoreHandlingType lines (P0-6).
+        /// ordered quantity over open Vendor StoreHandlingType lines.
         /// </summary>
         Task<string> GenerateReorderEmailAsync(int organizationId, string vendorName);
     }
