@@ -27,7 +27,7 @@ namespace Flex.Services
         /// Per-line pricing status keyed by JobItemId — the shared pricing brick's
         /// output (one read-side tag per line; see LinePricingStatus). Unresolved
         /// lines still appear, flagged Unresolved with a Null basis. Read-only: never
-        /// writes JobItems or jobs — persisting UnitPriceAtQuote is step 3.
+        /// writes JobItems or jobs.
         /// </returns>
         Task<Dictionary<int, LinePricingStatus>> GetPricingStatusAsync(
             int jobId, CancellationToken cancellationToken = default);
@@ -38,8 +38,8 @@ namespace Flex.Services
         /// but the job row's OWN fields (required-slot unit financials, then the
         /// stored totals), matching RepriceJobAsync's post-write step — and the
         /// recompute owes the same NetTierCredits net on resolution-owed lines that
-        /// PreviewRepriceAsync already applies. Ordering invariant (COUNT_EDIT_CASCADE
-        /// §9 / UJE §23.1): every caller persists lines and body fields FIRST and
+        /// PreviewRepriceAsync already applies. Ordering invariant:
+        /// every caller persists lines and body fields FIRST and
         /// makes this call LAST — the locked request code and the legacy
         /// RepriceLineItemsAsync both do, and the transaction-mode prototype must keep
         /// that order. Still never reprices lines; priceless custom lines keep their

@@ -9,7 +9,7 @@ using static Flex.ViewModels.Jobs.ScheduleGroupWriteOutcome;
 namespace Flex.Services;
 
 /// <summary>
-/// Slice 3e — the Schedule-view grouping hierarchy: create / rename / recolor / reparent a schedule
+/// The Schedule-view grouping hierarchy: create / rename / recolor / reparent a schedule
 /// group, reorder groups and their member lists, delete one, and set or replace a group's member roster
 /// (leads flagged). Org-scoped, and it refuses a parent that is the group itself or one of its own
 /// descendants — the model has no depth limit, so this is what keeps the tree acyclic. Every operation

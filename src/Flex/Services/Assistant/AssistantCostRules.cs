@@ -7,12 +7,12 @@ public sealed record AssistantModelPricing(
     decimal InputPerMTok, decimal OutputPerMTok, decimal CacheReadPerMTok = 0m, decimal CacheWritePerMTok = 0m);
 
 /// <summary>
-/// Spec §7 — cost and context limits for the assistant. Worst-case latency ≈ turns × tool-loop depth;
+/// Cost and context limits for the assistant. Worst-case latency ≈ turns × tool-loop depth;
 /// worst-case cost ≈ tokens/call × calls × price. Both are bounded by the constants below.
 /// </summary>
 public static class AssistantCostRules
 {
-    // §7 constants — keep each conversation's context, and so its cost, small.
+    // Constants — keep each conversation's context, and so its cost, small.
     public const int MaxHistoryMessages = 12;
     public const int MaxHistoryChars = 12_000;
     public const int MaxToolDigestChars = 1_500;
@@ -117,7 +117,7 @@ public static class AssistantCostRules
     }
 
     /// <summary>
-    /// Trim a conversation to the §7 context budget: most recent messages only, never more than
+    /// Trim a conversation to the context budget: most recent messages only, never more than
     /// <see cref="MaxHistoryMessages"/> or <see cref="MaxHistoryChars"/> of text. The trimmed
     /// window always starts on a <c>"user"</c> message, so an assistant turn and its tool results
     /// are never split apart.
