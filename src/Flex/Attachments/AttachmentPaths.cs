@@ -6,7 +6,7 @@ namespace Flex.Attachments;
 /// Pressure_Pots), Customer photos, Signature Capture, and the cloud <c>/api/sync/attachments/{syncId}</c>
 /// download route. The path is exactly what is stored in <c>AttachmentUrl</c>/<c>PhotoUrl</c> and
 /// resolved via <c>AttachmentFileStore</c> (no leading root folder). It is also a cross-app
-/// contract recorded in <c>REFACTORING_PLAN.md</c> and mirrored by the Phone Responder's
+/// contract mirrored by the Phone Responder's
 /// <c>PhotoOps.PhotoPath</c>; the constants here are the Flex side of that shared name.
 /// </summary>
 public static class AttachmentPaths

@@ -95,7 +95,7 @@ public class TransferItem
     /// uses elsewhere), and nothing's released until the PO completes. Distinct
     /// from ReceivedAtRepackApprovedByUserId (WAS set, which DOES move the
     /// Item) and ReturnedToOwnerApprovedByUserId (matches at completion, but
-    /// only after the move_to_repack step). See exchange-mode-flow.md.
+    /// only after the move_to_repack step).
     /// </summary>
     public bool CustomerSupplied { get; set; } = false;
 
@@ -115,7 +115,7 @@ public class TransferItem
     //                           preserves provenance for the vanish reservation)
     // "Unused"               = the core item a completed co-pack decoration job placed but
     //                          never used (onto an idle decoration machine in the same office,
-    //                          or any other no-op completion — see co-pack-employee-flow.md);
+    //                          or any other no-op completion);
     //                          left here physically (still Reserved) rather than travelling
     //                          back to origin, released later by the 30-day
     //                          ThirdPartyCoPackItemRollupService rollup.

@@ -38,7 +38,7 @@ public static class ModuleCatalog
     /// <summary>
     /// Industry presets for the request form. "Pre-selected" does not mean "locked in": an org sees every
     /// module (premium locked behind an upgrade), the chip merely changes which ones it ticks on arrival,
-    /// and "general" anyone can request. Must stay aligned with the seeded Industry entity (SEED.md), per
+    /// and "general" anyone can request. Must stay aligned with the seeded Industry entity, per
     /// the catalog-alignment rule. The key is stored on Organization.Industry as-is.
     /// </summary>
     public static readonly IReadOnlyList<FlexIndustry> Industries = new FlexIndustry[]
