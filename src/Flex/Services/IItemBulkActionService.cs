@@ -23,7 +23,7 @@ namespace Flex.Services
         /// Single-template deactivate
         /// peer: now delegates to the SAME engine
         /// as bulk (DeactivateTemplateAsync) — guards before cascade, honest
-        /// DescendantsUnchanged. Behavior change vs 4b-i: the legacy unguarded
+        /// DescendantsUnchanged. Behavior change: the legacy unguarded
         /// single path now refuses inventory-stocked parents (no more orphaned
         /// stock), matching the peer endpoint.
         /// </summary>
@@ -34,7 +34,7 @@ namespace Flex.Services
 
         Task<CopyItemResult> CopyAsync(CopyItemRequest request, ApplicationUser actor, CancellationToken ct = default);
 
-        /// <summary>Quick-copy back-compat peer (4b-ii-E1 B): request is
+        /// <summary>Quick-copy back-compat peer: request is
         /// Templates-native (TemplateId). JSON envelope.</summary>
         Task<CopyAjaxResult> CopyAjaxAsync(CopyItemAjaxRequest request, ApplicationUser actor, CancellationToken ct = default);
 

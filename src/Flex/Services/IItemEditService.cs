@@ -72,7 +72,7 @@ namespace Flex.Services
         /// </summary>
         Task<DeleteItemLevelPropertyResult> DeleteItemLevelPropertyAsync(int propertyId, ApplicationUser actor, CancellationToken ct = default);
 
-        // ---------- Template level-3 properties (4b-iii-B; extraction of ItemController 3498-3881) ----------
+        // ---------- Template level-3 properties (extraction of ItemController) ----------
 
         Task<TemplatePropertyWriteResult> DeleteItemLevelPropertyAsync(DeleteItemLevelPropertyRequest request, ApplicationUser actor, CancellationToken ct = default);
 
@@ -97,7 +97,7 @@ namespace Flex.Services
         /// <summary>Saves a single property.</summary>
         Task<SavePropertyResult> SavePropertyAsync(Flex.ViewModels.SavePropertyRequest request, ApplicationUser actor, CancellationToken ct = default);
 
-        // ---------- Row-targeted PropertyValue slice (extraction of ItemController.ChangePropertyValue 1226-1369) ----------
+        // ---------- Row-targeted PropertyValue slice (extraction of ItemController.ChangePropertyValue) ----------
 
         /// <summary>
         /// Changes the value of a specific PropertyValue by id. Envelope return.
@@ -105,7 +105,7 @@ namespace Flex.Services
         /// </summary>
         Task<ChangePropertyValueResult> ChangePropertyValueAsync(ChangePropertyValueRequest request, ApplicationUser actor, bool actorIsSystemAdmin, CancellationToken ct = default);
 
-        // ---------- Template-calculations slice (extraction of ItemController.UpdateCalculationsTemplateLevel 4181-4260) ----------
+        // ---------- Template-calculations slice (extraction of ItemController.UpdateCalculationsTemplateLevel) ----------
 
         /// <summary>
         /// Replaces each item's ItemConversionValue rows with the batch. Response-only

@@ -21,7 +21,7 @@ namespace Flex.Services
         /// (2) Envelope return — controller owns the 401/403/200 JSON envelope.
         /// Peer enum is BulkUpdatePricingRequest.Criteria ("ids"/"byRates"/etc.)
         /// on the JSON wire and a PascalCase model value ("Ids"/"ByRates") at
-        /// the service boundary; same cosmetic shift as 4b-ii-E1-b.
+        /// the service boundary.
         /// </summary>
         Task<BulkUpdatePricingResponse> BulkUpdatePricingAsync(BulkUpdatePricingRequest request, ApplicationUser actor, CancellationToken ct = default);
     }

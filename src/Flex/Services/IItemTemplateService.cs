@@ -90,7 +90,7 @@ namespace Flex.Services
         /// <summary>
         /// atomic batch update/delete of PropertyOptions for a
         /// TemplateName-level property (extraction of
-        /// ItemController.UpdateTemplatePropertyOptions, lines 2614-2960).
+        /// ItemController.UpdateTemplatePropertyOptions).
         ///
         /// Closes the Edit-modal "duplicate" bug: the legacy version
         /// re-created options with Guid.NewGuid()-shifted ids and SaveChangesAsync
@@ -147,7 +147,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Changes the data type of a TEMPLATE-level PropertyDefinition
-        /// (extraction of ItemController.ChangePropertyDataType lines 2443-2596; sibling of
+        /// (extraction of ItemController.ChangePropertyDataType; sibling of
         /// ItemEditService.ChangePropertyDataTypeAsync). On a Text↔Date switch every ItemValue
         /// for that definition is DELETED (legacy behavior, documented loud). Controller throws
         /// 401 / calls this service.
@@ -157,7 +157,7 @@ namespace Flex.Services
 
         /// <summary>
         /// Definition editor peer (extraction of
-        /// ItemController.UpdatePropertyDefinition lines 2242-2439). Can repoint
+        /// ItemController.UpdatePropertyDefinition). Can repoint
         /// DefaultValue, which flows to NEW items only (no backfill).
         /// </summary>
         Task<TemplatePropertyWriteResult> UpdatePropertyDefinitionAsync(UpdateTemplatePropertyDefinitionRequest request,
