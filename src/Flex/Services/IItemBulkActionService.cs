@@ -38,7 +38,7 @@ namespace Flex.Services
         /// Templates-native (TemplateId). JSON envelope.</summary>
         Task<CopyAjaxResult> CopyAjaxAsync(CopyItemAjaxRequest request, ApplicationUser actor, CancellationToken ct = default);
 
-        // ========== RESTORE INACTIVE (A) ==========
+        // ========== RESTORE INACTIVE ==========
 
         /// <summary>
         /// Restores ONE inactive flat item. RestoreDescendants cascades through

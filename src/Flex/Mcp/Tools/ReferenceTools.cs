@@ -8,7 +8,7 @@ using Flex.Models;
 namespace Flex.Mcp.Tools;
 
 /// <summary>
-/// T034b — read-only organization reference data the AI UI uses to populate create/fill forms: labor rates.
+/// Read-only organization reference data the AI UI uses to populate create/fill forms: labor rates.
 /// </summary>
 [McpServerToolType]
 public sealed class LaborRateTools
@@ -72,7 +72,7 @@ public sealed class LaborRateTools
 }
 
 /// <summary>
-/// T034b — stock locations (warehouses/shelves/vehicles), one <c>list_</c> tool per read collection.
+/// Stock locations (warehouses/shelves/vehicles), one <c>list_</c> tool per read collection.
 /// </summary>
 [McpServerToolType]
 public sealed class LocationTools
