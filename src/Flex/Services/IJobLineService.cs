@@ -12,8 +12,8 @@ namespace Flex.Services;
 /// across the three lines: an item add recalculated, an item edit
 /// (JobEditItem.cshtml.cs) and an item delete (JobDeleteItem.cshtml.cs) did
 /// not — so Job.Total drifted from the sum of its items. Labor and charges are an
-/// independent axis 0.1 left completely alone: the percent line re-bases on the
-/// labor subtotal (9f2cfd7) but nothing recalculated that subtotal.
+/// independent axis left completely alone: the percent line re-bases on the
+/// labor subtotal but nothing recalculated that subtotal.
 ///
 /// Every method recalculates, because the stored total has no other way to stay
 /// true to its lines. Jobs are small (tens of lines), so the recalc is not

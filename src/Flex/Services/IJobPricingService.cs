@@ -41,7 +41,7 @@ public interface IJobPricingService
     /// The resolved price for every item and extra-party line on the job, without
     /// writing anything.
     ///
-    /// The preview half of the 0.1 Seam 1 implementation note: an unpriceable line maps
+    /// The preview half: an unpriceable line maps
     /// to <c>null</c> rather than being reported, because that is what a *display*
     /// wants — show the dash, do not reach for the stored price as though the engine had
     /// priced it. Repricing is the one that writes, and it reports what it leaves alone.

@@ -50,9 +50,7 @@ public interface IOutboundTextService
     /// This is the *whole* history display. Both admin list methods
     /// that once carried this name are gone: `ConversationHistoryService` (carrying the three
     /// failed review items and unmatched-inbound rows, with `JobsController` as its one
-    /// caller) and `RecentMessagesViewModel.TotalCount` (zero callers). The phase title
-    /// promises a delivery-status display bar, which is display-only and
-    /// out of scope here, so nothing lands that seam would need.
+    /// caller) and `RecentMessagesViewModel.TotalCount` (zero callers).
     ///
     /// Add at use. There is nothing else that can carry the name now, although it was decided that
     /// per-job lookups should return an empty list rather than take one past all callers.

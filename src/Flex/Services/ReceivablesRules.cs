@@ -4,10 +4,10 @@ namespace Flex.Services;
 
 /// <summary>
 /// The single definition of the "remaining receivables" rule shared by the Receivables Aging
-/// report and the Dashboard Outstanding Receivables card (Dashboard &amp; Reporting v1, section 4.4):
+/// report and the Dashboard Outstanding Receivables card:
 /// invoices with status Sent, Viewed, PartiallyPaid, Overdue or Outstanding, remaining balance
 /// greater than zero, not merged into a consolidated invoice. Draft, Paid and Cancelled invoices
-/// are excluded. The remaining balance itself is Invoice.BalanceDue (WEB 10.135); this type only
+/// are excluded. The remaining balance itself is Invoice.BalanceDue; this type only
 /// centralises which statuses count and how past-due days are computed so reports cannot drift.
 /// </summary>
 public static class ReceivablesRules
