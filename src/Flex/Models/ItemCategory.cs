@@ -27,7 +27,7 @@ namespace Flex.Models
         public int OrganizationId { get; set; }
         public virtual Organization? Organization { get; set; }
 
-        // Self-referencing for hierarchical categories (32422350)
+        // Self-referencing for hierarchical categories
         public int? ParentCategoryId { get; set; }
         // SyncId of the parent category (for sync serialization)
         public Guid? ParentCategorySyncId { get; set; }

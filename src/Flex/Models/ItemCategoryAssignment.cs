@@ -31,7 +31,7 @@ namespace Flex.Models
         [ForeignKey("CategoryId")]
         public virtual ItemCategory Category { get; set; }
 
-        // Soft delete support (32422356)
+        // Soft delete support
         public bool IsDeleted { get; set; } = false;
 
         // ISyncable implementation - skip OrganizationId (use NameBasedSyncIdGenerator instead)

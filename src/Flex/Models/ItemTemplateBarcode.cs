@@ -48,7 +48,7 @@ namespace Flex.Models
         /// </summary>
         public int? BarcodeTypeId { get; set; }
 
-        // Soft delete support (32422354)
+        // Soft delete support
         public bool IsDeleted { get; set; } = false;
         /// <summary>
         /// Set alongside IsDeleted. It stays null for live rows.

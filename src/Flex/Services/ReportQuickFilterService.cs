@@ -236,7 +236,7 @@ public class ReportQuickFilterService : IReportQuickFilterService
     private async Task<List<ReportQuickFilterRow>> OutstandingInvoiceRowsAsync(int organizationId, DateTime today, bool overdueOnly)
     {
         // BalanceDue is a computed property, so the status/tenant filters run in SQL and the
-        // "remaining balance > 0" rule (WEB 10.135) plus the overdue arithmetic run in memory on
+        // "remaining balance > 0" rule plus the overdue arithmetic run in memory on
         // the same entity values the receivables report uses. Read-time only - nothing is
         // recomputed or persisted here.
         var outstanding = await InvoiceQuery(organizationId)
