@@ -631,6 +631,8 @@ public class SyncServerTests(SyncRig rig)
         Assert.False(status.GetProperty("isUpdating").GetBoolean());
         var installer = await client.GetByteArrayAsync($"/api/UpdateApi/download?url={Uri.EscapeDataString(rig.Url + "/api/sync/updates/download/9.0.0")}&filename=setup.exe");
         Assert.Equal("MZ nine"u8.ToArray(), installer);
+        var elsewhere = rig.Url.Replace("127.0.0.1", "localhost") + "/api/sync/updates/download/9.0.0";
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/api/UpdateApi/download?url={Uri.EscapeDataString(elsewhere)}&filename=setup.exe")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/UpdateApi/start", new { version = "" })).StatusCode);
     }
 

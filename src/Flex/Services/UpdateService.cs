@@ -373,7 +373,7 @@ public class UpdateService : IUpdateService
     /// <summary>
     /// Whether the URL points to the same scheme, host and port as the backend
     /// </summary>
-    private static bool IsBackendUrl(string url)
+    internal static bool IsBackendUrl(string url)
     {
         var backendUrl = SyncEndpoint.BaseUrl;
         // Only the scheme and server part (host and port) is compared, ignoring case, so any path

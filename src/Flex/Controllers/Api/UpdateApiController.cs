@@ -147,6 +147,12 @@ public class UpdateApiController : ControllerBase
             return BadRequest(new { error = "url and filename are required" });
         }
 
+        // Installers come from the update server this install syncs with; no other host is fetched.
+        if (!UpdateService.IsBackendUrl(url))
+        {
+            return BadRequest(new { error = "url must point to the update server" });
+        }
+
         try
         {
             var apiToken = _deviceRegistrationService.GetRegistrationInfo()?.ApiToken;
