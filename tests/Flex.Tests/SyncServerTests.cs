@@ -331,7 +331,8 @@ public class SyncServerTests(SyncRig rig)
     {
         // On a database of its own, without sync: the rig ends this install apart from the others.
         var desktop = rig.InstallOnOwnDatabase(out _, ("Sync:Enabled", "false"));
-        var client = Browser(desktop);
+        Assert.Equal(HttpStatusCode.Redirect, (await Browser(desktop).GetAsync("/Home/Shutdown")).StatusCode);
+        var client = await SignInAsync(desktop, FlexApp.AdminEmail, FlexApp.AdminPassword, "/");
         Assert.Contains("Shut down", await client.GetStringAsync("/Home/Shutdown"));
         var stopping = desktop.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping;
 
@@ -341,7 +342,8 @@ public class SyncServerTests(SyncRig rig)
         await Task.Delay(TimeSpan.FromSeconds(3));
         Assert.True(stopping.IsCancellationRequested);
         var web = rig.Install(registered: false, ("Hosting:WebHosted", "true"));
-        Assert.Equal(HttpStatusCode.NotFound, (await Browser(web).GetAsync("/Home/Shutdown")).StatusCode);
+        var webClient = await SignInAsync(web, FlexApp.AdminEmail, FlexApp.AdminPassword, "/");
+        Assert.Equal(HttpStatusCode.NotFound, (await webClient.GetAsync("/Home/Shutdown")).StatusCode);
     }
 
     [Fact]

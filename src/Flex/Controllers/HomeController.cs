@@ -512,7 +512,6 @@ namespace Flex.Controllers
             return View();
         }
 
-        [AllowAnonymous]
         public IActionResult Shutdown()
         {
             if (_configuration.GetValue<bool>("Hosting:WebHosted"))
@@ -520,7 +519,6 @@ namespace Flex.Controllers
             return View();
         }
 
-        [AllowAnonymous]
         [HttpPost]
         [ValidateAntiForgeryToken]
         public IActionResult DoShutdown()
