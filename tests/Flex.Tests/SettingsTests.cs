@@ -85,6 +85,25 @@ public class SettingsTests(FlexApp app)
     }
 
     [Fact]
+    public async Task An_svg_logo_is_kept_as_drawn_and_served_without_scripts()
+    {
+        var client = await app.SignInAsync();
+        var svg = new StringContent("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"300\" height=\"100\"><rect width=\"300\" height=\"100\"/></svg>");
+        svg.Headers.ContentType = new("image/svg+xml");
+
+        await client.PostAsync("/Settings/UploadLogo", new MultipartFormDataContent
+        {
+            { new StringContent(Token(await client.GetStringAsync("/Settings"))), "__RequestVerificationToken" },
+            { svg, "logoFile", "logo.svg" },
+        });
+        var logo = await client.GetAsync(Regex.Match(await client.GetStringAsync("/Settings"), "/uploads/logos/org_\\d+_[0-9a-f-]+\\.svg").Value);
+
+        Assert.Equal("image/svg+xml", logo.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("script-src 'none'", logo.Headers.GetValues("Content-Security-Policy").Single());
+        await FlexApp.PostFormAsync(client, "/Settings", "/Settings/RemoveLogo", new());
+    }
+
+    [Fact]
     public async Task An_api_key_made_on_the_settings_page_is_shown_once_works_and_stops_when_revoked()
     {
         var client = await app.SignInAsync();

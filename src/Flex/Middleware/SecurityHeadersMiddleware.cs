@@ -7,7 +7,7 @@ public sealed class SecurityHeadersMiddleware
 {
     /// <summary>
     /// frame-ancestors matches X-Frame-Options SAMEORIGIN. The policy sets no script or style
-    /// rules.
+    /// rules, except that uploaded files (an SVG logo among them) run no script.
     /// </summary>
     private const string ContentSecurityPolicy =
         "frame-ancestors 'self'; object-src 'none'; base-uri 'self'";
@@ -30,7 +30,8 @@ public sealed class SecurityHeadersMiddleware
         headers["X-Content-Type-Options"] = "nosniff";
         headers["Referrer-Policy"] = "strict-origin-when-cross-origin";
         headers["X-Frame-Options"] = "SAMEORIGIN";
-        headers["Content-Security-Policy"] = ContentSecurityPolicy;
+        headers["Content-Security-Policy"] = context.Request.Path.StartsWithSegments("/uploads")
+            ? ContentSecurityPolicy + "; script-src 'none'" : ContentSecurityPolicy;
 
         return _next(context);
     }
