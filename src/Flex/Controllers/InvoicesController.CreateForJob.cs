@@ -24,8 +24,11 @@ public partial class InvoicesController : Controller
         DateTime invoiceDate, DateTime dueDate, string? terms, string? notes, string? paymentInstructions,
         bool applyStoreCredit = false, decimal storeCreditToApply = 0m)
     {
-        var job = await _db.Jobs.FirstOrDefaultAsync(j => j.Id == jobId);
-        // An unknown job id returns 404 before anything is read or saved.
+        var user = await _userManager.GetUserAsync(User);
+        if (user == null) return Challenge();
+
+        var job = await _db.Jobs.FirstOrDefaultAsync(j => j.Id == jobId && j.OrganizationId == user.OrganizationId);
+        // An unknown job id, or one of another organization, returns 404 before anything is read or saved.
         if (job == null) return NotFound();
 
         // Only the subtotal is rounded to two places; tax inputs are stored as entered. A null
@@ -33,6 +36,7 @@ public partial class InvoicesController : Controller
         var invoice = new Invoice
         {
             JobId = jobId,
+            OrganizationId = user.OrganizationId,
             InvoiceNumber = invoiceNumber?.Trim() ?? string.Empty,
             Subtotal = Math.Round(subtotal, 2),
             TaxableSubtotal = taxableSubtotal,
