@@ -63,6 +63,11 @@ namespace Flex.Controllers
         {
             var model = new ItemFiltersViewModel();
 
+            // A builder of another organization is treated like an unknown one.
+            var user = await _userManager.GetUserAsync(User);
+            if (user == null || !await _context.TemplateBuilders.AnyAsync(t => t.Id == templateBuilderId && t.OrganizationId == user.OrganizationId))
+                return model;
+
             // The filtered Include loads only visible options, so hidden values never reach the
             // filter lists.
             var propertyFilters = await _context.TemplateBuilderProperties
@@ -138,8 +143,8 @@ namespace Flex.Controllers
                         .ToListAsync();
             }
 
-            // An unknown templateBuilderId yields empty property filters and no categories rather
-            // than an error.
+            // An unknown templateBuilderId, or one of another organization, yields empty property
+            // filters and no categories rather than an error.
             return model;
         }
 
