@@ -63,6 +63,7 @@ namespace Flex.Controllers
 
         #region CRUD Operations
         [HttpPost]
+        [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> UpdateItem([FromBody] ItemUpdateRequest request)
         {
             var item = await _context.Items
@@ -71,7 +72,7 @@ namespace Flex.Controllers
                     .ThenInclude(il => il.Media)
                 .FirstOrDefaultAsync(i => i.Id == request.Id);
             
-            if (item == null)
+            if (item == null || !await CanUserAccessItem(item.Id))
                 return NotFound();
 
             // Log all item changes in a single transaction
@@ -309,6 +310,7 @@ namespace Flex.Controllers
         // changed; absent fields are skipped, present fields with empty values are
         // honored as a clear.
         [HttpPatch("Item/UpdateFields/{id}")]
+        [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> UpdateItemFields(int id, [FromBody] JsonElement payload)
         {
             if (payload.ValueKind != JsonValueKind.Object)
@@ -385,12 +387,13 @@ namespace Flex.Controllers
 
         #region Item Ordering and Movement
         [HttpPost]
+        [Authorize(Policy = "ManageInventory")]
         public async Task<IActionResult> ReorderItem([FromBody] ReorderRequest request)
         {
             try
             {
                 var item = await _context.Items.FindAsync(request.ItemId);
-                if (item == null)
+                if (item == null || !await CanUserAccessItem(item.Id))
                     return NotFound();
                 
                 // Remember the old parent ID before reordering
