@@ -296,6 +296,25 @@ public class SyncServerTests(SyncRig rig)
     }
 
     [Fact]
+    public async Task A_pulled_user_joins_only_the_organization_the_server_names()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        lock (rig.Store.Gate)
+        {
+            // One of Acme, one of an organization this install does not hold.
+            foreach (var org in new[] { rig.Acme.SyncId, Guid.NewGuid() })
+                rig.Store.Rows.Add(new StandIn.Row { Org = rig.Acme.SyncId, SyncId = Guid.NewGuid(), Type = "aspNetUsers", SyncVersion = 1, LastModifiedUtc = DateTime.UtcNow,
+                    Data = JsonSerializer.SerializeToElement(new { id = Guid.NewGuid().ToString(), email = $"{Guid.NewGuid():N}@acme.test", firstName = "Pulled", lastName = tag, organizationSyncId = org }),
+                    StoredUtc = DateTime.UtcNow, Seq = ++rig.Store.Seq });
+        }
+        var client = await SignInAsync(rig.Desktop, SyncRig.Owner, SyncRig.Password, "/");
+
+        Assert.True((await SyncNowAsync(client)).GetProperty("success").GetBoolean());
+        var acme = Db(rig.Desktop, db => db.Organizations.Single(o => o.SyncId == rig.Acme.SyncId).Id);
+        Assert.Equal(acme, Assert.Single(Db(rig.Desktop, db => db.Users.Where(u => u.LastName == tag).Select(u => u.OrganizationId).ToList())));
+    }
+
+    [Fact]
     public async Task A_system_admin_does_not_sync()
     {
         var client = await SysAdminAsync(rig.Desktop);

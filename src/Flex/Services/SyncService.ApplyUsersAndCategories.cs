@@ -75,11 +75,16 @@ public partial class SyncService : ISyncService
 
             // Resolve organization
             var orgSyncId = GetGuidFromData(data, "organizationSyncId");
-            var orgId = 1;
+            var orgId = 0;
             if (orgSyncId.HasValue && orgSyncId.Value != Guid.Empty)
             {
                 var org = await _context.Organizations.FirstOrDefaultAsync(o => o.SyncId == orgSyncId.Value, cancellationToken);
                 if (org != null) orgId = org.Id;
+            }
+            if (orgId == 0)
+            {
+                _logger.LogWarning("Cannot create user - no local organization for SyncId {SyncId}", entityData.SyncId);
+                return false;
             }
 
             var user = new ApplicationUser
