@@ -423,7 +423,7 @@ public sealed class SalesOrderService : ISalesOrderService
                 if (locIds != null && locIds.Any())
                 {
                     var syncIds = await _context.Locations
-                        .Where(l => locIds.Contains(l.Id))
+                        .Where(l => l.OrganizationId == organizationId && locIds.Contains(l.Id))
                         .Select(l => l.SyncId)
                         .ToListAsync(ct);
                     // When none of the ids match a location, the sync ids stay null while the raw
@@ -449,7 +449,7 @@ public sealed class SalesOrderService : ISalesOrderService
                     {
                         preferredItemIds = JsonSerializer.Serialize(itemIdList);
                         var itemSyncIds = await _context.Items
-                            .Where(i => itemIdList.Contains(i.Id))
+                            .Where(i => i.OrganizationId == organizationId && itemIdList.Contains(i.Id))
                             .Select(i => i.SyncId)
                             .ToListAsync(ct);
                         if (itemSyncIds.Any())
