@@ -746,6 +746,7 @@ public partial class SyncService : ISyncService
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "PRAGMA table_info failed for {Table}", tableName);
+                return cols;
             }
             finally
             {

@@ -326,6 +326,7 @@ public partial class SyncService : ISyncService
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Column list failed for {Table}", tableName);
+                    return cols;
                 }
             }
             finally
