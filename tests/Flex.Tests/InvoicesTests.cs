@@ -82,7 +82,9 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         Assert.Equal(InvoiceStatus.Sent, invoice.Status);
         Assert.Equal(300m, invoice.Subtotal);
         Assert.Equal(["Install", "Pipe " + work.Tag, "Trip fee"], invoice.LineItems.Select(l => l.Description).Order());
-        Assert.Equal("fullyInvoiced", (await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"))).GetProperty("logicalError").GetString());
+        var blocked = await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"));
+        Assert.Equal("fullyInvoiced", blocked.GetProperty("logicalError").GetString());
+        Assert.True(blocked.GetProperty("hasErrors").GetBoolean());
 
         await QueryAsync(async db =>
         {
@@ -90,6 +92,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
             return await db.SaveChangesAsync();
         });
         var preview = await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"));
+        Assert.False(preview.GetProperty("hasErrors").GetBoolean());
         Assert.Equal(80m, preview.GetProperty("subtotal").GetDecimal());
         Assert.Equal("Extra visit", preview.GetProperty("lines")[0].GetProperty("description").GetString());
 

@@ -9,7 +9,7 @@ namespace Flex.Controllers
     {
         /// <summary>
         /// Preview only: nothing is saved here. Every outcome except a successful preview returns
-        /// with hasErrors false and a logicalError code; the preview itself returns hasErrors true.
+        /// with hasErrors true and a logicalError code; the preview itself returns hasErrors false.
         /// Routed apart from the Generate page (Generate/{id}), which shares the action name.
         /// </summary>
         [HttpGet("/Invoices/GeneratePreview")]
@@ -30,7 +30,7 @@ namespace Flex.Controllers
             var blockReason = GetInvoiceGenerationBlockReason(job);
             // A block reason goes back as a logical error in a normal JSON body, not as an HTTP
             // error status.
-            if (blockReason != null) return Json(new { hasErrors = false, logicalError = blockReason });
+            if (blockReason != null) return Json(new { hasErrors = true, logicalError = blockReason });
 
             // ── Multi-invoice allocation logic ──
             var existingInvoices = (job.Invoices?.OrderBy(i => i.InvoiceSequenceNumber ?? 1).ToList()) ?? new List<Invoice>();
@@ -46,7 +46,7 @@ namespace Flex.Controllers
                 // If several drafts exist, the one with the lowest sequence number is returned,
                 // since the list is ordered by sequence with missing values read as 1.
                 var existingDraft = existingInvoices.First(i => i.Status == InvoiceStatus.Draft);
-                return Json(new { hasErrors = false, logicalError = "draftExists", invoiceId = existingDraft.Id });
+                return Json(new { hasErrors = true, logicalError = "draftExists", invoiceId = existingDraft.Id });
             }
 
             // Next sequence number = number of existing invoices + 1
@@ -73,7 +73,7 @@ namespace Flex.Controllers
 
             // If prior invoices exist but nothing new, be honest about a fully-invoiced job.
             if (fullyInvoiced && delta.TierCredits.Count == 0 && (!delta.HasUnbilledLines || delta.Subtotal < 0.05m))
-                return Json(new { hasErrors = false, logicalError = "fullyInvoiced" });
+                return Json(new { hasErrors = true, logicalError = "fullyInvoiced" });
 
             // In delta mode the subtotal comes from the delta, not from job.TotalPrice, so earlier
             // invoices are not billed again.
@@ -205,7 +205,7 @@ namespace Flex.Controllers
 
             return Json(new
             {
-                hasErrors = true,
+                hasErrors = false,
                 invoiceNumber = invoiceNumber,
                 invoiceDate = DateTime.Today.ToString("yyyy-MM-dd"),
                 dueDate = dueDate.ToString("yyyy-MM-dd"),
