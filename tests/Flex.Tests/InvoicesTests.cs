@@ -303,16 +303,20 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         var single = await Post(client, page, "/Invoices/CombineInvoices", new() { ["CustomerId"] = work.CustomerId.ToString(), ["SelectedInvoiceIds"] = first.ToString() });
         Assert.Contains("Please select at least 2 invoices", await single.Content.ReadAsStringAsync());
         Assert.Contains("INV-SA-" + work.Tag, await single.Content.ReadAsStringAsync());
-        var combined = await client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(new[]
+        var form = new[]
         {
             KeyValuePair.Create("CustomerId", work.CustomerId.ToString()), KeyValuePair.Create("SelectedInvoiceIds", first.ToString()),
             KeyValuePair.Create("SelectedInvoiceIds", second.ToString()),
             KeyValuePair.Create("__RequestVerificationToken", Regex.Match(await client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value)
-        }));
+        };
+        // The same form submitted twice at once makes one consolidated invoice; the other submit is refused.
+        var both = await Task.WhenAll(client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(form)), client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(form)));
+        var combined = both.Single(r => r.StatusCode == HttpStatusCode.Redirect);
         var consolidated = await InvoiceAsync(IdFrom(combined));
         Assert.True(consolidated.IsConsolidatedInvoice);
         Assert.Equal(340m, consolidated.Subtotal);
         Assert.Equal(InvoiceStatus.Consolidated, (await InvoiceAsync(first)).Status);
+        Assert.Contains("already been consolidated", await both.Single(r => r != combined).Content.ReadAsStringAsync());
     }
 
     [Fact]

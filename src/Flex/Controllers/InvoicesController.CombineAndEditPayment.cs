@@ -91,6 +91,10 @@ namespace Flex.Controllers
                 return await RedisplayCombineAsync();
             }
 
+            // The selected invoices are locked before they are read, so a second submit of the same
+            // form waits here and then finds them consolidated.
+            await using var combineLock = await _invoiceService.BeginPaymentLockAsync(user.OrganizationId, model.SelectedInvoiceIds, lockCustomer: false);
+
             // Get all source invoices with their items (LineItems) and job data for quantity extraction
             var sourceInvoices = await _context.Invoices
                 .Include(i => i.LineItems)
@@ -412,6 +416,8 @@ namespace Flex.Controllers
             _context.InvoiceNotes.Add(combinedNote);
 
             await _context.SaveChangesAsync();
+            if (combineLock != null)
+                await combineLock.CommitAsync();
 
             TempData["Success"] = $"Successfully combined {sourceInvoices.Count} invoices into {combinedInvoice.InvoiceNumber}";
             return RedirectToAction(nameof(Details), new { id = combinedInvoice.Id });
