@@ -158,7 +158,8 @@ app.MapGet("/pay/{linkId}", (string linkId) =>
         var order = state.Orders[link.OrderId];
         var lines = order.LineItems.Select(item => $"{item.Name} x {item.Quantity}: {item.BasePriceMoney!.Amount / 100m:0.00} {item.BasePriceMoney.Currency}");
         return Results.Text($"Square stand-in checkout (local runs and tests): no payment can be made here.\n{string.Join("\n", lines)}\n"
-            + $"Total: {order.TotalMoney.Amount / 100m:0.00} {order.TotalMoney.Currency}\nOrder {order.Id}: {order.State}\n");
+            + $"Total: {order.TotalMoney.Amount / 100m:0.00} {order.TotalMoney.Currency}\nOrder {order.Id}: {order.State}\n"
+            + $"Support: {link.CheckoutOptions?.MerchantSupportEmail}\n");
     }
 });
 

@@ -391,10 +391,13 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
     public async Task A_payment_link_is_created_and_emailed_and_needs_a_customer_email()
     {
         var client = await SquareConfiguredAsync();
+        await Post(client, "/Settings", "/Settings/UpdateEmailSettings", new() { ["emailReplyToAddress"] = "office@example.com" });
         var work = await SeedJobAsync();
         var id = await InvoiceJobAsync(client, work);
         var link = await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/CreatePaymentLink", new() { ["invoiceId"] = id.ToString() }));
         Assert.StartsWith(square.Url + "/pay/", link.GetProperty("paymentLinkUrl").GetString());
+        // The checkout names the organization's reply-to address as its support contact, not the customer's own.
+        using (var http = new HttpClient()) Assert.Contains("Support: office@example.com", await http.GetStringAsync(link.GetProperty("paymentLinkUrl").GetString()));
         Assert.True((await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/EmailInvoiceWithPaymentLink", new() { ["invoiceId"] = id.ToString() }))).GetProperty("success").GetBoolean());
         Assert.NotNull((await InvoiceAsync(id)).EmailedAt);
 

@@ -597,7 +597,7 @@ namespace Flex.Services
                         allow_tipping = false,
                         ask_for_shipping_address = false,
                         redirect_url = request.RedirectUrl,
-                        merchant_support_email = request.CustomerEmail
+                        merchant_support_email = settings.EmailReplyToAddress
                     },
                     pre_populated_data = new
                     {
