@@ -82,7 +82,9 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         Assert.Equal(InvoiceStatus.Sent, invoice.Status);
         Assert.Equal(300m, invoice.Subtotal);
         Assert.Equal(["Install", "Pipe " + work.Tag, "Trip fee"], invoice.LineItems.Select(l => l.Description).Order());
-        Assert.Equal("fullyInvoiced", (await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"))).GetProperty("logicalError").GetString());
+        var blocked = await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"));
+        Assert.Equal("fullyInvoiced", blocked.GetProperty("logicalError").GetString());
+        Assert.True(blocked.GetProperty("hasErrors").GetBoolean());
 
         await QueryAsync(async db =>
         {
@@ -90,6 +92,7 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
             return await db.SaveChangesAsync();
         });
         var preview = await Json(await client.GetAsync($"/Invoices/GeneratePreview?jobId={work.JobId}"));
+        Assert.False(preview.GetProperty("hasErrors").GetBoolean());
         Assert.Equal(80m, preview.GetProperty("subtotal").GetDecimal());
         Assert.Equal("Extra visit", preview.GetProperty("lines")[0].GetProperty("description").GetString());
 
@@ -300,16 +303,20 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         var single = await Post(client, page, "/Invoices/CombineInvoices", new() { ["CustomerId"] = work.CustomerId.ToString(), ["SelectedInvoiceIds"] = first.ToString() });
         Assert.Contains("Please select at least 2 invoices", await single.Content.ReadAsStringAsync());
         Assert.Contains("INV-SA-" + work.Tag, await single.Content.ReadAsStringAsync());
-        var combined = await client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(new[]
+        var form = new[]
         {
             KeyValuePair.Create("CustomerId", work.CustomerId.ToString()), KeyValuePair.Create("SelectedInvoiceIds", first.ToString()),
             KeyValuePair.Create("SelectedInvoiceIds", second.ToString()),
             KeyValuePair.Create("__RequestVerificationToken", Regex.Match(await client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value)
-        }));
+        };
+        // The same form submitted twice at once makes one consolidated invoice; the other submit is refused.
+        var both = await Task.WhenAll(client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(form)), client.PostAsync("/Invoices/CombineInvoices", new FormUrlEncodedContent(form)));
+        var combined = both.Single(r => r.StatusCode == HttpStatusCode.Redirect);
         var consolidated = await InvoiceAsync(IdFrom(combined));
         Assert.True(consolidated.IsConsolidatedInvoice);
         Assert.Equal(340m, consolidated.Subtotal);
         Assert.Equal(InvoiceStatus.Consolidated, (await InvoiceAsync(first)).Status);
+        Assert.Contains("already been consolidated", await both.Single(r => r != combined).Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -384,10 +391,13 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
     public async Task A_payment_link_is_created_and_emailed_and_needs_a_customer_email()
     {
         var client = await SquareConfiguredAsync();
+        await Post(client, "/Settings", "/Settings/UpdateEmailSettings", new() { ["emailReplyToAddress"] = "office@example.com" });
         var work = await SeedJobAsync();
         var id = await InvoiceJobAsync(client, work);
         var link = await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/CreatePaymentLink", new() { ["invoiceId"] = id.ToString() }));
         Assert.StartsWith(square.Url + "/pay/", link.GetProperty("paymentLinkUrl").GetString());
+        // The checkout names the organization's reply-to address as its support contact, not the customer's own.
+        using (var http = new HttpClient()) Assert.Contains("Support: office@example.com", await http.GetStringAsync(link.GetProperty("paymentLinkUrl").GetString()));
         Assert.True((await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/EmailInvoiceWithPaymentLink", new() { ["invoiceId"] = id.ToString() }))).GetProperty("success").GetBoolean());
         Assert.NotNull((await InvoiceAsync(id)).EmailedAt);
 
