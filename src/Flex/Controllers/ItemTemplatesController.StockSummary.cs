@@ -223,15 +223,14 @@ public partial class ItemTemplatesController : Controller
 				// for the group. On a tie, the first in group order wins.
 				var representative = g.OrderByDescending(i => i.Quantity).First();
 				// Per member, the quantity comes from the reserved-quantity override when one
-				// exists, else from the item. When qty columns are shown, the free part (qty -
-				// allocated) is added on top. For example, qty 10 with 4 allocated gives 10 + 6 =
-				// 16.
+				// exists, else from the item. When qty columns are shown, only the free part (qty -
+				// allocated) counts. For example, qty 10 with 4 allocated gives 6.
 				var itemTotals = g.Select(i =>
 				{
 					var qty = defaultQuantityByItemId.GetValueOrDefault(i.ItemId, i.Quantity);
 					var allocated = allocate.GetValueOrDefault(i.ItemId);
 					var free = qty - allocated;
-					return qty + (InventoryStockService.IsHideQtyColumns(_context, orgId) ? 0 : free);
+					return InventoryStockService.IsHideQtyColumns(_context, orgId) ? qty : free;
 				}).Sum(qty => InventoryStockService.IsHideQtyColumns(_context, orgId) ? qty : Math.Max(0M, qty));
 				// Template codes fall back to the numeric id when the template row was not found.
 				var templateCodes = templateIds.Select(id => (object?)(templates.GetValueOrDefault(id)?.ItemCode ?? id.ToString())).ToArray();
