@@ -204,6 +204,15 @@ public class CatalogTests(FlexApp app)
         var configurator = await client.GetStringAsync($"/AddOns/ConfiguratorData?itemTemplateId={c.Table}");
         Assert.Contains("Steel legs", configurator);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/Items", "/AddOns/SaveGroup", new { itemTemplateId = c.Table, name = "" })).StatusCode);
+
+        // A group removed on its own stays removed when the item is deactivated and restored.
+        var top = (await SendJson(client, "/Items", "/AddOns/SaveGroup", new { itemTemplateId = c.Table, name = "Top", selectionMode = 0 })).GetProperty("id").GetInt32();
+        await SendJson(client, "/Items", "/AddOns/SaveOption", new { modifierGroupId = top, name = "Glass top", priceType = 0, priceValue = 40 });
+        Assert.True((await SendJson(client, "/Items", "/AddOns/DeleteGroup", top)).GetProperty("success").GetBoolean());
+        await Post(client, "/Items", "/Items/Deactivate", new() { ["id"] = c.Table.ToString() });
+        Assert.True((await Json(await Post(client, "/Items/Deactivated", "/Items/Restore", new() { ["id"] = c.Table.ToString() }))).GetProperty("success").GetBoolean());
+        Assert.Contains("Steel legs", await client.GetStringAsync($"/AddOns/ConfiguratorData?itemTemplateId={c.Table}"));
+        Assert.True(await QueryAsync(db => db.ItemTemplateModifierGroups.IgnoreQueryFilters().Where(g => g.Id == top).Select(g => g.IsDeleted).FirstAsync()));
     }
 
     // ── item templates ─────────────────────────────────────────────────

@@ -117,10 +117,11 @@ namespace Flex.Services
             itemTemplate.IsDeleted = false;
             itemTemplate.UpdatedAt = DateTime.UtcNow;
 
-            // Restore modifier groups for all restored items
+            // Restore modifier groups for all restored items. A group removed on its own had its
+            // options removed with it, so only groups that still have a live option come back.
             var deletedMGs = await _context.ItemTemplateModifierGroups
                 .IgnoreQueryFilters()
-                .Where(g => g.IsDeleted && restoredIds.Contains(g.ItemTemplateId) && g.OrganizationId == actor.OrganizationId)
+                .Where(g => g.IsDeleted && restoredIds.Contains(g.ItemTemplateId) && g.OrganizationId == actor.OrganizationId && g.Options.Any(o => !o.IsDeleted))
                 .ToListAsync(ct);
 
             foreach (var mg in deletedMGs)

@@ -92,10 +92,10 @@ namespace Flex.Services
 
             // Restore the modifier-group links that were removed by the delete.
             var modifierLinks = await _context.ItemTemplateModifierGroups.IgnoreQueryFilters()
-                .Where(g => g.IsDeleted && restoredIds.Contains(g.ItemTemplateId) && g.OrganizationId == actor.OrganizationId)
+                .Where(g => g.IsDeleted && restoredIds.Contains(g.ItemTemplateId) && g.OrganizationId == actor.OrganizationId && g.Options.Any(o => !o.IsDeleted))
                 .ToListAsync(ct);
-            // Every deleted link for these items is reinstated, including links that may have been
-            // deleted on their own before the item was.
+            // A link deleted on its own before the item was had its options deleted with it, so
+            // only links that still have a live option are reinstated.
             foreach (var link in modifierLinks)
             {
                 link.IsDeleted = false;
