@@ -428,6 +428,20 @@ public class CatalogTests(FlexApp app)
         Assert.True(made.GetProperty("success").GetBoolean());
         Assert.Equal(made.GetProperty("templateBuilderId").GetInt32(), await QueryAsync(db => db.ItemTemplates.Where(t => t.Id == c.Table).Select(t => t.TemplateBuilderId).FirstAsync()));
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/CreateFromItems", new { name = "", itemTemplateIds = new[] { c.Chair } })).StatusCode);
+        // An item the assignment cannot take (here one of another organization) fails the creation, not passed over.
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var other = new Organization { Name = "Other " + c.Tag };
+            db.Add(other);
+            await db.SaveChangesAsync();
+            var stool = new ItemTemplate { Name = "Stool " + c.Tag, OrganizationId = other.Id, Barcodes = [] };
+            db.Add(stool);
+            await db.SaveChangesAsync();
+            var org = await db.ItemTemplates.Where(t => t.Id == c.Table).Select(t => t.OrganizationId).FirstAsync();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => scope.ServiceProvider.GetRequiredService<Flex.Services.IUnassignedItemService>()
+                .CreateTemplateBuilderFromItemsAsync([c.Table, stool.Id], "Mixed " + c.Tag, "", org));
+        }
 
         var assigned = await SendJson(client, "/TemplateBuilder/UnassignedItems", ActionOf(page, "unassignedForm"), new { templateBuilderId = builder, itemTemplateIds = new[] { c.Chair } });
         Assert.Equal(1, assigned.GetProperty("assignedCount").GetInt32());

@@ -350,7 +350,9 @@ namespace Flex.Services
             }
 
             // Auto-assign the items to the new Template Builder
-            await AssignToTemplateBuilderAsync(itemTemplateIds, templateBuilder.Id);
+            var assignment = await AssignToTemplateBuilderAsync(itemTemplateIds, templateBuilder.Id);
+            if (!assignment.Success)
+                throw new InvalidOperationException(string.Join("; ", assignment.Errors));
 
             _logger.LogInformation(
                 "Created Template Builder '{Name}' (ID: {TBId}) from {Count} items with {PropCount} properties",
