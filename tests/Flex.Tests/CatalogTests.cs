@@ -204,6 +204,15 @@ public class CatalogTests(FlexApp app)
         var configurator = await client.GetStringAsync($"/AddOns/ConfiguratorData?itemTemplateId={c.Table}");
         Assert.Contains("Steel legs", configurator);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/Items", "/AddOns/SaveGroup", new { itemTemplateId = c.Table, name = "" })).StatusCode);
+
+        // A group removed on its own stays removed when the item is deactivated and restored.
+        var top = (await SendJson(client, "/Items", "/AddOns/SaveGroup", new { itemTemplateId = c.Table, name = "Top", selectionMode = 0 })).GetProperty("id").GetInt32();
+        await SendJson(client, "/Items", "/AddOns/SaveOption", new { modifierGroupId = top, name = "Glass top", priceType = 0, priceValue = 40 });
+        Assert.True((await SendJson(client, "/Items", "/AddOns/DeleteGroup", top)).GetProperty("success").GetBoolean());
+        await Post(client, "/Items", "/Items/Deactivate", new() { ["id"] = c.Table.ToString() });
+        Assert.True((await Json(await Post(client, "/Items/Deactivated", "/Items/Restore", new() { ["id"] = c.Table.ToString() }))).GetProperty("success").GetBoolean());
+        Assert.Contains("Steel legs", await client.GetStringAsync($"/AddOns/ConfiguratorData?itemTemplateId={c.Table}"));
+        Assert.True(await QueryAsync(db => db.ItemTemplateModifierGroups.IgnoreQueryFilters().Where(g => g.Id == top).Select(g => g.IsDeleted).FirstAsync()));
     }
 
     // ── item templates ─────────────────────────────────────────────────
@@ -419,6 +428,20 @@ public class CatalogTests(FlexApp app)
         Assert.True(made.GetProperty("success").GetBoolean());
         Assert.Equal(made.GetProperty("templateBuilderId").GetInt32(), await QueryAsync(db => db.ItemTemplates.Where(t => t.Id == c.Table).Select(t => t.TemplateBuilderId).FirstAsync()));
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/TemplateBuilder/UnassignedItems", "/TemplateBuilder/CreateFromItems", new { name = "", itemTemplateIds = new[] { c.Chair } })).StatusCode);
+        // An item the assignment cannot take (here one of another organization) fails the creation, not passed over.
+        using (var scope = app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var other = new Organization { Name = "Other " + c.Tag };
+            db.Add(other);
+            await db.SaveChangesAsync();
+            var stool = new ItemTemplate { Name = "Stool " + c.Tag, OrganizationId = other.Id, Barcodes = [] };
+            db.Add(stool);
+            await db.SaveChangesAsync();
+            var org = await db.ItemTemplates.Where(t => t.Id == c.Table).Select(t => t.OrganizationId).FirstAsync();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => scope.ServiceProvider.GetRequiredService<Flex.Services.IUnassignedItemService>()
+                .CreateTemplateBuilderFromItemsAsync([c.Table, stool.Id], "Mixed " + c.Tag, "", org));
+        }
 
         var assigned = await SendJson(client, "/TemplateBuilder/UnassignedItems", ActionOf(page, "unassignedForm"), new { templateBuilderId = builder, itemTemplateIds = new[] { c.Chair } });
         Assert.Equal(1, assigned.GetProperty("assignedCount").GetInt32());
