@@ -274,6 +274,24 @@ public class CatalogTests(FlexApp app)
     }
 
     [Fact]
+    public async Task A_components_function_adds_up_a_property_of_an_items_components()
+    {
+        using var scope = app.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var org = (await db.Users.FirstAsync(u => u.Email == FlexApp.AdminEmail)).OrganizationId;
+        Item Leg(string width) => new() { Name = "Leg", Description = "", OrganizationId = org,
+            Properties = [new ItemProperty { PropertyName = "Width", PropertyValue = width, DataType = PropertyDataType.Number }] };
+        var table = new Item { Name = "Table", Description = "", OrganizationId = org, Components = [Leg("2"), Leg("3")] };
+        db.Items.Add(table);
+        await db.SaveChangesAsync();
+
+        // The parameter id in braces names the property whose values the components give.
+        var id = Guid.NewGuid().ToString();
+        var engine = new Flex.Services.ExpressionEngine(scope.ServiceProvider.GetRequiredService<Flex.Services.ICalculationService>());
+        Assert.Equal(10m, await engine.EvaluateAsync($"Components.SUM({{{id}}}) * 2", table, new Dictionary<string, string> { [id] = "Width" }));
+    }
+
+    [Fact]
     public async Task Item_templates_are_deleted_one_at_a_time_and_in_bulk()
     {
         var c = await SeedAsync();

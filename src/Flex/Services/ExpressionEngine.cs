@@ -327,8 +327,8 @@ namespace Flex.Services
 
         /// <summary>
         /// Puts single spaces around + - * / ^ and collapses each whitespace run to one space. For
-        /// example, "3*-2" becomes "3 * - 2". Text inside double quotes or square brackets is
-        /// copied unchanged.
+        /// example, "3*-2" becomes "3 * - 2". Text inside double quotes, square brackets or braces
+        /// is copied unchanged.
         /// </summary>
         private string NormalizeOperatorSpacing(string expression)
         {
@@ -352,16 +352,16 @@ namespace Flex.Services
                     continue;
                 }
 
-                // Brackets do not nest here: the first ']' ends bracket mode even if another '['
+                // Brackets do not nest here: the first ']' or '}' ends bracket mode even if another '['
                 // came before it.
-                if (current == '[' && !inQuotes)
+                if ((current == '[' || current == '{') && !inQuotes)
                 {
                     inBrackets = true;
                     result.Append(current);
                     continue;
                 }
 
-                if (current == ']' && !inQuotes)
+                if ((current == ']' || current == '}') && !inQuotes)
                 {
                     inBrackets = false;
                     result.Append(current);
@@ -994,7 +994,11 @@ namespace Flex.Services
                     // Check for Components function
                     else if (identifier.StartsWith("Components.", StringComparison.OrdinalIgnoreCase))
                     {
-                        tokens.Add(new Token(TokenType.ComponentFunction, identifier, start));
+                        // The whole call, Components.SUM({paramId}), is one token, as the evaluator reads it.
+                        var close = expression.IndexOf(')', position);
+                        if (position < expression.Length && expression[position] == '(' && close > 0)
+                            position = close + 1;
+                        tokens.Add(new Token(TokenType.ComponentFunction, expression.Substring(start, position - start), start));
                     }
                     else if (position < expression.Length && expression[position] == '(')
                     {
@@ -1054,11 +1058,11 @@ namespace Flex.Services
                     case TokenType.Number:
                     case TokenType.PropertyReference:
                     case TokenType.Boolean:
+                    case TokenType.ComponentFunction:
                         output.Add(token);
                         break;
 
                     case TokenType.Function:
-                    case TokenType.ComponentFunction:
                     case TokenType.UnaryOperator:
                         operators.Push(token);
                         break;
@@ -1080,10 +1084,9 @@ namespace Flex.Services
 
                         operators.Pop(); // Discard the open parenthesis
 
-                        // Only a plain Function is emitted when its call parenthesis closes. A
-                        // ComponentFunction stays on the operator stack and is emitted either when
-                        // a later operator with lower or equal precedence pops it or in the final
-                        // flush.
+                        // A Function is emitted when its call parenthesis closes. A
+                        // ComponentFunction holds its whole call and went to the output as an
+                        // operand.
                         if (operators.Count > 0 && operators.Peek().Type == TokenType.Function)
                         {
                             output.Add(operators.Pop());
