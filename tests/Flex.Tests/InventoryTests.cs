@@ -431,6 +431,27 @@ public class InventoryTests(FlexApp app)
         Assert.Contains("ManageInventory", Text(await McpAsync(readOnly, "adjust_stock", new { itemId = s.Template, delta = 1, locationId = s.A })));
     }
 
+    /// <summary>A change log that is down: every write throws.</summary>
+    public class DownChangeLog : System.Reflection.DispatchProxy
+    {
+        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) => throw new InvalidOperationException("change log down");
+    }
+
+    [Fact]
+    public async Task Stock_removed_or_moved_is_reported_done_when_only_its_journal_fails()
+    {
+        var s = await SeedAsync(await app.SignInAsync());
+        using var scope = app.Services.CreateScope();
+        var actor = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.FirstAsync(u => u.Email == FlexApp.AdminEmail);
+        var stock = ActivatorUtilities.CreateInstance<Flex.Services.InventoryAdjustmentService>(scope.ServiceProvider,
+            System.Reflection.DispatchProxy.Create<Flex.Services.IChangeLogService, DownChangeLog>());
+
+        var removed = await stock.AdjustAsync(s.Template, s.A, -1, null, actor);
+        var moved = await stock.MoveAsync(s.Template, s.A, s.B, 1, null, actor);
+        Assert.Equal(("Removed 1", "Moved 1"), (removed.Message[..9], moved.Message[..7]));
+        Assert.Equal((0, 2), (await OnHandAsync(s, s.A), await OnHandAsync(s, s.B)));
+    }
+
     [Fact]
     public async Task Mcp_deactivates_a_catalog_item()
     {

@@ -136,6 +136,7 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
         // least-consumed units first and, among equals, the oldest. Removing 2 from units consumed
         // 0, 0 and 3 takes the two at 0.
         var removed = rows.Take(wanted).ToList();
+        var saved = false;
         try
         {
             var now = DateTime.UtcNow;
@@ -145,6 +146,8 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
                 unit.UpdatedAt = now;
             }
             await _db.SaveChangesAsync(ct);
+            // Outside a batch's transaction the save is final, whatever the journal rows do.
+            saved = _db.Database.CurrentTransaction is null;
             // Removals journal one row per unit, after the save.
             foreach (var unit in removed)
                 await _changeLog.LogItemChangeAsync(unit, ChangeType.Deleted, actor.Id, null,
@@ -153,7 +156,8 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Stock adjustment {Delta} on template {TemplateId} at location {LocationId} failed.", delta, templateId, location.Id);
-            return StockChangeResult.Fail(StockChangeOutcome.SaveFailed, "The stock could not be removed.", templateId);
+            // Once saved for good, the units are removed; only their journal rows are missing.
+            if (!saved) return StockChangeResult.Fail(StockChangeOutcome.SaveFailed, "The stock could not be removed.", templateId);
         }
 
         return new StockChangeResult
@@ -208,6 +212,7 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
         var moved = rows.Take(quantity).ToList();
         var note = string.IsNullOrWhiteSpace(reason) ? null : reason.Trim();
 
+        var saved = false;
         try
         {
             var now = DateTime.UtcNow;
@@ -217,6 +222,8 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
                 unit.UpdatedAt = now;
             }
             await _db.SaveChangesAsync(ct);
+            // Outside a batch's transaction the save is final, whatever the journal rows do.
+            saved = _db.Database.CurrentTransaction is null;
             // One row per unit, after the save.
             foreach (var unit in moved)
                 await _changeLog.LogItemChangeAsync(unit, ChangeType.LocationChanged, actor.Id, null, note,
@@ -226,7 +233,8 @@ public sealed class InventoryAdjustmentService : IInventoryAdjustmentService
         {
             _logger.LogError(ex, "Stock move of {Quantity} x template {TemplateId} from {From} to {To} failed.",
                 quantity, templateId, source.Id, destination.Id);
-            return StockChangeResult.Fail(StockChangeOutcome.SaveFailed, "The stock could not be moved.", templateId);
+            // Once saved for good, the units are moved; only their journal rows are missing.
+            if (!saved) return StockChangeResult.Fail(StockChangeOutcome.SaveFailed, "The stock could not be moved.", templateId);
         }
 
         // LocationId and LocationName describe the source; the destination has its own fields.
