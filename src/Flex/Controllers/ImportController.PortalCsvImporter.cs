@@ -190,14 +190,16 @@ public class ImportController : Controller
     // POST: /Import/Run — execute import with optional mapping from template, return log
     [HttpPost]
     [RequestSizeLimit(50 * 1024 * 1024)]
-    public async Task<IActionResult> Run(IFormFile csvFile, string? importType, int? vendorId)
+    public async Task<IActionResult> Run(IFormFile csvFile, string? importType, int? vendorId, int? templateId)
     {
         if (csvFile == null || csvFile.Length == 0)
             return Json(new { success = false, log = "", error = "No file uploaded" });
 
         var templateType = importType ?? "Items";
-        // Run ignores any saved template and always imports with the default mapping.
-        var mapping = ImportService.BuildMapping(null); // default identity mapping
+        // The chosen saved template's column mapping is used; without one (or for an unknown id)
+        // the default identity mapping applies.
+        var template = templateId.HasValue ? PortalService.GetImportTemplate(templateId.Value) : null;
+        var mapping = ImportService.BuildMapping(template?.ColumnMappings);
 
         // Zero is passed when no default category, price list or location row exists.
         int catId = 0, plId = 0, lgId = 0;
