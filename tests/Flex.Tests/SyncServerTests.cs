@@ -447,7 +447,8 @@ public class SyncServerTests(SyncRig rig)
             db.SaveChanges();
             var customer = new Customer { Name = "To be wiped", OrganizationId = org.Id };
             // Rows the wipe must take apart child first: a sales order line on a transfer at the second of its three
-            // stops, a job with its option chosen, a template builder and its category (each linked to the other), a deleted item.
+            // stops, a job with its option chosen, a template builder and its category (each linked to the other), a deleted item,
+            // an item whose property carries a calculation.
             var type = new LocationType { Name = "Store", Description = "", OrganizationId = org.Id };
             var stops = new[] { "A", "B", "C" }.Select(n => new Location { Name = n, LocationType = type, OrganizationId = org.Id }).ToList();
             var order = new SalesOrder { OrderNumber = "W-1", Customer = customer, OrganizationId = org.Id };
@@ -457,6 +458,7 @@ public class SyncServerTests(SyncRig rig)
             var option = new JobEstimateOption { Job = new Job { JobNumber = "W-1", Customer = customer, OrganizationId = org.Id }, Name = "Good" };
             var builder = new TemplateBuilder { Name = "Pipes", OrganizationId = org.Id, Category = new ItemCategory { Name = "Pipes", OrganizationId = org.Id } };
             db.AddRange(transfer, option, builder, new Item { Name = "Gone", OrganizationId = org.Id, Location = stops[1], IsDeleted = true });
+            db.Add(new PropertyCalculation { Property = new ItemProperty { Item = new Item { Name = "Tile", OrganizationId = org.Id, Location = stops[0] }, PropertyName = "Area", PropertyValue = "2" }, Name = "Area", Expression = "1 + 1" });
             db.SaveChanges();
             (transfer.CurrentWaypoint, option.Job.SelectedOptionId, builder.Category.TemplateBuilderId) = (transfer.Waypoints.ElementAt(1), option.Id, builder.Id);
             db.SaveChanges();
@@ -475,7 +477,7 @@ public class SyncServerTests(SyncRig rig)
         var wiped = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = orgId.ToString() }))
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(wiped.GetProperty("success").GetBoolean(), wiped.ToString());
-        Assert.Equal(17, wiped.GetProperty("rowsDeleted").GetInt32());
+        Assert.Equal(20, wiped.GetProperty("rowsDeleted").GetInt32());
         Assert.False(Db(rig.Desktop, db => db.Customers.IgnoreQueryFilters().Any(c => c.OrganizationId == orgId)
             || db.Items.IgnoreQueryFilters().Any(i => i.OrganizationId == orgId) || db.Locations.IgnoreQueryFilters().Any(l => l.OrganizationId == orgId)));
         var unknown = await (await PostAsync(client, $"/SystemAdmin/LocalOrganizationData/{orgId}", "/SystemAdmin/WipeLocalOrgData", new() { ["organizationId"] = "999999" }))
