@@ -235,6 +235,12 @@ public class InventoryTests(FlexApp app)
 
         Assert.Equal(top, (await ItemAsync(middle)).ParentItemId);
         Assert.Equal(middle, (await ItemAsync(low)).ParentItemId);
+
+        // A child let go and since moved under another live parent stays there.
+        await Post(client, $"/Inventory/Delete/{middle}", $"/Inventory/Delete/{middle}", new() { ["deleteChildren"] = "false" });
+        await Send(client, "/Inventory", "/Inventory/ChangeItemParent", new { ItemId = low, NewParentItemId = top }, "PUT");
+        await Post(client, "/Inventory/DeletedItems", "/Inventory/Restore", new() { ["id"] = middle.ToString() });
+        Assert.Equal(top, (await ItemAsync(low)).ParentItemId);
     }
 
     [Fact]

@@ -302,13 +302,19 @@ namespace Flex.Services
                                     _logger.LogInformation($"Skipping active child {childItem.Id} as it's already connected to this parent");
                                     continue;
                                 }
+
+                                // An active child since moved under another active parent stays there
+                                if (!childItem.IsDeleted && childItem.ParentItemId.HasValue &&
+                                    await _context.Items.AnyAsync(i => i.Id == childItem.ParentItemId, ct))
+                                {
+                                    continue;
+                                }
                                 
                                 // Store previous parent info for logging
                                 var previousParentId = childItem.ParentItemId;
-                                // Captured before ParentItemId is overwritten. An active child
-                                // attached to another item is moved to this one, and the log
-                                // records where it came from. "Unknown" means the lookup returned
-                                // null.
+                                // Captured before ParentItemId is overwritten. A child whose parent
+                                // is deleted or missing is moved to this one, and the log records
+                                // where it came from. "Unknown" means the lookup returned null.
                                 var previousParentName = "None";
                                 if (previousParentId.HasValue)
                                 {

@@ -269,6 +269,13 @@ namespace Flex.Services
                                     continue;
                                 }
 
+                                // An active child since moved under another active parent stays there
+                                if (!deletedChildItem.IsDeleted && deletedChildItem.ParentItemId.HasValue &&
+                                    await _context.Items.AnyAsync(i => i.Id == deletedChildItem.ParentItemId, ct))
+                                {
+                                    continue;
+                                }
+
                                 // Store current parent information for logging
                                 var oldParentId = deletedChildItem.ParentItemId;
                                 var oldParentName = "None";

@@ -165,10 +165,10 @@ public partial class ItemReturnService : IItemReturnService
                 affectedTransfers[transfer.Id] = transfer;
             }
 
-            // Release what is still left from the lines' tracked ids, last ids
+            // Release what is still left from the other lines' tracked ids, last ids
             // first, and clear the transfer link on those items.
             foreach (var (transfer, tli) in lines
-                .Where(l => l.Line.Status == TransferItemStatus.Pending))
+                .Where(l => l.Line.Status != TransferItemStatus.Pending))
             {
                 if (remaining <= 0) break;
 
