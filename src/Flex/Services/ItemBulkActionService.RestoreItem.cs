@@ -312,9 +312,10 @@ namespace Flex.Services
                                 
                                 // Store previous parent info for logging
                                 var previousParentId = childItem.ParentItemId;
-                                // Captured before ParentItemId is overwritten. A child whose parent
-                                // is deleted or missing is moved to this one, and the log records
-                                // where it came from. "Unknown" means the lookup returned null.
+                                // Captured before ParentItemId is overwritten. A deleted child, or an
+                                // active one whose parent is deleted or missing, is moved to this one,
+                                // and the log records where it came from. "Unknown" means the lookup
+                                // returned null.
                                 var previousParentName = "None";
                                 if (previousParentId.HasValue)
                                 {
