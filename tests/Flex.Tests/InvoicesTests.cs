@@ -421,6 +421,26 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         Assert.Equal("Paid", await QueryAsync(db => db.Jobs.Where(j => j.Id == work.JobId).Select(j => j.PaymentStatus).FirstAsync()));
         Assert.Contains("marked as paid by user", await client.GetStringAsync($"/Payments/ViewPaymentHistory?id={id}&type=invoice"));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/Payments/ViewPaymentHistory?id={id}&type=nothing")).StatusCode);
+
+        // A consolidated invoice paid in full settles its source, whose sales order still has another open invoice.
+        var (orderId, combined) = await QueryAsync(async db =>
+        {
+            var org = (await db.Customers.FindAsync(work.CustomerId))!.OrganizationId;
+            Invoice Open(string name, decimal amount, InvoiceStatus status) => new() { InvoiceNumber = $"INV-{name}-{work.Tag}", CustomerId = work.CustomerId, OrganizationId = org, Status = status, Subtotal = amount, InvoiceDate = DateTime.UtcNow, DueDate = DateTime.UtcNow };
+            var order = new SalesOrder { OrderNumber = "SO-" + work.Tag, CustomerId = work.CustomerId, OrganizationId = org, OrderDate = DateTime.UtcNow, TotalAmount = 140 };
+            var (source, other) = (Open("A", 100, InvoiceStatus.Consolidated), Open("B", 40, InvoiceStatus.Sent));
+            (source.SalesOrder, other.SalesOrder) = (order, order);
+            db.AddRange(source, other);
+            await db.SaveChangesAsync();
+            var consolidated = Open("C", 100, InvoiceStatus.Sent);
+            (consolidated.IsConsolidatedInvoice, consolidated.SourceInvoiceIds) = (true, $"[{source.Id}]");
+            db.Add(consolidated);
+            await db.SaveChangesAsync();
+            return (order.Id, consolidated.Id);
+        });
+        Assert.True((await Json(await Post(client, $"/Invoices/Details/{combined}", "/Payments/MarkInvoiceAsPaid", new() { ["invoiceId"] = combined.ToString(), ["amount"] = "100" }))).GetProperty("success").GetBoolean());
+        var so = await QueryAsync(db => db.SalesOrders.AsNoTracking().FirstAsync(o => o.Id == orderId));
+        Assert.Equal((100m, "Partial"), (so.AmountPaid, so.PaymentStatus));
     }
 
     // ---------------------------------------------------------------- reports

@@ -889,6 +889,7 @@ public class PaymentsController : Controller
                 var sourceInvoices = await _context.Invoices
                     .Include(i => i.Job)
                     .Include(i => i.SalesOrder)
+                        .ThenInclude(so => so!.Invoices)
                     .Where(i => sourceIds.Contains(i.Id))
                     .ToListAsync();
 
@@ -934,16 +935,15 @@ public class PaymentsController : Controller
                         if (sourceInvoice.SalesOrder != null)
                         {
                             var salesOrder = sourceInvoice.SalesOrder;
-                            // The order is forced to its full total rather than re-summed from its
-                            // invoices, so it ends up Paid even if other linked invoices still
-                            // have balances.
-                            salesOrder.AmountPaid = salesOrder.TotalAmount;
-                            salesOrder.PaymentStatus = "Paid";
+                            // The order is re-summed from its invoices, so it stays Partial while
+                            // other linked invoices still have balances.
+                            salesOrder.AmountPaid = salesOrder.Invoices.Sum(i => i.AmountPaid);
+                            salesOrder.PaymentStatus = salesOrder.AmountPaid + salesOrder.Invoices.Sum(i => i.StoreCreditApplied) >= salesOrder.TotalAmount ? "Paid" : "Partial";
                             _context.Entry(salesOrder).State = EntityState.Modified;
 
                             _logger.LogInformation(
-                                "Updated SalesOrder {SalesOrderId} to Paid status",
-                                salesOrder.Id);
+                                "Updated SalesOrder {SalesOrderId} to {Status} status",
+                                salesOrder.Id, salesOrder.PaymentStatus);
                         }
                     }
 

@@ -1023,6 +1023,7 @@ public class InvoiceService : IInvoiceService
                     var sourceInvoices = await _context.Invoices
                         .Include(i => i.Job)
                         .Include(i => i.SalesOrder)
+                            .ThenInclude(so => so!.Invoices)
                         .Where(i => sourceIds.Contains(i.Id))
                         .ToListAsync();
 
@@ -1051,11 +1052,11 @@ public class InvoiceService : IInvoiceService
 
                             if (sourceInvoice.SalesOrder != null)
                             {
-                                _logger.LogInformation("Updating SalesOrder {SOId} to Paid", sourceInvoice.SalesOrder.Id);
+                                _logger.LogInformation("Updating SalesOrder {SOId} from its invoices", sourceInvoice.SalesOrder.Id);
                                 var soSource = sourceInvoice.SalesOrder;
-                                soSource.AmountPaid = soSource.TotalAmount;
-                                soSource.StoreCreditApplied = 0m;
-                                soSource.PaymentStatus = "Paid";
+                                soSource.AmountPaid = soSource.Invoices.Sum(i => i.AmountPaid);
+                                soSource.StoreCreditApplied = soSource.Invoices.Sum(i => i.StoreCreditApplied);
+                                soSource.PaymentStatus = soSource.AmountPaid + soSource.StoreCreditApplied >= soSource.TotalAmount ? "Paid" : "Partial";
                                 soSource.IsPendingSync = true;
                                 soIdsToRecalculate.Add(soSource.Id);
                                 _context.Entry(soSource).State = EntityState.Modified;

@@ -1752,6 +1752,7 @@ public class InvoiceService : IInvoiceService
 		var sourceInvoices = await _context.Invoices
 			.Include(i => i.Job)
 			.Include(i => i.SalesOrder)
+				.ThenInclude(so => so!.Invoices)
 			.Where(i => i.OrganizationId == invoice.OrganizationId && sourceResult.Contains(i.Id))
 			.ToListAsync();
 
@@ -1783,12 +1784,12 @@ public class InvoiceService : IInvoiceService
 
 				if (sourceInvoice.SalesOrder != null)
 				{
-					_logger.LogInformation("Updating SalesOrder {SOId} to Paid", sourceInvoice.SalesOrder.Id);
-					sourceInvoice.SalesOrder.AmountPaid = sourceInvoice.SalesOrder.TotalAmount;
-					// The sales order is marked fully paid by amount, and its store credit is
-					// zeroed, so AmountPaid plus StoreCreditApplied equals TotalAmount exactly.
-					sourceInvoice.SalesOrder.StoreCreditApplied = 0;
-					sourceInvoice.SalesOrder.PaymentStatus = "Paid";
+					_logger.LogInformation("Updating SalesOrder {SOId} from its invoices", sourceInvoice.SalesOrder.Id);
+					sourceInvoice.SalesOrder.AmountPaid = sourceInvoice.SalesOrder.Invoices.Sum(i => i.AmountPaid);
+					// The sales order is re-summed from its invoices' amounts and store credit, so
+					// it stays Partial while other linked invoices still have balances.
+					sourceInvoice.SalesOrder.StoreCreditApplied = sourceInvoice.SalesOrder.Invoices.Sum(i => i.StoreCreditApplied);
+					sourceInvoice.SalesOrder.PaymentStatus = sourceInvoice.SalesOrder.AmountPaid + sourceInvoice.SalesOrder.StoreCreditApplied >= sourceInvoice.SalesOrder.TotalAmount ? "Paid" : "Partial";
 					sourceInvoice.SalesOrder.IsPendingSync = true;
 					soIdsToRecalculate.Add(sourceInvoice.SalesOrder.Id);
 					_context.Entry(sourceInvoice.SalesOrder).State = EntityState.Modified;
