@@ -271,6 +271,23 @@ public class SalesOrdersTests(FlexApp app)
         var again = await client.GetAsync($"/SalesOrders/GenerateInvoice/{id}");
         Assert.Equal(HttpStatusCode.OK, again.StatusCode);
         Assert.Contains("name=\"Subtotal\" value=\"15", await again.Content.ReadAsStringAsync());
+
+        // Reinvoiced and sent, then one more widget ordered: the supplemental invoice bills only that widget.
+        async Task<int> InvoiceAsync(string number, string subtotal) => int.Parse((await FlexApp.PostFormAsync(client, $"/SalesOrders/GenerateInvoice/{id}", "/SalesOrders/GenerateInvoice", new()
+        {
+            ["SalesOrderId"] = id.ToString(), ["InvoiceNumber"] = number, ["InvoiceDate"] = "2026-12-01", ["DueDate"] = "2026-12-31",
+            ["Subtotal"] = subtotal, ["TaxRate"] = "10", ["ShippingCost"] = "0", ["Terms"] = "Net 30",
+        })).Headers.Location!.OriginalString.Split('/').Last());
+        var second = await InvoiceAsync(invoice.InvoiceNumber + "-2", "15");
+        await FlexApp.PostFormAsync(client, $"/Invoices/Details/{second}", "/Invoices/FinalizeInvoiceModal", new() { ["invoiceId"] = second.ToString() });
+        Assert.True((await PageJsonAsync(client, $"/SalesOrders/Details/{id}", "/SalesOrders/AddItemsBatch", new
+        {
+            SalesOrderId = id, Items = new[] { new { ItemTemplateId = stock.Widget, Quantity = 1, UnitCost = 2m, UnitPrice = 5m, PreferredLocationIds = $"[{stock.Warehouse}]" } }
+        })).GetProperty("success").GetBoolean());
+        Assert.Contains("name=\"Subtotal\" value=\"5", await client.GetStringAsync($"/SalesOrders/GenerateInvoice/{id}"));
+        var third = await InvoiceAsync(invoice.InvoiceNumber + "-3", "5");
+        var lines = await QueryAsync(db => db.InvoiceLineItems.Where(l => l.InvoiceId == third).Select(l => l.Quantity).ToListAsync());
+        Assert.Equal(1m, Assert.Single(lines));
     }
 
     [Fact]

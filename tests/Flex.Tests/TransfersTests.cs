@@ -291,6 +291,7 @@ public class TransfersTests(FlexApp app)
         {
             ["Name"] = "Run " + s.Tag, ["TemplateType"] = "0", ["SourceLocationId"] = s.From.ToString(), ["DestinationLocationId"] = s.To.ToString(),
             ["HasWaypoints"] = "true", ["Waypoints[0].LocationId"] = s.Van.ToString(), ["Waypoints[0].WaypointOrder"] = "1",
+            ["Waypoints[1].LocationId"] = "0", ["Waypoints[1].WaypointOrder"] = "2", // a stop left without a location is skipped
         });
         Assert.Equal(HttpStatusCode.Redirect, created.StatusCode);
         var id = await QueryAsync(db => db.TransferTemplates.Where(t => t.Name == "Run " + s.Tag).Select(t => t.Id).FirstAsync());

@@ -244,17 +244,29 @@ namespace Flex.Controllers
                 InvoiceSequenceNumber = displayNumber
             };
 
+            // Quantities already billed on earlier invoices (drafts and cancelled ones aside), so a
+            // later invoice bills only the remainder.
+            var invoicedQuantities = await _context.InvoiceLineItems
+                .Where(li => li.Invoice!.SalesOrderId == salesOrderId && li.SalesOrderItemId != null
+                    && li.Invoice.Status != InvoiceStatus.Draft && li.Invoice.Status != InvoiceStatus.Cancelled)
+                .GroupBy(li => li.SalesOrderItemId!.Value)
+                .ToDictionaryAsync(g => g.Key, g => g.Sum(li => li.Quantity));
+
             var sortOrder = 0;
-            // Deleted sales order items are skipped. A null items collection yields no lines
-            // instead of throwing. Lines keep the order's item order through an increasing
-            // SortOrder.
+            // Deleted and fully invoiced sales order items are skipped. A null items collection
+            // yields no lines instead of throwing. Lines keep the order's item order through an
+            // increasing SortOrder.
             foreach (var item in so.Items?.Where(i => !i.IsDeleted) ?? Enumerable.Empty<SalesOrderItem>())
             {
+                var quantity = item.QuantityOrdered - invoicedQuantities.GetValueOrDefault(item.Id);
+                if (quantity <= 0)
+                    continue;
+
                 invoice.LineItems.Add(new InvoiceLineItem
                 {
                     Description = item.Description ?? "Item",
                     ItemType = InvoiceLineItemType.Material,
-                    Quantity = item.QuantityOrdered,
+                    Quantity = quantity,
                     UnitPrice = item.UnitPrice,
                     SortOrder = sortOrder++,
                     SalesOrderItemId = item.Id,

@@ -204,19 +204,28 @@ namespace Flex.Controllers
                 InvoiceSequenceNumber = sequenceNumber
             };
 
+            // Quantities already billed on earlier invoices (drafts and cancelled ones aside), so a
+            // supplemental invoice bills only the remainder.
+            var invoicedQuantities = await _context.InvoiceLineItems
+                .Where(li => li.Invoice!.SalesOrderId == salesOrder.Id && li.SalesOrderItemId != null
+                    && li.Invoice.Status != InvoiceStatus.Draft && li.Invoice.Status != InvoiceStatus.Cancelled)
+                .GroupBy(li => li.SalesOrderItemId!.Value)
+                .ToDictionaryAsync(g => g.Key, g => g.Sum(li => li.Quantity));
+
             // Add line items from sales order, excluding deleted items
             int sortOrder = 0;
             foreach (var soItem in salesOrder.Items)
             {
-                // Skip deleted/removed items 
-                if (soItem.IsDeleted)
+                // Skip deleted/removed items and items already fully invoiced
+                var quantity = soItem.QuantityOrdered - invoicedQuantities.GetValueOrDefault(soItem.Id);
+                if (soItem.IsDeleted || quantity <= 0)
                     continue;
 
                 var lineItem = new InvoiceLineItem
                 {
                     Invoice = invoice,
                     Description = soItem.Description,
-                    Quantity = soItem.QuantityOrdered,
+                    Quantity = quantity,
                     UnitPrice = soItem.UnitPrice,
                     ItemType = InvoiceLineItemType.Material,
                     SortOrder = sortOrder++,

@@ -382,6 +382,10 @@ namespace Flex.Controllers
                         // 5→2, 9→3, so gaps and duplicates in the form never reach the database.
                         foreach (var waypoint in viewModel.Waypoints.OrderBy(w => w.WaypointOrder))
                         {
+                            // Skip waypoints with no location ID
+                            if (waypoint.LocationId <= 0)
+                                continue;
+
                             var newWaypoint = new TransferTemplateWaypoint
                             {
                                 TransferTemplateId = template.Id,

@@ -38,10 +38,9 @@ public class TimeEntryConfiguration : IEntityTypeConfiguration<TimeEntry>
             .IsRequired()
             .HasMaxLength(10);
 
-        // Two decimal places limit exchange rates, so 0.8734 is stored as 0.87, which loses
-        // precision in converted amounts.
+        // Six decimal places keep exchange rates such as 0.8734 whole.
         builder.Property(te => te.ExchangeRate)
-            .HasColumnType("decimal(18,2)");
+            .HasColumnType("decimal(18,6)");
 
         // Hours are stored to two decimals, so 20 minutes becomes 0.33.
         builder.Property(te => te.DurationHours)

@@ -39,7 +39,7 @@ public class TimeEntry : BaseEntity
     [StringLength(10)]
     public string Currency { get; set; } = "USD";
     /// <summary>
-    /// Stored at two decimals by the mapping, so finer rates are rounded.
+    /// Stored at six decimals by the mapping.
     /// </summary>
     public decimal? ExchangeRate { get; set; }
 
