@@ -400,6 +400,17 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         using (var http = new HttpClient()) Assert.Contains("Support: office@example.com", await http.GetStringAsync(link.GetProperty("paymentLinkUrl").GetString()));
         Assert.True((await Json(await Post(client, $"/Invoices/Details/{id}", "/Payments/EmailInvoiceWithPaymentLink", new() { ["invoiceId"] = id.ToString() }))).GetProperty("success").GetBoolean());
         Assert.NotNull((await InvoiceAsync(id)).EmailedAt);
+        // After a part payment the link is made again for the balance left, on the email and on a new request alike.
+        async Task PayThenLink(string amount, string action, string total)
+        {
+            using var http = new HttpClient();
+            (await http.PostAsync($"{square.Url}/_standin/sources/cnon-{work.Tag}-{amount}/approve", null)).EnsureSuccessStatusCode();
+            Assert.True((await Json(await Post(client, $"/Payments/PayInvoice/{id}", "/Payments/ProcessInvoicePayment", new() { ["invoiceId"] = id.ToString(), ["sourceId"] = $"cnon-{work.Tag}-{amount}", ["amount"] = amount }))).GetProperty("success").GetBoolean());
+            var made = await Json(await Post(client, $"/Invoices/Details/{id}", action, new() { ["invoiceId"] = id.ToString() }));
+            Assert.Contains($"Total: {total} USD", await http.GetStringAsync(made.GetProperty("paymentLinkUrl").GetString()));
+        }
+        await PayThenLink("100", "/Payments/EmailInvoiceWithPaymentLink", "208.00");
+        await PayThenLink("8", "/Payments/CreatePaymentLink", "200.00");
 
         var noEmail = await SeedJobAsync(email: null);
         var other = await InvoiceJobAsync(client, noEmail);

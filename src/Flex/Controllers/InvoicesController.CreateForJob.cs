@@ -68,6 +68,22 @@ public partial class InvoicesController : Controller
         // Runs after the unbilled lines are added so the totals include them.
         await RecalculateInvoiceTotalsAsync(invoice);
 
+        // Store credit is applied after the totals, as the Generate screen does: the job's customer must hold the
+        // full requested amount, and the credit is capped at what is due.
+        if (applyStoreCredit && storeCreditToApply > 0)
+        {
+            var customer = await _db.Customers.FirstOrDefaultAsync(c => c.Id == job.CustomerId && c.OrganizationId == user.OrganizationId);
+            if (customer != null && customer.StoreCreditBalance >= storeCreditToApply)
+            {
+                var creditApplied = Math.Max(0m, Math.Min(storeCreditToApply, invoice.Total - invoice.AmountPaid));
+                invoice.StoreCreditApplied = creditApplied;
+                customer.StoreCreditBalance -= creditApplied;
+                customer.ModifiedDate = DateTime.UtcNow;
+                customer.ModifiedBy = user.Email;
+                customer.IsPendingSync = true;
+            }
+        }
+
         _db.Invoices.Add(invoice);
         await _db.SaveChangesAsync();
 

@@ -268,10 +268,10 @@ public class PaymentsController : Controller
         }
 
         // Check if payment link already exists
-        if (!string.IsNullOrEmpty(invoice.PaymentLinkUrl))
+        if (!string.IsNullOrEmpty(invoice.PaymentLinkUrl) && invoice.PaymentLinkAmount == invoice.BalanceDue)
         {
-            // An existing link is returned unchanged. Its amount was fixed from BalanceDue when it
-            // was created and is not recomputed here.
+            // An existing link is returned unchanged while it still charges the current BalanceDue;
+            // once the balance has changed, a new link is made below for the balance left.
             return Json(new { success = true, message = "Payment link already exists.", paymentLinkUrl = invoice.PaymentLinkUrl });
         }
 
@@ -297,6 +297,7 @@ public class PaymentsController : Controller
             invoice.PaymentLinkId = result.PaymentLinkId;
             invoice.PaymentLinkUrl = result.PaymentLinkUrl;
             invoice.PaymentLinkCreatedAt = DateTime.UtcNow;
+            invoice.PaymentLinkAmount = request.Amount;
 
             await _context.SaveChangesAsync();
 
@@ -366,8 +367,8 @@ public class PaymentsController : Controller
             }
         }
 
-        // Create or reuse payment link
-        if (string.IsNullOrEmpty(invoice.PaymentLinkUrl))
+        // Create or reuse payment link (a link made for another balance is made again)
+        if (string.IsNullOrEmpty(invoice.PaymentLinkUrl) || invoice.PaymentLinkAmount != invoice.BalanceDue)
         {
             var request = new CreatePaymentLinkRequest
             {
@@ -393,6 +394,7 @@ public class PaymentsController : Controller
             invoice.PaymentLinkId = paymentResult.PaymentLinkId;
             invoice.PaymentLinkUrl = paymentResult.PaymentLinkUrl;
             invoice.PaymentLinkCreatedAt = DateTime.UtcNow;
+            invoice.PaymentLinkAmount = request.Amount;
         }
 
         // Send email with payment link
@@ -627,8 +629,8 @@ public class PaymentsController : Controller
                 }
             }
 
-            // Create or reuse payment link
-            if (string.IsNullOrEmpty(salesOrder.PaymentLinkUrl))
+            // Create or reuse payment link (a link made for another balance is made again)
+            if (string.IsNullOrEmpty(salesOrder.PaymentLinkUrl) || salesOrder.PaymentLinkAmount != salesOrder.BalanceDue)
             {
                 var request = new CreatePaymentLinkRequest
                 {
@@ -654,6 +656,7 @@ public class PaymentsController : Controller
                 salesOrder.PaymentLinkId = paymentResult.PaymentLinkId;
                 salesOrder.PaymentLinkUrl = paymentResult.PaymentLinkUrl;
                 salesOrder.PaymentLinkCreatedAt = DateTime.UtcNow;
+                salesOrder.PaymentLinkAmount = request.Amount;
             }
 
             // Send email with payment link

@@ -195,6 +195,10 @@ namespace Flex.Models
         [Display(Name = "Payment Link Created")]
         public DateTime? PaymentLinkCreatedAt { get; set; }
 
+        // The balance the payment link charges; a link whose amount no longer matches BalanceDue is made again.
+        [Display(Name = "Payment Link Amount")]
+        public decimal? PaymentLinkAmount { get; set; }
+
         [Display(Name = "Invoice Emailed At")]
         public DateTime? EmailedAt { get; set; }
 

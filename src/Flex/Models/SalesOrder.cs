@@ -86,6 +86,7 @@ public class SalesOrder : ISyncable
     public string? PaymentLinkId { get; set; }
     public string? PaymentLinkUrl { get; set; }
     public DateTime? PaymentLinkCreatedAt { get; set; }
+    public decimal? PaymentLinkAmount { get; set; }
 
     // Last time the order was emailed to the customer
     public DateTime? EmailedAt { get; set; }
