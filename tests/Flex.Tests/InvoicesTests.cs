@@ -438,6 +438,9 @@ public class InvoicesTests(FlexApp app, SquareStandIn square) : IClassFixture<Sq
         Assert.Contains("<li>Jobs ", await client.GetStringAsync("/Reports")); // the default range ends today and counts today's jobs
         var customers = await Json(await client.GetAsync($"/Reports/GetProfitByCustomer?{range}&top=100"));
         Assert.Contains(customers.EnumerateArray(), c => c.GetProperty("customerName").GetString() == "Customer " + work.Tag);
+        await QueryAsync(db => { db.CustomCharges.Add(new CustomCharge { JobId = work.JobId, Name = "First-day fee", Cost = 7, CreatedDate = new DateTime(2020, 3, 1, 10, 0, 0, DateTimeKind.Utc) }); return db.SaveChangesAsync(); });
+        var periods = await Json(await client.GetAsync("/Reports/GetPeriodData?startDate=2020-02-01&endDate=2020-03-31"));
+        Assert.Equal([0m, 7m], periods.EnumerateArray().Select(p => p.GetProperty("customCharges").GetDecimal())); // a month's first day counts once
         foreach (var report in new[] { "DownloadFinancialSummary", "DownloadJobBreakdown", "DownloadCustomerProfitability", "DownloadExpenseAnalysis", "DownloadSalesOrdersBreakdown" })
             Assert.Equal("application/pdf", (await client.GetAsync($"/Reports/{report}?{range}")).Content.Headers.ContentType!.MediaType);
     }

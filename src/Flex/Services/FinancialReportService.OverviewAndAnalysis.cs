@@ -609,24 +609,26 @@ public class FinancialReportService : IFinancialReportService
             var inventoryItems = allItems.Where(i =>
                 !i.IsDeleted &&
                 !i.BundleId.HasValue &&
-                (i.Location == null || i.Location.LocationType == null || !i.Location.LocationType.IsJobSite) &&
+                i.Location != null && !i.Location.ParentLocationId.HasValue &&
+                (i.Location.LocationType == null || !i.Location.LocationType.IsJobSite) &&
                 GetItemCost(i) > 0).ToList();
 
-            // Warehouse stock excludes bundled items and anything at a job-site location. Items
-            // with no location or no location type count as warehouse stock.
+            // Warehouse stock excludes bundled items, anything at a job-site location and the
+            // without-location items below. Items with no location type count as warehouse stock.
             var inventoryValue = inventoryItems.Sum(i => GetItemTotalCost(i));
             var inventoryCount = inventoryItems.Count;
 
             // Job Site Items & Bundled Items = items on job sites
             var jobSideOrBundledItems = allItems.Where(i =>
-                !i.IsDeleted &&
+                !i.IsDeleted && i.Location?.ParentLocationId == null &&
                 ((i.BundleId.HasValue && i.Bundle != null && !i.Bundle.IsDeleted && i.Bundle.IsActive &&
                   (i.Bundle.Location == null || i.Bundle.Location.LocationType == null || !i.Bundle.Location.LocationType.IsJobSite)) ||
                  (!i.BundleId.HasValue && i.Location != null && i.Location.LocationType != null && i.Location.LocationType.IsJobSite))
             ).ToList();
 
             // An item here is either in an active bundle that is not marked deleted and is not at
-            // a job site, or unbundled at a job-site location.
+            // a job site, or unbundled at a job-site location; items at a location with a parent
+            // are left to the without-location figures.
             var jobSideOrBundledValue = jobSideOrBundledItems.Sum(i => GetItemTotalCost(i));
             var jobSideOrBundledCount = jobSideOrBundledItems.Count;
 

@@ -74,9 +74,10 @@ public partial class FinancialReportService : IFinancialReportService
 
         foreach (var periodStart in periodStarts)
         {
-            var periodEnd = GetPeriodEnd(periodStart, periodType);
+            // Every query below counts the whole of periodEnd's day, so periodEnd is the period's
+            // last day, not the next period's start.
+            var periodEnd = GetPeriodEnd(periodStart, periodType).AddDays(-1);
             // The last period is cut off at the requested end, so partial months still get a row.
-            // Its periodEnd is then used as the exclusive bound by the expense and loss queries.
             if (periodEnd > endDate) periodEnd = endDate;
 
             var periodData = new FinancialPeriodData
@@ -113,8 +114,7 @@ public partial class FinancialReportService : IFinancialReportService
     {
         // Revenue queries use an exclusive upper bound of midnight after endDate's calendar day,
         // so anything timestamped on the last day counts. Example: endDate 2024-03-31 14:00 gives
-        // a bound of 2024-04-01 00:00. The expense and loss queries compare against endDate
-        // itself, so the two bounds differ whenever endDate carries a time of day.
+        // a bound of 2024-04-01 00:00. The expense and loss queries use the same bound.
         var endDateInclusive = endDate.Date.AddDays(1);
 
         // Lines, labor and custom charges are loaded with each job, and their prices are summed in
