@@ -94,6 +94,9 @@ public class CatalogTests(FlexApp app)
         var page = await SendJson(client, "/Items", "/Items/FilterItems", new { searchTerm = c.Tag, page = 1, pageSize = 20 });
         Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
         Assert.False((await SendJson(client, "/Items", "/Items/FilterItems", new { searchTerm = c.Tag, page = 1, pageSize = 0 })).GetProperty("success").GetBoolean());
+        // Prices sort as numbers: 35 before 150.
+        var byPrice = await SendJson(client, "/Items", "/Items/GetItems", new { searchTerm = c.Tag, sortBy = "price", page = 1, pageSize = 20 });
+        Assert.Equal($"Chair {c.Tag}", byPrice.GetProperty("items")[0].GetProperty("name").GetString());
     }
 
     [Fact]
@@ -503,6 +506,16 @@ public class CatalogTests(FlexApp app)
         Assert.Equal("Grey", await QueryAsync(db => db.ItemProperties.Where(p => p.ItemId == unit && p.PropertyName == "Color").Select(p => p.PropertyValue).FirstAsync()));
         Assert.Equal(HttpStatusCode.NotFound, (await Write(api, HttpMethod.Put, $"/api/v1/items/{c.Table}/units/{unit}/properties/Nope", new { value = "x" })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await Write(api, HttpMethod.Put, $"/api/v1/items/{c.Table}/units/{unit}/properties/Cost", new { value = "3" })).StatusCode);
+
+        // A value read by two calculations that a third joins, and a fourth reads the third: all follow a change.
+        var form = new Dictionary<string, string> { ["TemplateId"] = c.Chair.ToString(), ["Name"] = "Calc " + c.Tag, ["Quantity"] = "1", ["LocationId"] = c.Location.ToString() };
+        string[] calcs = ["Qty", "1", "Low", "Qty + 1", "High", "Qty * 10", "Both", "Low + High", "Twice", "Both * 2"];
+        for (var i = 0; i < 5; i++)
+            (form[$"Properties[{i}].PropertyName"], form[i == 0 ? "Properties[0].PropertyValue" : $"Properties[{i}].CalculationExpression"], form[$"Properties[{i}].IsCalculated"]) = (calcs[2 * i], calcs[2 * i + 1], (i > 0).ToString());
+        Assert.Equal(HttpStatusCode.Redirect, (await Post(await app.SignInAsync(), $"/ItemTemplates/CreateItem/{c.Chair}", "/ItemTemplates/CreateItem", form)).StatusCode);
+        var calculated = await QueryAsync(db => db.Items.Where(i => i.Name == "Calc " + c.Tag).Select(i => i.Id).FirstAsync());
+        Assert.Equal(HttpStatusCode.OK, (await Write(api, HttpMethod.Put, $"/api/v1/items/{c.Chair}/units/{calculated}/properties/Qty", new { value = "2" })).StatusCode);
+        Assert.Equal("46", await QueryAsync(db => db.ItemProperties.Where(p => p.ItemId == calculated && p.PropertyName == "Twice").Select(p => p.PropertyValue).FirstAsync()));
     }
 
     [Fact]

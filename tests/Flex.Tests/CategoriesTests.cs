@@ -238,7 +238,8 @@ public class CategoriesTests(FlexApp app)
         var saved = await SendJson(client, page, "/Calculations/SaveCalculationById", new { calculationId = calc, expressionTemplate = $"{length} * {width} * ${name} + {weight}" });
         Assert.True(Ok(saved));
         Assert.Equal(22m, decimal.Parse(await QueryAsync(db => db.ItemProperties.Where(p => p.Id == s.Area).Select(p => p.PropertyValue).FirstAsync())));
-        Assert.Equal("22", (await SendJson(client, page, "/Calculations/EvaluateExpression", new { calculationId = calc, expressionTemplate = "x", itemId = s.Saw })).GetProperty("result").GetString()!.Split('.')[0]);
+        // A supplied expression is the one evaluated (22 + 1), not the stored one.
+        Assert.Equal("23", (await SendJson(client, page, "/Calculations/EvaluateExpression", new { calculationId = calc, expressionTemplate = $"{length} * {width} * ${name} + {weight} + 1", itemId = s.Saw })).GetProperty("result").GetString()!.Split('.')[0]);
 
         var variable = (await client.GetFromJsonAsync<JsonElement>("/api/GlobalVariables")).EnumerateArray().First(v => v.GetProperty("name").GetString() == name).GetProperty("id").GetInt32();
         Assert.Equal(1, await client.GetFromJsonAsync<int>($"/api/GlobalVariables/{variable}/usage"));

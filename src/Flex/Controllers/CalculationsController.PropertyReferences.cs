@@ -377,9 +377,8 @@ namespace Flex.Controllers
                         
                         // Create an expression engine and evaluate
                         var expressionEngine = new ExpressionEngine(_calculationService);
-                        // The template path evaluates the built expression string directly. The
-                        // instance path instead leaves the evaluation to the service and ignores
-                        // the request's template.
+                        // The built expression string is evaluated directly, here and on the
+                        // instance path below.
                         result = await expressionEngine.EvaluateMathExpressionAsync(valueExpression);
                         
                         Console.WriteLine($"Result: {result}");
@@ -399,7 +398,12 @@ namespace Flex.Controllers
                 }
                 else
                 {
-                    result = await _calculationService.EvaluateCalculationAsync(calculation);
+                    // The request's template is swapped in for the build only, as for a template.
+                    string originalExpression = calculation.Expression;
+                    calculation.Expression = request.ExpressionTemplate;
+                    string valueExpression = await _calculationService.BuildValueExpressionAsync(calculation);
+                    calculation.Expression = originalExpression;
+                    result = await new ExpressionEngine(_calculationService).EvaluateMathExpressionAsync(valueExpression);
                 }
                 
                 // The result is sent as a string, together with the template the caller supplied,

@@ -332,7 +332,7 @@ public partial class ItemTemplatesController : Controller
     /// </summary>
     private async Task<List<object>> RecalculateDependentTemplatePropertiesAsync(int changedPropertyId, HashSet<int>? alreadyProcessed = null)
     {
-        // alreadyProcessed is shared through the whole recursive walk. A property already visited
+        // alreadyProcessed holds the current chain of the recursive walk. A property already in it
         // returns an empty list, so a cycle of calculations (A feeds B, B feeds A) ends instead of
         // recursing forever.
         alreadyProcessed ??= new HashSet<int>();
@@ -433,6 +433,7 @@ public partial class ItemTemplatesController : Controller
             await _context.SaveChangesAsync();
         }
 
+        alreadyProcessed.Remove(changedPropertyId);
         return updatedProperties;
     }
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 using Flex.Data;
 using Flex.Models;
 using Flex.ViewModels.Items;
@@ -12,6 +13,8 @@ namespace Flex.Controllers
     [Authorize]
     public partial class ItemsController : Controller
     {
+        private const string NumericText = @"^\s*-?[0-9]+(\.[0-9]+)?\s*$";
+
         public async Task<IActionResult> GetItems([FromBody] ItemsFilterRequest request)
         {
             // The organization id comes from the signed-in user, never from the request, so every
@@ -111,7 +114,8 @@ namespace Flex.Controllers
             // Throws if SortBy is null. Any unknown value falls back to sorting by name.
             sortedQuery = request.SortBy.ToLower() switch
             {
-                "price" => request.SortDescending ? sortedQuery.ThenByDescending(it => it.Properties.Where(p => p.PropertyName == "Unit Price").Select(p => p.PropertyValue).FirstOrDefault()) : sortedQuery.ThenBy(it => it.Properties.Where(p => p.PropertyName == "Unit Price").Select(p => p.PropertyValue).FirstOrDefault()),
+                // Prices are stored as text: a value that reads as a number sorts by that number, any other by none.
+                "price" => request.SortDescending ? sortedQuery.ThenByDescending(it => it.Properties.Where(p => p.PropertyName == "Unit Price").Select(p => Regex.IsMatch(p.PropertyValue, NumericText) ? (decimal?)Convert.ToDecimal(p.PropertyValue) : null).FirstOrDefault()) : sortedQuery.ThenBy(it => it.Properties.Where(p => p.PropertyName == "Unit Price").Select(p => Regex.IsMatch(p.PropertyValue, NumericText) ? (decimal?)Convert.ToDecimal(p.PropertyValue) : null).FirstOrDefault()),
                 "created" => request.SortDescending ? sortedQuery.ThenByDescending(it => it.CreatedAt) : sortedQuery.ThenBy(it => it.CreatedAt),
                 _ => request.SortDescending ? sortedQuery.ThenByDescending(it => it.Name) : sortedQuery.ThenBy(it => it.Name)
             };

@@ -1533,8 +1533,8 @@ namespace Flex.Services
         {
             _logger.LogInformation($"[CALC DEBUG] RecalculateDependentPropertiesAsync called for property ID {changedPropertyId}");
 
-            // The set is shared across the whole recursion. Each property is processed at most
-            // once, which stops dependency cycles from looping.
+            // The set holds the current chain of dependents. A property is not processed twice in
+            // one chain, which stops dependency cycles from looping.
             if (alreadyProcessed == null)
                 alreadyProcessed = new HashSet<int>();
 
@@ -1612,6 +1612,7 @@ namespace Flex.Services
             }
 
             _logger.LogInformation($"[CALC DEBUG] RecalculateDependentPropertiesAsync returning {updatedProperties.Count} total updated properties");
+            alreadyProcessed.Remove(changedPropertyId);
             return updatedProperties;
         }
     }

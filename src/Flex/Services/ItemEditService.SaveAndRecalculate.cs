@@ -204,7 +204,7 @@ namespace Flex.Services
 
         /// <summary>
         /// This walks template properties whose calculations reference the changed property,
-        /// depth-first. Each property id is visited at most once per top-level call. Every level
+        /// depth-first. A property id is not revisited within one chain of dependents. Every level
         /// saves its own changes, and the returned list includes cascaded changes.
         /// </summary>
         private async Task<List<RecalculatedTemplateProperty>> RecalculateDependentTemplatePropertiesAsync(
@@ -297,6 +297,8 @@ namespace Flex.Services
                 await _context.SaveChangesAsync(ct);
             }
 
+            // Leaving the chain: another branch that reaches this property recalculates it again.
+            alreadyProcessed.Remove(changedPropertyId);
             return updatedProperties;
         }
 
@@ -408,6 +410,8 @@ namespace Flex.Services
             _logger.LogInformation("[CALC DEBUG] RecalculateDependentPropertiesAsync returning {UpdateCount} total updated properties",
                 updatedProperties.Count);
 
+            // Leaving the chain: another branch that reaches this property recalculates it again.
+            alreadyProcessed.Remove(changedPropertyId);
             return updatedProperties;
         }
     }
