@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -298,6 +299,16 @@ public class CatalogTests(FlexApp app)
         var id = Guid.NewGuid().ToString();
         var engine = new Flex.Services.ExpressionEngine(scope.ServiceProvider.GetRequiredService<Flex.Services.ICalculationService>());
         Assert.Equal(10m, await engine.EvaluateAsync($"Components.SUM({{{id}}}) * 2", table, new Dictionary<string, string> { [id] = "Width" }));
+
+        // A call takes only its own arguments, IFERROR falls back when its first argument fails, a Parent name in single
+        // quotes keeps its hyphen, and a dot is the decimal point where the culture writes a comma.
+        Assert.Equal(6m, await engine.EvaluateAsync("1 + SUM(2, 3)", table));
+        Assert.Equal(7m, await engine.EvaluateAsync("IFERROR(1 / 0, 7)", table));
+        Assert.Equal(8m, await engine.EvaluateAsync("Parent.'Top-Width' * 2", table, new Dictionary<string, string> { ["Parent.\"Top-Width\""] = "4" }));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.Equal(3m, await engine.EvaluateAsync("1.5 * 2", table)); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -327,8 +327,8 @@ namespace Flex.Services
 
         /// <summary>
         /// Puts single spaces around + - * / ^ and collapses each whitespace run to one space. For
-        /// example, "3*-2" becomes "3 * - 2". Text inside double quotes, square brackets or braces
-        /// is copied unchanged.
+        /// example, "3*-2" becomes "3 * - 2". Text inside double or single quotes, square brackets
+        /// or braces is copied unchanged.
         /// </summary>
         private string NormalizeOperatorSpacing(string expression)
         {
@@ -338,16 +338,20 @@ namespace Flex.Services
             // Process the expression char by char, adding spaces around operators when needed
             var result = new System.Text.StringBuilder();
             bool inQuotes = false;
+            char quoteChar = '"';
             bool inBrackets = false;
 
             for (int i = 0; i < expression.Length; i++)
             {
                 char current = expression[i];
 
-                // Track string and bracket context to avoid breaking quoted content
-                if (current == '"')
+                // Track string and bracket context to avoid breaking quoted content. A name in
+                // single quotes is kept whole like one in double quotes; the other quote character
+                // inside it is plain text.
+                if ((current == '"' || current == '\'') && (!inQuotes || current == quoteChar))
                 {
                     inQuotes = !inQuotes;
+                    quoteChar = current;
                     result.Append(current);
                     continue;
                 }
@@ -643,6 +647,11 @@ namespace Flex.Services
             public TokenType Type { get; set; }
             public string Value { get; set; }
             public int Position { get; set; }
+            // Set on a Function by ConvertToPostfix: its call's argument count, where its arguments
+            // begin in the postfix output, and IFERROR's first argument, kept out of that output.
+            public int ArgCount { get; set; }
+            public int ArgStart { get; set; }
+            public List<Token> FirstArgument { get; set; }
 
             public Token(TokenType type, string value, int position)
             {
@@ -1064,6 +1073,13 @@ namespace Flex.Services
 
                     case TokenType.Function:
                     case TokenType.UnaryOperator:
+                        // A call has one argument, or none when its parentheses are empty.
+                        if (token.Type == TokenType.Function)
+                        {
+                            int at = infix.IndexOf(token);
+                            token.ArgCount = at + 2 < infix.Count && infix[at + 2].Type == TokenType.CloseParen ? 0 : 1;
+                            token.ArgStart = output.Count;
+                        }
                         operators.Push(token);
                         break;
 
@@ -1093,12 +1109,20 @@ namespace Flex.Services
                         }
                         break;
 
-                    // A comma only flushes operators back to the enclosing '('. It does not count
-                    // arguments.
+                    // A comma flushes operators back to the enclosing '(' and adds an argument to
+                    // the call that '(' opens.
                     case TokenType.Comma:
                         while (operators.Count > 0 && operators.Peek().Type != TokenType.OpenParen)
                         {
                             output.Add(operators.Pop());
+                        }
+                        var call = operators.Count > 1 && operators.ElementAt(1).Type == TokenType.Function ? operators.ElementAt(1) : null;
+                        // IFERROR's first argument leaves the output, so that it is evaluated
+                        // inside the call, where its error can be caught.
+                        if (call != null && call.ArgCount++ == 1 && call.Value.Equals("IFERROR", StringComparison.OrdinalIgnoreCase))
+                        {
+                            call.FirstArgument = output.GetRange(call.ArgStart, output.Count - call.ArgStart);
+                            output.RemoveRange(call.ArgStart, call.FirstArgument.Count);
                         }
                         break;
 
@@ -1185,7 +1209,12 @@ namespace Flex.Services
                 switch (token.Type)
                 {
                     case TokenType.Number:
-                        if (decimal.TryParse(token.Value, out decimal number))
+                        // The scan reads a dot as the decimal point, so a number is read in the
+                        // invariant culture first, without group separators. Only a whole
+                        // expression taken as one number (see Tokenize) can need the current
+                        // culture, in which callers write a lone value.
+                        if (decimal.TryParse(token.Value, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out decimal number) ||
+                            decimal.TryParse(token.Value, out number))
                         {
                             stack.Push(number);
                         }
@@ -1355,10 +1384,10 @@ namespace Flex.Services
                 case "NOT":         // Unary operator NOT (sometimes treated as a function)
                 case "FLOOR":
                 case "CEILING":
+                case "IFERROR":     // The fallback; the first argument is held by the call
                     return 1;       // One argument
 
                 case "POWER":
-                case "IFERROR":
                 case "LOOKUP":
                     return 2;       // Two arguments
 
@@ -1395,11 +1424,9 @@ namespace Flex.Services
             if (expectedArgs == -1)
             {  // Variable args (SUM, MIN, MAX, etc.)
                 int count = 0;
-                // Argument counts are not carried through the postfix form, so a variable-argument
-                // function takes every value on the stack, newest first, up to 100 values. Values
-                // stacked before the call are included. For example, 1 + SUM(2, 3) sums 1, 2 and
-                // 3.
-                while (stack.Count > 0 && count < 100) // Safety limit
+                // A variable-argument function takes its call's argument count from the stack,
+                // newest first. Values stacked before the call are left, so 1 + SUM(2, 3) gives 6.
+                while (stack.Count > 0 && count < functionToken.ArgCount)
                 {
                     args.Add(stack.Pop());
                     count++;
@@ -1498,19 +1525,18 @@ namespace Flex.Services
                     break;
 
                 case "IFERROR":
-                    if (args.Count != 2)
+                    if (args.Count != 1 || functionToken.FirstArgument == null)
                         throw new ArgumentException("IFERROR function requires exactly 2 arguments (value, fallback)");
 
                     // Try to evaluate the first argument
                     try
                     {
-                        // This is just pushing the first value back, but acts as a check for any errors
-                        stack.Push(args[0]);
+                        stack.Push(await EvaluatePostfixAsync(functionToken.FirstArgument, contextItem, temporaryValues));
                     }
                     catch
                     {
                         // If there's an error, use the fallback value
-                        stack.Push(args[1]);
+                        stack.Push(args[0]);
                     }
                     break;
 
