@@ -10,8 +10,7 @@ public record AdminUserIn(string? Email, string? FirstName, string? LastName, st
     Guid? OrganizationSyncId, Guid? UserSyncId, bool? IsActive, string? NewPassword);
 public record NameIn(string? Name);
 public record KeyIn(int OrganizationId, int ExpiresInDays, int MaxUses, int KeyId);
-public record ManageIn(int Id, string? Email, string? Action, bool? IsActive, bool? Active, string? Role, string? NewEmail,
-    string? FirstName, string? LastName);
+public record ManageIn(int Id, string? Email, string? Action, bool? IsActive, bool? Active, string? Role, string? NewEmail);
 public record RemovalIn(int RequestId, string? TargetEmail, string? Action, string? Role, string? Reason, string? Verb);
 public record VersionIn(string? Version);
 
@@ -276,9 +275,6 @@ public static class AdminEndpoints
                     case "set-role":
                         if (!OrgRoles.Contains(r.Role) || Store.Rank(r.Role) >= Store.Rank(actor.Role)) return Store.Error(403, $"You cannot give the {r.Role} role.");
                         target.Role = r.Role!;
-                        return Results.Json(new { success = true });
-                    case "set-name":
-                        (target.FirstName, target.LastName) = (r.FirstName ?? target.FirstName, r.LastName ?? target.LastName);
                         return Results.Json(new { success = true });
                     case "reset-password":
                         var temp = Store.TempPassword();

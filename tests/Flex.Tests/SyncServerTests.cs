@@ -604,8 +604,6 @@ public class SyncServerTests(SyncRig rig)
         var mcp = await McpClientAsync(rig.Desktop, SyncRig.Owner, FlexRoles.DefaultPermissions["OrganizationAdmin"]);
         await CallToolAsync(mcp, "create_user", new { email = "tool.hire@acme.test", firstName = "Tool", lastName = "Hire", password = "Hire#2026test" });
         Assert.Equal(rig.Read(s => s.UserByEmail("tool.hire@acme.test")!.SyncId), Db(rig.Desktop, db => db.Users.Single(u => u.Email == "tool.hire@acme.test").SyncId));
-        await CallToolAsync(mcp, "update_user", new { userId = Db(rig.Desktop, db => db.Users.Single(u => u.Email == "tool.hire@acme.test").Id), firstName = "Renamed" });
-        Assert.Equal("Renamed", rig.Read(s => s.UserByEmail("tool.hire@acme.test")!.FirstName));
 
         await PostAsync(client, "/", "/Account/Register", new(fields));
         Assert.Equal(1, rig.Read(s => s.Users.Count(u => u.Email == "new.hire@acme.test")));

@@ -501,10 +501,6 @@ public sealed class UserAdministrationService : IUserAdministrationService
         var local = await _users.FindByIdAsync(target.Id) ?? target; // re-read after the changes above
         if (request.FirstName != null || request.LastName != null)
         {
-            var response = await _server.SendAsync(HttpMethod.Post, "org/manage-user", actor.Email!,
-                new { email, action = "set-name", firstName = request.FirstName, lastName = request.LastName }, ct);
-            // With no server connection at all (sync off) the name stays a local change, as before.
-            if (!response.Ok && response.Status != OrgAdminApiStatus.NotConnected) return Partial(FromRemoteFailure(response), messages);
             if (request.FirstName != null) local.FirstName = request.FirstName;
             if (request.LastName != null) local.LastName = request.LastName;
             var r = await _users.UpdateAsync(local);
