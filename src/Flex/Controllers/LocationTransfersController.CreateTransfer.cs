@@ -257,7 +257,7 @@ namespace Flex.Controllers
 
             // Repopulate required dropdown data before returning to view
             viewModel.AvailableLocations = await _context.Locations
-                .Where(l => l.OrganizationId == user.OrganizationId && l.Status == PrimaryEntityStatus.Active)
+                .Where(l => l.OrganizationId == user.OrganizationId && l.Status == LocationStatus.Active)
                 .OrderBy(l => l.Name)
                 .ToListAsync();
 
